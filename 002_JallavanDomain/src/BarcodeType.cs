@@ -1,0 +1,6 @@
+namespace Jallavan.Domain;
+
+/// <summary>
+/// UNIT is first, so an unassigned BarcodeType field holds UNIT.
+/// </summary>
+public enum BarcodeType { UNIT, PACKAGE, LEGACY, INTERNAL }

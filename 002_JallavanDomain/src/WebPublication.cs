@@ -1,0 +1,9 @@
+namespace Jallavan.Domain;
+
+public enum WebPublicationKind { PRODUCT_UPSERT, PRODUCT_OFFLINE, PRODUCT_ONLINE, STOCK, IMAGES, ARCHIVE, RESTORE, RECONCILIATION_REQUEST }
+/// <summary>
+/// A new WebPublication never sets State, so it starts at PENDING, the first member.
+/// </summary>
+public enum WebPublicationState { PENDING, PROCESSING, RETRY_WAITING, SUCCEEDED, FAILED_TERMINAL, OUTCOME_UNKNOWN_RECONCILIATION_REQUIRED, OBSOLETE }
+public enum WebConflictKind { ORDERING_AMBIGUITY, STOCK_ADVISORY, RATE_LIMITED, PRODUCT_MISSING, DUPLICATE_SKU, SEED_CONFLICT, CONNECTION_CLASS_MISMATCH }
+public enum WebConflictState { OPEN, RESOLVED }

@@ -1,0 +1,86 @@
+using System.Collections.Generic;
+using Microsoft.EntityFrameworkCore;
+using Jallavan.Application;
+using Jallavan.Domain;
+
+namespace Jallavan.Infrastructure;
+
+public sealed class EfManagementReportingService : IManagementReportingService
+{
+ private FoundationDbContext context;
+ public EfManagementReportingService(FoundationDbContext db) { context = db; }
+ public async Task<ManagementDashboardSnapshot> DashboardAsync(Guid tenantId, Guid storeId, ManagementPeriod period, ManagementActor actor, CancellationToken ct = default)
+ {
+  Scope(tenantId);
+  bool financial = actor.FinancialVisibility == ManagementFinancialVisibility.Full;
+  var sales=await context.Set<SalesTransaction>().Where(x=>x.StoreId==storeId && x.State==SaleTransactionState.Completed && x.CompletedOccurredAt>=period.FromInclusiveUtc && x.CompletedOccurredAt<period.ToExclusiveUtc).Select(x=>new {x.Id,OccurredAt=(DateTimeOffset)x.CompletedOccurredAt!,FinalPayableTotal=x.FinalPayableTotal.Amount,DrsTotal=x.DrsTotal.Amount}).ToListAsync(ct);
+  var saleIds=sales.Select(x=>x.Id).ToArray();
+  var saleSettlements=await context.Set<SaleSettlementLine>().Where(x=>saleIds.Contains(x.SaleTransactionId)).Select(x=>new{x.Method,SettlementAmount=x.Amount.Amount,x.OccurredAt}).ToListAsync(ct);
+  var returns=await context.Set<ReturnTransaction>().Where(x=>x.StoreId==storeId && x.State==ReturnTransactionState.Completed && x.CompletedOccurredAt>=period.FromInclusiveUtc && x.CompletedOccurredAt<period.ToExclusiveUtc).Select(x=>new{x.Id,OccurredAt=(DateTimeOffset)x.CompletedOccurredAt!,NewGoodsTotal=x.NewGoodsTotal.Amount,TotalReturnCredit=x.TotalReturnCredit.Amount,NewDrsTotal=x.NewGoodsDrsTotal.Amount,ReturnDrsCredit=x.ReturnDrsCredit.Amount}).ToListAsync(ct);
+  var returnIds=returns.Select(x=>x.Id).ToArray();
+  var returnSettlements=await context.Set<SettlementLine>().Where(x=>returnIds.Contains(x.ReturnTransactionId)).Select(x=>new{x.ReturnTransactionId,x.Direction,x.Method,Amount=x.Amount.Amount,x.OccurredAt}).ToListAsync(ct);
+  // ToDictionary throws on a duplicate key, so this assumes at most one settlement line per
+  // return; a second line for the same return fails the whole dashboard.
+  var returnSettlementById=returnSettlements.ToDictionary(x=>x.ReturnTransactionId);
+  // FR-006 exact source-of-truth contract: payment-method totals consume immutable settlement-line money.
+  // A historical one-way return written only into AA-263 RRS is still counted (no snapshot/ledger
+  // currently ties it to a settlement line, so no overlap is created).
+  decimal returnNetTotal = returns.Where(x => !returnSettlementById.ContainsKey(x.Id)).Sum(x => x.NewGoodsTotal - x.TotalReturnCredit) + returnSettlements.Sum(x => SignedAmount(x.Direction, x.Amount));
+  decimal settlementBaseTotal = sales.Sum(x => x.FinalPayableTotal) + returnNetTotal;
+  decimal cashTotal=saleSettlements.Where(x=>x.Method==PaymentMethod.Cash).Sum(x=>x.SettlementAmount)+returnSettlements.Where(x=>x.Method==PaymentMethod.Cash).Sum(x=>SignedAmount(x.Direction,x.Amount));
+  decimal cardTotal=saleSettlements.Where(x=>x.Method==PaymentMethod.Card).Sum(x=>x.SettlementAmount)+returnSettlements.Where(x=>x.Method==PaymentMethod.Card).Sum(x=>SignedAmount(x.Direction,x.Amount));
+  // Returns with no settlement line still count toward the net total, but only their net refunds
+  // (negative amounts) are added, and only to cash. A net-positive unsettled return, e.g. 3000 new
+  // goods against 1000 credit, adds 2000 to the net total but nothing to cash or card.
+  cashTotal+=returns.Where(x=>!returnSettlementById.ContainsKey(x.Id) && x.NewGoodsTotal-x.TotalReturnCredit<0m).Sum(x=>x.NewGoodsTotal-x.TotalReturnCredit);
+  var soldItemSales=await context.Set<SalesLine>().Where(x=>x.StoreId==storeId && saleIds.Contains(x.SaleTransactionId!.Value)).Select(x=>new{x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayableTotal}).ToListAsync(ct);
+  var soldItemReturns=await context.Set<ReturnLine>().Where(x=>x.StoreId==storeId && returnIds.Contains(x.ReturnTransactionId!.Value) && x.Code==ReturnDisposition.ReturnToStock && x.SaleItemId!=null).Select(x=>new{x.OriginalSoldProductId,x.DisplaySnapshot,x.Quantity,x.MerchandiseCredit}).ToListAsync(ct);
+  var newGoodsItems=await context.Set<ReturnNewGoodsLine>().Where(x=>x.StoreId==storeId && returnIds.Contains(x.ReturnTransactionId)).Select(x=>new{x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayable}).ToListAsync(ct);
+  decimal itemQuantity=soldItemSales.Sum(x=>x.Quantity)-soldItemReturns.Sum(x=>x.Quantity)+newGoodsItems.Sum(x=>x.Quantity);
+  decimal drs = await DrsQuantity(saleIds, returnIds, ct);
+  decimal drsAmount=sales.Sum(x=>x.DrsTotal)+returns.Sum(x=>x.NewDrsTotal-x.ReturnDrsCredit);
+  // Each return enters the hourly chart once. A settled return takes its signed settlement amount,
+  // e.g. Out 1500 gives -1500, and an unsettled one takes new goods minus credit.
+  var events=sales.Select(x=>(x.OccurredAt,x.FinalPayableTotal)).Concat(returns.Select(x=>(x.OccurredAt,returnSettlementById.TryGetValue(x.Id,out var settlement)?SignedAmount(settlement.Direction,settlement.Amount):x.NewGoodsTotal-x.TotalReturnCredit))).ToArray();
+  // Buckets use the stored offset's Hour, and the range bounds are UTC, so hours follow the offset
+  // stored with each value. Event counts are shown to everyone, while amounts are nulled without
+  // full financial visibility.
+  var hours=Enumerable.Range(0,24).Select(h=>new ManagementHourlyPoint(h,financial?events.Where(x=>x.Item1.Hour==h).Sum(x=>x.Item2):null,events.Count(x=>x.Item1.Hour==h))).ToArray();
+  // Returned lines carry negative quantity and amount, so a product can net to zero or below. The
+  // display name comes from the last line of each group.
+  var productPoints=soldItemSales.Select(x=>(x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayableTotal)).Concat(soldItemReturns.Select(x=>(x.OriginalSoldProductId,x.DisplaySnapshot,-x.Quantity,-x.MerchandiseCredit))).Concat(newGoodsItems.Select(x=>(x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayable)))
+    .GroupBy(x=>x.Item1).Select(g=>new ManagementProductPoint(g.Key,g.Last().Item2,g.Sum(x=>x.Item3),financial?g.Sum(x=>x.Item4):null))
+    .OrderByDescending(x=>x.Quantity).ThenBy(x=>x.DisplayName).Take(10).ToArray();
+  var productIds=productPoints.Select(x=>x.ProductId).ToArray();
+  var assignments=await context.Set<CategoryAssignment>().Where(x=>x.StoreId==storeId && productIds.Contains(x.ProductId)).Select(x=>new{x.ProductId,x.CategoryId}).ToListAsync(ct);
+  var categoryIds=assignments.Select(x=>x.CategoryId).Distinct().ToArray();
+  var categoryNames=await context.Set<TenantCategory>().Where(x=>categoryIds.Contains(x.Id)).ToDictionaryAsync(x=>x.Id,x=>x.Name,ct);
+  // ToDictionary throws if a product has two category assignments in the store.
+  var assignmentByProduct=assignments.ToDictionary(x=>x.ProductId,x=>(Guid?)x.CategoryId);
+  // Products without an assignment, or whose category name is missing, are grouped under the fixed
+  // unassigned label. Revenue treats hidden (null) amounts as 0, so without financial access the
+  // categories are ordered by 0 and in effect keep their grouping order.
+  var categoryPoints=productPoints.GroupBy(x=>assignmentByProduct.GetValueOrDefault(x.ProductId)).Select(g=>new ManagementCategoryPoint(g.Key,g.Key.HasValue&&categoryNames.TryGetValue(g.Key.Value,out var n)?n:"NINCS BESOROLVA",g.Sum(x=>x.Quantity),g.Sum(x=>x.MerchandiseRevenue??0m))).OrderByDescending(x=>x.MerchandiseRevenue).Take(10).ToArray();
+  // The currency is read from any one sale in the period. With no sales it falls back to "HUF",
+  // even when there are returns.
+  string? currency=await context.Set<SalesTransaction>().Where(x=>saleIds.Contains(x.Id)).Select(x=>x.FinalPayableTotal.CurrencyCode).FirstOrDefaultAsync(ct);
+  // Both per-sale averages divide by sales.Count, so they are null when there are no sales, or
+  // without financial access. The average basket uses settlementBaseTotal, which includes returns.
+  return new ManagementDashboardSnapshot(storeId,financial,financial?settlementBaseTotal:null,financial?cashTotal:null,financial?cardTotal:null,currency??"HUF",sales.Count,returns.Count,drs,financial?drsAmount:null,financial?Math.Round(drsAmount,2):null,financial&&sales.Count>0?Math.Round(settlementBaseTotal/sales.Count,2):null,financial&&sales.Count>0?Math.Round(itemQuantity/sales.Count,2):null,hours,productPoints,categoryPoints,sales.Count==0&&returns.Count==0,sales.Count+returns.Count==0,productPoints.Length==0,categoryPoints.Length==0,returns.Count,"Üzletre entitván belül minden future/completed, friss, azonosított POS/order backfill eladás számított; device token runtime hozza amint fogadás bekötve lesz.");
+ }
+ /// <summary>
+ /// The casts to decimal? make SumAsync return null over an empty set, which becomes 0. The sum
+ /// adds the raw quantity deltas of sale deductions and return restocks, so each keeps its stored
+ /// sign.
+ /// </summary>
+ private async Task<decimal> DrsQuantity(Guid[] saleIds,Guid[] returnIds,CancellationToken ct)=>(await context.Set<StockMovement>().Where(x=>(saleIds.Contains(x.SaleTransactionId!.Value) && x.EffectType==StockEffectType.SaleDeduction)||(returnIds.Contains(x.ReturnTransactionId!.Value) && x.EffectType==StockEffectType.ReturnRestock)).SumAsync(x=>(decimal?)x.QuantityDelta,ct))??0m;
+ /// <summary>
+ /// Runs before any query, so a request for another tenant than the context's, or an empty id,
+ /// fails before any data is read.
+ /// </summary>
+ private void Scope(Guid tenantId){if(tenantId==Guid.Empty || context.TenantId!=tenantId) throw new UnauthorizedAccessException("Tenant scope mismatch.");}
+ /// <summary>
+ /// In counts as positive and every other direction as negative.
+ /// </summary>
+ internal static decimal SignedAmount(ReturnSettlementDirection d,decimal value)=>d==ReturnSettlementDirection.In?value:-value;
+}

@@ -1,0 +1,116 @@
+using System.Data;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.EntityFrameworkCore;
+using Jallavan.Application;
+using Jallavan.Domain;
+
+namespace Jallavan.Infrastructure;
+
+public sealed partial class EfPlatformIdentityProvisioningService(TenantDbContextFactory factory, IClock clock, IPlatformIdentityProvisioningFailureInjector? failureInjector = null) : IPlatformIdentityProvisioningService
+{
+    private TenantDbContextFactory jcf = factory;
+    private IClock jcg = clock;
+    private IPlatformIdentityProvisioningFailureInjector? jch = failureInjector;
+    private const int CatalogueBatchSize = 500;
+    private const string GlobalBootstrapProvenance = "GLOBAL_MASTER_BOOTSTRAP";
+    public async Task<PlatformIdentityProvisioningResult> ProvisionAsync(PlatformIdentityProvisioningCommand command, CancellationToken cancellationToken = default)
+    {
+        Validate(command);
+        string fingerprint = Fingerprint(command);
+        await using FoundationDbContext db = jcf.CreatePlatformIdentityProvisioningContext();
+        await using var transaction = await db.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
+        // Takes one transaction-scoped advisory lock shared by every provisioning call, so
+        // provisionings run one at a time. The replay lookup and the uniqueness checks below
+        // cannot race a concurrent insert. The lock is released on commit or rollback.
+        await db.Database.ExecuteSqlRawAsync("SELECT pg_advisory_xact_lock(hashtextextended('jallavan-platform-identity-provisioning', 0))", cancellationToken);
+        PlatformIdentityProvisioning? replay = await db.PlatformIdentityProvisionings.IgnoreQueryFilters().AsNoTracking().SingleOrDefaultAsync(x => x.OperationId == command.OperationId, cancellationToken);
+        if (replay is not null)
+        {
+            // A stored fingerprint that differs means the operation id was reused for a different
+            // request. That is refused rather than answered with the earlier tenant.
+            if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(replay.RequestFingerprint), Encoding.ASCII.GetBytes(fingerprint)))
+            {
+                throw new PlatformIdentityProvisioningException("PROVISIONING_OPERATION_CONTEXT_MISMATCH");
+            }
+            string fingerprintValue = await db.Devices.IgnoreQueryFilters().AsNoTracking().Where(x => x.Id == replay.DeviceId && x.TenantId == replay.TenantId).Select(x => x.KeyFingerprint).SingleAsync(cancellationToken);
+            // Commits before the catalogue copy so the identity rows stay durable even if the copy
+            // fails. A replay runs the copy again, so the copy must tolerate products that already
+            // exist.
+            await transaction.CommitAsync(cancellationToken);
+            var replayCatalogue = await ProvisionGlobalCatalogueAsync(replay.TenantId, cancellationToken);
+            return Result(replay, fingerprintValue, true, replayCatalogue);
+        }
+        string normalizedReference = command.TenantReference.Trim().ToUpperInvariant();
+        // References are compared after trimming and upper-casing. "acme-1 " and "ACME-1"
+        // therefore collide.
+        if (await db.PlatformIdentityProvisionings.IgnoreQueryFilters().AnyAsync(x => x.TenantReference == normalizedReference, cancellationToken))
+        {
+            throw new PlatformIdentityProvisioningException("TENANT_REFERENCE_ALREADY_PROVISIONED");
+        }
+        string legalName = command.TenantLegalName.Trim();
+        string displayName = command.TenantDisplayName.Trim();
+        // Legal and display names are compared case-insensitively against every tenant, regardless
+        // of query filters. A match on either name refuses the request.
+        if (await db.Tenants.IgnoreQueryFilters().AnyAsync(x => x.LegalName.ToLower() == legalName.ToLower() || x.DisplayName.ToLower() == displayName.ToLower(), cancellationToken))
+        {
+            throw new PlatformIdentityProvisioningException("EQUIVALENT_TENANT_IDENTITY_EXISTS");
+        }
+        Tenant tenant = new(legalName, displayName, command.Country.Trim().ToUpperInvariant(), command.Currency.Trim().ToUpperInvariant());
+        Store store = new(tenant, command.StoreName.Trim(), command.StoreTimezone.Trim(), command.StoreAddress.Trim());
+        Terminal terminal = new(tenant, store, command.TerminalCode.Trim(), command.TerminalName.Trim());
+        Device device = new(tenant, terminal);
+        // Activation happens before the evidence row is built, so the key fingerprint returned
+        // later is already set.
+        device.Activate(command.DevicePublicKeySpki.Trim(), command.DeviceKeyAlgorithm.Trim(), jcg.UtcNow);
+        PlatformIdentityProvisioning evidence = new(tenant, store, terminal, device, normalizedReference, command.OperationId, command.Actor.Type, command.Actor.Reference, command.Reason, fingerprint, jcg.UtcNow);
+        db.AddRange(tenant, store, terminal, device, evidence);
+        // The rows are saved inside the still-open transaction. A failure injected below rolls
+        // back all five rows together.
+        await db.SaveChangesAsync(cancellationToken);
+        if (jch is not null)
+        {
+            await jch.HitAsync(PlatformIdentityProvisioningFailurePoint.AfterDurableIdentityWritesBeforeCommit, cancellationToken);
+        }
+        await transaction.CommitAsync(cancellationToken);
+        CatalogueProvisioningResult catalogue = await ProvisionGlobalCatalogueAsync(tenant.Id, cancellationToken);
+        return Result(evidence, device.KeyFingerprint, false, catalogue);
+    }
+
+    public static string Fingerprint(PlatformIdentityProvisioningCommand command)
+    {
+        // Each field is prefixed with its UTF-8 byte count, so field boundaries cannot shift. For
+        // example "AB"+"C" becomes "2:AB1:C" and "A"+"BC" becomes "1:A2:BC", which hash
+        // differently. Trimming and upper-casing match what is stored, so whitespace or case
+        // differences still replay.
+        string normalized = string.Concat(new[] { command.TenantReference.Trim().ToUpperInvariant(), command.TenantLegalName.Trim(), command.TenantDisplayName.Trim(), command.Country.Trim().ToUpperInvariant(), command.Currency.Trim().ToUpperInvariant(), command.StoreName.Trim(), command.StoreTimezone.Trim(), command.StoreAddress.Trim(), command.TerminalCode.Trim(), command.TerminalName.Trim(), command.DevicePublicKeySpki.Trim(), command.DeviceKeyAlgorithm.Trim(), command.Actor.Reference.Trim(), command.Actor.Type.ToString(), command.Reason.Trim() }.Select(x => $"{Encoding.UTF8.GetByteCount(x)}:{x}"));
+        return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(normalized)));
+    }
+    private static void Validate(PlatformIdentityProvisioningCommand command)
+    {
+        if (command.OperationId == Guid.Empty) throw new ArgumentException("Operation ID is required.");
+        // Only operator users may provision. Any other actor type is rejected before any database
+        // work.
+        if (command.Actor.Type != PlatformAdministrativeActorType.OperatorUser) throw new UnauthorizedAccessException("PLATFORM_ADMIN_REQUIRED");
+        Guard.Text(command.Actor.Reference, 256);
+        Guard.Text(command.Reason, 1000);
+        // The reference is checked after trimming and upper-casing, so lowercase input is
+        // accepted.
+        if (Guard.Text(command.TenantReference, 32).Trim().ToUpperInvariant().Any(c => !char.IsAsciiLetterOrDigit(c) && c != '-' && c != '_')) throw new ArgumentException("Tenant reference may contain only A-Z, 0-9, '-' and '_'.");
+        Guard.Text(command.TenantLegalName, 200);
+        Guard.Text(command.TenantDisplayName, 200);
+        Guard.Text(command.StoreName, 200);
+        Guard.Text(command.StoreTimezone, 100);
+        // The address may be empty; only its length is limited.
+        if (command.StoreAddress.Length > 500) throw new ArgumentException("Store address is too long.");
+        Guard.Text(command.TerminalCode, 64);
+        Guard.Text(command.TerminalName, 200);
+        Guard.Text(command.DevicePublicKeySpki, 4096);
+        // The algorithm must match exactly, so case or surrounding spaces are rejected even though
+        // it is trimmed later.
+        if (command.DeviceKeyAlgorithm != "ECDSA_P256_SHA256") throw new ArgumentException("Unsupported public key algorithm.");
+    }
+    private static PlatformIdentityProvisioningResult Result(PlatformIdentityProvisioning x, string fingerprint, bool replayed, CatalogueProvisioningResult catalogue) => new(x.TenantId, x.StoreId, x.TerminalId, x.DeviceId, x.TenantReference, fingerprint, replayed, catalogue.GlobalProducts, catalogue.TenantProducts, catalogue.TenantBarcodes, catalogue.BarcodeConflicts);
+
+    private sealed record CatalogueProvisioningResult(int GlobalProducts, int TenantProducts, int TenantBarcodes, int BarcodeConflicts);
+}

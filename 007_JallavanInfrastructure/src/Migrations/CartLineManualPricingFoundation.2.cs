@@ -1,0 +1,16 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using Jallavan.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace Jallavan.Infrastructure.Migrations;
+
+[DbContext(typeof(FoundationDbContext))]
+[Migration("20260909123909_CartLineManualPricingFoundation")]
+public partial class CartLineManualPricingFoundation : Migration
+{
+}

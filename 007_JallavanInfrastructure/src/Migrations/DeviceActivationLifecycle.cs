@@ -1,0 +1,17 @@
+using System;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Jallavan.Infrastructure.Migrations;
+
+public partial class DeviceActivationLifecycle : Migration
+{
+    /// <summary>
+    /// Rolling back is refused so activation and transfer records only ever move forward.
+    /// </summary>
+    protected override void Down(MigrationBuilder migrationBuilder)
+    {
+        // Any correction must come from a new reviewed migration.
+        throw new NotSupportedException(
+            "Device activation and transfer evidence is forward-only; use a reviewed corrective migration.");
+    }
+}

@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Jallavan.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace Jallavan.Infrastructure.Migrations;
+
+/// <inheritdoc />
+[DbContext(typeof(FoundationDbContext))]
+[Migration("20260910135848_DevicesPeripheralsFoundation")]
+public partial class DevicesPeripheralsFoundation : Migration
+{
+}

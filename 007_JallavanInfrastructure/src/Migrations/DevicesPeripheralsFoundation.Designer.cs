@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Jallavan.Infrastructure.Persistence.Foundation;
+
+#nullable disable
+
+namespace Jallavan.Infrastructure.Migrations
+{
+    [DbContext(typeof(FoundationDbContext))]
+    [Migration("20260910135848_DevicesPeripheralsFoundation")]
+    public partial class DevicesPeripheralsFoundation : Migration
+    {
+    }
+}

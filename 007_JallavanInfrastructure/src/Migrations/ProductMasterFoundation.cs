@@ -1,0 +1,21 @@
+using System;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations.Builders;
+using Jallavan.Infrastructure.Persistence;
+using NpgsqlTypes;
+
+#nullable disable
+
+namespace Jallavan.Infrastructure.Migrations;
+
+public partial class ProductMasterFoundation : Migration
+{
+    /// <inheritdoc />
+    protected override void Down(MigrationBuilder migrationBuilder)
+    {
+        // Down always throws, so rolling back past this migration fails; undoing its tables
+        // requires a separate forward migration that reverses them.
+        throw new NotSupportedException("Forward-only migration. Create a reviewed compensating migration instead.");
+    }
+}

@@ -1,0 +1,25 @@
+namespace Jallavan.Infrastructure.Migrations;
+
+/// <summary>
+/// Adds the V13 Reorder Assistant foundation exactly once per ADR-0079.
+///
+/// reorder_policies is tenant-owned by mandatory tenant_id and optional
+/// (tenant_id, store_id) / (tenant_id, product_id) references. The database
+/// constructively proves the four V13 exact scope shapes, minimum/maximum
+/// ordering, enum/range CHECKs, non-null NOT VALID (tenant_id,id) composite FKs,
+/// and the partial unique index declared on the DbContext. It deliberately does
+/// not enforce the cross-row no-overlap rule or positive-possibility rule;
+/// ReorderPolicyWriteService is the authoritative write guard.
+/// </summary>
+
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Jallavan.Infrastructure.Persistence;
+
+#nullable disable
+
+[DbContext(typeof(FoundationDbContext))]
+[Migration("20260908114440_ReorderFoundation")]
+public partial class ReorderFoundation : Migration
+{
+}

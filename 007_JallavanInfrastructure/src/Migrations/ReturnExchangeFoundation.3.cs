@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Jallavan.Infrastructure.Migrations
+{
+    public partial class ReturnExchangeFoundation : Migration
+    {
+    }
+}

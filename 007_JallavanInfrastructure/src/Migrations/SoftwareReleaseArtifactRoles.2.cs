@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Jallavan.Infrastructure;
+
+#nullable disable
+
+namespace Jallavan.Infrastructure.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(FoundationDbContext))]
+    [Migration("20260930145327_SoftwareReleaseArtifactRoles")]
+    public partial class SoftwareReleaseArtifactRoles : Migration
+    {
+    }
+}

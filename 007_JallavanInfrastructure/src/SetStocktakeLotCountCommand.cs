@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore;
+using Jallavan.Application.Stocktakes; using Jallavan.Domain;
+
+namespace Jallavan.Infrastructure;
+
+/// <summary>
+/// Records a count per lot: LotId names the lot, while Unlotted marks stock without a lot. Method
+/// defaults to Manual when the caller gives none.
+/// </summary>
+public sealed record SetStocktakeLotCountCommand(Guid TenantId, Guid SessionId, Guid ProductId, Guid? LotId, bool Unlotted, decimal PhysicalQuantity, Guid OperationId, string Actor, DateTimeOffset CountedAt, StocktakeCountMethod Method = StocktakeCountMethod.Manual, string? Note = null);

@@ -1,0 +1,7 @@
+#!/usr/bin/env bash
+# Builds every project of Jallavan.sln and runs the tests against the local test PostgreSQL.
+set -euo pipefail
+cd "$(dirname "$0")"
+. scripts/test-db.sh
+dotnet build Jallavan.sln -nologo -v:q
+dotnet test tests/Jallavan.Tests/Jallavan.Tests.csproj --no-build -nologo

@@ -12,7 +12,7 @@ public SupplierMutation(Supplier supplier,Guid operationId,SupplierMutationActio
 // Both an empty operation id and a role below Manager throw UnauthorizedAccessException. The role
 // test relies on PlatformRole declaration order, so reordering that enum changes who may write
 // this record.
-if(operationId==Guid.Empty||role<PlatformRole.Manager)throw new UnauthorizedAccessException("Manager role or above required.");
+if(operationId==Guid.Empty||role<PlatformRole.MANAGER)throw new UnauthorizedAccessException("Manager role or above required.");
 TenantId=supplier.TenantId;SupplierId=supplier.Id;OperationId=operationId;Action=action;Actor=Guard.Text(actor,256);ActorRole=role;Reason=Guard.Text(reason,1000);ContextFingerprint=Guard.Text(contextFingerprint,64);BeforeState=Guard.Text(beforeState,8000);AfterState=Guard.Text(afterState,8000);OccurredAt=Guard.Utc(occurredAt);}
 }
 /// <summary>
@@ -30,7 +30,7 @@ private SupplierProductMapping(){}
 public SupplierProductMapping(Supplier supplier,TenantProduct product,string itemCode,string canonicalItemCode,string? description,string? barcode,decimal? amount,string? unit,bool? drsEvidence,Guid? vatClassEvidence,string? orderUnit,decimal? packageMultiplier,SupplierMappingProvenance provenance,string? sourceReference,Guid createOperationId,string actor,DateTimeOffset validFrom,Guid? replacesMappingId=null,SupplierMappingStatus status=SupplierMappingStatus.ACTIVE){
 // Both the supplier and the product must be ACTIVE before the tenant scope and operation id are
 // checked.
-if(supplier.Status!=SupplierStatus.ACTIVE||product.Status!=TenantProductStatus.ACTIVE)throw new InvalidOperationException("Supplier and Product must be active.");
+if(supplier.Status!=SupplierStatus.ACTIVE||product.Status!=ProductStatus.ACTIVE)throw new InvalidOperationException("Supplier and Product must be active.");
 Guard.Scope(supplier.TenantId,product.TenantId);if(createOperationId==Guid.Empty)throw new ArgumentException();
 ValidateMultiplier(packageMultiplier);
 TenantId=supplier.TenantId;SupplierId=supplier.Id;ProductId=product.Id;SupplierItemCode=Guard.Text(itemCode,256);CanonicalItemCode=Guard.Text(canonicalItemCode,256);SupplierDescription=Guard.OptionalText(description,1000);SupplierBarcode=Guard.OptionalText(barcode,256);AmountEvidence=amount;UnitEvidence=Guard.OptionalText(unit,64);DrsEvidence=drsEvidence;VatClassEvidence=vatClassEvidence;OrderUnit=Guard.OptionalText(orderUnit,128);PackageMultiplier=packageMultiplier;Provenance=provenance;SourceReference=Guard.OptionalText(sourceReference,500);CreateOperationId=createOperationId;CreatedByActor=Guard.Text(actor,256);ValidFrom=Guard.Utc(validFrom);ReplacesMappingId=replacesMappingId;Status=status;
@@ -68,7 +68,7 @@ static void ValidateMultiplier(decimal? value){if(value.HasValue&&(value.Value<=
 /// </summary>
 public sealed class SupplierMappingMutation:Entity{public Guid TenantId{get;private set;}public Guid SupplierId{get;private set;}public Guid MappingId{get;private set;}public Guid OperationId{get;private set;}public SupplierMappingMutationAction Action{get;private set;}public string Actor{get;private set;}="";public PlatformRole ActorRole{get;private set;}public string Reason{get;private set;}="";public string ContextFingerprint{get;private set;}="";public Guid? OldProductId{get;private set;}public Guid? NewProductId{get;private set;}public string Evidence{get;private set;}="";public string BeforeState{get;private set;}="";public string AfterState{get;private set;}="";public DateTimeOffset OccurredAt{get;private set;}
 private SupplierMappingMutation(){}
-public SupplierMappingMutation(Guid tenantId,Guid supplierId,Guid mappingId,Guid operationId,SupplierMappingMutationAction action,string actor,PlatformRole role,string reason,string contextFingerprint,Guid? oldProductId,Guid? newProductId,string evidence,string beforeState,string afterState,DateTimeOffset occurredAt){if(operationId==Guid.Empty||role<PlatformRole.Manager)throw new UnauthorizedAccessException("Manager role or above required.");TenantId=tenantId;SupplierId=supplierId;MappingId=mappingId;OperationId=operationId;Action=action;Actor=Guard.Text(actor,256);ActorRole=role;Reason=Guard.Text(reason,1000);ContextFingerprint=Guard.Text(contextFingerprint,64);OldProductId=oldProductId;NewProductId=newProductId;Evidence=Guard.Text(evidence,8000);BeforeState=Guard.Text(beforeState,8000);AfterState=Guard.Text(afterState,8000);OccurredAt=Guard.Utc(occurredAt);}}
+public SupplierMappingMutation(Guid tenantId,Guid supplierId,Guid mappingId,Guid operationId,SupplierMappingMutationAction action,string actor,PlatformRole role,string reason,string contextFingerprint,Guid? oldProductId,Guid? newProductId,string evidence,string beforeState,string afterState,DateTimeOffset occurredAt){if(operationId==Guid.Empty||role<PlatformRole.MANAGER)throw new UnauthorizedAccessException("Manager role or above required.");TenantId=tenantId;SupplierId=supplierId;MappingId=mappingId;OperationId=operationId;Action=action;Actor=Guard.Text(actor,256);ActorRole=role;Reason=Guard.Text(reason,1000);ContextFingerprint=Guard.Text(contextFingerprint,64);OldProductId=oldProductId;NewProductId=newProductId;Evidence=Guard.Text(evidence,8000);BeforeState=Guard.Text(beforeState,8000);AfterState=Guard.Text(afterState,8000);OccurredAt=Guard.Utc(occurredAt);}}
 /// <summary>
 /// This is a pending decision on an unmatched supplier item code, opened with its evidence and
 /// candidates.
@@ -118,7 +118,7 @@ public sealed class CommerceBootstrapRun:Entity{public Guid TenantId{get;private
 /// <summary>
 /// A dry run starts in DRY_RUN and a real run starts in PENDING.
 /// </summary>
-public CommerceBootstrapRun(CommerceChannel channel,string planFingerprint,bool dryRun,Guid operationId){if(operationId==Guid.Empty)throw new ArgumentException();TenantId=channel.TenantId;ChannelId=channel.Id;PlanFingerprint=Guard.Text(planFingerprint,64);OperationId=operationId;State=dryRun?CommerceBootstrapState.DRY_RUN:CommerceBootstrapState.PENDING;}
+public CommerceBootstrapRun(CommerceChannel channel,string planFingerprint,bool dryRun,Guid operationId){if(operationId==Guid.Empty)throw new ArgumentException();TenantId=channel.TenantId;ChannelId=channel.Id;PlanFingerprint=Guard.Text(planFingerprint,64);OperationId=operationId;State=dryRun?CommerceBootstrapState.DRY_RUN:CommerceBootstrapState.READY;}
 /// <summary>
 /// Checkpoint counts may never go down: after reviewed=40, a checkpoint with 35 throws. A null
 /// cursor marks the run COMPLETED and any other cursor marks it RUNNING, so a DRY_RUN state is

@@ -1,8 +1,4 @@
 namespace Jallavan.Domain;
-public enum CommercialAdvisoryType { PROCUREMENT_OPPORTUNITY, LOW_MARGIN, EXPIRY_WARNING, IMPORTED_SKU_RECONCILIATION }
-public enum CommercialAdvisorySeverity { INFORMATION, ATTENTION, RISK }
-public enum CommercialAdvisoryStatus { OPEN, DISMISSED, OBSOLETE }
-public enum CommercialAdvisoryMutationAction { DISMISS, REOPEN, OBSOLETE }
 public sealed record CommercialAdvisoryEvidence(Guid? ReferenceReceivingLineId, Guid? SuggestedReceivingLineId, decimal? ReferenceCost, decimal? CandidateCost, string? Currency, decimal? SavingsPerUnit, decimal? SavingsPercent, decimal? SellingPrice, decimal? GrossProfit, decimal? GrossMargin, decimal? TargetMargin, string CostSource, string Payload);
 public sealed class CommercialAdvisory:Entity
 {

@@ -160,9 +160,9 @@ public sealed class CommercialPolicyMutation : Entity
         string after,
         DateTimeOffset at)
     {
-        // Rejects any role ordered below AUDITOR before any field is set, so a rejected change
+        // Rejects any role ordered below STAFF before any field is set, so a rejected change
         // leaves no partial audit record; this relies on PlatformRole's numeric order.
-        if (role < PlatformRole.AUDITOR) throw new UnauthorizedAccessException();
+        if (role < PlatformRole.STAFF) throw new UnauthorizedAccessException();
         TenantId = policy.TenantId;
         PolicyId = policy.Id;
         OperationId = operationId;

@@ -100,7 +100,7 @@ public sealed class DeviceActivationChallenge : Entity
     /// A challenge can be consumed once, strictly before expiry. A second call, or a call at the
     /// expiry instant, throws.
     /// </summary>
-    public void Consume(DateTimeOffset now) { if (Status != DeviceActivationChallengeStatus.ACTIVE || now >= ExpiresAtUtc) throw new InvalidOperationException("ACTIVATION_CHALLENGE_UNAVAILABLE"); Status = DeviceActivationChallengeStatus.CONSUMED; ConsumedAtUtc = Guard.Utc(now); Touch(); }
+    public void Consume(DateTimeOffset now) { if (Status != DeviceActivationChallengeStatus.ISSUED || now >= ExpiresAtUtc) throw new InvalidOperationException("ACTIVATION_CHALLENGE_UNAVAILABLE"); Status = DeviceActivationChallengeStatus.CONSUMED; ConsumedAtUtc = Guard.Utc(now); Touch(); }
 }
 /// <summary>
 /// This binds one installation of a device to a terminal. It records the device it replaced and,

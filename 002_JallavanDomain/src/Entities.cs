@@ -203,7 +203,7 @@ public sealed class CashSessionSettlementEffect:Entity
   // method.
   if(session.Status!=CashSessionStatus.OPEN||settlement.Method!=PaymentMethod.CASH||settlement.Currency!=session.Currency||session.StoreId!=storeId||session.TerminalId!=terminalId)throw new InvalidOperationException("INVALID_CASH_RETURN_EFFECT");
   // Refunds take cash out; any other return direction is booked as cash in.
-  TenantId=session.TenantId;StoreId=storeId;TerminalId=terminalId;SessionId=session.Id;Source=CashSettlementEffectSource.RETURN_SETTLEMENT;ReturnSettlementId=settlement.Id;Direction=settlement.Direction==ReturnSettlementDirection.REFUND?CashSettlementEffectDirection.OUT:CashSettlementEffectDirection.IN;Amount=settlement.Amount;Currency=settlement.Currency;Actor=Guard.Text(actor,200);OccurredAtUtc=settlement.SettledAt;
+  TenantId=session.TenantId;StoreId=storeId;TerminalId=terminalId;SessionId=session.Id;Source=CashSettlementEffectSource.RETURN_SETTLEMENT;ReturnSettlementId=settlement.Id;Direction=settlement.Direction==ReturnSettlementDirection.STORE_REFUNDS?CashSettlementEffectDirection.OUT:CashSettlementEffectDirection.IN;Amount=settlement.Amount;Currency=settlement.Currency;Actor=Guard.Text(actor,200);OccurredAtUtc=settlement.SettledAt;
  }
  public Guid TenantId{get;private set;}public Guid StoreId{get;private set;}public Guid TerminalId{get;private set;}public Guid SessionId{get;private set;}
  public CashSettlementEffectSource Source{get;private set;}public Guid? PaymentId{get;private set;}public Guid? ReturnSettlementId{get;private set;}
@@ -222,7 +222,7 @@ public sealed class CashSessionSettlementEffect:Entity
  /// </summary>
  public static CashSessionSettlementEffect RestoreOfflineHistorical(CashSession session,ReturnSettlement settlement,string actor)
  {if(settlement.Method!=PaymentMethod.CASH||settlement.Currency!=session.Currency||settlement.SettledAt<session.OpenedAtUtc||(session.ClosedAtUtc.HasValue&&settlement.SettledAt>session.ClosedAtUtc.Value))throw new InvalidOperationException("OFFLINE_CASH_SESSION_OCCURRENCE_INVALID");
-  return new(){TenantId=session.TenantId,StoreId=session.StoreId,TerminalId=session.TerminalId,SessionId=session.Id,Source=CashSettlementEffectSource.RETURN_SETTLEMENT,ReturnSettlementId=settlement.Id,Direction=settlement.Direction==ReturnSettlementDirection.REFUND?CashSettlementEffectDirection.OUT:CashSettlementEffectDirection.IN,Amount=settlement.Amount,Currency=settlement.Currency,Actor=Guard.Text(actor,200),OccurredAtUtc=settlement.SettledAt};
+  return new(){TenantId=session.TenantId,StoreId=session.StoreId,TerminalId=session.TerminalId,SessionId=session.Id,Source=CashSettlementEffectSource.RETURN_SETTLEMENT,ReturnSettlementId=settlement.Id,Direction=settlement.Direction==ReturnSettlementDirection.STORE_REFUNDS?CashSettlementEffectDirection.OUT:CashSettlementEffectDirection.IN,Amount=settlement.Amount,Currency=settlement.Currency,Actor=Guard.Text(actor,200),OccurredAtUtc=settlement.SettledAt};
  }
 }
 public sealed class CashSessionMutation:Entity

@@ -275,7 +275,7 @@ public sealed class CartLine : Entity
         Guard.Scope(cart.TenantId,product.TenantId);
         // Only ACTIVE products can be added as new lines. The offline restore does not check
         // product status.
-        if(product.Status!=RecordStatus.ACTIVE) throw new InvalidOperationException("Product is not sale eligible.");
+        if(product.Status!=ProductStatus.ACTIVE) throw new InvalidOperationException("Product is not sale eligible.");
         if(barcode!=null){
             // A barcode must belong to the same tenant and product and be ACTIVE. A null barcode
             // is allowed and leaves all barcode fields null.

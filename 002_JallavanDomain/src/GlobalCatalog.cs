@@ -62,7 +62,7 @@ public sealed class GlobalProductObservation : Entity
     /// <summary>
     /// Rejects the amount and boolean fields, so those can't be stored as free text.
     /// </summary>
-    public static GlobalProductObservation Text(GlobalProduct p,GlobalDataSource s,GlobalObservedField field,string value,string provenance,decimal confidence,VerificationState verification,int supportCount,DateTimeOffset observedAt,bool isCompatibilitySentinel=false)=> field is GlobalObservedField.AMOUNT or GlobalObservedField.DRS_SUGGESTED or GlobalObservedField.AGE_RESTRICTION_SUGGESTED ? throw new ArgumentException("Wrong value type.") : new(p,s,field,ObservationValueType.TEXT,value,provenance,confidence,verification,supportCount,observedAt,isCompatibilitySentinel);
+    public static GlobalProductObservation Text(GlobalProduct p,GlobalDataSource s,GlobalObservedField field,string value,string provenance,decimal confidence,VerificationState verification,int supportCount,DateTimeOffset observedAt,bool isCompatibilitySentinel=false)=> field is GlobalObservedField.AMOUNT or GlobalObservedField.DRS_APPLICABLE or GlobalObservedField.AGE_RESTRICTED ? throw new ArgumentException("Wrong value type.") : new(p,s,field,ObservationValueType.TEXT,value,provenance,confidence,verification,supportCount,observedAt,isCompatibilitySentinel);
     /// <summary>
     /// Only the amount field is accepted, and it must be positive. The invariant culture keeps the
     /// decimal point regardless of server locale, so 1.5 is stored as "1.5", not "1,5".
@@ -71,7 +71,7 @@ public sealed class GlobalProductObservation : Entity
     /// <summary>
     /// Booleans are stored as lowercase "true" or "false".
     /// </summary>
-    public static GlobalProductObservation Boolean(GlobalProduct p,GlobalDataSource s,GlobalObservedField field,bool value,string provenance,decimal confidence,VerificationState verification,int supportCount,DateTimeOffset observedAt,bool isCompatibilitySentinel=false)=> field is GlobalObservedField.DRS_SUGGESTED or GlobalObservedField.AGE_RESTRICTION_SUGGESTED ? new(p,s,field,ObservationValueType.BOOLEAN,value?"true":"false",provenance,confidence,verification,supportCount,observedAt,isCompatibilitySentinel) : throw new ArgumentException("Wrong boolean observation.");
+    public static GlobalProductObservation Boolean(GlobalProduct p,GlobalDataSource s,GlobalObservedField field,bool value,string provenance,decimal confidence,VerificationState verification,int supportCount,DateTimeOffset observedAt,bool isCompatibilitySentinel=false)=> field is GlobalObservedField.DRS_APPLICABLE or GlobalObservedField.AGE_RESTRICTED ? new(p,s,field,ObservationValueType.BOOLEAN,value?"true":"false",provenance,confidence,verification,supportCount,observedAt,isCompatibilitySentinel) : throw new ArgumentException("Wrong boolean observation.");
     public Guid GlobalProductId { get; private set; } public Guid SourceId { get; private set; } public GlobalObservedField Field { get; private set; } public ObservationValueType ValueType { get; private set; } public decimal Confidence { get; private set; } public VerificationState Verification { get; private set; } public int SupportCount { get; private set; } public DateTimeOffset ObservedAt { get; private set; } public bool IsCompatibilitySentinel { get; private set; }
 }
 /// <summary>

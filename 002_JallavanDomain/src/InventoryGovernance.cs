@@ -32,7 +32,7 @@ public sealed class StocktakeApproval:Entity
     {
         // A missing operation id is reported as an authorization failure here, the same as an
         // insufficient role.
-        if(operationId==Guid.Empty||role<PlatformRole.STORE_MANAGER)throw new UnauthorizedAccessException("Manager approval required.");
+        if(operationId==Guid.Empty||role<PlatformRole.MANAGER)throw new UnauthorizedAccessException("Manager approval required.");
         TenantId=session.TenantId;StoreId=session.StoreId;SessionId=session.Id;OperationId=operationId;Actor=Guard.Text(actor,200);Role=role;Evidence=Guard.Text(evidence,2000);
     }
     public Guid TenantId{get;private set;}public Guid StoreId{get;private set;}public Guid SessionId{get;private set;}public Guid OperationId{get;private set;}public string Actor{get;private set;}="";public PlatformRole Role{get;private set;}public string Evidence{get;private set;}="";
@@ -46,11 +46,11 @@ public sealed class ManualInventoryAdjustment:Entity
     /// </summary>
     public ManualInventoryAdjustment(InventoryBalance balance,InventoryTrackingEpoch epoch,Guid movementId,InventoryDirection direction,decimal quantity,InventoryAdjustmentReason reason,string actor,PlatformRole role,Guid operationId,string reference,DateTimeOffset effectiveAt,string? note)
     {
-        if(role<PlatformRole.STORE_MANAGER)throw new UnauthorizedAccessException("Manager approval required.");
+        if(role<PlatformRole.MANAGER)throw new UnauthorizedAccessException("Manager approval required.");
         InventoryQuantity.ValidatePositive(quantity);
         // Only plain stock-in or stock-out directions are allowed; the quantity is always positive
         // and the direction gives the sign.
-        if(direction is not(InventoryDirection.STOCK_IN or InventoryDirection.STOCK_OUT)||operationId==Guid.Empty||movementId==Guid.Empty)throw new ArgumentException();
+        if(direction is not(InventoryDirection.IN or InventoryDirection.OUT)||operationId==Guid.Empty||movementId==Guid.Empty)throw new ArgumentException();
         TenantId=balance.TenantId;StoreId=balance.StoreId;ProductId=balance.ProductId;InventoryBalanceId=balance.Id;TrackingEpochId=epoch.Id;MovementId=movementId;Direction=direction;Quantity=quantity;Reason=reason;Actor=Guard.Text(actor,200);ActorRole=role;OperationId=operationId;Reference=Guard.Text(reference,100);EffectiveAt=Guard.Utc(effectiveAt);Note=Guard.OptionalText(note,2000);
         // Checked after assignment, so a throw leaves a half-filled object that must not be used.
         if(reason==InventoryAdjustmentReason.OTHER&&string.IsNullOrWhiteSpace(note))throw new ArgumentException("OTHER adjustment requires evidence.");
@@ -67,7 +67,7 @@ public sealed class InventoryRebaseline:Entity
     /// </summary>
     public InventoryRebaseline(InventoryBalance balance,Guid? priorEpochId,InventoryTrackingEpoch epoch,Guid movementId,InventoryTrackingMode oldMode,InventoryTrackingMode newMode,decimal quantity,string actor,PlatformRole role,string reason,Guid operationId,DateTimeOffset effectiveAt)
     {
-        if(role<PlatformRole.STORE_MANAGER)throw new UnauthorizedAccessException("Manager approval required.");
+        if(role<PlatformRole.MANAGER)throw new UnauthorizedAccessException("Manager approval required.");
         // A zero physical quantity is valid, resetting stock to empty.
         InventoryQuantity.ValidateNonNegative(quantity);
         // The new mode can't be UNSET; the old mode may be.
@@ -87,7 +87,7 @@ public sealed class InventoryShortageResolution:Entity
     /// </summary>
     public InventoryShortageResolution(InventoryShortage shortage,InventoryShortageResolutionState state,string actor,PlatformRole role,string reason,Guid operationId,Guid? stocktakeSessionId=null,Guid? manualAdjustmentId=null)
     {
-        if(role<PlatformRole.STORE_MANAGER||operationId==Guid.Empty)throw new UnauthorizedAccessException("Manager approval required.");
+        if(role<PlatformRole.MANAGER||operationId==Guid.Empty)throw new UnauthorizedAccessException("Manager approval required.");
         TenantId=shortage.TenantId;StoreId=shortage.StoreId;ProductId=shortage.ProductId;ShortageId=shortage.Id;State=state;Actor=Guard.Text(actor,200);ActorRole=role;Reason=Guard.Text(reason,1000);OperationId=operationId;StocktakeSessionId=stocktakeSessionId;ManualAdjustmentId=manualAdjustmentId;
     }
     public Guid TenantId{get;private set;}public Guid StoreId{get;private set;}public Guid ProductId{get;private set;}public Guid ShortageId{get;private set;}public InventoryShortageResolutionState State{get;private set;}

@@ -16,4 +16,4 @@ public void LinkBaseline(Guid movementId){if(movementId==Guid.Empty||BaselineMov
 /// <summary>
 /// Closing is one-way; a second close throws rather than moving the close time.
 /// </summary>
-public void Close(DateTimeOffset at){if(Status!=InventoryTrackingEpochStatus.OPEN)throw new InvalidOperationException("Tracking epoch is already closed.");Status=InventoryTrackingEpochStatus.CLOSED;ClosedAt=Guard.Utc(at);Touch();}}
+public void Close(DateTimeOffset at){if(Status!=InventoryTrackingEpochStatus.ACTIVE)throw new InvalidOperationException("Tracking epoch is already closed.");Status=InventoryTrackingEpochStatus.CLOSED;ClosedAt=Guard.Utc(at);Touch();}}

@@ -1,5 +1,9 @@
 namespace Jallavan.Domain;
 
+/// <summary>
+/// Movement types and source types are separate enums with different members, so adding a member to
+/// one does not add it to the other.
+/// </summary>
 public enum InventoryMovementType
 {
     OPENING_BALANCE,
@@ -17,7 +21,11 @@ public enum InventoryMovementType
     VOID_TRANSFER_IN,
     VOID_TRANSFER_OUT,
     MANUAL_ADJUSTMENT,
-    LOSS_OUT
+    LOSS_OUT,
+    ADJUSTMENT_IN,
+    ADJUSTMENT_OUT,
+    RECEIVING_IN,
+    WEB_ORDER_FULFILMENT_OUT
 }
 public enum InventorySourceType
 {
@@ -30,7 +38,15 @@ public enum InventorySourceType
     RE_SALE_LINE,
     TRANSFER,
     MANUAL_ADJUSTMENT,
-    LOSS
+    LOSS,
+    OPENING,
+    REBASELINE,
+    RETURN_DISPOSITION,
+    STOCKTAKE_LINE,
+    RECEIVING_LINE,
+    TRANSFER_DISPATCH_LINE,
+    TRANSFER_RECEIPT_LINE,
+    WEB_ORDER_LINE
 }
 public sealed class InventoryBalance : Entity
 {
@@ -227,10 +243,10 @@ public sealed class InventoryMovement : Entity
                 throw new InvalidOperationException("Inventory before/after does not reconcile.");
             }
 
-            // Only sale or exchange-sale outflows from a front-end or back-end origin may leave
+            // Only sale or exchange-sale outflows from an online or offline POS origin may leave
             // the balance below zero; every other outflow must keep it at zero or above.
             var physicalPosSale = type is InventoryMovementType.SALE_OUT or InventoryMovementType.EXCHANGE_SALE_OUT
-                && origin is InventoryOrigin.FRONT_END or InventoryOrigin.BACK_END;
+                && origin is InventoryOrigin.ONLINE_POS or InventoryOrigin.OFFLINE_POS;
             if (after < 0 && !physicalPosSale && direction == InventoryDirection.OUT)
             {
                 throw new InvalidOperationException("Only a physical POS Sale may create negative inventory.");
@@ -500,12 +516,18 @@ public sealed class InventoryShortage : Entity
 }
 public sealed class InsufficientInventoryException : InvalidOperationException
 {
+    public InsufficientInventoryException(Guid productId, decimal required, decimal available)
+        : base("Insufficient inventory.")
+    {
+        ProductId = productId; Required = required; Available = available;
+    }
     public Guid ProductId { get; }
     public decimal Required { get; }
     public decimal Available { get; }
 }
 public sealed class InventoryNotInitializedException : InvalidOperationException
 {
+    public InventoryNotInitializedException(Guid productId) : base("Inventory is not initialized.") { ProductId = productId; }
     public Guid ProductId { get; }
 }
 public static class InventoryQuantity

@@ -71,7 +71,7 @@ public sealed class GoodsReceivingLine : Entity
     public decimal? SuggestedRetailBrutto { get; private set; }
     public bool? DrsEvidence { get; private set; }
     public string? DiscrepancyReason { get; private set; }
-    public ReceivingEvidenceProvenance Provenance { get; private set; } = null!;
+    public ReceivingEvidenceProvenance Provenance { get; private set; }
 }
 /// <summary>
 /// A lot of stock created by an accepted receipt line, tied to the receipt's tenant and store.
@@ -90,9 +90,9 @@ public sealed class ReceivedLot : Entity
         ReceivingDraftLot lot,
         DateTimeOffset createdAt)
     {
-        // Only ACCEPTED receiving lines may create stock lots; any other classification throws
+        // Only MERCHANDISE receiving lines may create stock lots; any other classification throws
         // before any field is set.
-        if (line.Classification != ReceivingLineClassification.ACCEPTED)
+        if (line.Classification != ReceivingLineClassification.MERCHANDISE)
         {
             throw new InvalidOperationException();
         }
@@ -146,8 +146,8 @@ public sealed class ReceivingMutation : Entity
     public ReceivingMutation(GoodsReceiving receiving, Guid operationId, ReceivingMutationAction action, string actor, PlatformRole role, string evidence, DateTimeOffset at)
     {
         // This comparison relies on the PlatformRole enum order: any role numerically below
-        // DEPOT_STAFF is refused before the audit row is built.
-        if (role < PlatformRole.DEPOT_STAFF)
+        // STAFF is refused before the audit row is built.
+        if (role < PlatformRole.STAFF)
         {
             throw new UnauthorizedAccessException();
         }
@@ -272,7 +272,7 @@ public sealed class PossibleDuplicateReview : Entity
     {
         // A review is decided once: only a PENDING review can change, and only to a non-PENDING
         // state, so a second decision or a reset to pending throws.
-        if (State != ReviewState.PENDING || state == ReviewState.PENDING)
+        if (State != ReviewState.OPEN || state == ReviewState.OPEN)
         {
             throw new InvalidOperationException("Review is not decidable.");
         }

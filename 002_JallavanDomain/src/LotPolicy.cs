@@ -78,7 +78,7 @@ public sealed class LotPolicy : Entity
     {
         // An empty tenant is always rejected. PLATFORM takes neither id, STORE takes only a store,
         // PRODUCT takes only a product, and STORE_PRODUCT takes both.
-        if (t == Guid.Empty || (s == LotPolicyScope.PLATFORM && (store.HasValue || product.HasValue))
+        if (t == Guid.Empty || (s == LotPolicyScope.TENANT && (store.HasValue || product.HasValue))
             || (s == LotPolicyScope.STORE && (!store.HasValue || product.HasValue))
             || (s == LotPolicyScope.PRODUCT && (store.HasValue || !product.HasValue))
             || (s == LotPolicyScope.STORE_PRODUCT && (!store.HasValue || !product.HasValue)))

@@ -53,7 +53,7 @@ public sealed class LotBaselineAllocation : Entity
         InventoryQuantity.ValidateNonNegative(quantity);
         // REAL_LOT needs a lot id and UNLOTTED must have none. Other target values pass this check
         // with or without a lot id.
-        if ((target == LotEffectTarget.REAL_LOT && lotId is null) || (target == LotEffectTarget.UNLOTTED && lotId is not null))
+        if ((target == LotEffectTarget.LOT && lotId is null) || (target == LotEffectTarget.UNLOTTED && lotId is not null))
         { throw new ArgumentException(); }
         // Tenant comes from the baseline, so an allocation cannot name a tenant other than its
         // baseline's.
@@ -215,6 +215,8 @@ public sealed class CentralSyncConflict : Entity
     public Guid DeviceId { get; private set; }
     public Guid OperationId { get; private set; }
     public SyncConflictKind Kind { get; private set; }
+    public string ErrorCode { get; private set; } = "";
+    public string EvidenceJson { get; private set; } = "";
     public SyncConflictState State { get; private set; } = SyncConflictState.OPEN;
     public Guid? ResolutionOperationId { get; private set; }
     public string? ResolutionReason { get; private set; }

@@ -1,7 +1,7 @@
 namespace Jallavan.Domain;
 
-public enum PaymentMethod { CASH, CARD, TRANSFER }
+public enum PaymentMethod { CASH, CARD, TRANSFER, VOUCHER }
 /// <summary>
 /// COMPLETED is first, so an unassigned payment status reads as completed rather than PENDING.
 /// </summary>
-public enum PaymentStatus { COMPLETED, PENDING }
+public enum PaymentStatus { COMPLETED, PENDING, MANUALLY_CONFIRMED }

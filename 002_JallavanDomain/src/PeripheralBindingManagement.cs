@@ -116,7 +116,7 @@ public sealed class PeripheralOperation : Entity
     public Guid TerminalId { get; private set; }
     public Guid? BindingId { get; private set; }
     public PeripheralOperationKind Kind { get; private set; }
-    public PeripheralOperationStatus Status { get; private set; } = PeripheralOperationStatus.REQUESTED;
+    public PeripheralOperationStatus Status { get; private set; } = PeripheralOperationStatus.PENDING;
     public Guid OperationId { get; private set; }
     public Guid? SaleId { get; private set; }
     public Guid? ReceiptId { get; private set; }
@@ -134,7 +134,7 @@ public sealed class PeripheralOperation : Entity
     /// SUCCEEDED or FAILED.
     /// </summary>
     public void Succeed(DateTimeOffset at)
-    { if (Status != PeripheralOperationStatus.REQUESTED) { throw new InvalidOperationException(); } Status = PeripheralOperationStatus.SUCCEEDED; CompletedAt = Guard.Utc(at); Touch(); }
+    { if (Status != PeripheralOperationStatus.PENDING) { throw new InvalidOperationException(); } Status = PeripheralOperationStatus.SUCCEEDED; CompletedAt = Guard.Utc(at); Touch(); }
     public void Fail(string error, DateTimeOffset at)
-    { if (Status != PeripheralOperationStatus.REQUESTED) { throw new InvalidOperationException(); } Status = PeripheralOperationStatus.FAILED; Error = Guard.Text(error, 2000); CompletedAt = Guard.Utc(at); Touch(); }
+    { if (Status != PeripheralOperationStatus.PENDING) { throw new InvalidOperationException(); } Status = PeripheralOperationStatus.FAILED; Error = Guard.Text(error, 2000); CompletedAt = Guard.Utc(at); Touch(); }
 }

@@ -10,7 +10,7 @@ public sealed class PlatformIdentityProvisioning : Entity
         if (operationId == Guid.Empty) { throw new ArgumentException("Operation ID is required."); }
         // Only a platform administrator actor is accepted. Other types raise an authorisation
         // error rather than an argument error.
-        if (actorType != PlatformAdministrativeActorType.PLATFORM_ADMINISTRATOR) { throw new UnauthorizedAccessException("PLATFORM_ADMIN_REQUIRED"); }
+        if (actorType != PlatformAdministrativeActorType.PLATFORM_ADMIN) { throw new UnauthorizedAccessException("PLATFORM_ADMIN_REQUIRED"); }
         Guard.Scope(tenant.Id, store.TenantId); Guard.Scope(tenant.Id, terminal.TenantId); Guard.Scope(tenant.Id, device.TenantId);
         // Store, terminal and device must form one chain inside the tenant, and the device must be
         // ACTIVE when provisioning is recorded.

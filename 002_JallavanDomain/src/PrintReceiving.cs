@@ -39,14 +39,14 @@ public sealed class PrintAttempt : Entity
         var t = Guard.Utc(now);
         // Expiry is allowed only once the lease has passed; at exactly LeaseExpiresAt both Expire
         // and a claimant's Complete or Fail are accepted.
-        if (State != PrintAttemptState.ACTIVE || t < LeaseExpiresAt) throw new InvalidOperationException();
+        if (State != PrintAttemptState.PROCESSING || t < LeaseExpiresAt) throw new InvalidOperationException();
         State = PrintAttemptState.EXPIRED; FailedAt = t; Error = "CLAIM_LEASE_EXPIRED"; Touch();
     }
     private void Validate(string claimant, DateTimeOffset now)
     {
         // The claimant must match exactly, and a result reported after the lease is refused so it
         // cannot race an expiry.
-        var t = Guard.Utc(now); if (State != PrintAttemptState.ACTIVE || Claimant != claimant || t > LeaseExpiresAt) throw new InvalidOperationException("Active print attempt required.");
+        var t = Guard.Utc(now); if (State != PrintAttemptState.PROCESSING || Claimant != claimant || t > LeaseExpiresAt) throw new InvalidOperationException("Active print attempt required.");
     }
 }
 /// <summary>

@@ -32,10 +32,10 @@ public sealed class ReceivingLineAllocationEntitlement:Entity
 {
     private ReceivingLineAllocationEntitlement(){}
     /// <summary>
-    /// Only purchase-order-allocatable lines with a positive accepted quantity qualify; a null or
+    /// Only merchandise lines with a positive accepted quantity qualify; a null or
     /// zero accepted quantity throws.
     /// </summary>
-    public ReceivingLineAllocationEntitlement(GoodsReceivingLine line){if(line.Classification!=GoodsReceivingLineClassification.PURCHASE_ORDER_ALLOCATABLE||line.AcceptedPhysicalQuantity is null or<=0)throw new InvalidOperationException("RECEIVING_LINE_NOT_ALLOCATABLE");TenantId=line.TenantId;GoodsReceivingId=line.ReceivingId;GoodsReceivingLineId=line.Id;OriginalAllocatableQuantity=line.AcceptedPhysicalQuantity.Value;}
+    public ReceivingLineAllocationEntitlement(GoodsReceivingLine line){if(line.Classification!=ReceivingLineClassification.MERCHANDISE||line.AcceptedPhysicalQuantity is null or<=0)throw new InvalidOperationException("RECEIVING_LINE_NOT_ALLOCATABLE");TenantId=line.TenantId;GoodsReceivingId=line.ReceivingId;GoodsReceivingLineId=line.Id;OriginalAllocatableQuantity=line.AcceptedPhysicalQuantity.Value;}
     public Guid TenantId{get;private set;}public Guid GoodsReceivingId{get;private set;}public Guid GoodsReceivingLineId{get;private set;}
     public decimal OriginalAllocatableQuantity{get;private set;}public decimal AllocatedQuantity{get;private set;}
     public decimal Remaining=>Math.Max(OriginalAllocatableQuantity-AllocatedQuantity,0);

@@ -39,12 +39,12 @@ public void UpdateOperational(string? externalReference,DateOnly? expectedDelive
 /// (over-delivery included), anything between gives PARTIALLY_RECEIVED. Example: 4 of 10 gives
 /// PARTIALLY_RECEIVED.
 /// </summary>
-public void ApplyFulfillment(decimal received,decimal ordered){if(Status is PurchaseOrderStatus.CLOSED or PurchaseOrderStatus.CANCELLED)throw new InvalidOperationException("PO_CLOSED");if(SubmitOperationId is null)throw new InvalidOperationException("PO_NOT_SUBMITTED");Status=received<=0?PurchaseOrderStatus.OPEN:received>=ordered?PurchaseOrderStatus.RECEIVED:PurchaseOrderStatus.PARTIALLY_RECEIVED;Touch();}
-public void Close(Guid operationId,string actor,string reason,decimal shortfall,DateTimeOffset at){if(Status is not (PurchaseOrderStatus.OPEN or PurchaseOrderStatus.PARTIALLY_RECEIVED or PurchaseOrderStatus.RECEIVED))throw new InvalidOperationException("PO_NOT_CLOSABLE");ClosedOperationId=operationId;ClosedBy=Guard.Text(actor,256);ClosureReason=Guard.Text(reason,1000);ShortfallQuantityAtClose=shortfall;ClosedAtUtc=Guard.Utc(at);Status=PurchaseOrderStatus.CLOSED;Touch();}
+public void ApplyFulfillment(decimal received,decimal ordered){if(Status is PurchaseOrderStatus.CLOSED or PurchaseOrderStatus.CANCELLED)throw new InvalidOperationException("PO_CLOSED");if(SubmitOperationId is null)throw new InvalidOperationException("PO_NOT_SUBMITTED");Status=received<=0?PurchaseOrderStatus.SUBMITTED:received>=ordered?PurchaseOrderStatus.RECEIVED:PurchaseOrderStatus.PARTIALLY_RECEIVED;Touch();}
+public void Close(Guid operationId,string actor,string reason,decimal shortfall,DateTimeOffset at){if(Status is not (PurchaseOrderStatus.SUBMITTED or PurchaseOrderStatus.PARTIALLY_RECEIVED or PurchaseOrderStatus.RECEIVED))throw new InvalidOperationException("PO_NOT_CLOSABLE");ClosedOperationId=operationId;ClosedBy=Guard.Text(actor,256);ClosureReason=Guard.Text(reason,1000);ShortfallQuantityAtClose=shortfall;ClosedAtUtc=Guard.Utc(at);Status=PurchaseOrderStatus.CLOSED;Touch();}
 /// <summary>
 /// Once anything has been received the order can only be closed, not cancelled.
 /// </summary>
-public void Cancel(Guid operationId,string actor,string reason,DateTimeOffset at){if(Status is not (PurchaseOrderStatus.DRAFT or PurchaseOrderStatus.READY or PurchaseOrderStatus.OPEN))throw new InvalidOperationException("PO_NOT_CANCELLABLE");CancelOperationId=operationId;CancelledBy=Guard.Text(actor,256);CancellationReason=Guard.Text(reason,1000);CancelledAtUtc=Guard.Utc(at);Status=PurchaseOrderStatus.CANCELLED;Touch();}
+public void Cancel(Guid operationId,string actor,string reason,DateTimeOffset at){if(Status is not (PurchaseOrderStatus.DRAFT or PurchaseOrderStatus.READY or PurchaseOrderStatus.SUBMITTED))throw new InvalidOperationException("PO_NOT_CANCELLABLE");CancelOperationId=operationId;CancelledBy=Guard.Text(actor,256);CancellationReason=Guard.Text(reason,1000);CancelledAtUtc=Guard.Utc(at);Status=PurchaseOrderStatus.CANCELLED;Touch();}
 public void EnsureDraft(){if(Status is not (PurchaseOrderStatus.DRAFT or PurchaseOrderStatus.READY))throw new InvalidOperationException("PO_NOT_EDITABLE");}
 private void EnsureSubmittedOpenOrReceived(){if(Status is PurchaseOrderStatus.DRAFT or PurchaseOrderStatus.READY or PurchaseOrderStatus.CLOSED or PurchaseOrderStatus.CANCELLED)throw new InvalidOperationException("PO_OPERATION_NOT_ALLOWED");}
 /// <summary>
@@ -81,7 +81,7 @@ private void ValidatePriceSource(){
  // An UNKNOWN source must not carry a net or gross price; the VAT rate alone is still allowed.
  if(PriceSource==ExpectedPriceSource.UNKNOWN&&(ExpectedNetUnit is not null||ExpectedBruttoUnit is not null))throw new InvalidOperationException("UNKNOWN_PRICE_HAS_VALUE");
  // A price taken from earlier receiving must name the receiving line it came from.
- if(PriceSource==ExpectedPriceSource.HISTORICAL_SUPPLIER_RECEIVING&&PriceSourceReceivingLineId is null)throw new InvalidOperationException("HISTORICAL_SOURCE_REQUIRED");
+ if(PriceSource==ExpectedPriceSource.HISTORICAL_RECEIVING&&PriceSourceReceivingLineId is null)throw new InvalidOperationException("HISTORICAL_SOURCE_REQUIRED");
  if(ExpectedNetUnit<0||ExpectedBruttoUnit<0||ExpectedVatRate is <0 or >1)throw new InvalidOperationException("INVALID_EXPECTED_PRICE");}
 }
 /// <summary>

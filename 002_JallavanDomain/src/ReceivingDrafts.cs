@@ -138,7 +138,7 @@ public sealed class ReceivingDraftLine : Entity
     public void Classify(ReceivingLineClassification value)
     {
         AcceptedClassification = value;
-        if (value != ReceivingLineClassification.STOCK_ITEM)
+        if (value != ReceivingLineClassification.MERCHANDISE)
         {
             MappingId = null; MappingVersion = null; HistoricalProductId = null; ProductId = null;
             ReviewState = ReceivingReviewState.RESOLVED;

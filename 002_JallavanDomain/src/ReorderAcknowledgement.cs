@@ -24,7 +24,7 @@ public sealed class ReorderAcknowledgement : Entity
         // A missing id, a negative recommended quantity, or a role below STORE_MANAGER all fail
         // with the same authorization exception.
         if (tenantId == Guid.Empty || storeId == Guid.Empty || productId == Guid.Empty ||
-            operationId == Guid.Empty || recommendedQuantity < 0 || role < PlatformRole.STORE_MANAGER)
+            operationId == Guid.Empty || recommendedQuantity < 0 || role < PlatformRole.MANAGER)
             throw new UnauthorizedAccessException();
         at = Guard.Utc(at);
         waitUntil = Guard.Utc(waitUntil);
@@ -225,7 +225,7 @@ public sealed class ReturnTransaction : Entity
             throw new InvalidOperationException("Return arithmetic does not reconcile.");
         // Only GENERAL_RETURN and EXCHANGE_WITH_RECEIPT may name a source sale, and when they do,
         // the sale and the receipt must be given together; every other type must name neither.
-        if ((originalSaleId != null || originalReceiptId != null) != (type is ReturnTransactionType.GENERAL_RETURN or ReturnTransactionType.EXCHANGE_WITH_RECEIPT) ||
+        if ((originalSaleId != null || originalReceiptId != null) != (type is ReturnTransactionType.RETURN_WITH_RECEIPT or ReturnTransactionType.EXCHANGE_WITH_RECEIPT) ||
             (originalSaleId != null) != (originalReceiptId != null))
             throw new ArgumentException("Return source mismatch.");
         // The direction follows the sign of the balance: positive means the customer pays,
@@ -235,7 +235,7 @@ public sealed class ReturnTransaction : Entity
             : calculatedBalance < 0 ? ReturnSettlementDirection.STORE_REFUNDS : (ReturnSettlementDirection?)null;
         // NOT_REQUIRED allows no amount and no direction. COMPLETED needs a positive final amount
         // and the direction taken from the balance sign. Other states are not checked here.
-        if ((settlementState == ReturnSettlementState.NOT_REQUIRED &&
+        if ((settlementState == ReturnSettlementState.NO_PAYMENT_REQUIRED &&
                 (finalDue != 0 || settlementDirection != null)) ||
             (settlementState == ReturnSettlementState.COMPLETED &&
                 (finalDue <= 0 || settlementDirection != expectedDirection)))
@@ -533,7 +533,7 @@ public sealed class ReturnApproval : Entity
     {
         // A role below STORE_MANAGER, a negative approved value, or an empty operation id all fail
         // with the same authorization exception.
-        if (role < PlatformRole.STORE_MANAGER || approvedUnitValue < 0 || operationId == Guid.Empty) throw new UnauthorizedAccessException("Manager approval required.");
+        if (role < PlatformRole.MANAGER || approvedUnitValue < 0 || operationId == Guid.Empty) throw new UnauthorizedAccessException("Manager approval required.");
         TenantId = transaction.TenantId; ReturnTransactionId = transaction.Id;
         Approver = Guard.Text(approver, 200); ApproverRole = role; Type = type;
         ApprovedUnitValueBrutto = approvedUnitValue; DrsApproved = drsApproved;

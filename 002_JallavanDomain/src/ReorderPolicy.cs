@@ -57,7 +57,7 @@ public sealed class ReorderPolicyMutation:Entity{
     /// The reason is capped at 1000 chars, the fingerprint at 64 and each state snapshot at 8000
     /// through Guard.Text.
     /// </summary>
-    public ReorderPolicyMutation(ReorderPolicy policy,Guid operationId,ReorderPolicyMutationAction action,string actor,PlatformRole role,string reason,string fingerprint,string before,string after,DateTimeOffset at){if(operationId==Guid.Empty||role<PlatformRole.Operator)throw new UnauthorizedAccessException();TenantId=policy.TenantId;PolicyId=policy.Id;OperationId=operationId;Action=action;Actor=Guard.Text(actor);ActorRole=role;Reason=Guard.Text(reason,1000);ContextFingerprint=Guard.Text(fingerprint,64);BeforeState=Guard.Text(before,8000);AfterState=Guard.Text(after,8000);OccurredAt=Guard.Utc(at);} 
+    public ReorderPolicyMutation(ReorderPolicy policy,Guid operationId,ReorderPolicyMutationAction action,string actor,PlatformRole role,string reason,string fingerprint,string before,string after,DateTimeOffset at){if(operationId==Guid.Empty||role<PlatformRole.STAFF)throw new UnauthorizedAccessException();TenantId=policy.TenantId;PolicyId=policy.Id;OperationId=operationId;Action=action;Actor=Guard.Text(actor);ActorRole=role;Reason=Guard.Text(reason,1000);ContextFingerprint=Guard.Text(fingerprint,64);BeforeState=Guard.Text(before,8000);AfterState=Guard.Text(after,8000);OccurredAt=Guard.Utc(at);} 
 }
 public sealed class ReorderParticipation:Entity{
     public Guid TenantId{get;private set;}public Guid StoreId{get;private set;}public Guid ProductId{get;private set;}public bool Eligible{get;private set;}public Guid LastOperationId{get;private set;}public string Actor{get;private set;}="";public long Version{get;private set;}=1;private ReorderParticipation(){}
@@ -77,5 +77,5 @@ public sealed class ReorderParticipationMutation:Entity{
     /// Same role and operation-id rule as the policy audit, but without before and after snapshots,
     /// since only the eligibility flag changes.
     /// </summary>
-    public ReorderParticipationMutation(ReorderParticipation participation,Guid operationId,ReorderParticipationAction action,string actor,PlatformRole role,string reason,string fingerprint,DateTimeOffset at){if(operationId==Guid.Empty||role<PlatformRole.Operator)throw new UnauthorizedAccessException();TenantId=participation.TenantId;ParticipationId=participation.Id;OperationId=operationId;Action=action;Actor=Guard.Text(actor);ActorRole=role;Reason=Guard.Text(reason,1000);ContextFingerprint=Guard.Text(fingerprint,64);OccurredAt=Guard.Utc(at);} 
+    public ReorderParticipationMutation(ReorderParticipation participation,Guid operationId,ReorderParticipationAction action,string actor,PlatformRole role,string reason,string fingerprint,DateTimeOffset at){if(operationId==Guid.Empty||role<PlatformRole.STAFF)throw new UnauthorizedAccessException();TenantId=participation.TenantId;ParticipationId=participation.Id;OperationId=operationId;Action=action;Actor=Guard.Text(actor);ActorRole=role;Reason=Guard.Text(reason,1000);ContextFingerprint=Guard.Text(fingerprint,64);OccurredAt=Guard.Utc(at);} 
 }

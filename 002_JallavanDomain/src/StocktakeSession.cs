@@ -36,7 +36,7 @@ public decimal?ApprovedVariance{get;private set;}
 /// Status compares the attempt's own physical and expected quantities, not the line's opening
 /// figure: equal gives MATCH, more gives GAIN, less gives LOSS.
 /// </summary>
-public void Accept(StocktakeCountAttempt attempt){if(!ActiveOwnership||attempt.LineId!=Id)throw new InvalidOperationException("Count cannot be accepted.");AcceptedCountAttemptId=attempt.Id;Status=attempt.PhysicalQuantity==attempt.ExpectedQuantity?StocktakeLineStatus.MATCH:attempt.PhysicalQuantity>attempt.ExpectedQuantity?StocktakeLineStatus.GAIN:StocktakeLineStatus.LOSS;Touch();}
+public void Accept(StocktakeCountAttempt attempt){if(!ActiveOwnership||attempt.LineId!=Id)throw new InvalidOperationException("Count cannot be accepted.");AcceptedCountAttemptId=attempt.Id;Status=attempt.PhysicalQuantity==attempt.ExpectedQuantity?StocktakeLineStatus.MATCH:attempt.PhysicalQuantity>attempt.ExpectedQuantity?StocktakeLineStatus.SURPLUS:StocktakeLineStatus.SHORTAGE;Touch();}
 public void MarkStale(){if(!ActiveOwnership)throw new InvalidOperationException();Status=StocktakeLineStatus.STALE;Touch();}
 /// <summary>
 /// A line must be active and have an accepted, non-stale status to complete. Completing drops

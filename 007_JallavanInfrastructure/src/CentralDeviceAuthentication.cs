@@ -19,13 +19,13 @@ public sealed class EfCentralDeviceAuthentication(ITenantDbContextFactory factor
             .SingleOrDefaultAsync(x => x.CredentialId == credentialId, ct);
         // Every failure returns the same null, so a caller cannot tell an unknown id from a wrong
         // secret, an expired credential or a revoked one.
-        if (found is null || found.Status != CentralDeviceCredentialStatus.Active || clock.UtcNow >= found.ValidUntil ||
+        if (found is null || found.Status != CentralDeviceCredentialStatus.ACTIVE || clock.UtcNow >= found.ValidUntil ||
             !DeviceSecretHasher.Verify(secret, found.SecretHash, found.SecretSalt)) return null;
         await using var db = factory.Create(found.TenantId);
         // Reloaded through the tenant-scoped context and tracked, so RecordAuthentication is
         // saved; the discovery row is untracked and not tenant-filtered.
         var credential = await db.CentralDeviceCredentials.SingleAsync(x => x.Id == found.Id, ct);
-        var device = await db.Devices.SingleOrDefaultAsync(x => x.Id == credential.DeviceId && x.TerminalId == credential.TerminalId && x.Status == DeviceStatus.Active, ct);
+        var device = await db.Devices.SingleOrDefaultAsync(x => x.Id == credential.DeviceId && x.TerminalId == credential.TerminalId && x.Status == DeviceStatus.ACTIVE, ct);
         var terminal = await db.Terminals.SingleOrDefaultAsync(x => x.Id == credential.TerminalId && x.StoreId == credential.StoreId && x.Status == TerminalStatus.Active, ct);
         var store = await db.Stores.SingleOrDefaultAsync(x => x.Id == credential.StoreId && x.Status == StoreStatus.Active, ct);
         if (device is null || terminal is null || store is null) return null;
@@ -54,7 +54,7 @@ public sealed class EfCentralDeviceAuthentication(ITenantDbContextFactory factor
         // The token alone is not enough: the credential must still be active, unexpired and bound
         // to the same store, terminal and device, so revoking or rotating to another binding ends
         // existing tokens at once.
-        var valid = await db.CentralDeviceCredentials.AsNoTracking().AnyAsync(x => x.Id == scope.CredentialId && x.DeviceId == scope.DeviceId && x.StoreId == scope.StoreId && x.TerminalId == scope.TerminalId && x.Status == CentralDeviceCredentialStatus.Active && clock.UtcNow < x.ValidUntil, ct);
+        var valid = await db.CentralDeviceCredentials.AsNoTracking().AnyAsync(x => x.Id == scope.CredentialId && x.DeviceId == scope.DeviceId && x.StoreId == scope.StoreId && x.TerminalId == scope.TerminalId && x.Status == CentralDeviceCredentialStatus.ACTIVE && clock.UtcNow < x.ValidUntil, ct);
         return valid ? scope : null;
     }
 }
@@ -77,12 +77,12 @@ public sealed class EfCentralDeviceCredentialAdministration(ITenantDbContextFact
             ct);
         // Refuses to issue for a device, terminal or store binding that is not active, so a
         // credential is never created for a scope that AuthenticateAsync would reject.
-        var bound = await db.Devices.AnyAsync(x => x.Id == c.DeviceId && x.TerminalId == c.TerminalId && x.Status == DeviceStatus.Active, ct)
+        var bound = await db.Devices.AnyAsync(x => x.Id == c.DeviceId && x.TerminalId == c.TerminalId && x.Status == DeviceStatus.ACTIVE, ct)
             && await db.Terminals.AnyAsync(x => x.Id == c.TerminalId && x.StoreId == c.StoreId && x.Status == TerminalStatus.Active, ct);
         if (!bound) throw new UnauthorizedAccessException("DEVICE_SCOPE_INVALID");
         // At most one active credential per device is expected; SingleOrDefault throws if two
         // exist. A found row is tracked, so a Detached state below means the new instance.
-        var credential = await db.CentralDeviceCredentials.SingleOrDefaultAsync(x => x.DeviceId == c.DeviceId && x.Status == CentralDeviceCredentialStatus.Active, ct)
+        var credential = await db.CentralDeviceCredentials.SingleOrDefaultAsync(x => x.DeviceId == c.DeviceId && x.Status == CentralDeviceCredentialStatus.ACTIVE, ct)
             ?? new CentralDeviceCredential(c.TenantId, c.StoreId, c.TerminalId, c.DeviceId, "dev_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(18)), hash, salt, c.ValidUntilUtc, clock.UtcNow);
         if (db.Entry(credential).State == EntityState.Detached) db.Add(credential);
         else credential.Rotate(hash, salt, c.ValidUntilUtc, clock.UtcNow);
@@ -94,14 +94,14 @@ public sealed class EfCentralDeviceCredentialAdministration(ITenantDbContextFact
     {
         RequireManager(actor, actorRole);
         await using var db = factory.Create(tenantId);
-        var credential = await db.CentralDeviceCredentials.SingleOrDefaultAsync(x => x.DeviceId == deviceId && x.Status == CentralDeviceCredentialStatus.Active, ct) ?? throw new InvalidOperationException("ACTIVE_CREDENTIAL_NOT_FOUND");
+        var credential = await db.CentralDeviceCredentials.SingleOrDefaultAsync(x => x.DeviceId == deviceId && x.Status == CentralDeviceCredentialStatus.ACTIVE, ct) ?? throw new InvalidOperationException("ACTIVE_CREDENTIAL_NOT_FOUND");
         credential.Revoke(clock.UtcNow);
         await db.SaveChangesAsync(ct);
     }
     /// <summary>
     /// Both a non-blank actor and the Manager role are required.
     /// </summary>
-    private static void RequireManager(string actor, PlatformRole role) { if (string.IsNullOrWhiteSpace(actor) || role != PlatformRole.Manager) throw new UnauthorizedAccessException("MANAGER_REQUIRED"); }
+    private static void RequireManager(string actor, PlatformRole role) { if (string.IsNullOrWhiteSpace(actor) || role != PlatformRole.MANAGER) throw new UnauthorizedAccessException("MANAGER_REQUIRED"); }
 }
 
 public sealed class SyncWriteContentionException(Exception inner)

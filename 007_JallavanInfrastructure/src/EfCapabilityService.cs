@@ -7,7 +7,7 @@ public sealed class EfCapabilityService:IEffectiveFeatureService{
  {this.db=db;this.clock=clock;this.failures=failures;catalog=registry??new CodeDefinedCapabilityRegistry();}
  public async Task<TenantCapabilityEntitlement> GrantAsync(GrantCapabilityEntitlementCommand c,CancellationToken ct=default)
  {Scope(c.TenantId);CapabilityAuthorization.PlatformAdmin(c.Actor);var cap=Known(c.CapabilityKey);
-  if(cap.AccessModel!=CapabilityAccessModel.OptionalEntitled)throw new InvalidOperationException("ENTITLEMENT_NOT_REQUIRED");
+  if(cap.AccessModel!=CapabilityAccessModel.ENTITLEMENT_REQUIRED)throw new InvalidOperationException("ENTITLEMENT_NOT_REQUIRED");
   ValidateDates(c.ValidFromUtc,c.ValidUntilUtc);var fp=Hash(c);
   var replay=await db.TenantCapabilityEntitlementMutations.AsNoTracking().SingleOrDefaultAsync(x=>x.OperationId==c.OperationId,ct);
   // The operation id is the idempotency key. The same id with an identical command returns the
@@ -20,8 +20,8 @@ public sealed class EfCapabilityService:IEffectiveFeatureService{
   // The row is saved before its audit mutation is added, and both are committed together. A
   // failure injected at this point rolls back both, so no entitlement is left without its Grant
   // record.
-  db.Add(e);await db.SaveChangesAsync(ct);await Hit(CapabilityFailurePoint.BeforeMutationInsert,ct);
-  db.Add(new TenantCapabilityEntitlementMutation(e,CapabilityEntitlementMutationType.Grant,null,e.Lifecycle,null,null,e.ValidFromUtc,e.ValidUntilUtc,c.OperationId,c.Actor.Type,c.Actor.Reference,c.Reason,fp,clock.UtcNow));
+  db.Add(e);await db.SaveChangesAsync(ct);await Hit(CapabilityFailurePoint.AFTER_ENTITLEMENT_CURRENT,ct);
+  db.Add(new TenantCapabilityEntitlementMutation(e,CapabilityEntitlementMutationType.GRANTED,null,e.Lifecycle,null,null,e.ValidFromUtc,e.ValidUntilUtc,c.OperationId,c.Actor.Type,c.Actor.Reference,c.Reason,fp,clock.UtcNow));
   await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return e;
  }
  public async Task<TenantCapabilityEntitlement> ChangeEntitlementAsync(ChangeCapabilityEntitlementCommand c,CancellationToken ct=default)
@@ -37,18 +37,18 @@ public sealed class EfCapabilityService:IEffectiveFeatureService{
   // sides of the change.
   var before=e.Lifecycle;var beforeFrom=e.ValidFromUtc;var beforeUntil=e.ValidUntilUtc;
   e.Change(c.Lifecycle,c.ValidFromUtc,c.ValidUntilUtc,c.OperationId,c.Actor.Type,c.Actor.Reference,c.Reason);
-  await db.SaveChangesAsync(ct);await Hit(CapabilityFailurePoint.BeforeMutationInsert,ct);
+  await db.SaveChangesAsync(ct);await Hit(CapabilityFailurePoint.AFTER_ENTITLEMENT_CURRENT,ct);
   // Suspended and Revoked get their own mutation types; any other lifecycle is recorded as a plain
   // Change.
-  var type=c.Lifecycle==CapabilityEntitlementLifecycle.Suspended?CapabilityEntitlementMutationType.Suspend:c.Lifecycle==CapabilityEntitlementLifecycle.Revoked?CapabilityEntitlementMutationType.Revoke:CapabilityEntitlementMutationType.Change;
+  var type=c.Lifecycle==CapabilityEntitlementLifecycle.SUSPENDED?CapabilityEntitlementMutationType.SUSPENDED:c.Lifecycle==CapabilityEntitlementLifecycle.ENDED?CapabilityEntitlementMutationType.ENDED:CapabilityEntitlementMutationType.REACTIVATED;
   db.Add(new TenantCapabilityEntitlementMutation(e,type,before,e.Lifecycle,beforeFrom,beforeUntil,e.ValidFromUtc,e.ValidUntilUtc,c.OperationId,c.Actor.Type,c.Actor.Reference,c.Reason,fp,clock.UtcNow));
   await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return e;
  }
  public async Task<TenantFeatureConfiguration> SetTenantAsync(SetTenantFeatureStateCommand c,CancellationToken ct=default)
  {Scope(c.TenantId);CapabilityAuthorization.TenantAdmin(c.Actor);var cap=Known(c.CapabilityKey);
-  if(cap.AccessModel==CapabilityAccessModel.RequiredCore&&c.DesiredState==CapabilityDesiredState.Disabled)throw new InvalidOperationException("REQUIRED_CORE_CANNOT_BE_DISABLED");
-  if(c.DesiredState==CapabilityDesiredState.Enabled)
-  {if(cap.AccessModel==CapabilityAccessModel.OptionalEntitled&&EntitlementReason(await CurrentEntitlement(cap.Key,ct),clock.UtcNow)!=null)throw new InvalidOperationException("CAPABILITY_NOT_ENTITLED");
+  if(cap.AccessModel==CapabilityAccessModel.REQUIRED_CORE&&c.DesiredState==CapabilityDesiredState.DISABLED)throw new InvalidOperationException("REQUIRED_CORE_CANNOT_BE_DISABLED");
+  if(c.DesiredState==CapabilityDesiredState.ENABLED)
+  {if(cap.AccessModel==CapabilityAccessModel.ENTITLEMENT_REQUIRED&&EntitlementReason(await CurrentEntitlement(cap.Key,ct),clock.UtcNow)!=null)throw new InvalidOperationException("CAPABILITY_NOT_ENTITLED");
    foreach(var dep in cap.Dependencies)if(!(await ResolveAsync(c.TenantId,null,dep,clock.UtcNow,ct)).Enabled)throw new InvalidOperationException("DEPENDENCY_DISABLED:"+dep);}
   var fp=Hash(c);
   var replay=await db.FeatureConfigurationMutations.AsNoTracking().SingleOrDefaultAsync(x=>x.OperationId==c.OperationId,ct);
@@ -56,20 +56,20 @@ public sealed class EfCapabilityService:IEffectiveFeatureService{
   await using var tx=await db.Database.BeginTransactionAsync(IsolationLevel.Serializable,ct);
   var current=await db.TenantFeatureConfigurations.FromSqlInterpolated($"SELECT * FROM jallavan.tenant_feature_configurations WHERE capability_key={cap.Key} FOR UPDATE").SingleOrDefaultAsync(ct);
   // An absent row counts as Default, and that is the "before" value written to the audit row.
-  var before=current?.DesiredState??CapabilityDesiredState.Default;
+  var before=current?.DesiredState??CapabilityDesiredState.DEFAULT;
   // Creating a new row requires ExpectedVersion to be null, and updating requires it to match, so
   // two first writers cannot both succeed.
   if(current is null){if(c.ExpectedVersion!=null)throw new DbUpdateConcurrencyException();current=new TenantFeatureConfiguration(c.TenantId,cap.Key,c.DesiredState,c.OperationId,c.Actor.Reference,c.Reason);db.Add(current);}
   else {if(current.Version!=c.ExpectedVersion)throw new DbUpdateConcurrencyException();current.Set(c.DesiredState,c.OperationId,c.Actor.Reference,c.Reason);}
-  await db.SaveChangesAsync(ct);await Hit(CapabilityFailurePoint.BeforeTenantMutationInsert,ct);
+  await db.SaveChangesAsync(ct);await Hit(CapabilityFailurePoint.AFTER_TENANT_CONFIGURATION_CURRENT,ct);
   // Any desired state other than Enabled or Disabled is audited as clearing the tenant setting.
-  var op=c.DesiredState==CapabilityDesiredState.Enabled?CapabilityConfigurationMutationType.SetTenantEnabled:c.DesiredState==CapabilityDesiredState.Disabled?CapabilityConfigurationMutationType.SetTenantDisabled:CapabilityConfigurationMutationType.ClearTenantSetting;
-  db.Add(new FeatureConfigurationMutation(c.TenantId,null,cap.Key,CapabilityConfigurationScope.Tenant,op,before.ToString(),c.DesiredState.ToString(),c.Actor.Reference,c.Actor.Role,c.OperationId,c.Reason,fp,clock.UtcNow));
+  var op=c.DesiredState==CapabilityDesiredState.ENABLED?CapabilityConfigurationMutationType.ENABLED:c.DesiredState==CapabilityDesiredState.DISABLED?CapabilityConfigurationMutationType.DISABLED:CapabilityConfigurationMutationType.RESET_TO_DEFAULT;
+  db.Add(new FeatureConfigurationMutation(c.TenantId,null,cap.Key,CapabilityConfigurationScope.TENANT,op,before.ToString(),c.DesiredState.ToString(),c.Actor.Reference,c.Actor.Role,c.OperationId,c.Reason,fp,clock.UtcNow));
   await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return current;
  }
  public async Task<StoreFeatureOverride> SetStoreAsync(SetStoreFeatureOverrideCommand c,CancellationToken ct=default)
- {Scope(c.TenantId);CapabilityAuthorization.TenantAdmin(c.Actor);var cap=Known(c.CapabilityKey);if(cap.Scope!=CapabilityScope.Store)throw new InvalidOperationException("STORE_OVERRIDE_NOT_SUPPORTED");
-  if(cap.AccessModel==CapabilityAccessModel.RequiredCore&&c.OverrideState==StoreCapabilityOverrideState.DisabledInStore)throw new InvalidOperationException("REQUIRED_CORE_CANNOT_BE_DISABLED");
+ {Scope(c.TenantId);CapabilityAuthorization.TenantAdmin(c.Actor);var cap=Known(c.CapabilityKey);if(cap.Scope!=CapabilityScope.TENANT_AND_STORE)throw new InvalidOperationException("STORE_OVERRIDE_NOT_SUPPORTED");
+  if(cap.AccessModel==CapabilityAccessModel.REQUIRED_CORE&&c.OverrideState==StoreCapabilityOverrideState.DISABLED)throw new InvalidOperationException("REQUIRED_CORE_CANNOT_BE_DISABLED");
   var fp=Hash(c);
   var replay=await db.FeatureConfigurationMutations.AsNoTracking().SingleOrDefaultAsync(x=>x.OperationId==c.OperationId,ct);
   if(replay is not null)return await ReplayStore(replay,fp,ct);
@@ -78,12 +78,12 @@ public sealed class EfCapabilityService:IEffectiveFeatureService{
   // the override write.
   if(!await db.Stores.AnyAsync(x=>x.Id==c.StoreId,ct))throw new UnauthorizedAccessException("Store scope mismatch.");
   var current=await db.StoreFeatureOverrides.FromSqlInterpolated($"SELECT * FROM jallavan.store_feature_overrides WHERE store_id={c.StoreId} AND capability_key={cap.Key} FOR UPDATE").SingleOrDefaultAsync(ct);
-  var before=current?.OverrideState??StoreCapabilityOverrideState.Inherited;
+  var before=current?.OverrideState??StoreCapabilityOverrideState.INHERIT;
   if(current is null){if(c.ExpectedVersion!=null)throw new DbUpdateConcurrencyException();current=new StoreFeatureOverride(c.TenantId,c.StoreId,cap.Key,c.OverrideState,c.OperationId,c.Actor.Reference,c.Reason);db.Add(current);}
   else {if(current.Version!=c.ExpectedVersion)throw new DbUpdateConcurrencyException();current.Set(c.OverrideState,c.OperationId,c.Actor.Reference,c.Reason);}
-  await db.SaveChangesAsync(ct);await Hit(CapabilityFailurePoint.BeforeStoreMutationInsert,ct);
-  var op=c.OverrideState==StoreCapabilityOverrideState.EnabledInStore?CapabilityConfigurationMutationType.SetStoreEnabled:c.OverrideState==StoreCapabilityOverrideState.DisabledInStore?CapabilityConfigurationMutationType.SetStoreDisabled:CapabilityConfigurationMutationType.ClearStoreOverride;
-  db.Add(new FeatureConfigurationMutation(c.TenantId,c.StoreId,cap.Key,CapabilityConfigurationScope.Store,op,before.ToString(),c.OverrideState.ToString(),c.Actor.Reference,c.Actor.Role,c.OperationId,c.Reason,fp,clock.UtcNow));
+  await db.SaveChangesAsync(ct);await Hit(CapabilityFailurePoint.AFTER_STORE_OVERRIDE_CURRENT,ct);
+  var op=c.OverrideState==StoreCapabilityOverrideState.ENABLED?CapabilityConfigurationMutationType.STORE_OVERRIDE_ENABLED:c.OverrideState==StoreCapabilityOverrideState.DISABLED?CapabilityConfigurationMutationType.STORE_OVERRIDE_DISABLED:CapabilityConfigurationMutationType.STORE_OVERRIDE_RESET;
+  db.Add(new FeatureConfigurationMutation(c.TenantId,c.StoreId,cap.Key,CapabilityConfigurationScope.STORE,op,before.ToString(),c.OverrideState.ToString(),c.Actor.Reference,c.Actor.Role,c.OperationId,c.Reason,fp,clock.UtcNow));
   await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return current;
  }
  public async Task<EffectiveFeatureState> ResolveAsync(Guid tenantId,Guid? storeId,string capabilityKey,DateTimeOffset at,CancellationToken ct=default)=>(await ResolveAll(tenantId,storeId,at,[capabilityKey],ct)).Single();
@@ -93,7 +93,7 @@ public sealed class EfCapabilityService:IEffectiveFeatureService{
  public async Task<IReadOnlyList<CapabilityAdminSummary>> AdminSummaryAsync(Guid tenantId,Guid? storeId,TenantFeatureActor actor,CancellationToken ct=default)
  {Scope(tenantId);CapabilityAuthorization.TenantAdmin(actor);var ent=await db.TenantCapabilityEntitlements.AsNoTracking().ToDictionaryAsync(x=>x.CapabilityKey,ct);var cfg=await db.TenantFeatureConfigurations.AsNoTracking().ToDictionaryAsync(x=>x.CapabilityKey,ct);
   var store=storeId is null?new Dictionary<string,StoreFeatureOverride>():await db.StoreFeatureOverrides.AsNoTracking().Where(x=>x.StoreId==storeId).ToDictionaryAsync(x=>x.CapabilityKey,ct);
-  return catalog.All.Select(x=>{ent.TryGetValue(x.Key,out var e);cfg.TryGetValue(x.Key,out var t);store.TryGetValue(x.Key,out var o);return new CapabilityAdminSummary(x.Key,x.AccessModel,x.Scope,e?.Source,e?.Lifecycle,e?.ValidFromUtc,e?.ValidUntilUtc,t?.DesiredState??CapabilityDesiredState.Default,o?.OverrideState??StoreCapabilityOverrideState.Inherited,e?.Version,t?.Version,o?.Version);}).ToArray();}
+  return catalog.All.Select(x=>{ent.TryGetValue(x.Key,out var e);cfg.TryGetValue(x.Key,out var t);store.TryGetValue(x.Key,out var o);return new CapabilityAdminSummary(x.Key,x.AccessModel,x.Scope,e?.Source,e?.Lifecycle,e?.ValidFromUtc,e?.ValidUntilUtc,t?.DesiredState??CapabilityDesiredState.DEFAULT,o?.OverrideState??StoreCapabilityOverrideState.INHERIT,e?.Version,t?.Version,o?.Version);}).ToArray();}
  async Task<IReadOnlyList<EffectiveFeatureState>> ResolveAll(Guid tenantId,Guid? storeId,DateTimeOffset at,IEnumerable<string> requested,CancellationToken ct)
  {Scope(tenantId);at=at.ToUniversalTime();if(storeId!=null&&!await db.Stores.AsNoTracking().AnyAsync(x=>x.Id==storeId,ct))throw new UnauthorizedAccessException("Store scope mismatch.");
   var ent=await db.TenantCapabilityEntitlements.AsNoTracking().ToDictionaryAsync(x=>x.CapabilityKey,ct);
@@ -104,22 +104,22 @@ public sealed class EfCapabilityService:IEffectiveFeatureService{
   // requested keys is resolved once. An unknown key, including an unknown dependency, resolves to
   // disabled rather than throwing. The path set only detects a cycle; it is never trimmed, so it
   // holds every key visited on one descent.
-  EffectiveFeatureState R(string key,HashSet<string> path){if(memo.TryGetValue(key,out var cached))return cached;var cap=catalog.Find(key);if(cap is null)return memo[key]=new EffectiveFeatureState(key,false,EffectiveFeatureReason.UnknownCapabilityKey,null,null,null,null,null,null,"NONE");if(!path.Add(key))throw new InvalidOperationException("Registry cycle.");
+  EffectiveFeatureState R(string key,HashSet<string> path){if(memo.TryGetValue(key,out var cached))return cached;var cap=catalog.Find(key);if(cap is null)return memo[key]=new EffectiveFeatureState(key,false,EffectiveFeatureReason.UNSUPPORTED_BY_PLATFORM_VERSION,null,null,null,null,null,null,"NONE");if(!path.Add(key))throw new InvalidOperationException("Registry cycle.");
    ent.TryGetValue(key,out var entitlement);tenant.TryGetValue(key,out var config);stores.TryGetValue(key,out var over);
    EffectiveFeatureState Final(bool enabled,EffectiveFeatureReason reason,string? dependency=null)=>new(key,enabled,reason,cap.AccessModel,cap.Scope,dependency,entitlement?.Version,config?.Version,over?.Version,cap.StartupWorkflow);
    // The order of checks sets which reason is reported: core status, then entitlement, then tenant
    // setting, then store override, then dependencies. A required core capability is enabled
    // whatever its settings or dependencies say.
-   if(cap.AccessModel==CapabilityAccessModel.RequiredCore)return memo[key]=Final(true,EffectiveFeatureReason.CoreRequired);
-   if(cap.AccessModel==CapabilityAccessModel.OptionalEntitled){var r=EntitlementReason(entitlement,at);if(r!=null)return memo[key]=Final(false,r.Value);}
+   if(cap.AccessModel==CapabilityAccessModel.REQUIRED_CORE)return memo[key]=Final(true,EffectiveFeatureReason.ENABLED_REQUIRED_CORE);
+   if(cap.AccessModel==CapabilityAccessModel.ENTITLEMENT_REQUIRED){var r=EntitlementReason(entitlement,at);if(r!=null)return memo[key]=Final(false,r.Value);}
    // A missing tenant configuration and an explicit Default state both fall back to the
    // capability's DefaultEnabled.
-   if(!(config?.DesiredState switch{CapabilityDesiredState.Enabled=>true,CapabilityDesiredState.Disabled=>false,_=>cap.DefaultEnabled}))return memo[key]=Final(false,EffectiveFeatureReason.ConfigurationDisabled);
+   if(!(config?.DesiredState switch{CapabilityDesiredState.ENABLED=>true,CapabilityDesiredState.DISABLED=>false,_=>cap.DefaultEnabled}))return memo[key]=Final(false,EffectiveFeatureReason.DISABLED_BY_TENANT);
    // Only DisabledInStore changes the result here; EnabledInStore cannot turn on a capability that
    // the tenant setting has left off.
-   if(over?.OverrideState==StoreCapabilityOverrideState.DisabledInStore)return memo[key]=Final(false,EffectiveFeatureReason.StoreDisabled);
+   if(over?.OverrideState==StoreCapabilityOverrideState.DISABLED)return memo[key]=Final(false,EffectiveFeatureReason.DISABLED_BY_STORE);
    // The first disabled dependency, in registry order, is the one named in the result.
-   foreach(var d in cap.Dependencies){if(!R(d,path).Enabled)return memo[key]=Final(false,EffectiveFeatureReason.DependencyDisabled,d);}return memo[key]=Final(true,EffectiveFeatureReason.Enabled);}
+   foreach(var d in cap.Dependencies){if(!R(d,path).Enabled)return memo[key]=Final(false,EffectiveFeatureReason.DEPENDENCY_DISABLED,d);}return memo[key]=Final(true,EffectiveFeatureReason.ENABLED);}
   foreach(var k in requested)R(k,new HashSet<string>());
   // The requested keys are read back from the memo, so duplicates return repeated entries of the
   // same state.
@@ -130,11 +130,11 @@ public sealed class EfCapabilityService:IEffectiveFeatureService{
  /// Lifecycle is checked before the dates, so a suspended entitlement that has also expired reports
  /// Suspended.
  /// </summary>
- static EffectiveFeatureReason? EntitlementReason(TenantCapabilityEntitlement? e,DateTimeOffset at){if(e is null)return EffectiveFeatureReason.EntitlementMissing;if(e.Lifecycle==CapabilityEntitlementLifecycle.Suspended)return EffectiveFeatureReason.EntitlementSuspended;if(e.Lifecycle==CapabilityEntitlementLifecycle.Revoked)return EffectiveFeatureReason.EntitlementRevoked;if(e.ValidFromUtc is {} f&&at<f)return EffectiveFeatureReason.EntitlementNotStarted;if(e.ValidUntilUtc is {} u&&at>=u)return EffectiveFeatureReason.EntitlementExpired;return null;}
+ static EffectiveFeatureReason? EntitlementReason(TenantCapabilityEntitlement? e,DateTimeOffset at){if(e is null)return EffectiveFeatureReason.NOT_ENTITLED;if(e.Lifecycle==CapabilityEntitlementLifecycle.SUSPENDED)return EffectiveFeatureReason.ENTITLEMENT_SUSPENDED;if(e.Lifecycle==CapabilityEntitlementLifecycle.ENDED)return EffectiveFeatureReason.ENTITLEMENT_ENDED;if(e.ValidFromUtc is {} f&&at<f)return EffectiveFeatureReason.NOT_YET_EFFECTIVE;if(e.ValidUntilUtc is {} u&&at>=u)return EffectiveFeatureReason.ENTITLEMENT_EXPIRED;return null;}
  async Task<TenantCapabilityEntitlement> CurrentEntitlement(string key,CancellationToken ct)=>await db.TenantCapabilityEntitlements.AsNoTracking().SingleOrDefaultAsync(x=>x.CapabilityKey==key,ct)??throw new InvalidOperationException("CAPABILITY_NOT_ENTITLED");
  async Task<TenantCapabilityEntitlement> ReplayEntitlement(TenantCapabilityEntitlementMutation m,string fp,CancellationToken ct)=>m.ContextFingerprint!=fp?throw new UnauthorizedAccessException("Entitlement replay context mismatch."):await db.TenantCapabilityEntitlements.AsNoTracking().SingleAsync(x=>x.Id==m.EntitlementId,ct);
- async Task<TenantFeatureConfiguration> ReplayTenant(FeatureConfigurationMutation m,string fp,CancellationToken ct)=>(m.ContextFingerprint!=fp||m.Scope!=CapabilityConfigurationScope.Tenant)?throw new UnauthorizedAccessException("Configuration replay mismatch."):await db.TenantFeatureConfigurations.AsNoTracking().SingleAsync(x=>x.CapabilityKey==m.CapabilityKey,ct);
- async Task<StoreFeatureOverride> ReplayStore(FeatureConfigurationMutation m,string fp,CancellationToken ct)=>(m.ContextFingerprint!=fp||m.Scope!=CapabilityConfigurationScope.Store||m.StoreId==null)?throw new UnauthorizedAccessException("Store override replay mismatch."):await db.StoreFeatureOverrides.AsNoTracking().SingleAsync(x=>x.StoreId==m.StoreId&&x.CapabilityKey==m.CapabilityKey,ct);
+ async Task<TenantFeatureConfiguration> ReplayTenant(FeatureConfigurationMutation m,string fp,CancellationToken ct)=>(m.ContextFingerprint!=fp||m.Scope!=CapabilityConfigurationScope.TENANT)?throw new UnauthorizedAccessException("Configuration replay mismatch."):await db.TenantFeatureConfigurations.AsNoTracking().SingleAsync(x=>x.CapabilityKey==m.CapabilityKey,ct);
+ async Task<StoreFeatureOverride> ReplayStore(FeatureConfigurationMutation m,string fp,CancellationToken ct)=>(m.ContextFingerprint!=fp||m.Scope!=CapabilityConfigurationScope.STORE||m.StoreId==null)?throw new UnauthorizedAccessException("Store override replay mismatch."):await db.StoreFeatureOverrides.AsNoTracking().SingleAsync(x=>x.StoreId==m.StoreId&&x.CapabilityKey==m.CapabilityKey,ct);
  PlatformCapability Known(string key){CapabilityKeyRules.Required(key);return catalog.Find(key)??throw new InvalidOperationException("UNSUPPORTED_BY_PLATFORM_VERSION");}
  static void ValidateDates(DateTimeOffset? from,DateTimeOffset? until){if(until is {} u&&from is {} f&&u<=f)throw new ArgumentException("valid_until must be after valid_from.");}
  /// <summary>

@@ -36,17 +36,17 @@ public sealed class EfCartLinePricingService {
   var portion=await Portion(c.PricingPortionId,line,ct);
   // A manual AKCIÓ must be removed explicitly first, so that its quota reservation is released
   // through RemoveManualPricingAsync.
-  if(portion.ExclusiveDiscountSource==CartDiscountSource.ManualAkcio)throw new InvalidOperationException("REMOVE_MANUAL_AKCIO_FIRST");
-  if(portion.ExclusiveDiscountSource==CartDiscountSource.AutomaticPromotion){
+  if(portion.ExclusiveDiscountSource==CartDiscountSource.MANUAL_AKCIO)throw new InvalidOperationException("REMOVE_MANUAL_AKCIO_FIRST");
+  if(portion.ExclusiveDiscountSource==CartDiscountSource.PROMOTION){
    await ReleaseReservation(portion,portion.Quantity,c.OperationId,c.Actor,"automatic Promotion replaced by manual percentage",ct);
    portion.ClearAutomaticPromotion();
    // The reservation is released and the automatic promotion cleared before the percentage is
    // applied, because a portion holds only one exclusive discount source.
-   await db.SaveChangesAsync(ct);await Hit(CartPricingFailurePoint.AfterReallocationBeforePricing,ct);
+   await db.SaveChangesAsync(ct);await Hit(CartPricingFailurePoint.AFTER_RESERVATION_RELEASE,ct);
   }
   portion.ApplyLineDiscount(c.Percent);
-  db.Add(new CartMutation(cart,c.OperationId,CartMutationKind.LineDiscount,line.Id,CartPricingOperationFingerprint.Evidence(fingerprint,$"MANUAL_PERCENT:{portion.Id}:{c.Percent:0.####}",c.Actor,c.Reason,clock.UtcNow)));
-  await Recalculate(cart,ct);await db.SaveChangesAsync(ct);await Hit(CartPricingFailurePoint.AfterPricingBeforeCommit,ct);
+  db.Add(new CartMutation(cart,c.OperationId,CartMutationKind.LINE_DISCOUNT_APPLIED,line.Id,CartPricingOperationFingerprint.Evidence(fingerprint,$"MANUAL_PERCENT:{portion.Id}:{c.Percent:0.####}",c.Actor,c.Reason,clock.UtcNow)));
+  await Recalculate(cart,ct);await db.SaveChangesAsync(ct);await Hit(CartPricingFailurePoint.AFTER_CURRENT_PRICING_WRITE,ct);
   await tx.CommitAsync(ct);return cart;
  }
  public async Task<Cart>ApplyManualAkcioAsync(ApplyManualAkcioCommand c,CancellationToken ct=default){
@@ -62,18 +62,18 @@ public sealed class EfCartLinePricingService {
   // stale rather than silently applying new terms.
   if(promotion.DefinitionVersion!=c.ExpectedPromotionVersion)throw new DbUpdateConcurrencyException("CONFIGURED_AKCIO_CHANGED");
   // ValidUntil is exclusive: a promotion is unavailable at exactly its end instant.
-  if(promotion.TenantId!=cart.TenantId||promotion.StoreId!=cart.StoreId||promotion.ProductId!=line.ProductId||promotion.Currency!=cart.Currency||promotion.Status!=PromotionStatus.Active||clock.UtcNow<promotion.ValidFrom||clock.UtcNow>=promotion.ValidUntil)throw new InvalidOperationException("CONFIGURED_AKCIO_UNAVAILABLE");
-  if(portion.ExclusiveDiscountSource==CartDiscountSource.ManualAkcio)throw new InvalidOperationException("MANUAL_AKCIO_ALREADY_ACTIVE");
+  if(promotion.TenantId!=cart.TenantId||promotion.StoreId!=cart.StoreId||promotion.ProductId!=line.ProductId||promotion.Currency!=cart.Currency||promotion.Status!=PromotionStatus.ACTIVE||clock.UtcNow<promotion.ValidFrom||clock.UtcNow>=promotion.ValidUntil)throw new InvalidOperationException("CONFIGURED_AKCIO_UNAVAILABLE");
+  if(portion.ExclusiveDiscountSource==CartDiscountSource.MANUAL_AKCIO)throw new InvalidOperationException("MANUAL_AKCIO_ALREADY_ACTIVE");
   // Replacing a manual percentage needs explicit consent from the caller.
-  if(portion.ExclusiveDiscountSource==CartDiscountSource.ManualLine){if(!c.ReplaceManualPercent)throw new InvalidOperationException("EXPLICIT_REPLACEMENT_REQUIRED");portion.ClearManualPricing();}
-  if(portion.ExclusiveDiscountSource==CartDiscountSource.AutomaticPromotion){
+  if(portion.ExclusiveDiscountSource==CartDiscountSource.LINE){if(!c.ReplaceManualPercent)throw new InvalidOperationException("EXPLICIT_REPLACEMENT_REQUIRED");portion.ClearManualPricing();}
+  if(portion.ExclusiveDiscountSource==CartDiscountSource.PROMOTION){
    // An automatic promotion can be relabelled as manually selected only when it is this same
    // promotion and is already backed by a reservation. No new quota is reserved then.
    if(portion.PromotionId!=promotion.Id||portion.PromotionReservationId==null)throw new InvalidOperationException("PROMOTION_EVIDENCE_MISMATCH");
    portion.MarkPromotionAsManuallySelected();
   }else await ApplyManualAkcio(portion,line,cart,promotion,c.OperationId,c.Actor,ct);
-  db.Add(new CartMutation(cart,c.OperationId,CartMutationKind.PromotionApplication,line.Id,CartPricingOperationFingerprint.Evidence(fingerprint,$"MANUAL_AKCIO:{portion.Id}:{promotion.Id}:{promotion.PromoPriceBrutto}",c.Actor,c.Reason,clock.UtcNow)));
-  await Recalculate(cart,ct);await db.SaveChangesAsync(ct);await Hit(CartPricingFailurePoint.AfterPricingBeforeCommit,ct);
+  db.Add(new CartMutation(cart,c.OperationId,CartMutationKind.MANUAL_AKCIO_APPLIED,line.Id,CartPricingOperationFingerprint.Evidence(fingerprint,$"MANUAL_AKCIO:{portion.Id}:{promotion.Id}:{promotion.PromoPriceBrutto}",c.Actor,c.Reason,clock.UtcNow)));
+  await Recalculate(cart,ct);await db.SaveChangesAsync(ct);await Hit(CartPricingFailurePoint.AFTER_CURRENT_PRICING_WRITE,ct);
   await tx.CommitAsync(ct);return cart;
  }
  public async Task<Cart>RemoveManualPricingAsync(RemoveManualPricingCommand c,CancellationToken ct=default){
@@ -84,15 +84,15 @@ public sealed class EfCartLinePricingService {
   var cart=await LockCart(c.CartId,ct);Validate(cart,c.StoreId,c.ExpectedCartVersion);
   var line=await Line(c.CartLineId,cart,ct);
   var portion=await Portion(c.PricingPortionId,line,ct);
-  if(portion.ExclusiveDiscountSource is not CartDiscountSource.ManualLine and not CartDiscountSource.ManualAkcio)throw new InvalidOperationException("NO_MANUAL_PRICING_OVERRIDE");
+  if(portion.ExclusiveDiscountSource is not CartDiscountSource.LINE and not CartDiscountSource.MANUAL_AKCIO)throw new InvalidOperationException("NO_MANUAL_PRICING_OVERRIDE");
   // Q30: return to base price (or automatic Promotion)
-  if(portion.PromotionReservationId!=null){await ReleaseReservation(portion,portion.Quantity,c.OperationId,c.Actor,"manual AKCIÓ removed",ct);await db.SaveChangesAsync(ct);await Hit(CartPricingFailurePoint.AfterReallocationBeforePricing,ct);}
+  if(portion.PromotionReservationId!=null){await ReleaseReservation(portion,portion.Quantity,c.OperationId,c.Actor,"manual AKCIÓ removed",ct);await db.SaveChangesAsync(ct);await Hit(CartPricingFailurePoint.AFTER_RESERVATION_RELEASE,ct);}
   portion.ClearManualPricing();
   // After the override is removed, the portion returns to an automatic promotion if quota allows,
   // otherwise to base price.
   await AllocateAutomatic(portion,line,cart,c.OperationId,c.Actor,ct);
-  db.Add(new CartMutation(cart,c.OperationId,CartMutationKind.Remove,line.Id,CartPricingOperationFingerprint.Evidence(fingerprint,$"REMOVE_MANUAL:{portion.Id}",c.Actor,c.Reason,clock.UtcNow)));
-  await Recalculate(cart,ct);await db.SaveChangesAsync(ct);await Hit(CartPricingFailurePoint.AfterPricingBeforeCommit,ct);
+  db.Add(new CartMutation(cart,c.OperationId,CartMutationKind.PRODUCT_REMOVED,line.Id,CartPricingOperationFingerprint.Evidence(fingerprint,$"REMOVE_MANUAL:{portion.Id}",c.Actor,c.Reason,clock.UtcNow)));
+  await Recalculate(cart,ct);await db.SaveChangesAsync(ct);await Hit(CartPricingFailurePoint.AFTER_CURRENT_PRICING_WRITE,ct);
   await tx.CommitAsync(ct);return cart;
  }
  public async Task<CartLinePricingState>GetAsync(Guid tenantId,Guid storeId,Guid cartId,Guid lineId,CartPricingActor actor,CancellationToken ct=default){
@@ -100,7 +100,7 @@ public sealed class EfCartLinePricingService {
   var line=await db.CartLines.AsNoTracking().SingleAsync(x=>x.Id==lineId&&x.CartId==cartId,ct);
   var portions=await db.CartPricingPortions.AsNoTracking().Where(x=>x.CartLineId==lineId).OrderBy(x=>x.CreatedAt).ThenBy(x=>x.Id).ToListAsync(ct);
   // This query is read-only and checks no quota, so the promotion shown may have no quantity left.
-  var promotion=await db.Promotions.AsNoTracking().Where(x=>x.StoreId==storeId&&x.ProductId==line.ProductId&&x.Status==PromotionStatus.Active&&x.ValidFrom<=clock.UtcNow&&x.ValidUntil>clock.UtcNow).OrderBy(x=>x.Id).FirstOrDefaultAsync(ct);
+  var promotion=await db.Promotions.AsNoTracking().Where(x=>x.StoreId==storeId&&x.ProductId==line.ProductId&&x.Status==PromotionStatus.ACTIVE&&x.ValidFrom<=clock.UtcNow&&x.ValidUntil>clock.UtcNow).OrderBy(x=>x.Id).FirstOrDefaultAsync(ct);
   // Roles above Staff may always apply a percentage. Staff may do so only when the policy grants
   // them a positive maximum.
   bool canManualPct=_policy.Enabled&&(actor.Role>CartPricingRole.Staff||_policy.StaffMaximumPercent>0);
@@ -119,7 +119,7 @@ public sealed class EfCartLinePricingService {
   var reserveOp=Child(root,exhausted.Id,"MANUAL_RESERVE");
   var reservation=new PromotionReservation(promotion,cart,line,exhausted,reserved,reserveOp,clock.UtcNow);
   exhausted.ApplyManualAkcio(promotion,reservation.Id);
-  db.AddRange(reservation,new PromotionMutation(promotion,reserveOp,PromotionMutationKind.Reservation,reservation.Id,cart.Id,actor.Reference,reserved,before,promotion.AvailableQuantity,$"manual AKCIÓ quota-backed:{reserved}"));
+  db.AddRange(reservation,new PromotionMutation(promotion,reserveOp,PromotionMutationKind.RESERVE,reservation.Id,cart.Id,actor.Reference,reserved,before,promotion.AvailableQuantity,$"manual AKCIÓ quota-backed:{reserved}"));
  }
  private async Task AllocateAutomatic(CartPricingPortion portion,CartLine line,Cart cart,Guid root,CartPricingActor actor,CancellationToken ct){
   // Only a promotion with remaining quota is chosen. The row is locked so that concurrent carts
@@ -133,7 +133,7 @@ public sealed class EfCartLinePricingService {
   // leaves 3 at base price and puts 2 on the promotion.
   var applied=portion;if(reserved<portion.Quantity){portion.Resize(portion.Quantity-reserved);applied=new CartPricingPortion(line,reserved);db.Add(applied);}
   var op=Child(root,applied.Id,"AUTO_REALLOCATE");var r=new PromotionReservation(promotion,cart,line,applied,reserved,op,clock.UtcNow);applied.ApplyPromotion(promotion,r.Id);
-  db.AddRange(r,new PromotionMutation(promotion,op,PromotionMutationKind.Reservation,r.Id,cart.Id,actor.Reference,reserved,before,promotion.AvailableQuantity,"automatic Promotion recalculated after manual override removal"));
+  db.AddRange(r,new PromotionMutation(promotion,op,PromotionMutationKind.RESERVE,r.Id,cart.Id,actor.Reference,reserved,before,promotion.AvailableQuantity,"automatic Promotion recalculated after manual override removal"));
  }
  private async Task ReleaseReservation(CartPricingPortion portion,decimal quantity,Guid root,CartPricingActor actor,string evidence,CancellationToken ct){
   if(portion.PromotionReservationId is not Guid reservationId||portion.PromotionId is not Guid pid)throw new InvalidOperationException("Promotion reservation evidence is incomplete.");
@@ -141,9 +141,9 @@ public sealed class EfCartLinePricingService {
   var p=await LockPromotion(pid,ct);
   // No more can be released than is still active on the reservation. The reservation and the
   // promotion counters are decremented together.
-  if(r.Status!=PromotionReservationStatus.Active||quantity>r.ActiveQuantity)throw new InvalidOperationException("Promotion reservation is not releasable.");
+  if(r.Status!=PromotionReservationStatus.ACTIVE||quantity>r.ActiveQuantity)throw new InvalidOperationException("Promotion reservation is not releasable.");
   var before=p.AvailableQuantity;r.Release(quantity);p.Release(quantity);var op=Child(root,r.Id,"RELEASE");
-  db.Add(new PromotionMutation(p,op,PromotionMutationKind.Release,r.Id,portion.CartId,actor.Reference,quantity,before,p.AvailableQuantity,evidence));
+  db.Add(new PromotionMutation(p,op,PromotionMutationKind.RELEASE,r.Id,portion.CartId,actor.Reference,quantity,before,p.AvailableQuantity,evidence));
  }
  /// <summary>
  /// Idempotent replay: a mutation already recorded for this cart and OperationId returns the

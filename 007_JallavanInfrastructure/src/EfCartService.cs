@@ -14,7 +14,7 @@ public sealed class EfCartService(FoundationDbContext db)
     {
         Scope(c.TenantId);
         var cart = new Cart(await db.Tenants.SingleAsync(x => x.Id == c.TenantId, ct), await db.Stores.SingleAsync(x => x.Id == c.StoreId, ct), await db.Terminals.SingleAsync(x => x.Id == c.TerminalId, ct), c.OperatorReference);
-        db.AddRange(cart, new CartMutation(cart, c.OperationId, CartMutationKind.Create, null, "Cart created"));
+        db.AddRange(cart, new CartMutation(cart, c.OperationId, CartMutationKind.CREATED, null, "Cart created"));
         await db.SaveChangesAsync(ct); return cart;
     }
 
@@ -39,11 +39,11 @@ public sealed class EfCartService(FoundationDbContext db)
         var product = await db.Products.SingleAsync(x => x.Id == barcode.ProductId, ct);
         // A merged-out product is redirected to its survivor. The survivor itself must have status
         // 0, or SingleAsync throws.
-        if (product.Status == ProductStatus.MergedOut && product.MergedIntoProductId is { } survivorId)
+        if (product.Status == ProductStatus.MERGED && product.MergedIntoProductId is { } survivorId)
         {
             product = await db.Products.SingleAsync(x => x.Id == survivorId && (int)x.Status == 0, ct);
         }
-        if (product.Status != ProductStatus.Active)
+        if (product.Status != ProductStatus.ACTIVE)
             throw new InvalidOperationException("Product is not sale eligible.");
         // The tenant is checked on both the product and the barcode, because the barcode lookup is
         // not filtered by tenant.
@@ -52,11 +52,11 @@ public sealed class EfCartService(FoundationDbContext db)
         var multiplier = barcode.Multiplier;
         var drsPerUnit = 0m;
         DrsConfiguration? drs = null;
-        if (product.DrsState == DrsState.Applicable)
+        if (product.DrsState == DrsState.ON)
         {
             drs = await db.DrsConfigurations.SingleAsync(x => x.Id == product.DrsConfigurationId, ct);
             var country = (await db.Tenants.SingleAsync(x => x.Id == cart.TenantId, ct)).Country;
-            if (drs.Currency != cart.Currency || drs.Market != country || drs.Status != RecordStatus.Active || drs.ValidFrom > DateTimeOffset.UtcNow || (drs.ValidUntil.HasValue && drs.ValidUntil.Value <= DateTimeOffset.UtcNow))
+            if (drs.Currency != cart.Currency || drs.Market != country || drs.Status != RecordStatus.ACTIVE || drs.ValidFrom > DateTimeOffset.UtcNow || (drs.ValidUntil.HasValue && drs.ValidUntil.Value <= DateTimeOffset.UtcNow))
                 throw new InvalidOperationException("DRS configuration is not applicable.");
             // Validate that the multiplier produces a representable per-unit value
             var totalDrsPerBarcode = barcode.Multiplier * product.DrsQuantityPerMerchandiseUnit;
@@ -67,7 +67,7 @@ public sealed class EfCartService(FoundationDbContext db)
                 throw new InvalidOperationException("DRS-to-merchandise ratio exceeds supported precision.");
         }
 
-        var displayName = ProductDisplayNameFormatter.Format(product.Name, product.Amount, product.Unit, product.DrsState == DrsState.Applicable);
+        var displayName = ProductDisplayNameFormatter.Format(product.Name, product.Amount, product.Unit, product.DrsState == DrsState.ON);
         // A scan merges into an existing line only if the price, DRS fee and per-unit DRS
         // snapshots all still match. A changed price or fee opens a separate line, so units bought
         // at different prices are never mixed.
@@ -83,16 +83,16 @@ public sealed class EfCartService(FoundationDbContext db)
             line.ChangeQuantity(line.Quantity + multiplier);
             // Quantity added to an existing line goes to its undiscounted portion. If there is
             // none, a new portion is created and added.
-            var portion = await db.CartPricingPortions.SingleOrDefaultAsync(x => x.CartLineId == line.Id && x.ExclusiveDiscountSource == CartDiscountSource.None, ct) ?? new(line, multiplier);
+            var portion = await db.CartPricingPortions.SingleOrDefaultAsync(x => x.CartLineId == line.Id && x.ExclusiveDiscountSource == CartDiscountSource.NONE, ct) ?? new(line, multiplier);
             if (db.Entry(portion).State == EntityState.Detached)
                 db.Add(portion);
             else
                 portion.Resize(portion.Quantity + multiplier);
         }
-        db.Add(new CartMutation(cart, c.OperationId, CartMutationKind.ScanPrepare, line.Id, "barcode:" + c.Barcode));
+        db.Add(new CartMutation(cart, c.OperationId, CartMutationKind.PRODUCT_ADDED, line.Id, "barcode:" + c.Barcode));
         // Totals are recalculated before saving, so they are persisted in the same transaction as
         // the change.
-        await Recalculate(cart, SettlementKind.RoundTotalHalfEven, null, 0, ct);
+        await Recalculate(cart, SettlementKind.NON_CASH, null, 0, ct);
         await db.SaveChangesAsync(ct); await tx.CommitAsync(ct);
         return cart;
     }
@@ -117,7 +117,7 @@ public sealed class EfCartService(FoundationDbContext db)
         if (cart.TenantId != tenantId) throw new UnauthorizedAccessException("Tenant scope mismatch.");
         Version(cart.Version, expectedVersion);
         cart.EnsureActive();
-        var line = await db.CartLines.SingleAsync(x => x.Id == lineId && x.CartId == cart.Id && x.Status == RecordStatus.Active, ct);
+        var line = await db.CartLines.SingleAsync(x => x.Id == lineId && x.CartId == cart.Id && x.Status == RecordStatus.ACTIVE, ct);
         var delta = quantity - line.Quantity; if (delta == 0) throw new InvalidOperationException("Quantity is unchanged.");
         var portions = await db.CartPricingPortions.Where(x => x.CartLineId == line.Id).ToListAsync(ct);
         if (delta > 0)
@@ -126,7 +126,7 @@ public sealed class EfCartService(FoundationDbContext db)
             // When the line's only portion carries a line discount, added units join it so the
             // discount covers them. Otherwise they go to the undiscounted portion, or to a new one
             // if none exists.
-            var exclusive = portions.Count == 1 && portions[0].ExclusiveDiscountSource == CartDiscountSource.LineDiscount ? portions[0] : portions.SingleOrDefault(x => x.ExclusiveDiscountSource == CartDiscountSource.None);
+            var exclusive = portions.Count == 1 && portions[0].ExclusiveDiscountSource == CartDiscountSource.LINE ? portions[0] : portions.SingleOrDefault(x => x.ExclusiveDiscountSource == CartDiscountSource.NONE);
             if (exclusive is null) { var portion = new CartPricingPortion(line, delta); db.Add(portion); portions.Add(portion); }
             else exclusive.Resize(exclusive.Quantity + delta);
         }
@@ -136,7 +136,7 @@ public sealed class EfCartService(FoundationDbContext db)
             // Reduction order: portions with no exclusive discount go first, then the highest
             // applied unit price, then line-discount before cart-discount portions, then the
             // oldest. The Id comes last, so the same input always trims the same portions.
-            var ordered = portions.OrderBy(x => x.ExclusiveDiscountSource != CartDiscountSource.None ? 1 : 0).ThenByDescending(x => x.AppliedUnitPriceBrutto).ThenBy(x => x.ExclusiveDiscountSource == CartDiscountSource.CartDiscount ? 1 : 0).ThenBy(x => x.CreatedAt).ThenBy(x => x.Id).ToArray();
+            var ordered = portions.OrderBy(x => x.ExclusiveDiscountSource != CartDiscountSource.NONE ? 1 : 0).ThenByDescending(x => x.AppliedUnitPriceBrutto).ThenBy(x => x.ExclusiveDiscountSource == CartDiscountSource.CART ? 1 : 0).ThenBy(x => x.CreatedAt).ThenBy(x => x.Id).ToArray();
             foreach (var portion in ordered)
             {
                 if (remaining <= 0) break;
@@ -147,12 +147,12 @@ public sealed class EfCartService(FoundationDbContext db)
                     var promotion = await db.Promotions.FromSqlInterpolated($"SELECT * FROM jallavan.promotions WHERE id={reservation.PromotionId} FOR UPDATE").SingleAsync(ct);
                     // The reservation must be active and must hold at least the units being taken
                     // from this portion.
-                    if (reservation.Status != PromotionReservationStatus.Active || removed > reservation.ActiveQuantity) throw new InvalidOperationException("Promotion reservation is not quantity-change valid.");
+                    if (reservation.Status != PromotionReservationStatus.ACTIVE || removed > reservation.ActiveQuantity) throw new InvalidOperationException("Promotion reservation is not quantity-change valid.");
                     // The available quantity before the release is captured for the audit record.
                     var before = promotion.AvailableQuantity;
                     reservation.Release(removed);
                     promotion.Release(removed);
-                    db.Add(new PromotionMutation(promotion, Child(operationId, reservation.Id), PromotionMutationKind.Release, reservation.Id, cart.Id, "operator", removed, before, promotion.AvailableQuantity, $"customer-favorable quantity reduction:{portion.ExclusiveDiscountSource}"));
+                    db.Add(new PromotionMutation(promotion, Child(operationId, reservation.Id), PromotionMutationKind.RELEASE, reservation.Id, cart.Id, "operator", removed, before, promotion.AvailableQuantity, $"customer-favorable quantity reduction:{portion.ExclusiveDiscountSource}"));
                 }
                 if (removed == portion.Quantity) db.Remove(portion); else portion.Resize(portion.Quantity - removed);
                 remaining -= removed;
@@ -170,8 +170,8 @@ public sealed class EfCartService(FoundationDbContext db)
         // A single remaining portion sets the line's displayed price. With several portions at
         // different prices, the line shows the base price.
         line.SetAppliedUnitPrice(current.Length == 1 ? current[0].AppliedUnitPriceBrutto : line.BaseUnitPriceBrutto);
-        db.Add(new CartMutation(cart, operationId, CartMutationKind.QuantityChange, line.Id, evidence));
-        await Recalculate(cart, SettlementKind.RoundTotalHalfEven, null, 0, ct);
+        db.Add(new CartMutation(cart, operationId, CartMutationKind.QUANTITY_CHANGED, line.Id, evidence));
+        await Recalculate(cart, SettlementKind.NON_CASH, null, 0, ct);
         await db.SaveChangesAsync(ct); await tx.CommitAsync(ct);
         return cart;
     }
@@ -179,19 +179,19 @@ public sealed class EfCartService(FoundationDbContext db)
     /// <summary>
     /// Removing a line is blocked while any active promotion reservation still points at it.
     /// </summary>
-    public Task<Cart> RemoveLineAsync(Guid tenantId, Guid cartId, Guid lineId, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.RemoveLine, lineId, async (cart, line) => { if (await db.PromotionReservations.AnyAsync(x => x.CartLineId == lineId && x.Status == PromotionReservationStatus.Active, ct)) throw new InvalidOperationException("Release active promotion reservation before removing Product."); line!.Remove(); }, ct);
+    public Task<Cart> RemoveLineAsync(Guid tenantId, Guid cartId, Guid lineId, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.PRODUCT_REMOVED, lineId, async (cart, line) => { if (await db.PromotionReservations.AnyAsync(x => x.CartLineId == lineId && x.Status == PromotionReservationStatus.ACTIVE, ct)) throw new InvalidOperationException("Release active promotion reservation before removing Product."); line!.Remove(); }, ct);
     /// <summary>
     /// Expects exactly one portion on the line; SingleAsync throws if there are none or several.
     /// </summary>
-    public Task<Cart> ApplyLineDiscountAsync(Guid tenantId, Guid cartId, Guid lineId, decimal percent, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.ApplyLineDiscount, lineId, async (_, line) => { var target = line ?? throw new InvalidOperationException(); var portion = await db.CartPricingPortions.SingleAsync(x => x.CartLineId == target.Id, ct); portion.ApplyLineDiscount(percent); target.SetAppliedUnitPrice(portion.AppliedUnitPriceBrutto); }, ct);
-    public Task<Cart> RemoveLineDiscountAsync(Guid tenantId, Guid cartId, Guid lineId, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.RemoveLineDiscount, lineId, async (_, line) => { var target = line ?? throw new InvalidOperationException(); var portion = await db.CartPricingPortions.SingleAsync(x => x.CartLineId == target.Id, ct); portion.RemoveLineDiscount(); target.SetAppliedUnitPrice(portion.AppliedUnitPriceBrutto); }, ct);
-    public Task<Cart> ApplyCartDiscountAsync(Guid tenantId, Guid cartId, decimal percent, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.ApplyCartDiscount, null, (cart, _) => { cart.ApplyCartDiscount(percent); return Task.CompletedTask; }, ct);
-    public Task<Cart> RemoveCartDiscountAsync(Guid tenantId, Guid cartId, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.RemoveCartDiscount, null, (cart, _) => { cart.RemoveCartDiscount(); return Task.CompletedTask; }, ct);
+    public Task<Cart> ApplyLineDiscountAsync(Guid tenantId, Guid cartId, Guid lineId, decimal percent, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.LINE_DISCOUNT_APPLIED, lineId, async (_, line) => { var target = line ?? throw new InvalidOperationException(); var portion = await db.CartPricingPortions.SingleAsync(x => x.CartLineId == target.Id, ct); portion.ApplyLineDiscount(percent); target.SetAppliedUnitPrice(portion.AppliedUnitPriceBrutto); }, ct);
+    public Task<Cart> RemoveLineDiscountAsync(Guid tenantId, Guid cartId, Guid lineId, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.LINE_DISCOUNT_REMOVED, lineId, async (_, line) => { var target = line ?? throw new InvalidOperationException(); var portion = await db.CartPricingPortions.SingleAsync(x => x.CartLineId == target.Id, ct); portion.RemoveLineDiscount(); target.SetAppliedUnitPrice(portion.AppliedUnitPriceBrutto); }, ct);
+    public Task<Cart> ApplyCartDiscountAsync(Guid tenantId, Guid cartId, decimal percent, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.CART_DISCOUNT_APPLIED, null, (cart, _) => { cart.ApplyCartDiscount(percent); return Task.CompletedTask; }, ct);
+    public Task<Cart> RemoveCartDiscountAsync(Guid tenantId, Guid cartId, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.CART_DISCOUNT_REMOVED, null, (cart, _) => { cart.RemoveCartDiscount(); return Task.CompletedTask; }, ct);
     /// <summary>
     /// Hold and Resume pass false because these actions do not require the cart to be active.
     /// </summary>
-    public Task<Cart> HoldAsync(Guid tenantId, Guid cartId, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.Hold, null, (cart, _) => { cart.Hold(); return Task.CompletedTask; }, ct, false);
-    public Task<Cart> ResumeAsync(Guid tenantId, Guid cartId, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.Resume, null, (cart, _) => { cart.Resume(); return Task.CompletedTask; }, ct, false);
+    public Task<Cart> HoldAsync(Guid tenantId, Guid cartId, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.HELD, null, (cart, _) => { cart.Hold(); return Task.CompletedTask; }, ct, false);
+    public Task<Cart> ResumeAsync(Guid tenantId, Guid cartId, Guid operationId, long expectedVersion, CancellationToken ct = default) => Mutate(tenantId, cartId, operationId, expectedVersion, CartMutationKind.RESUMED, null, (cart, _) => { cart.Resume(); return Task.CompletedTask; }, ct, false);
 
     public async Task<bool> IsPricingStaleAsync(Guid tenantId, Guid cartId, CancellationToken ct = default)
     {
@@ -214,7 +214,7 @@ public sealed class EfCartService(FoundationDbContext db)
         var line = lineId is null ? null : await db.CartLines.SingleAsync(x => x.Id == lineId && x.CartId == cart.Id, ct);
         await action(cart, line);
         db.Add(new CartMutation(cart, operationId, kind, lineId, kind.ToString()));
-        await Recalculate(cart, SettlementKind.RoundTotalHalfEven, null, 0, ct);
+        await Recalculate(cart, SettlementKind.NON_CASH, null, 0, ct);
         await db.SaveChangesAsync(ct); await tx.CommitAsync(ct);
         return cart;
     }
@@ -225,7 +225,7 @@ public sealed class EfCartService(FoundationDbContext db)
         // Tracked entities override the rows just read, because changes made in this call are not
         // saved yet. Lines that are no longer active are dropped.
         foreach (var e in db.ChangeTracker.Entries<CartLine>().Where(x => x.Entity.CartId == cart.Id))
-            if (e.Entity.Status == RecordStatus.Active) lines[e.Entity.Id] = e.Entity; else lines.Remove(e.Entity.Id);
+            if (e.Entity.Status == RecordStatus.ACTIVE) lines[e.Entity.Id] = e.Entity; else lines.Remove(e.Entity.Id);
         
         var portions = await db.CartPricingPortions.Where(x => x.CartId == cart.Id).ToListAsync(ct);
         // Adds portions created in this call, which the query cannot see before SaveChanges.

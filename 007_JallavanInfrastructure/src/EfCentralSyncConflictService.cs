@@ -24,7 +24,7 @@ public sealed class EfCentralSyncConflictService(FoundationDbContext db, IClock 
         var conflict = await db.CentralSyncConflicts.SingleAsync(x => x.Id == command.ConflictId, cancellationToken);
         // The caller's expected version must match, so a resolution based on stale data fails.
         if (conflict.Version != command.ExpectedVersion) throw new DbUpdateConcurrencyException("CONFLICT_VERSION_MISMATCH");
-        if (conflict.Kind == SyncConflictKind.InventoryShortage)
+        if (conflict.Kind == SyncConflictKind.DISTRIBUTED_INVENTORY_OVERDRAW)
         {
             var shortageIds = await db.InventoryShortages.AsNoTracking().Where(x => x.OperationId == conflict.OperationId).Select(x => x.Id).ToListAsync(cancellationToken);
             if (shortageIds.Count == 0) throw new InvalidOperationException("INVENTORY_RECONCILIATION_EVIDENCE_REQUIRED");

@@ -198,7 +198,7 @@ public sealed partial class EfCentralSyncService(
             db.Add(new Domain.CentralSyncConflict(scope.TenantId, scope.StoreId, scope.TerminalId, scope.DeviceId,
                 command.OperationId, kind, code, JsonSerializer.Serialize(evidence), clock.UtcNow));
             db.Add(new Domain.CentralSyncMutation(scope.TenantId, scope.DeviceId, command.OperationId, command.MutationKind,
-                fingerprint, Domain.SyncMutationOutcome.Conflicted, code, null, clock.UtcNow, scope.StoreId,
+                fingerprint, Domain.SyncMutationOutcome.CONFLICT, code, null, clock.UtcNow, scope.StoreId,
                 scope.TerminalId, dependencies, command.BusinessOccurredAtUtc, command.ContractVersion));
             var checkpoint = await db.CentralSyncCheckpoints.SingleAsync(x => x.DeviceId == scope.DeviceId, ct);
             checkpoint.Pushed(clock.UtcNow);
@@ -274,7 +274,7 @@ public sealed partial class EfCentralSyncService(
                 command.ContractVersion));
             db.Add(new CentralSyncMutation(
                 scope.TenantId, scope.DeviceId, command.OperationId, command.MutationKind,
-                fingerprint, Domain.SyncMutationOutcome.Applied, null, null,
+                fingerprint, Domain.SyncMutationOutcome.APPLIED, null, null,
                 clock.UtcNow, scope.StoreId, scope.TerminalId, dependencies,
                 attempt.CountedAtUtc, command.ContractVersion));
             var checkpoint = await db.CentralSyncCheckpoints.SingleAsync(x => x.DeviceId == scope.DeviceId, ct);

@@ -8,13 +8,13 @@ public sealed class EfCheckoutService(FoundationDbContext db,IClock clock,ICheck
   var existingMutation=await db.CartMutations.AsNoTracking().SingleOrDefaultAsync(x=>x.CartId==c.CartId&&x.OperationId==c.OperationId,ct);
   // A replay returns the cart as it is now and infers its state from the evidence text written by
   // the original prepare.
-  if(existingMutation is not null){var replayed=await db.Carts.SingleAsync(x=>x.Id==c.CartId,ct);return new(replayed,existingMutation.Evidence.StartsWith("Promotion expiry",StringComparison.Ordinal)?CheckoutPreparationState.PromotionReconfirmationRequired:CheckoutPreparationState.Ready);}
+  if(existingMutation is not null){var replayed=await db.Carts.SingleAsync(x=>x.Id==c.CartId,ct);return new(replayed,existingMutation.Evidence.StartsWith("Promotion expiry",StringComparison.Ordinal)?CheckoutPreparationState.RECONFIRM_REQUIRED:CheckoutPreparationState.READY);}
   // The expiry flag is read before recalculation so the reconfirmation state can be reported after
   // it is cleared.
   var cart=await LockCart(c.CartId,ct);ValidateScope(cart,c.StoreId,c.TerminalId);Version(cart.Version,c.ExpectedCartVersion);cart.EnsureActive();var hadExpired=cart.PromotionReservationExpired;var totals=await Calculate(cart,c.Method,ct);cart.SetTotals(totals);
   if(hadExpired)cart.ClearPromotionReservationExpired();
-  db.Add(new CartMutation(cart,c.OperationId,CartMutationKind.Prepared,evidence:hadExpired?"Promotion expiry reconciled; customer reconfirmation required":$"Prepared for {c.Method}"));
-  await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return new(cart,hadExpired?CheckoutPreparationState.PromotionReconfirmationRequired:CheckoutPreparationState.Ready);
+  db.Add(new CartMutation(cart,c.OperationId,CartMutationKind.CHECKOUT_PREPARED,evidence:hadExpired?"Promotion expiry reconciled; customer reconfirmation required":$"Prepared for {c.Method}"));
+  await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return new(cart,hadExpired?CheckoutPreparationState.RECONFIRM_REQUIRED:CheckoutPreparationState.READY);
  } finally{ await tx.DisposeAsync(); }}
 
  public async Task<SaleFinalizationResult> FinalizeAsync(FinalizeSaleCommand c,CancellationToken ct=default)
@@ -35,7 +35,7 @@ public sealed class EfCheckoutService(FoundationDbContext db,IClock clock,ICheck
   {
    // Cash sales require an active cash session for the terminal before the cart is locked.
    // Non-cash sales have none and get no settlement effect.
-   var terminalSession=c.Method==PaymentMethod.Cash?await CashSessionSettlementCoordinator.RequireActiveAsync(db,c.StoreId,c.TerminalId,ct):null;
+   var terminalSession=c.Method==PaymentMethod.CASH?await CashSessionSettlementCoordinator.RequireActiveAsync(db,c.StoreId,c.TerminalId,ct):null;
    var cart=await LockCart(c.CartId,ct);
    // Re-read after the cart row lock is held: a concurrent finalize with the same operation id may
    // have committed between the unlocked check above and the lock, so this second check makes the
@@ -72,7 +72,7 @@ public sealed class EfCheckoutService(FoundationDbContext db,IClock clock,ICheck
     var reservation=await db.PromotionReservations.FromSqlInterpolated($"SELECT * FROM jallavan.promotion_reservations WHERE id={reservationId} FOR UPDATE").SingleAsync(ct);
     // The reservation is locked and must still be active, unexpired and tied to this exact cart,
     // line, portion, quantity, promotion and store.
-    if(reservation.Status!=PromotionReservationStatus.Active||reservation.ExpiresAt<=clock.UtcNow||reservation.CartId!=cart.Id||reservation.CartLineId!=let.CartLineId||reservation.PricingPortionId!=let.Id||reservation.ActiveQuantity!=let.Quantity||reservation.PromotionId!=promotionId||reservation.StoreId!=cart.StoreId)throw new InvalidOperationException("Promotion reservation is not checkout-valid.");
+    if(reservation.Status!=PromotionReservationStatus.ACTIVE||reservation.ExpiresAt<=clock.UtcNow||reservation.CartId!=cart.Id||reservation.CartLineId!=let.CartLineId||reservation.PricingPortionId!=let.Id||reservation.ActiveQuantity!=let.Quantity||reservation.PromotionId!=promotionId||reservation.StoreId!=cart.StoreId)throw new InvalidOperationException("Promotion reservation is not checkout-valid.");
     var promotion=await db.Promotions.FromSqlInterpolated($"SELECT * FROM jallavan.promotions WHERE id={promotionId} FOR UPDATE").SingleAsync(ct);
     consumed.Add((reservation,promotion));
    }
@@ -81,14 +81,14 @@ public sealed class EfCheckoutService(FoundationDbContext db,IClock clock,ICheck
    var lotPolicies=await new EfLotPolicyResolver(db).ResolveAsync(c.TenantId,c.StoreId,demand.Keys,ct);
    // Products whose tracking mode is Disabled are not locked and get no stock movement or
    // shortage.
-   var stockCheckedProducts=demand.Keys.Where(x=>modes[x].Mode!=InventoryTrackingMode.Disabled).ToArray();
+   var stockCheckedProducts=demand.Keys.Where(x=>modes[x].Mode!=InventoryTrackingMode.NOT_TRACKED).ToArray();
     var locks=await InventoryCoordinator.LockAsync(db,c.StoreId,stockCheckedProducts,ct);
    var reference=await NextReference(c.TenantId,c.StoreId,ct);
-   var sale=new Sale(cart,reference,c.OperationId,clock.UtcNow,SaleSource.Pos,"JALLAVAN_CART_PRICING_V1");db.Add(sale);var saleLines=new List<SaleLine>();
+   var sale=new Sale(cart,reference,c.OperationId,clock.UtcNow,SaleSource.POS,"JALLAVAN_CART_PRICING_V1");db.Add(sale);var saleLines=new List<SaleLine>();
    foreach(var line in lines)
    {
     var product=await db.Products.SingleAsync(x=>x.Id==line.ProductId,ct);
-    if(product.Status!=ProductStatus.Active||line.Currency!=cart.Currency)throw new InvalidOperationException("Product or pricing snapshot is not checkout-eligible.");
+    if(product.Status!=ProductStatus.ACTIVE||line.Currency!=cart.Currency)throw new InvalidOperationException("Product or pricing snapshot is not checkout-eligible.");
     // A snapshot tax class must resolve to exactly one rate valid at the current time, or checkout
     // fails; lines without a tax class carry a null VAT.
     decimal? vat=null;if(line.TaxClassIdSnapshot is { } taxId)vat=await db.TaxRates.Where(x=>x.TaxClassId==taxId&&x.ValidFrom<=clock.UtcNow&&(x.ValidUntil==null||x.ValidUntil>clock.UtcNow)).Select(x=>(decimal?)x.Rate).SingleOrDefaultAsync(ct) ?? throw new InvalidOperationException("No applicable VAT rate.");
@@ -99,12 +99,12 @@ foreach(var let in lineP)
      db.Add(new SalePricingPortion(saleLine,let,cart.CartDiscountPercent));
    }
    foreach(var line in genericLines)db.Add(new GenericSaleLine(sale,line,cart.CartDiscountPercent));
-   db.Add(new SaleMutation(sale,c.OperationId,SaleMutationKind.Finalized,c.Actor,evidence:"Immutable Sale snapshot created"));
+   db.Add(new SaleMutation(sale,c.OperationId,SaleMutationKind.SALE_CREATED,c.Actor,evidence:"Immutable Sale snapshot created"));
    await db.SaveChangesAsync(ct);
    // Injected failure points sit after each save, inside the transaction, so a failure there rolls
    // back every earlier step together.
    await Hit(CheckoutFailurePoint.AFTER_SALE_PERSISTENCE,ct);
-   var payment=new Payment(sale,c.Method,c.PaymentAmount,c.Currency,clock.UtcNow,c.PaymentReference);db.AddRange(payment,new SaleMutation(sale,c.OperationId,SaleMutationKind.PaymentCaptured,c.Actor,evidence:$"{c.Method}:{c.PaymentAmount}:{c.Currency}"));
+   var payment=new Payment(sale,c.Method,c.PaymentAmount,c.Currency,clock.UtcNow,c.PaymentReference);db.AddRange(payment,new SaleMutation(sale,c.OperationId,SaleMutationKind.PAYMENT_RECORDED,c.Actor,evidence:$"{c.Method}:{c.PaymentAmount}:{c.Currency}"));
    if(terminalSession!=null)db.Add(new CashSessionSettlementEffect(terminalSession,payment,c.Actor));
    await db.SaveChangesAsync(ct);
    await Hit(CheckoutFailurePoint.AFTER_PAYMENT_PERSISTENCE,ct);
@@ -114,9 +114,9 @@ foreach(var let in lineP)
     // mutation records the quantity used and the before and after availability.
     var old=item.Reservation.ActiveQuantity;var before=item.Promotion.AvailableQuantity;
     item.Reservation.Consume();item.Promotion.Consume(old);
-    db.Add(new PromotionMutation(item.Promotion,ChildOperation(c.OperationId,item.Reservation.Id),PromotionMutationKind.Consumed,item.Reservation.Id,cart.Id,c.Actor,old,before,item.Promotion.AvailableQuantity,evidence:$"Consumed atomically by Sale {sale.Id}"));
+    db.Add(new PromotionMutation(item.Promotion,ChildOperation(c.OperationId,item.Reservation.Id),PromotionMutationKind.CONSUME,item.Reservation.Id,cart.Id,c.Actor,old,before,item.Promotion.AvailableQuantity,evidence:$"Consumed atomically by Sale {sale.Id}"));
    }
-   if(consumed.Count>0)db.Add(new SaleMutation(sale,c.OperationId,SaleMutationKind.PromotionConsumed,c.Actor,evidence:$"Reservations:{consumed.Count}"));
+   if(consumed.Count>0)db.Add(new SaleMutation(sale,c.OperationId,SaleMutationKind.PROMOTION_CONSUMED,c.Actor,evidence:$"Reservations:{consumed.Count}"));
    await db.SaveChangesAsync(ct);
    await Hit(CheckoutFailurePoint.AFTER_PROMOTION_CONSUME,ct);
    // The lot board date is the sale instant converted to the store's timezone, not the UTC date.
@@ -125,14 +125,14 @@ foreach(var let in lineP)
    // negative; alloc is capped at the non-negative opening quantity, so with opening 2 and
    // quantity 5 the shortage recorded is 3. Opening and post-movement balance quantities are
    // stored on the shortage.
-   var shortages=new List<InventoryShortage>();var movementOrLotApplied=false;foreach(var l in saleLines.OrderBy(x=>x.ProductId).ThenBy(x=>x.Id))if(modes[l.ProductId].Mode!=InventoryTrackingMode.Disabled){var balance=locks[l.ProductId];var opening=balance.Quantity;var alloc=Math.Min(l.Quantity,Math.Max(opening,0m));db.Add(InventoryCoordinator.ApplyPhysicalPosSale(balance,InventoryMovementType.SoldOut,l.Quantity,InventoryOrigin.InternalSale,InventorySourceType.SaleLine,l.Id,sale.Id,c.OperationId,sale.Reference,c.Actor,sale.OccurredAt,l.ProductId,c.TerminalId,$"CartLine:{l.CartLineId}"));var allocations=await LotCoordinator.AllocateOutAsync(db,c.TenantId,c.StoreId,l.ProductId,l.Quantity,lotPolicies[l.ProductId],balance,LotEffectType.PhysicalOut,LotEffectSourceType.SaleLine,l.Id,l.Id,c.OperationId,c.Actor,sale.OccurredAt,board,ct,true);movementOrLotApplied|=allocations.Count>0;var shortage=l.Quantity-alloc;if(shortage>0){var src=new InventoryShortage(balance,InventorySourceType.SaleLine,l.Id,sale.Id,c.OperationId,l.Quantity,l.Quantity,shortage,sale.Reference,c.Actor,sale.OccurredAt,opening,balance.Quantity);shortages.Add(src);db.Add(src);}}
+   var shortages=new List<InventoryShortage>();var movementOrLotApplied=false;foreach(var l in saleLines.OrderBy(x=>x.ProductId).ThenBy(x=>x.Id))if(modes[l.ProductId].Mode!=InventoryTrackingMode.NOT_TRACKED){var balance=locks[l.ProductId];var opening=balance.Quantity;var alloc=Math.Min(l.Quantity,Math.Max(opening,0m));db.Add(InventoryCoordinator.ApplyPhysicalPosSale(balance,InventoryMovementType.SALE_OUT,l.Quantity,InventoryOrigin.ONLINE_POS,InventorySourceType.SALE_LINE,l.Id,sale.Id,c.OperationId,sale.Reference,c.Actor,sale.OccurredAt,l.ProductId,c.TerminalId,$"CartLine:{l.CartLineId}"));var allocations=await LotCoordinator.AllocateOutAsync(db,c.TenantId,c.StoreId,l.ProductId,l.Quantity,lotPolicies[l.ProductId],balance,LotEffectType.SALE_OUT,LotEffectSourceType.SALE_LINE,l.Id,l.Id,c.OperationId,c.Actor,sale.OccurredAt,board,ct,true);movementOrLotApplied|=allocations.Count>0;var shortage=l.Quantity-alloc;if(shortage>0){var src=new InventoryShortage(balance,InventorySourceType.SALE_LINE,l.Id,sale.Id,c.OperationId,l.Quantity,l.Quantity,shortage,sale.Reference,c.Actor,sale.OccurredAt,opening,balance.Quantity);shortages.Add(src);db.Add(src);}}
      // Write authorization is requested only when stock or lot rows were actually touched.
      if(stockCheckedProducts.Length>0)await InventoryCoordinator.AuthorizeWrite(db,ct);
    if(movementOrLotApplied)await LotCoordinator.AuthorizeWrite(db,ct);
    await db.SaveChangesAsync(ct);
    await Hit(CheckoutFailurePoint.AFTER_INVENTORY_MOVEMENT,ct);
    await Hit(CheckoutFailurePoint.AFTER_LOT_EFFECT,ct);
-   cart.Convert();db.AddRange(new CartMutation(cart,c.OperationId,CartMutationKind.Converted,evidence:$"Sale:{sale.Id}"),new SaleMutation(sale,c.OperationId,SaleMutationKind.Reconciled,c.Actor,evidence:"Cart converted atomically"));
+   cart.Convert();db.AddRange(new CartMutation(cart,c.OperationId,CartMutationKind.CONVERTED,evidence:$"Sale:{sale.Id}"),new SaleMutation(sale,c.OperationId,SaleMutationKind.CART_CONVERTED,c.Actor,evidence:"Cart converted atomically"));
    await db.SaveChangesAsync(ct);
    await Hit(CheckoutFailurePoint.AFTER_CART_CONVERSION,ct);
    if(ownsTransaction)await tx!.CommitAsync(ct);
@@ -146,15 +146,15 @@ foreach(var let in lineP)
  async Task<CartTotals> Calculate(Cart cart,PaymentMethod method,CancellationToken ct){var lines=await db.CartLines.Where(x=>x.CartId==cart.Id&&x.Status==CartLineStatus.Active).ToDictionaryAsync(x=>x.Id,ct);var portions=await db.CartPricingPortions.Where(x=>x.CartId==cart.Id).ToListAsync(ct);var input=portions.Where(x=>lines.ContainsKey(x.CartLineId)).Select(x=>{var line=lines[x.CartLineId];return new CartPricingLineInput(x.Quantity,x.BaseUnitPriceBrutto,x.AppliedUnitPriceBrutto,x.ExclusiveDiscountSource,line.DrsFeeSnapshot,line.DrsQuantityPerMerchandiseUnit);}).ToList();input.AddRange(await EfGenericSaleService.PricingInputsAsync(db,cart.Id,ct));decimal? increment=null;int places=0;var country=await db.Tenants.Where(x=>x.Id==cart.TenantId).Select(x=>x.Country).SingleAsync(ct);
   // A rule with Any applicability is preferred over a cash-only rule. Without a matching rule, the
   // increment stays null and zero decimal places are passed.
-  var rounding=await db.PaymentRoundingRules.Where(x=>x.Market==country&&x.Currency==cart.Currency&&x.Status==PaymentRoundingRuleStatus.Active&&(x.Applicability==PaymentRoundingApplicability.Any||(method==PaymentMethod.Cash&&x.Applicability==PaymentRoundingApplicability.Cash))).OrderByDescending(x=>x.Applicability==PaymentRoundingApplicability.Any).FirstOrDefaultAsync(ct);
+  var rounding=await db.PaymentRoundingRules.Where(x=>x.Market==country&&x.Currency==cart.Currency&&x.Status==PaymentRoundingRuleStatus.Active&&(x.Applicability==PaymentRoundingApplicability.Any||(method==PaymentMethod.CASH&&x.Applicability==PaymentRoundingApplicability.Cash))).OrderByDescending(x=>x.Applicability==PaymentRoundingApplicability.Any).FirstOrDefaultAsync(ct);
   if(rounding!=null){increment=rounding.Increment;places=rounding.DecimalPlaces;}
-  return CartPricingCalculator.Calculate(new(cart.Currency,cart.CartDiscountPercent,input,method==PaymentMethod.Cash?SettlementKind.Cash:SettlementKind.Card,increment,places));}
+  return CartPricingCalculator.Calculate(new(cart.Currency,cart.CartDiscountPercent,input,method==PaymentMethod.CASH?SettlementKind.CASH:SettlementKind.NON_CASH,increment,places));}
 /// <summary>
 /// Each portion contributes to exactly one discount bucket chosen by its exclusive source.
 /// CartPercentage takes the percent of the applied amount: applied 20.00 at 10% gives a cart
 /// discount of 2.00 and merchandise 18.00.
 /// </summary>
-static(decimal Base,decimal LineDiscount,decimal Promotion,decimal CartDiscount,decimal Merchandise)PortionValues(CartPricingPortion x,decimal? cartPercent){var b=x.BaseUnitPriceBrutto*x.Quantity;var a=x.AppliedUnitPriceBrutto*x.Quantity;var lineDiscount=x.ExclusiveDiscountSource==CartDiscountSource.Percentage?b-a:0m;var promotion=x.ExclusiveDiscountSource==CartDiscountSource.Combo||x.ExclusiveDiscountSource==CartDiscountSource.Fixed?b-a:0m;var cart=x.ExclusiveDiscountSource==CartDiscountSource.CartPercentage&&cartPercent is {} p?a*p/100:0m;return(b,lineDiscount,promotion,cart,a-cart);}
+static(decimal Base,decimal LineDiscount,decimal Promotion,decimal CartDiscount,decimal Merchandise)PortionValues(CartPricingPortion x,decimal? cartPercent){var b=x.BaseUnitPriceBrutto*x.Quantity;var a=x.AppliedUnitPriceBrutto*x.Quantity;var lineDiscount=x.ExclusiveDiscountSource==CartDiscountSource.LINE?b-a:0m;var promotion=x.ExclusiveDiscountSource==CartDiscountSource.PROMOTION||x.ExclusiveDiscountSource==CartDiscountSource.PROMOTION?b-a:0m;var cart=x.ExclusiveDiscountSource==CartDiscountSource.CART&&cartPercent is {} p?a*p/100:0m;return(b,lineDiscount,promotion,cart,a-cart);}
  /// <summary>
  /// Every active line needs at least one portion, and the portion quantities must sum exactly to
  /// the line quantity.
@@ -163,10 +163,10 @@ static(decimal Base,decimal LineDiscount,decimal Promotion,decimal CartDiscount,
   {
    // Each guarded case falls through to the throw, so a portion whose evidence contradicts its
    // discount source is rejected; sources without a matching guard pass.
-   case CartDiscountSource.Percentage when x.DiscountPercent is null||x.PromotionId is not null:
-   case CartDiscountSource.Combo when x.DiscountPercent is not null||x.PromotionId is null||x.PromotionReservationId is null:
-   case CartDiscountSource.Fixed when x.DiscountPercent is not null||x.PromotionId is null:
-   case CartDiscountSource.CartPercentage when x.DiscountPercent is not null||x.PromotionId is not null||x.PromotionReservationId is not null:
+   case CartDiscountSource.LINE when x.DiscountPercent is null||x.PromotionId is not null:
+   case CartDiscountSource.PROMOTION when x.DiscountPercent is not null||x.PromotionId is null||x.PromotionReservationId is null:
+   case CartDiscountSource.PROMOTION when x.DiscountPercent is not null||x.PromotionId is null:
+   case CartDiscountSource.CART when x.DiscountPercent is not null||x.PromotionId is not null||x.PromotionReservationId is not null:
     throw new InvalidOperationException("Discount stacking/evidence violation.");
   }}}}
  static bool Same(CartTotals x,Cart c)=>x.Currency==c.Currency&&x.BaseMerchandise==c.BaseMerchandiseTotal&&x.LineDiscount==c.LineDiscountTotal&&x.PromotionDiscount==c.PromotionDiscountTotal&&x.CartDiscount==c.CartDiscountTotal&&x.MerchandisePayable==c.MerchandisePayableTotal&&x.Drs==c.DrsTotal&&x.Calculated==c.CalculatedTotal&&x.RoundingAdjustment==c.RoundingAdjustment&&x.FinalPayable==c.FinalPayableTotal;

@@ -36,7 +36,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
     {
         if (c.Channel != runtimeChannel) throw new DeviceActivationException("ACTIVATION_CHANNEL_AUTHORITY_MISMATCH");
         // Only AppOwner, Admin and Owner may issue codes, and the actor must be named.
-        if (string.IsNullOrWhiteSpace(c.Actor) || c.ActorRole is not PlatformRole.AppOwner and not PlatformRole.Admin and not PlatformRole.Owner)
+        if (string.IsNullOrWhiteSpace(c.Actor) || c.ActorRole is not PlatformRole.OWNER and not PlatformRole.ADMIN and not PlatformRole.OWNER)
             throw new UnauthorizedAccessException("MANAGER_REQUIRED");
         // ValidUntilUtc must fall in (now, now + 24h]. An empty OperationId is rejected because it
         // would collide as an idempotency key.
@@ -85,7 +85,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
         if(!DeviceSecretHasher.Verify(secret,code.SecretHash,code.SecretSalt)){code.Failed(clock.UtcNow);await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);throw new DeviceActivationException("ACTIVATION_CODE_INVALID");}
         // Only checked for new devices. A transfer takes over the terminal, and its old binding is
         // superseded in the same completion.
-        if(code.Purpose==DeviceActivationPurpose.NewDevice&&await DeviceLabelInUse(db,code.StoreId,c.DeviceLabel,ct))throw new DeviceActivationException("DEVICE_LABEL_ALREADY_IN_USE");
+        if(code.Purpose==DeviceActivationPurpose.NEW_DEVICE&&await DeviceLabelInUse(db,code.StoreId,c.DeviceLabel,ct))throw new DeviceActivationException("DEVICE_LABEL_ALREADY_IN_USE");
         // A code can back only one challenge. A second device presenting the same code is rejected
         // here.
         if(await db.DeviceActivationChallenges.AnyAsync(x=>x.ActivationCodeId==code.Id,ct))throw new DeviceActivationException("ACTIVATION_CODE_IN_USE");
@@ -111,7 +111,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
         var challenge = await db.DeviceActivationChallenges.SingleAsync(x => x.Id == c.ChallengeId, ct);
         var code = await db.DeviceActivationCodes.SingleAsync(x => x.Id == challenge.ActivationCodeId, ct);
         // Every condition gives the same error, so the response doesn't reveal which one failed.
-        if (code.CodeId != codeId || code.Channel != c.Channel || challenge.OperationId != c.OperationId || challenge.ContextFingerprint != ownerContext || !code.Available(clock.UtcNow) || challenge.Status != DeviceActivationChallengeStatus.Pending || clock.UtcNow >= challenge.ExpiresAtUtc)
+        if (code.CodeId != codeId || code.Channel != c.Channel || challenge.OperationId != c.OperationId || challenge.ContextFingerprint != ownerContext || !code.Available(clock.UtcNow) || challenge.Status != DeviceActivationChallengeStatus.ISSUED || clock.UtcNow >= challenge.ExpiresAtUtc)
             throw new DeviceActivationException("ACTIVATION_CHALLENGE_UNAVAILABLE");
         // Only the nonce hash is stored. The presented nonce is hashed and compared in fixed time.
         if (!DeviceSecretHasher.Verify(secret, code.SecretHash, code.SecretSalt) || !Fixed(Hash(c.Nonce), challenge.NonceHash)) throw new DeviceActivationException("ACTIVATION_PROOF_INVALID");
@@ -119,12 +119,12 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
         var tenant = await db.Tenants.SingleAsync(ct);var terminal = await db.Terminals.SingleAsync(x => x.Id == code.TerminalId && x.StoreId == code.StoreId && x.Status == TerminalStatus.Active, ct);var store = await db.Stores.SingleAsync(x => x.Id == code.StoreId && x.Status == StoreStatus.Active, ct);
         // A new-device code needs the terminal to have no active device. A transfer code needs
         // one.
-        var oldDevice = await db.Devices.SingleOrDefaultAsync(x => x.TerminalId == code.TerminalId && x.Status == DeviceStatus.Active, ct); if (code.Purpose == DeviceActivationPurpose.NewDevice && oldDevice != null) throw new DeviceActivationException("DEVICE_TRANSFER_REQUIRED");
-        if(code.Purpose==DeviceActivationPurpose.Transfer&&oldDevice==null)throw new DeviceActivationException("ACTIVE_DEVICE_REQUIRED_FOR_TRANSFER");
+        var oldDevice = await db.Devices.SingleOrDefaultAsync(x => x.TerminalId == code.TerminalId && x.Status == DeviceStatus.ACTIVE, ct); if (code.Purpose == DeviceActivationPurpose.NEW_DEVICE && oldDevice != null) throw new DeviceActivationException("DEVICE_TRANSFER_REQUIRED");
+        if(code.Purpose==DeviceActivationPurpose.TRANSFER_REPLACEMENT&&oldDevice==null)throw new DeviceActivationException("ACTIVE_DEVICE_REQUIRED_FOR_TRANSFER");
         DeviceInstallationBinding? oldBinding=null;
         if(oldDevice!=null)
         {
-            oldBinding=await db.DeviceInstallationBindings.SingleOrDefaultAsync(x=>x.DeviceId==oldDevice.Id&&x.Status==DeviceInstallationBindingStatus.Active,ct);
+            oldBinding=await db.DeviceInstallationBindings.SingleOrDefaultAsync(x=>x.DeviceId==oldDevice.Id&&x.Status==DeviceInstallationBindingStatus.ACTIVE,ct);
             if(oldBinding==null)
             {
                 // An active device with no binding gets a synthetic one, so the history chain has
@@ -147,7 +147,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
         var secret2 = Base64Url(RandomNumberGenerator.GetBytes(36));var digest=DeviceSecretHasher.Create(secret2);var now=clock.UtcNow;var expiry=now.Add(CredentialLifetime);
         // Credential id is "dev_" followed by 36 lowercase hex characters from 18 bytes.
         var credential = new CentralDeviceCredential(code.TenantId, store.Id, terminal.Id, device.Id, "dev_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(18)), digest.Item1, digest.Item2, expiry, clock.UtcNow);db.Add(credential);
-        var lifecycle=oldDevice==null?DeviceLifecycleAction.Allocated:DeviceLifecycleAction.Transferred;
+        var lifecycle=oldDevice==null?DeviceLifecycleAction.ACTIVATED:DeviceLifecycleAction.TRANSFERRED;
         db.Add(new DeviceLifecycleMutation(code.TenantId,code.StoreId,code.TerminalId,device.Id,oldDevice?.Id,c.Channel,lifecycle,c.OperationId,ownerContext,code.IssuedBy,code.Reason,clock.UtcNow));
         // The credential secret is kept only in protected form on the receipt, so a replay can
         // return it. Only its hash backs the credential itself.
@@ -167,7 +167,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
     public async Task<DeviceBootstrapIdentity> IdentityAsync(DeviceScope scope, CancellationToken ct = default)
     {
         await using var db = factory.Create(scope.TenantId); await RequireActiveScope(db,scope,ct);
-        var binding=await db.DeviceInstallationBindings.AsNoTracking().SingleAsync(x=>x.DeviceId==scope.DeviceId&&x.Status==DeviceInstallationBindingStatus.Active,ct);
+        var binding=await db.DeviceInstallationBindings.AsNoTracking().SingleAsync(x=>x.DeviceId==scope.DeviceId&&x.Status==DeviceInstallationBindingStatus.ACTIVE,ct);
         var store=await db.Stores.AsNoTracking().SingleAsync(x=>x.Id==scope.StoreId,ct);var terminal=await db.Terminals.AsNoTracking().SingleAsync(x=>x.Id==scope.TerminalId,ct);
         return new DeviceBootstrapIdentity(scope.TenantId,store.Id,terminal.Id,scope.DeviceId,store.Name,terminal.Code,terminal.Name,binding.DeviceLabel,binding.Channel,binding.Version);
     }
@@ -188,7 +188,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
         var normalized=NormalizeLabel(label);
         // Labels are normalized in memory because the stored labels aren't normalized, so every
         // active binding in the store is loaded.
-        return (await db.DeviceInstallationBindings.AsNoTracking().Where(x=>x.StoreId==storeId&&x.Status==DeviceInstallationBindingStatus.Active).Select(x=>x.DeviceLabel).ToListAsync(ct)).Any(x=>NormalizeLabel(x)==normalized);
+        return (await db.DeviceInstallationBindings.AsNoTracking().Where(x=>x.StoreId==storeId&&x.Status==DeviceInstallationBindingStatus.ACTIVE).Select(x=>x.DeviceLabel).ToListAsync(ct)).Any(x=>NormalizeLabel(x)==normalized);
     }
     private static string CanonicalTerminalLabel(string terminalCode)
     {

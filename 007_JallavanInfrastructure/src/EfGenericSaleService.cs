@@ -77,7 +77,7 @@ public sealed class EfGenericSaleService
         _db.Add(new CartMutation(
             cart,
             c.OperationId,
-            CartMutationKind.AddGenericLine,
+            CartMutationKind.GENERIC_ITEM_ADDED,
             line.Id,
             $"generic-category:{category.Id};policy-version:{policy.Version};actor:{Guard.Text(c.Actor, 200)}"));
         // The first save writes the line and the mutation record before the recalculation queries
@@ -111,7 +111,7 @@ public sealed class EfGenericSaleService
                 x.Quantity,
                 x.UnitPriceBrutto,
                 x.UnitPriceBrutto,
-                CartDiscountSource.None,
+                CartDiscountSource.NONE,
                 0,
                 0))
             .ToArray();
@@ -135,6 +135,6 @@ public sealed class EfGenericSaleService
         }).ToList();
         registered.AddRange(await PricingInputsAsync(db, cart.Id, ct));
         cart.SetTotals(CartPricingCalculator.Calculate(new CartPricingInput(
-            cart.Currency, cart.CartDiscountPercent, registered, SettlementKind.Cash, null, 0)));
+            cart.Currency, cart.CartDiscountPercent, registered, SettlementKind.CASH, null, 0)));
     }
 }

@@ -19,13 +19,13 @@ public sealed class EfOperatorAdministration(ITenantDbContextFactory factory, IC
         CapabilityAuthorization.PlatformAdmin(c.Actor);
         // An empty OperationId is refused because it is the replay key; without it a repeated
         // request could not be recognised.
-        if (Channel != DeviceReleaseChannel.Tester || c.OperationId == Guid.Empty) throw new UnauthorizedAccessException("TESTER_OPERATOR_PROVISIONING_ONLY");
+        if (Channel != DeviceReleaseChannel.TESTER || c.OperationId == Guid.Empty) throw new UnauthorizedAccessException("TESTER_OPERATOR_PROVISIONING_ONLY");
         Guard.Text(c.Reason, 1000);
         await using var db = Factory.Create(c.TenantId);
         // Serializable isolation keeps two concurrent requests with the same OperationId from both
         // missing the prior event and both writing.
         await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
-        if (!await db.DeviceInstallationBindings.AnyAsync(x => x.Channel == DeviceReleaseChannel.Tester && x.Status == DeviceInstallationStatus.Active, ct))
+        if (!await db.DeviceInstallationBindings.AnyAsync(x => x.Channel == DeviceReleaseChannel.TESTER && x.Status == DeviceInstallationStatus.Active, ct))
             throw new UnauthorizedAccessException("TESTER_TENANT_SCOPE_REQUIRED");
         // A prior disable event with this OperationId means the request is a repeat; it must name
         // the same operator or it is rejected.
@@ -51,7 +51,7 @@ public sealed class EfOperatorAdministration(ITenantDbContextFactory factory, IC
     public async Task<Guid> ProvisionTesterAsync(OperatorProvisionCommand c, CancellationToken ct = default)
     {
         CapabilityAuthorization.PlatformAdmin(c.Actor);
-        if (Channel != DeviceReleaseChannel.Tester || c.OperationId == Guid.Empty)
+        if (Channel != DeviceReleaseChannel.TESTER || c.OperationId == Guid.Empty)
             throw new UnauthorizedAccessException("TESTER_OPERATOR_PROVISIONING_ONLY");
         // Resolve is called only to validate role and overrides before anything is written; its
         // result is not used.
@@ -60,7 +60,7 @@ public sealed class EfOperatorAdministration(ITenantDbContextFactory factory, IC
         await using var db = Factory.Create(c.TenantId);
         await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var tenantScoped = await db.Tenants.AnyAsync(x => x.Id == c.TenantId && x.Status == TenantStatus.Active, ct)
-            && await db.DeviceInstallationBindings.AnyAsync(x => x.Channel == DeviceReleaseChannel.Tester && x.Status == DeviceInstallationStatus.Active, ct);
+            && await db.DeviceInstallationBindings.AnyAsync(x => x.Channel == DeviceReleaseChannel.TESTER && x.Status == DeviceInstallationStatus.Active, ct);
         if (!tenantScoped) throw new UnauthorizedAccessException("TESTER_TENANT_SCOPE_REQUIRED");
         var previous = await db.OperatorSecurityEvents.AsNoTracking()
             .SingleOrDefaultAsync(x => x.CorrelationId == c.OperationId && x.Operation == "OPERATOR_PROVISION", ct);

@@ -9,7 +9,7 @@ namespace Jallavan.Infrastructure;
 public sealed class EfOperatorAuthentication(
     ITenantDbContextFactory factory,
     IClock clock,
-    DeviceReleaseChannel channel = DeviceReleaseChannel.Pilot) : IOperatorAuthentication
+    DeviceReleaseChannel channel = DeviceReleaseChannel.LIVE) : IOperatorAuthentication
 {
     internal static string HashToken(string token) =>
         Convert.ToHexStringLower(SHA256.HashData(
@@ -38,7 +38,7 @@ public sealed class EfOperatorAuthentication(
                 && x.ValidUntil > now, ct)
             && await db.Devices.AnyAsync(x =>
                 x.Id == d.DeviceId && x.TerminalId == d.TerminalId
-                && x.Status == DeviceStatus.Active, ct)
+                && x.Status == DeviceStatus.ACTIVE, ct)
             && await db.Terminals.AnyAsync(x =>
                 x.Id == d.TerminalId && x.StoreId == d.StoreId
                 && x.Status == TerminalStatus.Active, ct)

@@ -19,18 +19,18 @@ public sealed class EfPeripheralExecutionService(
         Scope(command.TenantId);
         // Sale must belong to the given store and terminal; SingleAsync throws when it does not.
         var sale = await db.Sales.AsNoTracking().SingleAsync(x => x.Id == command.SaleId && x.StoreId == command.StoreId && x.TerminalId == command.TerminalId, cancellationToken);
-        if (sale.Status != SaleStatus.Committed) throw new InvalidOperationException("COMMITTED_SALE_REQUIRED");
+        if (sale.Status != SaleStatus.COMMITTED) throw new InvalidOperationException("COMMITTED_SALE_REQUIRED");
         // Exactly one committed payment is expected; none or several makes SingleAsync throw.
-        var payment = await db.Payments.AsNoTracking().SingleAsync(x => x.SaleId == sale.Id && x.Status == PaymentStatus.Committed, cancellationToken);
+        var payment = await db.Payments.AsNoTracking().SingleAsync(x => x.SaleId == sale.Id && x.Status == PaymentStatus.COMPLETED, cancellationToken);
         var receipt = await db.Receipts.AsNoTracking().SingleAsync(x => x.Id == command.ReceiptId && x.SaleId == sale.Id, cancellationToken);
         var results = new List<PeripheralActionResult>();
         // The drawer opens only for cash payments and before the receipt prints; the receipt
         // action runs regardless of how the drawer action ended, since Run records failures
         // instead of throwing them.
-        if (payment.Method == PaymentMethod.Cash) results.Add(await Run(command, PeripheralRole.CashDrawer, PeripheralOperationKind.DrawerOpen,
+        if (payment.Method == PaymentMethod.CASH) results.Add(await Run(command, PeripheralRole.CASH_DRAWER, PeripheralOperationKind.AUTO_CASH_DRAWER,
             async snapshot => await drawer.OpenAsync(snapshot, cancellationToken), cancellationToken));
-        results.Add(await Run(command, PeripheralRole.ReceiptPrinter, PeripheralOperationKind.SaleReceipt,
-            async snapshot => await PrintReceipt(snapshot, receipt.Id, PrintJobType.Receipt, command.OperationId, command.Actor, null, cancellationToken), cancellationToken));
+        results.Add(await Run(command, PeripheralRole.RECEIPT_PRINTER, PeripheralOperationKind.AUTO_RECEIPT_PRINT,
+            async snapshot => await PrintReceipt(snapshot, receipt.Id, PrintJobType.ORIGINAL_RECEIPT, command.OperationId, command.Actor, null, cancellationToken), cancellationToken));
         return new PostCommitPeripheralResult(results);
     }
 
@@ -44,8 +44,8 @@ public sealed class EfPeripheralExecutionService(
             await features.RequireEnabledAsync(command.TenantId, command.StoreId, "RECEIPT_REPRINT", clock.UtcNow, cancellationToken);
         var receipt = await db.Receipts.AsNoTracking().SingleAsync(x => x.Id == command.ReceiptId && x.StoreId == command.StoreId, cancellationToken);
         return await Run(command.TenantId, command.StoreId, command.TerminalId, command.OperationId, command.Actor.Reference,
-            PeripheralRole.ReceiptPrinter, PeripheralOperationKind.ControlledReprint, null, receipt.Id, null,
-            snapshot => PrintReceipt(snapshot, receipt.Id, PrintJobType.ControlledReprint, command.OperationId, command.Actor.Reference, command.Reason, cancellationToken), cancellationToken);
+            PeripheralRole.RECEIPT_PRINTER, PeripheralOperationKind.RECEIPT_REPRINT, null, receipt.Id, null,
+            snapshot => PrintReceipt(snapshot, receipt.Id, PrintJobType.REPRINT_RECEIPT, command.OperationId, command.Actor.Reference, command.Reason, cancellationToken), cancellationToken);
     }
 
     public async Task<PeripheralActionResult> PrintLabelAsync(PrintProductLabelCommand command, CancellationToken cancellationToken = default)
@@ -58,13 +58,13 @@ public sealed class EfPeripheralExecutionService(
         if (features is not null)
             await features.RequireEnabledAsync(command.TenantId, command.StoreId, "LABEL_PRINT", clock.UtcNow, cancellationToken);
 
-        var product = await db.Products.AsNoTracking().SingleAsync(x => x.Id == command.ProductId && x.Status == ProductStatus.Active, cancellationToken);
+        var product = await db.Products.AsNoTracking().SingleAsync(x => x.Id == command.ProductId && x.Status == ProductStatus.ACTIVE, cancellationToken);
         var store = await db.Stores.AsNoTracking().SingleAsync(x => x.Id == command.StoreId, cancellationToken);
         var tenant = await db.Tenants.AsNoTracking().SingleAsync(cancellationToken);
         // The oldest active unit barcode wins, with Id as tie-breaker so the choice is stable when
         // creation times are equal.
         var barcode = await db.Barcodes.AsNoTracking()
-            .Where(x => x.ProductId == product.Id && x.Status == BarcodeStatus.Active && x.Type == BarcodeType.Unit)
+            .Where(x => x.ProductId == product.Id && x.Status == BarcodeStatus.Active && x.Type == BarcodeType.UNIT)
             .OrderBy(x => x.CreatedAt).ThenBy(x => x.Id).Select(x => x.Value).FirstOrDefaultAsync(cancellationToken)
             ?? throw new InvalidOperationException("VALID_UNIT_EAN_REQUIRED");
         // Encoding is attempted only to validate the value; an invalid EAN-13 fails before any
@@ -72,10 +72,10 @@ public sealed class EfPeripheralExecutionService(
         try { Ean13Barcode.Encode(barcode); } catch (ArgumentException exception) { throw new InvalidOperationException("VALID_UNIT_EAN_REQUIRED", exception); }
         // SingleOrDefault throws if more than one promotion is active for the product in the store
         // at this instant; none gives a null promo price.
-        var promo = await db.Promotions.AsNoTracking().Where(x => x.StoreId == command.StoreId && x.ProductId == product.Id && x.Status == PromotionStatus.Active && x.ValidFrom <= clock.UtcNow && clock.UtcNow < x.ValidUntil)
+        var promo = await db.Promotions.AsNoTracking().Where(x => x.StoreId == command.StoreId && x.ProductId == product.Id && x.Status == PromotionStatus.ACTIVE && x.ValidFrom <= clock.UtcNow && clock.UtcNow < x.ValidUntil)
             .Select(x => (decimal?)x.PromoPriceBrutto).SingleOrDefaultAsync(cancellationToken);
         decimal fee = 0m;
-        if (product.DrsState == DrsState.Eligible)
+        if (product.DrsState == DrsState.ON)
         {
             // Configuration must be valid now; a null ValidUntil means open-ended.
             var configuration = await db.DrsConfigurations.AsNoTracking().SingleAsync(x => x.Id == product.DrsConfigurationId && x.ValidFrom <= clock.UtcNow && (x.ValidUntil == null || clock.UtcNow < x.ValidUntil), cancellationToken);
@@ -85,9 +85,9 @@ public sealed class EfPeripheralExecutionService(
             if (fee != 50m) throw new InvalidOperationException("DRS_LABEL_ASSET_FEE_MISMATCH");
         }
         var document = new ProductLabelDocument(product.Id, product.Name, product.Amount, product.Unit, barcode, product.BaseSellingPriceBrutto,
-            tenant.Currency, product.DrsState == DrsState.Eligible, fee, promo, store.Name, command.Profile, clock.UtcNow);
+            tenant.Currency, product.DrsState == DrsState.ON, fee, promo, store.Name, command.Profile, clock.UtcNow);
         return await Run(command.TenantId, command.StoreId, command.TerminalId, command.OperationId, command.Actor.Reference,
-            PeripheralRole.LabelPrinter, PeripheralOperationKind.ProductLabel, null, null, product.Id,
+            PeripheralRole.LABEL_PRINTER, PeripheralOperationKind.LABEL_PRINT, null, null, product.Id,
             snapshot => labels.PrintLabelsAsync(snapshot, document, command.Copies, cancellationToken), cancellationToken);
     }
 
@@ -97,18 +97,18 @@ public sealed class EfPeripheralExecutionService(
         DeviceAuthorization.RequireManager(command.Actor);
         var kind = command.Role switch
         {
-            PeripheralRole.ReceiptPrinter => PeripheralOperationKind.DiagnosticReceiptTest,
-            PeripheralRole.LabelPrinter => PeripheralOperationKind.DiagnosticLabelTest,
-            PeripheralRole.CashDrawer => PeripheralOperationKind.DrawerTest,
+            PeripheralRole.RECEIPT_PRINTER => PeripheralOperationKind.RECEIPT_TEST_PRINT,
+            PeripheralRole.LABEL_PRINTER => PeripheralOperationKind.LABEL_TEST_PRINT,
+            PeripheralRole.CASH_DRAWER => PeripheralOperationKind.CASH_DRAWER_TEST,
             _ => throw new InvalidOperationException("ROLE_HAS_NO_DIAGNOSTIC_TEST")
         };
         var diagnostic = new DiagnosticPrintDocument("JALLAVAN POS", ["Eszközteszt", "Terminál: POS", "*** TESZT — NEM BIZONYLAT ***"]);
         return await Run(command.TenantId, command.StoreId, command.TerminalId, command.OperationId, command.Actor.Reference, command.Role, kind, null, null, null,
             snapshot => command.Role switch
             {
-                PeripheralRole.ReceiptPrinter => receipts.PrintDiagnosticAsync(snapshot, diagnostic, cancellationToken),
-                PeripheralRole.LabelPrinter => labels.PrintDiagnosticAsync(snapshot, diagnostic, cancellationToken),
-                PeripheralRole.CashDrawer => drawer.OpenAsync(snapshot, cancellationToken),
+                PeripheralRole.RECEIPT_PRINTER => receipts.PrintDiagnosticAsync(snapshot, diagnostic, cancellationToken),
+                PeripheralRole.LABEL_PRINTER => labels.PrintDiagnosticAsync(snapshot, diagnostic, cancellationToken),
+                PeripheralRole.CASH_DRAWER => drawer.OpenAsync(snapshot, cancellationToken),
                 _ => Task.CompletedTask
             }, cancellationToken);
     }
@@ -126,7 +126,7 @@ public sealed class EfPeripheralExecutionService(
         PeripheralRole role, PeripheralOperationKind kind, Guid? saleId, Guid? receiptId, Guid? productId,
         Func<DeviceBindingSnapshot, Task> action, CancellationToken cancellationToken)
     {
-        var automatic = saleId is not null && (kind is PeripheralOperationKind.SaleReceipt or PeripheralOperationKind.DrawerOpen);
+        var automatic = saleId is not null && (kind is PeripheralOperationKind.AUTO_RECEIPT_PRINT or PeripheralOperationKind.AUTO_CASH_DRAWER);
         await using var reserve = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.ReadCommitted, cancellationToken);
         // Automatic sale actions are keyed by sale and kind, so a retried post-sale call with a
         // new operation id still hits the same drawer-open or receipt record; manual actions are
@@ -185,7 +185,7 @@ public sealed class EfPeripheralExecutionService(
         if (!claim.Claimed || claim.Attempt is null) throw new InvalidOperationException(claim.UnavailableReason ?? "PRINT_CLAIM_FAILED");
         try
         {
-            var document = await new EfReceiptService(db, clock).BuildDocumentAsync(binding.TenantId, receiptId, type == PrintJobType.ControlledReprint, cancellationToken);
+            var document = await new EfReceiptService(db, clock).BuildDocumentAsync(binding.TenantId, receiptId, type == PrintJobType.REPRINT_RECEIPT, cancellationToken);
             await receipts.PrintReceiptAsync(binding, document, cancellationToken);
             await print.CompleteAsync(new FinishPrintCommand(binding.TenantId, binding.StoreId, request.Job.Id, claim.Attempt.Id, "local-windows-adapter", Guid.NewGuid(), null), cancellationToken);
         }

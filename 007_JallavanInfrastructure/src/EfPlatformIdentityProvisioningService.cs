@@ -70,7 +70,7 @@ public sealed partial class EfPlatformIdentityProvisioningService(TenantDbContex
         await db.SaveChangesAsync(cancellationToken);
         if (jch is not null)
         {
-            await jch.HitAsync(PlatformIdentityProvisioningFailurePoint.AfterDurableIdentityWritesBeforeCommit, cancellationToken);
+            await jch.HitAsync(PlatformIdentityProvisioningFailurePoint.AFTER_SAVE_BEFORE_COMMIT, cancellationToken);
         }
         await transaction.CommitAsync(cancellationToken);
         CatalogueProvisioningResult catalogue = await ProvisionGlobalCatalogueAsync(tenant.Id, cancellationToken);
@@ -91,7 +91,7 @@ public sealed partial class EfPlatformIdentityProvisioningService(TenantDbContex
         if (command.OperationId == Guid.Empty) throw new ArgumentException("Operation ID is required.");
         // Only operator users may provision. Any other actor type is rejected before any database
         // work.
-        if (command.Actor.Type != PlatformAdministrativeActorType.OperatorUser) throw new UnauthorizedAccessException("PLATFORM_ADMIN_REQUIRED");
+        if (command.Actor.Type != PlatformAdministrativeActorType.PLATFORM_ADMIN) throw new UnauthorizedAccessException("PLATFORM_ADMIN_REQUIRED");
         Guard.Text(command.Actor.Reference, 256);
         Guard.Text(command.Reason, 1000);
         // The reference is checked after trimming and upper-casing, so lowercase input is

@@ -24,7 +24,7 @@ public sealed class EfPosProductRemovalService(FoundationDbContext db)
         // Saved before the change record is built so it carries the product version after
         // deactivation.
         await db.SaveChangesAsync(ct);
-        db.Add(new CentralSyncMutation(scope.TenantId, scope.DeviceId, operation, "POS_PRODUCT_DEACTIVATE", fingerprint, SyncMutationOutcome.Applied, null, null, at, scope.StoreId, scope.TerminalId));
+        db.Add(new CentralSyncMutation(scope.TenantId, scope.DeviceId, operation, "POS_PRODUCT_DEACTIVATE", fingerprint, SyncMutationOutcome.APPLIED, null, null, at, scope.StoreId, scope.TerminalId));
         db.Add(new CentralSyncChange(scope.TenantId, "PRODUCT", id, product.Version, System.Text.Json.JsonSerializer.Serialize(new { id = product.Id, status = "INACTIVE", reason }), at, operation, scope.StoreId, scope.TerminalId, scope.DeviceId));
         await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);

@@ -34,7 +34,7 @@ public sealed class EfPosReceiptSettingsService(FoundationDbContext db)
         config.SetFooter(value.Footer);
         // Flushed first so the change record uses the version after the update.
         await db.SaveChangesAsync(ct);
-        db.Add(new CentralSyncMutation(scope.TenantId, scope.DeviceId, request.OperationId, "POS_RECEIPT_SETTINGS", fingerprint, SyncMutationOutcome.Applied, null, null, at, scope.StoreId, scope.TerminalId));
+        db.Add(new CentralSyncMutation(scope.TenantId, scope.DeviceId, request.OperationId, "POS_RECEIPT_SETTINGS", fingerprint, SyncMutationOutcome.APPLIED, null, null, at, scope.StoreId, scope.TerminalId));
         // The change payload carries only the store id; terminals read the settings themselves.
         db.Add(new CentralSyncChange(scope.TenantId, "RECEIPT_SETTINGS", config.Id, config.Version, System.Text.Json.JsonSerializer.Serialize(new { storeId = scope.StoreId }), at, request.OperationId, scope.StoreId, scope.TerminalId, scope.DeviceId));
         await db.SaveChangesAsync(ct);

@@ -17,11 +17,11 @@ public sealed class EfPosUpdateService : IPosUpdateService
         var live=await db.DeviceInstallationBindings.AsNoTracking().SingleOrDefaultAsync(x=>x.DeviceId==scope.DeviceId&&x.TerminalId==scope.TerminalId&&x.StoreId==scope.StoreId&&x.Status==DeviceBindingStatus.Active,ct)??throw new UnauthorizedAccessException("UPDATE_ACTIVE_BINDING_REQUIRED");
         // The binding's channel must equal the channel this service instance runs on; Test
         // instances skip the inventory lookup entirely.
-        if(live.Channel!=runtimeChannel) throw new UnauthorizedAccessException("UPDATE_CHANNEL_MISMATCH"); if(runtimeChannel==DeviceReleaseChannel.Test)return SoftwareChannel.Test;
+        if(live.Channel!=runtimeChannel) throw new UnauthorizedAccessException("UPDATE_CHANNEL_MISMATCH"); if(runtimeChannel==DeviceReleaseChannel.TESTER)return SoftwareChannel.TESTER;
         var lease=await db.TerminalSoftwareInventories.AsNoTracking().SingleOrDefaultAsync(x=>x.DeviceId==scope.DeviceId&&x.TerminalId==scope.TerminalId&&x.StoreId==scope.StoreId,ct);
         // Live channels need an inventory row that already names Stable or Beta; a missing row or
         // any other value denies access.
-        if(lease!=null&&Enum.TryParse<SoftwareChannel>(lease.Channel,out var liveChannel)&&(liveChannel==SoftwareChannel.Stable||liveChannel==SoftwareChannel.Beta))return liveChannel;
+        if(lease!=null&&Enum.TryParse<SoftwareChannel>(lease.Channel,out var liveChannel)&&(liveChannel==SoftwareChannel.STABLE||liveChannel==SoftwareChannel.CANARY))return liveChannel;
         throw new UnauthorizedAccessException("UPDATE_LIVE_ROLLOUT_NOT_AUTHORIZED");
     }
     public async Task<PosUpdateCheck> CheckAsync(DeviceScope scope,string currentVersion,string architecture,int localSchema,CancellationToken ct=default)
@@ -30,7 +30,7 @@ public sealed class EfPosUpdateService : IPosUpdateService
         if(!string.IsNullOrEmpty(currentVersion))SoftwareVersion.Parse(currentVersion);
         if(architecture!="win-x64"||localSchema<1)throw new ArgumentException("UPDATE_CLIENT_COMPATIBILITY_INVALID");
         await using var db=dbFactory.Create(scope.TenantId);var channel=await AllowedChannel(db,scope,ct);
-        var product=runtimeChannel==DeviceReleaseChannel.Test?"JALLAVAN POS TESTER":"JALLAVAN POS";
+        var product=runtimeChannel==DeviceReleaseChannel.TESTER?"JALLAVAN POS TESTER":"JALLAVAN POS";
         var latest=await LatestReportAsync(db,scope,ct);
         if(latest==null)return new(currentVersion,channel,"CURRENT_VERSION_UNKNOWN",null,"VERSION_UNKNOWN","CAPABILITY_UNKNOWN",null);
         // Device-reported time wins over server receipt time when present.
@@ -48,7 +48,7 @@ public sealed class EfPosUpdateService : IPosUpdateService
         var candidates=new List<PosSoftwareRelease>();
         // Releases without a usable application descriptor are silently skipped rather than
         // failing the whole check.
-        foreach(var row in rows){var descriptor=await DescriptorAsync(db,row,SoftwareArtifactRole.Application,ct);if(descriptor!=null)candidates.Add(descriptor);}
+        foreach(var row in rows){var descriptor=await DescriptorAsync(db,row,SoftwareArtifactRole.UPDATE_PAYLOAD,ct);if(descriptor!=null)candidates.Add(descriptor);}
         // A release qualifies when the schema lies in its inclusive range, the current version is
         // at least its minimum, and it is strictly newer; the highest version wins, and none means
         // up to date.
@@ -56,11 +56,11 @@ public sealed class EfPosUpdateService : IPosUpdateService
             SoftwareVersion.Parse(x.Version).CompareTo(current)>0).OrderByDescending(x=>SoftwareVersion.Parse(x.Version)).FirstOrDefault();
         return new(currentVersion,channel,selected==null?"UP_TO_DATE":"UPDATE_AVAILABLE",selected,"VERSION_KNOWN","CAPABILITY_KNOWN",at);
     }
-    public Task<PosSoftwareRelease> ArtifactAsync(DeviceScope scope,Guid releaseId,CancellationToken ct=default)=>ArtifactAsync(scope,releaseId,SoftwareArtifactRole.Application,ct);
+    public Task<PosSoftwareRelease> ArtifactAsync(DeviceScope scope,Guid releaseId,CancellationToken ct=default)=>ArtifactAsync(scope,releaseId,SoftwareArtifactRole.UPDATE_PAYLOAD,ct);
     public async Task<PosSoftwareRelease> ArtifactAsync(DeviceScope scope,Guid releaseId,SoftwareArtifactRole role,CancellationToken ct=default)
     {
         await using var db=dbFactory.Create(scope.TenantId);var channel=await AllowedChannel(db,scope,ct);
-        var product=runtimeChannel==DeviceReleaseChannel.Test?"JALLAVAN POS TESTER":"JALLAVAN POS";
+        var product=runtimeChannel==DeviceReleaseChannel.TESTER?"JALLAVAN POS TESTER":"JALLAVAN POS";
         var row=await db.SoftwareReleases.AsNoTracking().SingleOrDefaultAsync(x=>x.Id==releaseId&&x.Status=="PUBLISHED"&&x.Product==product&&x.Channel==channel.ToString(),ct)??throw new KeyNotFoundException();
         var descriptor=await DescriptorAsync(db,row,role,ct);return descriptor??throw new KeyNotFoundException();
     }
@@ -71,7 +71,7 @@ public sealed class EfPosUpdateService : IPosUpdateService
         {
             if(telemetry.DeviceId is{} deviceId&&deviceId!=scope.DeviceId||telemetry.TerminalId is{} terminalId&&terminalId!=scope.TerminalId)
                 throw new UnauthorizedAccessException("TELEMETRY_IDENTITY_MISMATCH");
-            var product=runtimeChannel==DeviceReleaseChannel.Test?"JALLAVAN POS TESTER":"JALLAVAN POS";
+            var product=runtimeChannel==DeviceReleaseChannel.TESTER?"JALLAVAN POS TESTER":"JALLAVAN POS";
             if(telemetry.Product!=product)throw new UnauthorizedAccessException("TELEMETRY_PRODUCT_MISMATCH");
         }
         // Validated after the telemetry checks but before any database work, so malformed reports
@@ -117,7 +117,7 @@ public sealed class EfPosUpdateService : IPosUpdateService
         var inventory=await db.TerminalSoftwareInventories.SingleOrDefaultAsync(x=>x.DeviceId==scope.DeviceId,ct);
         if(inventory==null)db.Add(inventory=new TerminalSoftwareInventory{Id=Guid.NewGuid(),TenantId=scope.TenantId,StoreId=scope.StoreId,TerminalId=scope.TerminalId,DeviceId=scope.DeviceId});
         PosSoftwareRelease? target=null;
-        if(report.Stage!=PosUpdateStage.Detected)
+        if(report.Stage!=PosUpdateStage.CHECKED)
         {
             if(report.OperationId==null||report.ReleaseId==null)throw new ArgumentException("UPDATE_OPERATION_REQUIRED");
             // Throws when the release is unpublished, on another channel or product, or has no
@@ -132,16 +132,16 @@ public sealed class EfPosUpdateService : IPosUpdateService
             var completed=inventory.ActiveOperationId==null&&await db.TerminalSoftwareEvents.AnyAsync(x=>x.DeviceId==scope.DeviceId&&x.OperationId==report.OperationId,ct);
             if(completed)throw new InvalidOperationException("UPDATE_OPERATION_ALREADY_COMPLETED");
             // A new operation may only begin with a Pending report.
-            if(inventory.ActiveOperationId==null&&report.Stage!=PosUpdateStage.Pending)throw new InvalidOperationException("UPDATE_OPERATION_NOT_STARTED");
+            if(inventory.ActiveOperationId==null&&report.Stage!=PosUpdateStage.CHECKED)throw new InvalidOperationException("UPDATE_OPERATION_NOT_STARTED");
             // Stages must not move backwards within one operation; an unparseable stored state
             // skips this check.
             if(inventory.ActiveOperationId!=null&&Enum.TryParse<PosUpdateStage>(inventory.UpdateState,out var previousStage)&&report.Stage<previousStage)
                 throw new InvalidOperationException("UPDATE_STAGE_REGRESSION");
-            if(report.Stage==PosUpdateStage.Activated&&(!report.IdentityVerified||!report.IntegrityPass||!report.RealtimeConnected))throw new InvalidOperationException("UPDATE_HEALTH_REQUIRED");
-            if(report.Stage==PosUpdateStage.Activated&&report.InstalledVersion!=target.Version)throw new InvalidOperationException("UPDATE_VERSION_MISMATCH");
+            if(report.Stage==PosUpdateStage.SUCCEEDED&&(!report.IdentityVerified||!report.IntegrityPass||!report.RealtimeConnected))throw new InvalidOperationException("UPDATE_HEALTH_REQUIRED");
+            if(report.Stage==PosUpdateStage.SUCCEEDED&&report.InstalledVersion!=target.Version)throw new InvalidOperationException("UPDATE_VERSION_MISMATCH");
             // Terminal stages clear the active operation so a new one can start; the target
             // release is kept for reference.
-            inventory.ActiveOperationId=report.Stage is PosUpdateStage.Activated or PosUpdateStage.Failed or PosUpdateStage.RolledBack?null:report.OperationId;
+            inventory.ActiveOperationId=report.Stage is PosUpdateStage.SUCCEEDED or PosUpdateStage.FAILED or PosUpdateStage.ROLLED_BACK?null:report.OperationId;
             inventory.TargetReleaseId=report.ReleaseId;target=null;
         }
         // Detection is a configuration/version proof, not evidence that an active
@@ -150,16 +150,16 @@ public sealed class EfPosUpdateService : IPosUpdateService
         inventory.Channel=report.Channel.ToString();inventory.LastCheckAtUtc=clock.UtcNow;
         // A detection during a running operation does not overwrite the installed version, since
         // the device may be mid-install.
-        if(report.Stage!=PosUpdateStage.Detected||inventory.ActiveOperationId==null)inventory.InstalledVersion=report.InstalledVersion;
-        if(report.Stage!=PosUpdateStage.Detected)
+        if(report.Stage!=PosUpdateStage.CHECKED||inventory.ActiveOperationId==null)inventory.InstalledVersion=report.InstalledVersion;
+        if(report.Stage!=PosUpdateStage.CHECKED)
         {
             inventory.LastError=report.ErrorCode;inventory.UpdateState=report.Stage.ToString();
         }
-        if(report.Stage!=PosUpdateStage.Detected)
+        if(report.Stage!=PosUpdateStage.CHECKED)
         {
             inventory.Checkpoint=report.Checkpoint;inventory.IdentityVerified=report.IdentityVerified;inventory.IntegrityPass=report.IntegrityPass;inventory.RealtimeConnected=report.RealtimeConnected;
         }
-        if(report.Stage==PosUpdateStage.Activated)inventory.LastSuccessAtUtc=clock.UtcNow;
+        if(report.Stage==PosUpdateStage.SUCCEEDED)inventory.LastSuccessAtUtc=clock.UtcNow;
         db.Add(new TerminalSoftwareEvent{Id=report.EventId,TenantId=scope.TenantId,DeviceId=scope.DeviceId,TerminalId=scope.TerminalId,OperationId=report.OperationId,Fingerprint=fingerprint,ReportJson=canonical,AtUtc=clock.UtcNow});
         await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);
     }
@@ -188,13 +188,13 @@ public sealed class EfPosUpdateService : IPosUpdateService
             using var descriptor=JsonDocument.Parse(row.DescriptorJson);
             // An embedded descriptor is used only when it carries a file name, which is taken as
             // the sign of a complete download description.
-            if(role!=SoftwareArtifactRole.Application||!descriptor.RootElement.TryGetProperty("fileName",out _))return null;
+            if(role!=SoftwareArtifactRole.UPDATE_PAYLOAD||!descriptor.RootElement.TryGetProperty("fileName",out _))return null;
             return JsonSerializer.Deserialize<PosSoftwareRelease>(row.DescriptorJson,Json);
         }
         // Application artifacts use the short download path; every other role is served under the
         // release-scoped installer path.
-        var rolePath=role==SoftwareArtifactRole.Application?$"/api/v1/updates/artifacts/{row.Id:D}":$"/api/v1/updates/releases/{row.Id:D}/artifacts/INSTALLER";
-        var apiHost=metadata.Channel==SoftwareChannel.Test?"api.test.jallavan.example":"api.jallavan.example";
+        var rolePath=role==SoftwareArtifactRole.UPDATE_PAYLOAD?$"/api/v1/updates/artifacts/{row.Id:D}":$"/api/v1/updates/releases/{row.Id:D}/artifacts/INSTALLER";
+        var apiHost=metadata.Channel==SoftwareChannel.TESTER?"api.test.jallavan.example":"api.jallavan.example";
         return new(row.Id,metadata.Product,metadata.Version,metadata.Channel,metadata.Architecture,artifact.FileName,
             artifact.Bytes,artifact.Sha256,"https://"+apiHost+rolePath,artifact.SigningStatus,artifact.SignatureThumbprint,
             metadata.Notes,metadata.MinimumLocalSchema,metadata.MaximumLocalSchema,metadata.MinimumVersion,metadata.ApiVersion,

@@ -26,9 +26,9 @@ public sealed class EfPrintService
         ValidateContext(receipt,c);
         // Only one INITIAL_RECEIPT job may exist per receipt; any later request for it returns
         // that job as a replay, even under a new operation id.
-        if(c.Type==PrintJobType.INITIAL_RECEIPT)
+        if(c.Type==PrintJobType.ORIGINAL_RECEIPT)
         {
-            var original=await db.PrintJobs.SingleOrDefaultAsync(x=>x.ReceiptId==receipt.Id&&x.Type==PrintJobType.INITIAL_RECEIPT,ct);
+            var original=await db.PrintJobs.SingleOrDefaultAsync(x=>x.ReceiptId==receipt.Id&&x.Type==PrintJobType.ORIGINAL_RECEIPT,ct);
             if(original is not null){await tx.CommitAsync(ct);return new(original,true);}
         }
         var target=await ResolveTarget(c.TenantId,c.StoreId,c.TerminalId,null,ct);
@@ -85,20 +85,20 @@ public sealed class EfPrintService
         }
         // A lease that is still running blocks a new claim; the job is left untouched and the
         // caller gets ACTIVE_LEASE.
-        if(job.State==PrintJobState.LEASED && job.LeaseExpiresAt is {} leaseExpiresAt && clock.UtcNow<leaseExpiresAt)
+        if(job.State==PrintJobState.PROCESSING && job.LeaseExpiresAt is {} leaseExpiresAt && clock.UtcNow<leaseExpiresAt)
         {
             await tx.CommitAsync(ct);
             return new(job,null,false,false,"ACTIVE_LEASE");
         }
         // Reaching here while LEASED means the lease has elapsed, so the open attempt is expired
         // and logged under this operation id before a new claim is made.
-        if(job.State==PrintJobState.LEASED)
+        if(job.State==PrintJobState.PROCESSING)
         {
             // The active claim has elapsed without final evidence; retain identity and ledger history.
-            var expired=await db.PrintAttempts.SingleAsync(x=>x.PrintJobId==job.Id&&x.State==PrintAttemptState.CLAIMED,ct);
+            var expired=await db.PrintAttempts.SingleAsync(x=>x.PrintJobId==job.Id&&x.State==PrintAttemptState.PROCESSING,ct);
             expired.Expire(clock.UtcNow);
             job.ExpireClaim(clock.UtcNow);
-            db.Add(new PrintMutation(job,c.OperationId,PrintMutationKind.LEASE_EXPIRED,c.Claimant,"Expired claim recovered",expired));
+            db.Add(new PrintMutation(job,c.OperationId,PrintMutationKind.CLAIM_EXPIRED,c.Claimant,"Expired claim recovered",expired));
         }
         // An explicit target wins; a reprint with none falls back to the job's initial target.
         // Reprints may also use printers bound to other terminals in the store.
@@ -175,9 +175,9 @@ public sealed class EfPrintService
     /// The terminal must match only for initial receipts; reprints may come from any terminal in
     /// the store.
     /// </summary>
-    private static void ValidateContext(Receipt receipt,RequestPrintCommand c){if(receipt.StoreId!=c.StoreId||(c.Type==PrintJobType.INITIAL_RECEIPT&&receipt.TerminalId!=c.TerminalId))throw new UnauthorizedAccessException("Receipt print scope mismatch.");}
+    private static void ValidateContext(Receipt receipt,RequestPrintCommand c){if(receipt.StoreId!=c.StoreId||(c.Type==PrintJobType.ORIGINAL_RECEIPT&&receipt.TerminalId!=c.TerminalId))throw new UnauthorizedAccessException("Receipt print scope mismatch.");}
     private static void ValidateContext(PrintJob job,RequestPrintCommand c)
-    {if(job.ReceiptId!=c.ReceiptId||job.StoreId!=c.StoreId||(c.Type==PrintJobType.INITIAL_RECEIPT&&job.TerminalId!=c.TerminalId)||job.Type!=c.Type)throw new UnauthorizedAccessException("Print operation belongs to another context.");}
+    {if(job.ReceiptId!=c.ReceiptId||job.StoreId!=c.StoreId||(c.Type==PrintJobType.ORIGINAL_RECEIPT&&job.TerminalId!=c.TerminalId)||job.Type!=c.Type)throw new UnauthorizedAccessException("Print operation belongs to another context.");}
     private static void ValidateContext(PrintJob job,Guid storeId){if(job.StoreId!=storeId)throw new UnauthorizedAccessException("Print Job Store mismatch.");}
     private static void ValidateMutation(PrintMutation mutation,ClaimPrintCommand c){if(mutation.PrintJobId!=c.PrintJobId||mutation.StoreId!=c.StoreId)throw new UnauthorizedAccessException("Print claim operation context mismatch.");}
 }

@@ -31,7 +31,7 @@ public sealed class EfReceiptService {
         // The sale already has a receipt under a different operation id; it is returned as a
         // replay with its original token rather than failing.
         if(existing is not null){if(ownsTransaction)await tx!.CommitAsync(ct);return new(existing,protector.Unprotect(existing.ProtectedLookupToken),true);}
-        var payment=await db.Payments.SingleAsync(x=>x.SaleId==sale.Id&&x.Status==PaymentStatus.ACCEPTED,ct);
+        var payment=await db.Payments.SingleAsync(x=>x.SaleId==sale.Id&&x.Status==PaymentStatus.COMPLETED,ct);
         var config=await db.ReceiptStoreConfigurations.SingleAsync(x=>x.StoreId==sale.StoreId,ct);
         var store=await db.Stores.SingleAsync(x=>x.Id==sale.StoreId,ct);
         var terminal=await db.Terminals.SingleAsync(x=>x.Id==sale.TerminalId,ct);
@@ -45,7 +45,7 @@ public sealed class EfReceiptService {
         // Only the protected token and its hash are stored; the raw token is returned to the
         // caller alone.
         var receipt=new Receipt(sale,payment,config,terminal,number,protector.Protect(token),hash,c.OperationId,clock.UtcNow,store.Timezone,local,hours);
-        db.AddRange(receipt,new ReceiptMutation(receipt,c.OperationId,ReceiptMutationKind.RECEIPT_CREATED,c.Actor,"Primary Receipt materialized from immutable Sale"));
+        db.AddRange(receipt,new ReceiptMutation(receipt,c.OperationId,ReceiptMutationKind.CREATED,c.Actor,"Primary Receipt materialized from immutable Sale"));
         await db.SaveChangesAsync(ct);
         // Runs after the receipt is saved but before commit, so an injected failure rolls the
         // receipt back when this method owns the transaction.
@@ -96,5 +96,5 @@ public sealed class EfReceiptService {
     /// </summary>
     private void Scope(Guid tenantId){if(tenantId==Guid.Empty||db.TenantId!=tenantId)throw new UnauthorizedAccessException("Tenant scope mismatch.");}
     private static void ValidateContext(Receipt r,CreateReceiptCommand c){if(r.SaleId!=c.SaleId||r.StoreId!=c.StoreId||r.TerminalId!=c.TerminalId)throw new UnauthorizedAccessException("Receipt operation belongs to another context.");}
-    private static void ValidateContext(Sale s,CreateReceiptCommand c){if(s.StoreId!=c.StoreId||s.TerminalId!=c.TerminalId||s.Status!=SaleStatus.COMPLETED)throw new UnauthorizedAccessException("Sale context mismatch.");}
+    private static void ValidateContext(Sale s,CreateReceiptCommand c){if(s.StoreId!=c.StoreId||s.TerminalId!=c.TerminalId||s.Status!=SaleStatus.COMMITTED)throw new UnauthorizedAccessException("Sale context mismatch.");}
 }

@@ -26,7 +26,7 @@ public sealed partial class EfReturnService
         }
         // A zero balance never reaches here because FinalAmountDue of zero returned early; a
         // positive balance means the customer pays, a negative one means the store refunds.
-        var expectedDirection = p.CalculatedBalance > 0 ? ReturnSettlementDirection.Collect : ReturnSettlementDirection.Refund;
+        var expectedDirection = p.CalculatedBalance > 0 ? ReturnSettlementDirection.CUSTOMER_PAYS : ReturnSettlementDirection.STORE_REFUNDS;
         if (s is null || p.PaymentMethod is null || s.Direction != expectedDirection || s.Method != p.PaymentMethod || s.Amount != p.FinalDue) throw new UnauthorizedAccessException("Return settlement replay context mismatch.");
     }
 
@@ -61,7 +61,7 @@ public sealed partial class EfReturnService
             var d = supplied.SingleOrDefault(x => x.SaleLineId == line.OriginalSaleLineId && (x.ProductId is null || x.ProductId == line.OriginalSoldProductId)) ?? throw new UnauthorizedAccessException("Return disposition replay mismatch.");
             // Several allocation rows per line are summed per disposition before comparing with
             // the supplied split.
-            if (allocations.Where(x => x.ReturnLineId == line.Id && x.Disposition == InventoryDisposition.Sellable).Sum(x => x.Quantity) != d.ResellableQuantity || allocations.Where(x => x.ReturnLineId == line.Id && x.Disposition == InventoryDisposition.NonSellable).Sum(x => x.Quantity) != d.NonSellableQuantity) throw new UnauthorizedAccessException("Return disposition replay mismatch.");
+            if (allocations.Where(x => x.ReturnLineId == line.Id && x.Disposition == InventoryDisposition.RESELLABLE).Sum(x => x.Quantity) != d.ResellableQuantity || allocations.Where(x => x.ReturnLineId == line.Id && x.Disposition == InventoryDisposition.NON_SELLABLE).Sum(x => x.Quantity) != d.NonSellableQuantity) throw new UnauthorizedAccessException("Return disposition replay mismatch.");
         }
     }
 

@@ -62,7 +62,7 @@ public sealed partial class EfReturnService
             // Without a receipt there is nothing to recalculate against, so a Trusted Manager role
             // and an approved unit value are required, and the live cart settlement must still
             // match what the client confirmed.
-            if (p.ActorRole < PlatformRole.TrustedManager || p.ApprovedUnitValue is null) throw new UnauthorizedAccessException("Trusted Manager approval required.");
+            if (p.ActorRole < PlatformRole.MANAGER || p.ApprovedUnitValue is null) throw new UnauthorizedAccessException("Trusted Manager approval required.");
             var (_, _, liveBalance, _, liveFinalDue, liveVersion) = await CalculateSettlement(p.TenantId, p.StoreId, p.TerminalId, p.ExchangeCartId, p.PaymentMethod, p.TotalReturnCredit(), true, ct);
             // Any change in cart version, balance or final amount since preparation forces the
             // caller to reconfirm rather than settling on stale totals.
@@ -79,7 +79,7 @@ public sealed partial class EfReturnService
         var lotModes = await new EfLotPolicyResolver(db).ResolveAsync(p.TenantId, p.StoreId, productIds, ct);
         // Only STOCK-tracked products are locked; the lookup into modes assumes the resolver
         // returned an entry for every id.
-        var lockedIds = productIds.Distinct().Where(id => modes[id].Mode == InventoryTrackingMode.STOCK).ToArray();
+        var lockedIds = productIds.Distinct().Where(id => modes[id].Mode == InventoryTrackingMode.TRACKED_ENFORCED).ToArray();
         var lots = await InventoryCoordinator.LockAsync(db, p.StoreId, lockedIds, ct);
         // Checked again after the stock locks are taken: a concurrent commit of the same
         // OperationId is now visible, and the existing result is returned instead of creating a
@@ -99,10 +99,10 @@ public sealed partial class EfReturnService
         var store = await db.Stores.SingleAsync(x => x.Id == p.StoreId, ct);
         // A zero final amount means no money moves; otherwise the sign of the calculated balance
         // decides whether the shop owes credit or the customer owes a balance.
-        ReturnSettlementState settlementState = backend.FinalDue == 0 ? ReturnSettlementState.EVEN : ReturnSettlementState.DUE;
-        ReturnSettlementDirection? direction = backend.FinalDue == 0 ? null : p.CalculatedBalance > 0 ? ReturnSettlementDirection.RETURN_CREDIT_DUE : ReturnSettlementDirection.CUSTOMER_BALANCE_DUE;
+        ReturnSettlementState settlementState = backend.FinalDue == 0 ? ReturnSettlementState.NO_PAYMENT_REQUIRED : ReturnSettlementState.COMPLETED;
+        ReturnSettlementDirection? direction = backend.FinalDue == 0 ? null : p.CalculatedBalance > 0 ? ReturnSettlementDirection.STORE_REFUNDS : ReturnSettlementDirection.CUSTOMER_PAYS;
         var result = new ReturnTransaction(p.TenantId, p.StoreId, p.TerminalId, p.OriginalSaleId, p.OriginalReceiptId, p.ExchangeCartId, p.Type, prefix, command.OperationId, clock.UtcNow, store.Timezone, p.Currency, p.Actor, p.ActorRole, p.Reason, p.Note, p.ReturnMerchandiseCredit, p.ReturnDrsCredit, p.NewMerchandise, p.NewDrs, p.CalculatedBalance, p.RoundingAdjustment, p.FinalDue, settlementState, direction, null, false);
-        db.Add(result); db.Add(new ReturnMutation(result, command.OperationId, ReturnMutationKind.CREATE, p.Actor, "Immutable Return/Exchange committed"));
+        db.Add(result); db.Add(new ReturnMutation(result, command.OperationId, ReturnMutationKind.RETURN_COMMITTED, p.Actor, "Immutable Return/Exchange committed"));
         // The header is saved first so its generated Id can be used for child mutation keys and
         // for allocation rows.
         await db.SaveChangesAsync(ct); await Hit(ReturnFailurePoint.AFTER_HEADER, ct);
@@ -146,7 +146,7 @@ public sealed partial class EfReturnService
                 if (line.DrsQuantity > 0) db.Add(new ReturnDrsAllocation(result, returnLine, line.SaleLineId.Value, line.DrsQuantity, line.DrsFee));
             }
         }
-        db.Add(new ReturnMutation(result, Child(command.OperationId, result.Id), ReturnMutationKind.ENTITLEMENT, p.Actor, "Return quantity and original pricing portions consumed"));
+        db.Add(new ReturnMutation(result, Child(command.OperationId, result.Id), ReturnMutationKind.ENTITLEMENT_CONSUMED, p.Actor, "Return quantity and original pricing portions consumed"));
         await db.SaveChangesAsync(ct); await Hit(ReturnFailurePoint.AFTER_ENTITLEMENT, ct);
         var promotionModes = await SnapshotNewGoods(result, backend, ct);
         // The lot effect date is the store's local calendar date, not the UTC date, so a return
@@ -159,13 +159,13 @@ public sealed partial class EfReturnService
         foreach (var allocation in allocations.Where(x => x.Disposition == InventoryDisposition.RESELLABLE).OrderBy(x => x.OperationalProductId).ThenBy(x => x.Id))
         {
             var balance = lots[allocation.OperationalProductId];
-            db.Add(InventoryCoordinator.Apply(balance, result.Type is ReturnTransactionType.RETURN or ReturnTransactionType.EXCHANGE ? InventoryMovementType.RETURN : InventoryMovementType.RETURN_REVERSAL, InventoryDirection.IN, allocation.Quantity, InventoryOrigin.NO_COGS, InventorySourceType.RETURN, allocation.Id, result.Id, command.OperationId, result.Reference, allocation.Actor, result.OccurredAt, allocation.OriginalProductId, p.TerminalId, allocation.Evidence));
+            db.Add(InventoryCoordinator.Apply(balance, result.Type is ReturnTransactionType.RETURN or ReturnTransactionType.EXCHANGE ? InventoryMovementType.RETURN : InventoryMovementType.RETURN_REVERSAL, InventoryDirection.IN, allocation.Quantity, InventoryOrigin.ONLINE_POS, InventorySourceType.RETURN_LINE, allocation.Id, result.Id, command.OperationId, result.Reference, allocation.Actor, result.OccurredAt, allocation.OriginalProductId, p.TerminalId, allocation.Evidence));
             var returnLine = db.ChangeTracker.Entries<ReturnLine>().Single(x => x.Entity.Id == allocation.ReturnLineId).Entity;
             // Lot restoration needs the original sale line to find the lots it came from; a
             // lot-tracked product without one cannot be restored and aborts the commit.
             if (returnLine.OriginalSaleLineId is not null)
                 lotMoved |= await LotCoordinator.RestoreReturnAsync(db, p.TenantId, p.StoreId, allocation.OperationalProductId, returnLine.OriginalSaleLineId.Value, returnLine.Id, allocation.Quantity, lotModes[allocation.OperationalProductId], lots[allocation.OperationalProductId], command.OperationId, allocation.Actor, result.OccurredAt, lotOccurredOn, result.Type is ReturnTransactionType.RETURN or ReturnTransactionType.EXCHANGE ? LotEffectType.RETURN : LotEffectType.RETURN_REVERSAL, ct);
-            else if (lotModes[allocation.OperationalProductId].TrackingMode == LotTrackingMode.LOT) throw new InvalidOperationException("RECEIPT_LOT_PROVENANCE_REQUIRED");
+            else if (lotModes[allocation.OperationalProductId].TrackingMode == LotTrackingMode.REQUIRED) throw new InvalidOperationException("RECEIPT_LOT_PROVENANCE_REQUIRED");
         }
         var newShortages = new List<InventoryShortage>();
         // The exchange goods are the ExchangeNewLine rows that SnapshotNewGoods has just added to
@@ -173,22 +173,22 @@ public sealed partial class EfReturnService
         var soldLines = db.ChangeTracker.Entries<ExchangeNewLine>().Where(x => x.State == EntityState.Added).Select(x => x.Entity).OrderBy(x => x.ProductId).ThenBy(x => x.Id).ToArray();
         foreach (var line in soldLines)
         {
-            if (modes[line.ProductId].Mode == InventoryTrackingMode.BUNDLE) continue;
+            if (modes[line.ProductId].Mode == InventoryTrackingMode.NOT_TRACKED) continue;
             var balance = lots[line.ProductId];
             var before = balance.Quantity;
             // Only stock above zero counts as consumed. Example: a balance of 2 with 5 sold gives
             // 2 consumed and a shortage of 3; a balance of -1 gives 0 consumed and a shortage of
             // 5.
             var consumable = Math.Min(line.Quantity, Math.Max(before, 0));
-            db.Add(InventoryCoordinator.ApplyPhysicalPosSale(balance, InventoryMovementType.POS_SALE, line.Quantity, InventoryOrigin.NO_COGS, InventorySourceType.CART_LINE, line.Id, result.Id, command.OperationId, result.Reference, p.Actor, result.OccurredAt, line.ProductId, p.TerminalId, $"CartLine:{line.CartLineId}"));
+            db.Add(InventoryCoordinator.ApplyPhysicalPosSale(balance, InventoryMovementType.SALE_OUT, line.Quantity, InventoryOrigin.ONLINE_POS, InventorySourceType.SALE_LINE, line.Id, result.Id, command.OperationId, result.Reference, p.Actor, result.OccurredAt, line.ProductId, p.TerminalId, $"CartLine:{line.CartLineId}"));
             // The zero floor on inventory lets lot allocation proceed when stock runs short; the
             // uncovered part is recorded as a shortage below instead.
-            var lotAllocations = await LotCoordinator.AllocateOutAsync(db, p.TenantId, p.StoreId, line.ProductId, line.Quantity, lotModes[line.ProductId], balance, LotEffectType.SALE, LotEffectSourceType.CART_LINE, line.Id, line.Id, command.OperationId, p.Actor, result.OccurredAt, lotOccurredOn, ct, allowInventoryZeroFloor: true);
+            var lotAllocations = await LotCoordinator.AllocateOutAsync(db, p.TenantId, p.StoreId, line.ProductId, line.Quantity, lotModes[line.ProductId], balance, LotEffectType.SALE_OUT, LotEffectSourceType.SALE_LINE, line.Id, line.Id, command.OperationId, p.Actor, result.OccurredAt, lotOccurredOn, ct, allowInventoryZeroFloor: true);
             lotMoved |= lotAllocations.Count > 0;
             var shortage = line.Quantity - consumable;
             if (shortage > 0)
             {
-                var stockShortage = new InventoryShortage(balance, InventorySourceType.CART_LINE, line.Id, result.Id, command.OperationId, line.Quantity, line.Quantity, shortage, result.Reference, p.Actor, result.OccurredAt, before, balance.Quantity);
+                var stockShortage = new InventoryShortage(balance, InventorySourceType.SALE_LINE, line.Id, result.Id, command.OperationId, line.Quantity, line.Quantity, shortage, result.Reference, p.Actor, result.OccurredAt, before, balance.Quantity);
                 newShortages.Add(stockShortage); db.Add(stockShortage);
             }
         }
@@ -204,7 +204,7 @@ public sealed partial class EfReturnService
             // when nothing is due.
             if (p.PaymentMethod is null || result.SettlementDirection is null) throw new InvalidOperationException("Payment/refund method required.");
             var payment = new ReturnSettlement(result, result.SettlementDirection.Value, p.PaymentMethod.Value, result.FinalAmountDue, clock.UtcNow);
-            db.AddRange(payment, new ReturnMutation(result, Child(command.OperationId, Guid.CreateVersion7()), ReturnMutationKind.PAYMENT, p.Actor, $"{result.SettlementDirection}:{p.PaymentMethod}:{result.FinalAmountDue}:{p.Currency}"));
+            db.AddRange(payment, new ReturnMutation(result, Child(command.OperationId, Guid.CreateVersion7()), ReturnMutationKind.SETTLEMENT_RECORDED, p.Actor, $"{result.SettlementDirection}:{p.PaymentMethod}:{result.FinalAmountDue}:{p.Currency}"));
             if (p.PaymentMethod == PaymentMethod.CASH)
             {
                 // A cash settlement needs an active cash session on this terminal and fails the
@@ -229,7 +229,7 @@ public sealed partial class EfReturnService
         {
             var cart = await db.Carts.SingleAsync(x => x.Id == p.ExchangeCartId, ct);
             cart.Convert();
-            db.Add(new CartMutation(cart, Child(command.OperationId, cart.Id), CartMutationKind.CONVERT, null, $"ReturnExchange:{result.Id}"));
+            db.Add(new CartMutation(cart, Child(command.OperationId, cart.Id), CartMutationKind.CONVERTED, null, $"ReturnExchange:{result.Id}"));
         }
         if (p.OriginalSaleId is null)
         {
@@ -237,12 +237,12 @@ public sealed partial class EfReturnService
             {
                 // A no-receipt approval is recorded per line with the unit value derived from
                 // credit divided by quantity, e.g. a credit of 12.00 over 3 units gives 4.00.
-                db.Add(new ReturnApproval(result, p.Actor, p.ActorRole, ReturnApprovalType.BASE_PRICE_OVERRIDE, line.MerchandiseCredit / line.Quantity, line.DrsQuantity > 0, Child(command.OperationId, line.OriginalProductId), $"Product={line.OriginalProductId:D}; DRS={line.DrsQuantity * line.DrsFee}"));
+                db.Add(new ReturnApproval(result, p.Actor, p.ActorRole, ReturnApprovalType.NO_RECEIPT_VALUE, line.MerchandiseCredit / line.Quantity, line.DrsQuantity > 0, Child(command.OperationId, line.OriginalProductId), $"Product={line.OriginalProductId:D}; DRS={line.DrsQuantity * line.DrsFee}"));
             }
-            db.Add(new ReturnMutation(result, Child(command.OperationId, Guid.CreateVersion7()), ReturnMutationKind.APPROVAL, p.Actor, "Trusted no-receipt Manager approval"));
+            db.Add(new ReturnMutation(result, Child(command.OperationId, Guid.CreateVersion7()), ReturnMutationKind.APPROVED, p.Actor, "Trusted no-receipt Manager approval"));
         }
         var document = new ReturnDocument(result, "D-" + prefix, originalReceipt?.ReceiptNumber);
-        db.AddRange(document, new ReturnMutation(result, Child(command.OperationId, document.Id), ReturnMutationKind.DOCUMENT, p.Actor, "Return/Exchange document materialized"));
+        db.AddRange(document, new ReturnMutation(result, Child(command.OperationId, document.Id), ReturnMutationKind.DOCUMENT_CREATED, p.Actor, "Return/Exchange document materialized"));
         await db.SaveChangesAsync(ct); await Hit(ReturnFailurePoint.AFTER_DOCUMENT, ct);
         // The callback runs inside the open transaction, and anything it adds is saved before
         // commit, so its writes succeed or roll back together with the return.

@@ -46,7 +46,7 @@ public sealed partial class EfReturnService(JallavanDbContext db, ReturnQuerySer
         Scope(cart.TenantId);
         // Roles are compared by order, so any role at or above LEAD may approve. An exchange needs
         // at least one returned item or a positive quick-sale credit.
-        if (approver.Role < PlatformRole.LEAD ||
+        if (approver.Role < PlatformRole.MANAGER ||
             quickSaleCredit < 0 ||
             (items.Count == 0 && quickSaleCredit == 0m))
             throw new InvalidOperationException("POS_EXCHANGE_RETURN_INVALID");

@@ -23,25 +23,25 @@ public sealed partial class EfReturnService
             // before anything is seeded or priced.
             if(sale.TenantId!=c.TenantId||sale.StoreId!=c.StoreId||sale.TerminalId!=c.TerminalId||sale.Status!=SaleStatus.Finalized)throw new UnauthorizedAccessException();
             await EnsureEntitlements(sale.Id,ct); return await CalculateReceipt(c,sale,receipt,ct);
-        },System.Data.IsolationLevel.Serializable,ct); return c.ProposedReturnCart is not null?await PreparePosExchangeAsync(c.ProposedReturnCart,c.ExistingSalePaymentMethod??PaymentMethod.Cash,c.Approver,c.Selections.Select(x=>new PrepareNoReceiptReturnCommand(c.TenantId,c.StoreId,c.TerminalId,x.Description,x.Barcode,x.SaleLineId==Guid.Empty?null:x.ProductId,x.Quantity,x.ApprovedReturnUnitValueBrutto,x.ApprovedDrsUnitValue,c.Reason,Portions:x.Portions,DrsPortions:x.DrsPortions)).Append(new(c.TenantId,c.StoreId,c.TerminalId,"Store credit",null,c.ProposedReturnCart.Lines[0].ProductId,1,c.ProposedReturnCart.OriginalMerchandiseTotalBrutto,0,c.Reason)).ToArray(),new Dictionary<Guid,decimal>(),0,ct) with{Selections=c.Selections}:c.Selections.Count==1&&c.Selections[0].Portions.Count==1&&!c.Selections[0].DrsPortions.Any()&&c.Selections[0].Quantity==c.Selections[0].Portions[0].Quantity?first with{Lines=new[]{first.Lines[0] with{Portions=new[]{first.Lines[0].Portions[0] with{SalePricingPortionId=c.Selections[0].Portions[0].SalePricingPortionId}}}}}:first;
+        },System.Data.IsolationLevel.Serializable,ct); return c.ProposedReturnCart is not null?await PreparePosExchangeAsync(c.ProposedReturnCart,c.ExistingSalePaymentMethod??PaymentMethod.CASH,c.Approver,c.Selections.Select(x=>new PrepareNoReceiptReturnCommand(c.TenantId,c.StoreId,c.TerminalId,x.Description,x.Barcode,x.SaleLineId==Guid.Empty?null:x.ProductId,x.Quantity,x.ApprovedReturnUnitValueBrutto,x.ApprovedDrsUnitValue,c.Reason,Portions:x.Portions,DrsPortions:x.DrsPortions)).Append(new(c.TenantId,c.StoreId,c.TerminalId,"Store credit",null,c.ProposedReturnCart.Lines[0].ProductId,1,c.ProposedReturnCart.OriginalMerchandiseTotalBrutto,0,c.Reason)).ToArray(),new Dictionary<Guid,decimal>(),0,ct) with{Selections=c.Selections}:c.Selections.Count==1&&c.Selections[0].Portions.Count==1&&!c.Selections[0].DrsPortions.Any()&&c.Selections[0].Quantity==c.Selections[0].Portions[0].Quantity?first with{Lines=new[]{first.Lines[0] with{Portions=new[]{first.Lines[0].Portions[0] with{SalePricingPortionId=c.Selections[0].Portions[0].SalePricingPortionId}}}}}:first;
     }
     public async Task<ReturnPreparation> PrepareNoReceiptAsync(PrepareNoReceiptReturnCommand c,CancellationToken ct=default)
     {
         Scope(c.TenantId);
         // No-receipt returns require at least SuperAdmin on the approver, because the credit comes
         // from manually approved unit values rather than a sale.
-        if(c.Approver.Role<PlatformRole.SuperAdmin)throw new UnauthorizedAccessException("Manager approval required for no-receipt Return.");
+        if(c.Approver.Role<PlatformRole.ADMIN)throw new UnauthorizedAccessException("Manager approval required for no-receipt Return.");
         if(c.Quantity<=0||c.ApprovedReturnUnitValueBrutto<0||c.ApprovedDrsUnitValue<0)throw new ArgumentOutOfRangeException();
         TenantProduct product=await db.Products.SingleAsync(x=>x.Id==c.ProductId,ct);
-        if(product.Status==ProductStatus.Removed)throw new InvalidOperationException("Product is not return eligible.");
+        if(product.Status==ProductStatus.TOMBSTONED)throw new InvalidOperationException("Product is not return eligible.");
         // Stock goes back to the product a merged product was merged into. A merged product
         // without a target falls back to itself.
-        Guid returnable=product.Status==ProductStatus.Merged&&product.MergedIntoProductId is not null?product.MergedIntoProductId.Value:product.Id;
+        Guid returnable=product.Status==ProductStatus.MERGED&&product.MergedIntoProductId is not null?product.MergedIntoProductId.Value:product.Id;
         // DRS quantity counts only when a DRS unit value was approved. Example: 2 × 4.50
         // merchandise plus 2 × 0.50 DRS gives a settlement credit of 10.00.
         decimal merchandise=c.Quantity*c.ApprovedReturnUnitValueBrutto;decimal drsQuantity=c.ApprovedDrsUnitValue>0?c.Quantity:0;decimal drs=drsQuantity*c.ApprovedDrsUnitValue;
-        PreparedReturnLine line=new(null,product.Id,returnable,ProductDisplayNameFormatter.Format(product.Name,product.Amount,product.Unit,product.DrsState==DrsState.Deposit),c.Barcode,c.Quantity,merchandise,merchandise,drsQuantity,c.ApprovedDrsUnitValue,null,null,null,null,null,null,0,Array.Empty<PreparedReturnPortion>());
-        ReturnTransactionType type=c.ExchangeCartId.HasValue?ReturnTransactionType.StandaloneExchange:ReturnTransactionType.NoReceiptReturn;
+        PreparedReturnLine line=new(null,product.Id,returnable,ProductDisplayNameFormatter.Format(product.Name,product.Amount,product.Unit,product.DrsState==DrsState.ON),c.Barcode,c.Quantity,merchandise,merchandise,drsQuantity,c.ApprovedDrsUnitValue,null,null,null,null,null,null,0,Array.Empty<PreparedReturnPortion>());
+        ReturnTransactionType type=c.ExchangeCartId.HasValue?ReturnTransactionType.EXCHANGE_WITHOUT_RECEIPT:ReturnTransactionType.RETURN_WITHOUT_RECEIPT;
         var settlement=await CalculateSettlement(c.TenantId,c.StoreId,c.TerminalId,c.ExchangeCartId,c.PaymentMethod,merchandise+drs,c.ExchangeCartId.HasValue,ct);
         return new(c.TenantId,c.StoreId,c.TerminalId,null,null,c.ExchangeCartId,type,c.Reason,c.Note,c.Approver.Reference,c.Approver.Role,product.TenantId==c.TenantId?(await db.Tenants.SingleAsync(x=>x.Id==c.TenantId,ct)).Currency:"",settlement.Item6,new[]{line},merchandise,drs,settlement.Item1,settlement.Item2,settlement.Item3,settlement.Item4,settlement.Item5,c.PaymentMethod,c.ApprovedReturnUnitValueBrutto,c.ApprovedDrsUnitValue>0);
     }
@@ -63,14 +63,14 @@ public sealed partial class EfReturnService
             // Price precedence is manual override, then final price, then base price.
             decimal brutto=existing.ManualPriceOverride??existing.FinalUnitPriceBrutto??existing.BaseUnitPriceBrutto;
             decimal drsUnit=drsUnits.TryGetValue(existing.ProductId,out decimal units)?units:0;
-            Guid products=await db.Products.Where(x=>x.Id==existing.ProductId).Select(x=>x.Status==ProductStatus.Merged&&x.MergedIntoProductId!=null?x.MergedIntoProductId.Value:x.Id).SingleAsync(ct);
+            Guid products=await db.Products.Where(x=>x.Id==existing.ProductId).Select(x=>x.Status==ProductStatus.MERGED&&x.MergedIntoProductId!=null?x.MergedIntoProductId.Value:x.Id).SingleAsync(ct);
             decimal merchandise=existing.Quantity*brutto;decimal drs=existing.Quantity*drsUnit;sellable??=existing.ProductId;
             lines.Add(new PreparedReturnLine(null,existing.ProductId,products,existing.DisplaySnapshot,existing.BarcodeValueSnapshot,existing.Quantity,merchandise,merchandise,drs,drsUnit,null,null,null,null,null,null,0,Array.Empty<PreparedReturnPortion>()));
         }
         decimal merch=lines.Sum(x=>x.MerchandiseCredit+(0));decimal drsTotal=lines.Sum(x=>x.DrsQuantity*x.DrsFee);decimal credit=merch+drsTotal;
         // Quick sale credit is deducted from the total credit, and that same difference is used
         // for balance, final due and residual.
-        return new(cart.TenantId,cart.StoreId,cart.TerminalId,null,null,null,ReturnTransactionType.PosExchange,approver.Role>=PlatformRole.SuperAdmin?ReturnReasonCode.ManagerApprovedException:ReturnReasonCode.Other,approver.Reference,approver.Reference,approver.Role,cart.Currency,cart.Version,lines,merch,drsTotal,credit-quickSaleCredit,0,credit-quickSaleCredit,0,credit-quickSaleCredit,payment,null,false);
+        return new(cart.TenantId,cart.StoreId,cart.TerminalId,null,null,null,ReturnTransactionType.EXCHANGE_WITHOUT_RECEIPT,approver.Role>=PlatformRole.ADMIN?ReturnReasonCode.OTHER:ReturnReasonCode.OTHER,approver.Reference,approver.Reference,approver.Role,cart.Currency,cart.Version,lines,merch,drsTotal,credit-quickSaleCredit,0,credit-quickSaleCredit,0,credit-quickSaleCredit,payment,null,false);
     }
     public Task<ReturnCommitResult> CommitPosExchangeAsync(FinalizeReturnCommand command,Func<ReturnTransaction,ReturnDocument,CancellationToken,Task> onCommit,CancellationToken ct)=>CommitCoreAsync(command,onCommit,ct);
     public Task<ReturnCommitResult> CommitAsync(FinalizeReturnCommand c,CancellationToken ct=default)=>CommitCoreAsync(c,null,ct);
@@ -124,12 +124,12 @@ public sealed partial class EfReturnService
             await db.Mpk2PaymentAttempts.AddAsync(attempt,ct);
             if(final!=0)
             {
-                if(método==PaymentMethod.Cash)
+                if(método==PaymentMethod.CASH)
                 {
                     CashPayment cash=cart.RecordCash(final,DateTimeOffset.UtcNow);
-                    PaymentMethodDescriptor descriptor=(await SettlementMethodResolver.ResolveAsync(db,c.Terminal.Country,cart.Currency,PaymentMethod.Cash,ct))!;
+                    PaymentMethodDescriptor descriptor=(await SettlementMethodResolver.ResolveAsync(db,c.Terminal.Country,cart.Currency,PaymentMethod.CASH,ct))!;
                     await db.CashPayments.AddAsync(cash,ct);
-                    await db.Payments.AddAsync(new Payment(cash.Id,cart.TenantId,cart.StoreId,cart.Id,PaymentMethod.Cash,PaymentKind.Standard,cash.ConfirmedTotal,cash.Currency,PaymentMethod.Cash.ToString(),descriptor.Id,PaymentIntegrationKind.InternalTotalsOnly,descriptor.Capability,0,null,0,
+                    await db.Payments.AddAsync(new Payment(cash.Id,cart.TenantId,cart.StoreId,cart.Id,PaymentMethod.CASH,PaymentKind.Standard,cash.ConfirmedTotal,cash.Currency,PaymentMethod.CASH.ToString(),descriptor.Id,PaymentIntegrationKind.InternalTotalsOnly,descriptor.Capability,0,null,0,
                     c.Preparation.ExpectedCartVersion!.Value,cash.RecordedAt,null,null,true,false,false,DateTimeOffset.UtcNow,null,new AuditStamp(actor.Role.ToString(),actor.Reference,"cash-received"),0),ct);
                 }
                 else
@@ -151,7 +151,7 @@ public sealed partial class EfReturnService
             int rows=p.SalePricingPortionId is not null?await db.Database.ExecuteSqlInterpolatedAsync($"UPDATE jallavan.return_portion_entitlements SET returned_quantity=returned_quantity+{p.Quantity},updated_at={clock.UtcNow},version=version+1 WHERE sale_pricing_portion_id={p.SalePricingPortionId} AND sale_id={c.Preparation.SaleId} AND tenant_id={c.Preparation.TenantId} AND version={p.EntitlementVersion} AND returned_quantity+{p.Quantity}<=original_quantity",ct):0;if(rows!=1)throw new DbUpdateConcurrencyException("RETURN_PORTION_NO_LONGER_AVAILABLE");
         }
         string salesheetPayload=JsonSerializer.Serialize(c.Preparation);var snapshot=new CreditNoteSettingsSnapshot(tenant.ReceiptName,tenant.LegalName,tenant.TaxIdentificationNumber,tenant.PrivacyPolicyUrl,tenant.TermsOfServiceUrl,"","",tenant.TermsVersion,tenant.TermsPublished?.DateTimeUtc,DateTimeOffset.UtcNow);
-        var transaction=sale is null?ReturnTransaction.Create(ReturnTransactionType.NoReceiptReturn,c.Preparation.TenantId,c.Preparation.StoreId,c.Preparation.TerminalId,c.Actor,c.Preparation.ReturnReason,c.Preparation.ReturnNote,null,Guid.NewGuid(),DateTimeOffset.UtcNow,null,null,receipt?.Id,c.Preparation.ReturnMerchandiseCredit,c.Preparation.ReturnDrsCredit,attempt?.CalculatedBalance??c.Preparation.CalculatedBalance,attempt?.RoundingAdjustment??c.Preparation.RoundingAdjustment,final,final<0?c.RefundPaymentMethod!.Value:c.Preparation.FinalPaymentMethod??c.Preparation.RefundPaymentMethod,c.Preparation.Currency,salesheetPayload,c.Preparation.ApprovedReturnUnitValueBrutto,c.Preparation.ApprovedDrsReturned,snapshot):ReturnTransaction.CreateExchange(ReturnTransactionType.PosExchange,c.Preparation.TenantId,c.Preparation.StoreId,c.Preparation.TerminalId,c.Actor,c.Preparation.ReturnReason,c.Preparation.ReturnNote,null,Guid.NewGuid(),DateTimeOffset.UtcNow,sale,receipt!,cart!,attempt!,c.Preparation.ReturnMerchandiseCredit,c.Preparation.ReturnDrsCredit,c.Preparation.ResidualCredit,attempt!.CalculatedBalance,attempt.RoundingAdjustment,attempt.FinalDue,attempt.EffectiveChange,final,c.Preparation.FinalPaymentMethod??c.Preparation.RefundPaymentMethod,c.Preparation.Currency,salesheetPayload,c.Preparation.ApprovedReturnUnitValueBrutto,c.Preparation.ApprovedDrsReturned,snapshot);
+        var transaction=sale is null?ReturnTransaction.Create(ReturnTransactionType.RETURN_WITHOUT_RECEIPT,c.Preparation.TenantId,c.Preparation.StoreId,c.Preparation.TerminalId,c.Actor,c.Preparation.ReturnReason,c.Preparation.ReturnNote,null,Guid.NewGuid(),DateTimeOffset.UtcNow,null,null,receipt?.Id,c.Preparation.ReturnMerchandiseCredit,c.Preparation.ReturnDrsCredit,attempt?.CalculatedBalance??c.Preparation.CalculatedBalance,attempt?.RoundingAdjustment??c.Preparation.RoundingAdjustment,final,final<0?c.RefundPaymentMethod!.Value:c.Preparation.FinalPaymentMethod??c.Preparation.RefundPaymentMethod,c.Preparation.Currency,salesheetPayload,c.Preparation.ApprovedReturnUnitValueBrutto,c.Preparation.ApprovedDrsReturned,snapshot):ReturnTransaction.CreateExchange(ReturnTransactionType.EXCHANGE_WITHOUT_RECEIPT,c.Preparation.TenantId,c.Preparation.StoreId,c.Preparation.TerminalId,c.Actor,c.Preparation.ReturnReason,c.Preparation.ReturnNote,null,Guid.NewGuid(),DateTimeOffset.UtcNow,sale,receipt!,cart!,attempt!,c.Preparation.ReturnMerchandiseCredit,c.Preparation.ReturnDrsCredit,c.Preparation.ResidualCredit,attempt!.CalculatedBalance,attempt.RoundingAdjustment,attempt.FinalDue,attempt.EffectiveChange,final,c.Preparation.FinalPaymentMethod??c.Preparation.RefundPaymentMethod,c.Preparation.Currency,salesheetPayload,c.Preparation.ApprovedReturnUnitValueBrutto,c.Preparation.ApprovedDrsReturned,snapshot);
         if(sale is not null) foreach(PreparedReturnLine prepared in c.Preparation.Lines!)
         {
             Guid entitlement=prepared.SaleLineId is null?db.ReturnEntitlements.Add(ReturnEntitlement.Create(c.Preparation.TenantId,sale!.Id,prepared.ReturnProductId,Guid.NewGuid(),prepared.Quantity,prepared.DrsQuantity)).Entity.Id:prepared.EntitlementId??throw new InvalidOperationException();
@@ -227,7 +227,7 @@ public sealed partial class EfReturnService
             // the portion entitlements disagree, and the return is refused.
             if(remaining!=0)throw new InvalidOperationException("RETURN_PORTION_NO_LONGER_AVAILABLE");
             TenantProduct product=await db.Products.SingleAsync(x=>x.Id==line.ProductId,ct);
-            Guid returnable=product.Status==ProductStatus.Merged&&product.MergedIntoProductId is not null?product.MergedIntoProductId.Value:product.Id;
+            Guid returnable=product.Status==ProductStatus.MERGED&&product.MergedIntoProductId is not null?product.MergedIntoProductId.Value:product.Id;
             // DRS units are prorated per sold unit. Example: 6 sold with 6 DRS units and 2
             // returned gives 2 DRS units. A zero sale quantity gives zero instead of dividing by
             // zero.
@@ -240,7 +240,7 @@ public sealed partial class EfReturnService
         }
         decimal merch=result.Sum(x=>x.MerchandiseCredit),drs=result.Sum(x=>x.DrsQuantity*x.DrsFee);var exchange=c.ExchangeCartId.HasValue;
         var settlement=await CalculateSettlement(c.TenantId,c.StoreId,c.TerminalId,c.ExchangeCartId,c.PaymentMethod,merch+drs,exchange,ct);
-        return new(c.TenantId,c.StoreId,c.TerminalId,sale.Id,receipt.Id,c.ExchangeCartId,exchange?ReturnTransactionType.ReceiptExchange:ReturnTransactionType.ReceiptReturn,c.Reason,c.Note,c.Actor,c.ActorRole,sale.Currency,settlement.Item6,result,merch,drs,settlement.Item1,settlement.Item2,settlement.Item3,settlement.Item4,settlement.Item5,c.PaymentMethod,null,false);
+        return new(c.TenantId,c.StoreId,c.TerminalId,sale.Id,receipt.Id,c.ExchangeCartId,exchange?ReturnTransactionType.EXCHANGE_WITH_RECEIPT:ReturnTransactionType.RETURN_WITH_RECEIPT,c.Reason,c.Note,c.Actor,c.ActorRole,sale.Currency,settlement.Item6,result,merch,drs,settlement.Item1,settlement.Item2,settlement.Item3,settlement.Item4,settlement.Item5,c.PaymentMethod,null,false);
     }
     private async Task<(decimal,decimal,decimal,decimal,decimal,long?)> CalculateSettlement(Guid tenant,Guid store,Guid terminal,Guid? cartId,PaymentMethod? method,decimal credit,bool exchange,CancellationToken ct)
     {
@@ -260,7 +260,7 @@ public sealed partial class EfReturnService
         // Cash rounding is only applied when the customer pays in cash, never on refunds. At most
         // one active rule may match a market and currency pair, because SingleOrDefault throws on
         // two.
-        if(balance>0&&method==PaymentMethod.Cash)
+        if(balance>0&&method==PaymentMethod.CASH)
         {
             string country=await db.Tenants.Where(x=>x.Id==tenant).Select(x=>x.Country).SingleAsync(ct);
             PaymentRoundingRule? rule=await db.PaymentRoundingRules.SingleOrDefaultAsync(x=>x.Market==country&&x.Currency==cart.Currency&&x.Status==PaymentRoundingRuleStatus.Active&&(x.Applicability==PaymentRoundingApplicability.All||x.Applicability==PaymentRoundingApplicability.Cash),ct);

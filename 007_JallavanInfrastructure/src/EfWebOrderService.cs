@@ -26,7 +26,7 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
         {
             if (delivery.PayloadHash != payloadHash)
             {
-                db.Add(new WebConflict(c.TenantId, c.ChannelId, WebConflictKind.IdempotencyKeyReuse, c.DeliveryId, "Delivery ID was reused with a different payload.", Guid.CreateVersion7()));
+                db.Add(new WebConflict(c.TenantId, c.ChannelId, WebConflictKind.IDEMPOTENCY_MISMATCH, c.DeliveryId, "Delivery ID was reused with a different payload.", Guid.CreateVersion7()));
                 await db.SaveChangesAsync(ct);
                 await transaction.CommitAsync(ct);
                 throw new InvalidOperationException("IDEMPOTENCY_KEY_REUSE_MISMATCH");
@@ -48,7 +48,7 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
             if (existingOrder.PayloadHash != payloadHash)
             {
                 delivery.Reject();
-                db.AddRange(delivery, new WebConflict(c.TenantId, c.ChannelId, WebConflictKind.PostCheckoutEditReview, c.ExternalOrderId, "Material Woo order change requires explicit review.", Guid.CreateVersion7()));
+                db.AddRange(delivery, new WebConflict(c.TenantId, c.ChannelId, WebConflictKind.POST_CHECKOUT_EDIT, c.ExternalOrderId, "Material Woo order change requires explicit review.", Guid.CreateVersion7()));
                 await db.SaveChangesAsync(ct);
                 await transaction.CommitAsync(ct);
                 throw new InvalidOperationException("POST_CHECKOUT_EDIT_REQUIRES_REVIEW");
@@ -64,7 +64,7 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
         var order = new WebOrder(channel, c.ExternalOrderId, c.ExternalNumber, c.Currency, WebOrderLifecycle.ClassifyPayment(c.PaymentMethod, c.PaymentEvidenceTrusted), payloadHash, c.CustomerReference, c.DeliverySnapshot, c.PaymentReference, c.OccurredAt);
         db.AddRange(delivery, order);
         var mappings = await db.CommerceProductMappings
-            .Where(x => x.ChannelId == c.ChannelId && x.State == CommerceMappingState.Active)
+            .Where(x => x.ChannelId == c.ChannelId && x.State == CommerceMappingState.ACTIVE)
             .ToDictionaryAsync(x => x.Sku, StringComparer.Ordinal, ct);
         var balances = new Dictionary<Guid, InventoryBalance>();
         var lockedProducts = c.Lines
@@ -93,7 +93,7 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
             db.Add(line);
             if (mapping is null)
             {
-                db.Add(new WebConflict(c.TenantId, c.ChannelId, WebConflictKind.MissingOrAmbiguousMapping, $"{c.ExternalOrderId}:{input.ExternalLineId}", "No unique active Product mapping for exact SKU/EAN.", Guid.CreateVersion7()));
+                db.Add(new WebConflict(c.TenantId, c.ChannelId, WebConflictKind.MAPPING_CARDINALITY, $"{c.ExternalOrderId}:{input.ExternalLineId}", "No unique active Product mapping for exact SKU/EAN.", Guid.CreateVersion7()));
                 conflicts++;
                 continue;
             }
@@ -107,7 +107,7 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
             var expected = price * barcode.Multiplier;
             // A -1 sentinel stands in for an applicable product with no fee valid at OccurredAt,
             // so no real fee can match and the line becomes a monetary conflict.
-            var expectedFee = product.DrsState == DrsState.Applicable
+            var expectedFee = product.DrsState == DrsState.ON
                 ? await db.DrsConfigurations.Where(x => x.Id == product.DrsConfigurationId && x.ValidFrom <= c.OccurredAt && (x.ValidUntil == null || x.ValidUntil > c.OccurredAt)).Select(x => x.FeeAmount).SingleOrDefaultAsync(ct) ?? -1m
                 : 0m;
             // A product with a tax class but no rate valid at OccurredAt gets -1, which forces a
@@ -118,9 +118,9 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
             // A line is reserved only if every figure matches the catalogue projection. For
             // example, with price 2.00, multiplier 6, quantity 3 and a fee of 0.25: unit price
             // must be 12.00, DRS quantity 18, and line total 12.00*3 + 0.25*18 = 40.50.
-            if (input.PackageQuantity != barcode.Multiplier || input.UnitPriceBrutto != expected || input.DrsUnitFee != expectedFee || input.VatRate != expectedVatRate || input.DrsQuantity != (product.DrsState == DrsState.Applicable ? quantity : 0m) || input.LineTotalBrutto != input.UnitPriceBrutto * input.Quantity + input.DrsUnitFee * input.DrsQuantity)
+            if (input.PackageQuantity != barcode.Multiplier || input.UnitPriceBrutto != expected || input.DrsUnitFee != expectedFee || input.VatRate != expectedVatRate || input.DrsQuantity != (product.DrsState == DrsState.ON ? quantity : 0m) || input.LineTotalBrutto != input.UnitPriceBrutto * input.Quantity + input.DrsUnitFee * input.DrsQuantity)
             {
-                db.Add(new WebConflict(c.TenantId, c.ChannelId, WebConflictKind.MonetaryMismatch, $"{c.ExternalOrderId}:{input.ExternalLineId}", "Woo monetary/package snapshot differs from authoritative JALLAVAN price/VAT/DRS projection.", Guid.CreateVersion7()));
+                db.Add(new WebConflict(c.TenantId, c.ChannelId, WebConflictKind.PRICE_AUTHORITY, $"{c.ExternalOrderId}:{input.ExternalLineId}", "Woo monetary/package snapshot differs from authoritative JALLAVAN price/VAT/DRS projection.", Guid.CreateVersion7()));
                 conflicts++;
                 continue;
             }
@@ -128,10 +128,10 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
             // Stock available to this line is the locked balance minus all active web reservations
             // for the store and product. Reservations added earlier in this loop are not saved
             // yet, so they are not counted in this sum.
-            var reserved = await db.WebInventoryReservations.Where(x => x.StoreId == channel.FulfilmentStoreId && x.ProductId == mapping.ProductId && x.State == WebReservationState.Active).SumAsync(x => (decimal?)x.Quantity, ct) ?? 0;
+            var reserved = await db.WebInventoryReservations.Where(x => x.StoreId == channel.FulfilmentStoreId && x.ProductId == mapping.ProductId && x.State == WebReservationState.ACTIVE).SumAsync(x => (decimal?)x.Quantity, ct) ?? 0;
             if (balance is null || balance.Quantity - reserved < quantity)
             {
-                db.Add(new WebConflict(c.TenantId, c.ChannelId, WebConflictKind.InsufficientRemainingStock, $"{c.ExternalOrderId}:{input.ExternalLineId}", $"Requested {quantity}; available {balance?.Quantity - reserved ?? 0}.", Guid.CreateVersion7()));
+                db.Add(new WebConflict(c.TenantId, c.ChannelId, WebConflictKind.INVENTORY_SHORTAGE, $"{c.ExternalOrderId}:{input.ExternalLineId}", $"Requested {quantity}; available {balance?.Quantity - reserved ?? 0}.", Guid.CreateVersion7()));
                 conflicts++;
                 continue;
             }
@@ -179,26 +179,26 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
         // EnforceOperationalPath is false, only this check and the per-target rules apply.
         if (!WebOrderLifecycle.IsForward(order.State, c.TargetState))
         {
-            db.Add(new WebConflict(c.TenantId, order.ChannelId, WebConflictKind.StatusRegression, order.ExternalOrderId, $"Blocked {order.State} -> {c.TargetState}.", c.OperationId));
+            db.Add(new WebConflict(c.TenantId, order.ChannelId, WebConflictKind.STATUS_REGRESSION, order.ExternalOrderId, $"Blocked {order.State} -> {c.TargetState}.", c.OperationId));
             await db.SaveChangesAsync(ct);
             await transaction.CommitAsync(ct);
             throw new InvalidOperationException("ORDER_STATUS_REGRESSION");
         }
-        if (c.TargetState == WebOrderState.Cancelled)
+        if (c.TargetState == WebOrderState.CANCELLED)
         {
             order.Cancel();
             // Cancelling releases every reservation of the order, whatever its state.
             foreach (var reservation in reservations) reservation.Release(c.OccurredAt);
         }
-        else if (c.TargetState == WebOrderState.Fulfilled)
+        else if (c.TargetState == WebOrderState.COMPLETED)
         {
             // Only Accepted, Picking and Ready orders can be fulfilled, so stock is never deducted
             // for a conflicted order.
-            if (order.State is not (WebOrderState.Accepted or WebOrderState.Picking or WebOrderState.Ready))
+            if (order.State is not (WebOrderState.ACCEPTED or WebOrderState.PICKING or WebOrderState.READY))
                 throw new InvalidOperationException("ORDER_NOT_FULFILLABLE");
             // Only active reservations are debited, and each one is consumed so that it no longer
             // counts against availability.
-            var active = reservations.Where(x => x.State == WebReservationState.Active).ToArray();
+            var active = reservations.Where(x => x.State == WebReservationState.ACTIVE).ToArray();
             var balances = await InventoryCoordinator.LockAsync(
                 db,
                 order.StoreId,
@@ -209,11 +209,11 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
                 var balance = balances[reservation.ProductId];
                 var movement = InventoryCoordinator.Apply(
                     balance,
-                    InventoryMovementType.Transfer,
-                    InventoryDirection.Debit,
+                    InventoryMovementType.WEB_ORDER_FULFILMENT_OUT,
+                    InventoryDirection.OUT,
                     reservation.Quantity,
-                    InventoryOrigin.Until,
-                    InventorySourceType.WebFulfilment,
+                    InventoryOrigin.WEBSHOP,
+                    InventorySourceType.WEB_ORDER_LINE,
                     reservation.OrderLineId,
                     order.Id,
                     c.OperationId,
@@ -229,13 +229,13 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
             order.Complete();
             await InventoryCoordinator.AuthorizeWrite(db, ct);
         }
-        else if (c.TargetState == WebOrderState.Picking) order.BeginPicking();
-        else if (c.TargetState == WebOrderState.Ready) order.Ready();
+        else if (c.TargetState == WebOrderState.PICKING) order.BeginPicking();
+        else if (c.TargetState == WebOrderState.READY) order.Ready();
         else throw new InvalidOperationException("UNSUPPORTED_ORDER_TRANSITION");
         // The mutation and the outbound status publication are written in the same transaction as
         // the state change, so all three commit or roll back together.
         db.Add(new WebOrderMutation(order, c.OperationId, c.TargetState.ToString(), fingerprint, c.Actor, c.OccurredAt));
-        db.Add(new WebPublication(c.TenantId, order.ChannelId, WebPublicationKind.OrderStatus, order.ExternalOrderId, WooOrderStatusProjection.Payload(c.TargetState, c.OperationId), WooWebhookAuthenticator.Sha256(System.Text.Encoding.UTF8.GetBytes($"{order.Id}:{c.TargetState}:{c.OperationId}")), clock.UtcNow));
+        db.Add(new WebPublication(c.TenantId, order.ChannelId, WebPublicationKind.ORDER_STATUS, order.ExternalOrderId, WooOrderStatusProjection.Payload(c.TargetState, c.OperationId), WooWebhookAuthenticator.Sha256(System.Text.Encoding.UTF8.GetBytes($"{order.Id}:{c.TargetState}:{c.OperationId}")), clock.UtcNow));
         await db.SaveChangesAsync(ct);
         await transaction.CommitAsync(ct);
         return await Result(order, false, ct);
@@ -251,7 +251,7 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
         var channel = await db.CommerceChannels.SingleAsync(x => x.Id == channelId, ct);
         var ids = productIds.Distinct().OrderBy(x => x).ToArray();
         var balances = await db.InventoryBalances.Where(x => x.StoreId == channel.FulfilmentStoreId && ids.Contains(x.ProductId)).ToDictionaryAsync(x => x.ProductId, x => x.Quantity, ct);
-        var reserved = await db.WebInventoryReservations.Where(x => x.StoreId == channel.FulfilmentStoreId && x.State == WebReservationState.Active && ids.Contains(x.ProductId)).GroupBy(x => x.ProductId).Select(x => new { x.Key, Quantity = x.Sum(y => y.Quantity) }).ToDictionaryAsync(x => x.Key, x => x.Quantity, ct);
+        var reserved = await db.WebInventoryReservations.Where(x => x.StoreId == channel.FulfilmentStoreId && x.State == WebReservationState.ACTIVE && ids.Contains(x.ProductId)).GroupBy(x => x.ProductId).Select(x => new { x.Key, Quantity = x.Sum(y => y.Quantity) }).ToDictionaryAsync(x => x.Key, x => x.Quantity, ct);
         return [.. ids.Select(id => new WebAvailability(id, balances.GetValueOrDefault(id), reserved.GetValueOrDefault(id), Math.Max(balances.GetValueOrDefault(id) - reserved.GetValueOrDefault(id), 0)))];
     }
 

@@ -22,10 +22,10 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
         // With no usable token nothing is sent. The item is reported as retryable rather than
         // rejected, so it stays in the queue.
         if (string.IsNullOrWhiteSpace(token)) return new OfflineTransportResult(OfflineDeliveryDisposition.RetryableFailure, "CENTRAL_AUTHENTICATION_REQUIRED", RejectionReasonCode: null);
-        if (item.Kind == OfflineOperationKind.InventoryAdjustment) return await DeliverInventoryAsync(item, payloadJson, token, cancellationToken);
+        if (item.Kind == OfflineOperationKind.INVENTORY_ADJUSTMENT) return await DeliverInventoryAsync(item, payloadJson, token, cancellationToken);
         // Inventory adjustments were routed away above, so any kind left unmapped here is a caller
         // error, not a delivery outcome.
-        var operationType = item.Kind switch { OfflineOperationKind.PosSaleFulfilment => "OFFLINE_CASH_SALE_V1", OfflineOperationKind.PosExchangeFulfilment => "OFFLINE_EXCHANGE_V1", OfflineOperationKind.StocktakeMutation => "STOCKTAKE_COUNT_ATTEMPT_V1", _ => throw new InvalidOperationException("OFFLINE_MUTATION_NOT_DELIVERABLE") };
+        var operationType = item.Kind switch { OfflineOperationKind.CASH_SALE => "OFFLINE_CASH_SALE_V1", OfflineOperationKind.EXCHANGE => "OFFLINE_EXCHANGE_V1", OfflineOperationKind.STOCKTAKE_COUNT_ATTEMPT => "STOCKTAKE_COUNT_ATTEMPT_V1", _ => throw new InvalidOperationException("OFFLINE_MUTATION_NOT_DELIVERABLE") };
         using var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/sync/push");
         request.Content = JsonContent.Create(new { clientOperationId = item.OperationId, operationType, payload = payloadJson, centralCheckpoint = await jbj.GetCheckpointVersionAsync(cancellationToken), definitions = Array.Empty<Guid>(), definitionVersion = 2 });
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
@@ -63,17 +63,17 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
             return outcome switch
             {
                 "APPLIED" => new OfflineTransportResult(OfflineDeliveryDisposition.Applied, RejectionReasonCode: null, ResponseCorrelationId: correlation, AcceptedCursor: cursor),
-                "REPLAYED" => new OfflineTransportResult(OfflineDeliveryDisposition.Replayed, RejectionReasonCode: null, ResponseCorrelationId: correlation, AcceptedCursor: cursor),
-                "CONFLICT" => new OfflineTransportResult(OfflineDeliveryDisposition.Conflict, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode),
-                "REJECTED" => new OfflineTransportResult(OfflineDeliveryDisposition.Rejected, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode),
+                "REPLAYED" => new OfflineTransportResult(OfflineDeliveryDisposition.REPLAYED, RejectionReasonCode: null, ResponseCorrelationId: correlation, AcceptedCursor: cursor),
+                "CONFLICT" => new OfflineTransportResult(OfflineDeliveryDisposition.CONFLICT, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode),
+                "REJECTED" => new OfflineTransportResult(OfflineDeliveryDisposition.REJECTED, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode),
                 _ => new OfflineTransportResult(OfflineDeliveryDisposition.AmbiguousRetainOperationId, "CENTRAL_RESPONSE_INVALID", correlation)
             };
         }
         // Any other non-success status is final. 409 maps to a conflict and everything else to a
         // rejection.
         return response.StatusCode == System.Net.HttpStatusCode.Conflict
-            ? new OfflineTransportResult(OfflineDeliveryDisposition.Conflict, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode)
-            : new OfflineTransportResult(OfflineDeliveryDisposition.Rejected, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode);
+            ? new OfflineTransportResult(OfflineDeliveryDisposition.CONFLICT, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode)
+            : new OfflineTransportResult(OfflineDeliveryDisposition.REJECTED, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode);
     }
     /// <summary>
     /// Adjustments go to their own endpoint. The signed delta is split into a direction and a
@@ -104,7 +104,7 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
         if ((int)response.StatusCode >= 500 || (int)response.StatusCode == 429) return new OfflineTransportResult(OfflineDeliveryDisposition.AmbiguousRetainOperationId, $"HTTP_{(int)response.StatusCode}", RejectionReasonCode: null);
         if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden) return new OfflineTransportResult(OfflineDeliveryDisposition.RetryableFailure, "CENTRAL_AUTHENTICATION_REQUIRED", RejectionReasonCode: null);
         using var body = await response.Content.ReadFromJsonAsync<JsonDocument>(ct);
-        if (!response.IsSuccessStatusCode) return new OfflineTransportResult(response.StatusCode == System.Net.HttpStatusCode.Conflict ? OfflineDeliveryDisposition.Conflict : OfflineDeliveryDisposition.Rejected, Property(body?.RootElement, "code") ?? $"HTTP_{(int)response.StatusCode}", RejectionReasonCode: null);
+        if (!response.IsSuccessStatusCode) return new OfflineTransportResult(response.StatusCode == System.Net.HttpStatusCode.Conflict ? OfflineDeliveryDisposition.CONFLICT : OfflineDeliveryDisposition.REJECTED, Property(body?.RootElement, "code") ?? $"HTTP_{(int)response.StatusCode}", RejectionReasonCode: null);
         // A success body is required to hold productId, after and balanceVersion. The GetProperty
         // calls throw if any of them is absent.
         var result = body!.RootElement;

@@ -31,7 +31,7 @@ public static class QaHarnessScopeAllocation
             var terminal = await db.Terminals.IgnoreQueryFilters().SingleAsync(x => x.TenantId == tenant.Id && x.StoreId == store.Id && x.Code == Code);
             // Reuse requires every row active, the exact terminal name and a single terminal in
             // the tenant; anything else is treated as a substituted scope.
-            if (tenant.Status != RecordStatus.Active || store.Status != RecordStatus.Active || terminal.Status != RecordStatus.Active ||
+            if (tenant.Status != RecordStatus.ACTIVE || store.Status != RecordStatus.ACTIVE || terminal.Status != RecordStatus.ACTIVE ||
                 terminal.Name != "JALLAVAN QA HARNESS VM100 - NON-PHYSICAL" ||
                 await db.Terminals.IgnoreQueryFilters().CountAsync(x => x.TenantId == tenant.Id) != 1)
                 throw new InvalidOperationException("QA_SCOPE_SUBSTITUTION");

@@ -55,7 +55,7 @@ public sealed partial class EfReturnService
                         // A reservation that is inactive, already expired, or holds a different
                         // quantity than the portion being exchanged stops the whole exchange
                         // rather than applying a stale promotion.
-                        if (r.Status != PromotionReservationStatus.Active || r.ExpiresAt <= Clock.UtcNow || r.ActiveQuantity != portion.Quantity)
+                        if (r.Status != PromotionReservationStatus.ACTIVE || r.ExpiresAt <= Clock.UtcNow || r.ActiveQuantity != portion.Quantity)
                             throw new InvalidOperationException("RECONFIRM_REQUIRED");
                         // The promotion row is also locked and returned with its reservation, so
                         // the caller can update both while these locks are held.

@@ -45,11 +45,11 @@ public static class TesterInfrastructureStorageProbe
         // and every other role shares the zip.
         foreach (SoftwareArtifactRole role in Enum.GetValues<SoftwareArtifactRole>())
         {
-            var source = role == SoftwareArtifactRole.ExecutableInstaller ? exe : zip;
+            var source = role == SoftwareArtifactRole.INSTALLER ? exe : zip;
             var fileName = Path.GetFileName(source);
             var descriptor = new SoftwareArtifactDescriptor(
                 Guid.NewGuid(), role, fileName,
-                role == SoftwareArtifactRole.ExecutableInstaller ? "application/vnd.microsoft.portable-executable" : "application/zip",
+                role == SoftwareArtifactRole.INSTALLER ? "application/vnd.microsoft.portable-executable" : "application/zip",
                 new FileInfo(source).Length,
                 Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(source))),
                 "UNSIGNED_TESTER",

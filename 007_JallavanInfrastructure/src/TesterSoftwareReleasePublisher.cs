@@ -13,7 +13,7 @@ public sealed class TesterSoftwareReleasePublisher(ITenantDbContextFactory facto
   {
     // The wrapper accepts only a POS installer whose URL is the test artifact endpoint for this
     // exact release id.
-    if (r.ArtifactRole!=SoftwareArtifactRole.POS_INSTALLER||r.ArtifactUrl!=$"https://api.test.example/api/v1/updates/artifacts/{r.ReleaseId:D}")throw new ArgumentException("TESTER_ARTIFACT_AUTHORITY_INVALID");
+    if (r.ArtifactRole!=SoftwareArtifactRole.INSTALLER||r.ArtifactUrl!=$"https://api.test.example/api/v1/updates/artifacts/{r.ReleaseId:D}")throw new ArgumentException("TESTER_ARTIFACT_AUTHORITY_INVALID");
     var metadata=new SoftwareReleaseMetadata(r.ReleaseId,r.Product,r.Version,r.Channel,r.Architecture,r.Notes,r.MinimumLocalSchema,r.MaximumLocalSchema,r.MinimumVersion,r.ApiVersion,r.ProtocolVersion,r.PublishedAtUtc);
     var artifact=new SoftwareArtifactDescriptor(r.ArtifactId??r.ReleaseId,r.ArtifactRole,r.FileName,"application/zip",r.Bytes,r.Sha256,r.SigningStatus,r.SignatureThumbprint);
     return PublishAsync(new SoftwareReleasePublication(metadata,[artifact]),new Dictionary<Guid,string>{[artifact.ArtifactId]=source},storage,ct);

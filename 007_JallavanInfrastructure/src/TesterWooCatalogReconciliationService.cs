@@ -21,7 +21,7 @@ public sealed class TesterWooCatalogReconciliationService(FoundationDbContext db
         if (plan.Conflicts.Count > 0) throw new InvalidOperationException("TESTER_WOO_RECONCILIATION_HAS_CONFLICTS");
         // The check is repeated right before the transaction, so a product deactivated after
         // planning cannot receive a new link. It is skipped when there is nothing to link.
-        if (plan.Links.Count > 0 && (await db.Products.AsNoTracking().Where(x => x.Status == ProductStatus.Active).Select(x => x.Id).ToListAsync(ct)).ToHashSet() is var active && plan.Links.Any(x => !active.Contains(x.ProductId))) throw new InvalidOperationException("TESTER_WOO_RECONCILIATION_ACTIVE_PRODUCT_DRIFT");
+        if (plan.Links.Count > 0 && (await db.Products.AsNoTracking().Where(x => x.Status == ProductStatus.ACTIVE).Select(x => x.Id).ToListAsync(ct)).ToHashSet() is var active && plan.Links.Any(x => !active.Contains(x.ProductId))) throw new InvalidOperationException("TESTER_WOO_RECONCILIATION_ACTIVE_PRODUCT_DRIFT");
         await using var tx = await db.Database.BeginTransactionAsync(ct);
         var run = await new CommerceBootstrapService(db).StartAsync(new(command.TenantId, command.ChannelId, command.OperationId, command.Actor), ct);
         foreach (var item in plan.Links)
@@ -63,7 +63,7 @@ public sealed class TesterWooCatalogReconciliationService(FoundationDbContext db
         var material = await secrets.GetAsync(reference.ApiSecretReference, ct) ?? throw new InvalidOperationException("TESTER_WOO_CREDENTIAL_UNAVAILABLE");
         var woo = await ReadWoo(authority, material, ct);
         var barcodes = await db.Barcodes.AsNoTracking().Where(x => x.Status == BarcodeStatus.Active).Select(x => new { x.Value, x.ProductId }).ToListAsync(ct);
-        var active = (await db.Products.AsNoTracking().Where(x => x.Status == ProductStatus.Active).Select(x => x.Id).ToListAsync(ct)).ToHashSet();
+        var active = (await db.Products.AsNoTracking().Where(x => x.Status == ProductStatus.ACTIVE).Select(x => x.Id).ToListAsync(ct)).ToHashSet();
         var mappings = await db.CommerceProductMappings.AsNoTracking().Where(x => x.ChannelId == command.ChannelId && x.State == CommerceState.Active).ToListAsync(ct);
         // Barcodes of inactive products are dropped before grouping, so a value shared with a
         // retired product still resolves to a single active product.

@@ -17,10 +17,10 @@ public sealed class TesterWooCommerceTransport : IWooCommerceTransport
     public async Task<WooTransportResult> SendAsync(Guid tenantId, Guid channelId, WebPublicationClaim publication, CancellationToken ct = default)
     {
         await using var db = jeo.Create(tenantId);
-        var channel = await db.CommerceChannels.AsNoTracking().SingleAsync(x => x.Id == channelId && x.State == CommerceChannelState.Ready, ct);
+        var channel = await db.CommerceChannels.AsNoTracking().SingleAsync(x => x.Id == channelId && x.State == CommerceChannelState.ACTIVE, ct);
         var authority = JallavanEndpointAuthority.RequireTesterWebshop(new Uri(channel.BaseUrl, UriKind.Absolute));
         var credential = await db.CommerceCredentialReferences.AsNoTracking()
-            .SingleAsync(x => x.ChannelId == channelId && x.State == CommerceCredentialState.Ready, ct);
+            .SingleAsync(x => x.ChannelId == channelId && x.State == CommerceCredentialState.ACTIVE, ct);
         // Both references must name these fixed environment variables, so a channel row cannot
         // point the transport at any other secret.
         if (credential.ApiSecretReference != "env:JALLAVAN_TESTER_WOO_API_CREDENTIAL" || credential.WebhookSecretReference != "env:JALLAVAN_TESTER_WOO_WEBHOOK_SECRET")
@@ -48,6 +48,6 @@ public sealed class TesterWooCommerceTransport : IWooCommerceTransport
         // AggregateKey must be a positive integer remote id, for example "42" gives products/42;
         // anything else throws before any request is built.
         if (!long.TryParse(p.AggregateKey, out var id) || id <= 0) throw new InvalidOperationException("WOO_EXTERNAL_ID_REQUIRED");
-        return p.Kind == WebPublicationKind.Order ? $"wp-json/wc/v3/orders/{id}" : $"wp-json/wc/v3/products/{id}";
+        return p.Kind == WebPublicationKind.ORDER_STATUS ? $"wp-json/wc/v3/orders/{id}" : $"wp-json/wc/v3/products/{id}";
     }
 }

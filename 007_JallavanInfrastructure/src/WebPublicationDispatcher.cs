@@ -15,7 +15,7 @@ public sealed class WebPublicationDispatcher
         var disposition = WebRemoteDeliveryPolicy.Classify(result.StatusCode, result.TimedOutAfterSend, claim.AttemptNumber);
         // Completion records success and the reconciliation flag separately; any other disposition
         // is stored with both false.
-        await jes.CompleteAsync(tenantId, claim.PublicationId, disposition == WebRemoteDisposition.Success, disposition == WebRemoteDisposition.UnknownRequiresReconciliation, result.SafeError, jeu.UtcNow, ct);
+        await jes.CompleteAsync(tenantId, claim.PublicationId, disposition == WebRemoteDisposition.SUCCESS, disposition == WebRemoteDisposition.UNKNOWN_RESULT, result.SafeError, jeu.UtcNow, ct);
         return new(true, claim.PublicationId, disposition);
     }
 }

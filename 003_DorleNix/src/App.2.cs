@@ -6,8 +6,6 @@ namespace DorleNix;
 
 public partial class App : Application
 {
-    private sealed partial record QaWatchRequest;
-
     /// <summary>
     /// Relays one checkout request; Probe defaults to false, so callers that omit it get a
     /// non-probe relay.

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Windows;
-using DorleNix.Features.Products;
 using Jallavan.Application;
 using Jallavan.Pos.Desktop.Runtime;
 

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Jallavan.Pos.Desktop.Pairing;
 using Jallavan.Pos.Desktop.Runtime;
 
 namespace DorleNix;

@@ -2,14 +2,8 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using Jallavan.Application;
-using Jallavan.Application.UseCases;
 using Jallavan.Domain;
-using Jallavan.Domain.Hardware;
-using Jallavan.Domain.Security;
-using Jallavan.Hardware.Atol;
-using Jallavan.Hardware.Windows;
 using Jallavan.Infrastructure;
-using Jallavan.Pos.UserInterface;
 
 namespace DorleNix;
 

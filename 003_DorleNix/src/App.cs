@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using DorleNix.Models;
-using DorleNix.Services;
 using Microsoft.Data.Sqlite;
 using Jallavan.Pos.Desktop.Runtime;
 using MessageBox = System.Windows.MessageBox;

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Jallavan.Application;
 using Jallavan.Pos.Desktop.Runtime;
-using Jallavan.Pos.Tester.Runtime;
 
 namespace DorleNix;
 

@@ -13,9 +13,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Jallavan.Pos.Tester.Core.Application;
-using AppModel = DorleNix.Models;
-using Jallavan.Pos.Certification.Views;
 namespace DorleNix;
 
 public partial class MainWindow : Window

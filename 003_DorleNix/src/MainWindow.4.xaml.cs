@@ -73,7 +73,7 @@ public partial class MainWindow
 		/// </summary>
 		internal void cbn(object? a, RoutedEventArgs b) => expiryTimer.Start(); internal void cbo(object? a, RoutedEventArgs b) => expiryTimer.Stop();
 		internal async void cbp(object? a, RoutedEventArgs b)
-			=> await cbl(cbq);
+			=> await RunExclusiveAsync(PrepareAsync);
 		internal void cbr((int, int) p)
 		{
 			status.Dispatcher.BeginInvoke(new Action(() =>
@@ -95,7 +95,7 @@ public partial class MainWindow
 		internal async void cbt(object? a, RoutedEventArgs b)
 		{
 			diagnostics?.Record("ConfirmClickCallbackEntered");
-			await cbl(cbu);
+			await RunExclusiveAsync(ConfirmAsync);
 		}
 	}
 }

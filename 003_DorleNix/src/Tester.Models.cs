@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using DorleNix.Localization;
 using Microsoft.Data.Sqlite;
 
 namespace DorleNix;

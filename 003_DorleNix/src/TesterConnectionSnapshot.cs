@@ -1,4 +1,3 @@
-using DorleNix.Localization;
 
 namespace DorleNix;
 

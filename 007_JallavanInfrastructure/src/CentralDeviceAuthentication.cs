@@ -26,8 +26,8 @@ public sealed class EfCentralDeviceAuthentication(ITenantDbContextFactory factor
         // saved; the discovery row is untracked and not tenant-filtered.
         var credential = await db.CentralDeviceCredentials.SingleAsync(x => x.Id == found.Id, ct);
         var device = await db.Devices.SingleOrDefaultAsync(x => x.Id == credential.DeviceId && x.TerminalId == credential.TerminalId && x.Status == DeviceStatus.ACTIVE, ct);
-        var terminal = await db.Terminals.SingleOrDefaultAsync(x => x.Id == credential.TerminalId && x.StoreId == credential.StoreId && x.Status == TerminalStatus.Active, ct);
-        var store = await db.Stores.SingleOrDefaultAsync(x => x.Id == credential.StoreId && x.Status == StoreStatus.Active, ct);
+        var terminal = await db.Terminals.SingleOrDefaultAsync(x => x.Id == credential.TerminalId && x.StoreId == credential.StoreId && x.Status == RecordStatus.ACTIVE, ct);
+        var store = await db.Stores.SingleOrDefaultAsync(x => x.Id == credential.StoreId && x.Status == RecordStatus.ACTIVE, ct);
         if (device is null || terminal is null || store is null) return null;
         credential.RecordAuthentication(clock.UtcNow);
         var checkpoint = await db.CentralSyncCheckpoints.SingleOrDefaultAsync(x => x.DeviceId == credential.DeviceId, ct);
@@ -78,7 +78,7 @@ public sealed class EfCentralDeviceCredentialAdministration(ITenantDbContextFact
         // Refuses to issue for a device, terminal or store binding that is not active, so a
         // credential is never created for a scope that AuthenticateAsync would reject.
         var bound = await db.Devices.AnyAsync(x => x.Id == c.DeviceId && x.TerminalId == c.TerminalId && x.Status == DeviceStatus.ACTIVE, ct)
-            && await db.Terminals.AnyAsync(x => x.Id == c.TerminalId && x.StoreId == c.StoreId && x.Status == TerminalStatus.Active, ct);
+            && await db.Terminals.AnyAsync(x => x.Id == c.TerminalId && x.StoreId == c.StoreId && x.Status == RecordStatus.ACTIVE, ct);
         if (!bound) throw new UnauthorizedAccessException("DEVICE_SCOPE_INVALID");
         // At most one active credential per device is expected; SingleOrDefault throws if two
         // exist. A found row is tracked, so a Detached state below means the new instance.

@@ -103,8 +103,8 @@ public sealed class EfCartLinePricingService {
   var promotion=await db.Promotions.AsNoTracking().Where(x=>x.StoreId==storeId&&x.ProductId==line.ProductId&&x.Status==PromotionStatus.ACTIVE&&x.ValidFrom<=clock.UtcNow&&x.ValidUntil>clock.UtcNow).OrderBy(x=>x.Id).FirstOrDefaultAsync(ct);
   // Roles above Staff may always apply a percentage. Staff may do so only when the policy grants
   // them a positive maximum.
-  bool canManualPct=_policy.Enabled&&(actor.Role>CartPricingRole.Staff||_policy.StaffMaximumPercent>0);
-  bool canManualAkcio=_policy.Enabled&&promotion!=null&&(actor.Role>CartPricingRole.Staff||_policy.StaffMayUseManualAkcio);
+  bool canManualPct=_policy.Enabled&&(actor.Role>PlatformRole.STAFF||_policy.StaffMaximumPercent>0);
+  bool canManualAkcio=_policy.Enabled&&promotion!=null&&(actor.Role>PlatformRole.STAFF||_policy.StaffMayUseManualAkcio);
   return new(line.Id,line.ProductId,line.DisplaySnapshot,line.Quantity,portions.Select(x=>new CartPricingPortionState(x.Id,x.Quantity,x.BaseUnitPriceBrutto,x.AppliedUnitPriceBrutto,x.ExclusiveDiscountSource,x.DiscountPercent,x.PromotionId,x.PromotionReservationId.HasValue)).ToArray(),promotion?.PromoPriceBrutto,canManualPct,canManualAkcio);
  }
  private async Task ApplyManualAkcio(CartPricingPortion portion,CartLine line,Cart cart,LimitedProductPromotion promotion,Guid root,CartPricingActor actor,CancellationToken ct){
@@ -153,14 +153,14 @@ public sealed class EfCartLinePricingService {
  private async Task<Cart?>Replay(Guid cartId,Guid operationId,string fingerprint,CancellationToken ct){var existing=await db.CartMutations.AsNoTracking().SingleOrDefaultAsync(x=>x.CartId==cartId&&x.OperationId==operationId,ct);if(existing==null)return null;if(CartPricingOperationFingerprint.Read(existing.Evidence)!=fingerprint)throw new InvalidOperationException("OPERATION_CONTEXT_MISMATCH");return await db.Carts.SingleAsync(x=>x.Id==cartId,ct);}
  private Task<Cart>LockCart(Guid id,CancellationToken ct)=>db.Carts.FromSqlInterpolated($"SELECT * FROM jallavan.carts WHERE id={id} FOR UPDATE").SingleAsync(ct);
  private Task<LimitedProductPromotion>LockPromotion(Guid id,CancellationToken ct)=>db.Promotions.FromSqlInterpolated($"SELECT * FROM jallavan.promotions WHERE id={id} FOR UPDATE").SingleAsync(ct);
- private Task<CartLine>Line(Guid id,Cart cart,CancellationToken ct)=>db.CartLines.SingleAsync(x=>x.Id==id&&x.CartId==cart.Id&&x.Status==CartLineStatus.Active,ct);
+ private Task<CartLine>Line(Guid id,Cart cart,CancellationToken ct)=>db.CartLines.SingleAsync(x=>x.Id==id&&x.CartId==cart.Id&&x.Status==RecordStatus.ACTIVE,ct);
  /// <summary>
  /// The portion is locked by id first, then checked against the line, so a portion id from another
  /// line is refused.
  /// </summary>
  private async Task<CartPricingPortion>Portion(Guid id,CartLine line,CancellationToken ct){var p=await db.CartPricingPortions.FromSqlInterpolated($"SELECT * FROM jallavan.cart_pricing_portions WHERE id={id} FOR UPDATE").SingleAsync(ct);if(p.CartLineId!=line.Id)throw new UnauthorizedAccessException("Pricing portion scope mismatch.");return p;}
  private async Task Recalculate(Cart cart,CancellationToken ct){
-  var lines=await db.CartLines.Where(x=>x.CartId==cart.Id&&x.Status==CartLineStatus.Active).ToDictionaryAsync(x=>x.Id,ct);
+  var lines=await db.CartLines.Where(x=>x.CartId==cart.Id&&x.Status==RecordStatus.ACTIVE).ToDictionaryAsync(x=>x.Id,ct);
   var portions=await db.CartPricingPortions.Where(x=>x.CartId==cart.Id).ToListAsync(ct);
   // U2-12 / v26: include pending portions added since SaveChanges not flushed
   var existing=db.ChangeTracker.Entries<CartPricingPortion>().Where(x=>x.Entity.CartId==cart.Id);

@@ -9,7 +9,7 @@ public sealed class EfCentralSyncConflictService(FoundationDbContext db, IClock 
     public async Task<CentralSyncConflict> ResolveAsync(ResolveCentralConflictCommand command, CancellationToken cancellationToken = default)
     {
         if (command.TenantId == Guid.Empty || command.TenantId != db.TenantId) throw new UnauthorizedAccessException("TENANT_SCOPE_INVALID");
-        if (command.ActorRole < AppRole.Manager) throw new UnauthorizedAccessException("MANAGER_REQUIRED");
+        if (command.ActorRole < PlatformRole.MANAGER) throw new UnauthorizedAccessException("MANAGER_REQUIRED");
         if (command.ConflictId == Guid.Empty || command.ResolutionOperationId == Guid.Empty || string.IsNullOrWhiteSpace(command.Actor) || string.IsNullOrWhiteSpace(command.Reason)) throw new ArgumentException("CONFLICT_RESOLUTION_INVALID");
         await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.ReadCommitted, cancellationToken);
         // A transaction-scoped advisory lock keyed on tenant plus conflict serialises resolutions
@@ -30,7 +30,7 @@ public sealed class EfCentralSyncConflictService(FoundationDbContext db, IClock 
             if (shortageIds.Count == 0) throw new InvalidOperationException("INVENTORY_RECONCILIATION_EVIDENCE_REQUIRED");
             // Every shortage for the operation needs at least one Reconciled resolution, and
             // Distinct keeps several resolutions of one shortage from counting twice.
-            if (await db.InventoryShortageResolutions.AsNoTracking().Where(x => shortageIds.Contains(x.ShortageId) && x.State == ShortageResolutionState.Reconciled).Select(x => x.ShortageId).Distinct().CountAsync(cancellationToken) != shortageIds.Count) throw new InvalidOperationException("INVENTORY_RECONCILIATION_INCOMPLETE");
+            if (await db.InventoryShortageResolutions.AsNoTracking().Where(x => shortageIds.Contains(x.ShortageId) && x.State == InventoryShortageResolutionState.RESOLVED).Select(x => x.ShortageId).Distinct().CountAsync(cancellationToken) != shortageIds.Count) throw new InvalidOperationException("INVENTORY_RECONCILIATION_INCOMPLETE");
         }
         conflict.Resolve(command.ResolutionOperationId, command.Reason, command.Actor, clock.UtcNow);
         await db.SaveChangesAsync(cancellationToken);

@@ -72,7 +72,7 @@ public sealed partial class EfCentralSyncService(
             // Ordering by primary first and then newest means the First() taken per product below
             // is its primary image, or the most recent active one if none is primary.
             var firstImages = await db.ProductImages.AsNoTracking()
-                .Where(x => x.Status == ProductImageStatus.ACTIVE)
+                .Where(x => x.Status == RecordStatus.ACTIVE)
                 .OrderByDescending(x => x.IsPrimary).ThenByDescending(x => x.CreatedAt).ToArrayAsync(ct);
             var images = firstImages.GroupBy(x => x.ProductId)
                 .ToDictionary(x => x.Key, x => x.First().AssetReference);
@@ -238,7 +238,7 @@ public sealed partial class EfCentralSyncService(
                 !methodValid)
             {
                 return await Conflict(db, scope, command, fingerprint,
-                    Domain.SyncConflictKind.CountAuthority,
+                    Domain.SyncConflictKind.INVENTORY_INVARIANT,
                     "OFFLINE_STOCKTAKE_AUTHORITY_CONFLICT",
                     new {
                         attempt.SessionId, attempt.LineId, attempt.ProductId,
@@ -293,7 +293,7 @@ public sealed partial class EfCentralSyncService(
             // Both the credential (active and not yet expired at the clock's current time) and the
             // device must match the full scope.
             if (s.TenantId == Guid.Empty || !await db.CentralDeviceCredentials.AsNoTracking().AnyAsync(
-                    x => x.Id == s.CredentialId && x.DeviceId == s.DeviceId && x.StoreId == s.StoreId && x.TerminalId == s.TerminalId && x.Status == DeviceCredentialStatus.ACTIVE && clock.UtcNow < x.ValidUntil, ct)
+                    x => x.Id == s.CredentialId && x.DeviceId == s.DeviceId && x.StoreId == s.StoreId && x.TerminalId == s.TerminalId && x.Status == CentralDeviceCredentialStatus.ACTIVE && clock.UtcNow < x.ValidUntil, ct)
                 || !await db.Devices.AsNoTracking().AnyAsync(x => x.Id == s.DeviceId && x.TerminalId == s.TerminalId && x.Status == DeviceStatus.ACTIVE, ct))
                 throw new UnauthorizedAccessException("DEVICE_SCOPE_INVALID");
         }
@@ -391,5 +391,166 @@ public sealed partial class EfCentralSyncService(
                 sale.PaymentMethod == "TRANSFER" &&
                 !string.Equals(invoiceConfiguration[prefix + "LiveTransferEnabled"], "true", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("LIVE_TRANSFER_NOT_ENABLED");
+        }
+        /// <summary>
+        /// One push attempt in its own context and serializable transaction. A repeated operation id
+        /// with the same fingerprint is answered REPLAYED from the stored mutation; with another
+        /// fingerprint it is refused. Stocktake attempts and offline cash sales are ingested; any other
+        /// mutation kind is refused.
+        /// </summary>
+        private async Task<SyncPushResult> PushOnceAsync(DeviceScope scope, SyncPushCommand command, CancellationToken ct)
+        {
+            if (command.OperationId == Guid.Empty || string.IsNullOrEmpty(command.PayloadJson) ||
+                Encoding.UTF8.GetByteCount(command.PayloadJson) > OfflineSyncProtocol.MaximumPayloadBytes)
+                throw new InvalidOperationException("OFFLINE_PAYLOAD_INVALID");
+            await using var db = factory.Create(scope.TenantId);
+            await ValidateScope(db, scope, ct);
+            var fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(command.MutationKind + "\n" + command.PayloadJson)));
+            await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+            var previous = await db.CentralSyncMutations.AsNoTracking()
+                .SingleOrDefaultAsync(x => x.DeviceId == scope.DeviceId && x.OperationId == command.OperationId, ct);
+            if (previous is not null)
+            {
+                if (previous.RequestFingerprint != fingerprint) throw new InvalidOperationException("OPERATION_ID_REUSED");
+                var known = await db.CentralSyncCheckpoints.AsNoTracking().SingleAsync(x => x.DeviceId == scope.DeviceId, ct);
+                var applied = await db.CentralSyncChanges.AsNoTracking().Where(x => x.OperationId == command.OperationId)
+                    .Select(x => (long?)x.Sequence).SingleOrDefaultAsync(ct);
+                await tx.CommitAsync(ct);
+                return new SyncPushResult(command.OperationId, previous.Outcome == SyncMutationOutcome.CONFLICT ? "CONFLICT" : "REPLAYED",
+                    previous.ErrorCode, EncodeCursor(applied ?? known.LastAcknowledgedSequence), known.Version, previous.ServerCommittedAt);
+            }
+            var result = command.MutationKind switch
+            {
+                OfflineSyncProtocol.StocktakeCountAttemptV1 => await IngestOfflineStocktakeAttempt(db, scope, command, fingerprint, ct),
+                OfflineSyncProtocol.OfflineCashSaleV1 => await IngestOfflineCashSale(db, scope, command, fingerprint, ct),
+                _ => throw new InvalidOperationException("OFFLINE_MUTATION_NOT_SUPPORTED")
+            };
+            if (failures is not null) await failures.HitAsync(OfflineCentralIngestionFailurePoint.BEFORE_ATOMIC_COMMIT, ct);
+            await tx.CommitAsync(ct);
+            return result;
+        }
+
+        /// <summary>
+        /// Rebuilds the till's sale from its package exactly as the till committed it: cart, lines and
+        /// pricing portions, the immutable sale, its payment and receipt, the cash effect in the
+        /// session it was taken in, and the stock movements of tracked products (stock may go negative,
+        /// with a shortage recorded). The accepted sale is published as a change for the other devices.
+        /// </summary>
+        private async Task<SyncPushResult> IngestOfflineCashSale(FoundationDbContext db, DeviceScope scope, SyncPushCommand command, string fingerprint, CancellationToken ct)
+        {
+            OfflineCashSaleContract sale;
+            try { sale = OfflineCashSaleContract.Parse(command.PayloadJson); }
+            catch (Exception e) when (e is JsonException or InvalidOperationException or NotSupportedException) { throw new InvalidOperationException("OFFLINE_PAYLOAD_INVALID"); }
+            // The package must name the authenticated tenant, store, terminal and device and the
+            // pushed operation id.
+            if (sale.TenantId != scope.TenantId || sale.StoreId != scope.StoreId || sale.TerminalId != scope.TerminalId ||
+                sale.DeviceId != scope.DeviceId || sale.OperationId != command.OperationId || sale.IsExchange)
+                throw new UnauthorizedAccessException("OFFLINE_SALE_SCOPE_INVALID");
+            OfflineSalePreconditions.ValidatePackage(sale);
+            OfflineSalePreconditions.Validate(sale);
+            ValidateTransferIngestion(scope, sale);
+            if (!Enum.TryParse<PaymentMethod>(sale.PaymentMethod, false, out var method)) throw new InvalidOperationException("OFFLINE_PAYMENT_METHOD_INVALID");
+            if (await db.OfflineSaleAcceptances.AnyAsync(x => x.OperationId == sale.OperationId || x.SaleId == sale.SaleId, ct) ||
+                await db.Sales.AnyAsync(x => x.Id == sale.SaleId, ct))
+                return await Conflict(db, scope, command, fingerprint, SyncConflictKind.IMMUTABLE_EVIDENCE, "OFFLINE_SALE_ALREADY_RECORDED", new { sale.SaleId }, ct);
+            var session = await db.CashSessions.SingleOrDefaultAsync(x => x.Id == sale.CashSessionId && x.StoreId == scope.StoreId && x.TerminalId == scope.TerminalId, ct);
+            if (session is null || session.Currency != sale.Currency || sale.OccurredAtUtc < session.OpenedAtUtc ||
+                session.ClosedAtUtc.HasValue && sale.OccurredAtUtc > session.ClosedAtUtc.Value)
+                return await Conflict(db, scope, command, fingerprint, SyncConflictKind.CASH_SESSION_INVALID, "OFFLINE_CASH_SESSION_INVALID", new { sale.CashSessionId }, ct);
+            var productIds = sale.Lines.Where(x => !x.IsOpenItem).Select(x => x.ProductId).Distinct().ToArray();
+            var products = await db.Products.Where(x => productIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id, ct);
+            var missing = productIds.Where(x => !products.ContainsKey(x)).ToArray();
+            if (missing.Length > 0)
+                return await Conflict(db, scope, command, fingerprint, SyncConflictKind.PRODUCT_AUTHORITY, "OFFLINE_PRODUCT_UNKNOWN", new { ProductIds = missing }, ct);
+
+            var reference = await ResolveOfflineSaleReference(db, scope, sale.SaleNumber, sale.OperationId, ct);
+            var totals = new CartTotals(sale.Currency, sale.BaseMerchandiseTotal, sale.Lines.Sum(x => x.LineDiscountTotal), sale.Lines.Sum(x => x.PromotionDiscountTotal),
+                sale.Lines.Sum(x => x.CartDiscountTotal), sale.MerchandisePayableTotal, sale.DrsTotal, sale.MerchandisePayableTotal + sale.DrsTotal,
+                sale.RoundingAdjustment, sale.FinalPayableTotal);
+            var cart = Cart.RestoreOffline(sale.CartId!.Value, scope.TenantId, scope.StoreId, scope.TerminalId, sale.Currency, sale.Actor, totals);
+            db.Add(cart);
+            var restored = new List<(OfflineSaleLineContract Line, CartLine? CartLine, CartPricingPortion? Portion, GenericCartLine? Generic)>();
+            foreach (var line in sale.Lines)
+            {
+                if (line.IsOpenItem)
+                {
+                    var generic = GenericCartLine.RestoreOffline(line.CartLineId!.Value, cart, line.GenericPolicyId!.Value, line.GenericCategoryId!.Value,
+                        line.DisplayName, line.Quantity, line.BaseUnitPriceBrutto, line.TaxClassId!.Value, line.TaxRate!.Value, line.AgeRestricted, line.GenericPolicyVersion!.Value);
+                    db.Add(generic); restored.Add((line, null, null, generic));
+                    continue;
+                }
+                BarcodeType? barcodeType = Enum.TryParse<BarcodeType>(line.BarcodeType, false, out var parsedType) ? parsedType : null;
+                var cartLine = CartLine.RestoreOffline(line.CartLineId!.Value, cart, line.ProductId, line.DisplayName, line.Barcode, barcodeType, line.BarcodeMultiplier,
+                    line.Quantity, line.BaseUnitPriceBrutto, line.AppliedUnitPriceBrutto, line.TaxClassId, line.DrsConfigurationId, line.DrsFee,
+                    line.Quantity == 0m ? 0m : line.DrsQuantity / line.Quantity, sale.Currency);
+                var source = Enum.Parse<CartDiscountSource>(line.DiscountSource);
+                var portion = CartPricingPortion.RestoreOffline(line.CartPricingPortionId!.Value, cartLine, line.Quantity, line.AppliedUnitPriceBrutto, source,
+                    line.DiscountPercent, line.PromotionId, line.PromotionReservationId, line.PromotionVersionSnapshot);
+                db.AddRange(cartLine, portion); restored.Add((line, cartLine, portion, null));
+            }
+            cart.Convert();
+            var restoredSale = Sale.RestoreOffline(sale.SaleId, cart, reference, sale.OperationId, sale.OccurredAtUtc, "JALLAVAN_CART_PRICING_V1");
+            db.Add(restoredSale);
+            var saleLines = new List<SaleLine>();
+            foreach (var (line, cartLine, portion, generic) in restored)
+            {
+                if (generic is not null) { db.Add(GenericSaleLine.RestoreOffline(line.LineId, restoredSale, generic, line.CartDiscountTotal, line.MerchandiseTotal)); continue; }
+                var baseTotal = line.BaseUnitPriceBrutto * line.Quantity;
+                var saleLine = SaleLine.RestoreOffline(line.LineId, restoredSale, cartLine!, line.BaseName ?? line.DisplayName, line.Amount, line.Unit, line.TaxRate,
+                    baseTotal, line.LineDiscountTotal, line.PromotionDiscountTotal, line.CartDiscountTotal, line.MerchandiseTotal);
+                db.AddRange(saleLine, SalePricingPortion.RestoreOffline(line.SalePricingPortionId!.Value, saleLine, portion!, line.LineDiscountTotal,
+                    line.PromotionDiscountTotal, line.CartDiscountTotal, line.MerchandiseTotal));
+                saleLines.Add(saleLine);
+            }
+            var payment = Payment.RestoreOffline(sale.PaymentId, restoredSale, sale.OccurredAtUtc, method);
+            db.Add(payment);
+            if (method == PaymentMethod.CASH) db.Add(CashSessionSettlementEffect.RestoreOfflineHistorical(session, payment, sale.Actor));
+            // The receipt keeps the till's number and snapshot; the central issues its own lookup
+            // token, stored protected with its hash.
+            var snapshot = sale.ReceiptSnapshot!;
+            var token = receiptTokenGenerator.Generate();
+            ReceiptLookupPayload.Create(token);
+            var protector = receiptTokenProtector ?? AesReceiptLookupTokenProtector.FromEnvironment();
+            db.Add(Receipt.RestoreOffline(sale.ReceiptId, restoredSale, payment, sale.ReceiptNumber, protector.Protect(token), EfReceiptService.Hash(token), sale.OperationId,
+                clock.UtcNow, snapshot.StoreTimeZoneId, snapshot.LocalOccurrence, snapshot.StoreCode, snapshot.LegalBusinessName, snapshot.StoreDisplayName, snapshot.Address,
+                snapshot.TerminalCode, snapshot.TerminalName, snapshot.TaxNumber, snapshot.Locale, snapshot.CompanyRegistration, snapshot.Contact, snapshot.OpeningHours));
+            await db.SaveChangesAsync(ct);
+
+            // Stock leaves tracked products as it did at the till, even below zero: the sale already
+            // happened, so a shortage is recorded instead of refusing it.
+            var demand = saleLines.GroupBy(x => x.ProductId).ToDictionary(x => x.Key, x => x.Sum(y => y.Quantity));
+            var modes = await new EfInventoryPolicyResolver(db).ResolveAsync(scope.TenantId, scope.StoreId, demand.Keys, ct);
+            var tracked = demand.Keys.Where(x => modes[x].Mode != InventoryTrackingMode.NOT_TRACKED).ToArray();
+            if (tracked.Length > 0)
+            {
+                var locks = await InventoryCoordinator.LockAsync(db, scope.StoreId, tracked, ct);
+                foreach (var l in saleLines.Where(x => locks.ContainsKey(x.ProductId)).OrderBy(x => x.ProductId).ThenBy(x => x.Id))
+                {
+                    var balance = locks[l.ProductId]; var opening = balance.Quantity;
+                    db.Add(InventoryCoordinator.ApplyPhysicalPosSale(balance, InventoryMovementType.SALE_OUT, l.Quantity, InventoryOrigin.OFFLINE_POS, InventorySourceType.SALE_LINE,
+                        l.Id, restoredSale.Id, sale.OperationId, reference, sale.Actor, sale.OccurredAtUtc, l.ProductId, scope.TerminalId, $"CartLine:{l.CartLineId}"));
+                    var shortage = l.Quantity - Math.Min(l.Quantity, Math.Max(opening, 0m));
+                    if (shortage > 0)
+                        db.Add(new InventoryShortage(balance, InventorySourceType.SALE_LINE, l.Id, restoredSale.Id, sale.OperationId, l.Quantity, l.Quantity, shortage,
+                            reference, sale.Actor, sale.OccurredAtUtc, opening, balance.Quantity));
+                }
+                await InventoryCoordinator.AuthorizeWrite(db, ct);
+            }
+
+            var dependencies = JsonSerializer.Serialize((command.DependencyOperationIds ?? Array.Empty<Guid>()).Distinct().OrderBy(x => x));
+            db.Add(new OfflineSaleAcceptance(scope.TenantId, scope.StoreId, scope.TerminalId, scope.DeviceId, sale.CashSessionId, sale.SaleId, sale.PaymentId,
+                sale.ReceiptId, sale.OperationId, reference, sale.ReceiptNumber, sale.FinalPayableTotal, sale.Currency, sale.Actor, sale.OccurredAtUtc,
+                fingerprint, command.PayloadJson, clock.UtcNow));
+            // The accepted sale is published under the sale id, so other devices receive it through
+            // PullAsync.
+            db.Add(new CentralSyncChange(scope.TenantId, "OFFLINE_SALE_ACCEPTED", sale.SaleId, 1, command.PayloadJson, clock.UtcNow, command.OperationId,
+                scope.StoreId, scope.TerminalId, scope.DeviceId, sale.OccurredAtUtc, dependencies, command.ContractVersion));
+            db.Add(new CentralSyncMutation(scope.TenantId, scope.DeviceId, command.OperationId, command.MutationKind, fingerprint, SyncMutationOutcome.APPLIED,
+                null, null, clock.UtcNow, scope.StoreId, scope.TerminalId, dependencies, sale.OccurredAtUtc, command.ContractVersion));
+            var checkpoint = await db.CentralSyncCheckpoints.SingleAsync(x => x.DeviceId == scope.DeviceId, ct);
+            checkpoint.Pushed(clock.UtcNow);
+            await db.SaveChangesAsync(ct);
+            var sequence = await db.CentralSyncChanges.Where(x => x.OperationId == command.OperationId).Select(x => x.Sequence).SingleAsync(ct);
+            return new SyncPushResult(command.OperationId, "APPLIED", null, EncodeCursor(sequence), checkpoint.Version, clock.UtcNow);
         }
     }

@@ -52,8 +52,8 @@ public sealed class EfCheckoutService(FoundationDbContext db,IClock clock,ICheck
    // A reservation that expired since preparation must go back through prepare for customer
    // reconfirmation.
    if(cart.PromotionReservationExpired)throw new InvalidOperationException("PROMOTION_RESERVATION_EXPIRED: revalidation required.");
-   var lines=await db.CartLines.Where(x=>x.CartId==cart.Id&&x.Status==CartLineStatus.Active).OrderBy(x=>x.Id).ToListAsync(ct);
-   var genericLines=await db.GenericCartLines.Where(x=>x.CartId==cart.Id&&x.Status==CartLineStatus.Active).OrderBy(x=>x.Id).ToListAsync(ct);
+   var lines=await db.CartLines.Where(x=>x.CartId==cart.Id&&x.Status==RecordStatus.ACTIVE).OrderBy(x=>x.Id).ToListAsync(ct);
+   var genericLines=await db.GenericCartLines.Where(x=>x.CartId==cart.Id&&x.Status==RecordStatus.ACTIVE).OrderBy(x=>x.Id).ToListAsync(ct);
    if(lines.Count==0&&genericLines.Count==0)throw new InvalidOperationException("Cart is empty.");
    var portions=await db.CartPricingPortions.Where(x=>x.CartId==cart.Id).OrderBy(x=>x.Id).ToListAsync(ct);
    ValidatePortions(lines,portions);
@@ -143,10 +143,10 @@ foreach(var let in lineP)
    if(tx!=null)await tx.DisposeAsync();
   }
  }
- async Task<CartTotals> Calculate(Cart cart,PaymentMethod method,CancellationToken ct){var lines=await db.CartLines.Where(x=>x.CartId==cart.Id&&x.Status==CartLineStatus.Active).ToDictionaryAsync(x=>x.Id,ct);var portions=await db.CartPricingPortions.Where(x=>x.CartId==cart.Id).ToListAsync(ct);var input=portions.Where(x=>lines.ContainsKey(x.CartLineId)).Select(x=>{var line=lines[x.CartLineId];return new CartPricingLineInput(x.Quantity,x.BaseUnitPriceBrutto,x.AppliedUnitPriceBrutto,x.ExclusiveDiscountSource,line.DrsFeeSnapshot,line.DrsQuantityPerMerchandiseUnit);}).ToList();input.AddRange(await EfGenericSaleService.PricingInputsAsync(db,cart.Id,ct));decimal? increment=null;int places=0;var country=await db.Tenants.Where(x=>x.Id==cart.TenantId).Select(x=>x.Country).SingleAsync(ct);
+ async Task<CartTotals> Calculate(Cart cart,PaymentMethod method,CancellationToken ct){var lines=await db.CartLines.Where(x=>x.CartId==cart.Id&&x.Status==RecordStatus.ACTIVE).ToDictionaryAsync(x=>x.Id,ct);var portions=await db.CartPricingPortions.Where(x=>x.CartId==cart.Id).ToListAsync(ct);var input=portions.Where(x=>lines.ContainsKey(x.CartLineId)).Select(x=>{var line=lines[x.CartLineId];return new CartPricingLineInput(x.Quantity,x.BaseUnitPriceBrutto,x.AppliedUnitPriceBrutto,x.ExclusiveDiscountSource,line.DrsFeeSnapshot,line.DrsQuantityPerMerchandiseUnit);}).ToList();input.AddRange(await EfGenericSaleService.PricingInputsAsync(db,cart.Id,ct));decimal? increment=null;int places=0;var country=await db.Tenants.Where(x=>x.Id==cart.TenantId).Select(x=>x.Country).SingleAsync(ct);
   // A rule with Any applicability is preferred over a cash-only rule. Without a matching rule, the
   // increment stays null and zero decimal places are passed.
-  var rounding=await db.PaymentRoundingRules.Where(x=>x.Market==country&&x.Currency==cart.Currency&&x.Status==PaymentRoundingRuleStatus.Active&&(x.Applicability==PaymentRoundingApplicability.Any||(method==PaymentMethod.CASH&&x.Applicability==PaymentRoundingApplicability.Cash))).OrderByDescending(x=>x.Applicability==PaymentRoundingApplicability.Any).FirstOrDefaultAsync(ct);
+  var rounding=await db.PaymentRoundingRules.Where(x=>x.Market==country&&x.Currency==cart.Currency&&x.Status==RecordStatus.ACTIVE&&(x.Applicability==RoundingApplicability.ALL_PAYMENTS||(method==PaymentMethod.CASH&&x.Applicability==RoundingApplicability.CASH_ONLY))).OrderByDescending(x=>x.Applicability==RoundingApplicability.ALL_PAYMENTS).FirstOrDefaultAsync(ct);
   if(rounding!=null){increment=rounding.Increment;places=rounding.DecimalPlaces;}
   return CartPricingCalculator.Calculate(new(cart.Currency,cart.CartDiscountPercent,input,method==PaymentMethod.CASH?SettlementKind.CASH:SettlementKind.NON_CASH,increment,places));}
 /// <summary>

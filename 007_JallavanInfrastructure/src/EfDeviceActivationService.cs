@@ -28,7 +28,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
         // Preview checks the code but doesn't count failed attempts and doesn't consume anything.
         if (code.Channel != c.Channel || !code.Available(clock.UtcNow) || !DeviceSecretHasher.Verify(secret, code.SecretHash, code.SecretSalt))
             throw new DeviceActivationException("ACTIVATION_CODE_UNAVAILABLE");
-        var terminal = await db.Terminals.AsNoTracking().SingleAsync(x => x.Id == code.TerminalId && x.StoreId == code.StoreId && x.Status == TerminalStatus.Active, ct);
+        var terminal = await db.Terminals.AsNoTracking().SingleAsync(x => x.Id == code.TerminalId && x.StoreId == code.StoreId && x.Status == RecordStatus.ACTIVE, ct);
         return new DeviceActivationPreviewResult(terminal.Id, terminal.Code, terminal.Name, CanonicalTerminalLabel(terminal.Code), code.Purpose);
     }
 
@@ -55,7 +55,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
         // protected secret, with the replay flag set. Reusing the OperationId with any different
         // request field fails the fingerprint check.
         if (existing != null) { RequireFingerprint(existing.RequestFingerprint, fingerprint); return new IssuedDeviceActivationCode(FormatCode(existing.CodeId, protector.Unprotect(existing.ProtectedOneTimeSecret)), existing.ExpiresAtUtc, existing.Channel, existing.Purpose, true); }
-        if (!await db.Stores.AnyAsync(x => x.Id == c.StoreId && x.Status == StoreStatus.Active, ct) || !await db.Terminals.AnyAsync(x => x.Id == c.TerminalId && x.StoreId == c.StoreId && x.Status == TerminalStatus.Active, ct)) throw new DeviceActivationException("ACTIVATION_SCOPE_INVALID");
+        if (!await db.Stores.AnyAsync(x => x.Id == c.StoreId && x.Status == RecordStatus.ACTIVE, ct) || !await db.Terminals.AnyAsync(x => x.Id == c.TerminalId && x.StoreId == c.StoreId && x.Status == RecordStatus.ACTIVE, ct)) throw new DeviceActivationException("ACTIVATION_SCOPE_INVALID");
         var secret = Base64Url(RandomNumberGenerator.GetBytes(32));
         var codeId = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(12));
         var (salt,hash)=DeviceSecretHasher.Create(secret);
@@ -116,7 +116,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
         // Only the nonce hash is stored. The presented nonce is hashed and compared in fixed time.
         if (!DeviceSecretHasher.Verify(secret, code.SecretHash, code.SecretSalt) || !Fixed(Hash(c.Nonce), challenge.NonceHash)) throw new DeviceActivationException("ACTIVATION_PROOF_INVALID");
         VerifySignature(c);
-        var tenant = await db.Tenants.SingleAsync(ct);var terminal = await db.Terminals.SingleAsync(x => x.Id == code.TerminalId && x.StoreId == code.StoreId && x.Status == TerminalStatus.Active, ct);var store = await db.Stores.SingleAsync(x => x.Id == code.StoreId && x.Status == StoreStatus.Active, ct);
+        var tenant = await db.Tenants.SingleAsync(ct);var terminal = await db.Terminals.SingleAsync(x => x.Id == code.TerminalId && x.StoreId == code.StoreId && x.Status == RecordStatus.ACTIVE, ct);var store = await db.Stores.SingleAsync(x => x.Id == code.StoreId && x.Status == RecordStatus.ACTIVE, ct);
         // A new-device code needs the terminal to have no active device. A transfer code needs
         // one.
         var oldDevice = await db.Devices.SingleOrDefaultAsync(x => x.TerminalId == code.TerminalId && x.Status == DeviceStatus.ACTIVE, ct); if (code.Purpose == DeviceActivationPurpose.NEW_DEVICE && oldDevice != null) throw new DeviceActivationException("DEVICE_TRANSFER_REQUIRED");
@@ -135,7 +135,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
             }
             // The old device and all its active credentials are revoked before the replacement is
             // created, inside the same transaction.
-            foreach(var old in await db.CentralDeviceCredentials.Where(x=>x.DeviceId==oldDevice.Id&&x.Status==DeviceCredentialStatus.Active).ToListAsync(ct))old.Revoke(clock.UtcNow);oldDevice.Revoke(clock.UtcNow);await db.SaveChangesAsync(ct);
+            foreach(var old in await db.CentralDeviceCredentials.Where(x=>x.DeviceId==oldDevice.Id&&x.Status==CentralDeviceCredentialStatus.ACTIVE).ToListAsync(ct))old.Revoke(clock.UtcNow);oldDevice.Revoke(clock.UtcNow);await db.SaveChangesAsync(ct);
         }
         // The new device is saved before the old binding records it as successor.
         var device = new Device(tenant, terminal);device.Activate(c.PublicKeySpki, c.KeyAlgorithm, clock.UtcNow);db.Add(device);await db.SaveChangesAsync(ct);
@@ -176,7 +176,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
     {
         // Identity and history are served only while the caller's credential is still active for
         // that device.
-        if(!await db.CentralDeviceCredentials.AnyAsync(x=>x.Id==s.CredentialId&&x.DeviceId==s.DeviceId&&x.Status==DeviceCredentialStatus.Active,ct))throw new UnauthorizedAccessException();
+        if(!await db.CentralDeviceCredentials.AnyAsync(x=>x.Id==s.CredentialId&&x.DeviceId==s.DeviceId&&x.Status==CentralDeviceCredentialStatus.ACTIVE,ct))throw new UnauthorizedAccessException();
     }
     /// <summary>
     /// Collapses runs of spaces and ignores case. For example, "  till   one " becomes "TILL ONE".

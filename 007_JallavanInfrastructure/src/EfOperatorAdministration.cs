@@ -25,7 +25,7 @@ public sealed class EfOperatorAdministration(ITenantDbContextFactory factory, IC
         // Serializable isolation keeps two concurrent requests with the same OperationId from both
         // missing the prior event and both writing.
         await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
-        if (!await db.DeviceInstallationBindings.AnyAsync(x => x.Channel == DeviceReleaseChannel.TESTER && x.Status == DeviceInstallationStatus.Active, ct))
+        if (!await db.DeviceInstallationBindings.AnyAsync(x => x.Channel == DeviceReleaseChannel.TESTER && x.Status == DeviceInstallationBindingStatus.ACTIVE, ct))
             throw new UnauthorizedAccessException("TESTER_TENANT_SCOPE_REQUIRED");
         // A prior disable event with this OperationId means the request is a repeat; it must name
         // the same operator or it is rejected.
@@ -59,8 +59,8 @@ public sealed class EfOperatorAdministration(ITenantDbContextFactory factory, IC
         var login = EfOperatorAuthentication.Normalize(c.Login);
         await using var db = Factory.Create(c.TenantId);
         await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
-        var tenantScoped = await db.Tenants.AnyAsync(x => x.Id == c.TenantId && x.Status == TenantStatus.Active, ct)
-            && await db.DeviceInstallationBindings.AnyAsync(x => x.Channel == DeviceReleaseChannel.TESTER && x.Status == DeviceInstallationStatus.Active, ct);
+        var tenantScoped = await db.Tenants.AnyAsync(x => x.Id == c.TenantId && x.Status == RecordStatus.ACTIVE, ct)
+            && await db.DeviceInstallationBindings.AnyAsync(x => x.Channel == DeviceReleaseChannel.TESTER && x.Status == DeviceInstallationBindingStatus.ACTIVE, ct);
         if (!tenantScoped) throw new UnauthorizedAccessException("TESTER_TENANT_SCOPE_REQUIRED");
         var previous = await db.OperatorSecurityEvents.AsNoTracking()
             .SingleOrDefaultAsync(x => x.CorrelationId == c.OperationId && x.Operation == "OPERATOR_PROVISION", ct);

@@ -30,22 +30,22 @@ public sealed class EfOperatorAuthentication(
                 x.DeviceId == d.DeviceId
                 && x.TerminalId == d.TerminalId && x.StoreId == d.StoreId
                 && x.Channel == channel
-                && x.Status == DeviceBindingStatus.Active, ct)
+                && x.Status == DeviceInstallationBindingStatus.ACTIVE, ct)
             && await db.CentralDeviceCredentials.AnyAsync(x =>
                 x.Id == d.CredentialId && x.DeviceId == d.DeviceId
                 && x.TerminalId == d.TerminalId && x.StoreId == d.StoreId
-                && x.Status == CredentialStatus.Active
+                && x.Status == CentralDeviceCredentialStatus.ACTIVE
                 && x.ValidUntil > now, ct)
             && await db.Devices.AnyAsync(x =>
                 x.Id == d.DeviceId && x.TerminalId == d.TerminalId
                 && x.Status == DeviceStatus.ACTIVE, ct)
             && await db.Terminals.AnyAsync(x =>
                 x.Id == d.TerminalId && x.StoreId == d.StoreId
-                && x.Status == TerminalStatus.Active, ct)
+                && x.Status == RecordStatus.ACTIVE, ct)
             && await db.Stores.AnyAsync(x =>
-                x.Id == d.StoreId && x.Status == StoreStatus.Active, ct)
+                x.Id == d.StoreId && x.Status == RecordStatus.ACTIVE, ct)
             && await db.Tenants.AnyAsync(x =>
-                x.Id == d.TenantId && x.Status == TenantStatus.Active, ct);
+                x.Id == d.TenantId && x.Status == RecordStatus.ACTIVE, ct);
         if (!valid)
             throw new UnauthorizedAccessException("OPERATOR_DEVICE_SCOPE_INVALID");
     }

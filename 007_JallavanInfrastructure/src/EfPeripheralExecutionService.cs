@@ -64,7 +64,7 @@ public sealed class EfPeripheralExecutionService(
         // The oldest active unit barcode wins, with Id as tie-breaker so the choice is stable when
         // creation times are equal.
         var barcode = await db.Barcodes.AsNoTracking()
-            .Where(x => x.ProductId == product.Id && x.Status == BarcodeStatus.Active && x.Type == BarcodeType.UNIT)
+            .Where(x => x.ProductId == product.Id && x.Status == RecordStatus.ACTIVE && x.Type == BarcodeType.UNIT)
             .OrderBy(x => x.CreatedAt).ThenBy(x => x.Id).Select(x => x.Value).FirstOrDefaultAsync(cancellationToken)
             ?? throw new InvalidOperationException("VALID_UNIT_EAN_REQUIRED");
         // Encoding is attempted only to validate the value; an invalid EAN-13 fails before any

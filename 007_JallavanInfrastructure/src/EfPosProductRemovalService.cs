@@ -20,7 +20,7 @@ public sealed class EfPosProductRemovalService(FoundationDbContext db)
         // writer can move it in between.
         if (product.Version != expectedVersion) throw new DbUpdateConcurrencyException("Product version conflict.");
         product.Deactivate();
-        foreach (var code in await db.Barcodes.Where(x => x.TenantId == scope.TenantId && x.ProductId == id && x.Status == BarcodeStatus.Active).ToListAsync(ct)) code.Retire();
+        foreach (var code in await db.Barcodes.Where(x => x.TenantId == scope.TenantId && x.ProductId == id && x.Status == RecordStatus.ACTIVE).ToListAsync(ct)) code.Retire();
         // Saved before the change record is built so it carries the product version after
         // deactivation.
         await db.SaveChangesAsync(ct);

@@ -14,7 +14,7 @@ public sealed class EfPosUpdateService : IPosUpdateService
     public EfPosUpdateService(ITenantDbContextFactory factory,IClock clock,DeviceReleaseChannel runtimeChannel){dbFactory=factory;this.clock=clock;this.runtimeChannel=runtimeChannel;}
     private async Task<SoftwareChannel> AllowedChannel(FoundationDbContext db,DeviceScope scope,CancellationToken ct)
     {
-        var live=await db.DeviceInstallationBindings.AsNoTracking().SingleOrDefaultAsync(x=>x.DeviceId==scope.DeviceId&&x.TerminalId==scope.TerminalId&&x.StoreId==scope.StoreId&&x.Status==DeviceBindingStatus.Active,ct)??throw new UnauthorizedAccessException("UPDATE_ACTIVE_BINDING_REQUIRED");
+        var live=await db.DeviceInstallationBindings.AsNoTracking().SingleOrDefaultAsync(x=>x.DeviceId==scope.DeviceId&&x.TerminalId==scope.TerminalId&&x.StoreId==scope.StoreId&&x.Status==DeviceInstallationBindingStatus.ACTIVE,ct)??throw new UnauthorizedAccessException("UPDATE_ACTIVE_BINDING_REQUIRED");
         // The binding's channel must equal the channel this service instance runs on; Test
         // instances skip the inventory lookup entirely.
         if(live.Channel!=runtimeChannel) throw new UnauthorizedAccessException("UPDATE_CHANNEL_MISMATCH"); if(runtimeChannel==DeviceReleaseChannel.TESTER)return SoftwareChannel.TESTER;

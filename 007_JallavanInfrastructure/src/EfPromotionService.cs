@@ -43,9 +43,9 @@ public sealed class EfPromotionService
         if(await _db.PromotionMutations.AnyAsync(x=>x.OperationId==c.OperationId,ct))throw new InvalidOperationException("Operation ID already used.");
         var p=await LockPromotion(c.PromotionId,ct);Version(p.DefinitionVersion,c.ExpectedPromotionVersion);
         var cart=await _db.Carts.SingleAsync(x=>x.Id==c.CartId,ct);Version(cart.Version,c.ExpectedCartVersion);cart.EnsureActive();
-        var line=await _db.CartLines.SingleAsync(x=>x.Id==c.CartLineId&&x.CartId==cart.Id&&x.Status==CartLineStatus.Active,ct);
+        var line=await _db.CartLines.SingleAsync(x=>x.Id==c.CartLineId&&x.CartId==cart.Id&&x.Status==RecordStatus.ACTIVE,ct);
         if(p.StoreId!=cart.StoreId||p.ProductId!=line.ProductId||p.TenantId!=cart.TenantId||p.Currency!=cart.Currency)throw new InvalidOperationException("Promotion scope mismatch.");
-        var normal=await _db.CartPricingPortions.SingleAsync(x=>x.CartLineId==line.Id&&x.ExclusiveDiscountSource==CartPricingAdjustmentKind.None,ct);
+        var normal=await _db.CartPricingPortions.SingleAsync(x=>x.CartLineId==line.Id&&x.ExclusiveDiscountSource==CartDiscountSource.NONE,ct);
         // The request must be positive and must not exceed the units still at normal price on the
         // line.
         if(c.RequestedQuantity<=0||c.RequestedQuantity>normal.Quantity)throw new ArgumentOutOfRangeException(nameof(c.RequestedQuantity));
@@ -73,7 +73,7 @@ public sealed class EfPromotionService
         // any change.
         if(await _db.CartMutations.AsNoTracking().AnyAsync(x=>x.CartId==cartId&&x.OperationId==operationId,ct))return await _db.Carts.SingleAsync(x=>x.Id==cartId,ct);
         var cart=await LockCart(cartId,ct);Version(cart.Version,expectedCartVersion);cart.EnsureActive();
-        var line=await _db.CartLines.SingleAsync(x=>x.Id==lineId&&x.CartId==cartId&&x.Status==CartLineStatus.Active,ct);
+        var line=await _db.CartLines.SingleAsync(x=>x.Id==lineId&&x.CartId==cartId&&x.Status==RecordStatus.ACTIVE,ct);
         await ReleaseActiveReservations(cart,lineId,operationId,actor,ct);line.Remove();_db.Add(new CartMutation(cart,operationId,CartMutationKind.PRODUCT_REMOVED,lineId,"Promotion reservations released; Product removed"));
         await Recalculate(cart,ct);await _db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return cart;
     }
@@ -148,7 +148,7 @@ public sealed class EfPromotionService
     {
         // Released units go back into the line's single undiscounted portion. If the whole normal
         // quantity had been promoted, no such portion exists, so a new one is created.
-        var normal=await _db.CartPricingPortions.SingleOrDefaultAsync(x=>x.CartLineId==promo.CartLineId&&x.ExclusiveDiscountSource==CartPricingAdjustmentKind.None,ct);
+        var normal=await _db.CartPricingPortions.SingleOrDefaultAsync(x=>x.CartLineId==promo.CartLineId&&x.ExclusiveDiscountSource==CartDiscountSource.NONE,ct);
         if(normal is null)_db.Add(new CartPricingPortion(await _db.CartLines.SingleAsync(x=>x.Id==promo.CartLineId,ct),quantity));
         else normal.Resize(normal.Quantity+quantity);
         // The promotional portion is removed when it is fully released and shrunk otherwise. For
@@ -157,7 +157,7 @@ public sealed class EfPromotionService
     }
     private async Task Recalculate(Cart cart,CancellationToken ct)
     {
-        var lines=await _db.CartLines.Where(x=>x.CartId==cart.Id&&x.Status==CartLineStatus.Active).ToDictionaryAsync(x=>x.Id,ct);var portions=await _db.CartPricingPortions.Where(x=>x.CartId==cart.Id).ToListAsync(ct);
+        var lines=await _db.CartLines.Where(x=>x.CartId==cart.Id&&x.Status==RecordStatus.ACTIVE).ToDictionaryAsync(x=>x.Id,ct);var portions=await _db.CartPricingPortions.Where(x=>x.CartId==cart.Id).ToListAsync(ct);
         // Adds portions created in this unit of work that the query above cannot see yet, such as
         // a split-off promotional portion or a recreated normal portion. Without it, totals would
         // miss quantities that have not been saved.

@@ -74,7 +74,7 @@ public sealed partial class EfReturnService
         var productIds = decisions.Select(x => x.Line.OperationalProductId).ToList();
         // Exchange cart products are included so their stock rows are locked in the same pass as
         // the returned products.
-        if (p.ExchangeCartId is { } cartId) productIds.AddRange(await db.CartLines.Where(x => x.CartId == cartId && x.Status == CartLineStatus.Active).Select(x => x.ProductId).ToListAsync(ct));
+        if (p.ExchangeCartId is { } cartId) productIds.AddRange(await db.CartLines.Where(x => x.CartId == cartId && x.Status == RecordStatus.ACTIVE).Select(x => x.ProductId).ToListAsync(ct));
         var modes = await new EfInventoryPolicyResolver(db).ResolveAsync(p.TenantId, p.StoreId, productIds, ct);
         var lotModes = await new EfLotPolicyResolver(db).ResolveAsync(p.TenantId, p.StoreId, productIds, ct);
         // Only STOCK-tracked products are locked; the lookup into modes assumes the resolver

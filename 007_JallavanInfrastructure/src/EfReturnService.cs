@@ -263,7 +263,7 @@ public sealed partial class EfReturnService
         if(balance>0&&method==PaymentMethod.CASH)
         {
             string country=await db.Tenants.Where(x=>x.Id==tenant).Select(x=>x.Country).SingleAsync(ct);
-            PaymentRoundingRule? rule=await db.PaymentRoundingRules.SingleOrDefaultAsync(x=>x.Market==country&&x.Currency==cart.Currency&&x.Status==PaymentRoundingRuleStatus.Active&&(x.Applicability==PaymentRoundingApplicability.All||x.Applicability==PaymentRoundingApplicability.Cash),ct);
+            PaymentRoundingRule? rule=await db.PaymentRoundingRules.SingleOrDefaultAsync(x=>x.Market==country&&x.Currency==cart.Currency&&x.Status==RecordStatus.ACTIVE&&(x.Applicability==RoundingApplicability.ALL_PAYMENTS||x.Applicability==RoundingApplicability.CASH_ONLY),ct);
             if(rule is not null){RoundingResult rounded=PaymentRoundingCalculator.Apply(balance,rule.Increment,rule.DecimalPlaces);adjustment=rounded.RoundingAdjustment;final=rounded.PayableTotal;}
         }
         return(cart.MerchandisePayableTotal,cart.DrsTotal,balance,adjustment,final,cart.Version);

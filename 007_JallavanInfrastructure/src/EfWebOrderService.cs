@@ -38,7 +38,7 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
             return await Result(replayed, true, ct);
         }
 
-        var channel = await db.CommerceChannels.SingleAsync(x => x.Id == c.ChannelId && x.State == ChannelState.Active, ct);
+        var channel = await db.CommerceChannels.SingleAsync(x => x.Id == c.ChannelId && x.State == CommerceChannelState.ACTIVE, ct);
         // A new delivery id for an order that already exists is either a replay, when the payload
         // hash is the same, or a post-checkout edit, which is rejected and recorded for review.
         var existingOrder = await db.WebOrders.SingleOrDefaultAsync(x => x.ChannelId == c.ChannelId && x.ExternalOrderId == c.ExternalOrderId, ct);
@@ -98,11 +98,11 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
                 continue;
             }
             var product = await db.Products.SingleAsync(x => x.Id == mapping.ProductId, ct);
-            var barcode = await db.Barcodes.SingleAsync(x => x.ProductId == mapping.ProductId && x.Value == input.Sku && x.Status == BarcodeStatus.Active, ct);
+            var barcode = await db.Barcodes.SingleAsync(x => x.ProductId == mapping.ProductId && x.Value == input.Sku && x.Status == RecordStatus.ACTIVE, ct);
             // Catalogue quantity is ordered quantity times the barcode multiplier, for example 3
             // packs of 6 gives 18 units.
             var quantity = input.Quantity * barcode.Multiplier;
-            var promotion = await db.Promotions.Where(x => x.StoreId == channel.FulfilmentStoreId && x.ProductId == product.Id && x.Status == LimitedPromotionStatus.Active && x.ValidFrom <= c.OccurredAt && x.ValidUntil > c.OccurredAt).Select(x => x.PromoPriceBrutto).SingleOrDefaultAsync(ct);
+            var promotion = await db.Promotions.Where(x => x.StoreId == channel.FulfilmentStoreId && x.ProductId == product.Id && x.Status == PromotionStatus.ACTIVE && x.ValidFrom <= c.OccurredAt && x.ValidUntil > c.OccurredAt).Select(x => x.PromoPriceBrutto).SingleOrDefaultAsync(ct);
             var price = promotion ?? product.BaseSellingPriceBrutto;
             var expected = price * barcode.Multiplier;
             // A -1 sentinel stands in for an applicable product with no fee valid at OccurredAt,

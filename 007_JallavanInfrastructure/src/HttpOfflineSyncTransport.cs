@@ -19,13 +19,13 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
     public async Task<OfflineTransportResult> DeliverAsync(OfflineQueueItem item, string payloadJson, CancellationToken cancellationToken = default)
     {
         var token = await jbi.GetAccessTokenAsync(cancellationToken);
-        // With no usable token nothing is sent. The item is reported as retryable rather than
+        // With no usable token nothing is sent. The item is reported as auth-blocked rather than
         // rejected, so it stays in the queue.
-        if (string.IsNullOrWhiteSpace(token)) return new OfflineTransportResult(OfflineDeliveryDisposition.RetryableFailure, "CENTRAL_AUTHENTICATION_REQUIRED", RejectionReasonCode: null);
+        if (string.IsNullOrWhiteSpace(token)) return new OfflineTransportResult(OfflineDeliveryDisposition.AUTH_BLOCKED, "CENTRAL_AUTHENTICATION_REQUIRED", item.Id.ToString("N"));
         if (item.Kind == OfflineOperationKind.INVENTORY_ADJUSTMENT) return await DeliverInventoryAsync(item, payloadJson, token, cancellationToken);
         // Inventory adjustments were routed away above, so any kind left unmapped here is a caller
         // error, not a delivery outcome.
-        var operationType = item.Kind switch { OfflineOperationKind.CASH_SALE => "OFFLINE_CASH_SALE_V1", OfflineOperationKind.EXCHANGE => "OFFLINE_EXCHANGE_V1", OfflineOperationKind.STOCKTAKE_COUNT_ATTEMPT => "STOCKTAKE_COUNT_ATTEMPT_V1", _ => throw new InvalidOperationException("OFFLINE_MUTATION_NOT_DELIVERABLE") };
+        var operationType = item.Kind switch { OfflineOperationKind.CASH_SALE => OfflineSyncProtocol.OfflineCashSaleV1, OfflineOperationKind.EXCHANGE => OfflineSyncProtocol.OfflineExchangeV1, OfflineOperationKind.STOCKTAKE_COUNT_ATTEMPT => OfflineSyncProtocol.StocktakeCountAttemptV1, _ => throw new InvalidOperationException("OFFLINE_MUTATION_NOT_DELIVERABLE") };
         using var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/sync/push");
         request.Content = JsonContent.Create(new { clientOperationId = item.OperationId, operationType, payload = payloadJson, centralCheckpoint = await jbj.GetCheckpointVersionAsync(cancellationToken), definitions = Array.Empty<Guid>(), definitionVersion = 2 });
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
@@ -36,12 +36,12 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
         using var response = await jbh.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         var correlation = response.Headers.TryGetValues("X-Correlation-ID", out var values) ? values.FirstOrDefault() : item.Id.ToString("N");
         // Authentication failures are checked before any body is read. Each one comes back as a
-        // retryable failure, so the item stays queued until a token is accepted.
-        if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden) return new OfflineTransportResult(OfflineDeliveryDisposition.RetryableFailure, "CENTRAL_AUTHENTICATION_REQUIRED", correlation);
+        // auth-blocked result, so the item stays queued until a token is accepted.
+        if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden) return new OfflineTransportResult(OfflineDeliveryDisposition.AUTH_BLOCKED, "CENTRAL_AUTHENTICATION_REQUIRED", correlation);
         // 5xx and 429 mean the server may or may not have applied the operation, so the result
         // keeps the same operation id and a retry can be matched to the first attempt.
-        if ((int)response.StatusCode >= 500 || (int)response.StatusCode == 429) return new OfflineTransportResult(OfflineDeliveryDisposition.AmbiguousRetainOperationId, $"HTTP_{(int)response.StatusCode}", correlation);
-        if (response.StatusCode == System.Net.HttpStatusCode.UpgradeRequired) return new OfflineTransportResult(OfflineDeliveryDisposition.ProtocolUpdateRequired, "PROTOCOL_UPDATE_REQUIRED", correlation);
+        if ((int)response.StatusCode >= 500 || (int)response.StatusCode == 429) return new OfflineTransportResult(OfflineDeliveryDisposition.RETRY, $"HTTP_{(int)response.StatusCode}", correlation);
+        if (response.StatusCode == System.Net.HttpStatusCode.UpgradeRequired) return new OfflineTransportResult(OfflineDeliveryDisposition.PROTOCOL_BLOCKED, "PROTOCOL_UPDATE_REQUIRED", correlation);
         JsonDocument? body = null;
         // A body that is not JSON is tolerated. A success status with no readable outcome then
         // falls through to the ambiguous case, keeping the operation id.
@@ -62,18 +62,18 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
             // missing one, keeps the operation id so the retry can get an authoritative answer.
             return outcome switch
             {
-                "APPLIED" => new OfflineTransportResult(OfflineDeliveryDisposition.Applied, RejectionReasonCode: null, ResponseCorrelationId: correlation, AcceptedCursor: cursor),
-                "REPLAYED" => new OfflineTransportResult(OfflineDeliveryDisposition.REPLAYED, RejectionReasonCode: null, ResponseCorrelationId: correlation, AcceptedCursor: cursor),
-                "CONFLICT" => new OfflineTransportResult(OfflineDeliveryDisposition.CONFLICT, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode),
-                "REJECTED" => new OfflineTransportResult(OfflineDeliveryDisposition.REJECTED, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode),
-                _ => new OfflineTransportResult(OfflineDeliveryDisposition.AmbiguousRetainOperationId, "CENTRAL_RESPONSE_INVALID", correlation)
+                "APPLIED" => new OfflineTransportResult(OfflineDeliveryDisposition.ACCEPTED, null, correlation, CentralSequence: cursor),
+                "REPLAYED" => new OfflineTransportResult(OfflineDeliveryDisposition.REPLAYED, null, correlation, CentralSequence: cursor),
+                "CONFLICT" => new OfflineTransportResult(OfflineDeliveryDisposition.CONFLICT, code, correlation, ReasonCode: reason, HttpStatus: (int)response.StatusCode),
+                "REJECTED" => new OfflineTransportResult(OfflineDeliveryDisposition.REJECTED, code, correlation, ReasonCode: reason, HttpStatus: (int)response.StatusCode),
+                _ => new OfflineTransportResult(OfflineDeliveryDisposition.RETRY, "CENTRAL_RESPONSE_INVALID", correlation)
             };
         }
         // Any other non-success status is final. 409 maps to a conflict and everything else to a
         // rejection.
         return response.StatusCode == System.Net.HttpStatusCode.Conflict
-            ? new OfflineTransportResult(OfflineDeliveryDisposition.CONFLICT, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode)
-            : new OfflineTransportResult(OfflineDeliveryDisposition.REJECTED, code, correlation, RejectionReasonCode: reason, HttpStatusCode: (int)response.StatusCode);
+            ? new OfflineTransportResult(OfflineDeliveryDisposition.CONFLICT, code, correlation, ReasonCode: reason, HttpStatus: (int)response.StatusCode)
+            : new OfflineTransportResult(OfflineDeliveryDisposition.REJECTED, code, correlation, ReasonCode: reason, HttpStatus: (int)response.StatusCode);
     }
     /// <summary>
     /// Adjustments go to their own endpoint. The signed delta is split into a direction and a
@@ -101,10 +101,10 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
         using var response = await jbh.SendAsync(request, ct);
         // The server-failure check comes before the auth check here, the reverse of the sync push
         // order. Both checks come before the body is read.
-        if ((int)response.StatusCode >= 500 || (int)response.StatusCode == 429) return new OfflineTransportResult(OfflineDeliveryDisposition.AmbiguousRetainOperationId, $"HTTP_{(int)response.StatusCode}", RejectionReasonCode: null);
-        if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden) return new OfflineTransportResult(OfflineDeliveryDisposition.RetryableFailure, "CENTRAL_AUTHENTICATION_REQUIRED", RejectionReasonCode: null);
+        if ((int)response.StatusCode >= 500 || (int)response.StatusCode == 429) return new OfflineTransportResult(OfflineDeliveryDisposition.RETRY, $"HTTP_{(int)response.StatusCode}", item.Id.ToString("N"));
+        if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden) return new OfflineTransportResult(OfflineDeliveryDisposition.AUTH_BLOCKED, "CENTRAL_AUTHENTICATION_REQUIRED", item.Id.ToString("N"));
         using var body = await response.Content.ReadFromJsonAsync<JsonDocument>(ct);
-        if (!response.IsSuccessStatusCode) return new OfflineTransportResult(response.StatusCode == System.Net.HttpStatusCode.Conflict ? OfflineDeliveryDisposition.CONFLICT : OfflineDeliveryDisposition.REJECTED, Property(body?.RootElement, "code") ?? $"HTTP_{(int)response.StatusCode}", RejectionReasonCode: null);
+        if (!response.IsSuccessStatusCode) return new OfflineTransportResult(response.StatusCode == System.Net.HttpStatusCode.Conflict ? OfflineDeliveryDisposition.CONFLICT : OfflineDeliveryDisposition.REJECTED, Property(body?.RootElement, "code") ?? $"HTTP_{(int)response.StatusCode}", item.Id.ToString("N"));
         // A success body is required to hold productId, after and balanceVersion. The GetProperty
         // calls throw if any of them is absent.
         var result = body!.RootElement;
@@ -112,7 +112,7 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
         // An acknowledgement for a different product is refused. Otherwise its balance would be
         // anchored to the wrong item.
         if (productId != adjustment.ProductId) throw new InvalidOperationException("OFFLINE_INVENTORY_ACKNOWLEDGEMENT_INVALID");
-        return new OfflineTransportResult(OfflineDeliveryDisposition.Applied, RejectionReasonCode: null, ResponseCorrelationId: null, AcceptedCursor: null, InventoryAcknowledgement: new OfflineInventoryAnchor(productId, result.GetProperty("after").GetDecimal(), result.GetProperty("balanceVersion").GetInt64()));
+        return new OfflineTransportResult(OfflineDeliveryDisposition.ACCEPTED, null, item.Id.ToString("N"), Inventory: new OfflineInventoryAnchor(productId, result.GetProperty("after").GetDecimal(), result.GetProperty("balanceVersion").GetInt64()));
     }
     /// <summary>
     /// Only string-valued properties of a JSON object are read. Numbers, nulls and non-object roots

@@ -71,7 +71,7 @@ public sealed class LiveInvoiceBankReceipts(ITenantDbContextFactory factory)
  // payment, only an exchange is accepted, and it must have a TRANSFER return settlement for the
  // same amount.
  var payment=await db.Payments.SingleOrDefaultAsync(x=>x.SaleId==accepted.SaleId,ct);if(payment is not null){if(payment.Method!=PaymentMethod.TRANSFER||payment.SettlementAmount!=request.Amount||payment.Status!=PaymentStatus.COMPLETED)throw new InvalidOperationException("INVOICE_PAYMENT_CONFLICT");}
- else{var exchange=package.IsExchange&&await db.ReturnSettlements.AnyAsync(x=>x.Id==package.PaymentId&&x.Method==ReturnSettlementMethod.TRANSFER&&x.Amount==request.Amount,ct);if(!exchange)throw new InvalidOperationException("INVOICE_PAYMENT_NOT_FOUND");}
+ else{var exchange=package.IsExchange&&await db.ReturnSettlements.AnyAsync(x=>x.Id==package.PaymentId&&x.Method==PaymentMethod.TRANSFER&&x.Amount==request.Amount,ct);if(!exchange)throw new InvalidOperationException("INVOICE_PAYMENT_NOT_FOUND");}
  // A unique violation (23505) on either key means another writer got in despite the lock, and it
  // is reported as the same reuse error.
  existing=new(request,scope.DeviceId,now);await using(var gate=Command(db,"INSERT INTO jallavan.invoice_bank_receipts(tenant_id,store_id,invoice_operation,operation_id,sale_id,device_id,receipt_json) VALUES(@t,@s,@i,@o,@sale,@d,@j)",("t",scope.TenantId),("s",scope.StoreId),("i",request.InvoiceOperation),("o",request.OperationId),("sale",accepted.SaleId),("d",scope.DeviceId),("j",JsonSerializer.Serialize(existing)))){try{await gate.ExecuteNonQueryAsync(ct);}catch(Npgsql.PostgresException ex) when(ex.SqlState=="23505"){throw new InvalidOperationException("INVOICE_ALREADY_PAID_OR_OPERATION_REUSED");}await db.SaveChangesAsync(ct);}}

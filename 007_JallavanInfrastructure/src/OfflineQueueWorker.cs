@@ -31,13 +31,13 @@ public sealed class OfflineQueueWorker(
                 try { result = await transport.DeliverAsync(item, await store.ReadPayloadAsync(item.Id, ct), ct); }
                 catch (HttpRequestException)
                 {
-                    result = new OfflineTransportResult(OfflineDeliveryDisposition.AmbiguousRetryable,
-                        "CENTRAL_UNAVAILABLE");
+                    result = new OfflineTransportResult(OfflineDeliveryDisposition.RETRY,
+                        "CENTRAL_UNAVAILABLE", item.Id.ToString("N"));
                 }
                 catch (TaskCanceledException) when (!ct.IsCancellationRequested)
                 {
-                    result = new OfflineTransportResult(OfflineDeliveryDisposition.AmbiguousRetryable,
-                        "CENTRAL_TIMEOUT");
+                    result = new OfflineTransportResult(OfflineDeliveryDisposition.RETRY,
+                        "CENTRAL_TIMEOUT", item.Id.ToString("N"));
                 }
                 await store.CompleteAsync(item.Id, result, clock.UtcNow, ct);
             }

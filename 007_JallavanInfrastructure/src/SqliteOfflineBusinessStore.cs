@@ -184,8 +184,8 @@ INSERT OR IGNORE INTO local_sync_state(singleton,last_applied_sequence) VALUES(1
             // the plaintext is zeroed afterwards either way.
             if((string)existing[4]!=initialFp){
                 var packageCipher=(byte[])existing[5];
-                var aad=Encoding.UTF8.GetBytes(input.OperationId.ToString("N"));
-                var plain=protector.Unprotect(packageCipher,aad);
+                var packageAad=Encoding.UTF8.GetBytes(input.OperationId.ToString("N"));
+                var plain=protector.Unprotect(packageCipher,packageAad);
                 try{
                     var parsed=OfflineCashSaleContract.Parse(Encoding.UTF8.GetString(plain));
                     if(RequestFingerprint(parsed)!=initialFp)throw new InvalidOperationException("IDEMPOTENCY_KEY_REUSE_MISMATCH");
@@ -317,7 +317,7 @@ INSERT OR IGNORE INTO local_sync_state(singleton,last_applied_sequence) VALUES(1
         // Items already in a terminal state are left as they are, so a duplicate completion
         // changes nothing.
         if(LocalSaleLifecycle.IsTerminal(await Scalar(c,tx,"SELECT state FROM outbox WHERE id=$id",ct,("$id",queueId))as string??throw new KeyNotFoundException("OFFLINE_QUEUE_ITEM_NOT_FOUND")))return;
-        var state=result.Disposition switch{OfflineDeliveryDisposition.ACCEPTED or OfflineDeliveryDisposition.IdempotentReplay=>"ACCEPTED",OfflineDeliveryDisposition.RetryDelayed=>"RETRY_DELAYED",OfflineDeliveryDisposition.AuthorizationRequired=>"AUTH_BLOCKED",OfflineDeliveryDisposition.CONFLICT=>"CONFLICT",OfflineDeliveryDisposition.RejectedPermanently=>"REJECTED",OfflineDeliveryDisposition.DeadLetter=>"DEAD_LETTER",_=>throw new ArgumentOutOfRangeException()};
+        var state=result.Disposition switch{OfflineDeliveryDisposition.ACCEPTED or OfflineDeliveryDisposition.REPLAYED=>"ACCEPTED",OfflineDeliveryDisposition.RETRY=>"RETRY_DELAYED",OfflineDeliveryDisposition.AUTH_BLOCKED=>"AUTH_BLOCKED",OfflineDeliveryDisposition.CONFLICT=>"CONFLICT",OfflineDeliveryDisposition.REJECTED=>"REJECTED",OfflineDeliveryDisposition.PROTOCOL_BLOCKED=>"DEAD_LETTER",_=>throw new ArgumentOutOfRangeException()};
         // The inventory_version guard keeps an older anchor from overwriting a newer central
         // quantity. Known quantity is then recomputed from central plus the still-pending delta.
         if(state=="ACCEPTED"&&result.Inventory is {} anchor){var operationId=Guid.Parse((string)await Scalar(c,tx,"SELECT operation_id FROM outbox WHERE id=$id",ct,("$id",queueId))!);await AcknowledgeInventoryAsync(c,tx,operationId,anchor.ProductId,ct);await Cmd(c,tx,"UPDATE products SET central_quantity=$quantity,inventory_version=$version WHERE product_id=$product AND inventory_version<=$version",ct,("$quantity",D(anchor.Quantity)),("$version",anchor.Version),("$product",anchor.ProductId));await Cmd(c,tx,"UPDATE products SET known_quantity=CAST(central_quantity AS NUMERIC)+CAST(local_pending_delta AS NUMERIC) WHERE product_id=$product",ct,("$product",anchor.ProductId));}

@@ -54,17 +54,17 @@ public sealed class TesterWooCatalogReconciliationService(FoundationDbContext db
         // The tenant in the command must equal the context's tenant, and all ids and the actor
         // must be present.
         if (command.TenantId == Guid.Empty || command.ChannelId == Guid.Empty || command.OperationId == Guid.Empty || string.IsNullOrWhiteSpace(command.Actor) || db.TenantId != command.TenantId) throw new InvalidOperationException("TESTER_WOO_RECONCILIATION_PLAN_INVALID");
-        var channel = await db.CommerceChannels.AsNoTracking().SingleAsync(x => x.Id == command.ChannelId && x.State == CommerceState.Active, ct);
+        var channel = await db.CommerceChannels.AsNoTracking().SingleAsync(x => x.Id == command.ChannelId && x.State == CommerceChannelState.ACTIVE, ct);
         var authority = JallavanEndpointAuthority.RequireTesterWebshop(new(channel.BaseUrl, UriKind.Absolute));
-        var reference = await db.CommerceCredentialReferences.AsNoTracking().SingleAsync(x => x.ChannelId == channel.Id && x.State == CommerceState.Active, ct);
+        var reference = await db.CommerceCredentialReferences.AsNoTracking().SingleAsync(x => x.ChannelId == channel.Id && x.State == CommerceCredentialState.ACTIVE, ct);
         // Only this one environment reference may supply the credential. Any other configured
         // reference is refused before any secret is fetched.
         if (reference.ApiSecretReference != "env:JALLAVAN_TESTER_WOO_API_CREDENTIAL") throw new InvalidOperationException("TESTER_WOO_SECRET_REFERENCE_BLOCKED");
         var material = await secrets.GetAsync(reference.ApiSecretReference, ct) ?? throw new InvalidOperationException("TESTER_WOO_CREDENTIAL_UNAVAILABLE");
         var woo = await ReadWoo(authority, material, ct);
-        var barcodes = await db.Barcodes.AsNoTracking().Where(x => x.Status == BarcodeStatus.Active).Select(x => new { x.Value, x.ProductId }).ToListAsync(ct);
+        var barcodes = await db.Barcodes.AsNoTracking().Where(x => x.Status == RecordStatus.ACTIVE).Select(x => new { x.Value, x.ProductId }).ToListAsync(ct);
         var active = (await db.Products.AsNoTracking().Where(x => x.Status == ProductStatus.ACTIVE).Select(x => x.Id).ToListAsync(ct)).ToHashSet();
-        var mappings = await db.CommerceProductMappings.AsNoTracking().Where(x => x.ChannelId == command.ChannelId && x.State == CommerceState.Active).ToListAsync(ct);
+        var mappings = await db.CommerceProductMappings.AsNoTracking().Where(x => x.ChannelId == command.ChannelId && x.State == CommerceMappingState.ACTIVE).ToListAsync(ct);
         // Barcodes of inactive products are dropped before grouping, so a value shared with a
         // retired product still resolves to a single active product.
         var exact = barcodes.Where(x => active.Contains(x.ProductId)).GroupBy(x => x.Value, StringComparer.Ordinal).ToDictionary(x => x.Key, x => x.Select(y => y.ProductId).Distinct().ToArray(), StringComparer.Ordinal);

@@ -1,0 +1,5 @@
+using Jallavan.Domain;
+
+namespace Jallavan.Infrastructure;
+
+public sealed record ReceiptLookupResult(Receipt Receipt, Sale Sale);

@@ -9,7 +9,7 @@ public static class CapabilityAuthorization
     public static void TenantAdmin(TenantFeatureActor actor)
     {
         // Relies on enum ordering, so any role ordered at or above ADMIN passes.
-        if (actor.Role < TenantUserRole.ADMIN) throw new UnauthorizedAccessException("ADMIN or OWNER required.");
+        if (actor.Role < PlatformRole.ADMIN) throw new UnauthorizedAccessException("ADMIN or OWNER required.");
         Guard.Text(actor.Reference, 256);
     }
     public static void PlatformAdmin(PlatformAdministrativeActor actor)

@@ -58,4 +58,3 @@ public interface ICentralDeviceCredentialAdministration
  Task RevokeAsync(Guid tenantId,Guid deviceId,string actor,PlatformRole actorRole,CancellationToken ct=default);
 }
 
-public enum WebRemoteDisposition { SUCCESS, RETRY, DEAD_LETTER, UNKNOWN_RESULT }

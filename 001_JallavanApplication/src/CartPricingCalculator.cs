@@ -29,15 +29,15 @@ public static class CartPricingCalculator
             var gross = line.BaseUnitPrice * line.Quantity;
             var afterMarkdown = line.AppliedUnitPrice * line.Quantity;
             manual += gross;
-            if (line.ExclusiveDiscountSource == CartDiscountSource.ManualMarkdown)
+            if (line.ExclusiveDiscountSource == CartDiscountSource.LINE)
                 automatic += gross - afterMarkdown;
-            if (line.ExclusiveDiscountSource is CartDiscountSource.PromotionMarkdown or CartDiscountSource.PricingRuleMarkdown)
+            if (line.ExclusiveDiscountSource is CartDiscountSource.PROMOTION or CartDiscountSource.MANUAL_AKCIO)
                 exclusive += gross - afterMarkdown;
 
             var lineAfterCartDiscount = afterMarkdown;
             // The cart-wide percentage only reaches lines with no exclusive discount source, so
             // markdown lines never take a second discount.
-            if (line.ExclusiveDiscountSource == CartDiscountSource.None && input.CartDiscountPercent is { } percent)
+            if (line.ExclusiveDiscountSource == CartDiscountSource.NONE && input.CartDiscountPercent is { } percent)
             {
                 Cart.Percent(percent);
                 // Example: a 20.00 line at 10 percent gives 2.00 discount and leaves 18.00.

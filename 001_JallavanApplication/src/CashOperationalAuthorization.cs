@@ -4,10 +4,6 @@ using System.Threading.Tasks;
 using Jallavan.Domain;
 
 namespace Jallavan.Application;
-public interface ICashOperationalAuthorization {
-    Task RequireAsync(Guid tenantId, Guid storeId, string capability, CashActor actor, CancellationToken ct = default);
-    Task<bool> IsGrantedAsync(Guid tenantId, Guid storeId, string capability, CashActor actor, CancellationToken ct = default);
-}
 public sealed record CashActor(string Reference, PlatformRole Role);
 public sealed class DefaultCashOperationalAuthorization : ICashOperationalAuthorization {
     public static DefaultCashOperationalAuthorization Instance { get; } = new();

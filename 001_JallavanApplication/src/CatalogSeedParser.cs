@@ -150,8 +150,8 @@ public static class CatalogSeedParser
             {
                 var first = group.First();
                 var barcodeState = barcodeCandidateCounts[first.Barcode] > 1
-                    ? SeedConflictState.Conflict
-                    : SeedConflictState.None;
+                    ? SeedConflictState.BARCODE_CONFLICT
+                    : SeedConflictState.NONE;
                 return new CatalogSeedCandidate(
                     first.NormalizedRecordHash,
                     first.Barcode,

@@ -9,7 +9,7 @@ public static class CommercialPolicy
  /// <summary>
  /// Role comparison relies on enum order, so roles declared after StoreManager pass.
  /// </summary>
- public static void RequireManager(CommercialActor actor){if(actor.Role<PlatformRole.StoreManager)throw new UnauthorizedAccessException("Manager role or above required for confidential commercial intelligence.");Guard.Text(actor.Reference,256);}
+ public static void RequireManager(CommercialActor actor){if(actor.Role<PlatformRole.MANAGER)throw new UnauthorizedAccessException("Manager role or above required for confidential commercial intelligence.");Guard.Text(actor.Reference,256);}
  /// <summary>
  /// The default threshold mode requires both the absolute and the percentage saving to be met; any
  /// other mode accepts either one.

@@ -1,4 +1,3 @@
-using Jallavan.Domain.Commercial;
 
 namespace Jallavan.Application;
 

@@ -7,7 +7,7 @@ public static class DeviceActivationPolicy
  /// <summary>
  /// Every channel other than Test maps to the production host.
  /// </summary>
- public static string ExpectedAuthority(DeviceReleaseChannel channel)=>channel==DeviceReleaseChannel.Test?"api.test.jallavan.example":"api.jallavan.example";
+ public static string ExpectedAuthority(DeviceReleaseChannel channel)=>channel==DeviceReleaseChannel.TESTER?"api.test.jallavan.example":"api.jallavan.example";
  /// <summary>
  /// Host comparison is exact and case-sensitive, so a host differing only in letter case, or
  /// carrying a trailing dot or port, is rejected.

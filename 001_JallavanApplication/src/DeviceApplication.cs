@@ -5,10 +5,10 @@ public static class DeviceAuthorization
 {
     public static void RequireManager(DeviceActor actor)
     {
-        // Relies on ActorRole's numeric order: Manager and any higher-valued role pass. The role
+        // Relies on PlatformRole's numeric order: MANAGER and any higher-valued role pass. The role
         // check runs before the reference check, so a low-role actor fails as unauthorized even
         // with a bad reference.
-        if (actor.Role < ActorRole.Manager)
+        if (actor.Role < PlatformRole.MANAGER)
             throw new UnauthorizedAccessException("Manager device authority required.");
 
         // The reference is still validated for authorized callers, capped at 256.

@@ -5,7 +5,7 @@ public static class EntitlementResolver{
  /// A single effective manual override decides alone, either way; two or more throw rather than
  /// pick one. Without an override, any other effective grant allows, regardless of its effect.
  /// </summary>
- public static bool Resolve(Guid tenantId,Guid featureId,IEnumerable<TenantFeature> entitlements,DateTimeOffset now){if(tenantId==Guid.Empty||featureId==Guid.Empty)throw new ArgumentException("Scope required.");var applicable=entitlements.Where(e=>e.TenantId==tenantId&&e.FeatureId==featureId&&e.EffectiveAt(now)).ToArray();var overrides=applicable.Where(e=>e.Source==GrantSource.ManualOverride).ToArray();if(overrides.Length>1)throw new InvalidOperationException("Conflicting manual overrides; refuse ambiguous authorization.");if(overrides.Length==1)return overrides[0].Effect==GrantEffect.Allow;return applicable.Any(e=>e.Source!=GrantSource.ManualOverride);}
+ public static bool Resolve(Guid tenantId,Guid featureId,IEnumerable<TenantFeature> entitlements,DateTimeOffset now){if(tenantId==Guid.Empty||featureId==Guid.Empty)throw new ArgumentException("Scope required.");var applicable=entitlements.Where(e=>e.TenantId==tenantId&&e.FeatureId==featureId&&e.EffectiveAt(now)).ToArray();var overrides=applicable.Where(e=>e.Source==GrantSource.MANUAL).ToArray();if(overrides.Length>1)throw new InvalidOperationException("Conflicting manual overrides; refuse ambiguous authorization.");if(overrides.Length==1)return overrides[0].Effect==GrantEffect.FORCE_ENABLED;return applicable.Any(e=>e.Source!=GrantSource.MANUAL);}
 }
 /// <summary>
 /// Throws instead of returning false, so callers proceed only when the reader reports the feature

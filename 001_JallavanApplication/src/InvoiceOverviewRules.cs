@@ -25,9 +25,10 @@ public static class InvoiceOverviewRules
         decimal cash = 0, card = 0, debt = 0;
         int count = 0;
         // The period is half-open: from is included, to is excluded, compared against the UTC
-        // creation time.
+        // creation time. Unless pending ones are asked for, only issued invoices count: READY,
+        // and CANCEL_UNKNOWN, whose cancellation is not yet confirmed.
         foreach (var document in latest.Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < to
-            && (includePending || x.TestStatus == InvoiceTestStatus.Test)))
+            && (includePending || x.State is "READY" or "CANCEL_UNKNOWN")))
         {
             if (document.Total < 0) throw new InvalidOperationException("INVOICE_OVERVIEW_INVALID_TOTAL");
             count++;

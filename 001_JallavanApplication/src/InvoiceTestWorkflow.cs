@@ -80,9 +80,9 @@ public static class InvoiceTestScenarios
         InvoicePreviewLine[] lines = scenario switch
         {
             "BASIC_1270" => [new("JALLAVAN teszt termék", 1, 1270, 0.27m, false)],
-            "DISCOUNT_DRS" => [new("Teszt üdítő - 10% kedvezmény után", 1, 396, 0.27m), new("DRS visszaváltási díj - egyutas", 1, 50, IsDeposit: true)],
-            "MIXED_RETURN" => [new("Teszt visszáru", -1, -1000, 0.27m), new("Teszt új termék", 2, 2540, 0.27m), new("DRS visszaváltási díj - egyutas", 2, 100, IsDeposit: true)],
-            "PACK_12" => [new("Teszt gyűjtő - 12 darab", 12, 5280, 0.27m), new("DRS visszaváltási díj - egyutas", 12, 600, IsDeposit: true)],
+            "DISCOUNT_DRS" => [new("Teszt üdítő - 10% kedvezmény után", 1, 396, 0.27m), new("DRS visszaváltási díj - egyutas", 1, 50, Drs: true)],
+            "MIXED_RETURN" => [new("Teszt visszáru", -1, -1000, 0.27m), new("Teszt új termék", 2, 2540, 0.27m), new("DRS visszaváltási díj - egyutas", 2, 100, Drs: true)],
+            "PACK_12" => [new("Teszt gyűjtő - 12 darab", 12, 5280, 0.27m), new("DRS visszaváltási díj - egyutas", 12, 600, Drs: true)],
             "ZERO_EXCHANGE" => [new("Teszt csere - új termék", 1, 100, 0.27m), new("Teszt csere - visszáru", -1, -100, 0.27m)],
             _ => throw new ArgumentException("INVOICE_TEST_SCENARIO_INVALID")
         };

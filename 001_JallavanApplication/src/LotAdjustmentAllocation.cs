@@ -12,7 +12,7 @@ public static class LotAuthorization
     {
         // Roles are compared by their integer values, so this check assumes PlatformRole members
         // are declared in ascending order of rights; reordering the enum changes who passes.
-        if ((int)actor.Role < (int)Jallavan.Domain.PlatformRole.Staff)
+        if ((int)actor.Role < (int)Jallavan.Domain.PlatformRole.STAFF)
             throw new System.UnauthorizedAccessException();
 
         // The reference is checked only after the role passes, so an under-privileged caller gets
@@ -21,7 +21,7 @@ public static class LotAuthorization
     }
     public static void RequireManager(LotActor actor)
     {
-        if ((int)actor.Role < (int)Jallavan.Domain.PlatformRole.Manager)
+        if ((int)actor.Role < (int)Jallavan.Domain.PlatformRole.MANAGER)
             throw new System.UnauthorizedAccessException("Manager role or above required.");
 
         Jallavan.Domain.Guard.Text(actor.Reference, 256);

@@ -9,7 +9,7 @@ public static class ManagementAuthorization
     {
         // Rejects a blank actor reference as well as any role ranked below Staff, comparing roles
         // by their numeric values.
-        if (string.IsNullOrWhiteSpace(actor.Reference) || (int)actor.Role < (int)ManagementRole.Staff) throw new UnauthorizedAccessException("Staff role required.");
+        if (string.IsNullOrWhiteSpace(actor.Reference) || (int)actor.Role < (int)Jallavan.Domain.PlatformRole.STAFF) throw new UnauthorizedAccessException("Staff role required.");
     }
 
     public static void RequireManager(ManagementActor actor)
@@ -17,6 +17,6 @@ public static class ManagementAuthorization
         RequireStaff(actor);
         // Runs after the staff check, so a blank reference fails with the staff message before the
         // role is checked for Manager.
-        if ((int)actor.Role < (int)ManagementRole.Manager) throw new UnauthorizedAccessException("Manager role required.");
+        if ((int)actor.Role < (int)Jallavan.Domain.PlatformRole.MANAGER) throw new UnauthorizedAccessException("Manager role required.");
     }
 }

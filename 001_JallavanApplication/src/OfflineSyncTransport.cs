@@ -1,4 +1,3 @@
-using Jallavan.Domain.Products;
 namespace Jallavan.Application;
 
 public sealed record OfflineTransportResult(OfflineDeliveryDisposition Disposition,

@@ -17,8 +17,8 @@ public static class OperatorCapabilities
         // ignoring the bad entry.
         if (!Enum.IsDefined(role) || overrides.Keys.Any(x => !Known(x))) throw new UnauthorizedAccessException("OPERATOR_POLICY_INVALID");
         var values = new HashSet<string>(StringComparer.Ordinal);
-        // Only these two roles start with both capabilities. Every other role starts empty.
-        if (role is PlatformRole.StorePos or PlatformRole.StoreAssistant)
+        // Only the STAFF role starts with both capabilities. Every other role starts empty.
+        if (role is PlatformRole.STAFF)
         {
             values.Add(SoftwareUpdate); values.Add(Remediation);
         }

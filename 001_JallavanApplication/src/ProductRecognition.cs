@@ -21,18 +21,18 @@ CompareFlag("DRS", probe.DrsApplicable, candidate.DrsApplicable, 0.10m, true);
 CompareFlag("AGE_RESTRICTION", probe.AgeRestricted, candidate.AgeRestricted, 0.05m, true);
 CompareId("VAT_CLASS", probe.TaxClassId, candidate.TaxClassId, 0.05m, true);
 // A multiplier counts as matching if it appears anywhere in the candidate's list of multipliers.
-if(probe.PackageMultiplier is { } pm){possible+=0.10m; bool ok=candidate.PackageMultipliers.Contains(pm); if(ok)earned+=0.10m; evidence.Add(new("PACKAGE_MULTIPLIER",ok?EvidenceDisposition.MATCH:EvidenceDisposition.MISMATCH,true,ok?"Package multiplier matches.":"PACKAGE MULTIPLIER MISMATCH"));}
-if(probe.GlobalProductId is { } g){possible+=0.10m; bool ok=candidate.GlobalProductId==g; if(ok)earned+=0.10m; evidence.Add(new("GLOBAL_PRODUCT",ok?EvidenceDisposition.MATCH:EvidenceDisposition.MISMATCH,false,ok?"Global relation matches.":"Global relation differs."));}
+if(probe.PackageMultiplier is { } pm){possible+=0.10m; bool ok=candidate.PackageMultipliers.Contains(pm); if(ok)earned+=0.10m; evidence.Add(new("PACKAGE_MULTIPLIER",ok?EvidenceDisposition.MATCH:EvidenceDisposition.CONFLICT,true,ok?"Package multiplier matches.":"PACKAGE MULTIPLIER MISMATCH"));}
+if(probe.GlobalProductId is { } g){possible+=0.10m; bool ok=candidate.GlobalProductId==g; if(ok)earned+=0.10m; evidence.Add(new("GLOBAL_PRODUCT",ok?EvidenceDisposition.MATCH:EvidenceDisposition.CONFLICT,false,ok?"Global relation matches.":"Global relation differs."));}
 // The score is earned weight over the weight of the attributes actually compared. For example, a
 // name match (0.30) plus a brand mismatch (0.10) gives 0.30/0.40 = 0.75. With nothing comparable
 // the score is 0, not a division by zero.
 return new CandidateScore(candidate,possible==0?0m:earned/possible,evidence);
 // An attribute that is null on either side is skipped entirely, so it neither raises nor lowers
 // the ratio.
-void CompareText(string code,string? left,string? right,decimal weight,bool ignored=false,bool critical=false){if(left is null||right is null)return;if(ignored){evidence.Add(new(code,EvidenceDisposition.IGNORED,false,$"Compatibility sentinel ignored."));return;}possible+=weight;bool ok=Normalize(left)==Normalize(right);if(ok)earned+=weight;evidence.Add(new(code,ok?EvidenceDisposition.MATCH:EvidenceDisposition.MISMATCH,critical,ok?code+" matches.":code+" MISMATCH"));}
-void CompareAmount(string code,decimal? left,decimal right,decimal weight,bool critical,bool ignored=false){if(left is null)return;if(ignored){evidence.Add(new(code,EvidenceDisposition.IGNORED,false,$"Compatibility sentinel ignored."));return;}possible+=weight;bool ok=left==right;if(ok)earned+=weight;evidence.Add(new(code,ok?EvidenceDisposition.MATCH:EvidenceDisposition.MISMATCH,critical,ok?code+" matches.":code+" MISMATCH"));}
-void CompareFlag(string code,bool? left,bool right,decimal weight,bool critical){if(left is null)return;possible+=weight;bool ok=left==right;if(ok)earned+=weight;evidence.Add(new(code,ok?EvidenceDisposition.MATCH:EvidenceDisposition.MISMATCH,critical,ok?code+" matches.":code+" MISMATCH"));}
-void CompareId(string code,Guid? left,Guid? right,decimal weight,bool critical){if(left is null||right is null)return;possible+=weight;bool ok=left==right;if(ok)earned+=weight;evidence.Add(new(code,ok?EvidenceDisposition.MATCH:EvidenceDisposition.MISMATCH,critical,ok?code+" matches.":code+" MISMATCH"));}
+void CompareText(string code,string? left,string? right,decimal weight,bool ignored=false,bool critical=false){if(left is null||right is null)return;if(ignored){evidence.Add(new(code,EvidenceDisposition.IGNORED,false,$"Compatibility sentinel ignored."));return;}possible+=weight;bool ok=Normalize(left)==Normalize(right);if(ok)earned+=weight;evidence.Add(new(code,ok?EvidenceDisposition.MATCH:EvidenceDisposition.CONFLICT,critical,ok?code+" matches.":code+" MISMATCH"));}
+void CompareAmount(string code,decimal? left,decimal right,decimal weight,bool critical,bool ignored=false){if(left is null)return;if(ignored){evidence.Add(new(code,EvidenceDisposition.IGNORED,false,$"Compatibility sentinel ignored."));return;}possible+=weight;bool ok=left==right;if(ok)earned+=weight;evidence.Add(new(code,ok?EvidenceDisposition.MATCH:EvidenceDisposition.CONFLICT,critical,ok?code+" matches.":code+" MISMATCH"));}
+void CompareFlag(string code,bool? left,bool right,decimal weight,bool critical){if(left is null)return;possible+=weight;bool ok=left==right;if(ok)earned+=weight;evidence.Add(new(code,ok?EvidenceDisposition.MATCH:EvidenceDisposition.CONFLICT,critical,ok?code+" matches.":code+" MISMATCH"));}
+void CompareId(string code,Guid? left,Guid? right,decimal weight,bool critical){if(left is null||right is null)return;possible+=weight;bool ok=left==right;if(ok)earned+=weight;evidence.Add(new(code,ok?EvidenceDisposition.MATCH:EvidenceDisposition.CONFLICT,critical,ok?code+" matches.":code+" MISMATCH"));}
 }
    /// <summary>
    /// Compatibility decomposition followed by dropping everything that is not a letter or digit
@@ -67,9 +67,9 @@ public static class ProductDecisionPolicy
 {
    public static void RequireManager(RecognitionActor actor)
    {
-      // This relies on the TenantRole ordering, so every role declared after MANAGER passes the
+      // This relies on the PlatformRole ordering, so every role declared after MANAGER passes the
       // check.
-      if(actor.Role<TenantRole.MANAGER)throw new UnauthorizedAccessException("Manager role or above required.");
+      if(actor.Role<PlatformRole.MANAGER)throw new UnauthorizedAccessException("Manager role or above required.");
       Guard.Text(actor.Reference,256);
    }
 }

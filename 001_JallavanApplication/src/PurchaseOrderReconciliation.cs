@@ -8,7 +8,7 @@ public static class PurchaseOrderAuthorization
     {
         // Relies on PlatformRole values being ordered by privilege, so any role ranked at or above
         // Staff passes.
-        if (role < PlatformRole.Staff)
+        if (role < PlatformRole.STAFF)
         {
             throw new UnauthorizedAccessException();
         }
@@ -17,7 +17,7 @@ public static class PurchaseOrderAuthorization
     public static void RequireManager(PlatformRole role)
     {
         // Same ordering rule; Staff and lower roles are rejected here.
-        if (role < PlatformRole.Manager)
+        if (role < PlatformRole.MANAGER)
         {
             throw new UnauthorizedAccessException("Manager role or above required.");
         }

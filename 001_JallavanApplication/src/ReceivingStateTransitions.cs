@@ -52,7 +52,7 @@ public static class ReceivingAuthorization
     {
         // Relies on PlatformRole values being declared in ascending order of privilege, so any
         // role at or above Staff passes; reordering the enum changes who is allowed.
-        if (role < PlatformRole.Staff)
+        if (role < PlatformRole.STAFF)
         {
             throw new UnauthorizedAccessException("Staff role or above required.");
         }
@@ -60,7 +60,7 @@ public static class ReceivingAuthorization
 
     public static void RequireManager(PlatformRole role)
     {
-        if (role < PlatformRole.Manager)
+        if (role < PlatformRole.MANAGER)
         {
             throw new UnauthorizedAccessException("Manager role or above required.");
         }

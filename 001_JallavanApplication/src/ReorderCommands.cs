@@ -6,8 +6,8 @@ public static class ReorderAuthorization{
  /// <summary>
  /// Roles are compared by order, so any role at or above Clerk passes.
  /// </summary>
- public static void RequireStaff(ReorderActor actor){if(actor.Role<Jallavan.Domain.PlatformRole.Clerk)throw new UnauthorizedAccessException();Jallavan.Domain.Guard.Text(actor.Reference,256);}
- public static void RequireManager(ReorderActor actor){if(actor.Role<Jallavan.Domain.PlatformRole.StoreManager)throw new UnauthorizedAccessException("Manager role or above required for Smart Reorder policy and commercial actions.");Jallavan.Domain.Guard.Text(actor.Reference,256);}
+ public static void RequireStaff(ReorderActor actor){if(actor.Role<Jallavan.Domain.PlatformRole.STAFF)throw new UnauthorizedAccessException();Jallavan.Domain.Guard.Text(actor.Reference,256);}
+ public static void RequireManager(ReorderActor actor){if(actor.Role<Jallavan.Domain.PlatformRole.MANAGER)throw new UnauthorizedAccessException("Manager role or above required for Smart Reorder policy and commercial actions.");Jallavan.Domain.Guard.Text(actor.Reference,256);}
 }
 public static class ReorderMath{
  /// <summary>
@@ -22,5 +22,5 @@ public static class ReorderMath{
  /// one package, and every other mode rounds up. For example, need 10 with multiplier 4 gives 2.5
  /// packages, which rounds up to 3, so 12 units are ordered with a surplus of 2.
  /// </summary>
- public static (decimal Packages,decimal Rounded,decimal Surplus) Package(decimal need,decimal multiplier,Jallavan.Domain.ReorderPackageRoundingMode mode,bool fractional,decimal? minimumOrder,decimal? orderMultiple){if(need<=0||multiplier<=0)throw new ArgumentOutOfRangeException();var p=need/multiplier;if(!(fractional&&mode==Jallavan.Domain.ReorderPackageRoundingMode.Exact))p=mode==Jallavan.Domain.ReorderPackageRoundingMode.Nearest?Math.Max(decimal.Round(p,0,MidpointRounding.AwayFromZero),1):Math.Ceiling(p);if(minimumOrder.HasValue)p=Math.Max(p,minimumOrder.Value);if(orderMultiple.HasValue)p=Math.Ceiling(p/orderMultiple.Value)*orderMultiple.Value;var q=p*multiplier;return(p,q,q-need);}
+ public static (decimal Packages,decimal Rounded,decimal Surplus) Package(decimal need,decimal multiplier,Jallavan.Domain.ReorderPackageRoundingMode mode,bool fractional,decimal? minimumOrder,decimal? orderMultiple){if(need<=0||multiplier<=0)throw new ArgumentOutOfRangeException();var p=need/multiplier;if(!(fractional&&mode==Jallavan.Domain.ReorderPackageRoundingMode.EXACT_IF_ALLOWED))p=mode==Jallavan.Domain.ReorderPackageRoundingMode.ROUND_NEAREST?Math.Max(decimal.Round(p,0,MidpointRounding.AwayFromZero),1):Math.Ceiling(p);if(minimumOrder.HasValue)p=Math.Max(p,minimumOrder.Value);if(orderMultiple.HasValue)p=Math.Ceiling(p/orderMultiple.Value)*orderMultiple.Value;var q=p*multiplier;return(p,q,q-need);}
 }

@@ -10,7 +10,7 @@ public static class BarcodeRelationshipConsensus
     /// and 3 separate gives 0.8 and verifies, while 9 and 0 stays pending. Negative counts or no
     /// votes at all throw.
     /// </summary>
-    public static BarcodeRelationshipEvidence Resolve(string a,string b,int same,int separate){ if(same<0||separate<0||same+separate==0)throw new ArgumentOutOfRangeException(); var confidence=(decimal)same/(same+separate); var state=same>=10&&confidence>=0.8m?VerificationState.KanoVerified:VerificationState.PendingEvidence; return new(a,b,same,separate,confidence,state); }
+    public static BarcodeRelationshipEvidence Resolve(string a,string b,int same,int separate){ if(same<0||separate<0||same+separate==0)throw new ArgumentOutOfRangeException(); var confidence=(decimal)same/(same+separate); var state=same>=10&&confidence>=0.8m?VerificationState.VERIFIED:VerificationState.UNVERIFIED; return new(a,b,same,separate,confidence,state); }
 }
 public static class MergeConflictAnalyzer
 {
@@ -19,7 +19,7 @@ public static class MergeConflictAnalyzer
         var result=new List<CandidateEvidence>();
         // Each check yields one entry, so the result always lists all 15 codes in a fixed order,
         // whether or not they match.
-        void add(string code,bool match,bool critical)=>result.Add(new(code,match?EvidenceDisposition.Confirms:EvidenceDisposition.Conflicts,critical,match?code+" matches.":code+" MISMATCH"));
+        void add(string code,bool match,bool critical)=>result.Add(new(code,match?EvidenceDisposition.MATCH:EvidenceDisposition.CONFLICT,critical,match?code+" matches.":code+" MISMATCH"));
         add("NAME",source.Name==survivor.Name,false);add("AMOUNT",source.Amount==survivor.Amount,true);add("UNIT",source.Unit==survivor.Unit,true);add("BRAND",source.Brand==survivor.Brand,false);add("MANUFACTURER",source.Manufacturer==survivor.Manufacturer,false);
         add("BASE_PRICE_BRUTTO",source.BaseSellingPriceBrutto==survivor.BaseSellingPriceBrutto,true);add("PURCHASE_COST_BRUTTO",source.CurrentPurchaseCostBrutto==survivor.CurrentPurchaseCostBrutto,true);add("TARGET_MARGIN",source.TargetGrossMargin==survivor.TargetGrossMargin,true);
         // DRS matches only when both the state and the configuration id are equal.

@@ -14,11 +14,6 @@ public interface IStockTransferService
     Task<TransferListPage> HistoryAsync(Guid tenantId, TransferQuery query, CancellationToken ct = default);
 }
 
-public interface IStockTransferAuthorization
-{
-    Task RequireAsync(Guid tenantId, Guid storeId, string capability, StockTransferActor actor, CancellationToken ct = default);
-}
-
 public sealed record StockTransferActor(string Reference, PlatformRole Role);
 
 /// <summary>
@@ -33,13 +28,13 @@ public sealed class DefaultStockTransferAuthorization : IStockTransferAuthorizat
 
     /// <summary>
     /// Only the listed capability keys are ever granted; any other key, including a misspelt or
-    /// lower-case one, falls through to false for every role. Receive and history need only Viewer,
-    /// while create, submit, dispatch and cancel need Operator.
+    /// lower-case one, falls through to false for every role. Receive and history need only STAFF,
+    /// and so do create, submit, dispatch and cancel.
     /// </summary>
     public static bool Granted(string capability, PlatformRole role) => capability switch
     {
-        "TRANSFER_RECEIVE" or "TRANSFER_HISTORY" => role >= PlatformRole.Viewer,
-        "TRANSFER_CREATE" or "TRANSFER_SUBMIT" or "TRANSFER_DISPATCH" or "TRANSFER_CANCEL" => role >= PlatformRole.Operator,
+        "TRANSFER_RECEIVE" or "TRANSFER_HISTORY" => role >= PlatformRole.STAFF,
+        "TRANSFER_CREATE" or "TRANSFER_SUBMIT" or "TRANSFER_DISPATCH" or "TRANSFER_CANCEL" => role >= PlatformRole.STAFF,
         _ => false
     };
 

@@ -13,6 +13,6 @@ public Task<bool> IsGrantedAsync(Guid tenantId,Guid storeId,string capability,St
 /// Unknown capability names are always denied. Only finalizing needs StoreManager or above; every
 /// other listed capability needs Clerk.
 /// </summary>
-public static bool Granted(string capability,Jallavan.Domain.PlatformRole role)=>capability switch{"STOCKTAKE_CREATE" or "STOCKTAKE_COUNT" or "STOCKTAKE_REVIEW" or "STOCKTAKE_CANCEL" or "STOCKTAKE_HISTORY"=>role>=Jallavan.Domain.PlatformRole.Clerk,"STOCKTAKE_FINALIZE"=>role>=Jallavan.Domain.PlatformRole.StoreManager,_=>false};
+public static bool Granted(string capability,Jallavan.Domain.PlatformRole role)=>capability switch{"STOCKTAKE_CREATE" or "STOCKTAKE_COUNT" or "STOCKTAKE_REVIEW" or "STOCKTAKE_CANCEL" or "STOCKTAKE_HISTORY"=>role>=Jallavan.Domain.PlatformRole.STAFF,"STOCKTAKE_FINALIZE"=>role>=Jallavan.Domain.PlatformRole.MANAGER,_=>false};
 }
 public sealed record StocktakeWorkspaceContext(Guid TenantId,Guid StoreId,StocktakeActor Actor);

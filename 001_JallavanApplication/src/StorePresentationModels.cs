@@ -1,4 +1,3 @@
-using Jallavan.Domain.Catalog;
 
 namespace Jallavan.Application;
 

@@ -5,10 +5,10 @@ public sealed record DecideSupplierMappingReviewCommand(Guid TenantId, Guid Revi
 public static class SupplierPolicy
 {
     /// <summary>
-    /// The role check relies on the order of UserRole values, so any role ordered after Manager
+    /// The role check relies on the order of PlatformRole values, so any role ordered after MANAGER
     /// passes.
     /// </summary>
-    public static void RequireManager(SupplierActor actor) { if (actor.Role < UserRole.Manager) throw new UnauthorizedAccessException("Manager role or above required."); Jallavan.Domain.Guard.Text(actor.Reference,256); }
+    public static void RequireManager(SupplierActor actor) { if (actor.Role < Jallavan.Domain.PlatformRole.MANAGER) throw new UnauthorizedAccessException("Manager role or above required."); Jallavan.Domain.Guard.Text(actor.Reference,256); }
     /// <summary>
     /// The text is not trimmed, only compared with its trimmed form, so " A1" is rejected, not
     /// turned into "A1".
@@ -26,7 +26,7 @@ public static class SupplierEvidenceComparer
         var conflicts=new List<SupplierCandidateConflict>();
         if(probe.Amount is not null&&probe.Amount!=product.Amount)conflicts.Add(new SupplierCandidateConflict("AMOUNT",SupplierConflictSeverity.CRITICAL,$"Supplier amount {probe.Amount} differs from Product amount {product.Amount}."));
         if(probe.Unit is not null&&!string.Equals(probe.Unit,product.Unit,StringComparison.OrdinalIgnoreCase))conflicts.Add(new SupplierCandidateConflict("UNIT",SupplierConflictSeverity.CRITICAL,$"Supplier unit {probe.Unit} differs from Product unit {product.Unit}."));
-        if(probe.Drs is not null&&probe.Drs!=(product.DrsState==Jallavan.Domain.DrsState.DRS))conflicts.Add(new SupplierCandidateConflict("DRS",SupplierConflictSeverity.CRITICAL,"Supplier DRS evidence differs from Product DRS state."));
+        if(probe.Drs is not null&&probe.Drs!=(product.DrsState==Jallavan.Domain.DrsState.ON))conflicts.Add(new SupplierCandidateConflict("DRS",SupplierConflictSeverity.CRITICAL,"Supplier DRS evidence differs from Product DRS state."));
         if(probe.VatClassId is not null&&probe.VatClassId!=product.TaxClassId)conflicts.Add(new SupplierCandidateConflict("VAT",SupplierConflictSeverity.CRITICAL,"Supplier VAT evidence differs from Product tax class."));
         return conflicts;
     }

@@ -90,15 +90,15 @@ public static class WebOrderLifecycle
     /// <summary>
     /// "cod" matches case-insensitively and wins over the trusted flag.
     /// </summary>
-    public static Domain.WebPaymentState ClassifyPayment(string method, bool trusted) => method.Equals("cod", StringComparison.OrdinalIgnoreCase) ? Domain.WebPaymentState.CASH_ON_DELIVERY : trusted ? Domain.WebPaymentState.PAID_TRUSTED : Domain.WebPaymentState.AWAITING;
+    public static Domain.WebPaymentState ClassifyPayment(string method, bool trusted) => method.Equals("cod", StringComparison.OrdinalIgnoreCase) ? Domain.WebPaymentState.COD_COLLECTION_REQUIRED : trusted ? Domain.WebPaymentState.PREPAID_VERIFIED : Domain.WebPaymentState.PAYMENT_REVIEW_REQUIRED;
     /// <summary>
     /// Explicit next steps per state; any state not listed has no transitions.
     /// </summary>
     public static IReadOnlyList<Domain.WebOrderState> AllowedTransitions(Domain.WebOrderState current) => current switch
     {
-        Domain.WebOrderState.AWAITING => [Domain.WebOrderState.PAID, Domain.WebOrderState.CANCELLED],
-        Domain.WebOrderState.PAID => [Domain.WebOrderState.PROCESSING, Domain.WebOrderState.CANCELLED],
-        Domain.WebOrderState.PROCESSING => [Domain.WebOrderState.COMPLETED, Domain.WebOrderState.CANCELLED],
+        Domain.WebOrderState.RECEIVED => [Domain.WebOrderState.ACCEPTED, Domain.WebOrderState.CANCELLED],
+        Domain.WebOrderState.ACCEPTED => [Domain.WebOrderState.PICKING, Domain.WebOrderState.CANCELLED],
+        Domain.WebOrderState.PICKING => [Domain.WebOrderState.COMPLETED, Domain.WebOrderState.CANCELLED],
         _ => []
     };
 }

@@ -25,7 +25,7 @@ public static class TrialInvoiceRequest
 			(source.Payment != "TRANSFER" && source.DueOn is not null))
 		{ throw new ArgumentException("INVOICE_TRANSFER_DUE_DATE_INVALID"); }
 		if (source.Lines.Any(static x =>
-			x.Product.Length is < 1 or > 240 || x.Quantity is < 0.001m or > 1_000_000m || x.Unit.Length is < 1 or > 16 ||
+			x.Name.Length is < 1 or > 240 || x.Quantity is < 0.001m or > 1_000_000m || x.Unit.Length is < 1 or > 16 ||
 			x.UnitPrice is < 0 or > 100_000_000m || x.Discount is < 0 or > 100))
 		{ throw new ArgumentException("INVOICE_TEST_TRIAL_LINE_INVALID"); }
 		decimal total = source.Lines.Sum(static x => x.Gross);

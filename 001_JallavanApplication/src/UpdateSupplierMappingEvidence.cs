@@ -1,5 +1,3 @@
-using Jallavan.Domain.Common;
-using Jallavan.Domain.Suppliers;
 
 namespace Jallavan.Application;
 

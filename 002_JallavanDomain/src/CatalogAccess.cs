@@ -1,6 +1,6 @@
 namespace Jallavan.Domain;
 
-public enum CapabilityCategory { CORE, OPERATIONS, DEVICE, INVENTORY, COMMERCE, CUSTOMER, INTEGRATION }
+public enum CapabilityCategory { CORE, OPERATIONS, DEVICE, INVENTORY, COMMERCE, CUSTOMER, INTEGRATION, INCLUDED_OPTIONAL, PAID_LICENSED }
 public enum CapabilityScope { TENANT_ONLY, TENANT_AND_STORE }
 public enum CapabilityAccessModel { REQUIRED_CORE, INCLUDED_OPTIONAL, ENTITLEMENT_REQUIRED }
 /// <summary>

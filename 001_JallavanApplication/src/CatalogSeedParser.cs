@@ -141,7 +141,7 @@ public static class CatalogSeedParser
         // add their raw names and row numbers.
         var all = accepted.GroupBy(x => x.NormalizedRecordHash, StringComparer.Ordinal).ToArray();
         // This counts distinct record hashes per barcode. Two rows with the same barcode but a
-        // different name or amount become two candidates, and both are marked Conflict.
+        // different name or amount become two candidates, and both are marked BARCODE_CONFLICT.
         var barcodeCandidateCounts = all
             .GroupBy(x => x.First().Barcode, StringComparer.Ordinal)
             .ToDictionary(x => x.Key, x => x.Count(), StringComparer.Ordinal);

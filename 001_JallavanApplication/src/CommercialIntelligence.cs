@@ -7,7 +7,7 @@ public sealed record CommercialSummary(Guid ProductId, decimal SellingPrice,deci
 public static class CommercialPolicy
 {
  /// <summary>
- /// Role comparison relies on enum order, so roles declared after StoreManager pass.
+ /// Role comparison relies on enum order, so roles from MANAGER on pass.
  /// </summary>
  public static void RequireManager(CommercialActor actor){if(actor.Role<PlatformRole.MANAGER)throw new UnauthorizedAccessException("Manager role or above required for confidential commercial intelligence.");Guard.Text(actor.Reference,256);}
  /// <summary>

@@ -5,7 +5,7 @@ public static class DeviceActivationPolicy
 {
  public const string KeyAlgorithm="ECDSA_P256_SHA256";public const int MaximumDeviceLabelLength=160;
  /// <summary>
- /// Every channel other than Test maps to the production host.
+ /// Every channel other than TESTER maps to the production host.
  /// </summary>
  public static string ExpectedAuthority(DeviceReleaseChannel channel)=>channel==DeviceReleaseChannel.TESTER?"api.test.jallavan.example":"api.jallavan.example";
  /// <summary>

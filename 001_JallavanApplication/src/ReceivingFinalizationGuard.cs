@@ -22,7 +22,7 @@ public sealed class DefaultReceivingFinalizationAuthorization : IReceivingFinali
         // gets no Reason.
         if (tenantId == Guid.Empty || storeId == Guid.Empty) throw new UnauthorizedAccessException("Tenant/Store context is required.");
         Guard.Text(actor, 256);
-        // Relies on PlatformRole ordering: StoreManager and every higher value are granted.
+        // Relies on PlatformRole ordering: MANAGER and every higher value are granted.
         var granted = actorRole >= PlatformRole.MANAGER;
         return Task.FromResult(new ReceivingFinalizationAccess("RECEIVING_FINALIZE", granted, granted ? "DEFAULT_ROLE_PRESET" : "MANAGER_AUTHORIZATION_REQUIRED"));
     }

@@ -4,7 +4,7 @@ public sealed record SetReorderParticipationCommand(Guid TenantId,Guid StoreId,G
 public sealed record AcknowledgeReorderCommand(Guid TenantId,Guid StoreId,Guid ProductId,Guid? AdvisoryId,decimal RecommendedQuantity,TimeSpan WaitingPeriod,ReorderActor Actor,Guid OperationId);
 public static class ReorderAuthorization{
  /// <summary>
- /// Roles are compared by order, so any role at or above Clerk passes.
+ /// Roles are compared by order, so any role at or above STAFF passes.
  /// </summary>
  public static void RequireStaff(ReorderActor actor){if(actor.Role<Jallavan.Domain.PlatformRole.STAFF)throw new UnauthorizedAccessException();Jallavan.Domain.Guard.Text(actor.Reference,256);}
  public static void RequireManager(ReorderActor actor){if(actor.Role<Jallavan.Domain.PlatformRole.MANAGER)throw new UnauthorizedAccessException("Manager role or above required for Smart Reorder policy and commercial actions.");Jallavan.Domain.Guard.Text(actor.Reference,256);}

@@ -116,7 +116,7 @@ public void BeginRotation(){State=CommerceCredentialState.ROTATING;Touch();}publ
 /// </summary>
 public sealed class CommerceBootstrapRun:Entity{public Guid TenantId{get;private set;}public Guid ChannelId{get;private set;}public string PlanFingerprint{get;private set;}="";public string? ContinuationCursor{get;private set;}public CommerceBootstrapState State{get;private set;}public int ReviewedCount{get;private set;}public int ConflictCount{get;private set;}public Guid OperationId{get;private set;}public long Version{get;private set;}=1;private CommerceBootstrapRun(){}
 /// <summary>
-/// A dry run starts in DRY_RUN and a real run starts in PENDING.
+/// A dry run starts in DRY_RUN and a real run starts in READY.
 /// </summary>
 public CommerceBootstrapRun(CommerceChannel channel,string planFingerprint,bool dryRun,Guid operationId){if(operationId==Guid.Empty)throw new ArgumentException();TenantId=channel.TenantId;ChannelId=channel.Id;PlanFingerprint=Guard.Text(planFingerprint,64);OperationId=operationId;State=dryRun?CommerceBootstrapState.DRY_RUN:CommerceBootstrapState.READY;}
 /// <summary>

@@ -50,13 +50,13 @@ public sealed class CommercialAdvisory:Entity
     /// A repeat dismiss returns without touching anything, so retries are harmless. Dismissing an
     /// obsolete advisory throws, because OBSOLETE is terminal for this method.
     /// </summary>
-    public void Dismiss(DateTimeOffset at){if(Status==CommercialAdvisoryStatus.DISMISSED)return;if(Status!=CommercialAdvisoryStatus.OPEN)throw new InvalidOperationException("Advisory is terminal.");Status=CommercialAdvisoryStatus.DISMISSED;DismissedAtUtc=Guard.Utc(at);LastEvaluatedAtUtc=Guard.Utc(at);Touch();}
+    public void Dismiss(DateTimeOffset at){if(Status==CommercialAdvisoryStatus.DISMISSED)return;if(Status!=CommercialAdvisoryStatus.ACTIVE)throw new InvalidOperationException("Advisory is terminal.");Status=CommercialAdvisoryStatus.DISMISSED;DismissedAtUtc=Guard.Utc(at);LastEvaluatedAtUtc=Guard.Utc(at);Touch();}
     /// <summary>
-    /// This silently ignores anything that is not OPEN, so a dismissed advisory stays dismissed and
+    /// This silently ignores anything that is not ACTIVE, so a dismissed advisory stays dismissed and
     /// keeps its dismissal time. The replacement id is stored only on the call that actually
     /// changes the status.
     /// </summary>
-    public void Obsolete(DateTimeOffset at,Guid? replacement=null){if(Status!=CommercialAdvisoryStatus.OPEN)return;Status=CommercialAdvisoryStatus.OBSOLETE;ObsoletedAtUtc=Guard.Utc(at);ReplacedByAdvisoryId=replacement;LastEvaluatedAtUtc=Guard.Utc(at);Touch();}
+    public void Obsolete(DateTimeOffset at,Guid? replacement=null){if(Status!=CommercialAdvisoryStatus.ACTIVE)return;Status=CommercialAdvisoryStatus.OBSOLETE;ObsoletedAtUtc=Guard.Utc(at);ReplacedByAdvisoryId=replacement;LastEvaluatedAtUtc=Guard.Utc(at);Touch();}
 }
 /// <summary>
 /// This is an audit record of one dismiss, reopen or obsolete step on an advisory. It copies the

@@ -270,7 +270,7 @@ public sealed class PossibleDuplicateReview : Entity
 
     public void Decide(ReviewState state, string actor, DateTimeOffset at)
     {
-        // A review is decided once: only a PENDING review can change, and only to a non-PENDING
+        // A review is decided once: only an OPEN review can change, and only to a non-OPEN
         // state, so a second decision or a reset to pending throws.
         if (State != ReviewState.OPEN || state == ReviewState.OPEN)
         {

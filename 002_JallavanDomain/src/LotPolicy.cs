@@ -76,7 +76,7 @@ public sealed class LotPolicy : Entity
 
     private static void ValidateScope(Guid t, LotPolicyScope s, Guid? store, Guid? product)
     {
-        // An empty tenant is always rejected. PLATFORM takes neither id, STORE takes only a store,
+        // An empty tenant is always rejected. TENANT takes neither id, STORE takes only a store,
         // PRODUCT takes only a product, and STORE_PRODUCT takes both.
         if (t == Guid.Empty || (s == LotPolicyScope.TENANT && (store.HasValue || product.HasValue))
             || (s == LotPolicyScope.STORE && (!store.HasValue || product.HasValue))

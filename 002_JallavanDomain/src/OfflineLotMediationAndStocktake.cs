@@ -51,7 +51,7 @@ public sealed class LotBaselineAllocation : Entity
         // A negative allocation is rejected before any state is set, so a failed call leaves no
         // half-built record.
         InventoryQuantity.ValidateNonNegative(quantity);
-        // REAL_LOT needs a lot id and UNLOTTED must have none. Other target values pass this check
+        // LOT needs a lot id and UNLOTTED must have none. Other target values pass this check
         // with or without a lot id.
         if ((target == LotEffectTarget.LOT && lotId is null) || (target == LotEffectTarget.UNLOTTED && lotId is not null))
         { throw new ArgumentException(); }

@@ -130,7 +130,7 @@ public sealed class PeripheralOperation : Entity
     public long Version { get; private set; } = 1;
 
     /// <summary>
-    /// Succeed and Fail are allowed only from REQUESTED, so each operation ends once, either
+    /// Succeed and Fail are allowed only from PENDING, so each operation ends once, either
     /// SUCCEEDED or FAILED.
     /// </summary>
     public void Succeed(DateTimeOffset at)

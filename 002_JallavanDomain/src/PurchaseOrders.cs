@@ -1,6 +1,6 @@
 namespace Jallavan.Domain;
 /// <summary>
-/// Supplier purchase order moving DRAFT, READY, SUBMITTED, then OPEN, PARTIALLY_RECEIVED or
+/// Supplier purchase order moving DRAFT, READY, SUBMITTED, then PARTIALLY_RECEIVED or
 /// RECEIVED, and finally CLOSED or CANCELLED.
 /// </summary>
 public sealed class PurchaseOrder:Entity{
@@ -35,7 +35,7 @@ public void Submit(Guid operationId,string actor,PurchaseOrderSubmissionChannel 
 /// </summary>
 public void UpdateOperational(string? externalReference,DateOnly? expectedDeliveryDate,string? note){EnsureSubmittedOpenOrReceived();SupplierExternalReference=Guard.OptionalText(externalReference,256);ExpectedDeliveryDate=expectedDeliveryDate;InternalNote=Guard.OptionalText(note,2000);Touch();}
 /// <summary>
-/// Status follows totals: nothing received gives OPEN, at least the ordered amount gives RECEIVED
+/// Status follows totals: nothing received gives SUBMITTED, at least the ordered amount gives RECEIVED
 /// (over-delivery included), anything between gives PARTIALLY_RECEIVED. Example: 4 of 10 gives
 /// PARTIALLY_RECEIVED.
 /// </summary>

@@ -21,7 +21,7 @@ public sealed class ReorderAcknowledgement : Entity
         DateTimeOffset at,
         DateTimeOffset waitUntil)
     {
-        // A missing id, a negative recommended quantity, or a role below STORE_MANAGER all fail
+        // A missing id, a negative recommended quantity, or a role below MANAGER all fail
         // with the same authorization exception.
         if (tenantId == Guid.Empty || storeId == Guid.Empty || productId == Guid.Empty ||
             operationId == Guid.Empty || recommendedQuantity < 0 || role < PlatformRole.MANAGER)
@@ -223,7 +223,7 @@ public sealed class ReturnTransaction : Entity
         if (exchange && balanceRaw != calculatedBalance ||
             (!exchange && (newMerchandise != 0 || newDrs != 0 || calculatedBalance != -(returnMerchandise + returnDrs))))
             throw new InvalidOperationException("Return arithmetic does not reconcile.");
-        // Only GENERAL_RETURN and EXCHANGE_WITH_RECEIPT may name a source sale, and when they do,
+        // Only RETURN_WITH_RECEIPT and EXCHANGE_WITH_RECEIPT may name a source sale, and when they do,
         // the sale and the receipt must be given together; every other type must name neither.
         if ((originalSaleId != null || originalReceiptId != null) != (type is ReturnTransactionType.RETURN_WITH_RECEIPT or ReturnTransactionType.EXCHANGE_WITH_RECEIPT) ||
             (originalSaleId != null) != (originalReceiptId != null))
@@ -233,7 +233,7 @@ public sealed class ReturnTransaction : Entity
         var expectedDirection = calculatedBalance > 0
             ? ReturnSettlementDirection.CUSTOMER_PAYS
             : calculatedBalance < 0 ? ReturnSettlementDirection.STORE_REFUNDS : (ReturnSettlementDirection?)null;
-        // NOT_REQUIRED allows no amount and no direction. COMPLETED needs a positive final amount
+        // NO_PAYMENT_REQUIRED allows no amount and no direction. COMPLETED needs a positive final amount
         // and the direction taken from the balance sign. Other states are not checked here.
         if ((settlementState == ReturnSettlementState.NO_PAYMENT_REQUIRED &&
                 (finalDue != 0 || settlementDirection != null)) ||
@@ -531,7 +531,7 @@ public sealed class ReturnApproval : Entity
         Guid operationId,
         string evidence)
     {
-        // A role below STORE_MANAGER, a negative approved value, or an empty operation id all fail
+        // A role below MANAGER, a negative approved value, or an empty operation id all fail
         // with the same authorization exception.
         if (role < PlatformRole.MANAGER || approvedUnitValue < 0 || operationId == Guid.Empty) throw new UnauthorizedAccessException("Manager approval required.");
         TenantId = transaction.TenantId; ReturnTransactionId = transaction.Id;

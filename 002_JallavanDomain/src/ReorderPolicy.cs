@@ -53,7 +53,7 @@ public sealed class ReorderPolicyMutation:Entity{
     public Guid TenantId{get;private set;}public Guid PolicyId{get;private set;}public Guid OperationId{get;private set;}public ReorderPolicyMutationAction Action{get;private set;}public string Actor{get;private set;}="";public PlatformRole ActorRole{get;private set;}public string Reason{get;private set;}="";public string ContextFingerprint{get;private set;}="";public string BeforeState{get;private set;}="";public string AfterState{get;private set;}="";public DateTimeOffset OccurredAt{get;private set;}
     private ReorderPolicyMutation(){}
     /// <summary>
-    /// Audit entry for a policy change. Roles below Operator and an empty operation id are refused.
+    /// Audit entry for a policy change. Roles below STAFF and an empty operation id are refused.
     /// The reason is capped at 1000 chars, the fingerprint at 64 and each state snapshot at 8000
     /// through Guard.Text.
     /// </summary>

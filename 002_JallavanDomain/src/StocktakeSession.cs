@@ -34,7 +34,7 @@ public decimal?ApprovedVariance{get;private set;}
 
 /// <summary>
 /// Status compares the attempt's own physical and expected quantities, not the line's opening
-/// figure: equal gives MATCH, more gives GAIN, less gives LOSS.
+/// figure: equal gives MATCH, more gives SURPLUS, less gives SHORTAGE.
 /// </summary>
 public void Accept(StocktakeCountAttempt attempt){if(!ActiveOwnership||attempt.LineId!=Id)throw new InvalidOperationException("Count cannot be accepted.");AcceptedCountAttemptId=attempt.Id;Status=attempt.PhysicalQuantity==attempt.ExpectedQuantity?StocktakeLineStatus.MATCH:attempt.PhysicalQuantity>attempt.ExpectedQuantity?StocktakeLineStatus.SURPLUS:StocktakeLineStatus.SHORTAGE;Touch();}
 public void MarkStale(){if(!ActiveOwnership)throw new InvalidOperationException();Status=StocktakeLineStatus.STALE;Touch();}

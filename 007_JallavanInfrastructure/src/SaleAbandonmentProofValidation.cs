@@ -108,5 +108,6 @@ public sealed record SaleAbandonmentProofDiagnostic(
 
 public sealed class SaleAbandonmentProofRejectedException : InvalidOperationException
 {
+    public SaleAbandonmentProofRejectedException(SaleAbandonmentProofDiagnostic diagnostic) : base("SALE_ABANDONMENT_PROOF_REJECTED: " + diagnostic.FailedCheck) { Diagnostic = diagnostic; }
     public SaleAbandonmentProofDiagnostic Diagnostic { get; }
 }

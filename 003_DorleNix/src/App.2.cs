@@ -11,7 +11,7 @@ public partial class App : Application
     /// non-probe relay.
     /// </summary>
     private sealed record QaCheckoutRelay(
-        Guid CheckoutRequestId,
+        [property: System.Text.Json.Serialization.JsonPropertyName("id")] Guid CheckoutRequestId,
         string Input,
         string Output,
         bool Probe = false);

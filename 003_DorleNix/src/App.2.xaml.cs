@@ -107,8 +107,8 @@ public partial class App : Application
             var reader = Task.Run(() =>
             {
                 // Reads standard input until it closes; end of input is how the consumer asks the
-                // watcher to stop.
-                while (Console.ReadLine() is not null) { }
+                // watcher to stop. Each line is a checkout 006 relays while the watch runs.
+                while (Console.ReadLine() is { } line) RelayQaCheckoutAsync(line, output, gate).GetAwaiter().GetResult();
                 lifetime.Cancel();
             });
             var authorities = WatchQaCatalogueAsync(request, session, output, gate, lifetime.Token);

@@ -56,7 +56,7 @@ public partial class App : Application
             await primaryGateway.DrainAsync(default);
             // The drain must run before this wait; otherwise the operation may stay queued and the
             // fifteen-second acknowledgement wait times out.
-            await WaitUntilAsync(
+            await AwaitCertificationCheckpoint(
                 async () => await primaryStore.OutboxStateAsync(update.OperationId, default) == "SYNCED",
                 TimeSpan.FromSeconds(15),
                 label.ToUpperInvariant() + "_ACK");
@@ -64,7 +64,7 @@ public partial class App : Application
             // two-second budget and maxPropagation cover replica delivery alone, while endToEnd
             // also spans the commit, drain and acknowledgement.
             var timer = Stopwatch.StartNew();
-            await WaitUntilAsync(
+            await AwaitCertificationCheckpoint(
                 async () =>
                 {
                     var replica = await secondaryStore.GetProductAsync(productId, default);

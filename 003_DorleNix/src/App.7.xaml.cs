@@ -14,7 +14,7 @@ public partial class App : System.Windows.Application
             .ConfigureAwait(true);
         // The installed catalog must be healthy and hold at least 1000 products and 1000 barcodes
         // before any check runs.
-        if(initial.Health!=LocalOperationalHealth.Healthy||initial.ProductCount<1000||initial.BarcodeCount<1000)
+        if(initial.Health!=LocalOperationalHealth.HEALTHY||initial.ProductCount<1000||initial.BarcodeCount<1000)
             throw new InvalidOperationException("CERTIFICATION_INSTALLED_LOCAL_PROJECTION_INVALID");
         var product=startup.Products.FirstOrDefault(x=>x.Id!=Guid.Empty&&!string.IsNullOrWhiteSpace(x.Barcode))
             ?? throw new InvalidOperationException("CERTIFICATION_LOCAL_FIRST_PRODUCT_MISSING");
@@ -98,7 +98,7 @@ public partial class App : System.Windows.Application
             // rather than dropping it.
             await restarted.RetryAsync(createItem.OperationId,"VERSION_CONFLICT",true);
             var verified=await restarted.VerifyAsync(terminal1.TenantId,terminal1.StoreId,terminal1.TerminalId,terminal1.DeviceId);
-            if(verified.Health!=LocalOperationalHealth.Healthy||verified.Conflicts!=1||(await restarted.GetProductAsync(newProductId))?.Name!="LOCAL NEW PRODUCT")
+            if(verified.Health!=LocalOperationalHealth.HEALTHY||verified.Conflicts!=1||(await restarted.GetProductAsync(newProductId))?.Name!="LOCAL NEW PRODUCT")
                 throw new InvalidOperationException("CERTIFICATION_CONFLICT_PRESERVATION_FAILED");
 
             var persistedPath=Path.Combine(root,"persisted-test54-backlog.db");
@@ -109,9 +109,9 @@ public partial class App : System.Windows.Application
             await persisted.BootstrapAsync(new(terminal1,[updated,updatedB],"MA==")).ConfigureAwait(true);
             ProductEditorSnapshot? snapshotA=null,snapshotB=null;
             for(var i=1;i<=6;i++)
-                snapshotA=await persisted.CommitUpdateAsync(updated.Id,Payload(updated,"LCF FIRST "+i,400+i,updated.Version+i-1)).ConfigureAwait(true);
+                snapshotA=await persisted.CommitUpdateAsync(updated.Id,Update(updated,"LCF FIRST "+i,400+i,updated.Version+i-1)).ConfigureAwait(true);
             for(var i=1;i<=4;i++)
-                snapshotB=await persisted.CommitUpdateAsync(productB,Payload(updatedB,"LCF SECOND "+i,500+i,updatedB.Version+i-1)).ConfigureAwait(true);
+                snapshotB=await persisted.CommitUpdateAsync(productB,Update(updatedB,"LCF SECOND "+i,500+i,updatedB.Version+i-1)).ConfigureAwait(true);
             // Ten commits across two products (six for the first, four for the second) must leave
             // ten pending entries, one per commit, before the restart.
             if((await persisted.PendingDiagnosticsAsync().ConfigureAwait(true)).Count!=10)throw new InvalidOperationException("CERTIFICATION_TEST54_BACKLOG_SHAPE_INVALID");

@@ -102,8 +102,8 @@ public partial class App : System.Windows.Application
                 bool registered = bootstrapped;
                 bool readinessCaughtUp = caughtUp && saleResolved;
                 bool inventoryCaughtUp = online;
-                bool healthy = health.Health == LocalOperationalHealth.Healthy;
-                bool remediationResolved = health.Health != LocalOperationalHealth.OperatorActionRequired && saleLifecycle.RemediationBlocked == 0;
+                bool healthy = health.Health == LocalOperationalHealth.HEALTHY;
+                bool remediationResolved = health.Health != LocalOperationalHealth.RECOVERY_REQUIRED && saleLifecycle.RemediationBlocked == 0;
                 var evidence = new ProvisioningEvidence(firstRunBindingConfigured, registered, readinessCaughtUp, inventoryCaughtUp, healthy, sequenceRecovered, remediationResolved, configuration, components, agent, health.LastAppliedServerSequence >= 0);
                 var stage = ProvisioningReadiness.Evaluate(evidence);
                 // Usability is judged with the everReady value from before this pass. A terminal
@@ -112,8 +112,8 @@ public partial class App : System.Windows.Application
                 var usable = PosRuntimeReadinessPolicy.CashierUsable(evidence, everReady);
                 // Sticky: once Ready is reached, everReady stays true for the life of this loop
                 // even if later stages degrade.
-                everReady |= stage == PosProvisioningStage.Ready;
-                ManagedUpdatePaths.Write(readinessPath, new PosRuntimeReadiness(identity.TenantId, identity.StoreId, identity.TerminalId, identity.DeviceId, DorleNix.MainWindow.CurrentSoftwareVersion, stage.ToString(), stage == PosProvisioningStage.Ready, everReady, usable, stage == PosProvisioningStage.Ready ? "READY" : (usable ? "LOCAL_VERIFIED_DEGRADED" : "NOT_READY"), configuration, components, agent, health.LastAppliedServerSequence, DateTimeOffset.UtcNow));
+                everReady |= stage == PosProvisioningStage.READY;
+                ManagedUpdatePaths.Write(readinessPath, new PosRuntimeReadiness(identity.TenantId, identity.StoreId, identity.TerminalId, identity.DeviceId, DorleNix.MainWindow.CurrentSoftwareVersion, stage.ToString(), stage == PosProvisioningStage.READY, everReady, usable, stage == PosProvisioningStage.READY ? "READY" : (usable ? "LOCAL_VERIFIED_DEGRADED" : "NOT_READY"), configuration, components, agent, health.LastAppliedServerSequence, DateTimeOffset.UtcNow));
                 await Dispatcher.BeginInvoke(new Action(() => ApplyProvisioningReadiness(workspace, operationalTitle, health, caughtUp, saleLifecycle, saleResolved, sequenceRecovered, configuration, components, agent, stage, usable)));
 
                 var receipt = offlineAuthority?.Receipt;
@@ -158,7 +158,7 @@ public partial class App : System.Windows.Application
                         // recorded hash. A mismatch is reported, not thrown.
                         bool bindingMatches = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(DeviceFirstRunState.BindingPath))) == managedUpdatePlan.BindingSha256;
                         ManagedUpdatePaths.Write(ManagedUpdatePaths.Health(operationId), new ManagedUpdateHealth(operationId, DorleNix.MainWindow.CurrentSoftwareVersion, identity.TenantId, identity.StoreId, identity.TerminalId, identity.DeviceId, bindingMatches, true, true, sequenceRecovered, health.LastAppliedServerSequence));
-                        var report = new PosUpdateReport(Guid.NewGuid(), operationId, managedUpdatePlan.Release.ReleaseId, DorleNix.MainWindow.CurrentSoftwareVersion, SoftwareChannel.Stable, PosUpdateStage.Health, null, bindingMatches, true, true, health.LastAppliedServerSequence, null);
+                        var report = new PosUpdateReport(Guid.NewGuid(), operationId, managedUpdatePlan.Release.ReleaseId, DorleNix.MainWindow.CurrentSoftwareVersion, SoftwareChannel.STABLE, PosUpdateStage.SUCCEEDED, null, bindingMatches, true, true, health.LastAppliedServerSequence, null);
                         var statusPath = Path.Combine(ManagedUpdatePaths.Root, "pending-status.json");
                         // The status is written before sending and deleted only after a successful
                         // report, so a failed send leaves the pending status file on disk.
@@ -177,7 +177,7 @@ public partial class App : System.Windows.Application
                 // Pending counts add outbox and sale queues. Conflicts take the larger of the
                 // local and outbox figures, so a conflict counted in both is not doubled, then add
                 // sale conflicts, rejections and remediation blocks.
-                var snapshot = new TesterConnectionSnapshot(online, online, caughtUp, health.Health == LocalOperationalHealth.Healthy, saleRuntime.HasLocalSaleAuthority && usable, outbox.Pending + saleLifecycle.Pending + saleLifecycle.RetryDelayed + saleLifecycle.AuthBlocked, Math.Max(health.Conflicts, outbox.Conflicts) + saleLifecycle.Conflicts + saleLifecycle.Rejected + saleLifecycle.RemediationBlocked, outbox.Pending > 0 || realtimeDetail.Contains("RECONNECT", StringComparison.OrdinalIgnoreCase), outbox.LastAcceptedUtc, health.LastAppliedServerSequence, health.LastAppliedServerSequence, outbox.NextRetryUtc, outbox.LastError, $"Realtime: {realtimeDetail}; local: {health.Reference}; readiness: {stage}");
+                var snapshot = new TesterConnectionSnapshot(online, online, caughtUp, health.Health == LocalOperationalHealth.HEALTHY, saleRuntime.HasLocalSaleAuthority && usable, outbox.Pending + saleLifecycle.Pending + saleLifecycle.RetryDelayed + saleLifecycle.AuthBlocked, Math.Max(health.Conflicts, outbox.Conflicts) + saleLifecycle.Conflicts + saleLifecycle.Rejected + saleLifecycle.RemediationBlocked, outbox.Pending > 0 || realtimeDetail.Contains("RECONNECT", StringComparison.OrdinalIgnoreCase), outbox.LastAcceptedUtc, health.LastAppliedServerSequence, health.LastAppliedServerSequence, outbox.NextRetryUtc, outbox.LastError, $"Realtime: {realtimeDetail}; local: {health.Reference}; readiness: {stage}");
                 await Dispatcher.BeginInvoke(new Action(() => ApplyConnectionSnapshot(workspace, snapshot)));
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)

@@ -182,7 +182,7 @@ public partial class App : Application
         await window.ApplyCommittedSaleProjectionAsync(mixedSale, true);
         // Local stock is read from storage, which may update later than the commit, so it is
         // polled for up to five seconds; one unit sold gives initialStock - 1.
-        await Eventually(async () =>
+        await AwaitCertificationConvergence(async () =>
             await sliceTwo.LocalStockForBarcodeAsync(product.Ean) is { Quantity: decimal q } && q == initialStock - 1,
             TimeSpan.FromSeconds(5), "MIXED_SALE_STOCK_LOCAL_CONVERGENCE");
         // Projecting the same sale again with false must not deduct a second time.
@@ -307,7 +307,7 @@ public partial class App : Application
             throw new InvalidOperationException("CERTIFICATION_RECEIPT_ROUNDING_DOUBLE_COUNTED");
         TesterStartupAudit.Write("installed-slice2-step", "PASS", "first-sale-authoritative-receipt-layout");
         await window.ApplyCommittedSaleProjectionAsync(first, true);
-        await Eventually(async () => await sliceTwo.LocalStockForBarcodeAsync(product.Ean) is { Quantity: decimal q } && q == initialStock - 2,
+        await AwaitCertificationConvergence(async () => await sliceTwo.LocalStockForBarcodeAsync(product.Ean) is { Quantity: decimal q } && q == initialStock - 2,
             TimeSpan.FromSeconds(5), "FIRST_SALE_STOCK_LOCAL_CONVERGENCE");
         await window.ApplyCommittedSaleProjectionAsync(first, false);
         // Committing the same sale again must return the same central id instead of creating a
@@ -353,7 +353,7 @@ public partial class App : Application
         await window.ApplyCommittedSaleProjectionAsync(second, true);
         await sliceTwo.RenderAuthoritativeReceiptAsync(second);
         TesterStartupAudit.Write("installed-slice2-step", "PASS", "second-sale-and-nonprinting-render");
-        await Eventually(async () => await sliceTwo.LocalStockForBarcodeAsync(product.Ean) is { Quantity: decimal q } && q == initialStock - 3,
+        await AwaitCertificationConvergence(async () => await sliceTwo.LocalStockForBarcodeAsync(product.Ean) is { Quantity: decimal q } && q == initialStock - 3,
             TimeSpan.FromSeconds(5), "SALE_STOCK_LOCAL_CONVERGENCE");
         // Projecting a one-unit sale with false must leave the in-memory stock at initialStock -
         // 3, matching storage.

@@ -215,7 +215,7 @@ public partial class App : Application
             // reports success without touching the tester data.
             if (DeviceFirstRunState.HasUsableBinding())
             {
-                await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new { migrated = true }));
+                await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new { Ready = true }));
                 return;
             }
             var qa = PosReleaseIdentity.Parse("Tester");
@@ -228,7 +228,7 @@ public partial class App : Application
             {
                 if (new DeviceFirstRunWindow().ShowDialog() != true)
                     throw new InvalidOperationException("LIVE_ACTIVATION_REQUIRED");
-                await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new { migrated = true }));
+                await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new { Ready = true }));
                 return;
             }
             var source = JsonSerializer.Deserialize<LocalDeviceActivationBinding>(
@@ -307,15 +307,15 @@ public partial class App : Application
                 // overwrites settings already changed on the live terminal.
                 if (File.Exists(from) && !File.Exists(to)) File.Copy(from, to, overwrite: false);
             }
-            result = new { migrated = true, terminalCode = transition.TerminalCode };
+            result = new { Ready = true, terminalCode = transition.TerminalCode };
         }
         catch (Exception error)
         {
             TesterStartupAudit.Write("live-transition", "FAILED", SafeDiagnostic(error));
             result = new
             {
-                migrated = false,
-                reason = error.Message.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_') &&
+                Ready = false,
+                Error = error.Message.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_') &&
                     error.Message.Length is > 0 and <= 100
                     ? error.Message : "LIVE_TRANSITION_FAILED"
             };

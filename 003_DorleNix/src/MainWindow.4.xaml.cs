@@ -17,7 +17,7 @@ public partial class MainWindow
 			if (bzd.remediation is null || targets.SelectedItem is not SaleAbandonmentTarget t || attestation.IsChecked != true) throw new UnauthorizedAccessException("EXACT_SALE_ATTESTATION_REQUIRED");
 			// A prior intent for this sale is reused so retries keep the same intent id; a new id
 			// is minted only when none exists.
-			RemediationIntent candidate = await LocalRemediationTargets.PriorIntentAsync(bzd.remediationBusinessPath, t, bzd.remediationDevice, bzd.operatorSession, default) ?? new(Guid.NewGuid(), t, HistoricalSaleDisposition.Abandoned, reason.Text, evidence.Text, "Operator confirms no money and no goods for exact selected Sale.");
+			RemediationIntent candidate = await LocalRemediationTargets.PriorIntentAsync(bzd.remediationBusinessPath, t, bzd.remediationDevice, bzd.operatorSession, default) ?? new(Guid.NewGuid(), t, HistoricalSaleDisposition.SAFE_TO_ABANDON, reason.Text, evidence.Text, "Operator confirms no money and no goods for exact selected Sale.");
 			// A reused prior intent must match the typed reason and evidence exactly; an edit
 			// between attempts is refused rather than silently replayed.
 			if (candidate.Reason != reason.Text || candidate.EvidenceReference != evidence.Text) throw new InvalidOperationException("RECOVERY_REPLAY_INTENT_CHANGED");

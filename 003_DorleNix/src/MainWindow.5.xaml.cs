@@ -49,7 +49,7 @@ public partial class MainWindow
                     var prior = await LocalRemediationTargets.PriorIntentAsync(cba.remediationBusinessPath, target, cba.remediationDevice, cba.operatorSession, CancellationToken.None);
                     // An earlier intent for a target is reused when there is one; only targets
                     // without one get a new operation id.
-                    built.Add(prior ?? new RemediationIntent(Guid.NewGuid(), target, HistoricalSaleDisposition.TestSale, reason.Text, evidence.Text, "Operator confirms all exact 12 audited Sales were tests: no money collected and no goods delivered."));
+                    built.Add(prior ?? new RemediationIntent(Guid.NewGuid(), target, HistoricalSaleDisposition.SAFE_TO_ABANDON, reason.Text, evidence.Text, "Operator confirms all exact 12 audited Sales were tests: no money collected and no goods delivered."));
                 }
                 intents = built;
             }

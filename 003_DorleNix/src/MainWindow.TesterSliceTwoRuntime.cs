@@ -371,7 +371,7 @@ public sealed class TesterSliceTwoRuntime : ITesterSliceTwoRuntime
             StoreName = receipt.StoreDisplayName,
             TerminalId = receipt.TerminalCode, OriginTerminalName = receipt.TerminalName,
             ReceiptNumber = receipt.ReceiptNumber, Id = receipt.ReceiptNumber, CreatedAt = receipt.LocalOccurrence,
-            EmployeeName = receipt.OperatorReference ?? "TESTER", PaymentMethod = receipt.PaymentMethod == PaymentMethod.Cash ? "Készpénz" : "Bankkártya",
+            EmployeeName = receipt.OperatorReference ?? "TESTER", PaymentMethod = receipt.PaymentMethod == PaymentMethod.CASH ? "Készpénz" : "Bankkártya",
             Subtotal = receipt.BaseMerchandiseTotal + receipt.DrsTotal,
             MerchandisePayableTotal = receipt.MerchandisePayableTotal, DrsTotal = receipt.DrsTotal,
             CalculatedTotal = receipt.CalculatedTotal, RoundingAdjustment = receipt.RoundingAdjustment,

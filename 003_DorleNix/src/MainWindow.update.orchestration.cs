@@ -59,7 +59,7 @@ public partial class MainWindow
                 _payment != null,
                 PaymentWindow?.IsCompleting==true,
                 _newEditor!=null || _menuOpen && !(Content is MenuWindow { UpdatePageOwnsInput:true }),
-                integrity.Health==LocalOperationalHealth.Verified,
+                integrity.Health==LocalOperationalHealth.HEALTHY,
                 DeviceFirstRunState.HasUsableBinding(),
                 false,
                 new DriveInfo(Path.GetPathRoot(ManagedUpdatePaths.Root)!).AvailableFreeSpace,
@@ -79,7 +79,7 @@ public partial class MainWindow
             operationId=Guid.NewGuid();
             release=release4;
             await updateSession.ReportUpdateAsync(new PosUpdateReport(Guid.NewGuid(),operationId,release4.ReleaseId,
-                CurrentSoftwareVersion,SoftwareChannel.Stable,PosUpdateStage.Downloading));
+                CurrentSoftwareVersion,SoftwareChannel.STABLE,PosUpdateStage.DOWNLOADING));
             using var httpClient=await updateSession.CreateUpdateDownloadClientAsync();
             var staging=Path.Combine(ManagedUpdatePaths.Root,"staging");
             var archive=await PosUpdateDownloader.DownloadAsync(httpClient,release4,staging,CancellationToken.None,
@@ -87,7 +87,7 @@ public partial class MainWindow
             UpdateProgress("VERIFYING","");
             var digest=await Task.Run(()=>PosUpdateVerifier.Sha256(release4.AuthorizationBody()));
             await updateSession.ReportUpdateAsync(new PosUpdateReport(Guid.NewGuid(),operationId,release4.ReleaseId,
-                CurrentSoftwareVersion,SoftwareChannel.Stable,PosUpdateStage.Verified));
+                CurrentSoftwareVersion,SoftwareChannel.STABLE,PosUpdateStage.VERIFIED));
             UpdateProgress("PREPARED","POS will close, apply the verified package and restart automatically.");
             var agent=Path.Combine(AppContext.BaseDirectory,"update-agent","Jallavan.Pos.ReleaseManager.exe");
             if(!File.Exists(agent)) throw new InvalidOperationException("UPDATE_AGENT_NOT_INSTALLED");
@@ -110,7 +110,7 @@ public partial class MainWindow
             if(operationId!=null&&release!=null)
             {
                 var failureReport=new PosUpdateReport(Guid.NewGuid(),operationId,release.ReleaseId,
-                    CurrentSoftwareVersion,SoftwareChannel.Stable,PosUpdateStage.Rejected,"UPDATE_PREPARATION_FAILED");
+                    CurrentSoftwareVersion,SoftwareChannel.STABLE,PosUpdateStage.FAILED,"UPDATE_PREPARATION_FAILED");
                 // The failure report goes to disk first. It is deleted only after the server
                 // accepts it, so an undelivered report stays on disk.
                 var reportPath=Path.Combine(ManagedUpdatePaths.Root,"pending-status.json");

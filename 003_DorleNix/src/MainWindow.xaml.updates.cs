@@ -28,7 +28,7 @@ public partial class MainWindow
     /// the policy check on binding, terminal capability, offer presence and the busy flag.
     /// </summary>
     bool UpdateAuthorized=>OperatorUpdateAuthorized
-        &&updateIdentity?.Channel==DeviceReleaseChannel.Public
+        &&updateIdentity?.Channel==DeviceReleaseChannel.LIVE
         &&updateTelemetry is not null
         &&Jallavan.Pos.Desktop.Runtime.UpdateUiPolicy.CanApply(
             DeviceFirstRunState.HasUsableBinding(),
@@ -67,7 +67,7 @@ public partial class MainWindow
             if(File.Exists(pending)){await updateSession.ReportUpdateAsync(ManagedUpdatePaths.Read<PosUpdateReport>(pending));File.Delete(pending);}
             var runtime=PosRuntimeMetadata.Capture(typeof(MainWindow).Assembly,AppContext.BaseDirectory,DateTimeOffset.UtcNow);
             updateTelemetry=runtime;
-            await updateSession.ReportUpdateAsync(new(Guid.NewGuid(),null,null,CurrentSoftwareVersion,SoftwareChannel.Stable,PosUpdateStage.Checking,null,false,false,false,0,runtime));
+            await updateSession.ReportUpdateAsync(new(Guid.NewGuid(),null,null,CurrentSoftwareVersion,SoftwareChannel.STABLE,PosUpdateStage.CHECKED,null,false,false,false,0,runtime));
             var check=await updateSession.CheckUpdateAsync(CurrentSoftwareVersion,1);
             availableUpdate=check.Latest;
             // With no offer, the latest version shown is the installed one.

@@ -324,7 +324,7 @@ public sealed class SyncService : IDisposable
         return !doc.RootElement.TryGetProperty("employeeId", out var employee)
             || employee.ValueKind == JsonValueKind.Null || employee.GetInt64() == _user.Id;
     }
-    private void SaveState() => _storage.Save(_storage.SyncStatePath, [_state]);
+    private void SaveState() => _storage.Save<SyncState>(_storage.SyncStatePath, [_state]);
     private static object ProductPayload(Product p)
     {
         string? imageData = null;

@@ -1,0 +1,282 @@
+using System.Diagnostics;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Windows;
+using Jallavan.Application;
+using Jallavan.Pos.Desktop;
+using Jallavan.Pos.Desktop.Runtime;
+
+namespace DorleNix;
+
+/// <summary>
+/// The entry: with a companion command as the first argument (006 runs
+/// <c>dotnet Jallavan.DaldeRio.Pos.Tester.Desktop.dll &lt;command&gt; [request.json] result.json</c>)
+/// the command runs headless and the process exits with its code (0 done, 75 activation
+/// incomplete, 1 failed); without one the tester POS starts.
+/// </summary>
+public partial class App
+{
+    /// <summary>Exit code 006 reads as "Central activation is incomplete".</summary>
+    private const int ActivationIncomplete = 75;
+
+    /// <summary>Requests from 006 are written with camelCase or PascalCase keys.</summary>
+    private static readonly JsonSerializerOptions QaJson = new(JsonSerializerDefaults.Web);
+
+    private static readonly Dictionary<string, Func<string[], Task>> CompanionCommands = new(StringComparer.Ordinal)
+    {
+        ["--live-migrate"] = a => MigrateLiveAsync(Last(a)),
+        ["--qa-local-catalogue-scope"] = a => ReadQaLocalCatalogueScopeAsync(Last(a)),
+        ["--qa-local-catalogue"] = a => ReadQaLocalCatalogueAsync(a[1], Last(a)),
+        ["--qa-save-product"] = a => SaveQaProductAsync(a[1], Last(a)),
+        ["--qa-watch-products"] = a => WatchQaProductsAsync(a[1]),
+        ["--customers"] = a => RunCustomerCommandAsync(a[1], Last(a)),
+        ["--invoice-tests"] = a => RunInvoiceTests(a[1], Last(a)),
+        ["--webshop-test-request"] = a => RunWebshopTestAsync(a[1], Last(a), false),
+        ["--webshop-test-watch"] = a => RunWebshopTestAsync(a[1], Last(a), true),
+        ["--qa-local-inventory"] = a => ReadQaLocalInventoryAsync(a[1], Last(a)),
+        ["--qa-drain-offline"] = a => DrainQaOfflineAsync(a[1], Last(a)),
+        ["--qa-sale-history"] = a => ReadQaHistoryAsync(a[1], Last(a)),
+        ["--qa-commit-sale"] = a => CommitQaSaleAsync(a[1], Last(a)),
+        ["--qa-prepare-offline"] = a => PrepareQaOfflineAuthorityAsync(a[1], Last(a)),
+    };
+
+    private static string Last(string[] arguments) => arguments[^1];
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        if (e.Args.Length > 0 && CompanionCommands.TryGetValue(e.Args[0], out var command))
+            _ = RunCompanionAsync(command, e.Args);
+        else
+            _ = StartTesterAsync();
+    }
+
+    private async Task RunCompanionAsync(Func<string[], Task> command, string[] arguments)
+    {
+        var code = 0;
+        try
+        {
+            // Every command but the migration, which activates the device itself, works on the
+            // activated device; without a usable binding 006 is told activation is incomplete.
+            if (arguments[0] != "--live-migrate" && !DeviceFirstRunState.HasUsableBinding())
+                code = ActivationIncomplete;
+            else
+                await command(arguments);
+        }
+        catch (Exception error)
+        {
+            TesterStartupAudit.Write("companion" + arguments[0], "FAILED", SafeDiagnostic(error));
+            code = 1;
+        }
+        Shutdown(code);
+    }
+
+    /// <summary>
+    /// The tester POS: one instance per user (a second start brings the first to the front),
+    /// first-run activation when the device has none, the catalogue bootstrap behind the splash,
+    /// then the cashier window with the realtime product sync and the readiness monitor.
+    /// </summary>
+    private async Task StartTesterAsync()
+    {
+        singleInstance = new Mutex(true, @"Local\JALLAVAN.POS.TESTER", out var first);
+        if (!first)
+        {
+            SignalExistingInstance();
+            Shutdown(0);
+            return;
+        }
+        StartActivationListener();
+        TesterStartupWindow? splash = null;
+        try
+        {
+            if (!DeviceFirstRunState.HasUsableBinding() && new DeviceFirstRunWindow().ShowDialog() != true)
+            {
+                Shutdown(ActivationIncomplete);
+                return;
+            }
+            splash = new TesterStartupWindow();
+            splash.Show();
+            splash.SetPhase("Központi kapcsolat ellenőrzése…");
+            runtime = TesterCentralRuntimeSession.FromActivatedDevice();
+            var local = new TesterLocalOperationalStore(TesterLocalOperationalStore.DefaultPath(PosReleaseIdentity.Current.Namespace));
+            splash.SetPhase("Termékkatalógus betöltése…");
+            var slice = await runtime.LoadSliceOneAsync(CancellationToken.None,
+                progress => Dispatcher.BeginInvoke(() => splash.SetBootstrapProgress(progress)), local);
+            var composition = await runtime.LoadOperationalAsync(slice.Identity, slice.Products, true, slice.ResumeCursor);
+            var saleRuntime = new TesterSliceTwoRuntime(runtime, composition, local);
+            var workspace = new MainWindow(saleRuntime.StoreName, saleRuntime.TerminalCode,
+                composition.Products.Select(ToDaldeRioProduct), sliceOneTester: true, testerRuntime: saleRuntime);
+            workspace.ConfigureManagedUpdates(runtime, local, slice.Identity);
+            MainWindow = workspace;
+            workspace.Show();
+            splash.Close();
+            splash = null;
+            TesterStartupAudit.Write("tester-startup", "PASS");
+
+            realtimeSync = new CancellationTokenSource();
+            var ct = realtimeSync.Token;
+            _ = runtime.RunRealtimeProductSyncAsync(local,
+                card => Dispatcher.BeginInvoke(async () => workspace.ReplaceTesterProducts(await saleRuntime.RefreshProductsAsync(ct))),
+                (online, detail) => { realtimeOnline = online; realtimeDetail = detail; },
+                ct, composition.OfflineConvergence);
+            _ = MonitorReadinessAsync(workspace, slice.Identity, local, saleRuntime, ct);
+        }
+        catch (Exception error)
+        {
+            TesterStartupAudit.Write("tester-startup", "FAILED", SafeDiagnostic(error));
+            splash?.Close();
+            MessageBox.Show("A tesztelő POS nem indult el: " + SafeCode(error), "JALLAVAN POS TESTER", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown(1);
+        }
+    }
+
+    /// <summary>Writes one JSON line to the watch stream; the gate keeps concurrent writers from interleaving.</summary>
+    private static void Emit(StreamWriter output, object gate, object message)
+    {
+        var line = JsonSerializer.Serialize(message);
+        lock (gate) output.WriteLine(line);
+    }
+
+    /// <summary>
+    /// Relays the watch's realtime product feed to 006 as WatchMessage lines: saved products,
+    /// stock, category, removal, sale and receipt-settings changes, and every connection status.
+    /// The device must still be the one the catalogue on 006's screen was loaded for.
+    /// </summary>
+    private static async Task WatchQaCatalogueAsync(QaWatchRequest request, TesterCentralRuntimeSession session, StreamWriter output, object gate, CancellationToken ct)
+    {
+        var identity = await session.VerifyQaWatchIdentityAsync(status => Emit(output, gate, new { Status = status }), ct);
+        if (request.Scope != new QaScope(identity.TenantId, identity.StoreId, identity.TerminalId, identity.DeviceId))
+            throw new InvalidDataException("QA_CATALOGUE_RELOAD_REQUIRED");
+        var local = await OpenQaProductStoreAsync(request.Scope, ct);
+        await session.WatchQaProductChangesDurablyAsync(local, request.Cursor,
+            product => { Emit(output, gate, new { Product = product, Status = "ONLINE" }); return Task.CompletedTask; },
+            status => Emit(output, gate, new { Status = status }),
+            ct,
+            () => Emit(output, gate, new { Status = "ONLINE", SalesChanged = true }),
+            (id, quantity, version) => Emit(output, gate, new { Status = "ONLINE", Inventory = new { Id = id, Quantity = quantity, Version = version } }),
+            categories => { Emit(output, gate, new { Status = "ONLINE", Categories = categories }); return Task.CompletedTask; },
+            id => { Emit(output, gate, new { Status = "ONLINE", RemovedProductId = id }); return Task.CompletedTask; },
+            () => Emit(output, gate, new { Status = "ONLINE", ReceiptSettingsChanged = true }));
+    }
+
+    /// <summary>
+    /// One checkout 006 relays over the watch's standard input: the sale (or the probe) runs as its
+    /// own command would, and the reply line names the request and carries the error, if any.
+    /// </summary>
+    private static async Task RelayQaCheckoutAsync(string line, StreamWriter output, object gate)
+    {
+        QaCheckoutRelay? relay;
+        try { relay = JsonSerializer.Deserialize<QaCheckoutRelay>(line, QaJson); }
+        catch (JsonException) { return; }
+        if (relay is null) return;
+        string? error = null;
+        try
+        {
+            if (relay.Probe) await RunQaCheckoutProbeAsync(relay.Input, relay.Output);
+            else await CommitQaSaleAsync(relay.Input, relay.Output);
+        }
+        catch (Exception e) { error = SafeDiagnostic(e); }
+        Emit(output, gate, new { Status = "ONLINE", CheckoutRequestId = relay.CheckoutRequestId, CheckoutError = error });
+    }
+
+    /// <summary>The device scope of the cached catalogue, so 006 can ask for the matching local copy.</summary>
+    private static async Task ReadQaLocalCatalogueScopeAsync(string output)
+    {
+        var catalogue = TesterCatalogueCache.TryLoad() ?? throw new InvalidOperationException("QA_LOCAL_CATALOGUE_MISSING");
+        await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new
+        {
+            catalogue.TenantId,
+            catalogue.StoreId,
+            catalogue.TerminalId,
+            catalogue.DeviceId,
+        }));
+    }
+
+    /// <summary>
+    /// Commits one sale from 006's checkout. With the offline authority prepared for this device
+    /// the offline-capable gateway takes it (locally when asked, or when Central is out of reach);
+    /// otherwise it goes straight to Central. Failures are written as the reply's Error.
+    /// </summary>
+    private static async Task CommitQaSaleAsync(string input, string output)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        var ct = timeout.Token;
+        var request = JsonSerializer.Deserialize<QaSaleRequest>(await File.ReadAllTextAsync(input, ct), QaJson)
+            ?? throw new InvalidDataException("QA_SALE_REQUEST_REQUIRED");
+        object result;
+        try
+        {
+            using var session = TesterCentralRuntimeSession.FromActivatedDevice();
+            var gateway = await OpenQaOfflineGatewayAsync(session, request.Scope, ct);
+            var committed = gateway is null
+                ? await session.CreateSaleGateway().CommitAsync(request.Submission, ct)
+                : request.Local
+                    ? await gateway.CommitLocalAsync(request.Submission, ct)
+                    : await gateway.CommitAsync(request.Submission, ct);
+            result = new
+            {
+                committed.ReceiptNumber,
+                committed.FinalPayableTotal,
+                Error = (string?)null,
+                Rejected = false,
+                SaleId = (Guid?)committed.SaleId,
+                Local = committed.PendingSync,
+                LocalOccurrence = committed.PendingSync ? DateTime.Now : (DateTime?)null,
+            };
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            TesterStartupAudit.Write("qa-commit-sale", "FAILED", SafeDiagnostic(error));
+            result = new
+            {
+                ReceiptNumber = "",
+                FinalPayableTotal = 0m,
+                Error = (string?)SafeCode(error),
+                Rejected = error is TesterCentralApiException,
+            };
+        }
+        await File.WriteAllTextAsync(output, JsonSerializer.Serialize(result), ct);
+    }
+
+    /// <summary>
+    /// Sends what the offline queue holds to Central once and reports the queue afterwards, with
+    /// the local stock 006 shows beside it.
+    /// </summary>
+    private static async Task DrainQaOfflineAsync(string input, string output)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        var ct = timeout.Token;
+        var request = JsonSerializer.Deserialize<QaOfflinePreparationRequest>(await File.ReadAllTextAsync(input, ct), QaJson)
+            ?? throw new InvalidDataException("QA_DRAIN_REQUEST_REQUIRED");
+        using var session = TesterCentralRuntimeSession.FromActivatedDevice();
+        var gateway = await OpenQaOfflineGatewayAsync(session, request.Scope, ct)
+            ?? throw new InvalidOperationException("QA_OFFLINE_NOT_PREPARED");
+        var attempted = await gateway.FlushAsync(ct);
+        var summary = await gateway.SaleLifecycleSummaryAsync(ct);
+        var inventory = await gateway.LocalInventoryAsync(ct);
+        await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new
+        {
+            Attempted = attempted,
+            Summary = summary,
+            Inventory = inventory,
+        }), ct);
+    }
+
+    /// <summary>Shows the readiness pass on the cashier window: usable or not, and why.</summary>
+    private static void ApplyProvisioningReadiness(MainWindow workspace, string operationalTitle, LocalOperationalIntegrity health, bool caughtUp, OfflineQueueSummary saleLifecycle, bool saleResolved, bool sequenceRecovered, bool configuration, bool components, bool agent, PosProvisioningStage stage, bool usable)
+    {
+        workspace.Title = stage == PosProvisioningStage.READY ? operationalTitle : $"{operationalTitle} — {stage}";
+        workspace.ApplyBusinessReadiness(usable,
+            $"Readiness: {stage}\nLocal: {health.Health} ({health.Reference})\nRealtime caught up: {caughtUp}\nSales resolved: {saleResolved} (pending {saleLifecycle.Pending}, conflicts {saleLifecycle.Conflicts}, remediation {saleLifecycle.RemediationBlocked})\nSequence recovered: {sequenceRecovered}\nConfiguration: {configuration}\nComponents: {components}\nUpdate agent: {agent}");
+    }
+
+    private static void ApplyConnectionSnapshot(MainWindow workspace, TesterConnectionSnapshot snapshot) => workspace.SetTesterConnectionState(snapshot);
+
+    /// <summary>A failed readiness pass shows its safe code; the monitor keeps polling.</summary>
+    private static void ShowReadinessFault(MainWindow workspace, string operationalTitle, string safeCode)
+    {
+        workspace.Title = $"{operationalTitle} — READINESS FAULT {safeCode}";
+        workspace.SetTesterConnectionState(false, "READINESS_FAULT " + safeCode);
+    }
+}

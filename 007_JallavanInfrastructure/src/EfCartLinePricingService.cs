@@ -172,7 +172,7 @@ public sealed class EfCartLinePricingService {
   // for deletion.
   var inputs=portions.Where(x=>lines.ContainsKey(x.CartLineId)&&db.Entry(x).State!=EntityState.Deleted).Select(x=>{var line=lines[x.CartLineId];return new CartPricingLineInput(x.Quantity,x.BaseUnitPriceBrutto,x.AppliedUnitPriceBrutto,x.ExclusiveDiscountSource,line.DrsFeeSnapshot,line.DrsQuantityPerMerchandiseUnit);}).ToList();
   inputs.AddRange(await EfGenericSaleService.PricingInputsAsync(db,cart.Id,ct));
-  cart.SetTotals(CartPricingCalculator.Calculate(new(cart.Currency,cart.CartDiscountPercent,inputs)));
+  cart.SetTotals(CartPricingCalculator.Calculate(new(cart.Currency,cart.CartDiscountPercent,inputs,SettlementKind.NON_CASH)));
  }
  /// <summary>
  /// Checks the store scope and the optimistic cart version before any change. A stale version needs

@@ -71,7 +71,8 @@ public sealed class EfCartService(FoundationDbContext db)
         // A scan merges into an existing line only if the price, DRS fee and per-unit DRS
         // snapshots all still match. A changed price or fee opens a separate line, so units bought
         // at different prices are never mixed.
-        var line = await db.CartLines.SingleOrDefaultAsync(x => x.CartId == cart.Id && x.ProductId == product.Id && x.BarcodeId == barcode.Id && (int)x.Status == 0 && x.BaseUnitPriceBrutto == product.BaseSellingPriceBrutto && x.DrsFeeSnapshot == (drs is null ? 0.0m : drs.FeeAmount) && x.DrsQuantityPerMerchandiseUnit == drsPerUnit, ct);
+        var drsFee = drs is null ? 0.0m : drs.FeeAmount;
+        var line = await db.CartLines.SingleOrDefaultAsync(x => x.CartId == cart.Id && x.ProductId == product.Id && x.BarcodeId == barcode.Id && (int)x.Status == 0 && x.BaseUnitPriceBrutto == product.BaseSellingPriceBrutto && x.DrsFeeSnapshot == drsFee && x.DrsQuantityPerMerchandiseUnit == drsPerUnit, ct);
         if (line is null)
         {
             line = new CartLine(cart, product, barcode, multiplier, displayName, product.BaseSellingPriceBrutto, product.TaxClassId, drs?.Id, drs?.FeeAmount ?? 0m, drsPerUnit, cart.Currency);

@@ -13,7 +13,7 @@ public sealed class EfCheckoutService(FoundationDbContext db,IClock clock,ICheck
   // it is cleared.
   var cart=await LockCart(c.CartId,ct);ValidateScope(cart,c.StoreId,c.TerminalId);Version(cart.Version,c.ExpectedCartVersion);cart.EnsureActive();var hadExpired=cart.PromotionReservationExpired;var totals=await Calculate(cart,c.Method,ct);cart.SetTotals(totals);
   if(hadExpired)cart.ClearPromotionReservationExpired();
-  db.Add(new CartMutation(cart,c.OperationId,CartMutationKind.CHECKOUT_PREPARED,evidence:hadExpired?"Promotion expiry reconciled; customer reconfirmation required":$"Prepared for {c.Method}"));
+  db.Add(new CartMutation(cart,c.OperationId,CartMutationKind.CHECKOUT_PREPARED,null,evidence:hadExpired?"Promotion expiry reconciled; customer reconfirmation required":$"Prepared for {c.Method}"));
   await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return new(cart,hadExpired?CheckoutPreparationState.RECONFIRM_REQUIRED:CheckoutPreparationState.READY);
  } finally{ await tx.DisposeAsync(); }}
 
@@ -132,7 +132,7 @@ foreach(var let in lineP)
    await db.SaveChangesAsync(ct);
    await Hit(CheckoutFailurePoint.AFTER_INVENTORY_MOVEMENT,ct);
    await Hit(CheckoutFailurePoint.AFTER_LOT_EFFECT,ct);
-   cart.Convert();db.AddRange(new CartMutation(cart,c.OperationId,CartMutationKind.CONVERTED,evidence:$"Sale:{sale.Id}"),new SaleMutation(sale,c.OperationId,SaleMutationKind.CART_CONVERTED,c.Actor,evidence:"Cart converted atomically"));
+   cart.Convert();db.AddRange(new CartMutation(cart,c.OperationId,CartMutationKind.CONVERTED,null,evidence:$"Sale:{sale.Id}"),new SaleMutation(sale,c.OperationId,SaleMutationKind.CART_CONVERTED,c.Actor,evidence:"Cart converted atomically"));
    await db.SaveChangesAsync(ct);
    await Hit(CheckoutFailurePoint.AFTER_CART_CONVERSION,ct);
    if(ownsTransaction)await tx!.CommitAsync(ct);

@@ -8,7 +8,7 @@ public sealed class EfCommerceChannelService(FoundationDbContext db) : ICommerce
  /// <summary>
  /// A repeated OperationId returns the channel already created.
  /// </summary>
- public async Task<CommerceChannel> ConfigureAsync(ConfigureCommerceChannelCommand c,CancellationToken ct=default){Scope(c.TenantId);if(c.OperationId==Guid.Empty)throw new ArgumentException();var existing=await db.CommerceChannels.SingleOrDefaultAsync(x=>x.CreateOperationId==c.OperationId,ct);if(existing!=null)return existing;var tenant=await db.Tenants.SingleAsync(x=>x.Id==c.TenantId,ct);var store=await db.Stores.SingleAsync(x=>x.Id==c.FulfilmentStoreId,ct);var channel=new CommerceChannel(tenant,store,c.Key,c.Name,c.BaseUrl,c.OperationId);db.Add(channel);await db.SaveChangesAsync(ct);return channel;}
+ public async Task<CommerceChannel> ConfigureAsync(ConfigureCommerceChannelCommand c,CancellationToken ct=default){Scope(c.TenantId);if(c.OperationId==Guid.Empty)throw new ArgumentException();var existing=await db.CommerceChannels.SingleOrDefaultAsync(x=>x.CreateOperationId==c.OperationId,ct);if(existing!=null)return existing;var tenant=await db.Tenants.SingleAsync(x=>x.Id==c.TenantId,ct);var store=await db.Stores.SingleAsync(x=>x.Id==c.StoreId,ct);var channel=new CommerceChannel(tenant,store,c.Key,c.Name,c.BaseUrl,c.OperationId);db.Add(channel);await db.SaveChangesAsync(ct);return channel;}
  /// <summary>
  /// Before the serializable transaction, a replayed OperationId returns the stored mapping, but
  /// only if it was saved. A replay of a refused request finds no mapping, so it records another

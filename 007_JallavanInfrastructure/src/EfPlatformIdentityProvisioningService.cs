@@ -112,5 +112,48 @@ public sealed partial class EfPlatformIdentityProvisioningService(TenantDbContex
     }
     private static PlatformIdentityProvisioningResult Result(PlatformIdentityProvisioning x, string fingerprint, bool replayed, CatalogueProvisioningResult catalogue) => new(x.TenantId, x.StoreId, x.TerminalId, x.DeviceId, x.TenantReference, fingerprint, replayed, catalogue.GlobalProducts, catalogue.TenantProducts, catalogue.TenantBarcodes, catalogue.BarcodeConflicts);
 
+    /// <summary>
+    /// Copies the global master catalogue into the tenant, CatalogueBatchSize global products per
+    /// transaction. A global product already mirrored is kept as it is; a new one is created
+    /// deactivated with zero prices, so the copy never makes a product sellable on its own. A
+    /// global barcode whose value an active local barcode of another product holds is counted as a
+    /// conflict and not copied. A replay therefore converges on the same rows.
+    /// </summary>
+    private async Task<CatalogueProvisioningResult> ProvisionGlobalCatalogueAsync(Guid tenantId, CancellationToken cancellationToken)
+    {
+        int globals = 0, products = 0, barcodes = 0, conflicts = 0;
+        while (true)
+        {
+            await using var db = jcf.Create(tenantId);
+            await using var transaction = await db.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
+            var batch = await db.GlobalProducts.AsNoTracking().OrderBy(x => x.Id).Skip(globals).Take(CatalogueBatchSize).ToListAsync(cancellationToken);
+            if (batch.Count == 0) { await transaction.CommitAsync(cancellationToken); break; }
+            var tenant = await db.Tenants.SingleAsync(x => x.Id == tenantId, cancellationToken);
+            var ids = batch.Select(x => x.Id).ToArray();
+            var mirrored = await db.Products.Where(x => x.GlobalProductId != null && ids.Contains(x.GlobalProductId.Value)).ToDictionaryAsync(x => x.GlobalProductId!.Value, cancellationToken);
+            var globalBarcodes = await db.GlobalBarcodes.AsNoTracking().Where(x => ids.Contains(x.GlobalProductId) && x.Status == RecordStatus.ACTIVE).OrderBy(x => x.Id).ToListAsync(cancellationToken);
+            var values = globalBarcodes.Select(x => x.Value).Distinct().ToArray();
+            var held = await db.Barcodes.Where(x => values.Contains(x.Value) && x.Status == RecordStatus.ACTIVE).ToDictionaryAsync(x => x.Value, cancellationToken);
+            foreach (var global in batch)
+            {
+                if (!mirrored.TryGetValue(global.Id, out var local))
+                {
+                    local = new TenantProduct(tenant, global.CanonicalName, global.Amount, global.Unit, 0, 0, 0, null, null, global.Id, DrsState.OFF, null, false, global.Brand, global.Manufacturer);
+                    local.Deactivate(); db.Add(local); db.Add(new TenantGlobalProductMetadata(tenantId, local.Id, global, jcg.UtcNow));
+                    products++;
+                }
+                foreach (var code in globalBarcodes.Where(x => x.GlobalProductId == global.Id))
+                {
+                    if (held.TryGetValue(code.Value, out var existing)) { if (existing.ProductId != local.Id) conflicts++; continue; }
+                    var barcode = new ProductBarcode(tenant, local, code.Value, code.Type, code.Multiplier, GlobalBootstrapProvenance);
+                    db.Add(barcode); held[code.Value] = barcode; barcodes++;
+                }
+            }
+            await db.SaveChangesAsync(cancellationToken);
+            await transaction.CommitAsync(cancellationToken);
+            globals += batch.Count;
+        }
+        return new CatalogueProvisioningResult(globals, products, barcodes, conflicts);
+    }
     private sealed record CatalogueProvisioningResult(int GlobalProducts, int TenantProducts, int TenantBarcodes, int BarcodeConflicts);
 }

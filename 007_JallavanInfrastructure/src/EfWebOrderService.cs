@@ -102,18 +102,18 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
             // Catalogue quantity is ordered quantity times the barcode multiplier, for example 3
             // packs of 6 gives 18 units.
             var quantity = input.Quantity * barcode.Multiplier;
-            var promotion = await db.Promotions.Where(x => x.StoreId == channel.FulfilmentStoreId && x.ProductId == product.Id && x.Status == PromotionStatus.ACTIVE && x.ValidFrom <= c.OccurredAt && x.ValidUntil > c.OccurredAt).Select(x => x.PromoPriceBrutto).SingleOrDefaultAsync(ct);
+            var promotion = await db.Promotions.Where(x => x.StoreId == channel.FulfilmentStoreId && x.ProductId == product.Id && x.Status == PromotionStatus.ACTIVE && x.ValidFrom <= c.OccurredAt && x.ValidUntil > c.OccurredAt).Select(x => (decimal?)x.PromoPriceBrutto).SingleOrDefaultAsync(ct);
             var price = promotion ?? product.BaseSellingPriceBrutto;
             var expected = price * barcode.Multiplier;
             // A -1 sentinel stands in for an applicable product with no fee valid at OccurredAt,
             // so no real fee can match and the line becomes a monetary conflict.
             var expectedFee = product.DrsState == DrsState.ON
-                ? await db.DrsConfigurations.Where(x => x.Id == product.DrsConfigurationId && x.ValidFrom <= c.OccurredAt && (x.ValidUntil == null || x.ValidUntil > c.OccurredAt)).Select(x => x.FeeAmount).SingleOrDefaultAsync(ct) ?? -1m
+                ? await db.DrsConfigurations.Where(x => x.Id == product.DrsConfigurationId && x.ValidFrom <= c.OccurredAt && (x.ValidUntil == null || x.ValidUntil > c.OccurredAt)).Select(x => (decimal?)x.FeeAmount).SingleOrDefaultAsync(ct) ?? -1m
                 : 0m;
             // A product with a tax class but no rate valid at OccurredAt gets -1, which forces a
             // mismatch. A product without a tax class expects a rate of 0.
             var expectedVatRate = product.TaxClassId is Guid taxClass
-                ? await db.TaxRates.Where(x => x.TaxClassId == taxClass && x.ValidFrom <= c.OccurredAt && (x.ValidUntil == null || x.ValidUntil > c.OccurredAt)).Select(x => x.Rate).SingleOrDefaultAsync(ct) ?? -1m
+                ? await db.TaxRates.Where(x => x.TaxClassId == taxClass && x.ValidFrom <= c.OccurredAt && (x.ValidUntil == null || x.ValidUntil > c.OccurredAt)).Select(x => (decimal?)x.Rate).SingleOrDefaultAsync(ct) ?? -1m
                 : 0m;
             // A line is reserved only if every figure matches the catalogue projection. For
             // example, with price 2.00, multiplier 6, quantity 3 and a fee of 0.25: unit price

@@ -1,15 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Jallavan.Domain.Auth;
-using Jallavan.Domain.Audit;
-using Jallavan.Domain.Catalog;
-using Jallavan.Domain.Common;
-using Jallavan.Domain.Customers;
-using Jallavan.Domain.Inventory;
-using Jallavan.Domain.Settings;
-using Jallavan.Domain.Stores;
-using Jallavan.Domain.Suppliers;
-using Jallavan.Domain.Views;
-using Jallavan.Infrastructure.Services;
 
 namespace Jallavan.Infrastructure;
 

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
-using Jallavan.Domain.Entities;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Jallavan.Domain;
 
 namespace Jallavan.Infrastructure;
 
@@ -16,4 +17,9 @@ public sealed partial class FoundationDbContext : DbContext
     /// </summary>
     private static void Money<T>(ModelBuilder b, params string[] names) where T : class
     { foreach (var n in names) b.Entity<T>().Property(n).HasPrecision(28, 14); }
+    /// <summary>
+    /// The same precisions for one property: an amount (28, 14) or a quantity (18, 6).
+    /// </summary>
+    private static void Money(PropertyBuilder property) => property.HasPrecision(28, 14);
+    private static void Quantity(PropertyBuilder property) => property.HasPrecision(18, 6);
 }

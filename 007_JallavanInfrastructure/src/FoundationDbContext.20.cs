@@ -1,121 +1,47 @@
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using Jallavan.Domain;
-using Jallavan.Application.Persistence;
 
 namespace Jallavan.Infrastructure;
 
-public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbContext> options) : DbContext(options)
+public sealed partial class FoundationDbContext : DbContext
 {
-    public DbSet<Tenant> Tenants => Set<Tenant>();
-    public DbSet<AdministrativeSession> AdministrativeSessions => Set<AdministrativeSession>();
-    public DbSet<Device> Devices => Set<Device>();
-    public DbSet<StoreFeatureOverride> StoreFeatureOverrides => Set<StoreFeatureOverride>();
-    public DbSet<TenantProduct> Products => Set<TenantProduct>();
-    public DbSet<ProductBarcode> Barcodes => Set<ProductBarcode>();
-    public DbSet<LegacyIdentifier> LegacyIdentifiers => Set<LegacyIdentifier>();
-    public DbSet<TenantFeature> TenantFeatures => Set<TenantFeature>();
-    public DbSet<GlobalProduct> GlobalProducts => Set<GlobalProduct>();
-    public DbSet<GlobalBarcode> GlobalBarcodes => Set<GlobalBarcode>();
-    public DbSet<GlobalProductObservation> GlobalProductObservations => Set<GlobalProductObservation>();
-    public DbSet<GlobalCanonicalAttribute> GlobalCanonicalAttributes => Set<GlobalCanonicalAttribute>();
-    public DbSet<TenantCategory> Categories => Set<TenantCategory>();
-    public DbSet<ProductImage> ProductImages => Set<ProductImage>();
-    public DbSet<TaxClass> TaxClasses => Set<TaxClass>();
-    public DbSet<TaxRate> TaxRates => Set<TaxRate>();
-    public DbSet<DrsConfiguration> DrsConfigurations => Set<DrsConfiguration>();
-    public DbSet<PaymentRoundingRule> PaymentRoundingRules => Set<PaymentRoundingRule>();
     public DbSet<PossibleDuplicateReview> PossibleDuplicateReviews => Set<PossibleDuplicateReview>();
-    public DbSet<ProductMergeRelation> ProductMergeRelations => Set<ProductMergeRelation>();
-    public DbSet<GlobalBarcodeRelationship> GlobalBarcodeRelationships => Set<GlobalBarcodeRelationship>();
-    public DbSet<Cart> Carts => Set<Cart>();
-    public DbSet<CartLine> CartLines => Set<CartLine>();
-    public DbSet<CartPricingPortion> CartPricingPortions => Set<CartPricingPortion>();
-    public DbSet<GenericCategorySalePolicy> GenericCategorySalePolicies => Set<GenericCategorySalePolicy>();
-    public DbSet<GenericCartLine> GenericCartLines => Set<GenericCartLine>();
-    public DbSet<GenericSaleLine> GenericSaleLines => Set<GenericSaleLine>();
     public DbSet<LimitedProductPromotion> LimitedProductPromotions => Set<LimitedProductPromotion>();
-    public DbSet<PromotionReservation> PromotionReservations => Set<PromotionReservation>();
-    public DbSet<Sale> Sales => Set<Sale>();
-    public DbSet<SaleLine> SaleLines => Set<SaleLine>();
-    public DbSet<SalePricingPortion> SalePricingPortions => Set<SalePricingPortion>();
-    public DbSet<Payment> Payments => Set<Payment>();
-    public DbSet<CashSession> CashSessions => Set<CashSession>();
     public DbSet<CashSessionNumberSequence> CashSessionSequences => Set<CashSessionNumberSequence>();
-    public DbSet<CashMovement> CashMovements => Set<CashMovement>();
-    public DbSet<CashSessionSettlementEffect> CashSessionSettlementEffects => Set<CashSessionSettlementEffect>();
-    public DbSet<CommercialAdvisory> CommercialAdvisories => Set<CommercialAdvisory>();
-    public DbSet<CommercialAdvisoryMutation> CommercialAdvisoryMutations => Set<CommercialAdvisoryMutation>();
-    public DbSet<VisibleProductSalesAnalyticsRead> VisibleProductSalesAnalyticsReads => Set<VisibleProductSalesAnalyticsRead>();
-    public DbSet<CommercialIntelligencePolicy> CommercialIntelligencePolicies => Set<CommercialIntelligencePolicy>();
-    public DbSet<IdentifierResolutionOutboxMessage> IdentifierResolutionOutbox => Set<IdentifierResolutionOutboxMessage>();
-    public DbSet<CommercialPolicyMutation> CommercialPolicyMutations => Set<CommercialPolicyMutation>();
-    public DbSet<CentralDeviceCredential> CentralDeviceCredentials => Set<CentralDeviceCredential>();
-    public DbSet<CentralSyncChange> CentralSyncChanges => Set<CentralSyncChange>();
-    public DbSet<CentralSyncMutation> CentralSyncMutations => Set<CentralSyncMutation>();
-    public DbSet<CentralSyncCheckpoint> CentralSyncCheckpoints => Set<CentralSyncCheckpoint>();
-    public DbSet<CentralSyncRetentionState> CentralSyncRetentionStates => Set<CentralSyncRetentionState>();
-    public DbSet<PlatformIdentityProvisioning> PlatformIdentityProvisionings => Set<PlatformIdentityProvisioning>();
-    public DbSet<ImmutableDomainEvent> ImmutableEvents => Set<ImmutableDomainEvent>();
-    public DbSet<OfflineSaleAcceptance> OfflineSaleAcceptances => Set<OfflineSaleAcceptance>();
-    public DbSet<OfflineStocktakeAttemptAcceptance>
-        OfflineStocktakeAttemptAcceptances => Set<OfflineStocktakeAttemptAcceptance>();
 
     protected override void OnModelCreating(ModelBuilder model)
     {
+        modelBuilderInProgress = model;
+        // Every table lives in schema jallavan, as the raw and trigger SQL name them, and the
+        // guard SQL needs btree_gist.
+        model.HasDefaultSchema("jallavan");
+        model.HasPostgresExtension("btree_gist");
         // Key-only mappings; entities with their own block below also get constraints and indexes
         // there.
         model.Entity<Store>().ToTable("stores").HasKey(value => value.Id);
-        model.Entity<SaleSequence>().ToTable("sale_sequences").HasKey(value => value.TenantId);
+        model.Entity<PlanFeature>().HasKey(value => new { value.PlanId, value.FeatureId });
         model.Entity<Sale>().ToTable("sales").HasKey(value => new { value.TenantId, value.Id });
-        model.Entity<SaleLine>().ToTable("sale_lines").HasKey(value => new { value.TenantId, value.SaleId, value.Id });
-        model.Entity<SalePricingPortion>().ToTable("sale_pricing_portions").HasKey(value => new { value.TenantId, value.SaleId, value.Id });
+        model.Entity<SaleLine>().ToTable("sale_lines");
+        model.Entity<SalePricingPortion>().ToTable("sale_pricing_portions");
         model.Entity<Payment>().ToTable("payments").HasKey(value => new { value.TenantId, value.Id });
-        model.Entity<ImmutableDomainEvent>().ToTable("immutable_events").HasKey(value => value.Id);
         model.Entity<OfflineSaleAcceptance>().ToTable("offline_sale_acceptances").HasKey(value => value.Id);
         model.Entity<OfflineStocktakeAttemptAcceptance>().ToTable("offline_stocktake_attempt_acceptances").HasKey(value => value.Id);
 
         model.Entity<Tenant>(entity =>
         {
             entity.ToTable("tenants", table => { table.HasCheckConstraint("ck_tenant_country", "country ~ '^[A-Z]{2}$'"); table.HasCheckConstraint("ck_tenant_currency", "currency ~ '^[A-Z]{3}$'"); });
-            entity.HasIndex(value => value.Slug).IsUnique();
-            // Version is a concurrency token, so a save that read a stale version fails instead of
-            // overwriting.
-            entity.Property(value => value.Version).IsConcurrencyToken();
         });
 
-        model.Entity<AdministrativeSession>(entity =>
-        {
-            entity.ToTable("administrative_sessions");
-            entity.HasIndex(value => value.AccessTokenDigest).IsUnique();
-            entity.HasIndex(value => new { value.Status, value.ExpiresAt });
-        });
 
         model.Entity<OfflineSaleAcceptance>(entity =>
         {
             entity.ToTable("offline_sale_acceptances", table => table.HasCheckConstraint("ck_offline_sale_acceptance_amount", "settlement_amount >= 0"));
-            // Continuity sequence numbers are unique per store, so two offline sales cannot claim
-            // the same position in the device's sequence.
-            entity.HasIndex(value => new { value.TenantId, value.StoreId, value.ContinuitySequence }).IsUnique();
-            // One acceptance per request, cart and payload hash per store; a replay with the same
-            // hash hits this index instead of creating a second sale.
-            entity.HasIndex(value => new { value.TenantId, value.StoreId, value.RequestId, value.CartId, value.PayloadHash }).IsUnique();
-            entity.HasIndex(value => new { value.TenantId, value.StoreId, value.AcceptedAt });
         });
 
         model.Entity<OfflineStocktakeAttemptAcceptance>(entity =>
         {
             entity.ToTable("offline_stocktake_attempt_acceptances", table => table.HasCheckConstraint("ck_offline_stocktake_attempt_acceptance_quantity", "counted_quantity >= 0 AND expected_quantity >= 0"));
-            entity.HasIndex(value => new { value.TenantId, value.StoreId, value.ContinuitySequence }).IsUnique();
-            entity.HasIndex(value => new { value.TenantId, value.StoreId, value.StocktakeId, value.CountId, value.SourceEventId, value.PayloadHash }).IsUnique();
-            entity.HasIndex(value => new { value.TenantId, value.StoreId, value.StocktakeId, value.AcceptedAt });
-        });
-        model.Entity<IdentifierResolutionOutboxMessage>(entity =>
-        {
-            entity.ToTable("identifier_resolution_outbox");
-            // Unpublished rows have a null PublishedAt and group first in PostgreSQL's default
-            // ordering. CreatedAt then Id give a stable order within them.
-            entity.HasIndex(value => new { value.PublishedAt, value.CreatedAt, value.Id });
         });
 
         model.Entity<Device>(entity =>
@@ -144,10 +70,6 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
                         "last_seen_at IS NULL OR (activated_at IS NOT NULL"
                         + " AND last_seen_at >= activated_at)");
                 });
-            entity.HasOne<Store>().WithMany().HasForeignKey(
-                value => new { value.TenantId, value.StoreId }).OnDelete(DeleteBehavior.Restrict);
-            entity.HasIndex(value =>
-                new { value.TenantId, value.StoreId, value.Name }).IsUnique();
         });
         model.Entity<StoreFeatureOverride>(entity =>
         {
@@ -175,21 +97,13 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
         {
             // DRS ON needs a configuration and a positive quantity per merchandise unit; OFF needs
             // neither. target_gross_margin lies in [0, 1).
-            entity.ToTable("products", table => { table.HasCheckConstraint("ck_product_amount", "amount > 0"); table.HasCheckConstraint("ck_product_metadata", "length(btrim(name)) > 0 AND length(btrim(unit)) > 0"); table.HasCheckConstraint("ck_product_money", "current_purchase_cost_brutto >= 0"); table.HasCheckConstraint("ck_product_target_margin", "target_gross_margin >= 0 AND target_gross_margin < 1"); table.HasCheckConstraint("ck_product_drs", "(drs_state = 'ON' AND drs_configuration_id IS NOT NULL AND drs_quantity_per_merchandise_unit > 0) OR (drs_state = 'OFF' AND drs_configuration_id IS NULL AND drs_quantity_per_merchandise_unit = 0)"); });
+            entity.ToTable("tenant_products", table => { table.HasCheckConstraint("ck_product_amount", "amount > 0"); table.HasCheckConstraint("ck_product_metadata", "length(btrim(name)) > 0 AND length(btrim(unit)) > 0"); table.HasCheckConstraint("ck_product_money", "current_purchase_cost_brutto >= 0"); table.HasCheckConstraint("ck_product_target_margin", "target_gross_margin >= 0 AND target_gross_margin < 1"); table.HasCheckConstraint("ck_product_drs", "(drs_state = 'ON' AND drs_configuration_id IS NOT NULL AND drs_quantity_per_merchandise_unit > 0) OR (drs_state = 'OFF' AND drs_configuration_id IS NULL AND drs_quantity_per_merchandise_unit = 0)"); });
             entity.HasIndex(value => new { value.TenantId, value.Id }).IsUnique();
-            // Keyset paging over the catalog by creation time with Id as tie breaker. The included
-            // columns let list pages come from the index alone.
-            entity.HasIndex(value => new { value.TenantId, value.CreatedAt, value.Id })
-                .IncludeProperties(value => new { value.Sku, value.Name, value.Amount, value.Unit })
-                .HasDatabaseName("ix_products_catalog_created_keyset");
         });
         model.Entity<ProductBarcode>(entity =>
         {
-            entity.ToTable("barcodes", table => table.HasCheckConstraint("ck_barcode_multiplier", "multiplier > 0"));
-            // One barcode may map to several products if each mapping has a different multiplier,
-            // for example a single item and a pack.
-            entity.HasIndex(value => new { value.TenantId, value.Barcode, value.Multiplier }).IsUnique();
-            entity.HasOne<TenantProduct>().WithMany().HasForeignKey(value => new { value.TenantId, value.ProductId }).OnDelete(DeleteBehavior.Restrict);
+            entity.ToTable("product_barcodes", table => table.HasCheckConstraint("ck_barcode_multiplier", "multiplier > 0"));
+            entity.HasOne<TenantProduct>().WithMany().HasForeignKey(value => new { value.TenantId, value.ProductId }).HasPrincipalKey(value => new { value.TenantId, value.Id }).OnDelete(DeleteBehavior.Restrict);
         });
         model.Entity<LegacyIdentifier>(entity =>
         {
@@ -197,22 +111,18 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             // nor a device, DEVICE_ID only at a device, and the product kinds only at a product.
             entity.ToTable("legacy_identifiers", table => table.HasCheckConstraint("ck_legacy_target", "(kind = 'EXTERNAL_SALE_ID' AND product_id IS NULL AND device_id IS NULL) OR (kind = 'DEVICE_ID' AND device_id IS NOT NULL AND product_id IS NULL) OR (kind IN ('CENTRAL_PRODUCT_ID','EAN','WOO_PRODUCT_ID','WOO_VARIATION_ID','WOO_SKU') AND product_id IS NOT NULL AND device_id IS NULL)"));
             entity.HasIndex(value => new { value.TenantId, value.Kind, value.Value }).IsUnique();
-            entity.HasOne<TenantProduct>().WithMany().HasForeignKey(value => new { value.TenantId, value.ProductId }).OnDelete(DeleteBehavior.Restrict);
-            entity.HasOne<Device>().WithMany().HasForeignKey(value => new { value.TenantId, value.DeviceId }).OnDelete(DeleteBehavior.Restrict);
+            entity.HasOne<TenantProduct>().WithMany().HasForeignKey(value => new { value.TenantId, value.ProductId }).HasPrincipalKey(value => new { value.TenantId, value.Id }).OnDelete(DeleteBehavior.Restrict);
+            entity.HasOne<Device>().WithMany().HasForeignKey(value => new { value.TenantId, value.DeviceId }).HasPrincipalKey(value => new { value.TenantId, value.Id }).OnDelete(DeleteBehavior.Restrict);
         });
         model.Entity<TenantFeature>(entity =>
         {
             // MANUAL rows force a feature on or off. PLAN, ADDON and TRIAL rows only grant it. A
             // plan id is present exactly for PLAN rows.
-            entity.ToTable("tenant_entitlements", table => { table.HasCheckConstraint("ck_entitlement_window", "valid_until IS NULL OR valid_until > valid_from"); table.HasCheckConstraint("ck_entitlement_effect", "(source = 'MANUAL' AND effect IN ('FORCE_ENABLED','FORCE_DISABLED')) OR (source IN ('PLAN','ADDON','TRIAL') AND effect = 'GRANT')"); table.HasCheckConstraint("ck_entitlement_plan", "(source = 'PLAN' AND plan_id IS NOT NULL) OR (source <> 'PLAN' AND plan_id IS NULL)"); });
-            entity.HasIndex(value => new { value.TenantId, value.Source, value.EffectiveFeatureKey }).IsUnique();
+            entity.ToTable("tenant_features", table => { table.HasCheckConstraint("ck_entitlement_window", "valid_until IS NULL OR valid_until > valid_from"); table.HasCheckConstraint("ck_entitlement_effect", "(source = 'MANUAL' AND effect IN ('FORCE_ENABLED','FORCE_DISABLED')) OR (source IN ('PLAN','ADDON','TRIAL') AND effect = 'GRANT')"); table.HasCheckConstraint("ck_entitlement_plan", "(source = 'PLAN' AND plan_id IS NOT NULL) OR (source <> 'PLAN' AND plan_id IS NULL)"); });
         });
         model.Entity<GlobalProduct>(entity =>
         {
             entity.ToTable("global_products", table => table.HasCheckConstraint("ck_global_product_values", "amount > 0 AND confidence >= 0 AND confidence <= 1"));
-            entity.HasIndex(value => value.Barcode).IsUnique();
-            entity.HasIndex(value => value.EmbeddingChecksum);
-            entity.HasIndex(value => value.EmbeddingVersion);
         });
         model.Entity<GlobalBarcode>(entity =>
         {
@@ -221,9 +131,6 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
                 table => table.HasCheckConstraint(
                     "ck_global_barcode_multiplier",
                     "multiplier > 0"));
-            entity.HasIndex(value => new { value.Barcode, value.Multiplier })
-                .IsUnique()
-                .HasDatabaseName("ux_global_barcodes_barcode_multiplier");
             entity.HasOne<GlobalProduct>()
                 .WithMany()
                 .HasForeignKey(value => value.GlobalProductId)
@@ -243,35 +150,27 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
         {
             entity.ToTable("global_canonical_attributes", table => { table.HasCheckConstraint("ck_canonical_confidence", "confidence >= 0 AND confidence <= 1"); table.HasCheckConstraint("ck_canonical_support", "support_count > 0"); });
             entity.HasIndex(value => new { value.GlobalProductId, value.Field }).IsUnique();
-            // Restrict keeps a chosen observation from being deleted while an attribute selects
-            // it.
-            entity.HasOne<GlobalProductObservation>().WithMany().HasForeignKey(value => value.SelectedObservationId).OnDelete(DeleteBehavior.Restrict);
             entity.HasOne<GlobalProduct>().WithMany().HasForeignKey(value => value.GlobalProductId).OnDelete(DeleteBehavior.Cascade);
         });
         // Only direct self-parenting is rejected; longer cycles pass this check.
-        model.Entity<TenantCategory>(entity => entity.ToTable("categories", table => table.HasCheckConstraint("ck_category_not_self_parent", "parent_id IS NULL OR parent_id <> id")));
+        model.Entity<TenantCategory>(entity => entity.ToTable("tenant_categories", table => table.HasCheckConstraint("ck_category_not_self_parent", "parent_id IS NULL OR parent_id <> id")));
         model.Entity<ProductImage>(entity =>
         {
             entity.ToTable("product_images", table => { table.HasCheckConstraint("ck_image_hash", "sha256 ~ '^[0-9a-f]{64}$'"); table.HasCheckConstraint("ck_image_length", "byte_length IS NULL OR byte_length >= 0"); });
-            entity.HasOne<TenantProduct>().WithMany().HasForeignKey(value => new { value.TenantId, value.ProductId }).OnDelete(DeleteBehavior.Cascade);
+            entity.HasOne<TenantProduct>().WithMany().HasForeignKey(value => new { value.TenantId, value.ProductId }).HasPrincipalKey(value => new { value.TenantId, value.Id }).OnDelete(DeleteBehavior.Cascade);
         });
         model.Entity<TaxClass>(entity =>
         {
             entity.ToTable("tax_classes", table => table.HasCheckConstraint("ck_tax_class_country", "country ~ '^[A-Z]{2}$'"));
-            entity.HasIndex(value => new { value.TenantId, value.Country, value.Name }).IsUnique();
         });
         model.Entity<TaxRate>(entity =>
         {
             entity.ToTable("tax_rates", table => { table.HasCheckConstraint("ck_tax_rate_value", "rate >= 0 AND rate <= 1"); table.HasCheckConstraint("ck_tax_rate_window", "valid_until IS NULL OR valid_until > valid_from"); });
-            // One tax rate may start per tenant, country and ValidFrom. TaxClassId is not in this
-            // key.
-            entity.HasIndex(value => new { value.TenantId, value.Country, value.ValidFrom }).IsUnique();
             entity.HasOne<TaxClass>().WithMany().HasForeignKey(value => value.TaxClassId).OnDelete(DeleteBehavior.Restrict);
         });
         model.Entity<DrsConfiguration>(entity =>
         {
             entity.ToTable("drs_configurations", table => { table.HasCheckConstraint("ck_drs_market", "market ~ '^[A-Z]{2}$' AND currency ~ '^[A-Z]{3}$'"); table.HasCheckConstraint("ck_drs_fee", "fee_amount >= 0"); table.HasCheckConstraint("ck_drs_window", "valid_until IS NULL OR valid_until > valid_from"); });
-            entity.HasIndex(value => new { value.TenantId, value.Market, value.ValidFrom }).IsUnique();
         });
         model.Entity<PaymentRoundingRule>(entity => entity.ToTable("payment_rounding_rules", table => { table.HasCheckConstraint("ck_rounding_market", "market ~ '^[A-Z]{2}$' AND currency ~ '^[A-Z]{3}$'"); table.HasCheckConstraint("ck_rounding_values", "increment > 0 AND decimal_places >= 0 AND decimal_places <= 4"); }));
         model.Entity<PossibleDuplicateReview>(entity => entity.ToTable("possible_duplicate_reviews", table => table.HasCheckConstraint("ck_review_products", "first_product_id <> second_product_id AND score >= 0 AND score <= 1 AND evidence_version > 0")));
@@ -294,17 +193,14 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             // price. Non-negative lines may only be discounted, never marked up. A line without
             // DRS must carry a zero fee and a zero DRS quantity.
             entity.ToTable("cart_lines", table => { table.HasCheckConstraint("ck_cart_line_values", "quantity > 0 AND ((base_unit_price_brutto >= 0 AND applied_unit_price_brutto >= 0 AND applied_unit_price_brutto <= base_unit_price_brutto) OR (base_unit_price_brutto < 0 AND applied_unit_price_brutto = base_unit_price_brutto)) AND drs_fee_snapshot >= 0 AND drs_quantity_per_merchandise_unit >= 0"); table.HasCheckConstraint("ck_cart_line_drs", "(drs_applicable AND drs_configuration_id_snapshot IS NOT NULL) OR (NOT drs_applicable AND drs_configuration_id_snapshot IS NULL AND drs_fee_snapshot = 0 AND drs_quantity_per_merchandise_unit = 0)"); });
-            entity.HasOne<Cart>().WithMany().HasForeignKey(value => new { value.TenantId, value.CartId }).OnDelete(DeleteBehavior.Restrict);
-            entity.HasOne<TenantProduct>().WithMany().HasForeignKey(value => new { value.TenantId, value.ProductId }).OnDelete(DeleteBehavior.Restrict);
+            entity.HasOne<Cart>().WithMany().HasForeignKey(value => new { value.TenantId, value.CartId }).HasPrincipalKey(value => new { value.TenantId, value.Id }).OnDelete(DeleteBehavior.Restrict);
+            entity.HasOne<TenantProduct>().WithMany().HasForeignKey(value => new { value.TenantId, value.ProductId }).HasPrincipalKey(value => new { value.TenantId, value.Id }).OnDelete(DeleteBehavior.Restrict);
         });
         model.Entity<CartPricingPortion>(entity =>
         {
             // The same price rules as cart lines. A negative-price portion may not carry a
             // discount percent. A percent, when set, lies in (0, 100].
             entity.ToTable("cart_pricing_portions", table => table.HasCheckConstraint("ck_cart_portion_values", "quantity > 0 AND ((base_unit_price_brutto >= 0 AND applied_unit_price_brutto >= 0 AND applied_unit_price_brutto <= base_unit_price_brutto) OR (base_unit_price_brutto < 0 AND applied_unit_price_brutto = base_unit_price_brutto AND discount_percent IS NULL)) AND (discount_percent IS NULL OR (discount_percent > 0 AND discount_percent <= 100))"));
-            // Portions of one cart line are ordered by OrderPosition, and each position is used at
-            // most once per line.
-            entity.HasIndex(value => new { value.TenantId, value.CartId, value.CartLineId, value.OrderPosition }).IsUnique();
         });
         model.Entity<GenericCategorySalePolicy>(entity => entity.ToTable("generic_category_sale_policies", table => table.HasCheckConstraint("ck_generic_policy_role", "minimum_role IN ('STAFF','MANAGER','ADMIN','OWNER')")));
         model.Entity<GenericCartLine>(entity => entity.ToTable("generic_cart_lines", table => table.HasCheckConstraint("ck_generic_cart_values", "quantity > 0 AND unit_price_brutto > 0 AND tax_rate_snapshot >= 0 AND tax_rate_snapshot <= 1")));
@@ -312,7 +208,7 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
         {
             // Reserved plus consumed may never exceed total_quota. An update that reserves past
             // the quota fails here, so this check is the final guard against overselling.
-            entity.ToTable("limited_product_promotions", table => { table.HasCheckConstraint("ck_promotion_quota", "total_quota > 0 AND reserved_quantity >= 0 AND consumed_quantity >= 0 AND reserved_quantity + consumed_quantity <= total_quota"); table.HasCheckConstraint("ck_promotion_values", "promo_price_brutto >= 0 AND valid_until > valid_from AND reservation_lifetime_seconds > 0"); });
+            entity.ToTable("promotions", table => { table.HasCheckConstraint("ck_promotion_quota", "total_quota > 0 AND reserved_quantity >= 0 AND consumed_quantity >= 0 AND reserved_quantity + consumed_quantity <= total_quota"); table.HasCheckConstraint("ck_promotion_values", "promo_price_brutto >= 0 AND valid_until > valid_from AND reservation_lifetime_seconds > 0"); });
             entity.HasIndex(value => new { value.TenantId, value.ProductId, value.ValidFrom, value.ValidUntil }).IsUnique();
         });
         model.Entity<PromotionReservation>(entity =>
@@ -321,8 +217,8 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             // hold zero, so releasing or consuming a reservation has to zero active_quantity when
             // it changes the status.
             entity.ToTable("promotion_reservations", table => table.HasCheckConstraint("ck_reservation_state", "quantity > 0 AND active_quantity >= 0 AND active_quantity <= quantity AND ((status = 'ACTIVE' AND active_quantity > 0) OR (status <> 'ACTIVE' AND active_quantity = 0))"));
-            entity.HasOne<CartLine>().WithMany().HasForeignKey(value => new { value.TenantId, value.CartId, value.CartLineId }).OnDelete(DeleteBehavior.Restrict);
-            entity.HasOne<LimitedProductPromotion>().WithMany().HasForeignKey(value => new { value.TenantId, value.PromotionId }).OnDelete(DeleteBehavior.Restrict);
+            entity.HasOne<CartLine>().WithMany().HasForeignKey(value => new { value.TenantId, value.CartId, value.CartLineId }).HasPrincipalKey(value => new { value.TenantId, value.CartId, value.Id }).OnDelete(DeleteBehavior.Restrict);
+            entity.HasOne<LimitedProductPromotion>().WithMany().HasForeignKey(value => new { value.TenantId, value.PromotionId }).HasPrincipalKey(value => new { value.TenantId, value.Id }).OnDelete(DeleteBehavior.Restrict);
         });
         model.Entity<Sale>(entity =>
         {
@@ -338,7 +234,7 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             // rounded total.
             entity.ToTable("sale_lines", table => table.HasCheckConstraint("ck_sale_line_totals", "quantity > 0 AND base_merchandise_total - line_discount_total - promotion_discount_total - cart_discount_total = merchandise_payable_total AND merchandise_payable_total + drs_total = final_line_contribution"));
             entity.HasOne<Sale>().WithMany().HasForeignKey(value => new { value.TenantId, value.SaleId }).OnDelete(DeleteBehavior.Cascade);
-            entity.HasOne<TenantProduct>().WithMany().HasForeignKey(value => new { value.TenantId, value.ProductId }).OnDelete(DeleteBehavior.Restrict);
+            entity.HasOne<TenantProduct>().WithMany().HasForeignKey(value => new { value.TenantId, value.ProductId }).HasPrincipalKey(value => new { value.TenantId, value.Id }).OnDelete(DeleteBehavior.Restrict);
         });
         model.Entity<SalePricingPortion>(entity => entity.ToTable("sale_pricing_portions", table => table.HasCheckConstraint("ck_sale_portion_totals", "quantity > 0 AND base_unit_price_brutto >= applied_unit_price_brutto AND applied_unit_price_brutto >= 0 AND base_merchandise_total - line_discount_total - promotion_discount_total - cart_discount_total = merchandise_payable_total")));
         model.Entity<Payment>(entity =>
@@ -356,11 +252,6 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             // nonzero.
             entity.ToTable("cash_sessions", table => { table.HasCheckConstraint("ck_cash_session_money", "opening_float >= 0 AND counted_cash >= 0"); table.HasCheckConstraint("ck_cash_session_close", "(status='OPEN' AND counted_cash IS NULL AND variance IS NULL AND closed_at_utc IS NULL) OR (status='PENDING_VARIANCE_APPROVAL' AND counted_cash IS NOT NULL AND variance <> 0 AND variance_reason IS NOT NULL AND closed_at_utc IS NULL) OR (status='CLOSED' AND counted_cash IS NOT NULL AND variance IS NOT NULL AND closed_at_utc IS NOT NULL AND ((variance=0 AND variance_approver IS NULL) OR (variance<>0 AND variance_approver IS NOT NULL)))"); });
             entity.HasIndex(value => new { value.TenantId, value.Id }).IsUnique();
-            // Covers lookups of a store's sessions by opening time and returns Id and
-            // SessionNumber without touching the table.
-            entity.HasIndex(value => new { value.TenantId, value.StoreId, value.OpenedAt })
-                .IncludeProperties(value => new { value.Id, value.SessionNumber })
-                .HasDatabaseName("ix_cash_sessions_store_daily");
         });
         model.Entity<CashSessionNumberSequence>(entity =>
         {
@@ -370,7 +261,6 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
         model.Entity<CashMovement>(entity =>
         {
             entity.ToTable("cash_movements", table => table.HasCheckConstraint("ck_cash_movement_amount", "amount > 0"));
-            entity.HasOne<CashSession>().WithMany().HasForeignKey(value => new { value.TenantId, value.CashSessionId }).OnDelete(DeleteBehavior.Restrict);
         });
         model.Entity<CashSessionSettlementEffect>(entity =>
         {
@@ -382,7 +272,6 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             // distinct, so they do not collide here.
             entity.HasIndex(value => new { value.TenantId, value.PaymentId }).IsUnique();
             entity.HasIndex(value => new { value.TenantId, value.ReturnSettlementId }).IsUnique();
-            entity.HasOne<CashSession>().WithMany().HasForeignKey(value => new { value.TenantId, value.CashSessionId }).OnDelete(DeleteBehavior.Restrict);
         });
         model.Entity<CommercialIntelligencePolicy>(entity =>
         {
@@ -416,11 +305,6 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
                     + " OR (status='DISMISSED' AND dismissed_at_utc IS NOT NULL AND obsoleted_at_utc IS NULL)"
                     + " OR (status='OBSOLETE' AND obsoleted_at_utc IS NOT NULL)");
             });
-            // Column order matches the sort used for listing advisories; Id last breaks ties so
-            // paging is stable.
-            entity.HasIndex(value => new { value.TenantId, value.ConfigurationVersion, value.AdvisoryKey,
-                value.ProductId, value.EvidenceFingerprint, value.UpdatedAtUtc, value.Id })
-                .HasDatabaseName("ix_commercial_advisories_deterministic_order");
         });
 
         model.Entity<CommercialAdvisoryMutation>(entity =>
@@ -449,10 +333,6 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
                 t.HasCheckConstraint("ck_central_sync_change_contract",
                     "contract_version IN (1,2) AND jsonb_typeof(dependency_operation_ids_json)='array'");
             });
-            // Sequence numbers are unique per tenant across stores; the store index serves
-            // per-store reads in sequence order.
-            entity.HasIndex(value => new { value.TenantId, value.SequenceNumber }).IsUnique();
-            entity.HasIndex(value => new { value.TenantId, value.StoreId, value.SequenceNumber });
         });
 
         model.Entity<CentralSyncMutation>(entity =>
@@ -460,11 +340,6 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             entity.ToTable("central_sync_mutations", t =>
                 t.HasCheckConstraint("ck_central_sync_mutation_contract",
                     "contract_version IN (1,2) AND jsonb_typeof(dependency_operation_ids_json)='array'"));
-            // A device repeating a mutation with the same ClientMutationId under one credential
-            // hits this index rather than applying twice.
-            entity.HasIndex(value => new {
-                value.TenantId, value.CredentialId, value.DeviceId, value.ClientMutationId })
-                .IsUnique();
         });
 
         model.Entity<CentralSyncCheckpoint>(entity =>
@@ -472,9 +347,6 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             entity.ToTable("central_sync_checkpoints", t =>
                 t.HasCheckConstraint("ck_central_sync_checkpoint_sequence",
                     "last_acknowledged_sequence >= 0"));
-            // One checkpoint per domain, credential, device and replica.
-            entity.HasIndex(value => new { value.TenantId, value.Domain, value.CredentialId,
-                value.DeviceId, value.ReplicaId }).IsUnique();
         });
 
         model.Entity<CentralSyncRetentionState>(entity =>
@@ -482,7 +354,6 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             entity.ToTable("central_sync_retention_states", t =>
                 t.HasCheckConstraint("ck_central_sync_retention_sequence",
                     "earliest_available_sequence >= 0"));
-            entity.HasIndex(value => new { value.TenantId, value.Domain }).IsUnique();
         });
 
         model.Entity<PlatformIdentityProvisioning>(entity =>
@@ -490,9 +361,38 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             entity.ToTable("platform_identity_provisionings", t =>
                 t.HasCheckConstraint("ck_platform_identity_commissioning_actor",
                     "administrative_actor_type = 'PLATFORM_ADMIN'"));
-            entity.HasIndex(value => new { value.PlatformIdentityId, value.Generation });
-            entity.HasIndex(value => new { value.PlatformIdentityId, value.Generation, value.OperationId }).IsUnique();
-            entity.HasIndex(value => new { value.PlatformIdentityId, value.Generation, value.RequestId }).IsUnique();
         });
+
+        ConfigureCapabilities(model);
+        ConfigureCommercialIntelligence(model);
+        ConfigurePeripherals(model);
+        ConfigureCentralSync(model);
+        ConfigureDeviceActivation(model);
+        ConfigureSoftwareDistribution(model);
+        ConfigureInventory(model);
+        ConfigurePurchaseOrders(model);
+        ConfigureReceiving(model);
+        ConfigureReorder(model);
+        ConfigureReturns(model);
+        ConfigureSuppliers(model);
+        ConfigureWebshop(model);
+        ConfigureCashSessions(model);
+        ConfigureLotManagement(model);
+        ConfigureStocktake(model);
+        // The decimal precision pass, then the table names, and last the column names, each over
+        // every entity configured before it.
+        ConfigureReceivingReturnsAndStocktakeChecks(model);
+        ConfigureAdjustmentsAndStockTransfers(model);
+        ConfigureTransferWebAndSupplierChecks(model);
+        ConfigureReceiptsPrintingAndInventory(model);
+        modelBuilderInProgress = null;
+    }
+
+    /// <summary>
+    /// Enums are stored as their names: the CHECK constraints and the raw SQL compare names.
+    /// </summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        configurationBuilder.Properties<Enum>().HaveConversion<string>();
     }
 }

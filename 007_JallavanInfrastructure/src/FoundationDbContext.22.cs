@@ -4,10 +4,9 @@ using Jallavan.Domain;
 
 namespace Jallavan.Infrastructure;
 
-public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbContext> options)
-    : DbContext(options)
+public sealed partial class FoundationDbContext : DbContext
 {
-    protected override void OnModelCreating(ModelBuilder builder)
+    private void ConfigureReceivingReturnsAndStocktakeChecks(ModelBuilder builder)
     {
         builder.Entity<LotQuantityEffect>(x =>
         {

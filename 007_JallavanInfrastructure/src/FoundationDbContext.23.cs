@@ -4,25 +4,23 @@ using Jallavan.Domain;
 
 namespace Jallavan.Infrastructure;
 
-public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbContext> options) : DbContext(options)
+public sealed partial class FoundationDbContext : DbContext
 {
-    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    private void ConfigureAdjustmentsAndStockTransfers(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<ManualInventoryAdjustment>(x =>
         {
             // Direction is only IN or OUT, so quantity stays positive and never carries the sign.
             x.ToTable("manual_inventory_adjustments", t => t.HasCheckConstraint("ck_manual_adjustment", "quantity > 0 AND direction IN ('IN','OUT') AND actor_role IN ('MANAGER','ADMIN','OWNER')"));
-            Money(x.Property(p => p.UnitCost));
         });
         modelBuilder.Entity<InventoryRebaseline>(x =>
         {
             x.ToTable("inventory_rebaselines", t => t.HasCheckConstraint("ck_inventory_rebaseline", "physical_quantity >= 0 AND new_mode IN ('TRACKED_ADVISORY','TRACKED_ENFORCED') AND actor_role IN ('MANAGER','ADMIN','OWNER')"));
-            Quantity(x.Property(p => p.PhysicalQuantity)); Quantity(x.Property(p => p.AdjustmentAmount));
+            Quantity(x.Property(p => p.PhysicalQuantity));
         });
         modelBuilder.Entity<InventoryShortageResolution>(x =>
         {
             x.ToTable("inventory_shortage_resolutions", t => t.HasCheckConstraint("ck_shortage_resolution_role", "actor_role IN ('MANAGER','ADMIN','OWNER')"));
-            Quantity(x.Property(p => p.ShortageAmount)); Quantity(x.Property(p => p.StockBefore)); Quantity(x.Property(p => p.StockAfter));
         });
         modelBuilder.Entity<StockTransferNumberSequence>(x =>
         {

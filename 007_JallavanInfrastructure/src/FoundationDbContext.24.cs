@@ -6,7 +6,7 @@ namespace Jallavan.Infrastructure;
 
 public sealed partial class FoundationDbContext : DbContext
 {
-    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    private void ConfigureTransferWebAndSupplierChecks(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<StockTransferDispatchLine>(x =>
         {
@@ -111,9 +111,9 @@ public sealed partial class FoundationDbContext : DbContext
         // renaming or removing a member changes the generated check and needs a new migration, or
         // rows with the new value are rejected.
         var statusValues = string.Join(", ", Enum.GetValues<StockTransferStatus>().Select(v => $"'{v}'"));
-        var actionValues = string.Join(", ", Enum.GetValues<StockTransferAction>().Select(v => $"'{v}'"));
-        var lotEvidenceValues = string.Join(", ", Enum.GetValues<StockTransferLotEvidenceSource>().Select(v => $"'{v}'"));
-        var inventoryMovementSourceValues = string.Join(", ", Enum.GetValues<InventoryMovementSourceType>().Select(v => $"'{v}'"));
+        var actionValues = string.Join(", ", Enum.GetValues<StockTransferMutationAction>().Select(v => $"'{v}'"));
+        var lotEventValues = string.Join(", ", Enum.GetValues<StockTransferLotEventType>().Select(v => $"'{v}'"));
+        var inventoryMovementSourceValues = string.Join(", ", Enum.GetValues<InventorySourceType>().Select(v => $"'{v}'"));
         foreach (var entity in modelBuilder.Model.GetEntityTypes())
         {
             // This renames every table, including ones given an explicit name in ToTable above, so
@@ -129,43 +129,20 @@ public sealed partial class FoundationDbContext : DbContext
             }
             if (entity.ClrType == typeof(StockTransferMutation))
             {
-                entity.GetProperties().Where(p => p.ClrType == typeof(StockTransferAction))
+                entity.GetProperties().Where(p => p.ClrType == typeof(StockTransferMutationAction))
                     .Single(p => p.Name == nameof(StockTransferMutation.Action))
                     .SetColumnName("action");
             }
             if (entity.ClrType == typeof(StockTransferLotAllocation))
             {
-                entity.GetProperties().Where(p => p.ClrType == typeof(StockTransferAction))
+                entity.GetProperties().Where(p => p.ClrType == typeof(StockTransferLotEventType))
                     .Single(p => p.Name == nameof(StockTransferLotAllocation.EventType))
                     .SetColumnName("event_type");
-                entity.GetProperties().Where(p => p.ClrType == typeof(StockTransferLotEvidenceSource))
-                    .Single(p => p.Name == nameof(StockTransferLotAllocation.EvidenceSource))
-                    .SetColumnName("evidence_source");
-            }
-            if (entity.ClrType == typeof(WebOrder))
-            {
-                entity.GetProperties().Where(p => p.ClrType == typeof(WebOrderStatus)).Single(p => p.Name == nameof(WebOrder.Status)).SetColumnName("status");
-                entity.GetProperties().Where(p => p.ClrType == typeof(WebOrderProductMatchStatus)).Single(p => p.Name == nameof(WebOrder.ProductMatchStatus)).SetColumnName("product_match_status");
-            }
-            if (entity.ClrType == typeof(WebOrderLine)) entity.GetProperties().Where(p => p.ClrType == typeof(WebOrderLineMatchStatus)).Single(p => p.Name == nameof(WebOrderLine.MatchStatus)).SetColumnName("match_status");
-            if (entity.ClrType == typeof(InventoryBalance))
-            {
-                entity.GetProperties()
-                    .Where(p => p.ClrType == typeof(InventoryValuationMethod))
-                    .Single(p => p.Name == nameof(InventoryBalance.ValuationMethod))
-                    .SetColumnName("valuation_method");
-            }
-            if (entity.ClrType == typeof(InventoryLot))
-            {
-                entity.GetProperties()
-                    .Where(p => p.ClrType == typeof(InventoryValuationMethod))
-                    .Single(p => p.Name == nameof(InventoryLot.ValuationMethod))
-                    .SetColumnName("valuation_method");
             }
             if (entity.ClrType == typeof(InventoryMovement))
             {
                 entity.GetProperties()
-                    .Where(p => p.ClrType == typeof(InventoryMovementSourceType))
+                    .Where(p => p.ClrType == typeof(InventorySourceType))
                     .Single(p => p.Name == nameof(InventoryMovement.SourceType))
                     .SetColumnName("source_type");
             }
@@ -176,13 +153,12 @@ public sealed partial class FoundationDbContext : DbContext
         {
             void AddCheck(string name, string values)
                 => modelBuilder.Entity(entity.ClrType).ToTable(t =>
-                    t.HasCheckConstraint("ck_" + entity.GetTableName() + "_" + name, name + " IN (" + values + ")"));
+                    t.HasCheckConstraint("ck_" + entity.GetTableName() + "_" + name, ToSnakeCase(name) + " IN (" + values + ")"));
             if (entity.ClrType == typeof(StockTransfer)) AddCheck(nameof(StockTransfer.Status), statusValues);
             if (entity.ClrType == typeof(StockTransferMutation)) AddCheck(nameof(StockTransferMutation.Action), actionValues);
             if (entity.ClrType == typeof(StockTransferLotAllocation))
             {
-                AddCheck(nameof(StockTransferLotAllocation.EventType), actionValues);
-                AddCheck(nameof(StockTransferLotAllocation.EvidenceSource), lotEvidenceValues);
+                AddCheck(nameof(StockTransferLotAllocation.EventType), lotEventValues);
             }
             if (entity.ClrType == typeof(InventoryMovement)) AddCheck(nameof(InventoryMovement.SourceType), inventoryMovementSourceValues);
         }

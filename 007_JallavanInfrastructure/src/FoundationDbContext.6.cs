@@ -28,4 +28,8 @@ public DbSet<CentralDeviceCredential> CentralDeviceCredentials=>Set<CentralDevic
 /// one database transaction.
 /// </summary>
 public DbSet<CommerceChannel> CommerceChannels => Set<CommerceChannel>(); public DbSet<CommerceProductMapping> CommerceProductMappings => Set<CommerceProductMapping>(); public DbSet<CommerceCredentialReference> CommerceCredentialReferences => Set<CommerceCredentialReference>(); public DbSet<CommerceBootstrapRun> CommerceBootstrapRuns => Set<CommerceBootstrapRun>(); public DbSet<WebOrder> WebOrders => Set<WebOrder>(); public DbSet<WebOrderLine> WebOrderLines => Set<WebOrderLine>(); public DbSet<WebInventoryReservation> WebInventoryReservations => Set<WebInventoryReservation>(); public DbSet<WebDelivery> WebDeliveries => Set<WebDelivery>(); public DbSet<WebOrderMutation> WebOrderMutations => Set<WebOrderMutation>(); public DbSet<WebPublication> WebPublications => Set<WebPublication>(); public DbSet<WebConflict> WebConflicts => Set<WebConflict>();
+/// <summary>
+/// Operator sign-in and terminal software sets, used by the operator and POS update services.
+/// </summary>
+public DbSet<OperatorAccount> OperatorAccounts=>Set<OperatorAccount>(); public DbSet<OperatorMembership> OperatorMemberships=>Set<OperatorMembership>(); public DbSet<OperatorSession> OperatorSessions=>Set<OperatorSession>(); public DbSet<OperatorSecurityEvent> OperatorSecurityEvents=>Set<OperatorSecurityEvent>(); public DbSet<TerminalSoftwareInventory> TerminalSoftwareInventories=>Set<TerminalSoftwareInventory>(); public DbSet<TerminalSoftwareEvent> TerminalSoftwareEvents=>Set<TerminalSoftwareEvent>();
 }

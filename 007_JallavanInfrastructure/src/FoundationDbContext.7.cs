@@ -12,7 +12,7 @@ public sealed partial class FoundationDbContext : DbContext
         // changed in the same save therefore does not unlock its lines. A missing order yields the
         // default status, which counts as submitted only if that default is one of the listed
         // states.
-        bool awaitSubmitted(Guid purchaseOrderId){var o=ChangeTracker.Entries<PurchaseOrder>().FirstOrDefault(x=>x.Entity.Id==purchaseOrderId); var po=o is null ? PurchaseOrders.IgnoreQueryFilters().AsNoTracking().Where(x=>x.Id==purchaseOrderId).Select(x=>x.Status).FirstOrDefault() : (PurchaseOrderStatus)o.Property(nameof(PurchaseOrder.Status)).OriginalValue!; return po is PurchaseOrderStatus.Ordered or PurchaseOrderStatus.Partial or PurchaseOrderStatus.Received or PurchaseOrderStatus.Closed or PurchaseOrderStatus.Cancelled;}
+        bool awaitSubmitted(Guid purchaseOrderId){var o=ChangeTracker.Entries<PurchaseOrder>().FirstOrDefault(x=>x.Entity.Id==purchaseOrderId); var po=o is null ? PurchaseOrders.IgnoreQueryFilters().AsNoTracking().Where(x=>x.Id==purchaseOrderId).Select(x=>x.Status).FirstOrDefault() : (PurchaseOrderStatus)o.Property(nameof(PurchaseOrder.Status)).OriginalValue!; return po is PurchaseOrderStatus.SUBMITTED or PurchaseOrderStatus.PARTIALLY_RECEIVED or PurchaseOrderStatus.RECEIVED or PurchaseOrderStatus.CLOSED or PurchaseOrderStatus.CANCELLED;}
         // Changes must be detected before states are read, otherwise entities edited without
         // notification still look Unchanged and skip every rule below.
         ChangeTracker.DetectChanges();
@@ -33,7 +33,7 @@ public sealed partial class FoundationDbContext : DbContext
             var allowPlatformStandardProvisioning =
                 platformIdentityProvisioningWrite &&
                 entry.State == EntityState.Added &&
-                (entry.Entity is Tenant or Store or Terminal or Device or PlatformIdentityProvisioning);
+                (entry.Entity is Jallavan.Domain.Tenant or Store or Terminal or Device or PlatformIdentityProvisioning);
             // An empty current TenantId denies every tenant-scoped write except the provisioning
             // adds above. Entities with neither a TenantId property nor a Tenant type are not
             // checked here.
@@ -50,7 +50,7 @@ public sealed partial class FoundationDbContext : DbContext
             if(entry.Entity is GlobalCatalogueChange or TenantGlobalCatalogueDelivery or TenantGlobalCatalogueConflict or DeviceLifecycleMutation or DeviceActivationReceipt or ProductDecisionAudit or GlobalBarcodeRelationshipObservation or GlobalCatalogSeedRecord or CartMutation or PromotionMutation or Sale or SaleLine or SalePricingPortion or Payment or SaleMutation or Receipt or ReceiptMutation or PrintMutation or ReturnTransaction or ReturnLine or ReturnPortionAllocation or ReturnDrsAllocation or ExchangeNewLine or ExchangeNewPortion or ReturnSettlement or ReturnApproval or ReturnDocument or ReturnMutation or InventoryMovement or ReturnDispositionAllocation or InventoryPolicyMutation or InventoryShortage or StocktakeCountAttempt or StocktakeApproval or ManualInventoryAdjustment or InventoryRebaseline or InventoryShortageResolution or SupplierMutation or SupplierMappingMutation or GoodsReceiving or GoodsReceivingLine or ReceivingMutation or ReceivingDraftMutation or CommercialPolicyMutation or CommercialAdvisoryMutation or PurchaseOrderMutation or PurchaseOrderReceivingAllocation or ReceivingDraftPurchaseOrderAllocation or ReorderPolicyMutation or LotPolicyMutation or LotQuantityEffect or LotBaseline or LotBaselineAllocation or StocktakeLotCountAttempt or ExpiryDisposal or TenantCapabilityEntitlementMutation or FeatureConfigurationMutation or DeviceBindingMutation or StockTransferDispatch or StockTransferDispatchLine or StockTransferReceipt or StockTransferReceiptLine or StockTransferLotAllocation or StockTransferMutation or CentralSyncChange or CentralSyncMutation or PlatformIdentityProvisioning) throw new InvalidOperationException("Audit and observation evidence are immutable.");
             // The check uses the original status, so a transfer cannot be reopened from Closed or
             // Cancelled in the same save.
-            if(entry.Entity is StockTransfer && entry.Property(nameof(StockTransfer.Status)).OriginalValue is StockTransferStatus transferStatus && transferStatus is StockTransferStatus.Closed or StockTransferStatus.Cancelled)throw new InvalidOperationException("Closed Stock Transfer is immutable.");
+            if(entry.Entity is StockTransfer && entry.Property(nameof(StockTransfer.Status)).OriginalValue is StockTransferStatus transferStatus && transferStatus is StockTransferStatus.COMPLETED or StockTransferStatus.CANCELLED)throw new InvalidOperationException("Closed Stock Transfer is immutable.");
             if(entry.Entity is StockTransfer)foreach(var name in new[]{"TenantId","SourceStoreId","DestinationStoreId","Reference","Sequence","CreateOperationId"})if(entry.Property(name).IsModified)throw new InvalidOperationException("Stock Transfer identity is immutable.");
             if(entry.Entity is StockTransferLine)foreach(var name in new[]{"TenantId","TransferId","ProductId","ProductSnapshot"})if(entry.Property(name).IsModified)throw new InvalidOperationException("Stock Transfer Line identity/snapshot is immutable.");
             if(entry.Entity is TenantCapabilityEntitlement)foreach(var name in new[]{"TenantId","CapabilityKey","Source","GrantOperationId"})if(entry.Property(name).IsModified)throw new InvalidOperationException("Capability Entitlement identity is immutable.");
@@ -61,7 +61,7 @@ public sealed partial class FoundationDbContext : DbContext
             if(entry.Entity is InventoryLot)foreach(var name in new[]{"TenantId","StoreId","ProductId","Source","ExpiryDate","SupplierLotNumber","ReceivedLotId","CreateOperationId"})if(entry.Property(name).IsModified)throw new InvalidOperationException("Inventory Lot identity/source evidence is immutable.");
             // Submission fields lock from Ordered onward. Status itself and fields not listed stay
             // editable, which lets the order move through Partial, Received and Closed.
-            if(entry.Entity is PurchaseOrder po && entry.Property(nameof(PurchaseOrder.Status)).OriginalValue is PurchaseOrderStatus status && status is PurchaseOrderStatus.Ordered or PurchaseOrderStatus.Partial or PurchaseOrderStatus.Received or PurchaseOrderStatus.Closed or PurchaseOrderStatus.Cancelled) foreach(var name in new[]{"StoreId","SupplierId","Source","SourceAdvisoryId","Currency","RequestedDeliveryDate","Reference","Sequence","SubmitOperationId","SubmittedBy","SubmittedAtUtc","SubmissionChannel"}) if(entry.Property(name).IsModified) throw new InvalidOperationException("Submitted Purchase Order evidence is immutable.");
+            if(entry.Entity is PurchaseOrder po && entry.Property(nameof(PurchaseOrder.Status)).OriginalValue is PurchaseOrderStatus status && status is PurchaseOrderStatus.SUBMITTED or PurchaseOrderStatus.PARTIALLY_RECEIVED or PurchaseOrderStatus.RECEIVED or PurchaseOrderStatus.CLOSED or PurchaseOrderStatus.CANCELLED) foreach(var name in new[]{"StoreId","SupplierId","Source","SourceAdvisoryId","Currency","RequestedDeliveryDate","Reference","Sequence","SubmitOperationId","SubmittedBy","SubmittedAtUtc","SubmissionChannel"}) if(entry.Property(name).IsModified) throw new InvalidOperationException("Submitted Purchase Order evidence is immutable.");
             // Any change to a line is refused once its parent order has been submitted, judged by
             // the pre-save status from awaitSubmitted.
             if(entry.Entity is PurchaseOrderLine line && awaitSubmitted(line.PurchaseOrderId)) throw new InvalidOperationException("Submitted Purchase Order Line is immutable.");
@@ -74,14 +74,14 @@ public sealed partial class FoundationDbContext : DbContext
             if(entry.Entity is CommercialAdvisory) foreach(var name in new[]{"Type","ProductId","StoreId","LotId","EvidenceFingerprint","ReferenceReceivingLineId","SuggestedReceivingLineId","ReferenceCost","CandidateCost","Currency","EvidencePayload"}) if(entry.Property(name).IsModified) throw new InvalidOperationException("Commercial Advisory evidence is immutable.");
             // Completed or Cancelled drafts are closed by their original status, so edits made
             // alongside closing in one save still pass.
-            if(entry.Entity is ReceivingDraft && entry.Property(nameof(ReceivingDraft.Status)).OriginalValue is ReceivingDraftStatus closed && closed is ReceivingDraftStatus.Completed or ReceivingDraftStatus.Cancelled) throw new InvalidOperationException("Closed Receiving Draft is immutable.");
+            if(entry.Entity is ReceivingDraft && entry.Property(nameof(ReceivingDraft.Status)).OriginalValue is ReceivingDraftStatus closed && closed is ReceivingDraftStatus.FINALIZED or ReceivingDraftStatus.CANCELLED) throw new InvalidOperationException("Closed Receiving Draft is immutable.");
             if(entry.Entity is ReceivedLot && entry.Property(nameof(ReceivedLot.ReceivedQuantity)).IsModified) throw new InvalidOperationException("Received Lot quantity is immutable.");
             // Superseded mappings are frozen, while Active or other states may still change,
             // including transitioning to Superseded.
-            if(entry.Entity is SupplierProductMapping && entry.Property(nameof(SupplierProductMapping.Status)).OriginalValue is SupplierMappingStatus.Superseded) throw new InvalidOperationException("Historical Supplier Mapping is immutable.");
+            if(entry.Entity is SupplierProductMapping && entry.Property(nameof(SupplierProductMapping.Status)).OriginalValue is SupplierMappingStatus.RETIRED) throw new InvalidOperationException("Historical Supplier Mapping is immutable.");
             // Only a Pending review can be updated, and the update that records the decision is
             // itself allowed.
-            if(entry.Entity is SupplierMappingReview && entry.Property(nameof(SupplierMappingReview.State)).OriginalValue is not SupplierReviewState.Pending) throw new InvalidOperationException("Decided Supplier Review is immutable.");
+            if(entry.Entity is SupplierMappingReview && entry.Property(nameof(SupplierMappingReview.State)).OriginalValue is not SupplierReviewState.OPEN) throw new InvalidOperationException("Decided Supplier Review is immutable.");
             // Primary and alternate key columns are frozen for every modified entity, on top of
             // the type-specific identity lists.
             foreach (var key in entry.Metadata.GetKeys().SelectMany(k => k.Properties).Distinct())

@@ -11,12 +11,9 @@ public sealed partial class FoundationDbContext
   // equal, so two TENANT policies with both ids null collide instead of coexisting. At most one
   // ACTIVE authority epoch may exist per tenant, store and product.
   b.Entity<LotPolicy>(x=>{x.ToTable("lot_policies",t=>t.HasCheckConstraint("ck_lot_policy_scope","(scope = 'TENANT' AND store_id IS NULL AND product_id IS NULL) OR (scope = 'STORE' AND store_id IS NOT NULL AND product_id IS NULL) OR (scope = 'PRODUCT' AND store_id IS NULL AND product_id IS NOT NULL) OR (scope = 'STORE_PRODUCT' AND store_id IS NOT NULL AND product_id IS NOT NULL)"));x.Property(p=>p.Version).IsConcurrencyToken();x.Property(p=>p.Actor).HasMaxLength(256);x.HasIndex(p=>new{p.TenantId,p.Scope,p.StoreId,p.ProductId}).IsUnique().AreNullsDistinct(false);x.HasIndex(p=>new{p.TenantId,p.StoreId,p.ProductId});Tenant(x);});b.Entity<LotPolicyMutation>(x=>{LedgerCommon(x);x.HasIndex(p=>new{p.TenantId,p.OperationId}).IsUnique();Tenant(x);});b.Entity<LotAuthority>(x=>{LedgerCommon(x);Tenant(x);});b.Entity<LotAuthorityEpoch>(x=>{x.ToTable("lot_authority_epochs");x.Property(p=>p.Actor).HasMaxLength(256);x.Property(p=>p.Reason).HasMaxLength(1000);x.Property(p=>p.BalanceQuantitySnapshot).HasPrecision(18,6);x.HasIndex(p=>new{p.TenantId,p.StoreId,p.ProductId}).IsUnique().HasFilter("status = 'ACTIVE'");x.HasIndex(p=>new{p.TenantId,p.OperationId}).IsUnique();Tenant(x);});
-  // Lots are unique per epoch, product and expiry date, so a second receipt with the same expiry
-  // date has to add to the existing lot rather than insert a new row.
-  b.Entity<InventoryLot>(x=>{x.ToTable("inventory_lots",t=>t.HasCheckConstraint("ck_lots_remaining_nonnegative","remaining_quantity >= 0"));x.Property(p=>p.RemainingQuantity).HasPrecision(18,6);x.Property(p=>p.Version).IsConcurrencyToken();x.HasIndex(p=>p.ExpiryDate);x.HasIndex(p=>new{p.TenantId,p.AuthorityEpochId,p.ProductId,p.ExpiryDate}).IsUnique();Tenant(x);});
-  // Holds one row per epoch and total expiry date. Unlike lots and unlotted rows, it has no
-  // non-negative check.
-  b.Entity<LotProjection>(x=>{x.ToTable("lot_projections");x.Property(p=>p.RemainingQuantity).HasPrecision(18,6);x.Property(p=>p.Version).IsConcurrencyToken();x.HasIndex(p=>new{p.TenantId,p.AuthorityEpochId,p.TotalExpiryDate}).IsUnique();Tenant(x);});
+  b.Entity<InventoryLot>(x=>{x.ToTable("inventory_lots");x.HasIndex(p=>p.ExpiryDate);Tenant(x);});
+  // Unlike unlotted rows, it has no non-negative check.
+  b.Entity<LotProjection>(x=>{x.ToTable("lot_projections");x.Property(p=>p.RemainingQuantity).HasPrecision(18,6);x.Property(p=>p.Version).IsConcurrencyToken();Tenant(x);});
   // Holds at most one unlotted balance per authority epoch, and that balance may never go below
   // zero.
   b.Entity<UnlottedProjection>(x=>{x.ToTable("unlotted_projections",t=>t.HasCheckConstraint("ck_unlotted_projection_nonnegative","remaining_quantity >= 0"));x.Property(p=>p.RemainingQuantity).HasPrecision(18,6);x.Property(p=>p.Version).IsConcurrencyToken();x.HasIndex(p=>new{p.TenantId,p.AuthorityEpochId}).IsUnique();Tenant(x);});
@@ -39,5 +36,24 @@ public sealed partial class FoundationDbContext
   // Restrict blocks deleting a lot that is still referenced.
   b.Entity<CommercialAdvisory>().HasOne<InventoryLot>().WithMany().HasForeignKey(x=>new{x.TenantId,x.LotId}).HasPrincipalKey(x=>new{x.TenantId,x.Id}).OnDelete(DeleteBehavior.Restrict);
   b.Entity<CommercialAdvisory>().HasIndex(x=>new{x.TenantId,x.StoreId,x.Type,x.Status,x.LotId,x.ProductId}).HasDatabaseName("ix_expiry_advisory_store");
+ }
+ /// <summary>
+ /// Scopes a lot record to this context's tenant: its TenantId must name an existing tenant, and
+ /// queries see only the current tenant's rows.
+ /// </summary>
+ private void Tenant<T>(EntityTypeBuilder<T> x) where T : class
+ {
+  x.HasOne<Jallavan.Domain.Tenant>().WithMany().HasForeignKey("TenantId").OnDelete(DeleteBehavior.Restrict);
+  x.HasQueryFilter(value => EF.Property<Guid>(value, "TenantId") == TenantId);
+ }
+ /// <summary>
+ /// The settings lot ledger rows share with the other lot records: actor, reason and context
+ /// fingerprint lengths, and Version as the concurrency token, for whichever of them T has.
+ /// </summary>
+ private static void LedgerCommon<T>(EntityTypeBuilder<T> x) where T : class
+ {
+  foreach (var (name, length) in new[] { ("Actor", 256), ("Reason", 1000), ("ContextFingerprint", 64) })
+   if (x.Metadata.FindProperty(name) is not null) x.Property(name).HasMaxLength(length);
+  if (x.Metadata.FindProperty("Version") is not null) x.Property("Version").IsConcurrencyToken();
  }
 }

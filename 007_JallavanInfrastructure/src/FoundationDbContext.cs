@@ -1,4 +1,6 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.Extensions.Configuration;
 using Npgsql;
 using NpgsqlTypes;
@@ -7,9 +9,9 @@ using Jallavan.Domain;
 
 namespace Jallavan.Infrastructure;
 
-public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbContext> options, Guid tenantId, bool platformIdentityProvisioningWrite = false, IClock? platformClock = null) : DbContext(options)
+public sealed partial class FoundationDbContext : DbContext
 {
-    private readonly bool platformIdentityProvisioningWrite = platformIdentityProvisioningWrite;
+    private readonly bool platformIdentityProvisioningWrite;
 
     private void ConfigureCapabilities(ModelBuilder modelBuilder)
     {
@@ -52,7 +54,6 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             entity.HasIndex(value => new { value.TenantId, value.CapabilityKey }).IsUnique();
         });
         ConfigureTenant<TenantFeatureConfiguration>();
-        modelBuilder.Entity<StoreFeatureOverride>(ImmutableEvidence);
         ConfigureTenant<StoreFeatureOverride>();
         modelBuilder.Entity<FeatureConfigurationMutation>(entity =>
         {
@@ -76,5 +77,31 @@ public sealed partial class FoundationDbContext(DbContextOptions<FoundationDbCon
             entity.HasIndex(value => new { value.TenantId, value.CapabilityKey, value.OccurredAtUtc });
         });
         ConfigureTenant<FeatureConfigurationMutation>();
+    }
+
+    /// <summary>
+    /// The builder of the model being created; OnModelCreating sets it so that helpers called
+    /// without one, such as ConfigureTenant, reach it.
+    /// </summary>
+    private ModelBuilder? modelBuilderInProgress;
+
+    /// <summary>
+    /// Scopes T to this context's tenant: its TenantId must name an existing tenant, and queries
+    /// see only the rows of the tenant the context was created for.
+    /// </summary>
+    private void ConfigureTenant<T>() where T : class
+    {
+        var entity = modelBuilderInProgress!.Entity<T>();
+        entity.HasOne<Tenant>().WithMany().HasForeignKey("TenantId").OnDelete(DeleteBehavior.Restrict);
+        entity.HasQueryFilter(value => EF.Property<Guid>(value, "TenantId") == TenantId);
+    }
+
+    /// <summary>
+    /// Evidence rows are written once: saving a changed value of any of their columns throws.
+    /// </summary>
+    private static void ImmutableEvidence<T>(EntityTypeBuilder<T> entity) where T : class
+    {
+        foreach (var property in entity.Metadata.GetProperties())
+            property.SetAfterSaveBehavior(PropertySaveBehavior.Throw);
     }
 }

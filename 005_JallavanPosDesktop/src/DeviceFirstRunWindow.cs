@@ -73,7 +73,7 @@ public sealed class DeviceFirstRunWindow : Window
             var coordinator=new DeviceActivationCoordinator(new WindowsDeviceKeyStore(identity),new WindowsDeviceCredentialStore(identity),new WindowsOfflineDataKeyStore(),identity);
             // Transfer/replace and new device share one path and differ only in the purpose sent
             // to the coordinator.
-            var purpose=replacement?DeviceActivationPurpose.TransferReplacement:DeviceActivationPurpose.NewDevice;
+            var purpose=replacement?DeviceActivationPurpose.TRANSFER_REPLACEMENT:DeviceActivationPurpose.NEW_DEVICE;
             await coordinator.ActivateAsync(PosOperationalPaths.CentralUri(PosReleaseIdentity.Current),PosOperationalPaths.AuthorityHost(identity),code.Text.Trim(),runtimeInstanceId,installationId,label.Text.Trim(),
                 DeviceFirstRunState.BindingPath,purpose);
             // The audit entry is written only after ActivateAsync returns, so a failed attempt

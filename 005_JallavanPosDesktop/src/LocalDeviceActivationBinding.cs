@@ -36,7 +36,7 @@ public static class DeviceActivationTransportPolicy
     {
         // The authority host must match the release's expected name exactly, using ordinal
         // case-sensitive comparison.
-        var expected = release.IsTester ? "api.test.pos-central.example" : "api.pos-central.example";
+        var expected = PosChannelGuards.CentralHost(release);
         if (!string.Equals(authorityHost, expected, StringComparison.Ordinal))
         {
             throw new InvalidOperationException("ACTIVATION_CHANNEL_AUTHORITY_MISMATCH");

@@ -99,9 +99,9 @@ public partial class MainWindow : Window
             24999m,
             "ÜDÍTŐ",
             "5991234567890",
-            IsDrsVisible: true,
-            IsManual: false,
-            ImagePath: "/Jallavan.Pos.Desktop;component/Assets/Products/coca-cola-zero.png",
+            Drs: true,
+            AgeRestricted: false,
+            Image: "/Jallavan.Pos.Desktop;component/Assets/Products/coca-cola-zero.png",
             50m);
         var shortProduct = new ProductCardModel(
             Guid.Parse("14141414-1414-1414-1414-141414141414"),
@@ -109,9 +109,9 @@ public partial class MainWindow : Window
             99999m,
             "ÉLELMISZER",
             "5991234567891",
-            IsDrsVisible: false,
-            IsManual: false,
-            ImagePath: "/Jallavan.Pos.Desktop;component/Assets/Products/active-black.png");
+            Drs: false,
+            AgeRestricted: false,
+            Image: "/Jallavan.Pos.Desktop;component/Assets/Products/active-black.png");
 
         // Adding the long product twice and then discounting Cart[0] gives that first line a 20%
         // manual discount. The short product and the last catalogue product follow, and the last
@@ -284,9 +284,9 @@ public partial class MainWindow : Window
     { await _vm.WebOrders.RefreshAsync(); _vm.Refresh(); e.Handled = true; }
     private void WebOrderSelectionChanged(object s, SelectionChangedEventArgs e)
     { if ((s as ListBox)?.SelectedItem is WebshopOrderRow row) _vm.WebOrders.Select(row); _vm.Refresh(); e.Handled = true; }
-    private async void WebOrderPicking_Click(object s, RoutedEventArgs e) { await TransitionWebOrder(WebOrderState.Picking); e.Handled = true; }
-    private async void WebOrderReady_Click(object s, RoutedEventArgs e) { await TransitionWebOrder(WebOrderState.ReadyForPickup); e.Handled = true; }
-    private async void WebOrderComplete_Click(object s, RoutedEventArgs e) { await TransitionWebOrder(WebOrderState.Completed); e.Handled = true; }
+    private async void WebOrderPicking_Click(object s, RoutedEventArgs e) { await TransitionWebOrder(WebOrderState.PICKING); e.Handled = true; }
+    private async void WebOrderReady_Click(object s, RoutedEventArgs e) { await TransitionWebOrder(WebOrderState.READY); e.Handled = true; }
+    private async void WebOrderComplete_Click(object s, RoutedEventArgs e) { await TransitionWebOrder(WebOrderState.COMPLETED); e.Handled = true; }
     private async Task TransitionWebOrder(WebOrderState target)
     {
         try { await _vm.WebOrders.TransitionAsync(target); _vm.Refresh(); }
@@ -414,9 +414,9 @@ public partial class MainWindow : Window
         };
         if (input is null) return;
         var command = _vm.Router.Route(EffectiveInputContext, input);
-        // NoOp and SearchText return without setting Handled, so the key keeps tunnelling to the
+        // None and SearchText return without setting Handled, so the key keeps tunnelling to the
         // focused TextBox and typing still works.
-        if (command.Kind is PosCommandKind.NoOp or PosCommandKind.SearchText) return;
+        if (command.Kind is PosCommandKind.None or PosCommandKind.SearchText) return;
         // From here on the key is consumed, so a routed shortcut never also reaches the focused
         // control.
         e.Handled = true;

@@ -53,7 +53,7 @@ public static class ManagedPosUpdateAgent
         var prior = new PosReleaseLifecycle().VerifyPackage(plan.PriorPackage, release);
         ManagedUpdatePaths.Write(Path.Combine(ManagedUpdatePaths.Root, "pending-status.json"), new PosUpdateReport(
             Guid.NewGuid(), plan.OperationId,
-            plan.Release.ReleaseId, prior.Version, SoftwareChannel.Stable, PosUpdateStage.Failed,
+            plan.Release.ReleaseId, prior.Version, SoftwareChannel.STABLE, PosUpdateStage.FAILED,
             "UPDATE_AGENT_PREPARATION_FAILED", false, false, false, 0));
     }
     public static async Task<int> RunAsync(string planPath)
@@ -66,7 +66,7 @@ public static class ManagedPosUpdateAgent
         var lifecycle = new PosReleaseLifecycle();
         var prior = lifecycle.VerifyPackage(plan.PriorPackage, release);
         var candidate = lifecycle.VerifyPackage(plan.CandidatePackage, release);
-        PosUpdateArtifactPolicy.Validate(plan.Release, prior.Version);
+        PosUpdateArtifactPolicy.Validate(plan.Release, prior.Version, 1);
         if (candidate.Version != plan.Release.Version || plan.BindingPath != DeviceFirstRunState.BindingPath)
             throw new InvalidOperationException("UPDATE_PLAN_SCOPE_INVALID");
         var identity = ReadBinding(plan);
@@ -106,7 +106,7 @@ public static class ManagedPosUpdateAgent
                 // update has a known predecessor; a different recorded version means the plan is
                 // stale.
                 if (state?.CurrentVersion is null)
-                    lifecycle.Install(plan.PriorPackage, root, release);
+                    lifecycle.Install(plan.PriorPackage, root, release, 1);
                 else if (state.CurrentVersion != prior.Version)
                     throw new InvalidOperationException("UPDATE_CURRENT_VERSION_CHANGED");
                 // INSTALLING is written before the update starts so RecoverInterruptedUpdate can
@@ -157,7 +157,7 @@ public static class ManagedPosUpdateAgent
                     new ManagedUpdateJournal(plan, "ROLLED_BACK", "UPDATE_POST_START_HEALTH_FAILED", DateTimeOffset.UtcNow));
                 ManagedUpdatePaths.Write(Path.Combine(root, "pending-status.json"), new PosUpdateReport(
                     Guid.NewGuid(), plan.OperationId,
-                    plan.Release.ReleaseId, prior.Version, SoftwareChannel.Stable, PosUpdateStage.RolledBack,
+                    plan.Release.ReleaseId, prior.Version, SoftwareChannel.STABLE, PosUpdateStage.ROLLED_BACK,
                     "UPDATE_POST_START_HEALTH_FAILED", false, false, false, 0));
                 // The release directory is read again after the failure, so this launches
                 // whichever version the lifecycle now records as current.
@@ -216,7 +216,7 @@ public static class ManagedPosUpdateAgent
             ManagedUpdatePaths.Write(journalPath, journal with { State = "ROLLED_BACK", ErrorCode = "UPDATE_INTERRUPTED", AtUtc = DateTimeOffset.UtcNow });
             ManagedUpdatePaths.Write(Path.Combine(root, "pending-status.json"), new PosUpdateReport(
                 Guid.NewGuid(), plan.OperationId, plan.Release.ReleaseId,
-                prior.Version, SoftwareChannel.Stable, PosUpdateStage.RolledBack, "UPDATE_INTERRUPTED", false, false, false, 0));
+                prior.Version, SoftwareChannel.STABLE, PosUpdateStage.ROLLED_BACK, "UPDATE_INTERRUPTED", false, false, false, 0));
         }
         finally { mutex.ReleaseMutex(); }
     }

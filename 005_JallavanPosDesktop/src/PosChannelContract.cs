@@ -61,8 +61,13 @@ public sealed record PosChannelPaths(
 
 public static class PosChannelGuards
 {
-    public const string LiveCentralHost = "api.jallavan.example";
-    public const string TesterCentralHost = "api.test.jallavan.example";
+    /// <summary>
+    /// One spelling of each central host for the whole POS: the setting that
+    /// JallavanEndpointAuthority reads, which also decides which endpoints are accepted.
+    /// </summary>
+    public static readonly string LiveCentralHost = JallavanEndpointAuthority.LiveCentralHost;
+    public static readonly string TesterCentralHost = JallavanEndpointAuthority.TesterCentralHost;
+    public static string CentralHost(PosReleaseIdentity release) => release.IsTester ? TesterCentralHost : LiveCentralHost;
     public static string CentralCredentialTarget(PosReleaseIdentity release, string credentialId) =>
         release.IsTester
             ? $"JALLAVAN/POS/TESTER/CENTRAL/{credentialId}"

@@ -208,12 +208,12 @@ public sealed class WindowsPrinterDiscovery : IDeviceDiscovery
             // printer; no status or capability is queried.
             queues.Add(new DiscoveredDevice(
                 name, name,
-                Jallavan.Domain.PeripheralAdapterType.WindowsPrintQueue,
-                ObservedDeviceStatus.Available,
+                Jallavan.Domain.PeripheralAdapterType.WINDOWS_PRINT_QUEUE,
+                ObservedDeviceStatus.AVAILABLE,
                 new HashSet<Jallavan.Domain.PeripheralRole>
                 {
-                    Jallavan.Domain.PeripheralRole.ReceiptPrinter,
-                    Jallavan.Domain.PeripheralRole.LabelPrinter
+                    Jallavan.Domain.PeripheralRole.RECEIPT_PRINTER,
+                    Jallavan.Domain.PeripheralRole.LABEL_PRINTER
                 },
                 "Windows print queue"));
         }
@@ -260,7 +260,7 @@ public sealed class WindowsPrintQueueTransport :
         ProductLabelDocument document, int copies, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        if (binding.AdapterType != Jallavan.Domain.PeripheralAdapterType.WindowsPrintQueue)
+        if (binding.AdapterType != Jallavan.Domain.PeripheralAdapterType.WINDOWS_PRINT_QUEUE)
             throw new InvalidOperationException("WINDOWS_PRINT_QUEUE binding required.");
         // Only the 80×40 mm profile is accepted, on both the binding and the document, because the
         // page size and the rendering below assume it.
@@ -305,7 +305,7 @@ public sealed class WindowsPrintQueueTransport :
         int copies = 1, bool label = false)
     {
         ct.ThrowIfCancellationRequested();
-        if (binding.AdapterType != Jallavan.Domain.PeripheralAdapterType.WindowsPrintQueue)
+        if (binding.AdapterType != Jallavan.Domain.PeripheralAdapterType.WINDOWS_PRINT_QUEUE)
             throw new InvalidOperationException("WINDOWS_PRINT_QUEUE binding required.");
         using var pd = new System.Drawing.Printing.PrintDocument();
         pd.PrinterSettings.PrinterName = binding.LocalIdentifier;
@@ -376,8 +376,8 @@ public static class TesterLocalReceiptPrinter
     /// </summary>
     private static DeviceBindingSnapshot Binding(string name) => new(
         Guid.NewGuid(), Guid.Empty, Guid.Empty, Guid.Empty,
-        Jallavan.Domain.PeripheralRole.ReceiptPrinter,
-        Jallavan.Domain.PeripheralAdapterType.WindowsPrintQueue,
+        Jallavan.Domain.PeripheralRole.RECEIPT_PRINTER,
+        Jallavan.Domain.PeripheralAdapterType.WINDOWS_PRINT_QUEUE,
         name, name, "80 mm", null, true, 1);
 }
 
@@ -499,7 +499,7 @@ public sealed class PrinterLinkedCashDrawerTransport : ICashDrawerTransport
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (binding.AdapterType != Jallavan.Domain.PeripheralAdapterType.PrinterLinked)
+        if (binding.AdapterType != Jallavan.Domain.PeripheralAdapterType.RECEIPT_PRINTER_DRAWER)
             throw new InvalidOperationException("Printer-linked drawer binding required.");
         // The bytes are sent as a raw spooler job to the printer the drawer is linked to.
         RawSpooler.Send(binding.LocalIdentifier, [0x1B, 0x70, 0x00, 0x19, 0xFA], "JALLAVAN Cash Drawer");

@@ -7,7 +7,7 @@ public static class PosOperationalPaths
  /// <summary>
  /// Test and production releases reach different central hosts; the choice follows only IsTester.
  /// </summary>
- public static string AuthorityHost(PosReleaseIdentity release)=>release.IsTester?"api.test.jallavan.example":"api.jallavan.example";
+ public static string AuthorityHost(PosReleaseIdentity release)=>PosChannelGuards.CentralHost(release);
  public static Uri CentralUri(PosReleaseIdentity release)=>new("https://"+AuthorityHost(release)+"/");
  /// <summary>
  /// Local data sits under a per-release Namespace folder, so test and production installs on one

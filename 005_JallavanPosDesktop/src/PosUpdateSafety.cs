@@ -7,8 +7,8 @@ public sealed record UpdateSafetyEvidence(bool PaymentActive,bool CommitActive,b
 /// comes before integrity, identity and disk space. A null result means the update may proceed.
 /// </summary>
 public static class PosUpdateSafety{public static string? BlockedReason(UpdateSafetyEvidence e)=>e.PaymentActive?"ACTIVE_PAYMENT":e.CommitActive?"TRANSACTION_COMMIT":e.LocalWriteActive?"LOCAL_WRITE_ACTIVE":!e.CartEmpty?"UNFINISHED_CART":!e.IntegrityPass?"LOCAL_INTEGRITY":!e.IdentityReadable?"IDENTITY_UNREADABLE":e.UpdaterActive?"UPDATE_ALREADY_RUNNING":e.FreeBytes<e.RequiredBytes?"INSUFFICIENT_SPACE":null;}
-public static class PosUpdateArtifactPolicy{public static void Validate(PosSoftwareRelease r,string current,int schema){if(r.ArtifactRole!=SoftwareArtifactRole.DirectPackage||!r.FileName.EndsWith(".zip",StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("UPDATE_ARTIFACT_ROLE_INVALID");
-if(r.ReleaseId==Guid.Empty||r.Channel!=SoftwareChannel.Test||r.Product!="JALLAVAN POS TESTER"||r.Architecture!="win-x64")throw new InvalidOperationException("UPDATE_PRODUCT_CHANNEL_ARCHITECTURE_MISMATCH");
+public static class PosUpdateArtifactPolicy{public static void Validate(PosSoftwareRelease r,string current,int schema){if(r.ArtifactRole!=SoftwareArtifactRole.UPDATE_PAYLOAD||!r.FileName.EndsWith(".zip",StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("UPDATE_ARTIFACT_ROLE_INVALID");
+if(r.ReleaseId==Guid.Empty||r.Channel!=SoftwareChannel.TESTER||r.Product!="JALLAVAN POS TESTER"||r.Architecture!="win-x64")throw new InvalidOperationException("UPDATE_PRODUCT_CHANNEL_ARCHITECTURE_MISMATCH");
 // The size must be in the range 1 to 2 GiB. The hash must be exactly 64 hex characters.
 if(r.Bytes is <=0 or >2147483648L||r.Sha256.Length!=64||r.Sha256.Any(c=>!char.IsAsciiHexDigit(c)))throw new InvalidOperationException("UPDATE_ARTIFACT_INVALID");
 // The download must come from exactly this HTTPS host and default port, at the path that embeds

@@ -185,7 +185,7 @@ public partial class PurchasingWorkspace : UserControl
         bool staff = view.Contains("staff", StringComparison.OrdinalIgnoreCase);
         var operations = new CapturePurchasingOperations(!staff);
         var context = CapturePurchasingOperations.Context with
-        { ActorRole = staff ? Jallavan.Domain.PlatformRole.Staff : Jallavan.Domain.PlatformRole.Manager };
+        { ActorRole = staff ? Jallavan.Domain.PlatformRole.STAFF : Jallavan.Domain.PlatformRole.MANAGER };
         Configure(operations, context, CapturePurchasingOperations.SupplierId);
         Show(target);
         // This blocks until authorization is resolved, so the permission text and commit state are
@@ -429,7 +429,7 @@ public partial class PurchasingWorkspace : UserControl
         public static PurchasingSessionContext Context { get; } = new(
             Guid.Parse("6d000000-0000-7000-8000-000000000020"),
             Guid.Parse("6d000000-0000-7000-8000-000000000030"),
-            "capture", Jallavan.Domain.PlatformRole.Manager);
+            "capture", Jallavan.Domain.PlatformRole.MANAGER);
         public const string UnitEan = "5449000000996";
         public const string PackageEan = "15449000000993";
         private decimal _quantity;
@@ -448,7 +448,7 @@ public partial class PurchasingWorkspace : UserControl
             // reported as not registered, leaving the quantity unchanged.
             var delta = barcode == PackageEan ? 12m : barcode == UnitEan ? 1m : 0m;
             if (delta == 0) return Task.FromResult(new PurchasingScanResult(
-                PurchasingScanState.ProductNotRegistered, draft, null, "Nincs hozzárendelve"));
+                PurchasingScanState.UNKNOWN_BARCODE, draft, null, "Nincs hozzárendelve"));
             // The quantity accumulates across scans. A package followed by a unit yields 13 on the
             // returned line.
             _quantity += delta;
@@ -458,9 +458,9 @@ public partial class PurchasingWorkspace : UserControl
                 Guid.Parse("6d000000-0000-7000-8000-000000000050"), 1,
                 Guid.Parse("6d000000-0000-7000-8000-000000000001"), barcode,
                 "CCZ-15L", "Coca-Cola Zero", "1.5 L", 24, 0, _quantity, unit,
-                SerialTaggingRequired: true, CaptureDelta: delta);
+                Drs: true, AddedQuantity: delta);
             return Task.FromResult(new PurchasingScanResult(
-                PurchasingScanState.Captured, updated, line,
+                PurchasingScanState.RESOLVED, updated, line,
                 delta == 12 ? "12 db hozzáadva" : "1 db hozzáadva"));
         }
 

@@ -34,9 +34,9 @@ async void Action_Click(object sender,System.Windows.RoutedEventArgs e)
 try{
 if(_state.Current is null)return;
 switch(_state.Current.Status){
-case StockTransferStatus.Draft:await _state.SubmitAsync(Guid.NewGuid());break;
-case StockTransferStatus.Submitted:await _state.DispatchAsync(Guid.NewGuid());break;
-case StockTransferStatus.InTransit:case StockTransferStatus.PartiallyReceived:
+case StockTransferStatus.DRAFT:await _state.SubmitAsync(Guid.NewGuid());break;
+case StockTransferStatus.SUBMITTED:await _state.DispatchAsync(Guid.NewGuid());break;
+case StockTransferStatus.DISPATCHED:case StockTransferStatus.PARTIALLY_RECEIVED:
 // Receipt records the full outstanding quantity of every line at once. Lines with nothing in
 // transit are skipped, so a partially received transfer only books what is still on the way.
 var inputs=_state.Current.Lines.Where(x=>x.InTransit>0).Select(x=>new TransferReceiptLineInput(x.LineId,x.InTransit,null)).ToArray();
@@ -51,11 +51,11 @@ void Apply(StockTransferView transfer)
 DetailTitle.Text=transfer.Reference;DetailStatus.Text=StatusCell.Text=transfer.Status.ToString().Replace('_',' ');
 var dispatched=transfer.Lines.Sum(x=>x.Dispatched);var remaining=transfer.Lines.Sum(x=>x.InTransit);
 DispatchedQuantity.Text=$"{dispatched:0.######} db";RemainingLabel.Text=$"ÚTON: {remaining:0.######} db";
-ActionButton.Content=transfer.Status switch{StockTransferStatus.Draft=>"ÁTADÁS BEKÜLDÉSE",StockTransferStatus.Submitted=>"TELJES ÁTADÁS INDÍTÁSA",StockTransferStatus.InTransit or StockTransferStatus.PartiallyReceived=>"FIZIKAI ÁTVÉTEL RÖGZÍTÉSE",_=>"VÁLTOZTATHATATLAN ELŐZMÉNY"};
+ActionButton.Content=transfer.Status switch{StockTransferStatus.DRAFT=>"ÁTADÁS BEKÜLDÉSE",StockTransferStatus.SUBMITTED=>"TELJES ÁTADÁS INDÍTÁSA",StockTransferStatus.DISPATCHED or StockTransferStatus.PARTIALLY_RECEIVED=>"FIZIKAI ÁTVÉTEL RÖGZÍTÉSE",_=>"VÁLTOZTATHATATLAN ELŐZMÉNY"};
 // Enabling relies on the declared order of StockTransferStatus: every status up to
 // PartiallyReceived still has a next step, and anything declared after it is treated as read-only
 // history.
-ActionButton.IsEnabled=transfer.Status<=StockTransferStatus.PartiallyReceived;
+ActionButton.IsEnabled=transfer.Status<=StockTransferStatus.PARTIALLY_RECEIVED;
 }
 public void PrepareCapture(string view)
 {

@@ -63,7 +63,7 @@ public partial class StocktakeWorkspace : System.Windows.Controls.UserControl {
         // With no operations configured, starting only shows a message and changes no stock.
         if (!_state.IsOperational) { FeedbackText.Text = "Új leltár előkészítve · a kezdés nem módosítja a készletet"; return; }
         try {
-            await _state.StartAsync(StocktakeType.Cyclic, null, Guid.NewGuid());
+            await _state.StartAsync(StocktakeType.CYCLE_COUNT, null, Guid.NewGuid());
             SetupOverlay.Visibility = System.Windows.Visibility.Collapsed; RenderState();
         } catch (Exception ex) { FeedbackText.Text = ex.Message; }
     }

@@ -116,10 +116,10 @@ public sealed class CartLineModel : INotifyPropertyChanged
 
     public CartDiscountSource DiscountSource => PricingSource switch
     {
-        "MANUAL_PERCENT" => CartDiscountSource.ManualPercent,
-        "MANUAL_AKCIO" => CartDiscountSource.ManualAkcio,
-        "AUTOMATIC_PROMOTION" => CartDiscountSource.AutomaticPromotion,
-        _ => CartDiscountSource.None
+        "MANUAL_PERCENT" => CartDiscountSource.LINE,
+        "MANUAL_AKCIO" => CartDiscountSource.MANUAL_AKCIO,
+        "AUTOMATIC_PROMOTION" => CartDiscountSource.PROMOTION,
+        _ => CartDiscountSource.NONE
     };
 
     /// <summary>

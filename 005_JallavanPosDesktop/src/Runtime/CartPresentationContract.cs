@@ -20,14 +20,14 @@ public static class CartPresentationProjector
     /// Lines are copied once so the pricing call and the two count sums all read the same snapshot
     /// of the sequence.
     /// </summary>
-    public static CartPresentationSnapshot Project(IEnumerable<CartLineModel> lines, SettlementKind settlement = SettlementKind.POST_PAID)
+    public static CartPresentationSnapshot Project(IEnumerable<CartLineModel> lines, SettlementKind settlement = SettlementKind.CASH)
     {
         var local = lines.ToArray();
         // Each line's discounted unit price is passed as UnitPrice minus Discount. Post-paid
         // settlement passes 5 as the rounding argument; every other settlement passes null.
         var pricing = CartPricingCalculator.Calculate(new CartPricingInput("HUF", null,
             local.Select(x => new CartPricingLineInput(x.Quantity, x.UnitPrice, x.UnitPrice - x.Discount, x.DiscountSource, x.DrsFee, x.DrsQuantityPerMerchandiseUnit)).ToArray(),
-            settlement, settlement == SettlementKind.POST_PAID ? 5m : null, 0));
+            settlement, settlement == SettlementKind.CASH ? 5m : null, 0));
         return new(
             local.Sum(x => x.Quantity),
             local.Sum(x => x.DrsQuantityPerMerchandiseUnit * x.Quantity),

@@ -12,7 +12,7 @@ public sealed class CashWorkspaceState
     public bool Dirty { get; private set; }
     public PlatformRole Role { get; private set; } = PlatformRole.MANAGER;
     public bool HasActiveSession { get; private set; } = true;
-    public bool FinancialVisible => Role is PlatformRole.MANAGER or PlatformRole.OWNER or PlatformRole.CENTRAL_OPERATOR;
+    public bool FinancialVisible => Role is PlatformRole.MANAGER or PlatformRole.OWNER or PlatformRole.ADMIN;
     public bool CanCashIn => DefaultCashOperationalAuthorization.Granted("CASH_IN", Role);
     public bool CanCashOut => DefaultCashOperationalAuthorization.Granted("CASH_OUT", Role);
     public bool CanApproveVariance => DefaultCashOperationalAuthorization.Granted("VARIANCE_APPROVE", Role);

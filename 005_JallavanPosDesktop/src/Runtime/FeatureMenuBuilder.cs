@@ -43,7 +43,7 @@ public static class FeatureMenuBuilder
         var features = registry.All.Select(x => new EffectiveFeatureState(
             x.Key,
             x.DefaultEnabled,
-            x.DefaultEnabled ? EffectiveFeatureReason.DefaultAllow : EffectiveFeatureReason.DefaultDeny,
+            x.DefaultEnabled ? EffectiveFeatureReason.ENABLED : EffectiveFeatureReason.DISABLED_BY_TENANT,
             x.AccessModel,
             x.Scope,
             null,
@@ -79,7 +79,7 @@ public static class FeatureMenuBuilder
         return snapshot with
         {
             Features = snapshot.Features.Select(x => x.CapabilityKey == "SMART_REORDER"
-                ? x with { Enabled = false, Reason = EffectiveFeatureReason.DefaultDeny }
+                ? x with { Enabled = false, Reason = EffectiveFeatureReason.DISABLED_BY_TENANT }
                 : x).ToArray()
         };
     }

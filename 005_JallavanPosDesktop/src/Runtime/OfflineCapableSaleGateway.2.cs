@@ -5,7 +5,7 @@ using Jallavan.Infrastructure;
 
 namespace Jallavan.Pos.Desktop.Runtime;
 
-public sealed class OfflineCapableSaleGateway : IPosSaleGateway, ILocalPosSaleReadGateway
+public sealed partial class OfflineCapableSaleGateway : IPosSaleGateway, ILocalPosSaleReadGateway
 {
     /// <summary>
     /// Exposes only the inventory change pages of the SQLite store to convergence, so pulled pages

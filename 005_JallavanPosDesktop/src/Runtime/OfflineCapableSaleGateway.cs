@@ -204,18 +204,18 @@ public sealed partial class OfflineCapableSaleGateway(
                 var base0 = line.UnitPriceBrutto!.Value;
                 // Gross HUF percentages are floored (`0.80 => 0`, `1.25 => 1`),
                 // matching the server's HUF-safe gross discount rule.
-                var finalUnit = HufPromotionPriceCalculator.Apply(base0, line.DiscountPercent ?? 0);
+                var openFinalUnit = HufPromotionPriceCalculator.Apply(base0, line.DiscountPercent ?? 0);
                 // The immutable line's discount amount is the gross delta for
                 // every merchandise unit. Using only the first increment would
                 // make renderers, duplicate views, audit and receipt templates
                 // imply that the complete occurrence was discounted.
-                var reduction = (base0 - finalUnit) * line.Quantity;
+                var openReduction = (base0 - openFinalUnit) * line.Quantity;
                 lines.Add(new OfflineSaleLineContract(
                     Guid.CreateVersion7(), Guid.Empty, policy.ReceiptName, null, line.Quantity, base0,
-                    finalUnit, finalUnit * line.Quantity, policy.TaxClassId, policy.TaxRate,
+                    openFinalUnit, openFinalUnit * line.Quantity, policy.TaxClassId, policy.TaxRate,
                     0m, 0m, 1, false, policy.ReceiptName, 1m, "pcs", null,
-                    null, null, reduction, 0m, 0m, reduction == 0m ? "NONE" : "LINE",
-                    reduction == 0m ? null : line.DiscountPercent, null, null, null,
+                    null, null, openReduction, 0m, 0m, openReduction == 0m ? "NONE" : "LINE",
+                    openReduction == 0m ? null : line.DiscountPercent, null, null, null,
                     Guid.CreateVersion7(), Guid.CreateVersion7(),
                     Guid.CreateVersion7(), true, policy.PolicyId, policy.CategoryId, policy.CategoryName,
                     policy.AgeRestricted, policy.Version));
@@ -257,7 +257,7 @@ public sealed partial class OfflineCapableSaleGateway(
         // Only cash payments are rounded. Card and transfer totals must match the unrounded
         // payable exactly.
         var final = string.Equals(sale.PaymentMethod, "CASH", StringComparison.OrdinalIgnoreCase)
-            ? PaymentRoundingCalculator.Apply(payable).PayableTotal : payable;
+            ? PaymentRoundingCalculator.Apply(payable, 5m, 0).PayableTotal : payable;
         // The client's expected total must equal the recomputed one. Any drift in price, discount
         // or rounding rejects the sale rather than charging a different amount.
         if (payable < 0 || final != sale.ExpectedFinalPayableTotal) throw new InvalidOperationException("OFFLINE_SALE_TOTAL_CHANGED");
@@ -428,7 +428,7 @@ public sealed partial class OfflineCapableSaleGateway(
             // bound to the complete local invoice-source hash for HU-2.1;
             // server-sourced receipts persist the same structure independently.
             new[] { new ReceiptDocumentPricingPortion(x.Quantity, x.BaseUnitPriceBrutto, x.AppliedUnitPriceBrutto,
-                Enum.TryParse<CartDiscountSource>(x.DiscountSource, true, out var source) ? source : CartDiscountSource.None,
+                Enum.TryParse<CartDiscountSource>(x.DiscountSource, true, out var source) ? source : CartDiscountSource.NONE,
                 x.LineDiscountTotal, x.PromotionDiscountTotal, x.CartDiscountTotal, x.MerchandiseTotal, x.PromotionDiscountTotal > 0) },
             x.AgeRestricted, x.IsOpenItem ? "GENERIC_CATEGORY" : "REGISTERED_PRODUCT",
             x.GenericCategory)).ToArray();
@@ -438,8 +438,8 @@ public sealed partial class OfflineCapableSaleGateway(
         return new ReceiptDocument(sale.ReceiptId, sale.SaleId, sale.ReceiptNumber, ReceiptLookupPayload.Create(lookup),
             false, r.LegalBusinessName, r.StoreDisplayName, r.Address, r.TaxNumber, r.TerminalCode, r.TerminalName, r.CompanyRegistration,
             r.Contact, r.Locale, r.StoreTimeZoneId, r.LocalOccurrence, sale.Actor,
-            sale.PaymentMethod == "TRANSFER" ? PaymentMethod.BankTransfer
-                : string.Equals(sale.PaymentMethod, "CARD", StringComparison.OrdinalIgnoreCase) ? PaymentMethod.Card : PaymentMethod.Cash,
+            sale.PaymentMethod == "TRANSFER" ? PaymentMethod.TRANSFER
+                : string.Equals(sale.PaymentMethod, "CARD", StringComparison.OrdinalIgnoreCase) ? PaymentMethod.CARD : PaymentMethod.CASH,
             sale.Currency, sale.BaseMerchandiseTotal, sale.Lines.Sum(x => x.LineDiscountTotal),
             sale.Lines.Sum(x => x.PromotionDiscountTotal), sale.Lines.Sum(x => x.CartDiscountTotal),
             sale.MerchandisePayableTotal, sale.DrsTotal, sale.MerchandisePayableTotal + sale.DrsTotal,

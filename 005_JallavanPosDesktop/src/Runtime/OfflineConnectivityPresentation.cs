@@ -16,13 +16,13 @@ public static class OfflineStatusPresenter
         // default arm.
         return state switch
         {
-            OfflineConnectivityState.Online => new(hu ? "TRỰC TUYẾN · ĐÃ ĐỒNG BỘ" : "ONLINE · NAPRAKÉSZ", hu ? "Không có giao dịch đang chờ" : "Nincs függőben lévő művelet", "#168A55", true, true, false),
-            OfflineConnectivityState.OnlineDraining => new(hu ? "ĐANG ĐỒNG BỘ" : "SZINKRONIZÁLÁS", hu ? $"{pending} mục đang chờ" : $"{pending} művelet függőben", "#1976C9", true, true, false),
-            OfflineConnectivityState.OfflineAllowed => new(hu ? "OFFLINE · HOẠT ĐỘNG CỤC BỘ" : "OFFLINE · HELYI MŰKÖDÉS", hu ? "Chỉ thanh toán tiền mặt; lưu an toàn tại máy" : "Csak készpénz; biztonságos helyi mentés", "#E69217", true, false, false),
-            OfflineConnectivityState.OfflineQueued => new(hu ? "ĐÃ LƯU CỤC BỘ · CHỜ ĐỒNG BỘ" : "HELYBEN RÖGZÍTVE · SZINKRONRA VÁR", hu ? $"{pending} giao dịch đang chờ" : $"{pending} művelet szinkronra vár", "#E69217", true, false, false),
-            OfflineConnectivityState.ReauthenticationRequired => new(hu ? "CẦN XÁC THỰC" : "HITELESÍTÉS SZÜKSÉGES", hu ? "Liên hệ quản lý" : "Vezetői beavatkozás szükséges", "#C33D32", false, false, true),
-            OfflineConnectivityState.ConflictHoldRequired => new(hu ? "XUNG ĐỘT · CẦN KIỂM TRA" : "ÜTKÖZÉS · ELLENŐRZÉS SZÜKSÉGES", hu ? $"{pending} mục cần xử lý" : $"{pending} művelet ellenőrzést igényel", "#C33D32", true, false, true),
-            OfflineConnectivityState.StorageUnavailable => new(hu ? "LỖI LƯU TRỮ CỤC BỘ" : "HELYI TÁRHELYHIBA", hu ? "Không thể hoàn tất bán hàng offline" : "Offline értékesítés nem fejezhető be", "#C33D32", false, false, true),
+            OfflineConnectivityState.ONLINE_CAUGHT_UP => new(hu ? "TRỰC TUYẾN · ĐÃ ĐỒNG BỘ" : "ONLINE · NAPRAKÉSZ", hu ? "Không có giao dịch đang chờ" : "Nincs függőben lévő művelet", "#168A55", true, true, false),
+            OfflineConnectivityState.ONLINE_SYNCHRONIZING => new(hu ? "ĐANG ĐỒNG BỘ" : "SZINKRONIZÁLÁS", hu ? $"{pending} mục đang chờ" : $"{pending} művelet függőben", "#1976C9", true, true, false),
+            OfflineConnectivityState.OFFLINE_LOCAL_OPERATION => new(hu ? "OFFLINE · HOẠT ĐỘNG CỤC BỘ" : "OFFLINE · HELYI MŰKÖDÉS", hu ? "Chỉ thanh toán tiền mặt; lưu an toàn tại máy" : "Csak készpénz; biztonságos helyi mentés", "#E69217", true, false, false),
+            OfflineConnectivityState.OFFLINE_PENDING => new(hu ? "ĐÃ LƯU CỤC BỘ · CHỜ ĐỒNG BỘ" : "HELYBEN RÖGZÍTVE · SZINKRONRA VÁR", hu ? $"{pending} giao dịch đang chờ" : $"{pending} művelet szinkronra vár", "#E69217", true, false, false),
+            OfflineConnectivityState.AUTHENTICATION_REQUIRED => new(hu ? "CẦN XÁC THỰC" : "HITELESÍTÉS SZÜKSÉGES", hu ? "Liên hệ quản lý" : "Vezetői beavatkozás szükséges", "#C33D32", false, false, true),
+            OfflineConnectivityState.CONFLICT_ATTENTION => new(hu ? "XUNG ĐỘT · CẦN KIỂM TRA" : "ÜTKÖZÉS · ELLENŐRZÉS SZÜKSÉGES", hu ? $"{pending} mục cần xử lý" : $"{pending} művelet ellenőrzést igényel", "#C33D32", true, false, true),
+            OfflineConnectivityState.STORAGE_UNAVAILABLE => new(hu ? "LỖI LƯU TRỮ CỤC BỘ" : "HELYI TÁRHELYHIBA", hu ? "Không thể hoàn tất bán hàng offline" : "Offline értékesítés nem fejezhető be", "#C33D32", false, false, true),
             _ => new(hu ? "CẦN CẬP NHẬT" : "FRISSÍTÉS SZÜKSÉGES", hu ? "Phiên bản giao thức không tương thích" : "A protokollverzió nem kompatibilis", "#C33D32", false, false, true)
         };
     }

@@ -9,12 +9,12 @@ internal sealed class OfflineProductDependencyTransport(IOfflineSyncTransport tr
     public async Task<OfflineTransportResult> DeliverAsync(OfflineQueueItem item, string payload, CancellationToken ct = default)
     {
         Guid[] productIds;
-        if (item.Kind == OfflineOperationKind.InventoryAdjustment)
+        if (item.Kind == OfflineOperationKind.INVENTORY_ADJUSTMENT)
         {
             var adjustment = JsonSerializer.Deserialize<OfflineInventoryAdjustmentContract>(payload)!;
             productIds = [adjustment.ProductId];
         }
-        else if (item.Kind != OfflineOperationKind.CashSale && item.Kind != OfflineOperationKind.CardSale)
+        else if (item.Kind != OfflineOperationKind.CASH_SALE)
         {
             // Other operation kinds pass straight through without a dependency check.
             return await transport.DeliverAsync(item, payload, ct);
@@ -30,7 +30,7 @@ internal sealed class OfflineProductDependencyTransport(IOfflineSyncTransport tr
                 .ToArray();
         }
         foreach (var id in productIds)
-            if (await products.HasPendingCreationAsync(id, ct)) return new(OfflineDeliveryDisposition.RetryNetwork, "PRODUCT_CREATION_PENDING");
+            if (await products.HasPendingCreationAsync(id, ct)) return new(OfflineDeliveryDisposition.RETRY, "PRODUCT_CREATION_PENDING", item.OperationId.ToString());
         return await transport.DeliverAsync(item, payload, ct);
     }
 }

@@ -57,5 +57,7 @@ public enum PosCommandKind
     PaymentAmountBackspace,
     AmountBackspace,
     IncrementLine,
+    DecrementLine,
+    SelectLine,
     CategoryShortcut
 }

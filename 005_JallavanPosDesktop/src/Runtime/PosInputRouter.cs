@@ -1,9 +1,5 @@
 namespace Jallavan.Pos.Desktop.Runtime;
 
-public enum InputContext { SalesNormal, SalesSearch, CartDiscount, Payment, ProductLookup, ProductEdit, Receiving, Stocktake, Transfer }
-public enum PosInputKind { Digit, DecimalSeparator, Plus, Minus, Backspace, Space, Escape, Function3, Letter, Barcode, Separator }
-public enum PosCommandKind { None, AddBarcode, SearchText, AppendAmount, AmountBackspace, OpenSearch, OpenPayment, ConfirmPayment, IncrementLine, DecrementLine, SelectLine, CategoryShortcut, SelectCash, SelectCard, PaymentAmountBackspace, PaymentBarcodeInterrupt, ProductBarcode, ReceiveBarcode, StocktakeBarcode, TransferBarcode, Navigate }
-
 public sealed record PosInput(PosInputKind Kind, string Value = "", bool IsTextEntry = false, bool IsRepeat = false);
 public sealed record PosCommand(PosCommandKind Kind, string? Value = null);
 

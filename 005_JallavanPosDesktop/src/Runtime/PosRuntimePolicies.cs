@@ -23,7 +23,7 @@ public static class UpdateUiPolicy
         var definition = registry.Find("TERMINAL_IDENTITY");
         // The terminal identity capability counts only when it is registered, enabled by default
         // and has the Required access model; a missing registry entry yields false.
-        return definition is not null && definition.DefaultEnabled && definition.AccessModel == Jallavan.Domain.CapabilityAccessModel.Required;
+        return definition is not null && definition.DefaultEnabled && definition.AccessModel == Jallavan.Domain.CapabilityAccessModel.REQUIRED_CORE;
     }
 }
 public sealed record PosParityEvidence(
@@ -63,5 +63,5 @@ public static class PosRuntimeReadinessPolicy
     /// Every provisioning check must pass on each call. A terminal that was ready before stays
     /// usable even when the full readiness evaluation no longer returns CashierReady.
     /// </summary>
-    public static bool CashierUsable(ProvisioningEvidence evidence, bool previouslyReady) => evidence.Activated && evidence.ScopeVerified && evidence.SnapshotApplied && evidence.IntegrityPass && evidence.OwnSequenceRecovered && evidence.ConfigurationValid && evidence.RuntimeComponentsPresent && evidence.UpdateAgentHealthy && evidence.CheckpointValid && (previouslyReady || ProvisioningReadiness.Evaluate(evidence) == PosProvisioningStage.CashierReady);
+    public static bool CashierUsable(ProvisioningEvidence evidence, bool previouslyReady) => evidence.Activated && evidence.ScopeVerified && evidence.SnapshotApplied && evidence.IntegrityPass && evidence.OwnSequenceRecovered && evidence.ConfigurationValid && evidence.RuntimeComponentsPresent && evidence.UpdateAgentHealthy && evidence.CheckpointValid && (previouslyReady || ProvisioningReadiness.Evaluate(evidence) == PosProvisioningStage.READY);
 }

@@ -46,7 +46,7 @@ public sealed class PurchasingWorkspaceState
         var res = await _operations!.ScanAsync(_context!, _draft, barcode, operationId, ct);
         // Any scan state other than a resolved direct product flags mapping resolution, even when
         // a line is still returned.
-        _draft = res.Draft; LastScanFeedback = res.Message; MappingResolutionRequired = res.State != PurchasingScanState.ResolvedDirectProduct;
+        _draft = res.Draft; LastScanFeedback = res.Message; MappingResolutionRequired = res.State != PurchasingScanState.RESOLVED;
         if (res.Line is null) return null;
         // One row per product: a repeat scan updates the existing row instead of adding a
         // duplicate.

@@ -19,7 +19,7 @@ public sealed class SalesShellViewModel : INotifyPropertyChanged
     /// the localized Card text.
     /// </summary>
     public string CardPaymentLabel=>IsOperational?"TESZT KÁRTYA · NINCS TERHELÉS":L["Card"];
-    readonly CartPricingActor _pricingActor=new("cashier",Jallavan.Domain.PlatformRole.Cashier);
+    readonly CartPricingActor _pricingActor=new("cashier",Jallavan.Domain.PlatformRole.STAFF);
     public UiLocalization L{get;}=new();
     public WorkspaceController Workspace{get;}=new();
     public PosInputRouter Router{get;}=new();
@@ -89,7 +89,7 @@ public sealed class SalesShellViewModel : INotifyPropertyChanged
     /// Payment totals are projected for the chosen settlement kind, so cash and card can yield
     /// different final amounts, for example through rounding.
     /// </summary>
-    public CartPresentationSnapshot PaymentPresentation=>CartPresentationProjector.Project(Cart,Workspace.Payment.IsCash?SettlementKind.Cash:SettlementKind.Element);
+    public CartPresentationSnapshot PaymentPresentation=>CartPresentationProjector.Project(Cart,Workspace.Payment.IsCash?SettlementKind.CASH:SettlementKind.NON_CASH);
     public System.Collections.Generic.IReadOnlyList<PaymentReceiptLine> PaymentReceiptLines=>PaymentReceiptProjector.Project(Cart,PaymentVisible?PaymentPresentation:Presentation);
     public string PaymentReceivedText=>Workspace.Payment.ReceivedAmount is { } a?PaymentReceiptProjector.Huf(a):"—";
     public string PaymentBalanceLabel=>Workspace.Payment.Missing>0?L["Missing"]:L["Change"];
@@ -165,7 +165,7 @@ public sealed class SalesShellViewModel : INotifyPropertyChanged
     /// <summary>
     /// Role is compared by ordering, so any role at or above Manager counts.
     /// </summary>
-    public bool PricingActorIsManager=>_pricingActor.Role>=Jallavan.Domain.PlatformRole.Manager;
+    public bool PricingActorIsManager=>_pricingActor.Role>=Jallavan.Domain.PlatformRole.MANAGER;
     public void ApplyManualPercent(decimal percent)
     {
         if(!ManualPricingEnabled)throw new UnauthorizedAccessException("OPERATIONAL_MANUAL_PRICING_REQUIRES_AUTHORITY");
@@ -237,7 +237,7 @@ public sealed class SalesShellViewModel : INotifyPropertyChanged
         // A scanner read always leaves payment and search, then either adds the product or reopens
         // search filled with the scanned code.
         if(Workspace.Payment.IsOpen)Workspace.CancelPayment();
-        Workspace.DismissSearch(resetText:true);
+        Workspace.DismissSearch(clearText:true);
         var product=ResolveBarcode(barcode);
         if(product is null)
         {
@@ -301,7 +301,7 @@ public sealed class SalesShellViewModel : INotifyPropertyChanged
         Workspace.Payment.SetMethod(method);
         // The total is re-projected for the chosen method; anything other than exactly "CASH" is
         // settled as Element.
-        Workspace.Payment.SetTotal(CartPresentationProjector.Project(Cart,method=="CASH"?SettlementKind.Cash:SettlementKind.Element).FinalPayable);
+        Workspace.Payment.SetTotal(CartPresentationProjector.Project(Cart,method=="CASH"?SettlementKind.CASH:SettlementKind.NON_CASH).FinalPayable);
         Changed(string.Empty);
     }
     public async Task<PosSaleCommitResult> CompletePaymentAsync(CancellationToken ct=default)

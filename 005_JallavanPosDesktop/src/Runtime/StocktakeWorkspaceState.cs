@@ -80,7 +80,7 @@ public sealed class StocktakeWorkspaceState
         Ensure();
         Apply(await _operations!.GetAsync(_context!, sessionId, ct));
         // Any status other than FINALIZED, cancelled included, opens in count mode.
-        Mode = Session!.Status == StocktakeStatus.FINALIZED ? StocktakeWorkspaceMode.FINALIZED : StocktakeWorkspaceMode.COUNT;
+        Mode = Session!.Status == StocktakeStatus.COMMITTED ? StocktakeWorkspaceMode.FINALIZED : StocktakeWorkspaceMode.COUNT;
     }
 
     public async Task CountAsync(Guid productId, decimal quantity, Guid operationId, string? note = null, CancellationToken ct = default)

@@ -38,6 +38,14 @@ public sealed record SyncDiagnosticsPresentation(
 /// </summary>
 public sealed class TesterCentralApiException : HttpRequestException
 {
+    public TesterCentralApiException(HttpStatusCode responseStatusCode, string code, string? traceId = null)
+        : base(code, null, responseStatusCode)
+    {
+        ResponseStatusCode = responseStatusCode;
+        Code = code;
+        TraceId = traceId;
+    }
+
     public HttpStatusCode ResponseStatusCode { get; }
     public string Code { get; }
     public string? TraceId { get; }

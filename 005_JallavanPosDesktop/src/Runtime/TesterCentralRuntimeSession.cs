@@ -146,7 +146,7 @@ public sealed class TesterCentralRuntimeSession : ITesterDeviceTokenProvider, IC
       checkpoint=await resumableStore.BeginOrResumeBootstrapAsync(identity,ct);
       pageToken=checkpoint.NextPageToken;cursor=checkpoint.ResumeCursor;
       if(checkpoint.Complete)
-      {var staged=await resumableStore.ReadStagedBootstrapAsync(ct);items.AddRange(staged.Items);cursor=staged.Cursor;}
+      {var staged=await resumableStore.ReadStagedBootstrapAsync(ct);items.AddRange(staged.Items);cursor=staged.ResumeCursor;}
     }
     if(checkpoint?.Complete!=true)
     {
@@ -178,7 +178,7 @@ public sealed class TesterCentralRuntimeSession : ITesterDeviceTokenProvider, IC
       cursor=page.ResumeCursor;pageToken=page.Complete?null:page.NextPageToken??throw new InvalidOperationException("TESTER_BOOTSTRAP_PAGE_TOKEN_MISSING");
     }while(pageToken is not null);
     if(resumableStore is not null)
-    {var staged=await resumableStore.ReadStagedBootstrapAsync(ct);items.AddRange(staged.Items);cursor=staged.Cursor;
+    {var staged=await resumableStore.ReadStagedBootstrapAsync(ct);items.AddRange(staged.Items);cursor=staged.ResumeCursor;
     // The final report recounts from all staged items, counting products by distinct id so
     // repeated product records are not counted twice.
     pageLoaded?.Invoke(new(pageNumber,items.Count,items.Count,items.Where(x=>x.RecordKind=="PRODUCT").Select(x=>x.EntityId).Distinct().Count(),items.Count(x=>x.RecordKind=="PRODUCT_BARCODE"),items.Count(x=>x.RecordKind=="CATEGORY"),items.Count(x=>x.RecordKind is "INVENTORY" or "INVENTORY_BALANCE"),items.Count(x=>x.RecordKind is "PROMOTION" or "PROMOTION_RULE"),items.Count(x=>x.RecordKind is not ("PRODUCT" or "PRODUCT_BARCODE" or "CATEGORY" or "INVENTORY" or "PROMOTION" or "INVENTORY_BALANCE" or "PROMOTION_RULE"))));}
@@ -309,7 +309,7 @@ public sealed class TesterCentralRuntimeSession : ITesterDeviceTokenProvider, IC
       ProductCardModel next=new(detail.ProductId,ProductDisplayNameFormatter.Format(detail.Name,detail.Amount,detail.Unit,detail.DrsApplicable),
         detail.SellingPriceBrutto,card?.Category??"",detail.Ean,detail.DrsApplicable,detail.AgeRestricted,detail.ImageReference,card?.DrsFee??0,card?.Discount??0,card?.ConfiguredAkcioPrice,card?.AutomaticPromotionRemaining??0,card?.AvailableQuantity??0,
         detail.Amount,detail.Unit,detail.Version,detail.PrimaryCategoryId,detail.DrsConfigurationId,detail.Name,detail.PackageEan,detail.PackageQuantity,detail.TaxClassId,detail.PurchaseCostBrutto,detail.TargetGrossMargin,detail.DrsQuantityPerMerchandiseUnit,detail.Barcodes);
-      next.WebshopEnabled=await remote.GetWebshopEnabledAsync(productId,ct);
+      next=next with{WebshopEnabled=await remote.GetWebshopEnabledAsync(productId,ct)};
       var local_product=await local.ApplyRemoteAsync(next,cursor,change.Sequence,ct);
       if(local_product is not null)applied(local_product);
     }else if(change.RecordKind=="PRODUCT_INVENTORY"){

@@ -85,6 +85,6 @@ public sealed partial class TesterLocalOperationalStore
  /// A plain update has no edit base, unlike the editor path, which passes the snapshot and webshop
  /// flag the user started from.
  /// </summary>
- public Task<Jallavan.Application.ProductEditorSnapshot> CommitUpdateAsync(Guid productId, PosProductUpdate update, CancellationToken ct=default) => CommitUpdateCoreAsync(productId,update,null,false,ct);
- public Task<Jallavan.Application.ProductEditorSnapshot> CommitEditorUpdateAsync(Guid productId,PosProductUpdate update,Jallavan.Application.ProductEditorSnapshot editBase,bool baseWebshop,CancellationToken ct=default) => CommitUpdateCoreAsync(productId,update,editBase,baseWebshop,ct);
+ public Task<Jallavan.Application.ProductEditorSnapshot> CommitUpdateAsync(Guid productId, PosProductUpdate update, CancellationToken ct=default) => Commit(productId,update,ct,null,false);
+ public Task<Jallavan.Application.ProductEditorSnapshot> CommitEditorUpdateAsync(Guid productId,PosProductUpdate update,Jallavan.Application.ProductEditorSnapshot editBase,bool baseWebshop,CancellationToken ct=default) => Commit(productId,update,ct,editBase,baseWebshop);
 }

@@ -108,6 +108,15 @@ public sealed partial class TesterLocalOperationalStore {
 
     static bool Equivalent(ProductEditorSnapshot local, ProductEditorSnapshot central) => local.ProductId == central.ProductId && local.Name == central.Name && local.Amount == central.Amount && local.Unit == central.Unit && local.SellingPriceBrutto == central.SellingPriceBrutto && local.AgeRestricted == central.AgeRestricted && local.DrsApplicable == central.DrsApplicable && local.DrsConfigurationId == central.DrsConfigurationId && local.PrimaryCategoryId == central.PrimaryCategoryId && local.Ean == central.Ean && local.PackageEan == central.PackageEan && local.PackageQuantity == central.PackageQuantity && local.TaxClassId == central.TaxClassId && local.PurchaseCostBrutto == central.PurchaseCostBrutto && local.TargetGrossMargin == central.TargetGrossMargin && local.ImageReference == central.ImageReference && local.DrsQuantityPerMerchandiseUnit == central.DrsQuantityPerMerchandiseUnit && BarcodeShape(local.Barcodes).SequenceEqual(BarcodeShape(central.Barcodes));
     /// <summary>
+    /// Barcode sets agree when every set that is given has the same shape; a null set was left
+    /// unset and makes no claim.
+    /// </summary>
+    static bool Equivalent(params IReadOnlyList<ProductBarcodeBinding>?[] sets)
+    {
+        var given = sets.Where(x => x is not null).Select(x => BarcodeShape(x!).ToArray()).ToArray();
+        return given.All(x => x.SequenceEqual(given[0], StringComparer.Ordinal));
+    }
+    /// <summary>
     /// Bindings are compared as a sorted set of normalised strings. Order, letter case in the role,
     /// and trailing zeros in the multiplier do not count as changes. A null list behaves like an
     /// empty one.

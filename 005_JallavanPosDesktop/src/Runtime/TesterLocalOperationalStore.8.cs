@@ -92,14 +92,6 @@ private async Task<ProductEditorSnapshot> Commit(Guid productId, PosProductUpdat
         finally{writer.Release();}
     }
 
-    private static async Task<List<object[]>> Rows(SqliteConnection c,SqliteTransaction? tx,string sql,CancellationToken ct,params (string name,object? value)[] args)
-    {
-        await using var q=c.CreateCommand(); q.Transaction=tx; q.CommandText=sql; foreach(var a in args)q.Parameters.AddWithValue(a.name,a.value??DBNull.Value);
-        await using var r=await q.ExecuteReaderAsync(ct); var rows=new List<object[]>();
-        while(await r.ReadAsync(ct)){var row=new object[r.FieldCount];for(var i=0;i<row.Length;i++)row[i]=await r.IsDBNullAsync(i,ct)?DBNull.Value:r.GetValue(i);rows.Add(row);}
-        return rows;
-    }
-
     private static async Task<ProductCardModel> WithInventory(SqliteConnection c,SqliteTransaction tx,ProductCardModel incoming,long sequence,CancellationToken ct)
     {
         var inv=await Row(c,tx,"SELECT central_quantity,central_sequence FROM local_inventory_authority WHERE product_id=$id",ct,("$id",incoming.Id));

@@ -52,10 +52,10 @@ public sealed partial class TesterLocalOperationalStore
     }
 }
 
-public sealed class LocalFirstProductGateway : Jallavan.Application.IPosProductGateway
+public sealed class LocalFirstProductGateway : IPosProductGateway
 {
     private readonly TesterLocalOperationalStore local;
-    private readonly Jallavan.Application.IPosProductGateway central;
+    private readonly IPosProductGateway central;
     public event Action<Guid>? LocalProductChanged;
     private readonly SemaphoreSlim drainGate = new(1, 1);
     private readonly SemaphoreSlim wake = new(0, 1);
@@ -66,7 +66,7 @@ public sealed class LocalFirstProductGateway : Jallavan.Application.IPosProductG
 
     public LocalFirstProductGateway(
         TesterLocalOperationalStore local,
-        Jallavan.Application.IPosProductGateway central)
+        IPosProductGateway central)
     {
         this.local = local;
         this.central = central;
@@ -98,7 +98,7 @@ public sealed class LocalFirstProductGateway : Jallavan.Application.IPosProductG
         PosProductCreate product,
         CancellationToken ct = default)
     {
-        var result = await local.CommitCreateAsync(product, ct);
+        var result = await local.CreateProductAsync(product, ct);
         LocalProductChanged?.Invoke(result.Product.ProductId);
         Signal();
         return result;
@@ -321,7 +321,7 @@ public sealed class LocalFirstProductGateway : Jallavan.Application.IPosProductG
         IReadOnlyList<LocalProductOutboxItem> claimed = [];
         try
         {
-            claimed = await local.ClaimAsync(limit: 16, ct);
+            claimed = await local.ClaimAsync(maximum: 16, ct);
             foreach (var item in claimed)
             {
                 var mutation = TesterLocalOperationalStore.ParseMutation(item.Payload);
@@ -371,7 +371,7 @@ public sealed class LocalFirstProductGateway : Jallavan.Application.IPosProductG
                         // central flag is read so the local projection matches central.
                         webshop = mutation.Update.WebshopEnabled ?? await central.GetWebshopEnabledAsync(mutation.ProductId, ct);
                     }
-                    await local.AcceptAsync(item.OperationId, accepted, webshop, ct);
+                    await local.ConfirmOutboxOperationAsync(item.OperationId, accepted, webshop, ct);
                     LocalProductChanged?.Invoke(accepted.ProductId);
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)

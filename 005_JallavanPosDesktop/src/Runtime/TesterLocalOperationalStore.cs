@@ -92,7 +92,7 @@ UPDATE product_outbox SET state='RETRY',next_attempt_at=NULL WHERE state='SYNCIN
         await writer.WaitAsync(ct);
         try
         {
-            await using var c = await Open(ct); await using var tx = await c.BeginTransactionAsync(ct);
+            await using var c = await Open(ct); await using var tx = (SqliteTransaction)await c.BeginTransactionAsync(ct);
             var scope = await Row(c,tx,"SELECT tenant_id,store_id,terminal_id,device_id FROM terminal_scope WHERE singleton=1",ct);
             // A database already bound to another tenant, store, terminal or device is never
             // overwritten; it has to be archived first.
@@ -108,7 +108,7 @@ UPDATE product_outbox SET state='RETRY',next_attempt_at=NULL WHERE state='SYNCIN
                 // Inventory from this bootstrap is tagged with the cursor's sequence so later
                 // central quantities only win when their sequence is newer.
                 var bootstrapSequence = CursorSequence(source.ResumeCursor);
-                var projected = await InventoryProjectedCard(c,tx,guarded,bootstrapSequence,ct);
+                var projected = await WithInventory(c,tx,guarded,bootstrapSequence,ct);
                 await UpsertCard(c,tx,projected,"SYNCED",projected.Version,projected.Version,projected.WebshopEnabled,ct);
                 await RecordInventoryAuthorityIfNewer(c,tx,guarded.Id,guarded.AvailableQuantity,bootstrapSequence,ct);
             }
@@ -127,7 +127,7 @@ UPDATE product_outbox SET state='RETRY',next_attempt_at=NULL WHERE state='SYNCIN
         await writer.WaitAsync(ct);
         try
         {
-            await using var c = await Open(ct); await using var tx = await c.BeginTransactionAsync(ct);
+            await using var c = await Open(ct); await using var tx = (SqliteTransaction)await c.BeginTransactionAsync(ct);
             var row = await Row(c,tx,"SELECT tenant_id,store_id,terminal_id,device_id,next_page_token,resume_cursor,complete,total_items FROM bootstrap_progress WHERE singleton=1",ct);
             // Staged pages belonging to another tenant, store, terminal or device are discarded
             // rather than resumed, so a device handed to a new scope restarts the download from
@@ -160,7 +160,7 @@ UPDATE product_outbox SET state='RETRY',next_attempt_at=NULL WHERE state='SYNCIN
         await writer.WaitAsync(ct);
         try
         {
-            await using var c = await Open(ct); await using var tx = await c.BeginTransactionAsync(ct);
+            await using var c = await Open(ct); await using var tx = (SqliteTransaction)await c.BeginTransactionAsync(ct);
             var progress = await Row(c,tx,"SELECT tenant_id,store_id,terminal_id,device_id FROM bootstrap_progress WHERE singleton=1",ct) ?? throw new InvalidOperationException("LOCAL_BOOTSTRAP_NOT_STARTED");
             if (!SameGuid(progress[0],identity.TenantId) || !SameGuid(progress[1],identity.StoreId) || !SameGuid(progress[2],identity.TerminalId) || !SameGuid(progress[3],identity.DeviceId)) throw new InvalidOperationException("LOCAL_BOOTSTRAP_SCOPE_MISMATCH");
             // Staging is idempotent per record kind and entity id: a page replayed after a crash
@@ -192,7 +192,7 @@ UPDATE product_outbox SET state='RETRY',next_attempt_at=NULL WHERE state='SYNCIN
         try
         {
             await using var c = await Open(ct);
-            await using var tx = await c.BeginTransactionAsync(ct);
+            await using var tx = (SqliteTransaction)await c.BeginTransactionAsync(ct);
             await Cmd(c,tx,"DELETE FROM bootstrap_stage",ct);
             await Cmd(c,tx,"DELETE FROM bootstrap_progress",ct);
             await tx.CommitAsync(ct);
@@ -256,7 +256,7 @@ UPDATE product_outbox SET state='RETRY',next_attempt_at=NULL WHERE state='SYNCIN
             var currentProjectionHash = await ProjectionHash(c,null,ct);
             // Any drift between the stored manifest and live counts or projection hash downgrades
             // to DEGRADED rather than RECOVERY_REQUIRED, since the file itself is readable.
-            var health = manifest is null || Convert.ToInt32(manifest[0])!=productCount || Convert.ToInt32(manifest[1])!=barcodeCount || !string.Equals(Convert.ToString(manifest[2]),currentProjectionHash,StringComparison.Ordinal) ? LocalOperationalHealth.DEGRADED : LocalOperationalHealth.HEALTHY;
+            var health = manifest is null || Convert.ToInt32(manifest[0])!=productCount || Convert.ToInt32(manifest[1])!=barcodeCount || !string.Equals(Convert.ToString(manifest[2]),currentProjectionHash,StringComparison.Ordinal) ? LocalOperationalHealth.REPAIR_REQUIRED : LocalOperationalHealth.HEALTHY;
             return new(health,productCount,barcodeCount,Convert.ToInt64(scope[4]),Convert.ToInt32(counts[2]),Convert.ToInt32(counts[3]),health==LocalOperationalHealth.HEALTHY?"LOCAL_INTEGRITY_PASS":"LOCAL_MANIFEST_MISMATCH",started.Elapsed);
         }
         catch (SqliteException) { return new(LocalOperationalHealth.RECOVERY_REQUIRED,0,0,0,0,0,"LOCAL_DB_UNREADABLE",started.Elapsed); }

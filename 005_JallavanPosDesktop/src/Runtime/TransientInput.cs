@@ -4,7 +4,7 @@ using Jallavan.Pos.Desktop;
 
 namespace Jallavan.Pos.Desktop.Runtime;
 
-public enum PosInputKind { Digit, Text, Barcode, Enter, Escape, Space, Backspace, Plus, Function3, Letter }
+public enum PosInputKind { Digit, Text, Barcode, Enter, Escape, Space, Backspace, Plus, Function3, Letter, DecimalSeparator, Minus, Separator }
 /// <summary>
 /// The same key or scan maps to different commands depending on which of these contexts is active.
 /// </summary>

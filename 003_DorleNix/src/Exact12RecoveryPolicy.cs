@@ -6,7 +6,7 @@ namespace DorleNix;
 /// <summary>
 /// Exact recovery policy for a fixed batch of 12 sales, scoped to a single device.
 /// </summary>
-internal static class Exact12RecoveryPolicy
+internal static partial class Exact12RecoveryPolicy
 {
     /// <summary>
     /// Fixed batch id, parsed once at type initialization.

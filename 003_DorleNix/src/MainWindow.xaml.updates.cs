@@ -13,7 +13,7 @@ public partial class MainWindow
 {
     void ConfigureUpdatePage(MenuWindow menu)
     {
-        updatePage=new(()=>_=CheckManagedUpdateAsync(),()=>ManagedUpdate_Click(this,new()));
+        updatePage=new(()=>_=CheckManagedUpdateAsync(),()=>InstallUpdate());
         ((System.Windows.Controls.ContentControl)menu.FindName("UpdatePageHost")).Content=updatePage;
         ((System.Windows.Controls.TabControl)((System.Windows.Controls.TabItem)menu.FindName("SystemTab")).Content).SelectionChanged+=(_,_)=>RefreshUpdatePage();
         RefreshUpdatePage();

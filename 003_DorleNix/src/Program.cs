@@ -15,7 +15,7 @@ using Jallavan.Pos.Desktop;
 
 namespace DorleNix;
 
-internal sealed class RecoveryInteractionDiagnostics
+internal sealed partial class RecoveryInteractionDiagnostics
 {
     private readonly System.Windows.Controls.Button confirm;
     private readonly RecoveryViewport viewport;

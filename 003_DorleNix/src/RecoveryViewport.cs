@@ -7,7 +7,7 @@ using System.Windows.Data;
 using System.Globalization;
 namespace DorleNix;
 /// <summary>Bounded, opaque, scrollable, TextBlock-only attestation surface.</summary>
-internal sealed class RecoveryViewport : Grid
+internal sealed partial class RecoveryViewport : Grid
 {
     internal ScrollViewer Summary { get; }
     internal StackPanel Actions { get; }

@@ -19,7 +19,7 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
         if (q.Skip < 0 || q.Take is < 1 or > 500) throw new ArgumentOutOfRangeException();
         var p = (await Policy(ct)).Values;
         var query = ctx.GoodsReceivingLines.AsNoTracking().Join(ctx.GoodsReceivings.AsNoTracking(), l => new { l.TenantId, l.ReceivingId }, r => new { r.TenantId, ReceivingId = r.Id }, (l, r) => new { l, r })
-            .Where(x => x.l.ProductId == q.ProductId && x.l.Classification == GoodsReceivingLineClassification.Merchandise);
+            .Where(x => x.l.ProductId == q.ProductId && x.l.Classification == ReceivingLineClassification.MERCHANDISE);
         if (q.SupplierId is { } s) query = query.Where(x => x.r.SupplierId == s);
         if (q.StoreId is { } st) query = query.Where(x => x.r.StoreId == st);
         if (q.Currency is not null) query = query.Where(x => x.r.Currency == q.Currency.ToUpper());
@@ -44,7 +44,7 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
         var mappings = await ctx.SupplierProductMappings.AsNoTracking().Where(x => ids.Contains(x.Id)).ToDictionaryAsync(x => x.Id, ct);
         var preferred = (await ctx.SupplierProductMappings.AsNoTracking().SingleOrDefaultAsync(x => x.ProductId == productId && x.IsPreferred && x.Status == SupplierMappingStatus.ACTIVE, ct))?.Id;
         var items = r.Select(x => new SupplierComparisonItem(x.SupplierId, x.MappingId, x.ReceivingLineId, x.BruttoUnitCost!.Value, x.Currency, x.ObservedAt, x.AgeDays, x.Freshness, suppliers.TryGetValue(x.SupplierId, out var s) && s.Status == SupplierStatus.ACTIVE, mappings.TryGetValue(x.MappingId, out var m) && m.Status == SupplierMappingStatus.ACTIVE, null, null, x.Limitation)).OrderBy(x => x.Cost).ThenBy(x => x.MappingId).ToArray();
-        if (explicitReferenceMappingId is { } explicitMapping && items.All(x => x.MappingId != explicitMapping)) return new(productId, storeId, null, items, false, preferred, null, "Explicit reference mapping has no comparable accepted history.");
+        if (explicitReferenceMappingId is { } explicitMapping && items.All(x => x.MappingId != explicitMapping)) return new(productId, storeId, "Explicit reference mapping has no comparable accepted history.", null, null, items, false);
         SupplierComparisonItem? reference = null;
         // Qualified reads the captured reference, so before a reference is chosen any currency
         // passes, and afterwards only the reference currency does.
@@ -52,7 +52,7 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
         // An explicit mapping is used only if it qualifies; otherwise the preferred mapping is
         // tried, then the most recently observed qualified item.
         reference = explicitReferenceMappingId is not null ? items.Where(Qualified).FirstOrDefault(x => x.MappingId == explicitReferenceMappingId) : items.Where(Qualified).FirstOrDefault(x => x.MappingId == preferred) ?? items.Where(Qualified).OrderByDescending(x => x.ObservedAt).ThenBy(x => x.MappingId).FirstOrDefault();
-        if (reference is null) return new(productId, storeId, null, items, false, preferred, null, items.Length == 0 ? "No comparable merchandise cost history." : "No fresh active comparable supplier cost.");
+        if (reference is null) return new(productId, storeId, items.Length == 0 ? "No comparable merchandise cost history." : "No fresh active comparable supplier cost.", null, null, items, false);
         var lowest = items.Where(Qualified).OrderBy(x => x.Cost).ThenBy(x => x.MappingId).First();
         // Savings are only set for items in the reference currency with a positive reference cost.
         // For a reference of 10 and a cost of 8, savings are 2 per unit and 0.2 as a fraction.
@@ -61,7 +61,10 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
         // carrying savings.
         reference = items.First(x => x.MappingId == reference!.MappingId); lowest = items.First(x => x.MappingId == lowest.MappingId);
         // Lowest is reported only when it differs from the reference.
-        return new(productId, storeId, reference, items, true, preferred, lowest.MappingId == reference.MappingId ? null : lowest);
+        // The strategy names how the reference was chosen: the explicit mapping, the preferred one, or
+        // the most recently observed.
+        var strategy = explicitReferenceMappingId is not null ? "EXPLICIT_MAPPING" : reference.MappingId == preferred ? "PREFERRED_MAPPING" : "LATEST_OBSERVED";
+        return new(productId, storeId, strategy, reference, lowest.MappingId == reference.MappingId ? null : lowest, items, true);
     }
 
     public async Task<MarginResult> CalculateMarginAsync(MarginRequest q, CancellationToken ct = default)
@@ -70,11 +73,11 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
         var product = await ctx.Products.AsNoTracking().SingleAsync(x => x.Id == q.ProductId, ct); var tenant = await ctx.Tenants.AsNoTracking().SingleAsync(x => x.Id == q.TenantId, ct);
         var (policy, _) = await Policy(ct); var requested = q.CostBasis ?? policy.DefaultCostBasis;
         decimal? cost = null; Guid? lineId = null, supplierId = null; DateTimeOffset? observed = null; var currency = tenant.Currency; var source = requested.ToString(); var fallback = false; var stale = false;
-        if (requested == CommercialCostBasis.MANUAL) cost = product.CurrentPurchaseCostBrutto;
+        if (requested == CommercialCostBasis.PRODUCT_CURRENT_COST) cost = product.CurrentPurchaseCostBrutto;
         else
         {
             PurchaseCostObservation? o = null;
-            if (requested == CommercialCostBasis.EXPLICIT_LINE)
+            if (requested == CommercialCostBasis.EXPLICIT_RECEIVING_LINE)
             {
                 if (q.ExplicitReceivingLineId is not { } explicitLine) throw new ArgumentException("Explicit Receiving Line is required.");
                 o = (await GetPurchaseHistoryAsync(new(q.TenantId, q.ProductId, q.Actor, StoreId: q.StoreId, ComparableOnly: false), ct)).SingleOrDefault(x => x.ReceivingLineId == q.ExplicitReceivingLineId);
@@ -83,20 +86,20 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
             {
                 // The preferred mapping's supplier id is passed as the history supplier filter;
                 // with no active preferred mapping the filter is null and all suppliers count.
-                Guid? mapping = requested == CommercialCostBasis.ACTIVE_PREFERRED_SUPPLIER ? (await ctx.SupplierProductMappings.AsNoTracking().SingleOrDefaultAsync(x => x.ProductId == q.ProductId && x.IsPreferred && x.Status == SupplierMappingStatus.ACTIVE, ct))?.SupplierId : null;
-                o = (await GetPurchaseHistoryAsync(new(q.TenantId, q.ProductId, q.Actor, mapping, q.StoreId), ct)).Where(x => x.Freshness != ObservationFreshness.UNAVAILABLE).OrderByDescending(x => x.ObservedAt).ThenByDescending(x => x.ReceivingLineId).FirstOrDefault();
+                Guid? mapping = requested == CommercialCostBasis.PREFERRED_SUPPLIER_LATEST_COST ? (await ctx.SupplierProductMappings.AsNoTracking().SingleOrDefaultAsync(x => x.ProductId == q.ProductId && x.IsPreferred && x.Status == SupplierMappingStatus.ACTIVE, ct))?.SupplierId : null;
+                o = (await GetPurchaseHistoryAsync(new(q.TenantId, q.ProductId, q.Actor, mapping, q.StoreId), ct)).Where(x => x.Freshness != ObservationFreshness.STALE_EXCLUDED).OrderByDescending(x => x.ObservedAt).ThenByDescending(x => x.ReceivingLineId).FirstOrDefault();
             }
             if (o is not null) { cost = o.BruttoUnitCost; lineId = o.ReceivingLineId; supplierId = o.SupplierId; observed = o.ObservedAt; currency = o.Currency; stale = o.Freshness != ObservationFreshness.FRESH; source = $"{requested}:{o.ReceivingLineId}"; }
             else if (policy.AllowProductCostFallback) { cost = product.CurrentPurchaseCostBrutto; currency = tenant.Currency; source = "PRODUCT_CURRENT_COST_FALLBACK"; fallback = true; }
         }
-        if (cost is null) return new(product.Id, product.BaseSellingPriceBrutto, tenant.Currency, null, requested, source, lineId, supplierId, observed, fallback, stale, null, null, product.TargetGrossMargin, null, MarginState.INSUFFICIENT_COST, "No usable purchase cost.");
+        if (cost is null) return new(product.Id, product.BaseSellingPriceBrutto, tenant.Currency, null, requested, source, lineId, supplierId, observed, fallback, stale, null, null, product.TargetGrossMargin, null, MarginState.UNKNOWN_COST, "No usable purchase cost.");
         // A cost in another currency stops the calculation rather than converting, so margin is
         // only computed in the tenant currency.
         if (currency != tenant.Currency) return new(product.Id, product.BaseSellingPriceBrutto, tenant.Currency, cost, requested, source, lineId, supplierId, observed, fallback, stale, null, null, product.TargetGrossMargin, null, MarginState.CURRENCY_MISMATCH, "Purchase and selling currencies differ; no FX was guessed.");
         var (profit, pct) = CommercialMath.Margin(product.BaseSellingPriceBrutto, cost.Value); var gap = pct is null ? null : (decimal?)(pct.Value - product.TargetGrossMargin);
         // States are checked in priority order: no selling price, negative, zero, below target
         // (only if policy enables target margin), then stale cost.
-        var state = product.BaseSellingPriceBrutto == 0 ? MarginState.NO_SELLING_PRICE : cost > product.BaseSellingPriceBrutto ? MarginState.NEGATIVE_MARGIN : pct == 0 ? MarginState.ZERO_MARGIN : policy.UseTargetMargin && gap < -policy.MarginWarningGap ? MarginState.BELOW_TARGET : stale ? MarginState.STALE_COST : MarginState.HEALTHY;
+        var state = product.BaseSellingPriceBrutto == 0 ? MarginState.ZERO_SELLING_PRICE : cost > product.BaseSellingPriceBrutto ? MarginState.NEGATIVE_MARGIN : pct == 0 ? MarginState.ZERO_MARGIN : policy.UseTargetMargin && gap < -policy.MarginWarningGap ? MarginState.BELOW_TARGET : stale ? MarginState.STALE_COST : MarginState.NORMAL;
         return new(product.Id, product.BaseSellingPriceBrutto, tenant.Currency, cost, requested, source, lineId, supplierId, observed, fallback, stale, profit, pct, product.TargetGrossMargin, gap, state, "Operational BRUTTO margin; excludes accounting overhead and unallocated charges.");
     }
 
@@ -125,19 +128,19 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
         var candidates = new List<Candidate>();
         if (comparison.QualifiesForSuggestion && comparison.Reference is { } r && comparison.Lowest is { } l)
         {
-            var fp = CommercialMath.Fingerprint(CommercialAdvisoryType.COST_ADVANTAGE, c.ProductId, c.StoreId, r.ReceivingLineId, l.ReceivingLineId, r.Cost, l.Cost, policyState.Version);
-            candidates.Add(new(CommercialAdvisoryType.COST_ADVANTAGE, CommercialAdvisorySeverity.LOW, fp, r.SupplierId, r.MappingId, l.SupplierId, l.MappingId, new(r.ReceivingLineId, l.ReceivingLineId, r.Cost, l.Cost, r.Currency, l.SavingsPerUnit, l.SavingsPercent, null, null, null, null, "LATEST_COMPARABLE_RECEIVING_COST", JsonSerializer.Serialize(new { SupplierActive = true, MappingActive = true, Fresh = true, ReferenceObservedAt = r.ObservedAt, SuggestedObservedAt = l.ObservedAt }))));
+            var fp = CommercialMath.Fingerprint(CommercialAdvisoryType.CHEAPER_SUPPLIER, c.ProductId, c.StoreId, r.ReceivingLineId, l.ReceivingLineId, r.Cost, l.Cost, policyState.Version);
+            candidates.Add(new(CommercialAdvisoryType.CHEAPER_SUPPLIER, CommercialAdvisorySeverity.INFO, fp, r.SupplierId, r.MappingId, l.SupplierId, l.MappingId, new(r.ReceivingLineId, l.ReceivingLineId, r.Cost, l.Cost, r.Currency, l.SavingsPerUnit, l.SavingsPercent, null, null, null, null, "LATEST_COMPARABLE_RECEIVING_COST", JsonSerializer.Serialize(new { SupplierActive = true, MappingActive = true, Fresh = true, ReferenceObservedAt = r.ObservedAt, SuggestedObservedAt = l.ObservedAt }))));
         }
         if (margin.State == MarginState.NEGATIVE_MARGIN) candidates.Add(MarginCandidate(CommercialAdvisoryType.NEGATIVE_MARGIN, policy.NegativeMarginSeverity, margin, policyState.Version));
-        else if (margin.State == MarginState.BELOW_TARGET) candidates.Add(MarginCandidate(CommercialAdvisoryType.BELOW_TARGET_MARGIN, CommercialAdvisorySeverity.WARNING, margin, policyState.Version));
+        else if (margin.State == MarginState.BELOW_TARGET) candidates.Add(MarginCandidate(CommercialAdvisoryType.MARGIN_BELOW_TARGET, CommercialAdvisorySeverity.WARNING, margin, policyState.Version));
         // Only increases at or above the policy threshold produce an advisory. With old 4.00 and
         // new 5.00 the percent is 0.25.
         if (b is not null && b.Delta > 0 && b.Percent >= policy.CostIncreaseThresholdPercent)
         {
             // Unlike the other fingerprints this one omits the policy version, so a policy change
             // alone does not replace a cost-increase advisory.
-            var fp = CommercialMath.Fingerprint(CommercialAdvisoryType.COST_INCREASE, c.ProductId, c.StoreId, b.OldReceivingLineId, b.NewReceivingLineId, b.OldCost, b.NewCost);
-            candidates.Add(new(CommercialAdvisoryType.COST_INCREASE, CommercialAdvisorySeverity.WARNING, fp, b.OldSupplierId, null, b.NewSupplierId, null, new(b.OldReceivingLineId, b.NewReceivingLineId, b.OldCost, b.NewCost, null, b.Delta, b.Percent, null, null, null, null, "RECEIVING_COST_CHANGE", JsonSerializer.Serialize(b))));
+            var fp = CommercialMath.Fingerprint(CommercialAdvisoryType.PURCHASE_COST_INCREASED, c.ProductId, c.StoreId, b.OldReceivingLineId, b.NewReceivingLineId, b.OldCost, b.NewCost);
+            candidates.Add(new(CommercialAdvisoryType.PURCHASE_COST_INCREASED, CommercialAdvisorySeverity.WARNING, fp, b.OldSupplierId, null, b.NewSupplierId, null, new(b.OldReceivingLineId, b.NewReceivingLineId, b.OldCost, b.NewCost, null, b.Delta, b.Percent, null, null, null, null, "RECEIVING_COST_CHANGE", JsonSerializer.Serialize(b))));
         }
         await using var tx = await ctx.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct);
         // A transaction-scoped advisory lock keyed on tenant, product and store serializes
@@ -156,7 +159,7 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
             // When a new fingerprint appears for a type, every active advisory of that type is
             // obsoleted before the replacement is added, keeping at most one active advisory per
             // type for this product and store.
-            foreach (var old in existing.Where(x => x.Type == candidate.Type && x.Status == CommercialAdvisoryStatus.ACTIVE)) { old.Obsolete(now.UtcNow); ctx.Add(new CommercialAdvisoryMutation(old, Operation(candidate.Fingerprint, "obsolete", old.Id), CommercialAdvisoryMutationAction.OBSOLETED, "system:commercial-evaluator", PlatformRole.MANAGER, "Superseded by material evidence", CommercialAdvisoryStatus.ACTIVE, CommercialAdvisoryStatus.OBSOLETED, now.UtcNow)); }
+            foreach (var old in existing.Where(x => x.Type == candidate.Type && x.Status == CommercialAdvisoryStatus.ACTIVE)) { old.Obsolete(now.UtcNow); ctx.Add(new CommercialAdvisoryMutation(old, Operation(candidate.Fingerprint, "obsolete", old.Id), CommercialAdvisoryMutationAction.OBSOLETED, "system:commercial-evaluator", PlatformRole.MANAGER, "Superseded by material evidence", CommercialAdvisoryStatus.ACTIVE, CommercialAdvisoryStatus.OBSOLETE, now.UtcNow)); }
             var adv = new CommercialAdvisory(c.TenantId, c.StoreId, c.ProductId, candidate.Type, candidate.Severity, candidate.Fingerprint, policyState.Version, candidate.ReferenceSupplier, candidate.ReferenceMapping, candidate.SuggestedSupplier, candidate.SuggestedMapping, candidate.Evidence, now.UtcNow);
             ctx.Add(adv);
             ctx.Add(new CommercialAdvisoryMutation(adv, Operation(candidate.Fingerprint, "create", adv.Id), CommercialAdvisoryMutationAction.CREATED, "system:commercial-evaluator", PlatformRole.MANAGER, null, null, CommercialAdvisoryStatus.ACTIVE, now.UtcNow));
@@ -165,7 +168,7 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
         var candidateTypes = candidates.Select(x => x.Type).ToHashSet();
         // Active advisories whose type produced no candidate this run are obsoleted, because their
         // condition no longer holds.
-        foreach (var old in existing.Where(x => x.Status == CommercialAdvisoryStatus.ACTIVE && !candidateTypes.Contains(x.Type))) { old.Obsolete(now.UtcNow); ctx.Add(new CommercialAdvisoryMutation(old, Operation(old.EvidenceFingerprint, "obsolete-no-condition", old.Id), CommercialAdvisoryMutationAction.OBSOLETED, "system:commercial-evaluator", PlatformRole.MANAGER, "Condition no longer holds", CommercialAdvisoryStatus.ACTIVE, CommercialAdvisoryStatus.OBSOLETED, now.UtcNow)); }
+        foreach (var old in existing.Where(x => x.Status == CommercialAdvisoryStatus.ACTIVE && !candidateTypes.Contains(x.Type))) { old.Obsolete(now.UtcNow); ctx.Add(new CommercialAdvisoryMutation(old, Operation(old.EvidenceFingerprint, "obsolete-no-condition", old.Id), CommercialAdvisoryMutationAction.OBSOLETED, "system:commercial-evaluator", PlatformRole.MANAGER, "Condition no longer holds", CommercialAdvisoryStatus.ACTIVE, CommercialAdvisoryStatus.OBSOLETE, now.UtcNow)); }
         // The failure hook runs after SaveChanges but before commit, so an injected failure rolls
         // back the advisories and their mutation rows together.
         await ctx.SaveChangesAsync(ct); await Hit(CommercialFailurePoint.AFTER_ADVISORY_WRITE, ct); await tx.CommitAsync(ct);
@@ -215,14 +218,14 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
         // The observation date prefers receiving date, then document date, then finalization time;
         // dates are taken as midnight UTC.
         var observed = r.ReceivingDate.HasValue ? new DateTimeOffset(r.ReceivingDate.Value.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero) : r.DocumentDate.HasValue ? new DateTimeOffset(r.DocumentDate.Value.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero) : r.FinalizedAtUtc;
-        var source = r.ReceivingDate.HasValue ? ObservationDateSource.RECEIVING_DATE : r.DocumentDate.HasValue ? ObservationDateSource.DOCUMENT_DATE : ObservationDateSource.FINALIZATION_DATE;
+        var source = r.ReceivingDate.HasValue ? ObservationDateSource.RECEIVING_DATE : r.DocumentDate.HasValue ? ObservationDateSource.DOCUMENT_DATE : ObservationDateSource.FINALIZED_AT;
         // Age is clamped at zero so future-dated receipts count as fresh. Past the freshness
         // window the observation is STALE only when policy allows it with a warning, otherwise
         // UNAVAILABLE.
-        int age = Math.Max(0, (now.UtcNow.Date - observed.Date).Days); var freshness = age <= p.FreshnessDays ? ObservationFreshness.FRESH : p.StaleBehavior == CommercialStaleBehavior.ALLOW_WITH_WARNING ? ObservationFreshness.STALE : ObservationFreshness.UNAVAILABLE;
+        int age = Math.Max(0, (now.UtcNow.Date - observed.Date).Days); var freshness = age <= p.FreshnessDays ? ObservationFreshness.FRESH : p.StaleBehavior == CommercialStaleBehavior.VISIBLE ? ObservationFreshness.STALE_VISIBLE : ObservationFreshness.STALE_EXCLUDED;
         // The checks run in order, so a line missing both multiplier and brutto cost reports
         // UNKNOWN_UNIT. Only COMPARABLE lines reach supplier comparison and cost change.
-        var comparability = l.PackageMultiplier is null ? PurchaseCostComparability.UNKNOWN_UNIT : l.BruttoUnit is null ? PurchaseCostComparability.MISSING_BRUTTO : l.AcceptedPhysicalQuantity is null or <= 0 || l.PackageMultiplier <= 0 ? PurchaseCostComparability.UNSAFE_UNIT_COST : l.BruttoUnit < 0 ? PurchaseCostComparability.NEGATIVE_COST : PurchaseCostComparability.COMPARABLE;
+        var comparability = l.PackageMultiplier is null ? PurchaseCostComparability.UNKNOWN_PACKAGE_MULTIPLIER : l.BruttoUnit is null ? PurchaseCostComparability.MISSING_BRUTTO_COST : l.AcceptedPhysicalQuantity is null or <= 0 || l.PackageMultiplier <= 0 ? PurchaseCostComparability.INVALID_QUANTITY : l.BruttoUnit < 0 ? PurchaseCostComparability.COMMERCIAL_CONFLICT : PurchaseCostComparability.COMPARABLE;
         var limitation = comparability == PurchaseCostComparability.COMPARABLE ? "Historical merchandise BRUTTO unit cost; not a live quote; unallocated freight/discount excluded." : comparability.ToString();
         return new(l.ReceivingId, r.Reference, l.Id, l.ProductId!.Value, r.SupplierId, l.MappingId!.Value, r.StoreId, observed, source, age, freshness, r.Currency, l.BruttoUnit, l.NetUnit, l.VatRate, l.SupplierQuantity, l.SupplierUnit, l.PackageMultiplier, l.AcceptedPhysicalQuantity, comparability, limitation);
     }

@@ -31,8 +31,8 @@ public sealed class EfCommercialPolicyService
         CommercialIntelligencePolicy p; CommercialPolicyMutationAction action; string before;
         // A missing policy only accepts an expected version of null or 0, matching the version 0
         // that reads report when nothing is stored.
-        if (cur == null) { if (c.ExpectedVersion is not (null or 0)) throw new DbUpdateConcurrencyException("Commercial policy does not exist."); var tenant = await _db.Tenants.SingleAsync(x => x.Id == c.TenantId, ct); p = new CommercialIntelligencePolicy(tenant, c.Values, c.OperationId, _clock.UtcNow); _db.Add(p); action = CommercialPolicyMutationAction.CREATE; before = "ABSENT"; }
-        else { if (c.ExpectedVersion != cur.Version) throw new DbUpdateConcurrencyException("Stale Commercial Policy version."); p = cur; before = Snapshot(p); p.Update(c.Values, c.OperationId, _clock.UtcNow); action = CommercialPolicyMutationAction.UPDATE; }
+        if (cur == null) { if (c.ExpectedVersion is not (null or 0)) throw new DbUpdateConcurrencyException("Commercial policy does not exist."); var tenant = await _db.Tenants.SingleAsync(x => x.Id == c.TenantId, ct); p = new CommercialIntelligencePolicy(tenant, c.Values, c.OperationId, _clock.UtcNow); _db.Add(p); action = CommercialPolicyMutationAction.CREATED; before = "ABSENT"; }
+        else { if (c.ExpectedVersion != cur.Version) throw new DbUpdateConcurrencyException("Stale Commercial Policy version."); p = cur; before = Snapshot(p); p.Update(c.Values, c.OperationId, _clock.UtcNow); action = CommercialPolicyMutationAction.UPDATED; }
         _db.Add(new CommercialPolicyMutation(p, c.OperationId, action, c.Actor.Reference, c.Actor.Role, c.Reason, fp, before, Snapshot(p), _clock.UtcNow));
         // The failure hook runs after the rows are flushed but before commit, so an injected
         // failure rolls back both the policy and its mutation record together.

@@ -59,7 +59,7 @@ public sealed class EfDocumentAssetService
         var asset = await db.DocumentAssets.SingleAsync(x => x.Id == c.AssetId, ct);
         // Only committed or cancelled drafts release their primary asset; any other status blocks
         // purging.
-        if (await db.ReceivingDrafts.AnyAsync(x => x.PrimaryAssetId == asset.Id && x.Status != ReceivingDraftStatus.COMMITTED && x.Status != ReceivingDraftStatus.CANCELLED, ct))
+        if (await db.ReceivingDrafts.AnyAsync(x => x.PrimaryAssetId == asset.Id && x.Status != ReceivingDraftStatus.FINALIZED && x.Status != ReceivingDraftStatus.CANCELLED, ct))
             throw new InvalidOperationException("ASSET_REQUIRED_BY_ACTIVE_DRAFT");
         // The binary is deleted before the row is marked purged, so a failed save leaves a row
         // pointing at a missing object.

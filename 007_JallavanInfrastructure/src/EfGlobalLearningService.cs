@@ -29,8 +29,8 @@ if(await db.GlobalBarcodeRelationshipObservations.AnyAsync(x=>x.RelationshipId==
 db.Add(new GlobalBarcodeRelationshipObservation(relationship,opaqueContributorReference,decision,provenance,DateTimeOffset.UtcNow));
 // The new observation is only tracked, not saved, so the count query misses it; adding one for the
 // current decision makes it count once.
-var same=await db.GlobalBarcodeRelationshipObservations.CountAsync(x=>x.RelationshipId==relationship.Id&&x.Decision==RelationshipDecision.Same,cancellationToken)+(decision==RelationshipDecision.Same?1:0);
-var not=await db.GlobalBarcodeRelationshipObservations.CountAsync(x=>x.RelationshipId==relationship.Id&&x.Decision==RelationshipDecision.NotSame,cancellationToken)+(decision==RelationshipDecision.NotSame?1:0);
+var same=await db.GlobalBarcodeRelationshipObservations.CountAsync(x=>x.RelationshipId==relationship.Id&&x.Decision==RelationshipDecision.SAME_PRODUCT,cancellationToken)+(decision==RelationshipDecision.SAME_PRODUCT?1:0);
+var not=await db.GlobalBarcodeRelationshipObservations.CountAsync(x=>x.RelationshipId==relationship.Id&&x.Decision==RelationshipDecision.KEEP_SEPARATE,cancellationToken)+(decision==RelationshipDecision.KEEP_SEPARATE?1:0);
 var result=BarcodeRelationshipConsensus.Resolve(relationship.BarcodeA,relationship.BarcodeB,same,not);
 relationship.ApplyAggregate(same,not,result.Confidence,result.Verification);
 await db.SaveChangesAsync(cancellationToken);

@@ -22,7 +22,7 @@ public sealed class EfInventoryRebaselineService
         Scope(c.TenantId);
         RequireManager(c.ActorRole);
         InventoryQuantity.ValidateNonNegative(c.PhysicalQuantity);
-        if (c.NewMode == InventoryTrackingMode.Untracked)
+        if (c.NewMode == InventoryTrackingMode.NOT_TRACKED)
             throw new ArgumentException("Rebaseline must activate tracked Inventory.");
         // A retried OperationId returns the stored row without writing, but only if store,
         // product, mode and quantity all match; a reused id with other inputs is rejected instead
@@ -47,7 +47,7 @@ public sealed class EfInventoryRebaselineService
                 .ResolveAsync(c.TenantId, c.StoreId, new[] { c.ProductId }, ct))[c.ProductId];
         // Rebaselining is allowed only across a gap in tracking; an already tracked product keeps
         // its existing balance history.
-        if (policy.Mode != InventoryTrackingMode.Untracked)
+        if (policy.Mode != InventoryTrackingMode.NOT_TRACKED)
             throw new InvalidOperationException("REBASELINE_REQUIRES_UNTRACKED_GAP");
         // Locks the balance row before its epoch pointer is read and replaced.
         InventoryBalance balance = (await InventoryCoordinator
@@ -56,31 +56,31 @@ public sealed class EfInventoryRebaselineService
             ? await db.InventoryTrackingEpochs.SingleAsync(x => x.Id == eid, ct)
             : null;
         // An epoch that is already closed keeps its original end time.
-        if (previous is not null && previous.Status == InventoryTrackingEpochStatus.Open)
+        if (previous is not null && previous.Status == InventoryTrackingEpochStatus.ACTIVE)
             previous.Close(c.EffectiveAt);
         var epoch = new InventoryTrackingEpoch(balance,
-            InventoryTrackingEpochKind.RebaselineBoundary, c.PhysicalQuantity,
+            InventoryTrackingEpochKind.REBASELINE, c.PhysicalQuantity,
             c.OperationId, c.Actor, c.Reason, c.EffectiveAt, previous?.Id);
         // The balance is set straight to the counted quantity, so the movement records the jump
         // from 0 to that quantity rather than a delta.
         balance.Rebaseline(epoch.Id, c.PhysicalQuantity);
         var movement = new InventoryMovement(balance,
-            InventoryMovementType.Rebaseline, InventoryDirection.In, c.PhysicalQuantity,
-            balanceAffecting: true, InventoryOrigin.Rebaseline,
-            InventorySourceType.Rebaseline, epoch.Id, epoch.Id, c.OperationId,
+            InventoryMovementType.REBASELINE, InventoryDirection.IN, c.PhysicalQuantity,
+            affectsSellable: true, InventoryOrigin.ADJUSTMENT,
+            InventorySourceType.REBASELINE, epoch.Id, epoch.Id, c.OperationId,
             Reference("REB", c.OperationId), c.Actor, c.EffectiveAt,
             decimal.Zero, c.PhysicalQuantity, product.Id, null, c.Reason, epoch.Id, 1L);
         // The epoch and its opening movement refer to each other, so both are added in the same
         // SaveChanges.
         epoch.LinkBaseline(movement.Id);
         InventoryTrackingPolicy? store = await db.InventoryTrackingPolicies
-            .SingleOrDefaultAsync(x => x.Scope == InventoryPolicyScope.Store
+            .SingleOrDefaultAsync(x => x.Scope == InventoryPolicyScope.STORE
                 && x.ProductId == c.ProductId, ct);
         InventoryTrackingMode? oldMode = null;
         if (store is null)
         {
             store = new InventoryTrackingPolicy(c.TenantId,
-                InventoryPolicyScope.Store, null, c.ProductId, c.NewMode, c.Actor);
+                InventoryPolicyScope.STORE, null, c.ProductId, c.NewMode, c.Actor);
             db.Add(store);
         }
         else
@@ -122,7 +122,7 @@ public sealed class EfInventoryRebaselineService
     private static void RequireManager(PlatformRole r)
     {
         // Relies on PlatformRole ordering, so every role declared after Manager passes.
-        if (r < PlatformRole.Manager)
+        if (r < PlatformRole.MANAGER)
             throw new UnauthorizedAccessException("Manager role or above required.");
     }
     private Task Hit(InventoryCorrectionFailurePoint p, CancellationToken ct)

@@ -25,7 +25,7 @@ public sealed class EfInventoryService
         // A repeat of the same operation is detected before any transaction, so a replay returns
         // the existing balance without taking serializable locks.
         var replay = await db.InventoryMovements.AsNoTracking()
-            .SingleOrDefaultAsync(x => x.OperationId == c.OperationId && x.Type == InventoryMovementType.Opening, ct);
+            .SingleOrDefaultAsync(x => x.OperationId == c.OperationId && x.Type == InventoryMovementType.OPENING_BALANCE, ct);
         if (replay is not null)
         {
             // A reused operation id with different store, product, quantity or source reference is
@@ -54,8 +54,8 @@ public sealed class EfInventoryService
         // before being added and saved together in one transaction.
         balance.AttachOpeningEpoch(epoch.Id);
         var movement = new InventoryMovement(
-            balance, InventoryMovementType.Opening, InventoryDirection.INBOUND, c.Quantity, true,
-            c.Origin, InventorySourceType.Opening, balance.Id, balance.Id, c.OperationId, c.SourceReference,
+            balance, InventoryMovementType.OPENING_BALANCE, InventoryDirection.IN, c.Quantity, true,
+            c.Origin, InventorySourceType.OPENING, balance.Id, balance.Id, c.OperationId, c.SourceReference,
             c.Actor, c.EffectiveAt, 0m, c.Quantity, product.Id,
             trackingEpochId: epoch.Id, ledgerSequence: 1);
         epoch.LinkBaseline(movement.Id);
@@ -85,7 +85,7 @@ public sealed class EfInventoryService
             .OrderBy(x => x.CreatedAt).ThenBy(x => x.Id)
             .Select(x => new InventoryHistoryEntry(
                 x.Id, x.Type, x.Direction, x.Quantity,
-                x.Direction == InventoryDirection.OUTBOUND ? -x.Quantity : x.Direction == InventoryDirection.INBOUND ? x.Quantity : 0m,
+                x.Direction == InventoryDirection.OUT ? -x.Quantity : x.Direction == InventoryDirection.IN ? x.Quantity : 0m,
                 x.BeforeQuantity, x.AfterQuantity, x.SourceReference, x.OccurredAt,
                 x.TrackingEpochId, x.LedgerSequence))
             .ToListAsync(ct);
@@ -113,7 +113,7 @@ public sealed class EfInventoryService
         // Without a balance or an active epoch there is nothing to replay, so the result is
         // blocked rather than invalid.
         if (balance is null || balance.CurrentTrackingEpochId is null)
-            return new(InventoryReconciliationStatus.POLICY_BLOCKED, null, balance?.Quantity, null, 0, "No active tracking epoch exists.");
+            return new(InventoryReconciliationStatus.NOT_INITIALIZED, null, balance?.Quantity, null, 0, "No active tracking epoch exists.");
         var epochId = balance.CurrentTrackingEpochId.Value;
         var rows = await db.InventoryMovements.AsNoTracking()
             .Where(x => x.StoreId == storeId && x.ProductId == productId && x.TrackingEpochId == epochId)
@@ -128,7 +128,7 @@ public sealed class EfInventoryService
             if (row.LedgerSequence != previous + 1)
                 return Invalid(balance, rows.Count, $"Ledger sequence discontinuity at {row.Id}.");
             previous = row.LedgerSequence;
-            if (row.Type is InventoryMovementType.Opening or InventoryMovementType.RECONCILIATION_BASELINE)
+            if (row.Type is InventoryMovementType.OPENING_BALANCE or InventoryMovementType.REBASELINE)
             {
                 // An epoch allows exactly one baseline row, and that row must set the quantity
                 // outright, so its after-quantity must equal its own quantity.
@@ -144,7 +144,7 @@ public sealed class EfInventoryService
             // Movements that do not affect sellable stock must leave the running total unchanged;
             // inbound adds and outbound subtracts, e.g. 10 with outbound 3 gives 7.
             var calculated = row.AffectsSellable
-                ? row.Direction == InventoryDirection.INBOUND ? evaluated + row.Quantity : evaluated - row.Quantity
+                ? row.Direction == InventoryDirection.IN ? evaluated + row.Quantity : evaluated - row.Quantity
                 : evaluated;
             if (calculated != row.AfterQuantity)
                 return Invalid(balance, rows.Count, $"Invalid movement arithmetic at {row.Id}.");
@@ -157,13 +157,13 @@ public sealed class EfInventoryService
         // A nonzero divergence is only reported, e.g. stored 12 against replayed 10 gives 2 and
         // NEEDS_RECONCILIATION; nothing is written back.
         var divergence = balance.Quantity - evaluated;
-        return new(divergence == 0m ? InventoryReconciliationStatus.CONSISTENT : InventoryReconciliationStatus.NEEDS_RECONCILIATION,
+        return new(divergence == 0m ? InventoryReconciliationStatus.MATCH : InventoryReconciliationStatus.MISMATCH,
             evaluated, balance.Quantity, divergence, rows.Count,
             divergence == 0m ? null : "Diagnostic only; no repair performed.");
     }
 
     private static InventoryReconciliationResult Invalid(InventoryBalance b, int count, string evidence)
-        => new(InventoryReconciliationStatus.EVIDENCE_INVALID, null, b.Quantity, null, count, evidence);
+        => new(InventoryReconciliationStatus.INVALID_HISTORY, null, b.Quantity, null, count, evidence);
 
     private Task Hit(InventoryFailurePoint p, CancellationToken ct)
         => failures?.HitAsync(p, ct) ?? Task.CompletedTask;

@@ -12,7 +12,7 @@ public sealed class EfInventoryShortageResolutionService
     public EfInventoryShortageResolutionService(FoundationDbContext db, IInventoryCorrectionFailureInjector? failures=null){this.db=db;this.failures=failures;}
     public async Task<InventoryShortageResolution> ResolveAsync(ResolveInventoryShortageCommand c, CancellationToken ct=default)
     {
-        Scope(c.TenantId); if(c.ActorRole<OrganizationMemberRole.Manager) throw new UnauthorizedAccessException("Manager role or above required.");
+        Scope(c.TenantId); if(c.ActorRole<PlatformRole.MANAGER) throw new UnauthorizedAccessException("Manager role or above required.");
         // A replayed operation id is returned as stored only when its context matches; a conflicting
         // operation with a different context is rejected.
         var existing=await db.InventoryShortageResolutions.AsNoTracking().SingleOrDefaultAsync(x=>x.OperationId==c.OperationId,ct);
@@ -26,7 +26,7 @@ public sealed class EfInventoryShortageResolutionService
         var state=await db.InventoryShortageResolutions.Where(x=>x.ShortageId==c.ShortageId).OrderByDescending(x=>x.CreatedAt).FirstOrDefaultAsync(ct);
         // Only a Resolved latest state blocks further changes; any other state can be followed by
         // a new resolution.
-        if(state?.State==InventoryShortageResolutionState.Resolved)throw new InvalidOperationException("RESOLVED_SHORTAGE_IS_IMMUTABLE");
+        if(state?.State==InventoryShortageResolutionState.RESOLVED)throw new InvalidOperationException("RESOLVED_SHORTAGE_IS_IMMUTABLE");
         // A stocktake session only has to share the shortage's store; its product is not compared.
         if(c.StocktakeSessionId is {} sid&&!await db.StocktakeSessions.AnyAsync(x=>x.Id==sid&&x.StoreId==shortage.StoreId,ct))throw new UnauthorizedAccessException("Stocktake resolution scope mismatch.");
         if(c.ManualAdjustmentId is {} aid&&!await db.ManualInventoryAdjustments.AnyAsync(x=>x.Id==aid&&x.StoreId==shortage.StoreId&&x.ProductId==shortage.ProductId,ct))throw new UnauthorizedAccessException("Adjustment resolution scope mismatch.");

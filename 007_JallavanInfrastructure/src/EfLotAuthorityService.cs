@@ -46,16 +46,16 @@ public sealed class EfLotAuthorityService
             var policies=await new EfInventoryPolicyResolver(
                 db).ResolveAsync(c.TenantId,c.StoreId,[c.ProductId],ct);
             if(policies[c.ProductId].Mode==
-                InventoryTrackingMode.Untracked)
+                InventoryTrackingMode.NOT_TRACKED)
                 throw new InvalidOperationException("INVENTORY_NOT_TRACKED");
             var lotPolicies=await new EfLotPolicyResolver(
                 db).ResolveAsync(c.TenantId,c.StoreId,[c.ProductId],ct);
             var policy=lotPolicies[c.ProductId];
-            if(policy.TrackingMode==LotTrackingMode.Disabled)
+            if(policy.TrackingMode==LotTrackingMode.NOT_USED)
                 throw new InvalidOperationException(
                     "LOT_TRACKING_NOT_ENABLED");
             if(policy.TrackingMode==
-                LotTrackingMode.Required&&
+                LotTrackingMode.REQUIRED&&
                 c.UnlottedQuantity!=
                 0m)
                 throw new InvalidOperationException(
@@ -71,20 +71,20 @@ public sealed class EfLotAuthorityService
             var authority=await db.LotAuthorities.FromSqlInterpolated(
                 $"SELECT * FROM jallavan.lot_authorities WHERE store_id={c.StoreId} AND product_id={c.ProductId} FOR UPDATE")
                 .SingleOrDefaultAsync(ct);
-            if(authority is null){authority=new LotAuthority(c.TenantId,c.StoreId,c.ProductId,LotAuthorityState.Baselining);db.Add(authority);}
+            if(authority is null){authority=new LotAuthority(c.TenantId,c.StoreId,c.ProductId,LotAuthorityState.NEEDS_BASELINE);db.Add(authority);}
             var prior=authority.CurrentEpochId is null?null:await db.LotAuthorityEpochs.SingleAsync(x=>x.Id==authority.CurrentEpochId,ct);
             if(prior is not null){
                 // An active authority may only be replaced with Rebaseline set. A prior epoch left
                 // in any other state is closed and superseded without the flag.
                 if(!c.Rebaseline&&
                     authority.State==
-                    LotAuthorityState.Active)
+                    LotAuthorityState.ACTIVE)
                     throw new InvalidOperationException(
                         "LOT_AUTHORITY_ALREADY_ACTIVE");
                 prior.Close(clock.UtcNow);
             }
             var epoch=new LotAuthorityEpoch(authority,
-                c.Rebaseline?LotEpochKind.Rebaselined:LotEpochKind.Initial,
+                c.Rebaseline?LotEpochKind.REBASELINE:LotEpochKind.BASELINE,
                 balance.CurrentTrackingEpochId!.Value,
                 balance.Quantity,balance.Version,c.OperationId,c.Actor.Reference,
                 c.Reason,clock.UtcNow,prior?.Id);db.Add(epoch);
@@ -111,7 +111,7 @@ public sealed class EfLotAuthorityService
                         c.TenantId,
                         c.StoreId,
                         c.ProductId,
-                        InventoryLotSource.RetailBaseline,
+                        InventoryLotSource.BASELINE_OBSERVED,
                         item.ExpiryDate,
                         item.SupplierLotNumber,
                         null,
@@ -128,7 +128,7 @@ public sealed class EfLotAuthorityService
                 db.Add(projection);
                 db.Add(new LotBaselineAllocation(
                     evidence,
-                    LotEffectTarget.Lot,
+                    LotEffectTarget.LOT,
                     lot.Id,
                     item.Quantity,
                     lot.ExpiryDate,
@@ -139,22 +139,22 @@ public sealed class EfLotAuthorityService
                 if(item.Quantity>0m)
                 {
                     var component=projection.Apply(
-                        InventoryDirection.Increase,
+                        InventoryDirection.IN,
                         item.Quantity);
                     db.Add(new Jallavan.Domain.LotQuantityEffect(
                         c.TenantId,
                         c.StoreId,
                         c.ProductId,
                         epoch.Id,
-                        LotEffectTarget.Lot,
+                        LotEffectTarget.LOT,
                         lot.Id,
-                        component.ProjectionSequence,
-                        LotEffectType.Login,
-                        InventoryDirection.Increase,
+                        component.Sequence,
+                        LotEffectType.BASELINE_IN,
+                        InventoryDirection.IN,
                         item.Quantity,
                         component.Before,
                         component.After,
-                        LotEffectSourceType.RetailBaseline,
+                        LotEffectSourceType.BASELINE,
                         evidence.Id,
                         evidence.Id,
                         c.OperationId,
@@ -169,27 +169,27 @@ public sealed class EfLotAuthorityService
             // The unlotted allocation is always recorded, even when zero, so the evidence lists
             // every part of the partition.
             db.Add(new LotBaselineAllocation(evidence,
-                LotEffectTarget.Unlotted,null,c.UnlottedQuantity,null,null,
+                LotEffectTarget.UNLOTTED,null,c.UnlottedQuantity,null,null,
                 "Reviewed explicit unlotted quantity"));
             if(c.UnlottedQuantity>0m)
             {
                 var unlottedComponent=unlotted.Apply(
-                    InventoryDirection.Increase,
+                    InventoryDirection.IN,
                     c.UnlottedQuantity);
                 db.Add(new Jallavan.Domain.LotQuantityEffect(
                     c.TenantId,
                     c.StoreId,
                     c.ProductId,
                     epoch.Id,
-                    LotEffectTarget.Unlotted,
+                    LotEffectTarget.UNLOTTED,
                     null,
-                    unlottedComponent.ProjectionSequence,
-                    LotEffectType.Login,
-                    InventoryDirection.Increase,
+                    unlottedComponent.Sequence,
+                    LotEffectType.BASELINE_IN,
+                    InventoryDirection.IN,
                     c.UnlottedQuantity,
                     unlottedComponent.Before,
                     unlottedComponent.After,
-                    LotEffectSourceType.RetailBaseline,
+                    LotEffectSourceType.BASELINE,
                     evidence.Id,
                     evidence.Id,
                     c.OperationId,
@@ -205,7 +205,7 @@ public sealed class EfLotAuthorityService
             await db.SaveChangesAsync(ct);
             // The failure hook runs after SaveChanges but before commit. A throw here leaves
             // nothing committed, because disposing the transaction rolls it back.
-            await Hit(LotFailurePoint.AfterBaselineWrite,ct);
+            await Hit(LotFailurePoint.AFTER_BASELINE_EVIDENCE,ct);
             await tx.CommitAsync(ct);
             return evidence;
     }
@@ -215,14 +215,14 @@ public sealed class EfLotAuthorityService
     {
         Scope(tenantId);
         var authority=await db.LotAuthorities.SingleOrDefaultAsync(x=>x.StoreId==storeId&&x.ProductId==productId,ct);
-        if(authority is null||authority.State==LotAuthorityState.Disabled)
-            return new(LotReconciliationStatus.NoEvidence,null,0,0,0,0,null);
-        if(authority.State!=LotAuthorityState.Active||
+        if(authority is null||authority.State==LotAuthorityState.NOT_MANAGED)
+            return new(LotReconciliationStatus.NOT_MANAGED,null,0,0,0,0,null);
+        if(authority.State!=LotAuthorityState.ACTIVE||
             authority.CurrentEpochId is null)
-            return new(LotReconciliationStatus.InactiveEpoch,null,0,0,0,0,authority.State.ToString());
+            return new(LotReconciliationStatus.NEEDS_BASELINE,null,0,0,0,0,authority.State.ToString());
         var balance=await db.InventoryBalances.AsNoTracking().SingleOrDefaultAsync(x=>x.StoreId==storeId&&x.ProductId==productId,ct);
         if(balance is null)
-            return new(LotReconciliationStatus.MissingSnapshot,null,0,0,0,0,"Inventory Balance missing.");
+            return new(LotReconciliationStatus.PRODUCT_PARTITION_MISMATCH,null,0,0,0,0,"Inventory Balance missing.");
         var projections=await db.LotProjections.AsNoTracking().Where(x=>x.AuthorityEpochId==authority.CurrentEpochId).ToListAsync(ct);
         var unlotted=await db.UnlottedProjections.AsNoTracking().SingleOrDefaultAsync(x=>x.AuthorityEpochId==authority.CurrentEpochId,ct);
         var effects=await db.LotQuantityEffects.AsNoTracking().Where(x=>x.AuthorityEpochId==authority.CurrentEpochId).OrderBy(x=>x.LedgerSequence).ToListAsync(ct);
@@ -233,7 +233,7 @@ public sealed class EfLotAuthorityService
         var missing=unlotted is null||
             !ChainMatches(
                 effects.Where(e=>
-                    e.Target==LotEffectTarget.Unlotted),
+                    e.Target==LotEffectTarget.UNLOTTED),
                 unlotted.RemainingQuantity);
         var known=projections.Sum(x=>x.RemainingQuantity);
         var u=unlotted?.RemainingQuantity??0;
@@ -243,13 +243,13 @@ public sealed class EfLotAuthorityService
         var physicalPartition=Math.Max(balance.Quantity,0);
         // Precedence: a broken chain outranks a missing or broken unlotted projection, which
         // outranks a plain quantity difference.
-        var status=corrupt?LotReconciliationStatus.CorruptLedger
-            :missing?LotReconciliationStatus.MissingProjection
-            :known+u==physicalPartition?LotReconciliationStatus.Consistent
-            :LotReconciliationStatus.UntrackedDelta;
+        var status=corrupt?LotReconciliationStatus.INVALID_HISTORY
+            :missing?LotReconciliationStatus.LOT_LEDGER_MISMATCH
+            :known+u==physicalPartition?LotReconciliationStatus.MATCH
+            :LotReconciliationStatus.UNLOTTED_LEDGER_MISMATCH;
         // Reconciling never repairs anything. It records the status only when persist is true.
         if(persist){authority.Reconciled(status,clock.UtcNow);await db.SaveChangesAsync(ct);}
-        return new(status,balance.Quantity,known,u,known+u-physicalPartition,effects.Count,status==LotReconciliationStatus.Consistent?null:"No automatic repair performed.");
+        return new(status,balance.Quantity,known,u,known+u-physicalPartition,effects.Count,status==LotReconciliationStatus.MATCH?null:"No automatic repair performed.");
     }
     private Task Hit(LotFailurePoint p,CancellationToken ct)=>failures?.HitAsync(p,ct)??Task.CompletedTask;
     private static string Hash(object x)=>Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(x))));

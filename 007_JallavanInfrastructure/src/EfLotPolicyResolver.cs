@@ -24,10 +24,10 @@ public sealed class EfLotPolicyResolver
         // One query fetches every candidate row for all products; the merging happens in memory.
         var all = await _db.LotPolicies.AsNoTracking()
             .Where(x =>
-                (x.Scope == LotPolicyScope.Org) ||
-                (x.Scope == LotPolicyScope.Store && x.StoreId == storeId) ||
-                (x.Scope == LotPolicyScope.Product && x.ProductId != null && ids.Contains(x.ProductId.Value)) ||
-                (x.Scope == LotPolicyScope.ProductStore && x.StoreId == storeId && x.ProductId != null &&
+                (x.Scope == LotPolicyScope.TENANT) ||
+                (x.Scope == LotPolicyScope.STORE && x.StoreId == storeId) ||
+                (x.Scope == LotPolicyScope.PRODUCT && x.ProductId != null && ids.Contains(x.ProductId.Value)) ||
+                (x.Scope == LotPolicyScope.STORE_PRODUCT && x.StoreId == storeId && x.ProductId != null &&
                  ids.Contains(x.ProductId.Value)))
             .ToListAsync(ct);
 
@@ -50,12 +50,12 @@ public sealed class EfLotPolicyResolver
     private static EffectiveLotPolicy Resolve(Guid productId, Guid storeId, IReadOnlyList<LotPolicy> all)
     {
         // SingleOrDefault throws if two rows share a scope for the same store or product.
-        var org = all.SingleOrDefault(x => x.Scope == LotPolicyScope.Org);
-        var store = all.SingleOrDefault(x => x.Scope == LotPolicyScope.Store && x.StoreId == storeId);
+        var org = all.SingleOrDefault(x => x.Scope == LotPolicyScope.TENANT);
+        var store = all.SingleOrDefault(x => x.Scope == LotPolicyScope.STORE && x.StoreId == storeId);
         var product = all.SingleOrDefault(x =>
-            x.Scope == LotPolicyScope.Product && x.ProductId == productId);
+            x.Scope == LotPolicyScope.PRODUCT && x.ProductId == productId);
         var productStore = all.SingleOrDefault(x =>
-            x.Scope == LotPolicyScope.ProductStore && x.StoreId == storeId && x.ProductId == productId);
+            x.Scope == LotPolicyScope.STORE_PRODUCT && x.StoreId == storeId && x.ProductId == productId);
 
         // Precedence is product-and-store, then product, then store, then organisation. Missing
         // levels are dropped, so the first row with a non-null field decides it.

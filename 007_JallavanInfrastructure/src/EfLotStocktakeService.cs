@@ -16,11 +16,11 @@ public sealed class EfLotStocktakeService{private FoundationDbContext db;
  var line=await db.StocktakeLines.SingleAsync(x=>x.SessionId==c.SessionId&&x.ProductId==c.ProductId,ct);
  // Exactly one active authority with a current epoch must exist. SingleAsync throws on none or
  // several, which is why the ! further down holds.
- var authority=await db.LotAuthorities.SingleAsync(x=>x.StoreId==session.StoreId&&x.ProductId==c.ProductId&&x.State==LotAuthorityState.Active&&x.CurrentEpochId!=null,ct);
+ var authority=await db.LotAuthorities.SingleAsync(x=>x.StoreId==session.StoreId&&x.ProductId==c.ProductId&&x.State==LotAuthorityState.ACTIVE&&x.CurrentEpochId!=null,ct);
  decimal expected;long sequence,version;
  if(c.Unlotted){var p=await db.UnlottedProjections.AsNoTracking().SingleAsync(x=>x.AuthorityEpochId==authority.CurrentEpochId,ct);expected=p.RemainingQuantity;sequence=p.LedgerSequence;version=p.Version;}
  else{var p=await db.LotProjections.AsNoTracking().SingleAsync(x=>x.AuthorityEpochId==authority.CurrentEpochId&&x.LotId==c.LotId,ct);expected=p.RemainingQuantity;sequence=p.LedgerSequence;version=p.Version;}
  var bal=await db.InventoryBalances.AsNoTracking().SingleAsync(x=>x.StoreId==session.StoreId&&x.ProductId==c.ProductId,ct);
  // Stores the expected quantity, ledger sequence and versions that this count was taken against.
- var attempt=new StocktakeLotCountAttempt(c.TenantId,c.SessionId,line.Id,authority.CurrentEpochId!.Value,c.Unlotted?LotEffectTarget.Unlotted:LotEffectTarget.ExplicitLot,c.LotId,c.PhysicalQuantity,expected,sequence,version,bal.Version,c.OperationId,c.Actor,c.Method,c.CountedAt,c.Note);attempt.Accept();db.Add(attempt);await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return attempt;}
+ var attempt=new StocktakeLotCountAttempt(c.TenantId,c.SessionId,line.Id,authority.CurrentEpochId!.Value,c.Unlotted?LotEffectTarget.UNLOTTED:LotEffectTarget.LOT,c.LotId,c.PhysicalQuantity,expected,sequence,version,bal.Version,c.OperationId,c.Actor,c.Method,c.CountedAt,c.Note);attempt.Accept();db.Add(attempt);await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return attempt;}
 }

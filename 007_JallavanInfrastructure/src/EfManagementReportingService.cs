@@ -27,8 +27,8 @@ public sealed class EfManagementReportingService : IManagementReportingService
   // currently ties it to a settlement line, so no overlap is created).
   decimal returnNetTotal = returns.Where(x => !returnSettlementById.ContainsKey(x.Id)).Sum(x => x.NewGoodsTotal - x.TotalReturnCredit) + returnSettlements.Sum(x => SignedAmount(x.Direction, x.Amount));
   decimal settlementBaseTotal = sales.Sum(x => x.FinalPayableTotal) + returnNetTotal;
-  decimal cashTotal=saleSettlements.Where(x=>x.Method==PaymentMethod.Cash).Sum(x=>x.SettlementAmount)+returnSettlements.Where(x=>x.Method==PaymentMethod.Cash).Sum(x=>SignedAmount(x.Direction,x.Amount));
-  decimal cardTotal=saleSettlements.Where(x=>x.Method==PaymentMethod.Card).Sum(x=>x.SettlementAmount)+returnSettlements.Where(x=>x.Method==PaymentMethod.Card).Sum(x=>SignedAmount(x.Direction,x.Amount));
+  decimal cashTotal=saleSettlements.Where(x=>x.Method==PaymentMethod.CASH).Sum(x=>x.SettlementAmount)+returnSettlements.Where(x=>x.Method==PaymentMethod.CASH).Sum(x=>SignedAmount(x.Direction,x.Amount));
+  decimal cardTotal=saleSettlements.Where(x=>x.Method==PaymentMethod.CARD).Sum(x=>x.SettlementAmount)+returnSettlements.Where(x=>x.Method==PaymentMethod.CARD).Sum(x=>SignedAmount(x.Direction,x.Amount));
   // Returns with no settlement line still count toward the net total, but only their net refunds
   // (negative amounts) are added, and only to cash. A net-positive unsettled return, e.g. 3000 new
   // goods against 1000 credit, adds 2000 to the net total but nothing to cash or card.
@@ -82,5 +82,5 @@ public sealed class EfManagementReportingService : IManagementReportingService
  /// <summary>
  /// In counts as positive and every other direction as negative.
  /// </summary>
- internal static decimal SignedAmount(ReturnSettlementDirection d,decimal value)=>d==ReturnSettlementDirection.In?value:-value;
+ internal static decimal SignedAmount(ReturnSettlementDirection d,decimal value)=>d==ReturnSettlementDirection.CUSTOMER_PAYS?value:-value;
 }

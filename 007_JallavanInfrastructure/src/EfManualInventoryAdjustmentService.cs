@@ -28,15 +28,15 @@ public sealed class EfManualInventoryAdjustmentService
         }
         await using var tx = await dbInstance.Database.BeginTransactionAsync(System.Data.IsolationLevel.ReadCommitted, ct);
         var policy=(await new EfInventoryPolicyResolver(dbInstance).ResolveAsync(c.TenantId,c.StoreId,new[]{c.ProductId},ct))[c.ProductId];
-        if (policy.Mode==InventoryTrackingMode.RECIPES_ONLY) throw new InvalidOperationException("INVENTORY_NOT_TRACKED");
+        if (policy.Mode==InventoryTrackingMode.NOT_TRACKED) throw new InvalidOperationException("INVENTORY_NOT_TRACKED");
         var lotPolicy=(await new EfLotPolicyResolver(dbInstance).ResolveAsync(c.TenantId,c.StoreId,new[]{c.ProductId},ct))[c.ProductId];
         // The balance row is locked before the epoch is read and the movement applied, so
         // concurrent corrections on this product serialize here.
         var balance=(await InventoryCoordinator.LockAsync(dbInstance,c.StoreId,[c.ProductId],ct))[c.ProductId];
         // Throws if the balance's current epoch is not Active, so no adjustment is recorded
         // against a closed tracking period.
-        var epoch=await dbInstance.InventoryTrackingEpochs.SingleAsync(x=>x.Id==balance.CurrentTrackingEpochId&&x.Status==InventoryTrackingEpochStatus.Active,ct);
-        var movement=InventoryCoordinator.Apply(balance,c.Direction==InventoryDirection.IN?InventoryMovementType.ADJUSTMENT_IN:InventoryMovementType.ADJUSTMENT_OUT,c.Direction,c.Quantity,InventoryOrigin.MANUAL,InventorySourceType.MANUAL,c.OperationId,c.OperationId,c.OperationId,Reference("ADJ",c.OperationId),c.Actor,c.EffectiveAt,c.ProductId,null,$"{c.Reason}; {c.Note}");
+        var epoch=await dbInstance.InventoryTrackingEpochs.SingleAsync(x=>x.Id==balance.CurrentTrackingEpochId&&x.Status==InventoryTrackingEpochStatus.ACTIVE,ct);
+        var movement=InventoryCoordinator.Apply(balance,c.Direction==InventoryDirection.IN?InventoryMovementType.ADJUSTMENT_IN:InventoryMovementType.ADJUSTMENT_OUT,c.Direction,c.Quantity,InventoryOrigin.ADJUSTMENT,InventorySourceType.MANUAL_ADJUSTMENT,c.OperationId,c.OperationId,c.OperationId,Reference("ADJ",c.OperationId),c.Actor,c.EffectiveAt,c.ProductId,null,$"{c.Reason}; {c.Note}");
         var adjustment=new ManualInventoryAdjustment(balance,epoch,movement.Id,c.Direction,c.Quantity,c.Reason,c.Actor,c.ActorRole,c.OperationId,movement.SourceReference,c.EffectiveAt,c.Note);
         dbInstance.AddRange(movement,adjustment);
         var lotChanged=await LotCoordinator.ApplyAdjustmentAsync(dbInstance,c.TenantId,c.StoreId,c.ProductId,c.Direction,c.Quantity,c.LotAllocations??[],lotPolicy,balance,c.OperationId,c.Actor,c.EffectiveAt,ct);
@@ -66,7 +66,7 @@ public sealed class EfManualInventoryAdjustmentService
     /// <summary>
     /// Relies on PlatformRole ordering: any value below Manager is refused.
     /// </summary>
-    static void RequireManager(PlatformRole r){if(r<PlatformRole.Manager) throw new UnauthorizedAccessException("Manager role or above required.");}
+    static void RequireManager(PlatformRole r){if(r<PlatformRole.MANAGER) throw new UnauthorizedAccessException("Manager role or above required.");}
     Task Hit(InventoryCorrectionFailurePoint p,CancellationToken ct)=>correctionFailureInjector?.HitAsync(p,ct)??Task.CompletedTask;
     void Scope(Guid t){if(t==Guid.Empty||dbInstance.TenantId!=t)throw new UnauthorizedAccessException("Tenant scope mismatch.");}
 }

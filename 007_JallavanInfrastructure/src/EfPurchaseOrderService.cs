@@ -47,14 +47,14 @@ public sealed class EfPurchaseOrderService
         {
             var store = await db.Stores.AsNoTracking().SingleAsync(x => x.Id == c.StoreId, ct);
             var supplier = await db.Suppliers.AsNoTracking().SingleAsync(x => x.Id == c.SupplierId, ct);
-            if (store.Status != RecordStatus.Active || supplier.Status != SupplierStatus.Active)
+            if (store.Status != RecordStatus.ACTIVE || supplier.Status != SupplierStatus.ACTIVE)
                 throw new InvalidOperationException("STORE_OR_SUPPLIER_INACTIVE");
 
-            if (c.Source == PurchaseOrderSource.AdvisoryGenerated)
+            if (c.Source == PurchaseOrderSource.SMART_REORDER)
             {
                 PurchaseOrderAuthorization.RequireManager(c.ActorRole);
                 if (!c.SourceAdvisoryId.HasValue || !await db.CommercialAdvisories.AnyAsync(
-                    x => x.Id == c.SourceAdvisoryId && x.Type == CommercialAdvisoryType.ReorderSuggestion, ct))
+                    x => x.Id == c.SourceAdvisoryId && x.Type == CommercialAdvisoryType.REORDER_SUGGESTION, ct))
                     throw new InvalidOperationException("SOURCE_ADVISORY_REQUIRED");
             }
             else if (c.SourceAdvisoryId.HasValue)
@@ -68,10 +68,10 @@ public sealed class EfPurchaseOrderService
                 c.OperationId, c.Actor, clock.UtcNow, c.RequestedDeliveryDate, c.InternalNote, c.SupplierFacingNote,
                 JsonSerializer.Serialize(new { SupplierId = supplier.Id, supplier.LegalName, supplier.DisplayName, supplier.AccountReference }),
                 JsonSerializer.Serialize(new { StoreId = store.Id, store.Name, store.Address }));
-            db.AddRange(po, Audit(po, c.OperationId, PurchaseOrderMutationAction.DraftCreated, c.Actor,
+            db.AddRange(po, Audit(po, c.OperationId, PurchaseOrderMutationAction.CREATED, c.Actor,
                 c.ActorRole, "Draft created", fp));
             await db.SaveChangesAsync(ct);
-            await Hit(PurchaseOrderFailurePoint.AfterDraftRowsBeforeCommit, ct);
+            await Hit(PurchaseOrderFailurePoint.AFTER_HEADER, ct);
             await tx.CommitAsync(ct);
             return po;
         }
@@ -91,7 +91,7 @@ public sealed class EfPurchaseOrderService
         po.EnsureDraft();
         var supplier = await db.Suppliers.SingleAsync(x => x.Id == c.SupplierId, ct);
         var store = await db.Stores.SingleAsync(x => x.Id == c.StoreId, ct);
-        if (supplier.Status != SupplierStatus.Active || store.Status != RecordStatus.Active)
+        if (supplier.Status != SupplierStatus.ACTIVE || store.Status != RecordStatus.ACTIVE)
             throw new InvalidOperationException("STORE_OR_SUPPLIER_INACTIVE");
         var supplierChanged = po.SupplierId != c.SupplierId;
         // Currency is compared upper-cased because the header stores it in that form.
@@ -108,9 +108,9 @@ public sealed class EfPurchaseOrderService
         else if (currencyChanged)
             foreach (var line in lines)
                 line.Update(line.SupplierOrderQuantity, line.SupplierOrderUnit, line.PackageMultiplier,
-                    line.OrderedMerchandiseQuantity, null, null, null, ExpectedPriceSource.Manual, null, null, null,
+                    line.OrderedMerchandiseQuantity, null, null, null, ExpectedPriceSource.MANUAL, null, null, null,
                     line.ExpectedDrs, line.Note);
-        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.HeaderEdited, c.Actor, c.ActorRole,
+        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.HEADER_UPDATED, c.Actor, c.ActorRole,
             supplierChanged ? "Supplier changed; prior lines invalidated" : currencyChanged ?
                 "Currency changed; expected prices invalidated" : "Header updated", fp));
         await db.SaveChangesAsync(ct);
@@ -136,9 +136,9 @@ public sealed class EfPurchaseOrderService
         db.Add(line);
         // The line is saved first so its generated id can be written into the audit row.
         await db.SaveChangesAsync(ct);
-        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.LineAdded, c.Actor, c.ActorRole, "Line added", fp, line.Id));
+        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.LINE_ADDED, c.Actor, c.ActorRole, "Line added", fp, line.Id));
         await db.SaveChangesAsync(ct);
-        await Hit(PurchaseOrderFailurePoint.AfterLineRowBeforeCommit, ct);
+        await Hit(PurchaseOrderFailurePoint.AFTER_LINE, ct);
         await tx.CommitAsync(ct);
         return line;
     }
@@ -165,7 +165,7 @@ public sealed class EfPurchaseOrderService
             c.Line.PriceSource, c.Line.PriceSourceReceivingLineId, c.Line.PriceObservedAt, c.Line.PriceFreshness,
             c.Line.ExpectedDrs, c.Line.Note);
         po.Demote();
-        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.LineUpdated, c.Actor, c.ActorRole, "Line updated", fp, line.Id));
+        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.LINE_UPDATED, c.Actor, c.ActorRole, "Line updated", fp, line.Id));
         await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return line;
@@ -183,7 +183,7 @@ public sealed class EfPurchaseOrderService
         var line = await db.PurchaseOrderLines.SingleAsync(x => x.Id == c.LineId && x.PurchaseOrderId == po.Id, ct);
         Version(line.Version, c.ExpectedVersion);
         line.Remove(); po.Demote();
-        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.LineRemoved, c.Actor, c.ActorRole, "Line removed", fp, line.Id));
+        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.LINE_REMOVED, c.Actor, c.ActorRole, "Line removed", fp, line.Id));
         await db.SaveChangesAsync(ct);
         return po;
     }
@@ -200,9 +200,9 @@ public sealed class EfPurchaseOrderService
         Version(po.Version, c.ExpectedVersion);
         await ValidateReady(po, ct);
         po.Ready();
-        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.Ready, c.Actor, c.ActorRole, "READY validation passed", fp));
+        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.READY, c.Actor, c.ActorRole, "READY validation passed", fp));
         await db.SaveChangesAsync(ct);
-        await Hit(PurchaseOrderFailurePoint.AfterReadyBeforeCommit, ct);
+        await Hit(PurchaseOrderFailurePoint.AFTER_READY, ct);
         await tx.CommitAsync(ct);
         return po;
     }
@@ -219,7 +219,7 @@ public sealed class EfPurchaseOrderService
             await using var tx = await db.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
             var po = await LockPo(c.PurchaseOrderId, ct);
             Version(po.Version, c.ExpectedVersion);
-            if (po.Status != PurchaseOrderStatus.Ready) throw new InvalidOperationException("PO_NOT_READY");
+            if (po.Status != PurchaseOrderStatus.READY) throw new InvalidOperationException("PO_NOT_READY");
             await ValidateReady(po, ct);
             // The per-store number sequence row is locked under a serializable transaction so two
             // submissions for one store never draw the same number.
@@ -236,7 +236,7 @@ public sealed class EfPurchaseOrderService
             }
             var number = sequence.Next();
             await db.SaveChangesAsync(ct);
-            await Hit(PurchaseOrderFailurePoint.AfterSequenceBeforeSubmit, ct);
+            await Hit(PurchaseOrderFailurePoint.AFTER_SEQUENCE, ct);
             // The reference combines the current UTC date with the six-digit per-store number, for
             // example number 42 on a 7 March gives PO-yyMM07-000042 with that year and month.
             var reference = $"PO-{clock.UtcNow:yyMMdd}-{number:000000}";
@@ -246,9 +246,9 @@ public sealed class EfPurchaseOrderService
             // Fulfillment rows are snapshotted from the live lines at submission, one per line,
             // and later totals read only these rows.
             foreach (var line in lines) db.Add(new PurchaseOrderLineFulfillment(line));
-            db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.Submitted, c.Actor, c.ActorRole, c.Evidence, fp));
+            db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.SUBMITTED, c.Actor, c.ActorRole, c.Evidence, fp));
             await db.SaveChangesAsync(ct);
-            await Hit(PurchaseOrderFailurePoint.AfterSubmitBeforeCommit, ct);
+            await Hit(PurchaseOrderFailurePoint.AFTER_SUBMIT, ct);
             await tx.CommitAsync(ct);
             return po;
         }
@@ -268,7 +268,7 @@ public sealed class EfPurchaseOrderService
         var po = await LockPo(c.PurchaseOrderId, ct);
         Version(po.Version, c.ExpectedVersion);
         po.UpdateOperational(c.SupplierExternalReference, c.ExpectedDeliveryDate, c.InternalNote);
-        db.Add(Audit(po, c.OperationId, c.ExpectedDeliveryDate.HasValue ? PurchaseOrderMutationAction.DeliveryDateChanged : PurchaseOrderMutationAction.OperationalEvidenceUpdated,
+        db.Add(Audit(po, c.OperationId, c.ExpectedDeliveryDate.HasValue ? PurchaseOrderMutationAction.EXPECTED_DELIVERY_UPDATED : PurchaseOrderMutationAction.SUPPLIER_REFERENCE_RECORDED,
             c.Actor, c.ActorRole, "Operational evidence updated", fp));
         await db.SaveChangesAsync(ct);
         return po;
@@ -282,9 +282,9 @@ public sealed class EfPurchaseOrderService
         if (existing is not null) return await db.ReceivingDrafts.SingleAsync(x => x.Id == existing.ReceivingDraftId, ct);
         await using var tx = await db.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var po = await LockPo(c.PurchaseOrderId, ct);
-        if (po.Status is not (PurchaseOrderStatus.Submitted or PurchaseOrderStatus.PartiallyReceived)) throw new InvalidOperationException("PO_NOT_OPEN_FOR_RECEIVING");
+        if (po.Status is not (PurchaseOrderStatus.SUBMITTED or PurchaseOrderStatus.PARTIALLY_RECEIVED)) throw new InvalidOperationException("PO_NOT_OPEN_FOR_RECEIVING");
         var supplier = await db.Suppliers.SingleAsync(x => x.Id == po.SupplierId, ct);
-        var draft = new ReceivingDraft(c.TenantId, po.StoreId, ReceivingSourceType.PurchaseOrder, c.OperationId, c.Actor, clock.UtcNow);
+        var draft = new ReceivingDraft(c.TenantId, po.StoreId, ReceivingSourceType.MANUAL, c.OperationId, c.Actor, clock.UtcNow);
         draft.SetHeader(po.SupplierId, supplier.DisplayName ?? supplier.LegalName, null, "PO:" + po.Reference, null, null, DateOnly.FromDateTime(clock.UtcNow.UtcDateTime), po.Currency);
         db.Add(draft); await db.SaveChangesAsync(ct);
         var lines = await db.PurchaseOrderLines.Where(x => x.PurchaseOrderId == po.Id && !x.Removed).OrderBy(x => x.Id).ToListAsync(ct);
@@ -299,16 +299,16 @@ public sealed class EfPurchaseOrderService
             if (requested <= 0 || requested > outstanding) throw new InvalidOperationException("INVALID_REQUESTED_RECEIVING_QUANTITY");
             await db.Products.SingleAsync(x => x.Id == source.ProductId, ct);
             var policy = (await new EfInventoryPolicyResolver(this.db).ResolveAsync(c.TenantId, po.StoreId, [source.ProductId], ct))[source.ProductId];
-            var line = new ReceivingDraftLine(draft, "PO:" + source.Id, ReceivingEvidenceProvenance.Operator,
-                ReceivingLineClassification.Merchandise, ReceivingLineClassification.Merchandise);
+            var line = new ReceivingDraftLine(draft, "PO:" + source.Id, ReceivingEvidenceProvenance.MANUAL,
+                ReceivingLineClassification.MERCHANDISE, ReceivingLineClassification.MERCHANDISE);
             // Supplier units are derived by dividing merchandise quantity by the package
             // multiplier when one exists. Expected prices are copied only for manager roles and
             // above.
             line.Accept(source.SupplierItemCode, source.SupplierItemCode, source.SupplierDescription, source.SupplierDescription, source.SupplierBarcode, source.SupplierBarcode,
                 source.PackageMultiplier is null ? requested : requested / source.PackageMultiplier.Value, source.SupplierOrderUnit, source.PackageMultiplier, requested,
-                requested, requested, c.ActorRole >= PlatformRole.Manager ? source.ExpectedNetUnit : null, null,
-                c.ActorRole >= PlatformRole.Manager ? source.ExpectedVatRate : null, null,
-                c.ActorRole >= PlatformRole.Manager ? source.ExpectedBruttoUnit : null, null, null, source.ExpectedDrs);
+                requested, requested, c.ActorRole >= PlatformRole.MANAGER ? source.ExpectedNetUnit : null, null,
+                c.ActorRole >= PlatformRole.MANAGER ? source.ExpectedVatRate : null, null,
+                c.ActorRole >= PlatformRole.MANAGER ? source.ExpectedBruttoUnit : null, null, null, source.ExpectedDrs, null);
             line.Resolve(source.MappingId, source.MappingVersion, source.HistoricalProductId, source.ProductId,
                 policy.Mode, policy.PolicyId, policy.PolicyVersion, null, false);
             db.Add(line);
@@ -323,7 +323,7 @@ public sealed class EfPurchaseOrderService
     }
 
     public Task<PurchaseOrderReceivingAllocation> MatchReceivingLineAsync(MatchReceivingLineCommand c, CancellationToken ct = default)
-        => AllocateAsync(c, PurchaseOrderAllocationSource.ManualMatch, ownTransaction: true, ct);
+        => AllocateAsync(c, PurchaseOrderAllocationSource.POST_FINALIZATION_MATCH, ownTransaction: true, ct);
 
     internal async Task<IReadOnlyList<PurchaseOrderReceivingAllocation>> AllocateIntegratedAsync(ReceivingDraft draft, GoodsReceiving receiving, IReadOnlyList<GoodsReceivingLine> finalLines, Guid finalizationOperationId, string actor, PlatformRole role, CancellationToken ct)
     {
@@ -355,7 +355,7 @@ public sealed class EfPurchaseOrderService
             if (quantity <= 0) throw new InvalidOperationException("PROPOSED_ALLOCATION_HAS_NO_ENTITLEMENT");
             // Each proposal gets its own child operation id from the finalization id and the
             // proposal id, so replaying the finalization reuses the same operation ids.
-            result.Add(await AllocateLocked(po, poLine, receiving, final, quantity, PurchaseOrderAllocationSource.AutomaticMatch,
+            result.Add(await AllocateLocked(po, poLine, receiving, final, quantity, PurchaseOrderAllocationSource.INTEGRATED_RECEIVING,
                 Child(finalizationOperationId, proposal.Id), actor, role, $"Receiving Draft proposal {proposal.Id}", ct));
         }
         return result;
@@ -386,7 +386,7 @@ public sealed class EfPurchaseOrderService
             var receiving = await db.GoodsReceivings.AsNoTracking().SingleAsync(x => x.Id == receivingLine.ReceivingId, ct);
             var allocation = await AllocateLocked(po, poLine, receiving, receivingLine, c.Quantity, source, c.OperationId, c.Actor, c.ActorRole, c.Evidence, ct);
             await db.SaveChangesAsync(ct);
-            await Hit(PurchaseOrderFailurePoint.AfterAllocationBeforeCommit, ct);
+            await Hit(PurchaseOrderFailurePoint.AFTER_ALLOCATION, ct);
             if (tx is not null) await tx.CommitAsync(ct);
             return allocation;
         }
@@ -395,16 +395,16 @@ public sealed class EfPurchaseOrderService
 
     private async Task<PurchaseOrderReceivingAllocation> AllocateLocked(PurchaseOrder po, PurchaseOrderLine poLine, GoodsReceiving receiving, GoodsReceivingLine receivingLine, decimal quantity, PurchaseOrderAllocationSource source, Guid operationId, string actor, PlatformRole role, string evidence, CancellationToken ct)
     {
-        if (po.Status is not (PurchaseOrderStatus.Submitted or PurchaseOrderStatus.PartiallyReceived))
+        if (po.Status is not (PurchaseOrderStatus.SUBMITTED or PurchaseOrderStatus.PARTIALLY_RECEIVED))
             throw new InvalidOperationException("PO_NOT_OPEN_FOR_FULFILLMENT");
         if (po.StoreId != receiving.StoreId || po.SupplierId != receiving.SupplierId)
             throw new UnauthorizedAccessException("PO_RECEIVING_SCOPE_MISMATCH");
-        if (receivingLine.Classification != ReceivingLineClassification.Merchandise)
+        if (receivingLine.Classification != ReceivingLineClassification.MERCHANDISE)
             throw new InvalidOperationException("NON_MERCHANDISE_ALLOCATION");
         // A line whose recorded product was later merged still matches a receipt of the product it
         // was merged into; any other product difference is rejected.
         if (poLine.ProductId != receivingLine.ProductId
-            && !(await db.Products.AsNoTracking().SingleAsync(x => x.Id == poLine.HistoricalProductId, ct) is { Status: ProductStatus.Merged } historical
+            && !(await db.Products.AsNoTracking().SingleAsync(x => x.Id == poLine.HistoricalProductId, ct) is { Status: ProductStatus.MERGED } historical
                 && historical.MergedIntoProductId == receivingLine.ProductId))
             throw new InvalidOperationException("PRODUCT_MISMATCH");
         // The fulfillment row is locked before the quantity check, so concurrent allocations on
@@ -436,7 +436,7 @@ public sealed class EfPurchaseOrderService
         po.ApplyFulfillment(totals.Received, totals.Ordered);
         // The audit row uses a child id of the operation and order id so it does not collide with
         // the allocation's own operation id in the mutations table.
-        db.Add(Audit(po, Child(operationId, po.Id), po.Status == PurchaseOrderStatus.Fulfilled ? PurchaseOrderMutationAction.Fulfilled : PurchaseOrderMutationAction.Allocated,
+        db.Add(Audit(po, Child(operationId, po.Id), po.Status == PurchaseOrderStatus.RECEIVED ? PurchaseOrderMutationAction.RECEIVED : PurchaseOrderMutationAction.RECEIVING_ALLOCATED,
             actor, role, $"Allocated {quantity} from Receiving {receiving.Reference}",
             Hash(new { operationId, PurchaseOrderLineId = poLine.Id, GoodsReceivingLineId = receivingLine.Id, quantity }), poLine.Id));
         return allocation;
@@ -448,8 +448,8 @@ public sealed class EfPurchaseOrderService
         var historical = await db.Products.SingleAsync(p => p.Id == mapping.ProductId, ct);
         var product = historical.Status switch
         {
-            ProductStatus.Active => historical,
-            ProductStatus.Merged when historical.MergedIntoProductId is { } next => await db.Products.SingleAsync(p => p.Id == next, ct),
+            ProductStatus.ACTIVE => historical,
+            ProductStatus.MERGED when historical.MergedIntoProductId is { } next => await db.Products.SingleAsync(p => p.Id == next, ct),
             _ => throw new InvalidOperationException("PRODUCT_INVALID")
         };
         return new PurchaseOrderLine(po, mapping.Id, mapping.Version, historical.Id, product.Id, mapping.SupplierItemCode,
@@ -466,11 +466,11 @@ public sealed class EfPurchaseOrderService
         if (x.PackageMultiplier is not null && x.SupplierOrderQuantity * x.PackageMultiplier.Value != x.OrderedMerchandiseQuantity)
             throw new InvalidOperationException("QUANTITY_CONVERSION_CONFLICT");
         var mapping = await db.SupplierProductMappings.SingleAsync(y => y.Id == x.MappingId, ct);
-        if (mapping.SupplierId != po.SupplierId || mapping.Status != SupplierMappingStatus.Active)
+        if (mapping.SupplierId != po.SupplierId || mapping.Status != SupplierMappingStatus.ACTIVE)
             throw new InvalidOperationException("MAPPING_INVALID");
         // A historical price must come from a receiving line of the same mapping in the order's
         // currency.
-        if (x.PriceSource == ExpectedPriceSource.HistoricalReceiving)
+        if (x.PriceSource == ExpectedPriceSource.HISTORICAL_RECEIVING)
         {
             var source = await db.GoodsReceivingLines.AsNoTracking().SingleAsync(y => y.Id == x.PriceSourceReceivingLineId, ct);
             var receipt = await db.GoodsReceivings.AsNoTracking().SingleAsync(y => y.Id == source.ReceivingId, ct);
@@ -482,7 +482,7 @@ public sealed class EfPurchaseOrderService
 
     private async Task ValidateReady(PurchaseOrder po, CancellationToken ct)
     {
-        if ((await db.Suppliers.AsNoTracking().SingleAsync(x => x.Id == po.SupplierId, ct)).Status != SupplierStatus.Active)
+        if ((await db.Suppliers.AsNoTracking().SingleAsync(x => x.Id == po.SupplierId, ct)).Status != SupplierStatus.ACTIVE)
             throw new InvalidOperationException("SUPPLIER_INACTIVE");
         var lines = await db.PurchaseOrderLines.Where(x => x.PurchaseOrderId == po.Id && !x.Removed).ToListAsync(ct);
         if (lines.Count == 0) throw new InvalidOperationException("EMPTY_PURCHASE_ORDER");
@@ -491,9 +491,9 @@ public sealed class EfPurchaseOrderService
             var mapping = await db.SupplierProductMappings.AsNoTracking().SingleAsync(x => x.Id == line.MappingId, ct);
             // The mapping must be unchanged since the line was built; any version or product drift
             // blocks READY and submission.
-            if (mapping.SupplierId != po.SupplierId || mapping.Status != SupplierMappingStatus.Active || mapping.Version != line.MappingVersion || mapping.ProductId != line.HistoricalProductId)
+            if (mapping.SupplierId != po.SupplierId || mapping.Status != SupplierMappingStatus.ACTIVE || mapping.Version != line.MappingVersion || mapping.ProductId != line.HistoricalProductId)
                 throw new InvalidOperationException("MAPPING_STALE");
-            if ((await db.Products.AsNoTracking().SingleAsync(x => x.Id == line.ProductId, ct)).Status != ProductStatus.Active)
+            if ((await db.Products.AsNoTracking().SingleAsync(x => x.Id == line.ProductId, ct)).Status != ProductStatus.ACTIVE)
                 throw new InvalidOperationException("PRODUCT_INVALID");
             if (line.PackageMultiplier is not null && line.SupplierOrderQuantity * line.PackageMultiplier.Value != line.OrderedMerchandiseQuantity)
                 throw new InvalidOperationException("QUANTITY_CONVERSION_CONFLICT");
@@ -514,8 +514,8 @@ public sealed class EfPurchaseOrderService
         // Once anything has been received the order can only be closed, not cancelled.
         if (totals.Received > 0) throw new InvalidOperationException("PARTIAL_PO_MUST_CLOSE");
         po.Cancel(c.OperationId, c.Actor, c.Reason, clock.UtcNow);
-        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.Cancelled, c.Actor, c.ActorRole, c.Reason, fp));
-        await db.SaveChangesAsync(ct); await Hit(PurchaseOrderFailurePoint.AfterCancelBeforeCommit, ct); await tx.CommitAsync(ct); return po;
+        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.CANCELLED, c.Actor, c.ActorRole, c.Reason, fp));
+        await db.SaveChangesAsync(ct); await Hit(PurchaseOrderFailurePoint.AFTER_CANCEL, ct); await tx.CommitAsync(ct); return po;
     }
 
     public async Task<PurchaseOrder> CloseAsync(ClosePurchaseOrderCommand c, CancellationToken ct = default)
@@ -532,8 +532,8 @@ public sealed class EfPurchaseOrderService
         // The unreceived remainder is floored at zero so over-receipt never records a negative
         // shortfall.
         po.Close(c.OperationId, c.Actor, c.Reason, Math.Max(0, totals.Ordered - totals.Received), clock.UtcNow);
-        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.Closed, c.Actor, c.ActorRole, c.Reason, fp));
-        await db.SaveChangesAsync(ct); await Hit(PurchaseOrderFailurePoint.AfterCloseBeforeCommit, ct); await tx.CommitAsync(ct); return po;
+        db.Add(Audit(po, c.OperationId, PurchaseOrderMutationAction.CLOSED, c.Actor, c.ActorRole, c.Reason, fp));
+        await db.SaveChangesAsync(ct); await Hit(PurchaseOrderFailurePoint.AFTER_CLOSE, ct); await tx.CommitAsync(ct); return po;
     }
 
 
@@ -551,13 +551,13 @@ public sealed class EfPurchaseOrderService
     {
         Scope(tenantId); PurchaseOrderAuthorization.RequireManager(role);
         var reserved = await ReceivingQuantityResolver.ActiveReservedIncomingQuantityAsync(db, tenantId, storeId, productId, ct);
-        return new ProductOnOrder(productId, reserved);
+        return new ProductOnOrder(tenantId, storeId, productId, reserved);
     }
 
     public async Task<IReadOnlyList<PurchaseOrder>> OpenAsync(Guid tenantId, Guid? storeId, Guid? supplierId, int skip, int take, PlatformRole role, CancellationToken ct = default)
     {
         Scope(tenantId); PurchaseOrderAuthorization.RequireStaff(role);
-        var q = db.PurchaseOrders.AsNoTracking().Where(x => x.Status == PurchaseOrderStatus.Submitted || x.Status == PurchaseOrderStatus.PartiallyReceived);
+        var q = db.PurchaseOrders.AsNoTracking().Where(x => x.Status == PurchaseOrderStatus.SUBMITTED || x.Status == PurchaseOrderStatus.PARTIALLY_RECEIVED);
         if (storeId is not null) q = q.Where(x => x.StoreId == storeId);
         if (supplierId is not null) q = q.Where(x => x.SupplierId == supplierId);
         // Page size is clamped to between 1 and 500 rows.
@@ -616,10 +616,10 @@ public sealed class EfPurchaseOrderService
         // The status the allocations imply: none received is submitted, at least the ordered
         // amount is fulfilled, anything between is partially received. Cancelled and closed orders
         // are not compared.
-        var expected = received <= 0 ? PurchaseOrderStatus.Submitted : received >= ordered ? PurchaseOrderStatus.Fulfilled : PurchaseOrderStatus.PartiallyReceived;
-        if (po.Status is not (PurchaseOrderStatus.Cancelled or PurchaseOrderStatus.Closed) && po.Status != expected) issues.Add($"STATUS:{po.Status}!={expected}");
+        var expected = received <= 0 ? PurchaseOrderStatus.SUBMITTED : received >= ordered ? PurchaseOrderStatus.RECEIVED : PurchaseOrderStatus.PARTIALLY_RECEIVED;
+        if (po.Status is not (PurchaseOrderStatus.CANCELLED or PurchaseOrderStatus.CLOSED) && po.Status != expected) issues.Add($"STATUS:{po.Status}!={expected}");
         // Over-allocation ranks as corrupt; a status mismatch alone only needs approval.
-        return new PurchaseOrderReconciliation(issues.Contains("OVER_ALLOCATED") ? PurchaseOrderReconciliationStatus.Corrupt : issues.Count > 0 ? PurchaseOrderReconciliationStatus.PendingApproval : PurchaseOrderReconciliationStatus.Clean, ordered, received, Math.Max(0, ordered - received), issues);
+        return new PurchaseOrderReconciliation(issues.Contains("OVER_ALLOCATED") ? PurchaseOrderReconciliationStatus.OVER_ALLOCATED : issues.Count > 0 ? PurchaseOrderReconciliationStatus.STATUS_MISMATCH : PurchaseOrderReconciliationStatus.MATCH, ordered, received, Math.Max(0, ordered - received), issues);
     }
     private async Task<(decimal Ordered, decimal Received)> Totals(Guid poId, CancellationToken ct)
     {
@@ -649,7 +649,7 @@ public sealed class EfPurchaseOrderService
     /// With no injector configured the failure points do nothing.
     /// </summary>
     private Task Hit(PurchaseOrderFailurePoint p, CancellationToken ct) => failures?.HitAsync(p, ct) ?? Task.CompletedTask;
-    private static void CommercialAuth(PlatformRole role, PurchaseOrderLineInput x) { if (x.ExpectedNetUnit.HasValue || x.ExpectedBruttoUnit.HasValue || x.PriceSource != ExpectedPriceSource.Manual) PurchaseOrderAuthorization.RequireManager(role); }
+    private static void CommercialAuth(PlatformRole role, PurchaseOrderLineInput x) { if (x.ExpectedNetUnit.HasValue || x.ExpectedBruttoUnit.HasValue || x.PriceSource != ExpectedPriceSource.MANUAL) PurchaseOrderAuthorization.RequireManager(role); }
     private static PurchaseOrderMutation Audit(PurchaseOrder po, Guid op, PurchaseOrderMutationAction action, string actor, PlatformRole role, string reason, string fp, Guid? lineId = null) =>
         new(po, op, action, actor, role, reason, fp, DateTimeOffset.UtcNow, lineId);
     /// <summary>

@@ -24,7 +24,7 @@ public sealed class EfRecognitionCatalog : IRecognitionCatalog
         // its tenant, hence the scope check first. SingleOrDefaultAsync throws if two active rows
         // share this barcode.
         return dbContext.Barcodes
-            .Where(x => x.Status == RecordStatus.Active && x.Value == barcode)
+            .Where(x => x.Status == RecordStatus.ACTIVE && x.Value == barcode)
             .Select(x => (Guid?)x.ProductId)
             .SingleOrDefaultAsync(cancellationToken);
     }
@@ -79,13 +79,13 @@ public sealed class EfRecognitionCatalog : IRecognitionCatalog
         EnsureScope(tenantId);
 
         List<TenantProduct> products = await dbContext.Products
-            .Where(x => x.Status == RecordStatus.Active)
+            .Where(x => x.Status == ProductStatus.ACTIVE)
             .ToListAsync(cancellationToken);
 
         // Collects package multipliers per product, e.g. two package barcodes with 6 and 24 give
         // [6, 24]; products without one get an empty list.
         Dictionary<Guid, List<decimal>> packages = await dbContext.Barcodes
-            .Where(x => x.Status == RecordStatus.Active && x.Type == BarcodeType.Package)
+            .Where(x => x.Status == RecordStatus.ACTIVE && x.Type == BarcodeType.PACKAGE)
             .GroupBy(x => x.ProductId)
             .ToDictionaryAsync(x => x.Key, x => x.Select(y => y.Multiplier).ToList(), cancellationToken);
 
@@ -98,7 +98,7 @@ public sealed class EfRecognitionCatalog : IRecognitionCatalog
                 x.Unit,
                 x.Brand,
                 x.Manufacturer,
-                x.DrsState == DrsState.Eligible,
+                x.DrsState == DrsState.ON,
                 x.AgeRestricted,
                 x.TaxClassId,
                 packages.GetValueOrDefault(x.Id) ?? [],

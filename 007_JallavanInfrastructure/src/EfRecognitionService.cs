@@ -58,7 +58,7 @@ public sealed class EfRecognitionService
         // A job applies once; the same apply operation id returns the draft unchanged, any other
         // id is refused.
         if (job.ApplyOperationId is not null) { if (job.ApplyOperationId != c.OperationId) throw new InvalidOperationException("Recognition result already applied."); return draft; }
-        if (job.Status != RecognitionJobStatus.SUCCEEDED || job.CanonicalResult is null) throw new InvalidOperationException("Recognition is not complete.");
+        if (job.Status != RecognitionJobStatus.COMPLETED || job.CanonicalResult is null) throw new InvalidOperationException("Recognition is not complete.");
         var result = JsonSerializer.Deserialize<CanonicalRecognitionResult>(job.CanonicalResult) ?? throw new InvalidOperationException("Invalid canonical recognition result.");
         // The header is touched only when recognition found at least one header value; supplier id
         // and receiving date stay as the draft had them.
@@ -68,18 +68,18 @@ public sealed class EfRecognitionService
         {
             // Machine lines carry their classification as both observed and current value, ready
             // for human review.
-            var line = new ReceivingDraftLine(draft, rl.SourceLineKey, ReceivingEvidenceProvenance.MACHINE, rl.Classification, rl.Classification);
-            line.Accept(rl.SupplierItemCode, rl.SupplierItemCode, rl.Description, rl.Description, rl.Barcode, rl.Barcode, rl.SupplierQuantity, rl.SupplierUnit, null, rl.ExplicitMerchandiseQuantity, rl.ExplicitMerchandiseQuantity, rl.ExplicitMerchandiseQuantity, rl.NetUnit, rl.NetTotal, rl.VatRate, rl.VatTotal, rl.BruttoUnit, rl.BruttoTotal, rl.SuggestedRetailBrutto, rl.Drs);
+            var line = new ReceivingDraftLine(draft, rl.SourceLineKey, ReceivingEvidenceProvenance.RECOGNITION, rl.Classification, rl.Classification);
+            line.Accept(rl.SupplierItemCode, rl.SupplierItemCode, rl.Description, rl.Description, rl.Barcode, rl.Barcode, rl.SupplierQuantity, rl.SupplierUnit, null, rl.ExplicitMerchandiseQuantity, rl.ExplicitMerchandiseQuantity, rl.ExplicitMerchandiseQuantity, rl.NetUnit, rl.NetTotal, rl.VatRate, rl.VatTotal, rl.BruttoUnit, rl.BruttoTotal, rl.SuggestedRetailBrutto, rl.Drs, null);
             db.Add(line);
             // A lot is added only when the result gives a lot quantity.
-            if (rl.LotQuantity is not null) db.Add(new ReceivingDraftLot(line, rl.LotQuantity.Value, rl.SupplierLotNumber, rl.ExpiryDate, ReceivingEvidenceProvenance.MACHINE, c.Actor));
+            if (rl.LotQuantity is not null) db.Add(new ReceivingDraftLot(line, rl.LotQuantity.Value, rl.SupplierLotNumber, rl.ExpiryDate, ReceivingEvidenceProvenance.RECOGNITION, c.Actor));
         }
         // Importing always sends the draft back to review and records the apply operation id on
         // the job.
         draft.RequireReview(); job.MarkApplied(c.OperationId, clock.UtcNow);
         // The audit fingerprint hashes just the job id, so repeats of one import share a
         // fingerprint.
-        db.Add(Audit(draft, c.OperationId, DraftMutationAction.RECOGNITION_RESULT_IMPORTED, c.Actor, c.ActorRole, Hash(new { c.JobId }), $"Provider={job.Provider}; Version={job.ProviderVersion}"));
+        db.Add(Audit(draft, c.OperationId, DraftMutationAction.RECOGNITION_APPLIED, c.Actor, c.ActorRole, Hash(new { c.JobId }), $"Provider={job.Provider}; Version={job.ProviderVersion}"));
         // The failure hook fires after saving but before commit, so an injected fault rolls back
         // the whole import.
         await db.SaveChangesAsync(ct); await Hit(ReceivingFailurePoint.AFTER_DRAFT_IMPORT, ct);

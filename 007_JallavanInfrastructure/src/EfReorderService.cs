@@ -69,7 +69,7 @@ public sealed class EfReorderService
         var policy = await db.ReorderPolicies.SingleOrDefaultAsync(x =>
             x.Scope == c.Scope && x.StoreId == c.StoreId && x.ProductId == c.ProductId, ct);
         var before = policy is null ? "null" : JsonSerializer.Serialize(policy.Values);
-        var action = policy is null ? ReorderPolicyMutationAction.Create : ReorderPolicyMutationAction.Update;
+        var action = policy is null ? ReorderPolicyMutationAction.CREATED : ReorderPolicyMutationAction.UPDATED;
         if (policy is null)
         {
             // Supplying an expected version for a policy that does not exist is a concurrency
@@ -89,7 +89,7 @@ public sealed class EfReorderService
             before, JsonSerializer.Serialize(policy.Values), clock.UtcNow));
         // The failure hook runs after SaveChanges and before commit, so an injected failure rolls
         // back both the policy and its mutation record.
-        await db.SaveChangesAsync(ct); await Hit(ReorderFailurePoint.AfterPolicyWrite, ct); await tx.CommitAsync(ct);
+        await db.SaveChangesAsync(ct); await Hit(ReorderFailurePoint.AFTER_POLICY_WRITE, ct); await tx.CommitAsync(ct);
         return policy;
     }
 
@@ -103,7 +103,7 @@ public sealed class EfReorderService
         if (features is not null) await features.RequireEnabledAsync(c.TenantId, c.StoreId, "SMART_REORDER", clock.UtcNow, ct);
         var result = await CalculateAsync(new CalculateReorderSuggestionCommand(
             c.TenantId, c.StoreId, c.ProductId, c.Actor), ct);
-        bool actionable = result.State is ReorderResultState.Calculable or ReorderResultState.CalculableWithLimitations or ReorderResultState.RequiresReview;
+        bool actionable = result.State is ReorderResultState.SUGGEST_ORDER or ReorderResultState.SUPPLIER_SELECTION_REQUIRED or ReorderResultState.PACKAGE_REVIEW_REQUIRED;
         var fp = Fingerprint(result);
         // Read committed is enough here because the advisory lock, not the isolation level, orders
         // concurrent evaluations.
@@ -112,23 +112,23 @@ public sealed class EfReorderService
             $"SELECT pg_advisory_xact_lock(hashtextextended({c.TenantId.ToString() + c.StoreId + c.ProductId + "REORDER"},0))", ct);
         var current = await db.CommercialAdvisories.Where(x =>
             x.StoreId == c.StoreId && x.ProductId == c.ProductId &&
-            x.Type == CommercialAdvisoryType.MinimumOrderQuantity).ToListAsync(ct);
+            x.Type == CommercialAdvisoryType.REORDER_SUGGESTION).ToListAsync(ct);
         void Obsolete(CommercialAdvisory old, string reason)
         {
             old.Obsolete(clock.UtcNow);
             // The mutation id is derived from the operation and the advisory id. Each obsoleted
             // advisory therefore gets a distinct id that stays stable on replay of the same
             // operation.
-            db.Add(new CommercialAdvisoryMutation(old, Child(c.OperationId, old.Id), CommercialAdvisoryMutationAction.Obsolete,
-                "system:reorder-evaluator", PlatformRole.Administrator, reason,
-                CommercialAdvisoryStatus.Active, CommercialAdvisoryStatus.Obsolete, clock.UtcNow));
+            db.Add(new CommercialAdvisoryMutation(old, Child(c.OperationId, old.Id), CommercialAdvisoryMutationAction.OBSOLETE,
+                "system:reorder-evaluator", PlatformRole.ADMIN, reason,
+                CommercialAdvisoryStatus.ACTIVE, CommercialAdvisoryStatus.OBSOLETE, clock.UtcNow));
         }
         // When there is no actionable need, every active advisory for the product is retired, and
         // a null advisory is returned.
         if (!actionable)
         {
-            foreach (var old in current.Where(x => x.Status == CommercialAdvisoryStatus.Active)) Obsolete(old, "No current actionable reorder need");
-            await db.SaveChangesAsync(ct); await Hit(ReorderFailurePoint.AfterLifecycleWrite, ct); await tx.CommitAsync(ct);
+            foreach (var old in current.Where(x => x.Status == CommercialAdvisoryStatus.ACTIVE)) Obsolete(old, "No current actionable reorder need");
+            await db.SaveChangesAsync(ct); await Hit(ReorderFailurePoint.AFTER_ADVISORY_OBSOLETE, ct); await tx.CommitAsync(ct);
             return (result, null);
         }
         // At most one advisory per product may carry a given evidence fingerprint. SingleOrDefault
@@ -139,13 +139,13 @@ public sealed class EfReorderService
         // new advisory.
         if (sameCurrent is not null)
         {
-            if (sameCurrent.Status == CommercialAdvisoryStatus.Active) await tx.CommitAsync(ct);
+            if (sameCurrent.Status == CommercialAdvisoryStatus.ACTIVE) await tx.CommitAsync(ct);
             else await tx.CommitAsync(ct);
-            return (result, sameCurrent.Status == CommercialAdvisoryStatus.Active ? sameCurrent : null);
+            return (result, sameCurrent.Status == CommercialAdvisoryStatus.ACTIVE ? sameCurrent : null);
         }
         // Any active advisory whose fingerprint differs is superseded before the new one is added,
         // so at most one stays active.
-        foreach (var old in current.Where(x => x.Status == CommercialAdvisoryStatus.Active))
+        foreach (var old in current.Where(x => x.Status == CommercialAdvisoryStatus.ACTIVE))
             Obsolete(old, "Superseded by materially changed reorder evidence");
         var selectedSupplier = result.SupplierAlternatives.SingleOrDefault(x => x.MappingId == result.MappingId);
         var envelope = JsonSerializer.Serialize(new
@@ -162,19 +162,19 @@ public sealed class EfReorderService
             selectedSupplier?.HistoricalUnitCost is null ? null : (await LatestReceivingLine(result.MappingId!.Value, ct)),
             null, selectedSupplier?.HistoricalUnitCost, null, selectedSupplier?.Currency,
             null, null, null, null, null, null, "SMART_REORDER_HISTORICAL_COST", envelope);
-        var advisory = new CommercialAdvisory(c.TenantId, c.StoreId, c.ProductId, CommercialAdvisoryType.MinimumOrderQuantity,
+        var advisory = new CommercialAdvisory(c.TenantId, c.StoreId, c.ProductId, CommercialAdvisoryType.REORDER_SUGGESTION,
             Severity(result), fp, result.Policy.MaterialVersion, null, null, result.SupplierId, result.MappingId, evidence, clock.UtcNow);
         db.AddRange(advisory, new CommercialAdvisoryMutation(
-            advisory, Child(c.OperationId, advisory.Id), CommercialAdvisoryMutationAction.Generate,
-            c.Actor.Reference, c.Actor.Role, null, null, CommercialAdvisoryStatus.Active, clock.UtcNow));
-        await db.SaveChangesAsync(ct); await Hit(ReorderFailurePoint.AfterAdvisoryWrite, ct); await tx.CommitAsync(ct);
+            advisory, Child(c.OperationId, advisory.Id), CommercialAdvisoryMutationAction.CREATED,
+            c.Actor.Reference, c.Actor.Role, null, null, CommercialAdvisoryStatus.ACTIVE, clock.UtcNow));
+        await db.SaveChangesAsync(ct); await Hit(ReorderFailurePoint.AFTER_ADVISORY_WRITE, ct); await tx.CommitAsync(ct);
         return (result, advisory);
     }
 
     private async Task<Guid?> LatestReceivingLine(Guid mapping, CancellationToken ct) =>
         await db.GoodsReceivingLines.AsNoTracking()
             .Join(db.GoodsReceivings.AsNoTracking(), l => l.ReceivingId, h => h.Id, (l, h) => new { l, h })
-            .Where(x => x.l.MappingId == mapping && x.l.Classification == GoodsReceivingLineClassification.Accepted && x.l.BruttoUnit != null)
+            .Where(x => x.l.MappingId == mapping && x.l.Classification == ReceivingLineClassification.MERCHANDISE && x.l.BruttoUnit != null)
             .OrderByDescending(x => x.h.FinalizedAtUtc).ThenByDescending(x => x.l.Id)
             .Select(x => (Guid?)x.l.Id).FirstOrDefaultAsync(ct);
 
@@ -195,12 +195,12 @@ public sealed class EfReorderService
         }
         var current = await CalculateAsync(new(c.TenantId, c.StoreId, c.ProductId, c.Actor, c.MappingId), ct);
         var advisory = await db.CommercialAdvisories.AsNoTracking().SingleAsync(x =>
-            x.Id == c.AdvisoryId && x.Type == CommercialAdvisoryType.MinimumOrderQuantity &&
+            x.Id == c.AdvisoryId && x.Type == CommercialAdvisoryType.REORDER_SUGGESTION &&
             x.StoreId == c.StoreId && x.ProductId == c.ProductId, ct);
         // The draft is refused, with OutcomeChanged set to true, unless the advisory is still
         // active, its fingerprint matches a fresh calculation, and the state is fully Calculable.
         // Limitations or review states do not qualify here.
-        if (advisory.Status != CommercialAdvisoryStatus.Active || advisory.EvidenceFingerprint != Fingerprint(current) || current.State != ReorderResultState.Calculable)
+        if (advisory.Status != CommercialAdvisoryStatus.ACTIVE || advisory.EvidenceFingerprint != Fingerprint(current) || current.State != ReorderResultState.SUGGEST_ORDER)
             return (null, current, true);
         // Idempotency check on the operation id. A replay must match the source, advisory, store,
         // product and mapping, or it is reported as changed instead of returned.
@@ -209,7 +209,7 @@ public sealed class EfReorderService
         {
             var replayLine = await db.PurchaseOrderLines.AsNoTracking()
                 .SingleOrDefaultAsync(x => x.PurchaseOrderId == replay.Id && !x.Removed, ct);
-            if (replay.Source != PurchaseOrderSource.Suggestion || replay.SourceAdvisoryId != c.AdvisoryId ||
+            if (replay.Source != PurchaseOrderSource.SMART_REORDER || replay.SourceAdvisoryId != c.AdvisoryId ||
                 replay.StoreId != c.StoreId || replayLine?.ProductId != c.ProductId || replayLine.MappingId != c.MappingId)
                 return (null, current, true);
             return (replay, current, false);
@@ -221,16 +221,16 @@ public sealed class EfReorderService
         // past.
         await using var tx = await db.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var mapping = await db.SupplierProductMappings.SingleAsync(x =>
-            x.Id == c.MappingId && x.ProductId == c.ProductId && x.Status == DataStatus.Active, ct);
-        var supplier = await db.Suppliers.SingleAsync(x => x.Id == mapping.SupplierId && x.Status == DataStatus.Active, ct);
-        var store = await db.Stores.SingleAsync(x => x.Id == c.StoreId && x.Status == DataStatus.Active, ct);
+            x.Id == c.MappingId && x.ProductId == c.ProductId && x.Status == SupplierMappingStatus.ACTIVE, ct);
+        var supplier = await db.Suppliers.SingleAsync(x => x.Id == mapping.SupplierId && x.Status == SupplierStatus.ACTIVE, ct);
+        var store = await db.Stores.SingleAsync(x => x.Id == c.StoreId && x.Status == RecordStatus.ACTIVE, ct);
         var tenant = await db.Tenants.SingleAsync(x => x.Id == c.TenantId, ct);
         var po = new PurchaseOrder(
-            c.TenantId, c.StoreId, supplier.Id, PurchaseOrderSource.Suggestion, c.AdvisoryId, tenant.Currency,
+            c.TenantId, c.StoreId, supplier.Id, PurchaseOrderSource.SMART_REORDER, c.AdvisoryId, tenant.Currency,
             c.OperationId, c.Actor.Reference, clock.UtcNow, note: c.Note,
             supplierContextEnvelope: JsonSerializer.Serialize(new { id = supplier.Id, legal = supplier.LegalName, display = supplier.DisplayName, account = supplier.AccountReference }),
             storeContextEnvelope: JsonSerializer.Serialize(new { id = store.Id, name = store.Name, address = store.Address }));
-        db.AddRange(po, new PurchaseOrderMutation(po, c.OperationId, PurchaseOrderMutationAction.Create, c.Actor.Reference, c.Actor.Role, "Explicit Draft from Smart Reorder", Hash(new { c.StoreId, c.ProductId, c.AdvisoryId, c.MappingId }), clock.UtcNow));
+        db.AddRange(po, new PurchaseOrderMutation(po, c.OperationId, PurchaseOrderMutationAction.CREATED, c.Actor.Reference, c.Actor.Role, "Explicit Draft from Smart Reorder", Hash(new { c.StoreId, c.ProductId, c.AdvisoryId, c.MappingId }), clock.UtcNow));
         // The cost row is reread only when the option carried a historical cost. Without a
         // receiving line, the price source falls back to manual review.
         var cost = option.HistoricalUnitCost.HasValue ? (await ReadLatestCosts([mapping.Id], ct)).GetValueOrDefault(mapping.Id) : null;
@@ -239,16 +239,16 @@ public sealed class EfReorderService
             JsonSerializer.Serialize(new { id = c.ProductId }), mapping.SupplierDescription, mapping.SupplierBarcode,
             current.SuggestedSupplierQuantity!.Value, mapping.OrderUnit, mapping.PackageMultiplier,
             current.SuggestedMerchandiseQuantity!.Value, null, null, option.HistoricalUnitCost,
-            cost?.ReceivingLineId is null ? ExpectedPriceSource.ExplicitManualReview : ExpectedPriceSource.Historical,
+            cost?.ReceivingLineId is null ? ExpectedPriceSource.MANUAL : ExpectedPriceSource.HISTORICAL_RECEIVING,
             cost?.ReceivingLineId, cost?.ObservedAt, option.HistoricalCostStale ? "STALE" : "HISTORICAL",
             mapping.DrsEvidence,
             $"Smart Reorder advisory {c.AdvisoryId}; policy {current.Policy.MaterialVersion}");
         // The prefill mutation's id is derived from the operation and the line id, which keeps it
         // distinct from the create mutation that uses the operation id itself.
-        db.AddRange(line, new PurchaseOrderMutation(po, Child(c.OperationId, line.Id), PurchaseOrderMutationAction.Prefill,
+        db.AddRange(line, new PurchaseOrderMutation(po, Child(c.OperationId, line.Id), PurchaseOrderMutationAction.LINE_ADDED,
             c.Actor.Reference, c.Actor.Role, "Smart Reorder quantity prefill", Hash(new { line.Id, current.SuggestedSupplierQuantity, current.SuggestedMerchandiseQuantity }),
             clock.UtcNow, line.Id));
-        await db.SaveChangesAsync(ct); await Hit(ReorderFailurePoint.AfterOrder, ct); await tx.CommitAsync(ct);
+        await db.SaveChangesAsync(ct); await Hit(ReorderFailurePoint.AFTER_PO_DRAFT_HEADER, ct); await tx.CommitAsync(ct);
         return (po, current, false);
     }
 
@@ -313,23 +313,23 @@ public sealed class EfReorderService
             .Select(x => x.ProductId)
             .Distinct();
         var eligible = await db.Products.AsNoTracking().Where(x =>
-            x.Status == ProductStatus.Active && waiting.Contains(x.Id) &&
+            x.Status == ProductStatus.ACTIVE && waiting.Contains(x.Id) &&
             db.SupplierProductMappings.Any(m => m.ProductId == x.Id &&
-                m.Status == DataStatus.Active && m.IsOrderable &&
-                db.Suppliers.Any(s => s.Id == m.SupplierId && s.Status == DataStatus.Active) &&
+                m.Status == SupplierMappingStatus.ACTIVE && m.IsOrderable &&
+                db.Suppliers.Any(s => s.Id == m.SupplierId && s.Status == SupplierStatus.ACTIVE) &&
                 db.SupplierModalities.Any(mod => mod.SupplierId == m.SupplierId &&
                     mod.MerchandiseModality == MerchandiseModality.Regular && mod.TradingAvailability == SupplierTradingAvailability.Active) &&
                 db.GoodsReceivingLines.AsNoTracking().Join(db.GoodsReceivings.AsNoTracking(), l => l.ReceivingId, h => h.Id,
                     (l, h) => new { l, h }).Any(j => j.l.MappingId == m.Id &&
-                        j.l.Classification == GoodsReceivingLineClassification.Accepted && j.l.BruttoUnit != null)))
+                        j.l.Classification == ReceivingLineClassification.MERCHANDISE && j.l.BruttoUnit != null)))
             .OrderBy(x => x.Id).Skip(skip).Take(take).Select(x => x.Id).ToArrayAsync(ct);
         var policies = await ResolvePolicies(tenantId, storeId, eligible, ct);
         var allEvaluationResults = await LoadCalculations(tenantId, storeId, eligible, actor, moment, policies, null, ct);
         var advisories = await db.CommercialAdvisories.AsNoTracking().Where(x =>
             x.StoreId == storeId && eligible.Contains(x.ProductId) &&
-            x.Type == CommercialAdvisoryType.MinimumOrderQuantity).ToListAsync(ct);
+            x.Type == CommercialAdvisoryType.REORDER_SUGGESTION).ToListAsync(ct);
         return allEvaluationResults.Values
-            .Where(x => x.State is ReorderResultState.Calculable or ReorderResultState.CalculableWithLimitations or ReorderResultState.RequiresReview)
+            .Where(x => x.State is ReorderResultState.SUGGEST_ORDER or ReorderResultState.SUPPLIER_SELECTION_REQUIRED or ReorderResultState.PACKAGE_REVIEW_REQUIRED)
             .Select(x =>
             {
                 // The newest advisory for the product is shown, whatever its status.
@@ -353,11 +353,11 @@ public sealed class EfReorderService
         var products = await db.Products.AsNoTracking()
             .Where(x => x.TenantId == tenantId && productIds.Contains(x.Id)).ToListAsync(ct);
         var recommendations = products.ToDictionary(x => x.Id, x =>
-            x.Status == ProductStatus.Merged && x.MergedIntoProductId is { } merged ? merged : x.Id);
+            x.Status == ProductStatus.MERGED && x.MergedIntoProductId is { } merged ? merged : x.Id);
         policies ??= await ResolvePolicies(tenantId, storeId, productIds, ct);
         // The demand window is sized by the longest lookback among products using recent sales. If
         // none do, the window is zero days.
-        var maxLookback = policies.Values.Any(x => x.DemandBasis == ReorderDemandBasis.RecentProductSales) ? policies.Values.Max(x => x.LookbackDays) : 0;
+        var maxLookback = policies.Values.Any(x => x.DemandBasis == ReorderDemandBasis.NET_SALES_QUANTITY) ? policies.Values.Max(x => x.LookbackDays) : 0;
         var from = new DateTimeOffset(BusinessDate.LocalDateBoundaryUtc(BusinessDate.AddBusinessDays(localDay, -maxLookback), store.Timezone), TimeSpan.Zero);
         var eligibleDemandDays = BusinessDate.BusinessDaysBetween(BusinessDate.AddBusinessDays(localDay, -maxLookback), localDay);
         var balanceRows = await db.InventoryBalances.AsNoTracking().Where(x =>
@@ -370,7 +370,7 @@ public sealed class EfReorderService
         var modes = await new InventoryPolicyQuery(db).ResolveAsync(tenantId, storeId, effectiveProductIds, ct);
         var balances = balanceRows.ToDictionary(x => x.ProductId);
         var authorities = (await db.LotAuthorities.AsNoTracking().Where(x => x.TenantId == tenantId && x.StoreId == storeId &&
-                effectiveProductIds.Contains(x.ProductId) && !x.Obsolete && x.State == LotAuthorityState.Active).ToListAsync(ct))
+                effectiveProductIds.Contains(x.ProductId) && !x.Obsolete && x.State == LotAuthorityState.ACTIVE).ToListAsync(ct))
             .ToDictionary(x => x.ProductId);
         // Active authorities are assumed to always have a current epoch. The Value access throws
         // otherwise.
@@ -448,7 +448,7 @@ public sealed class EfReorderService
                     .Where(x => x.StoreId == storeId && (x.l.CurrentOperationalProductId == effectiveId || x.l.OriginalProductId == effectiveId) &&
                         x.l.UndispositionedQuantity > 0)
                     .Select(x => new PrepSnapshotValue(x.l.UndispositionedQuantity,
-                        x.Status == PurchaseOrderStatus.UnderReceipt ? PrepSnapshotType.Receiving : PrepSnapshotType.Approved))), 0m,
+                        x.Status == PurchaseOrderStatus.PARTIALLY_RECEIVED ? PrepSnapshotType.Receiving : PrepSnapshotType.Approved))), 0m,
                 ReorderSuggestionCalculator.Sum<(Guid ProductId, string Value)>([], id, x => x.Value),
                 productIds.ToDictionary(x => x, x => ReorderSuggestionCalculator.Sum(modes.Select(y => new
                 {
@@ -466,7 +466,7 @@ public sealed class EfReorderService
                         -1, x.PurchaseOrderLotId ?? Guid.Empty,
                         x.ClearanceEligibilityImpact == ClearanceEligibilityImpact.Promotion ? LotEffectCause.PromotionalSale : LotEffectCause.ExpiredLot,
                         1, 1)).Concat(unlottedFacts.Select(x => new LotQuantityEffect(
-                        x.ProductId, x.AuthorityEpochId, LotEffectTarget.Unlotted, -1, Guid.Empty,
+                        x.ProductId, x.AuthorityEpochId, LotEffectTarget.UNLOTTED, -1, Guid.Empty,
                         LotEffectCause.UnlottedProjection, 2, 2))).Concat(
                             eligibleReceivingRows.Select(x => new LotQuantityEffect(
                                 id, x.Key, LotEffectTarget.Promotional, -1,
@@ -540,7 +540,7 @@ public sealed class EfReorderService
     {
         var rows = await db.GoodsReceivingLines.AsNoTracking().Join(db.GoodsReceivings.AsNoTracking(),
                 l => l.ReceivingId, h => h.Id, (l, h) => new { l, h })
-            .Where(x => mappings.Contains(x.l.MappingId!.Value) && x.l.Classification == GoodsReceivingLineClassification.Accepted && x.l.BruttoUnit != null)
+            .Where(x => mappings.Contains(x.l.MappingId!.Value) && x.l.Classification == ReceivingLineClassification.MERCHANDISE && x.l.BruttoUnit != null)
             .Select(x => new { MappingId = x.l.MappingId!.Value, x.l.Id, x.l.BruttoUnit, x.l.Currency, x.h.FinalizedAtUtc }).ToListAsync(ct);
         // The latest cost per mapping is taken by finalisation time, with line id breaking ties.
         // Staleness here is measured against the clock, not the evaluation time.
@@ -554,12 +554,12 @@ public sealed class EfReorderService
             (x.ProductId == null || ids.Contains(x.ProductId.Value))).ToListAsync(ct);
         // At most one tenant-scope and one store-scope row is expected. SingleOrDefault throws if
         // there are more.
-        var tenant = rows.SingleOrDefault(x => x.Scope == ReorderPolicyScope.Tenant);
-        var store = rows.SingleOrDefault(x => x.Scope == ReorderPolicyScope.Store);
+        var tenant = rows.SingleOrDefault(x => x.Scope == ReorderPolicyScope.TENANT);
+        var store = rows.SingleOrDefault(x => x.Scope == ReorderPolicyScope.STORE);
         var result = new Dictionary<Guid, EffectiveReorderPolicy>();
         foreach (var id in ids) {
-            var product = rows.SingleOrDefault(x => x.Scope == ReorderPolicyScope.Product && x.ProductId == id);
-            var storeProduct = rows.SingleOrDefault(x => x.Scope == ReorderPolicyScope.StoreProduct && x.ProductId == id);
+            var product = rows.SingleOrDefault(x => x.Scope == ReorderPolicyScope.PRODUCT && x.ProductId == id);
+            var storeProduct = rows.SingleOrDefault(x => x.Scope == ReorderPolicyScope.STORE_PRODUCT && x.ProductId == id);
             // Layers apply from broadest to narrowest: defaults, then tenant, store, product and
             // store-product. Each non-null field of a later layer wins.
             var values = Overlay(Overlay(Overlay(Overlay(ReorderPolicyValues.DisabledDefaults, tenant?.Values ?? new()),
@@ -600,15 +600,15 @@ public sealed class EfReorderService
         return v.Length == 0 ? 0 : BitConverter.ToInt64(SHA256.HashData(Encoding.UTF8.GetBytes(v)), 0) & long.MaxValue;
     }
     private static string Fingerprint(ReorderSuggestionResult r) => CommercialMath.Fingerprint([
-        CommercialAdvisoryType.MinimumOrderQuantity, r.TenantId, r.StoreId, r.ProductId, r.Policy.MaterialVersion,
+        CommercialAdvisoryType.REORDER_SUGGESTION, r.TenantId, r.StoreId, r.ProductId, r.Policy.MaterialVersion,
         r.Velocity.DemandBasis, r.Velocity.AnalysisStart, r.Velocity.AnalysisEndExclusive,
         r.Velocity.PlanningDemandQuantity, r.Velocity.EligibleDemandDays, r.OnHand, r.OnOrder, r.LeadTimeDays,
         r.TargetCoverageDays, r.Policy.SafetyStockQuantity, r.SupplierId, r.MappingId, r.PackageMultiplier,
         r.SuggestedSupplierQuantity, r.SuggestedMerchandiseQuantity, r.State]);
     private static CommercialAdvisorySeverity Severity(ReorderSuggestionResult r) => r.Urgency switch {
-        ReorderUrgency.Urgent => CommercialAdvisorySeverity.Urgent,
-        ReorderUrgency.Important => CommercialAdvisorySeverity.Important,
-        _ => CommercialAdvisorySeverity.Attention
+        ReorderUrgency.CRITICAL => CommercialAdvisorySeverity.CRITICAL,
+        ReorderUrgency.HIGH => CommercialAdvisorySeverity.HIGH,
+        _ => CommercialAdvisorySeverity.ATTENTION
     };
     private static string Hash(object value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value))));
     private static void Match(string a, string b) { if (a != b) throw new UnauthorizedAccessException("Operation replay context mismatch."); }

@@ -32,7 +32,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         string fp = Hash(new { c.SourceStoreId, c.DestinationStoreId, c.Note, Lines = c.Lines.OrderBy(x => x.ProductId) });
         // The replay is looked up before any transaction or permission check. A repeated operation
         // id returns the current projection of the recorded transfer, not a second copy.
-        if (await Mutation(c.OperationId, StockTransferMutationAction.CREATE, ct) is { } m)
+        if (await Mutation(c.OperationId, StockTransferMutationAction.CREATED, ct) is { } m)
         { Match(m, fp); return await Project(m.TransferId, ct); }
         await using var tx = await db.Database.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable, ct);
@@ -41,36 +41,37 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         await Stores(c.TenantId, c.SourceStoreId, c.DestinationStoreId, ct);
         var ids = c.Lines.Select(x => x.ProductId).Distinct().ToArray();
         var products = await db.Products.AsNoTracking()
-            .Where(x => ids.Contains(x.Id) && x.Status == ActivationStatus.Active)
+            .Where(x => ids.Contains(x.Id) && x.Status == ProductStatus.ACTIVE)
             .ToDictionaryAsync(x => x.Id, ct);
         // A missing product and an inactive product are reported the same way.
         if (products.Count != ids.Length)
             throw new UnauthorizedAccessException("TRANSFER_PRODUCT_NOT_AVAILABLE");
-        // The next number is the highest recorded for this source and destination pair plus one,
-        // so the first transfer between two stores gets 1. FOR UPDATE locks the existing rows for
-        // that pair, and the Serializable transaction guards the case where no row exists yet.
-        var seq = await db.Database
-            .SqlQuery<int>($"SELECT COALESCE(MAX(sequence_no),0)+1 AS \"Value\" FROM jallavan.stock_transfer_number_sequences WHERE tenant_id={c.TenantId} AND source_store_id={c.SourceStoreId} AND destination_store_id={c.DestinationStoreId} FOR UPDATE")
-            .SingleAsync(ct);
+        // The next number comes from the source store's counter row, locked FOR UPDATE; the first
+        // transfer from a store gets 1, and the Serializable transaction guards the case where no
+        // row exists yet.
+        var sequence = await db.StockTransferNumberSequences
+            .FromSqlInterpolated($"SELECT * FROM jallavan.stock_transfer_number_sequences WHERE tenant_id={c.TenantId} AND source_store_id={c.SourceStoreId} FOR UPDATE")
+            .SingleOrDefaultAsync(ct);
+        if (sequence is null) { sequence = new StockTransferNumberSequence(c.TenantId, c.SourceStoreId); db.Add(sequence); }
+        var seq = sequence.Next();
         // The sequence row is saved before the transfer is built. This keeps the reserved number
-        // visible to concurrent creators for the same pair while the transaction is still open.
-        db.Add(new StockTransferNumberSequence(c.TenantId, c.SourceStoreId, c.DestinationStoreId, seq));
+        // visible to concurrent creators for the same store while the transaction is still open.
         await db.SaveChangesAsync(ct);
         // The reference takes the first four hex characters of each store id plus a six-digit
         // zero-padded sequence, so sequence 42 ends in "-000042". Uniqueness comes from the
         // sequence, because the four-character prefixes of different stores can repeat.
         var t = new StockTransfer(c.TenantId, c.SourceStoreId, c.DestinationStoreId,
-            $"MZ-{c.SourceStoreId.ToString("N")[..4]}-{c.DestinationStoreId.ToString("N")[..4]}-{seq:000000}", c.Actor.Reference, c.OperationId, c.Note);
+            $"MZ-{c.SourceStoreId.ToString("N")[..4]}-{c.DestinationStoreId.ToString("N")[..4]}-{seq:000000}", seq, c.Actor.Reference, c.OperationId, clock.UtcNow, c.Note);
         db.Add(t);
         foreach (var l in c.Lines)
         {
             var p = products[l.ProductId];
             // Each line stores a JSON snapshot of the product at creation time, so later catalogue
             // edits do not change what the line recorded.
-            db.Add(new StockTransferLine(t, p.Id, l.RequestedQuantity,
+            db.Add(new StockTransferLine(t, p.Id, l.Quantity,
                 System.Text.Json.JsonSerializer.Serialize(new { p.Id, p.Name, p.Amount, p.Unit, p.DrsState })));
         }
-        db.Add(new StockTransferMutation(t, c.OperationId, StockTransferMutationAction.CREATE,
+        db.Add(new StockTransferMutation(t, c.OperationId, StockTransferMutationAction.CREATED,
             c.Actor.Reference, fp, $"Lines:{c.Lines.Count}", clock.UtcNow));
         await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
@@ -85,7 +86,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         // ExpectedVersion is part of the fingerprint, so a retry built against a newer version
         // counts as a different request.
         string fp = Hash(new { c.TransferId, c.ExpectedVersion, barcode });
-        if (await Mutation(c.OperationId, StockTransferMutationAction.SCAN_ADD, ct) is { } m)
+        if (await Mutation(c.OperationId, StockTransferMutationAction.LINE_ADDED, ct) is { } m)
         { Match(m, fp); return await Project(c.TransferId, ct); }
         await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         // The transfer row is locked first, and permission, feature and version checks run against
@@ -98,12 +99,12 @@ public sealed class EfStockTransferService(FoundationDbContext db,
             throw new InvalidOperationException("TRANSFER_DRAFT_REQUIRED");
         var code = await db.Barcodes.AsNoTracking()
             .SingleOrDefaultAsync(x => x.Value == barcode &&
-                x.Status == CatalogItemStatus.ACTIVE, ct) ??
+                x.Status == RecordStatus.ACTIVE, ct) ??
             throw new InvalidOperationException("UNKNOWN_BARCODE");
         // The barcode may be active while its product is not. In that case SingleAsync throws
         // instead of adding a line.
         var product = await db.Products.AsNoTracking().SingleAsync(x =>
-            x.Id == code.ProductId && x.Status == ActivationStatus.Active, ct);
+            x.Id == code.ProductId && x.Status == ProductStatus.ACTIVE, ct);
         var line = await db.StockTransferLines.SingleOrDefaultAsync(x =>
             x.TransferId == transfer.Id && x.ProductId == product.Id, ct);
         string snapshot = System.Text.Json.JsonSerializer.Serialize(new
@@ -127,7 +128,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         // stale ExpectedVersion values are rejected.
         transfer.DraftChanged();
         db.Add(new StockTransferMutation(transfer, c.OperationId,
-            StockTransferMutationAction.SCAN_ADD, c.Actor.Reference, fp,
+            StockTransferMutationAction.LINE_ADDED, c.Actor.Reference, fp,
             $"Barcode:{code.Value}; Type:{code.Type}; Multiplier:{code.Multiplier}",
             clock.UtcNow));
         await db.SaveChangesAsync(ct);
@@ -140,7 +141,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
     {
         Scope(c.TenantId);
         string fp = Hash(new { c.TransferId, c.ExpectedVersion });
-        if (await Mutation(c.OperationId, StockTransferMutationAction.SUBMIT, ct) is { } m)
+        if (await Mutation(c.OperationId, StockTransferMutationAction.SUBMITTED, ct) is { } m)
         { Match(m, fp); return await Project(c.TransferId, ct); }
         await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var transfer = await Lock(c.TransferId, ct);
@@ -151,7 +152,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
             throw new InvalidOperationException("TRANSFER_LINES_REQUIRED");
         transfer.Submit(c.Actor.Reference, c.OperationId, clock.UtcNow);
         db.Add(new StockTransferMutation(transfer, c.OperationId,
-            StockTransferMutationAction.SUBMIT, c.Actor.Reference, fp, null, clock.UtcNow));
+            StockTransferMutationAction.SUBMITTED, c.Actor.Reference, fp, null, clock.UtcNow));
         await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return await Project(transfer.Id, ct);
@@ -191,7 +192,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         var ids = lines.Select(x => x.ProductId).ToArray();
         var modes = await new EfInventoryPolicyResolver(db).ResolveAsync(
             c.TenantId, transfer.SourceStoreId, ids, ct);
-        if (ids.Any(x => modes[x].Mode == InventoryTrackingMode.NONE))
+        if (ids.Any(x => modes[x].Mode == InventoryTrackingMode.NOT_TRACKED))
             throw new InvalidOperationException("TRANSFER_REQUIRES_TRACKED_INVENTORY");
         var balances = await InventoryCoordinator.LockAsync(
             db, transfer.SourceStoreId, ids, ct);
@@ -214,7 +215,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
             line.Dispatch();
             var movement = InventoryCoordinator.Apply(balances[line.ProductId],
                 InventoryMovementType.TRANSFER_OUT, InventoryDirection.OUT, line.DispatchedQuantity,
-                InventoryOrigin.SYSTEM, InventorySourceType.TRANSFER, line.Id, transfer.Id,
+                InventoryOrigin.TRANSFER, InventorySourceType.TRANSFER, line.Id, transfer.Id,
                 c.OperationId, transfer.Reference, c.Actor.Reference, clock.UtcNow,
                 line.ProductId, null, $"DestinationStore:{transfer.DestinationStoreId}");
             db.Add(movement);
@@ -231,7 +232,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         }
         transfer.Dispatch(c.Actor.Reference, c.OperationId, clock.UtcNow);
         db.Add(new StockTransferMutation(transfer, c.OperationId,
-            StockTransferMutationAction.DISPATCH, c.Actor.Reference, fp, null, clock.UtcNow));
+            StockTransferMutationAction.DISPATCHED, c.Actor.Reference, fp, null, clock.UtcNow));
         // Write authorisation is requested after every tracked change and just before SaveChanges.
         await InventoryCoordinator.AuthorizeWrite(db, ct);
         if (lotWrite) await LotCoordinator.AuthorizeWrite(db, ct);
@@ -289,7 +290,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         var ids = rows.Select(x => x.l.ProductId).Distinct().ToArray();
         var modes = await new EfInventoryPolicyResolver(db).ResolveAsync(
             c.TenantId, transfer.DestinationStoreId, ids, ct);
-        if (ids.Any(x => modes[x].Mode == InventoryTrackingMode.NONE))
+        if (ids.Any(x => modes[x].Mode == InventoryTrackingMode.NOT_TRACKED))
             throw new InvalidOperationException("TRANSFER_REQUIRES_TRACKED_INVENTORY");
         var balances = await InventoryCoordinator.LockAsync(
             db, transfer.DestinationStoreId, ids, ct);
@@ -304,7 +305,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
             line.Receive(input.Quantity);
             var movement = InventoryCoordinator.Apply(balances[line.ProductId],
                 InventoryMovementType.TRANSFER_IN, InventoryDirection.IN, input.Quantity,
-                InventoryOrigin.SYSTEM, InventorySourceType.TRANSFER_RECEIPT, receipt.Id,
+                InventoryOrigin.TRANSFER, InventorySourceType.TRANSFER_RECEIPT_LINE, receipt.Id,
                 transfer.Id, c.OperationId, transfer.Reference, c.Actor.Reference,
                 clock.UtcNow, line.ProductId, null,
                 $"SourceStore:{transfer.SourceStoreId}; Receipt:{receipt.Id}");
@@ -324,7 +325,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         bool complete = lines.All(x => x.RemainingQuantity == 0);
         transfer.ApplyReceipt(complete, clock.UtcNow);
         db.Add(new StockTransferMutation(transfer, c.OperationId,
-            StockTransferMutationAction.RECEIVE, c.Actor.Reference, fp,
+            StockTransferMutationAction.RECEIVED, c.Actor.Reference, fp,
             complete ? "COMPLETED" : "PARTIAL", clock.UtcNow));
         await InventoryCoordinator.AuthorizeWrite(db, ct);
         if (lotWrite) await LotCoordinator.AuthorizeWrite(db, ct);
@@ -339,7 +340,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
     {
         Scope(c.TenantId);
         string fp = Hash(new { c.TransferId, c.ExpectedVersion });
-        if (await Mutation(c.OperationId, StockTransferMutationAction.CANCEL, ct) is { } m)
+        if (await Mutation(c.OperationId, StockTransferMutationAction.CANCELLED, ct) is { } m)
         { Match(m, fp); return await Project(c.TransferId, ct); }
         await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var t = await Lock(c.TransferId, ct);
@@ -347,7 +348,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         await Feature(c.TenantId, ct);
         Version(t, c.ExpectedVersion);
         t.Cancel(c.Actor.Reference, c.OperationId, clock.UtcNow);
-        db.Add(new StockTransferMutation(t, c.OperationId, StockTransferMutationAction.CANCEL,
+        db.Add(new StockTransferMutation(t, c.OperationId, StockTransferMutationAction.CANCELLED,
             c.Actor.Reference, fp, null, clock.UtcNow));
         await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
@@ -400,7 +401,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         // has none.
         var barcodes = await db.Barcodes.AsNoTracking()
             .Where(x => productIds.Contains(x.ProductId) &&
-                x.Status == CatalogItemStatus.ACTIVE &&
+                x.Status == RecordStatus.ACTIVE &&
                 x.Type == BarcodeType.UNIT)
             .GroupBy(x => x.ProductId)
             .Select(g => new
@@ -435,7 +436,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         // Only stores visible through the context's tenant scope count. The ids must differ, so
         // count is 2 only when both stores exist, are active and are in scope.
         int count = (await db.Stores.AsNoTracking().Where(x => (x.Id == source ||
-            x.Id == destination) && x.Status == ActivationStatus.Active).Select(x => x.Id).ToListAsync(ct)).Count;
+            x.Id == destination) && x.Status == RecordStatus.ACTIVE).Select(x => x.Id).ToListAsync(ct)).Count;
         if (count != 2) throw new UnauthorizedAccessException("TRANSFER_STORE_NOT_ACTIVE_OR_OUT_OF_SCOPE");
     }
 
@@ -449,7 +450,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         EffectiveLotPolicy policy, Guid op, string actor, CancellationToken ct)
     {
         var rows = inputs.Where(x => x.TransferLineId == line.Id).ToArray();
-        if (policy.TrackingMode == LotTrackingMode.NONE)
+        if (policy.TrackingMode == LotTrackingMode.NOT_USED)
         {
             if (rows.Length > 0) throw new InvalidOperationException("LOT_NOT_MANAGED");
             return false;
@@ -478,13 +479,13 @@ public sealed class EfStockTransferService(FoundationDbContext db,
             // These are copied into the effect so the lot ledger can be replayed.
             var applied = projection.Apply(InventoryDirection.OUT, input.Quantity);
             db.Add(new LotQuantityEffect(t.TenantId, t.SourceStoreId, line.ProductId,
-                authority.CurrentEpochId.Value, LotEffectTarget.PROJECTION, lot.Id,
-                applied.EventSequence, LotEffectType.TRANSFER_OUT, InventoryDirection.OUT,
-                input.Quantity, applied.Before, applied.After, LotEffectSourceType.TRANSFER,
+                authority.CurrentEpochId.Value, LotEffectTarget.LOT, lot.Id,
+                applied.Sequence, LotEffectType.TRANSFER_OUT, InventoryDirection.OUT,
+                input.Quantity, applied.Before, applied.After, LotEffectSourceType.TRANSFER_DISPATCH_LINE,
                 d.Id, line.Id, op, $"TRANSFER_OUT:{d.Id:N}:{line.Id:N}:{lot.Id:N}",
                 actor, clock.UtcNow, t.Reference));
             db.Add(new StockTransferLotAllocation(t.TenantId, t.Id, line.Id,
-                StockTransferLotEventType.OUT, d.Id, lot.Id, null, input.Quantity,
+                StockTransferLotEventType.DISPATCH, d.Id, lot.Id, null, input.Quantity,
                 lot.ExpiryDate, lot.SupplierLotNumber));
         }
         return true;
@@ -497,7 +498,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         var rows = inputs.Where(x => x.TransferLineId == line.Id).ToArray();
         if (inputs.Any(x => x.TransferLineId != line.Id))
             throw new InvalidOperationException("TRANSFER_RECEIPT_LOT_SCOPE");
-        if (policy.TrackingMode == LotTrackingMode.NONE)
+        if (policy.TrackingMode == LotTrackingMode.NOT_USED)
         {
             if (rows.Length > 0) throw new InvalidOperationException("LOT_NOT_MANAGED");
             return false;
@@ -507,10 +508,10 @@ public sealed class EfStockTransferService(FoundationDbContext db,
             throw new InvalidOperationException("TRANSFER_REQUIRED_LOT_RECEIPT_MISMATCH");
         if (rows.Length == 0) return false;
         var dispatchedByLot = await db.StockTransferLotAllocations.Where(
-            x => x.TransferLineId == line.Id && x.EventType == StockTransferLotEventType.OUT)
+            x => x.TransferLineId == line.Id && x.EventType == StockTransferLotEventType.DISPATCH)
             .ToListAsync(ct);
         var receivedByLot = await db.StockTransferLotAllocations.Where(
-            x => x.TransferLineId == line.Id && x.EventType == StockTransferLotEventType.IN)
+            x => x.TransferLineId == line.Id && x.EventType == StockTransferLotEventType.RECEIPT)
             .ToListAsync(ct);
         // A lot can be received only up to what was dispatched from it minus what was already
         // received. For example, 10 out and 7 in earlier leaves at most 3.
@@ -555,14 +556,14 @@ public sealed class EfStockTransferService(FoundationDbContext db,
             if (projection is null) { projection = new LotProjection(destination, epoch, 0); db.Add(projection); }
             var applied = projection.Apply(InventoryDirection.IN, input.Quantity);
             db.Add(new LotQuantityEffect(t.TenantId, t.DestinationStoreId, line.ProductId,
-                authority.CurrentEpochId.Value, LotEffectTarget.PROJECTION, destination.Id,
-                applied.EventSequence, LotEffectType.TRANSFER_IN, InventoryDirection.IN,
-                input.Quantity, applied.Before, applied.After, LotEffectSourceType.TRANSFER_RECEIPT,
+                authority.CurrentEpochId.Value, LotEffectTarget.LOT, destination.Id,
+                applied.Sequence, LotEffectType.TRANSFER_IN, InventoryDirection.IN,
+                input.Quantity, applied.Before, applied.After, LotEffectSourceType.TRANSFER_RECEIPT_LINE,
                 receipt.Id, line.Id, op,
                 $"TRANSFER_IN:{receipt.Id:N}:{line.Id:N}:{source.Id:N}", actor,
                 clock.UtcNow, t.Reference));
             db.Add(new StockTransferLotAllocation(t.TenantId, t.Id, line.Id,
-                StockTransferLotEventType.IN, receipt.Id, source.Id, destination.Id,
+                StockTransferLotEventType.RECEIPT, receipt.Id, source.Id, destination.Id,
                 input.Quantity, source.ExpiryDate, source.SupplierLotNumber));
         }
         return true;

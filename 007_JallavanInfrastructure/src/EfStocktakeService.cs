@@ -7,28 +7,28 @@ using Jallavan.Domain;
 namespace Jallavan.Infrastructure;
 public sealed class EfStocktakeService(FoundationDbContext db,IClock clock,IInventoryCorrectionFailureInjector? failures=null)
 {private FoundationDbContext _db=db;private IClock _clock=clock;private IInventoryCorrectionFailureInjector? _failures=failures;public async Task<StocktakeSession> CreateAsync(CreateStocktakeCommand c,CancellationToken ct=default)
-{Scope(c.TenantId);RequireManager(c.ActorRole);var replay=await _db.StocktakeSessions.AsNoTracking().SingleOrDefaultAsync(x=>x.CreateOperationId==c.OperationId,ct);if(replay is not null)return replay;
-var loadedTenant=await _db.Tenants.SingleAsync(x=>x.Id==c.TenantId,ct);var tenant=loadedTenant;var loadedStore=await _db.Stores.SingleAsync(x=>x.Id==c.StoreId,ct);var store=loadedStore;if(store.TenantId!=c.TenantId||store.Status!=TenantStatus.ACTIVE)throw new InvalidOperationException("Store is not active for tenant.");
+{Scope(c.TenantId);var replay=await _db.StocktakeSessions.AsNoTracking().SingleOrDefaultAsync(x=>x.CreateOperationId==c.OperationId,ct);if(replay is not null)return replay;
+var loadedTenant=await _db.Tenants.SingleAsync(x=>x.Id==c.TenantId,ct);var tenant=loadedTenant;var loadedStore=await _db.Stores.SingleAsync(x=>x.Id==c.StoreId,ct);var store=loadedStore;if(store.TenantId!=c.TenantId||store.Status!=RecordStatus.ACTIVE)throw new InvalidOperationException("Store is not active for tenant.");
 using var tx=await _db.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted,ct);try
-{var modes=await new EfInventoryPolicyResolver(_db).ResolveAsync(c.TenantId,c.StoreId,[],ct);
+{var balanceIds=await _db.InventoryBalances.AsNoTracking().Where(x=>x.StoreId==c.StoreId).Select(x=>x.ProductId).ToArrayAsync(ct);var modes=await new EfInventoryPolicyResolver(_db).ResolveAsync(c.TenantId,c.StoreId,balanceIds,ct);
 // Only products whose balance exists in this store and whose tracking mode is not NONE can be
 // counted. They are sorted so lines are created in a stable order.
-var eligible=(await _db.InventoryBalances.AsNoTracking().Where(x=>x.StoreId==c.StoreId).Select(x=>x.ProductId).ToArrayAsync(ct)).Where(x=>modes[x].Mode!=InventoryTrackingMode.NONE).OrderBy(x=>x).ToArray();
-var epochIds=(await _db.InventoryTrackingEpochs.AsNoTracking().Where(x=>x.StoreId==c.StoreId&&x.IsCurrent&&x.Status==InventoryTrackingEpochStatus.ACTIVE).ToDictionaryAsync(x=>x.ProductId,x=>x.Id,ct));
-// Explicitly included products must all be trackable, otherwise the request fails. An empty
-// include list means every eligible product, minus the exclusions. A scope left empty is rejected.
-var inScope=eligible.Where(x=>!c.IncludedProductIds.Any()||c.IncludedProductIds.Contains(x)).Where(x=>!c.ExcludedProductIds.Contains(x)).ToArray();if(c.IncludedProductIds.Any(x=>!eligible.Contains(x)))throw new InvalidOperationException("UNTRACKED_STOCKTAKE_SCOPE");if(inScope.Length==0)throw new InvalidOperationException("EMPTY_STOCKTAKE_SCOPE");
-// The session mode is the highest tracking mode among the products in scope, by enum ordering.
-var s=new StocktakeSession(c.TenantId,c.StoreId,c.OperationId,c.Actor,c.Reference,modes.Where(x=>inScope.Contains(x.Key)).Select(x=>x.Value.Mode).OrderByDescending(x=>x).First());
+var eligible=balanceIds.Where(x=>modes[x].Mode!=InventoryTrackingMode.NOT_TRACKED).OrderBy(x=>x).ToArray();
+// Explicitly listed products must all be trackable, otherwise the request fails. An empty
+// list means every eligible product. A scope left empty is rejected.
+var inScope=eligible.Where(x=>c.ProductIds.Count==0||c.ProductIds.Contains(x)).ToArray();if(c.ProductIds.Any(x=>!eligible.Contains(x)))throw new InvalidOperationException("UNTRACKED_STOCKTAKE_SCOPE");if(inScope.Length==0)throw new InvalidOperationException("EMPTY_STOCKTAKE_SCOPE");
+var balances=await _db.InventoryBalances.AsNoTracking().Where(x=>x.StoreId==c.StoreId&&inScope.Contains(x.ProductId)).ToDictionaryAsync(x=>x.ProductId,ct);var products=await _db.Products.AsNoTracking().Where(x=>inScope.Contains(x.Id)).ToDictionaryAsync(x=>x.Id,ct);
+var epochIds=balances.Values.Select(x=>x.CurrentTrackingEpochId).Where(x=>x!=null).Select(x=>x!.Value).ToArray();var epochs=await _db.InventoryTrackingEpochs.AsNoTracking().Where(x=>epochIds.Contains(x.Id)&&x.Status==InventoryTrackingEpochStatus.ACTIVE).ToDictionaryAsync(x=>x.ProductId,ct);
+var s=new StocktakeSession(tenant,store,c.Type,Reference("STK",c.OperationId),c.OperationId,c.Actor,c.Note);_db.StocktakeSessions.Add(s);
 // The line snapshots the epoch, policy id and policy version. Commit rejects the line if any of
-// these change. The lot and expiry flags apply only to lot-tracked products.
-foreach(var id in inScope)s.AddLine(new StocktakeLine(s.Id,id,epochIds[id],modes[id],modes[id].PolicyId,modes[id].PolicyVersion,modes[id].Mode==InventoryTrackingMode.LOT_TRACKED,modes[id].Mode==InventoryTrackingMode.LOT_TRACKED&&modes[id].AcceptsSuppliedConfirmedExpiry));
-_db.StocktakeSessions.Add(s);await _db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return s;}
+// these change.
+foreach(var id in inScope)_db.StocktakeLines.Add(new StocktakeLine(s,products[id],balances[id],epochs[id],modes[id].Mode,modes[id].PolicyId,modes[id].PolicyVersion));
+await _db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return s;}
 finally{await tx.DisposeAsync();}}
 public async Task<StocktakeCountAttempt> SetCountAsync(SetStocktakeCountCommand c,CancellationToken ct=default)
-=>await CountAsync(c.TenantId,c.SessionId,c.ProductId,c.PhysicalQuantity,c.OperationId,c.Actor,c.CountedAt,c.ExpectedLineVersion,StocktakeCountMethod.MANUAL,null,null,c.Note,false,ct);
+=>await CountAsync(c.TenantId,c.SessionId,c.ProductId,c.PhysicalQuantity,c.OperationId,c.Actor,c.CountedAt,c.ExpectedLineVersion,StocktakeCountMethod.MANUAL_SET,null,null,c.Note,false,ct);
 public async Task<StocktakeCountAttempt> ScanAsync(ScanStocktakeBarcodeCommand c,CancellationToken ct=default)
-{Scope(c.TenantId);var barcode=await _db.Barcodes.AsNoTracking().SingleAsync(x=>x.Value==c.Barcode&&x.Status==BarcodeStatus.ACTIVE,ct);var line=await _db.StocktakeLines.AsNoTracking().SingleAsync(x=>x.SessionId==c.SessionId&&x.ProductId==barcode.ProductId,ct);return await CountAsync(c.TenantId,c.SessionId,line.ProductId,barcode.Multiplier,c.OperationId,c.Actor,c.CountedAt,c.ExpectedLineVersion,StocktakeCountMethod.BARCODE,barcode.Value,barcode.Multiplier,c.Note,true,ct);}
+{Scope(c.TenantId);var barcode=await _db.Barcodes.AsNoTracking().SingleAsync(x=>x.Value==c.Barcode&&x.Status==RecordStatus.ACTIVE,ct);var line=await _db.StocktakeLines.AsNoTracking().SingleAsync(x=>x.SessionId==c.SessionId&&x.ProductId==barcode.ProductId,ct);return await CountAsync(c.TenantId,c.SessionId,line.ProductId,barcode.Multiplier,c.OperationId,c.Actor,c.CountedAt,c.ExpectedLineVersion,StocktakeCountMethod.BARCODE_SCAN,barcode.Value,barcode.Multiplier,c.Note,true,ct);}
 private async Task<StocktakeCountAttempt> CountAsync(Guid tenantId,Guid sessionId,Guid productId,decimal quantity,Guid operationId,string actor,DateTimeOffset countedAt,long expectedLineVersion,StocktakeCountMethod method,string? barcode,decimal? multiplier,string? note,bool accumulate,CancellationToken ct)
 {Scope(tenantId);InventoryQuantity.ValidateNonNegative(quantity);if(operationId==Guid.Empty)throw new ArgumentException();
 // Replaying an operation id returns the earlier attempt, but only when the session, product and
@@ -87,7 +87,7 @@ foreach(var line in lines)
 if(balance.CurrentTrackingEpochId!=attempt.TrackingEpochId)throw Stale(line,"INVENTORY_EPOCH_CHANGED");
 // The current policy must still match the snapshot taken when the line was created. A product that
 // became untracked also counts as a policy change.
-if(mode.Mode==InventoryTrackingMode.NONE||mode.Mode!=line.TrackingModeSnapshot||mode.PolicyId!=line.PolicyIdSnapshot||mode.PolicyVersion!=line.PolicyVersionSnapshot)throw Stale(line,"INVENTORY_POLICY_CHANGED");
+if(mode.Mode==InventoryTrackingMode.NOT_TRACKED||mode.Mode!=line.TrackingModeSnapshot||mode.PolicyId!=line.PolicyIdSnapshot||mode.PolicyVersion!=line.PolicyVersionSnapshot)throw Stale(line,"INVENTORY_POLICY_CHANGED");
 if(products[line.ProductId].Version!=attempt.ProductVersion||products[line.ProductId].Status!=ProductStatus.ACTIVE)throw Stale(line,"PRODUCT_IDENTITY_CHANGED");
 var movements=await _db.InventoryMovements.Where(x=>x.TrackingEpochId==attempt.TrackingEpochId&&x.LedgerSequence>attempt.LedgerSequence).OrderBy(x=>x.LedgerSequence).ToListAsync(ct);var check=attempt.LedgerSequence;var expected=attempt.ExpectedQuantity;
 // Walks the ledger after the counted snapshot: each movement must carry the next sequence number
@@ -105,10 +105,10 @@ if(check!=balance.LedgerSequence||expected!=balance.Quantity)throw new InvalidOp
 var variance=attempt.PhysicalQuantity-attempt.ExpectedQuantity;InventoryMovement? adjustment=null;
 // Zero variance writes no inventory movement, but the line is still completed and lot effects
 // still run.
-if(variance!=0m){var direction=variance>0m?InventoryDirection.INCREASE:InventoryDirection.DECREASE;var quantity=Math.Abs(variance);
+if(variance!=0m){var direction=variance>0m?InventoryDirection.IN:InventoryDirection.OUT;var quantity=Math.Abs(variance);
 // The failure hook fires only after the first adjustment, to exercise a rollback partway through a
 // session.
-adjustment=InventoryCoordinator.Apply(balance,direction==InventoryDirection.INCREASE?InventoryMovementType.STOCKTAKE_INCREASE:InventoryMovementType.STOCKTAKE_DECREASE,direction,quantity,InventoryOrigin.RECONCILIATION,InventorySourceType.STOCKTAKE_LINE,line.Id,session.Id,c.OperationId,session.Reference,c.Actor,_clock.UtcNow,line.ProductId,note:$"STOCKTAKE_VARIANCE; CountAttempt:{attempt.Id}");_db.Add(adjustment);adjustments++;if(adjustments==1)await Hit(InventoryCorrectionFailurePoint.AFTER_FIRST_STOCKTAKE_ADJUSTMENT,ct);}
+adjustment=InventoryCoordinator.Apply(balance,direction==InventoryDirection.IN?InventoryMovementType.ADJUSTMENT_IN:InventoryMovementType.ADJUSTMENT_OUT,direction,quantity,InventoryOrigin.ADJUSTMENT,InventorySourceType.STOCKTAKE_LINE,line.Id,session.Id,c.OperationId,session.Reference,c.Actor,_clock.UtcNow,line.ProductId,null,evidence:$"STOCKTAKE_VARIANCE; CountAttempt:{attempt.Id}");_db.Add(adjustment);adjustments++;if(adjustments==1)await Hit(InventoryCorrectionFailurePoint.AFTER_FIRST_STOCKTAKE_ADJUSTMENT,ct);}
 lotWrites|=await LotCoordinator.ApplyStocktakeAsync(_db,line,attempt,balance,lotPolicies[line.ProductId],c.OperationId,c.Actor,_clock.UtcNow,ct);
 line.Complete(variance,adjustment?.Id);
 }
@@ -138,7 +138,7 @@ current=movements.Sum(x=>x.SignedEffect);correction=movements.Any(IsCorrection);
 // Before any count, the expected quantity falls back to the line's opening expected quantity.
 result.Add(new(line.Id,line.ProductId,line.Status,attempt?.ExpectedQuantity??line.OpeningExpectedQuantity,attempt?.PhysicalQuantity,attempt==null?null:attempt.PhysicalQuantity-attempt.ExpectedQuantity,attempt?.LedgerSequence,balance.Quantity,current,correction,stale,line.AdjustmentMovementId));}
 return result;}
-private static bool IsCorrection(InventoryMovement x)=>x.SourceType is InventorySourceType.CORRECTION or InventorySourceType.VOID_ORIGINAL or InventorySourceType.VOID_CORRECTION;
+private static bool IsCorrection(InventoryMovement x)=>x.Type is InventoryMovementType.VOID_SALE_IN or InventoryMovementType.VOID_RETURN_OUT or InventoryMovementType.VOID_TRANSFER_IN or InventoryMovementType.VOID_TRANSFER_OUT;
 /// <summary>
 /// The line is marked stale in memory before throwing. With the transaction rolled back, that mark
 /// is never saved.

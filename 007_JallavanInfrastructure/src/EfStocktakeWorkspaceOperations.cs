@@ -81,7 +81,7 @@ public sealed partial class EfStocktakeWorkspaceOperations : IStocktakeWorkspace
         // out. The filter is by store only, with tenant isolation relying on the DbContext scope
         // checked in Scope.
         return await db.StocktakeSessions.AsNoTracking()
-            .Where(x => x.StoreId == c.StoreId && (x.Status == StocktakeStatus.Committed || x.Status == StocktakeStatus.Cancelled))
+            .Where(x => x.StoreId == c.StoreId && (x.Status == StocktakeStatus.COMMITTED || x.Status == StocktakeStatus.CANCELLED))
             .OrderByDescending(x => x.OpenedAt).ThenByDescending(x => x.Id).Skip(skip).Take(take)
             .Select(x => new StocktakeWorkspaceHistory(x.Id, x.Reference, x.Type, x.Status, x.OpenedAt, x.CompletedAt, x.Actor)).ToListAsync(ct);
     }
@@ -95,6 +95,45 @@ public sealed partial class EfStocktakeWorkspaceOperations : IStocktakeWorkspace
     }
 
     private partial Task<StocktakeWorkspaceSession> Project(StocktakeWorkspaceContext c, Guid sessionId, CancellationToken ct);
+    /// <summary>
+    /// Re-reads the session of this store with its lines, products, first active unit barcode and
+    /// count attempts. Expected quantity and variance are shown only once the session is in review
+    /// or committed, so counting stays blind; finalizing is offered for a reviewed session whose
+    /// every line has an accepted count, to an actor granted STOCKTAKE_FINALIZE.
+    /// </summary>
+    private partial async Task<StocktakeWorkspaceSession> Project(StocktakeWorkspaceContext c, Guid sessionId, CancellationToken ct)
+    {
+        var session = await db.StocktakeSessions.AsNoTracking().SingleOrDefaultAsync(x => x.Id == sessionId && x.StoreId == c.StoreId, ct)
+            ?? throw new KeyNotFoundException("STOCKTAKE_SESSION_NOT_FOUND");
+        var lines = await db.StocktakeLines.AsNoTracking().Where(x => x.SessionId == sessionId).OrderBy(x => x.ProductId).ToListAsync(ct);
+        var productIds = lines.Select(x => x.ProductId).ToArray();
+        var products = await db.Products.AsNoTracking().Where(x => productIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id, ct);
+        var barcodes = (await db.Barcodes.AsNoTracking()
+                .Where(x => productIds.Contains(x.ProductId) && x.Type == BarcodeType.UNIT && x.Status == RecordStatus.ACTIVE).ToListAsync(ct))
+            .GroupBy(x => x.ProductId).ToDictionary(x => x.Key, x => x.OrderBy(b => b.Value).First().Value);
+        var attempts = (await db.StocktakeCountAttempts.AsNoTracking().Where(x => x.SessionId == sessionId).ToListAsync(ct))
+            .GroupBy(x => x.LineId).ToDictionary(x => x.Key, x => x.OrderBy(a => a.CountedAt).ThenBy(a => a.Id).ToList());
+        var comparison = session.Status is StocktakeStatus.REVIEW or StocktakeStatus.COMMITTED;
+        var rows = new List<StocktakeWorkspaceLine>();
+        foreach (var line in lines)
+        {
+            var own = attempts.GetValueOrDefault(line.Id) ?? [];
+            var accepted = own.SingleOrDefault(x => x.Id == line.AcceptedCountAttemptId);
+            var product = products[line.ProductId];
+            rows.Add(new StocktakeWorkspaceLine(line.Id, line.ProductId, line.Version, product.Name,
+                $"{product.Amount:0.######} {product.Unit}", barcodes.GetValueOrDefault(line.ProductId) ?? "", line.Status,
+                accepted?.PhysicalQuantity,
+                comparison ? accepted?.ExpectedQuantity ?? line.OpeningExpectedQuantity : null,
+                comparison ? line.ApprovedVariance ?? (accepted is null ? null : accepted.PhysicalQuantity - accepted.ExpectedQuantity) : null,
+                comparison,
+                own.Select(x => new StocktakeWorkspaceAttempt(x.Id, x.Actor, x.Method, x.PhysicalQuantity, x.CountedAt, x.Barcode ?? "", x.Note ?? "")).ToList()));
+        }
+        var counted = lines.Count(x => x.AcceptedCountAttemptId is not null);
+        var canFinalize = session.Status == StocktakeStatus.REVIEW && lines.Count > 0 && counted == lines.Count
+            && await Auth.IsGrantedAsync(c.TenantId, c.StoreId, "STOCKTAKE_FINALIZE", c.Actor, ct);
+        return new StocktakeWorkspaceSession(session.Id, session.Version, session.Reference, session.Type, session.Status,
+            lines.Count, counted, lines.Count - counted, canFinalize, rows);
+    }
     /// <summary>
     /// Rejects an empty tenant or store id, a context whose tenant differs from the one the
     /// DbContext is bound to, or a blank actor reference, before any authorization or data access

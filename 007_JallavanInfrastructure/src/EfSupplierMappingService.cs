@@ -28,14 +28,14 @@ namespace Jallavan.Infrastructure
       // The supplier row lock comes before the collision check. Concurrent creates for the same
       // supplier then run one after another, and the second one sees the first one's active code.
       var supplier=await LockSupplier(c.SupplierId,ct); if(supplier.Status!=SupplierStatus.ACTIVE)throw new InvalidOperationException("SUPPLIER_INACTIVE"); var product=await _db.Products.SingleOrDefaultAsync(x=>x.Id==c.ProductId,ct)??throw new UnauthorizedAccessException("Product is outside Tenant scope or missing."); if(product.Status!=ProductStatus.ACTIVE)throw new InvalidOperationException("PRODUCT_INVALID"); if(await _db.SupplierProductMappings.AnyAsync(x=>x.SupplierId==supplier.Id&&x.CanonicalItemCode==code&&x.Status==SupplierMappingStatus.ACTIVE,ct))throw new InvalidOperationException("ACTIVE_SUPPLIER_ITEM_COLLISION");
-      var mapping=New(supplier,product,code,c.Evidence,c.OperationId,c.Actor.Reference); _db.Add(mapping); _db.Add(Audit(mapping,c.OperationId,SupplierMappingMutationAction.CREATE_MAPPING,c.Actor,c.Reason,fingerprint,null,product.Id,c.EvidenceAndConflicts,"ABSENT",Snapshot(mapping))); await _db.SaveChangesAsync(ct); await Hit(SupplierFailurePoint.AFTER_MAPPING_WRITE,ct);await tx.CommitAsync(ct); return mapping; }
+      var mapping=New(supplier,product,code,c.Evidence,c.OperationId,c.Actor.Reference); _db.Add(mapping); _db.Add(Audit(mapping,c.OperationId,SupplierMappingMutationAction.CREATED,c.Actor,c.Reason,fingerprint,null,product.Id,c.EvidenceAndConflicts,"ABSENT",Snapshot(mapping))); await _db.SaveChangesAsync(ct); await Hit(SupplierFailurePoint.AFTER_MAPPING_WRITE,ct);await tx.CommitAsync(ct); return mapping; }
     public async System.Threading.Tasks.Task<Jallavan.Domain.SupplierProductMapping> UpdateEvidenceAsync(Jallavan.Application.UpdateSupplierMappingEvidenceCommand c, System.Threading.CancellationToken ct = default)
     {
       Scope(c.TenantId); SupplierPolicy.RequireManager(c.Actor); string fingerprint=EfSupplierService.Hash(new{c.MappingId,c.Evidence,c.Actor,c.Reason,c.EvidenceAndConflicts});
       // Read Committed is enough here, since only the locked mapping row is written. The version
       // check runs after the lock, so it compares against the committed value.
       var prior=await _db.SupplierMappingMutations.AsNoTracking().SingleOrDefaultAsync(x=>x.OperationId==c.OperationId,ct); if(prior is not null){Match(prior.ContextFingerprint,fingerprint);return await _db.SupplierProductMappings.AsNoTracking().SingleAsync(x=>x.Id==prior.MappingId,ct);} await using var tx=await _db.Database.BeginTransactionAsync(System.Data.IsolationLevel.ReadCommitted,ct);
-      var mapping=await LockMapping(c.MappingId,ct); Version(mapping.Version,c.ExpectedVersion); var before=Snapshot(mapping); var e=c.Evidence; mapping.UpdateEvidence(e.Description,e.Barcode,e.Amount,e.Unit,e.Drs,e.VatClassId,e.OrderUnit,e.PackageMultiplier,e.Provenance,e.SourceReference); _db.Add(Audit(mapping,c.OperationId,SupplierMappingMutationAction.UPDATE_EVIDENCE,c.Actor,c.Reason,fingerprint,mapping.ProductId,mapping.ProductId,c.EvidenceAndConflicts,before,Snapshot(mapping))); await _db.SaveChangesAsync(ct); await Hit(SupplierFailurePoint.AFTER_MAPPING_WRITE,ct);await tx.CommitAsync(ct); return mapping; }
+      var mapping=await LockMapping(c.MappingId,ct); Version(mapping.Version,c.ExpectedVersion); var before=Snapshot(mapping); var e=c.Evidence; mapping.UpdateEvidence(e.Description,e.Barcode,e.Amount,e.Unit,e.Drs,e.VatClassId,e.OrderUnit,e.PackageMultiplier,e.Provenance,e.SourceReference); _db.Add(Audit(mapping,c.OperationId,SupplierMappingMutationAction.EVIDENCE_UPDATED,c.Actor,c.Reason,fingerprint,mapping.ProductId,mapping.ProductId,c.EvidenceAndConflicts,before,Snapshot(mapping))); await _db.SaveChangesAsync(ct); await Hit(SupplierFailurePoint.AFTER_MAPPING_WRITE,ct);await tx.CommitAsync(ct); return mapping; }
     public async System.Threading.Tasks.Task<Jallavan.Domain.SupplierProductMapping> RelinkAsync(Jallavan.Application.RelinkSupplierMappingCommand c, System.Threading.CancellationToken ct = default)
     {
       Scope(c.TenantId); SupplierPolicy.RequireManager(c.Actor); string fingerprint=EfSupplierService.Hash(new{c.MappingId,c.NewProductId,c.Evidence,c.Actor,c.Reason,c.EvidenceAndConflicts});
@@ -45,14 +45,14 @@ namespace Jallavan.Infrastructure
       // frees the supplier item code. The replacement has the same code and ACTIVE status. The
       // failure point between the two saves runs inside the open transaction, so a failure there
       // rolls back the retirement too.
-      var replacement=New(supplier,product,current.SupplierItemCode,c.Evidence,c.OperationId,c.Actor.Reference,current.Id); var before=Snapshot(current); current.Retire(c.OperationId,_clock.UtcNow,replacement.Id); await _db.SaveChangesAsync(ct); await Hit(SupplierFailurePoint.AFTER_OLD_MAPPING_RETIRED,ct); _db.Add(replacement); _db.Add(Audit(replacement,c.OperationId,SupplierMappingMutationAction.REPLACE_MAPPING,c.Actor,c.Reason,fingerprint,current.ProductId,product.Id,c.EvidenceAndConflicts,before,Snapshot(replacement))); await _db.SaveChangesAsync(ct); await tx.CommitAsync(ct); return replacement; }
+      var replacement=New(supplier,product,current.SupplierItemCode,c.Evidence,c.OperationId,c.Actor.Reference,current.Id); var before=Snapshot(current); current.Retire(c.OperationId,_clock.UtcNow,replacement.Id); await _db.SaveChangesAsync(ct); await Hit(SupplierFailurePoint.AFTER_OLD_MAPPING_RETIRED,ct); _db.Add(replacement); _db.Add(Audit(replacement,c.OperationId,SupplierMappingMutationAction.RELINKED,c.Actor,c.Reason,fingerprint,current.ProductId,product.Id,c.EvidenceAndConflicts,before,Snapshot(replacement))); await _db.SaveChangesAsync(ct); await tx.CommitAsync(ct); return replacement; }
     public async System.Threading.Tasks.Task<Jallavan.Domain.SupplierProductMapping> RetireAsync(Jallavan.Application.RetireSupplierMappingCommand c, System.Threading.CancellationToken ct = default)
     {
       Scope(c.TenantId); SupplierPolicy.RequireManager(c.Actor); string fingerprint=EfSupplierService.Hash(new{c.MappingId,c.Actor,c.Reason});
       var prior=await _db.SupplierMappingMutations.AsNoTracking().SingleOrDefaultAsync(x=>x.OperationId==c.OperationId,ct); if(prior is not null){Match(prior.ContextFingerprint,fingerprint);return await _db.SupplierProductMappings.AsNoTracking().SingleAsync(x=>x.Id==prior.MappingId,ct);} await using var tx=await _db.Database.BeginTransactionAsync(System.Data.IsolationLevel.ReadCommitted,ct);
       // Retire gets no replacement id, unlike in RelinkAsync, and the audit records no new
       // product.
-      var mapping=await LockMapping(c.MappingId,ct); Version(mapping.Version,c.ExpectedVersion); var before=Snapshot(mapping); mapping.Retire(c.OperationId,_clock.UtcNow); _db.Add(Audit(mapping,c.OperationId,SupplierMappingMutationAction.RETIRE_MAPPING,c.Actor,c.Reason,fingerprint,mapping.ProductId,null,"[]",before,Snapshot(mapping))); await _db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return mapping; }
+      var mapping=await LockMapping(c.MappingId,ct); Version(mapping.Version,c.ExpectedVersion); var before=Snapshot(mapping); mapping.Retire(c.OperationId,_clock.UtcNow); _db.Add(Audit(mapping,c.OperationId,SupplierMappingMutationAction.RETIRED,c.Actor,c.Reason,fingerprint,mapping.ProductId,null,"[]",before,Snapshot(mapping))); await _db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return mapping; }
     public async System.Threading.Tasks.Task<Jallavan.Domain.SupplierProductMapping> SetPreferredAsync(Jallavan.Application.SetPreferredSupplierMappingCommand c, System.Threading.CancellationToken ct = default)
     {
       try
@@ -81,7 +81,7 @@ namespace Jallavan.Infrastructure
         foreach(var other in mappings.Where(x=>x.IsPreferred&&x.Id!=target.Id))other.SetPreferred(false);
         await _db.SaveChangesAsync(ct); await Hit(SupplierFailurePoint.AFTER_PREFERRED_CLEARED,ct);
         target.SetPreferred(true);
-        _db.Add(Audit(target,c.OperationId,SupplierMappingMutationAction.SET_PREFERRED,c.Actor,c.Reason,
+        _db.Add(Audit(target,c.OperationId,SupplierMappingMutationAction.PREFERRED_SET,c.Actor,c.Reason,
           fingerprint,target.ProductId,target.ProductId,"[]","NOT_PREFERRED","PREFERRED"));
         await _db.SaveChangesAsync(ct);await tx.CommitAsync(ct);
         return target;
@@ -108,7 +108,7 @@ namespace Jallavan.Infrastructure
         $"SELECT * FROM jallavan.supplier_product_mappings WHERE tenant_id={c.TenantId} AND product_id={c.ProductId} AND status='ACTIVE' AND is_preferred FOR UPDATE")
         .SingleOrDefaultAsync(ct)??throw new InvalidOperationException("NO_PREFERRED_MAPPING");
       mapping.SetPreferred(false);
-      _db.Add(Audit(mapping,c.OperationId,SupplierMappingMutationAction.CLEAR_PREFERRED,c.Actor,c.Reason,
+      _db.Add(Audit(mapping,c.OperationId,SupplierMappingMutationAction.PREFERRED_CLEARED,c.Actor,c.Reason,
         fingerprint,mapping.ProductId,mapping.ProductId,"[]","PREFERRED","NOT_PREFERRED"));
       await _db.SaveChangesAsync(ct);await tx.CommitAsync(ct);
     }

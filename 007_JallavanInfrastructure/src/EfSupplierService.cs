@@ -35,7 +35,7 @@ public sealed class EfSupplierService
         var s=new Supplier(tenant,m.LegalName,m.DisplayName,addr?.Country,addr?.PostalCode,addr?.City,addr?.AddressLine,addr?.AddressLine2,m.TaxIdentifier,m.RegistrationIdentifier,m.Email,m.Phone,m.Website,m.AccountReference,m.Note,c.OperationId);
         // "ABSENT" marks the before snapshot of a create. Contacts and the mutation row go out in
         // the same SaveChanges as the supplier.
-        db.Add(s); AddContacts(s,m.Contacts);db.Add(new SupplierMutation(s,c.OperationId,SupplierMutationAction.Create,c.Actor.Reference,c.Actor.Role,c.Reason,fp,"ABSENT",Snapshot(s),clock.UtcNow));await db.SaveChangesAsync(ct);
+        db.Add(s); AddContacts(s,m.Contacts);db.Add(new SupplierMutation(s,c.OperationId,SupplierMutationAction.CREATED,c.Actor.Reference,c.Actor.Role,c.Reason,fp,"ABSENT",Snapshot(s),clock.UtcNow));await db.SaveChangesAsync(ct);
         // The failure hook sits after the write and before commit, so a fault there rolls
         // everything back, mutation row included, and the operation id stays unused.
         await Hit(SupplierFailurePoint.AFTER_SUPPLIER_WRITE,ct);await tx.CommitAsync(ct);return s;
@@ -53,9 +53,9 @@ public sealed class EfSupplierService
         s.Update(m.LegalName,m.DisplayName,a?.Country,a?.PostalCode,a?.City,a?.AddressLine,a?.AddressLine2,m.TaxIdentifier,m.RegistrationIdentifier,m.Email,m.Phone,m.Website,m.AccountReference,m.Note);
         // A null contact list keeps the current contacts; any non-null list, even an empty one,
         // retires every active contact and adds the given ones.
-        if(m.Contacts!=null)foreach(var current in await db.SupplierContacts.Where(x=>x.SupplierId==s.Id&&x.Status==SupplierContactStatus.Active).ToListAsync(ct))current.Retire();
+        if(m.Contacts!=null)foreach(var current in await db.SupplierContacts.Where(x=>x.SupplierId==s.Id&&x.Status==RecordStatus.ACTIVE).ToListAsync(ct))current.Retire();
         AddContacts(s,m.Contacts);
-        db.Add(new SupplierMutation(s,c.OperationId,SupplierMutationAction.Update,c.Actor.Reference,c.Actor.Role,c.Reason,fp,before,Snapshot(s),clock.UtcNow));await db.SaveChangesAsync(ct);
+        db.Add(new SupplierMutation(s,c.OperationId,SupplierMutationAction.UPDATED,c.Actor.Reference,c.Actor.Role,c.Reason,fp,before,Snapshot(s),clock.UtcNow));await db.SaveChangesAsync(ct);
         await Hit(SupplierFailurePoint.AFTER_SUPPLIER_WRITE,ct);await tx.CommitAsync(ct);return s;
     }
     public async Task<Supplier> ChangeStatusAsync(ChangeSupplierStatusCommand c,CancellationToken ct=default)
@@ -67,7 +67,7 @@ public sealed class EfSupplierService
         var s=await LockSupplier(c.SupplierId,ct);Version(s.Version,c.ExpectedVersion);var before=Snapshot(s);s.ChangeStatus(c.Status);
         // Any status outside these three throws after s.ChangeStatus has already run, so nothing
         // is saved and the transaction is disposed uncommitted.
-        var action=c.Status switch{SupplierStatus.Active=>SupplierMutationAction.Activate,SupplierStatus.Suspended=>SupplierMutationAction.Suspend,SupplierStatus.Archived=>SupplierMutationAction.Archive,_=>throw new ArgumentOutOfRangeException()};
+        var action=c.Status switch{SupplierStatus.ACTIVE=>SupplierMutationAction.ACTIVATED,SupplierStatus.INACTIVE=>SupplierMutationAction.DEACTIVATED,SupplierStatus.ARCHIVED=>SupplierMutationAction.ARCHIVED,_=>throw new ArgumentOutOfRangeException()};
         db.Add(new SupplierMutation(s,c.OperationId,action,c.Actor.Reference,c.Actor.Role,c.Reason,fp,before,Snapshot(s),clock.UtcNow));await db.SaveChangesAsync(ct);
         await Hit(SupplierFailurePoint.AFTER_SUPPLIER_WRITE,ct);await tx.CommitAsync(ct);return s;
     }

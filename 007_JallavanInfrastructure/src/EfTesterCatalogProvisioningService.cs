@@ -16,23 +16,23 @@ public sealed class EfTesterCatalogProvisioningService : ITesterCatalogProvision
   await using var tx=await db.Database.BeginTransactionAsync(IsolationLevel.Serializable,ct);
   // An active barcode equal to the Sku marks a setup made earlier. Under Serializable isolation,
   // two concurrent first runs cannot both see it missing and both commit.
-  var existingBarcode=await db.Barcodes.SingleOrDefaultAsync(x=>x.Value==c.Sku&&x.Status==ProductBarcodeStatus.Active,ct);
+  var existingBarcode=await db.Barcodes.SingleOrDefaultAsync(x=>x.Value==c.Sku&&x.Status==RecordStatus.ACTIVE,ct);
   if(existingBarcode is not null){
    // The replay path writes nothing, but it still commits so the transaction closes normally.
    var replay=await Existing(c,existingBarcode,ct); await tx.CommitAsync(ct); return replay;
   }
   // Collision checks run only on the create path, so a valid replay is never blocked by its own
   // product or categories.
-  if(await db.Products.AnyAsync(x=>x.DisplayCode==c.DisplayCode&&x.Status==ProductStatus.Active,ct))throw new InvalidOperationException("TESTER_CATALOG_DISPLAY_CODE_COLLISION");
-  if(await db.Categories.AnyAsync(x=>(x.Name==c.CategoryName||x.Name==c.SubcategoryName)&&x.Status==RecordStatus.Active,ct))throw new InvalidOperationException("TESTER_CATALOG_CATEGORY_COLLISION");
+  if(await db.Products.AnyAsync(x=>x.DisplayCode==c.DisplayCode&&x.Status==ProductStatus.ACTIVE,ct))throw new InvalidOperationException("TESTER_CATALOG_DISPLAY_CODE_COLLISION");
+  if(await db.Categories.AnyAsync(x=>(x.Name==c.CategoryName||x.Name==c.SubcategoryName)&&x.Status==RecordStatus.ACTIVE,ct))throw new InvalidOperationException("TESTER_CATALOG_CATEGORY_COLLISION");
   var tenant=await db.Tenants.SingleAsync(x=>x.Id==c.TenantId,ct); var store=await db.Stores.SingleAsync(x=>x.Id==c.StoreId,ct);
   var category=new TenantCategory(tenant,c.CategoryName,9000,null,true);
   var subcategory=new TenantCategory(tenant,c.SubcategoryName,9010,category,true);
-  var product=new TenantProduct(tenant,c.ProductName,c.Amount,c.Unit,c.SellingPriceBrutto,c.PurchaseCostBrutto,c.TargetGrossMargin,null,c.DisplayCode,null,DrsState.NotChecked,null,c.AgeRestricted,"JALLAVAN TESTER","JALLAVAN TESTER",1m);
-  var barcode=new ProductBarcode(tenant,product,c.Sku,BarcodeType.Ean13,1,"TESTER_COMMISSIONING",c.OperationId);
+  var product=new TenantProduct(tenant,c.ProductName,c.Amount,c.Unit,c.SellingPriceBrutto,c.PurchaseCostBrutto,c.TargetGrossMargin,null,c.DisplayCode,null,DrsState.OFF,null,c.AgeRestricted,"JALLAVAN TESTER","JALLAVAN TESTER",1m);
+  var barcode=new ProductBarcode(tenant,product,c.Sku,BarcodeType.UNIT,1,"TESTER_COMMISSIONING",c.OperationId);
   var assignment=new ProductCategoryAssignment(tenant,product,subcategory,true);
   var balance=new InventoryBalance(tenant,store,product,c.OpeningQuantity);
-  var epoch=new InventoryTrackingEpoch(balance,InventoryTrackingEpochKind.Baseline,c.OpeningQuantity,c.OperationId,c.Actor,"Step 2C synthetic Tester opening inventory",c.EffectiveAt);
+  var epoch=new InventoryTrackingEpoch(balance,InventoryTrackingEpochKind.OPENING,c.OpeningQuantity,c.OperationId,c.Actor,"Step 2C synthetic Tester opening inventory",c.EffectiveAt);
   // The epoch is attached to the balance and passed to the movement by id before anything is
   // saved. The movement then links back as the baseline, so all three rows refer to each other in
   // one SaveChanges.
@@ -40,7 +40,7 @@ public sealed class EfTesterCatalogProvisioningService : ITesterCatalogProvision
   // The reference is "TESTER-" (7 characters) plus the 32 hex digits of OperationId, cut to 27
   // characters. That keeps the prefix and the first 20 hex digits, so two operations that share
   // those 20 digits get the same reference.
-  var opening=new InventoryMovement(balance,InventoryMovementType.GoodsReceipt,InventoryDirection.In,c.OpeningQuantity,true,InventoryOrigin.Delivery,InventorySourceType.DeliveryNote,balance.Id,balance.Id,c.OperationId,$"TESTER-{c.OperationId:N}"[..27],c.Actor,c.EffectiveAt,0,c.OpeningQuantity,product.Id,epochId:epoch.Id,effectSequence:1);
+  var opening=new InventoryMovement(balance,InventoryMovementType.RECEIVING_IN,InventoryDirection.IN,c.OpeningQuantity,true,InventoryOrigin.RECEIVING,InventorySourceType.GOODS_RECEIPT,balance.Id,balance.Id,c.OperationId,$"TESTER-{c.OperationId:N}"[..27],c.Actor,c.EffectiveAt,0,c.OpeningQuantity,product.Id,trackingEpochId:epoch.Id,ledgerSequence:1);
   epoch.LinkBaseline(opening.Id);
   db.AddRange(category,subcategory,product,barcode,assignment,balance,epoch,opening);
   // Write authorization runs after every entity is tracked and before the save, so a refusal
@@ -53,15 +53,15 @@ public sealed class EfTesterCatalogProvisioningService : ITesterCatalogProvision
  }
  async Task<TesterCatalogProvisioningResult> Existing(ProvisionTesterCatalogCommand c,ProductBarcode barcode,CancellationToken ct){
   var product=await db.Products.SingleAsync(x=>x.Id==barcode.ProductId,ct);
-  var assignment=await db.ProductCategoryAssignments.SingleOrDefaultAsync(x=>x.ProductId==product.Id&&x.Status==RecordStatus.Active&&x.IsPrimary,ct);
+  var assignment=await db.ProductCategoryAssignments.SingleOrDefaultAsync(x=>x.ProductId==product.Id&&x.Status==RecordStatus.ACTIVE&&x.IsPrimary,ct);
   var subcategory=assignment is null?null:await db.Categories.SingleOrDefaultAsync(x=>x.Id==assignment.CategoryId,ct);
   Guid? parentId=subcategory?.ParentId;var category=parentId is {} p?await db.Categories.SingleOrDefaultAsync(x=>x.Id==p,ct):null;
   var balance=await db.InventoryBalances.SingleOrDefaultAsync(x=>x.StoreId==c.StoreId&&x.ProductId==product.Id,ct);
-  var opening=balance is null?null:await db.InventoryMovements.SingleOrDefaultAsync(x=>x.InventoryBalanceId==balance.Id&&x.Type==InventoryMovementType.GoodsReceipt,ct);
+  var opening=balance is null?null:await db.InventoryMovements.SingleOrDefaultAsync(x=>x.InventoryBalanceId==balance.Id&&x.Type==InventoryMovementType.RECEIVING_IN,ct);
   // Any difference from the stored setup rejects the replay instead of returning it. The time
   // check converts EffectiveAt to UTC to match how OccurredAt is compared; Validate has already
   // required a zero offset.
-  if(barcode.OperationId!=c.OperationId||barcode.Provenance!="TESTER_COMMISSIONING"||barcode.Multiplier!=1||product.Name!=c.ProductName||product.DisplayCode!=c.DisplayCode||product.Amount!=c.Amount||product.Unit!=c.Unit||product.BaseSellingPriceBrutto!=c.SellingPriceBrutto||product.CurrentPurchaseCostBrutto!=c.PurchaseCostBrutto||product.TargetGrossMargin!=c.TargetGrossMargin||product.AgeRestricted!=c.AgeRestricted||product.DrsState!=DrsState.NotChecked||product.Status!=ProductStatus.Active||subcategory is null||subcategory.Name!=c.SubcategoryName||!subcategory.WebshopEnabled||subcategory.Status!=RecordStatus.Active||category is null||category.Name!=c.CategoryName||!category.WebshopEnabled||category.Status!=RecordStatus.Active||balance is null||balance.Quantity!=c.OpeningQuantity||opening is null||opening.OperationId!=c.OperationId||opening.Quantity!=c.OpeningQuantity||opening.Actor!=c.Actor||opening.OccurredAt!=c.EffectiveAt.ToUniversalTime())throw new InvalidOperationException("TESTER_CATALOG_OPERATION_CONTEXT_MISMATCH");
+  if(barcode.OperationId!=c.OperationId||barcode.Provenance!="TESTER_COMMISSIONING"||barcode.Multiplier!=1||product.Name!=c.ProductName||product.DisplayCode!=c.DisplayCode||product.Amount!=c.Amount||product.Unit!=c.Unit||product.BaseSellingPriceBrutto!=c.SellingPriceBrutto||product.CurrentPurchaseCostBrutto!=c.PurchaseCostBrutto||product.TargetGrossMargin!=c.TargetGrossMargin||product.AgeRestricted!=c.AgeRestricted||product.DrsState!=DrsState.OFF||product.Status!=ProductStatus.ACTIVE||subcategory is null||subcategory.Name!=c.SubcategoryName||!subcategory.WebshopEnabled||subcategory.Status!=RecordStatus.ACTIVE||category is null||category.Name!=c.CategoryName||!category.WebshopEnabled||category.Status!=RecordStatus.ACTIVE||balance is null||balance.Quantity!=c.OpeningQuantity||opening is null||opening.OperationId!=c.OperationId||opening.Quantity!=c.OpeningQuantity||opening.Actor!=c.Actor||opening.OccurredAt!=c.EffectiveAt.ToUniversalTime())throw new InvalidOperationException("TESTER_CATALOG_OPERATION_CONTEXT_MISMATCH");
   return new(product.Id,category.Id,subcategory.Id,barcode.Value,product.BaseSellingPriceBrutto,balance.Quantity,true);
  }
  static void Validate(ProvisionTesterCatalogCommand c){

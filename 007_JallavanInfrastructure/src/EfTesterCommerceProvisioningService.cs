@@ -44,7 +44,7 @@ public sealed class EfTesterCommerceProvisioningService(FoundationDbContext db)
             var existingCredential = await db.CommerceCredentialReferences.SingleOrDefaultAsync(
                 x => x.ChannelId == existing.Id && x.OperationId == c.CredentialOperationId, ct);
             var mappings = await db.CommerceProductMappings.AsNoTracking().Where(
-                x => x.ChannelId == existing.Id && x.State == CommerceMappingState.Active).ToListAsync(ct);
+                x => x.ChannelId == existing.Id && x.State == CommerceMappingState.ACTIVE).ToListAsync(ct);
             var run = await db.CommerceBootstrapRuns.AsNoTracking().SingleOrDefaultAsync(
                 x => x.ChannelId == existing.Id && x.OperationId == c.CredentialOperationId, ct);
             var fingerprint = TesterCommercePlanFingerprint.Compute(c);
@@ -59,13 +59,13 @@ public sealed class EfTesterCommerceProvisioningService(FoundationDbContext db)
             if (
                 existing.FulfilmentStoreId != c.FulfilmentStoreId ||
                 existing.Key != c.Key || existing.Name != c.Name || existing.BaseUrl != c.BaseUrl ||
-                existing.State != CommerceChannelState.Active ||
+                existing.State != CommerceChannelState.ACTIVE ||
                 existingCredential is null ||
                 existingCredential.ApiSecretReference != c.ApiSecretReference ||
                 existingCredential.WebhookSecretReference != c.WebhookSecretReference ||
                 !string.Equals(existingCredential.Fingerprint, c.CredentialFingerprint, StringComparison.OrdinalIgnoreCase) ||
                 mappings.Count != c.Mappings.Count || !allPlannedMappingsExist ||
-                run?.PlanFingerprint != fingerprint || run.State != CommerceBootstrapState.Activated)
+                run?.PlanFingerprint != fingerprint || run.State != CommerceBootstrapState.COMPLETED)
                 throw new InvalidOperationException("TESTER_COMMERCE_OPERATION_CONTEXT_MISMATCH");
             // The read-only branch still commits so the transaction ends cleanly; the true flag
             // tells the caller nothing new was created.
@@ -79,16 +79,16 @@ public sealed class EfTesterCommerceProvisioningService(FoundationDbContext db)
             channel, c.ApiSecretReference, c.WebhookSecretReference,
             c.CredentialFingerprint.ToLowerInvariant(), c.CredentialOperationId);
         var bootstrapRun = new CommerceBootstrapRun(channel, TesterCommercePlanFingerprint.Compute(c),
-            fullCatalogue: false, c.CredentialOperationId);
+            dryRun: false, c.CredentialOperationId);
         db.AddRange(channel, credential, bootstrapRun);
         // Any missing product, inactive product or SKU without an active barcode throws before the
         // save, so nothing from this plan is stored.
         foreach (var m in c.Mappings)
         {
             var product = await db.Products.SingleAsync(
-                x => x.Id == m.ProductId && x.Status == ProductStatus.Active, ct);
+                x => x.Id == m.ProductId && x.Status == ProductStatus.ACTIVE, ct);
             var hasMatchingBarcode = await db.Barcodes.AnyAsync(
-                x => x.ProductId == m.ProductId && x.Value == m.Sku && x.Status == BarcodeStatus.Active, ct);
+                x => x.ProductId == m.ProductId && x.Value == m.Sku && x.Status == RecordStatus.ACTIVE, ct);
             if (!hasMatchingBarcode) throw new InvalidOperationException("SKU_MUST_MATCH_ACTIVE_EAN");
             db.Add(new CommerceProductMapping(channel, product, m.ExternalProductId, m.ExternalVariationId, m.Sku, m.OperationId));
         }

@@ -13,7 +13,7 @@ var replay=await context.InventoryPolicyMutations.AsNoTracking().SingleOrDefault
 if(replay is not null){
 // A replayed operation id must carry the same scope, target and mode as the first call. A mismatch
 // is refused rather than returning an unrelated policy.
-if(replay.Scope!=c.Scope||replay.StoreId!=(c.Scope==InventoryPolicyScope.Store?c.ScopeId:default(Guid?))||replay.ProductId!=(c.Scope==InventoryPolicyScope.Product?c.ScopeId:default(Guid?))||replay.AfterMode!=c.Mode)throw new UnauthorizedAccessException("Inventory policy operation context mismatch.");
+if(replay.Scope!=c.Scope||replay.StoreId!=(c.Scope==InventoryPolicyScope.STORE?c.ScopeId:default(Guid?))||replay.ProductId!=(c.Scope==InventoryPolicyScope.PRODUCT?c.ScopeId:default(Guid?))||replay.AfterMode!=c.Mode)throw new UnauthorizedAccessException("Inventory policy operation context mismatch.");
 return await context.InventoryTrackingPolicies.SingleAsync(x=>x.Id==replay.PolicyId,ct);
 }
 // Serializable isolation keeps the existence checks, the policy lookup and the mutation insert
@@ -21,8 +21,8 @@ return await context.InventoryTrackingPolicies.SingleAsync(x=>x.Id==replay.Polic
 using var tx=await context.Database.BeginTransactionAsync(IsolationLevel.Serializable,ct);
 // Only the id matching the scope is kept. A Tenant command has both ids null, and a ScopeId sent
 // with Tenant scope is ignored.
-var store=c.Scope==InventoryPolicyScope.Store?c.ScopeId:default(Guid?);var product=c.Scope==InventoryPolicyScope.Product?c.ScopeId:default(Guid?);
-if(c.Scope!=InventoryPolicyScope.Tenant&&c.ScopeId is null)throw new ArgumentException("Scope ID is required.");
+var store=c.Scope==InventoryPolicyScope.STORE?c.ScopeId:default(Guid?);var product=c.Scope==InventoryPolicyScope.PRODUCT?c.ScopeId:default(Guid?);
+if(c.Scope!=InventoryPolicyScope.TENANT&&c.ScopeId is null)throw new ArgumentException("Scope ID is required.");
 // The store or product must be visible through this context, otherwise the scope is treated as
 // belonging to another tenant.
 if(store is not null&&!await context.Stores.AnyAsync(x=>x.Id==store,ct)||product is not null&&!await context.Products.AnyAsync(x=>x.Id==product,ct))throw new UnauthorizedAccessException("Inventory policy scope does not belong to Tenant.");
@@ -33,10 +33,10 @@ existing=new InventoryTrackingPolicy(c.TenantId,c.Scope,store,product,c.Mode,c.A
 context.Add(existing);
 }else{
 before=existing.Mode;
-if(before==InventoryTrackingMode.Untracked&&c.Mode!=InventoryTrackingMode.Untracked){
-var previouslyTracked=await context.InventoryPolicyMutations.AnyAsync(x=>x.PolicyId==existing.Id&&x.AfterMode!=InventoryTrackingMode.Untracked,ct);
-var hasBalance=c.Scope==InventoryPolicyScope.Tenant?await context.InventoryBalances.AnyAsync(ct)
-:c.Scope==InventoryPolicyScope.Store?await context.InventoryBalances.AnyAsync(x=>x.StoreId==store,ct)
+if(before==InventoryTrackingMode.NOT_TRACKED&&c.Mode!=InventoryTrackingMode.NOT_TRACKED){
+var previouslyTracked=await context.InventoryPolicyMutations.AnyAsync(x=>x.PolicyId==existing.Id&&x.AfterMode!=InventoryTrackingMode.NOT_TRACKED,ct);
+var hasBalance=c.Scope==InventoryPolicyScope.TENANT?await context.InventoryBalances.AnyAsync(ct)
+:c.Scope==InventoryPolicyScope.STORE?await context.InventoryBalances.AnyAsync(x=>x.StoreId==store,ct)
 :await context.InventoryBalances.AnyAsync(x=>x.ProductId==product,ct);
 // Leaving Untracked is refused if this policy ever recorded a tracked mode or any balance already
 // exists in scope. For a tenant scope, any balance row counts.
@@ -61,12 +61,12 @@ public async Task<IReadOnlyDictionary<Guid,EffectiveInventoryPolicy>> ResolveAsy
 var ids=productIds.Distinct().ToArray();
 // A single query fetches the tenant, store and requested product policies. Precedence is then
 // applied in memory.
-var policies=await context.InventoryTrackingPolicies.AsNoTracking().Where(x=>(x.Scope==InventoryPolicyScope.Tenant&&x.TenantId==tenantId)||(x.Scope==InventoryPolicyScope.Store&&x.StoreId==storeId)||(x.Scope==InventoryPolicyScope.Product&&ids.Contains(x.ProductId!.Value))).ToListAsync(ct);
-var store=policies.SingleOrDefault(x=>x.Scope==InventoryPolicyScope.Store&&x.StoreId==storeId);
-var tenant=policies.SingleOrDefault(x=>x.Scope==InventoryPolicyScope.Tenant);
+var policies=await context.InventoryTrackingPolicies.AsNoTracking().Where(x=>(x.Scope==InventoryPolicyScope.TENANT&&x.TenantId==tenantId)||(x.Scope==InventoryPolicyScope.STORE&&x.StoreId==storeId)||(x.Scope==InventoryPolicyScope.PRODUCT&&ids.Contains(x.ProductId!.Value))).ToListAsync(ct);
+var store=policies.SingleOrDefault(x=>x.Scope==InventoryPolicyScope.STORE&&x.StoreId==storeId);
+var tenant=policies.SingleOrDefault(x=>x.Scope==InventoryPolicyScope.TENANT);
 // Product overrides store, which overrides tenant. With no policy at any level, the product
 // resolves to Untracked with null source fields.
-return ids.ToDictionary(id=>id,id=>{var source=policies.SingleOrDefault(x=>x.Scope==InventoryPolicyScope.Product&&x.ProductId==id)??store??tenant;return new EffectiveInventoryPolicy(id,source?.Mode??InventoryTrackingMode.Untracked,source?.Scope,source?.Id,source?.Version);});
+return ids.ToDictionary(id=>id,id=>{var source=policies.SingleOrDefault(x=>x.Scope==InventoryPolicyScope.PRODUCT&&x.ProductId==id)??store??tenant;return new EffectiveInventoryPolicy(id,source?.Mode??InventoryTrackingMode.NOT_TRACKED,source?.Scope,source?.Id,source?.Version);});
 }
 }
 static class InventoryCoordinator{
@@ -83,9 +83,9 @@ return new InventoryMovement(balance,type,direction,quantity,true,origin,sourceT
 internal static InventoryMovement ApplyPhysicalPosSale(InventoryBalance balance,InventoryMovementType type,decimal quantity,InventoryOrigin origin,InventorySourceType sourceType,Guid sourceEntityId,Guid sourceTransactionId,Guid operationId,string? sourceReference,string actor,DateTimeOffset occurredAt,Guid originalProductId,Guid terminalId,string? evidence=null){
 // Only sale and sale-cancellation movements from a tenant or terminal origin may use this path.
 // The movement is always recorded as Out.
-if(type is not (InventoryMovementType.Sale or InventoryMovementType.SaleCancellationAdjustment) || origin is not (InventoryOrigin.Tenant or InventoryOrigin.Terminal) || sourceType is not (InventorySourceType.Sale or InventorySourceType.SaleCorrection))throw new InvalidOperationException("Physical POS Sale inventory scope is invalid.");
+if(type is not (InventoryMovementType.SALE_OUT or InventoryMovementType.EXCHANGE_SALE_OUT) || origin is not (InventoryOrigin.ONLINE_POS or InventoryOrigin.OFFLINE_POS) || sourceType is not (InventorySourceType.SALE_LINE or InventorySourceType.EXCHANGE_NEW_LINE))throw new InvalidOperationException("Physical POS Sale inventory scope is invalid.");
 var (previous,after)=balance.ApplyPhysicalPosSale(quantity);
-return new InventoryMovement(balance,type,InventoryDirection.Out,quantity,true,origin,sourceType,sourceEntityId,sourceTransactionId,operationId,sourceReference,actor,occurredAt,previous,after,originalProductId,terminalId,evidence);
+return new InventoryMovement(balance,type,InventoryDirection.OUT,quantity,true,origin,sourceType,sourceEntityId,sourceTransactionId,operationId,sourceReference,actor,occurredAt,previous,after,originalProductId,terminalId,evidence);
 }
 /// <summary>
 /// The third argument true makes set_config local to the current transaction, so the flag ends with

@@ -24,17 +24,105 @@ public sealed partial class JalnoVexTesterCatalogImportService : IJalnoVexTester
         _db = db;
     }
 
+    /// <summary>
+    /// Imports the catalogue and stock files named by the command after checking their SHA-256
+    /// against the command: categories, tax classes and the DRS fee configuration are ensured,
+    /// every merchandise row becomes (or reuses) a product with its unit barcode, primary category
+    /// and a JALNOVEX EAN mapping, and a store without a balance for the product gets an opening
+    /// balance from the stock file (negative source stock opens at zero, missing stock opens
+    /// nothing). The whole import is one transaction under a per-tenant lock; an import that finds
+    /// every row already mapped changes nothing and reports Replayed.
+    /// </summary>
+    public async Task<JalnoVexTesterCatalogImportResult> ImportAsync(ImportJalnoVexTesterCatalogCommand c, CancellationToken ct = default)
+    {
+        Validate(c);
+        var catalogBytes = await File.ReadAllBytesAsync(c.CatalogPath, ct);
+        var stockBytes = await File.ReadAllBytesAsync(c.StockPath, ct);
+        var catalogHash = Convert.ToHexStringLower(SHA256.HashData(catalogBytes));
+        var stockHash = Convert.ToHexStringLower(SHA256.HashData(stockBytes));
+        if (!string.Equals(catalogHash, c.CatalogSha256?.Trim(), StringComparison.OrdinalIgnoreCase) || !string.Equals(stockHash, c.StockSha256?.Trim(), StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("JALNOVEX_SOURCE_HASH_MISMATCH");
+        var source = Parse(catalogBytes, stockBytes);
+        await EnsureAdvisoryStoreTrackingAsync(c, ct);
+        await using var tx = await _db.Database.BeginTransactionAsync(System.Data.IsolationLevel.ReadCommitted, ct);
+        var lockKey = "jallavan-jalnovex-tester-import:" + c.TenantId.ToString("N");
+        await _db.Database.ExecuteSqlInterpolatedAsync($"SELECT pg_advisory_xact_lock(hashtextextended({lockKey}, 0))", ct);
+        var tenant = await _db.Tenants.SingleAsync(x => x.Id == c.TenantId, ct);
+        var store = await _db.Stores.SingleAsync(x => x.Id == c.StoreId && x.TenantId == c.TenantId, ct);
+        var mappings = await _db.LegacyIdentifiers.Where(x => x.SourceSystem == SourceSystem && x.SourceInstance == SourceInstance && x.Kind == LegacyKind.EAN && x.ProductId != null)
+            .ToDictionaryAsync(x => x.Value, x => x.ProductId!.Value, StringComparer.Ordinal, ct);
+        var replayed = source.Products.Count > 0 && source.Products.All(x => mappings.ContainsKey(x.Ean));
+        if (replayed)
+        {
+            await tx.CommitAsync(ct);
+            return Result(source, 0, source.Products.Count, source.Products.Count, true, catalogHash, stockHash);
+        }
+        var categories = await EnsureCategories(tenant, source.Groups, ct);
+        var taxClasses = await EnsureTaxClasses(source.Products.Select(x => source.GroupByNumber[x.GroupNumber].TaxPercent).Distinct().OrderBy(x => x), c.EffectiveAt, ct);
+        var drs = source.DrsQuantities.Count > 0 ? await EnsureDrs(c.EffectiveAt, ct) : null;
+        var eans = source.Products.Select(x => x.Ean).ToArray();
+        var byBarcode = (await _db.Barcodes.Where(x => eans.Contains(x.Value) && x.Type == BarcodeType.UNIT && x.Status == RecordStatus.ACTIVE).ToListAsync(ct))
+            .GroupBy(x => x.Value).ToDictionary(x => x.Key, x => x.First().ProductId, StringComparer.Ordinal);
+        var balances = (await _db.InventoryBalances.Where(x => x.StoreId == c.StoreId).Select(x => x.ProductId).ToListAsync(ct)).ToHashSet();
+        int imported = 0, reused = 0, mapped = 0;
+        foreach (var row in source.Products)
+        {
+            TenantProduct product;
+            if (mappings.TryGetValue(row.Ean, out var mappedId) || byBarcode.TryGetValue(row.Ean, out mappedId))
+            {
+                product = await _db.Products.SingleAsync(x => x.Id == mappedId, ct);
+                reused++;
+            }
+            else
+            {
+                var group = source.GroupByNumber[row.GroupNumber];
+                var drsQuantity = source.DrsQuantities.GetValueOrDefault(row.Ean);
+                product = new TenantProduct(tenant, row.Name, row.Amount, row.Unit, row.Price, Math.Max(0m, source.PurchasePrices.GetValueOrDefault(row.Ean)), 0m,
+                    taxClasses[group.TaxPercent].Id, null, null, drsQuantity > 0m ? DrsState.ON : DrsState.OFF, drsQuantity > 0m ? drs!.Id : null,
+                    row.GroupNumber == 3, null, null, drsQuantity > 0m ? drsQuantity : 1m);
+                _db.Add(product);
+                _db.Add(new ProductBarcode(tenant, product, row.Ean, BarcodeType.UNIT, 1m, SourceSystem, Child(c.OperationId, "BARCODE:" + row.Ean)));
+                if (categories.TryGetValue(row.GroupNumber, out var category)) _db.Add(new ProductCategoryAssignment(tenant, product, category, true));
+                imported++;
+            }
+            if (!mappings.ContainsKey(row.Ean))
+            {
+                _db.Add(LegacyIdentifier.ForProduct(tenant, product, SourceSystem, SourceInstance, LegacyKind.EAN, row.Ean));
+                mappings[row.Ean] = product.Id;
+                mapped++;
+            }
+            if (!balances.Contains(product.Id) && source.Stock.TryGetValue(row.Ean, out var stock))
+            {
+                var quantity = Math.Max(0m, stock);
+                var operationId = Child(c.OperationId, "STOCK:" + row.Ean);
+                var balance = new InventoryBalance(tenant, store, product, quantity);
+                var epoch = new InventoryTrackingEpoch(balance, InventoryTrackingEpochKind.OPENING, quantity, operationId, c.Actor, "JalnoVex Tester stock import", c.EffectiveAt, null);
+                balance.AttachOpeningEpoch(epoch.Id);
+                var movement = new InventoryMovement(balance, InventoryMovementType.OPENING_BALANCE, InventoryDirection.IN, quantity, true,
+                    InventoryOrigin.MIGRATION, InventorySourceType.OPENING, balance.Id, balance.Id, operationId, "JALNOVEX:" + row.Ean,
+                    c.Actor, c.EffectiveAt, 0m, quantity, product.Id, trackingEpochId: epoch.Id, ledgerSequence: 1);
+                epoch.LinkBaseline(movement.Id);
+                _db.AddRange(balance, epoch, movement);
+                balances.Add(product.Id);
+            }
+        }
+        await InventoryCoordinator.AuthorizeWrite(_db, ct);
+        await _db.SaveChangesAsync(ct);
+        await tx.CommitAsync(ct);
+        return Result(source, imported, reused, mapped, false, catalogHash, stockHash);
+    }
+
     private async Task EnsureAdvisoryStoreTrackingAsync(ImportJalnoVexTesterCatalogCommand c, CancellationToken ct)
     {
-        var policy = await _db.InventoryTrackingPolicies.AsNoTracking().SingleOrDefaultAsync(x => x.Scope == InventoryPolicyScope.Store && x.StoreId == c.StoreId, ct);
+        var policy = await _db.InventoryTrackingPolicies.AsNoTracking().SingleOrDefaultAsync(x => x.Scope == InventoryPolicyScope.STORE && x.StoreId == c.StoreId, ct);
         if (policy is not null)
         {
             // An existing store policy that is Disabled stops the import. Advisory or other
             // existing modes are kept as they are and never overwritten.
-            if (policy.Mode == InventoryTrackingMode.Disabled) throw new InvalidOperationException("JALNOVEX_TESTER_STORE_INVENTORY_REBASELINE_REQUIRED");
+            if (policy.Mode == InventoryTrackingMode.NOT_TRACKED) throw new InvalidOperationException("JALNOVEX_TESTER_STORE_INVENTORY_REBASELINE_REQUIRED");
             return;
         }
-        await new EfInventoryPolicyService(_db).SetAsync(new SetInventoryPolicyCommand(c.TenantId, InventoryPolicyScope.Store, c.StoreId, InventoryTrackingMode.Advisory, c.Actor, Child(c.OperationId, "STORE-INVENTORY-TRACKING"), "JalnoVex Tester catalogue requires advisory physical POS inventory tracking."), ct);
+        await new EfInventoryPolicyService(_db).SetAsync(new SetInventoryPolicyCommand(c.TenantId, InventoryPolicyScope.STORE, c.StoreId, InventoryTrackingMode.TRACKED_ADVISORY, c.Actor, Child(c.OperationId, "STORE-INVENTORY-TRACKING"), "JalnoVex Tester catalogue requires advisory physical POS inventory tracking."), ct);
         // Clears the change tracker after the policy service writes, so later queries in this
         // import reload state instead of reusing tracked entities.
         _db.ChangeTracker.Clear();
@@ -42,7 +130,7 @@ public sealed partial class JalnoVexTesterCatalogImportService : IJalnoVexTester
 
     private async Task<Dictionary<int, TenantCategory>> EnsureCategories(Tenant tenant, IReadOnlyList<Group> groups, CancellationToken ct)
     {
-        var existing = await _db.Categories.Where(x => x.Status == TenantCategoryStatus.Active).ToListAsync(ct);
+        var existing = await _db.Categories.Where(x => x.Status == RecordStatus.ACTIVE).ToListAsync(ct);
         var result = new Dictionary<int, TenantCategory>();
         // Group 10 and non-positive group numbers never become categories, which matches the
         // filter in Parse and the count in Result.
@@ -72,7 +160,7 @@ public sealed partial class JalnoVexTesterCatalogImportService : IJalnoVexTester
         foreach (var percent in rates)
         {
             var code = $"HU-{percent}";
-            var taxClass = await _db.TaxClasses.SingleOrDefaultAsync(x => x.Country == "HU" && x.Code == code && x.Status == TaxClassStatus.Active, ct);
+            var taxClass = await _db.TaxClasses.SingleOrDefaultAsync(x => x.Country == "HU" && x.Code == code && x.Status == RecordStatus.ACTIVE, ct);
             if (taxClass is null)
             {
                 taxClass = new TaxClass("HU", code, $"Hungary {percent}%");
@@ -91,7 +179,7 @@ public sealed partial class JalnoVexTesterCatalogImportService : IJalnoVexTester
         // Reuses the most recently started active 50 HUF configuration that is valid at
         // effectiveAt. A new one is created only if none covers that instant.
         var drs = await _db.DrsConfigurations
-            .Where(x => x.Market == "HU" && x.Currency == "HUF" && x.FeeAmount == 50m && x.Status == DrsConfigurationStatus.Active && x.ValidFrom <= effectiveAt && (x.ValidUntil == null || x.ValidUntil > effectiveAt))
+            .Where(x => x.Market == "HU" && x.Currency == "HUF" && x.FeeAmount == 50m && x.Status == RecordStatus.ACTIVE && x.ValidFrom <= effectiveAt && (x.ValidUntil == null || x.ValidUntil > effectiveAt))
             .OrderByDescending(x => x.ValidFrom)
             .FirstOrDefaultAsync(ct);
         if (drs is not null) return drs;

@@ -11,7 +11,7 @@ internal static class LotCoordinator
         EffectiveLotPolicy policy,InventoryBalance balance,LotEffectType type,LotEffectSourceType sourceType,Guid sourceEntityId,Guid? sourceLineId,Guid operationId,
         string actor,DateTimeOffset at,DateOnly businessDate,CancellationToken ct,bool allowPhysicalPosShortfall = false)
     {
-        if(quantity==0 || policy.TrackingMode==LotTrackingMode.Off) return [];
+        if(quantity==0 || policy.TrackingMode==LotTrackingMode.NOT_USED) return [];
         // Row lock on the authority serialises every lot write for this store and product; each
         // method takes it first, so projections are always locked after it in the same order.
         var authority=await db.LotAuthorities.FromSqlInterpolated($"""
@@ -19,9 +19,9 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={
 """).SingleOrDefaultAsync(ct);
         // No active epoch means lots are not authoritative yet; only the required mode (outside a
         // physical POS shortfall) treats that as an error, otherwise the sale proceeds untracked.
-        if(authority is null || authority.State!=LotAuthorityState.Active || authority.CurrentEpochId is null)
+        if(authority is null || authority.State!=LotAuthorityState.ACTIVE || authority.CurrentEpochId is null)
         {
-            if(policy.TrackingMode==LotTrackingMode.FefoRequired && !allowPhysicalPosShortfall) throw new InvalidOperationException("LOT_BASELINE_REQUIRED");
+            if(policy.TrackingMode==LotTrackingMode.REQUIRED && !allowPhysicalPosShortfall) throw new InvalidOperationException("LOT_BASELINE_REQUIRED");
             return [];
         }
         var epoch=authority.CurrentEpochId.Value;
@@ -49,8 +49,8 @@ SELECT p.* FROM jallavan.lot_projections p JOIN jallavan.inventory_lots l ON l.i
         var eligible=rows.Where(x=>Eligible(lots[x.LotId])).ToArray();
         // Unlotted stock adds to capacity only under FefoPositionFirst; otherwise it is never
         // consumed here.
-        var capacity=eligible.Sum(x=>x.RemainingQuantity)+(policy.UnlottedSalePolicy==UnlottedSalePolicy.FefoPositionFirst ? unlotted.RemainingQuantity : 0);
-        if(capacity<quantity && policy.TrackingMode==LotTrackingMode.FefoRequired && !allowPhysicalPosShortfall) throw new InvalidOperationException("INSUFFICIENT_ELIGIBLE_LOT_QUANTITY");
+        var capacity=eligible.Sum(x=>x.RemainingQuantity)+(policy.UnlottedSalePolicy==UnlottedSalePolicy.ALLOW_AFTER_KNOWN_LOTS ? unlotted.RemainingQuantity : 0);
+        if(capacity<quantity && policy.TrackingMode==LotTrackingMode.REQUIRED && !allowPhysicalPosShortfall) throw new InvalidOperationException("INSUFFICIENT_ELIGIBLE_LOT_QUANTITY");
         // When a shortfall is tolerated, allocation stops at capacity and the rest of the sale
         // leaves no lot effect.
         var remaining=Math.Min(quantity,capacity);
@@ -62,29 +62,29 @@ SELECT p.* FROM jallavan.lot_projections p JOIN jallavan.inventory_lots l ON l.i
         {
             if(remaining<=0) break;
             var take=Math.Min(item.RemainingQuantity,remaining);
-            var e=item.Apply(InventoryDirection.Out,take);
+            var e=item.Apply(InventoryDirection.OUT,take);
             // Effect key is type, source, line and lot, so repeating the same allocation yields
             // the same key per lot.
-            var effect=new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.Lot,item.LotId,e.SequenceNo,type,InventoryDirection.Out,take,e.AuthorityBefore,e.AuthorityAfter,sourceType,sourceEntityId,sourceLineId,operationId,$"{type}:{sourceEntityId:N}:{lineKey}:LOT:{item.LotId:N}",actor,at);
-            db.Add(effect); result.Add(new LotAllocation(item.LotId,false,take,e.AuthorityBefore,e.AuthorityAfter,lots[item.LotId].ExpiryDate,ordinal++,effect.Id));
+            var effect=new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.LOT,item.LotId,e.Sequence,type,InventoryDirection.OUT,take,e.Before,e.After,sourceType,sourceEntityId,sourceLineId,operationId,$"{type}:{sourceEntityId:N}:{lineKey}:LOT:{item.LotId:N}",actor,at,null);
+            db.Add(effect); result.Add(new LotAllocation(item.LotId,false,take,e.Before,e.After,lots[item.LotId].ExpiryDate,ordinal++,effect.Id));
             remaining-=take;
         }
         // Unlotted stock is drawn only after every eligible lot, and never in required mode unless
         // a physical POS shortfall is allowed.
-        if(remaining>0 && (policy.TrackingMode==LotTrackingMode.FefoOptional || allowPhysicalPosShortfall) && policy.UnlottedSalePolicy==UnlottedSalePolicy.FefoPositionFirst)
+        if(remaining>0 && (policy.TrackingMode==LotTrackingMode.OPTIONAL || allowPhysicalPosShortfall) && policy.UnlottedSalePolicy==UnlottedSalePolicy.ALLOW_AFTER_KNOWN_LOTS)
         {
             var take=Math.Min(unlotted.RemainingQuantity,remaining);
             if(take>0)
             {
-                var e=unlotted.Apply(InventoryDirection.Out,take);
-                var effect=new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.Unlotted,null,e.SequenceNo,type,InventoryDirection.Out,take,e.AuthorityBefore,e.AuthorityAfter,sourceType,sourceEntityId,sourceLineId,operationId,$"{type}:{sourceEntityId:N}:{lineKey}:UNLOTTED",actor,at);
-                db.Add(effect); result.Add(new LotAllocation(null,true,take,e.AuthorityBefore,e.AuthorityAfter,null,ordinal++,effect.Id));
+                var e=unlotted.Apply(InventoryDirection.OUT,take);
+                var effect=new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.UNLOTTED,null,e.Sequence,type,InventoryDirection.OUT,take,e.Before,e.After,sourceType,sourceEntityId,sourceLineId,operationId,$"{type}:{sourceEntityId:N}:{lineKey}:UNLOTTED",actor,at,null);
+                db.Add(effect); result.Add(new LotAllocation(null,true,take,e.Before,e.After,null,ordinal++,effect.Id));
                 remaining-=take;
             }
         }
         // Second check covers required mode when unlotted stock could not be used to close the
         // gap.
-        if(remaining>0 && policy.TrackingMode==LotTrackingMode.FefoRequired && !allowPhysicalPosShortfall) throw new InvalidOperationException("INSUFFICIENT_ELIGIBLE_LOT_QUANTITY");
+        if(remaining>0 && policy.TrackingMode==LotTrackingMode.REQUIRED && !allowPhysicalPosShortfall) throw new InvalidOperationException("INSUFFICIENT_ELIGIBLE_LOT_QUANTITY");
         return result;
     }
 
@@ -97,7 +97,7 @@ SELECT p.* FROM jallavan.lot_projections p JOIN jallavan.inventory_lots l ON l.i
     {
         // With tracking off, lot rows are still recorded if the lots table exists; to_regclass
         // yields empty text when it is absent.
-        if(policy.TrackingMode==LotTrackingMode.Off)
+        if(policy.TrackingMode==LotTrackingMode.NOT_USED)
         {
             var table=await db.Database.SqlQueryRaw<string>("SELECT COALESCE(to_regclass('jallavan.inventory_lots')::text,'') AS \"Value\"").SingleAsync(ct);
             if(table.Length==0) return false;
@@ -105,16 +105,16 @@ SELECT p.* FROM jallavan.lot_projections p JOIN jallavan.inventory_lots l ON l.i
         foreach(var source in receivedLots)
         {
             var exists=await db.InventoryLots.AnyAsync(x=>x.Id==source.Id,ct);
-            if(!exists) db.Add(new InventoryLot(source.Id,tenantId,storeId,productId,InventoryLotSource.Receiving,source.ExpiryDate,source.SupplierLotNumber,source.Id,operationId,actor));
+            if(!exists) db.Add(new InventoryLot(source.Id,tenantId,storeId,productId,InventoryLotSource.RECEIVING,source.ExpiryDate,source.SupplierLotNumber,source.Id,operationId,actor));
         }
         // Returns false when nothing was posted to projections, even if lots were inserted above.
-        if(policy.TrackingMode==LotTrackingMode.Off || sellableQuantity==0) return false;
+        if(policy.TrackingMode==LotTrackingMode.NOT_USED || sellableQuantity==0) return false;
         var authority=await db.LotAuthorities.FromSqlInterpolated($"""
 SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={productId} FOR UPDATE
 """).SingleOrDefaultAsync(ct);
-        if(authority is null || authority.State!=LotAuthorityState.Active || authority.CurrentEpochId is null)
+        if(authority is null || authority.State!=LotAuthorityState.ACTIVE || authority.CurrentEpochId is null)
         {
-            if(policy.TrackingMode==LotTrackingMode.FefoRequired) throw new InvalidOperationException("LOT_BASELINE_REQUIRED");
+            if(policy.TrackingMode==LotTrackingMode.REQUIRED) throw new InvalidOperationException("LOT_BASELINE_REQUIRED");
             return false;
         }
         if(balance is null) throw new InventoryNotInitializedException(productId);
@@ -138,18 +138,18 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={
             // A new projection per receipt; this assumes the lot has none in the current epoch.
             var projection=new LotProjection(lot,epochEntity,0);
             db.Add(projection);
-            var e=projection.Apply(InventoryDirection.In,take);
-            db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.Lot,lot.Id,e.SequenceNo,LotEffectType.Receipt,InventoryDirection.In,take,e.AuthorityBefore,e.AuthorityAfter,LotEffectSourceType.Receiving,receivingLineId,receivingLineId,operationId,$"RECEIVING_IN:{receivingLineId:N}:LOT:{lot.Id:N}",actor,at,$"Order:{ordinal++}"));
+            var e=projection.Apply(InventoryDirection.IN,take);
+            db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.LOT,lot.Id,e.Sequence,LotEffectType.RECEIVING_IN,InventoryDirection.IN,take,e.Before,e.After,LotEffectSourceType.RECEIVING_LINE,receivingLineId,receivingLineId,operationId,$"RECEIVING_IN:{receivingLineId:N}:LOT:{lot.Id:N}",actor,at,$"Order:{ordinal++}"));
             remaining-=take;
         }
         // Sellable quantity beyond the lot quantities goes to unlotted stock, which only optional
         // mode with unlotted sales not excluded accepts.
         if(remaining>0)
         {
-            if(policy.TrackingMode==LotTrackingMode.FefoRequired || policy.UnlottedSalePolicy==UnlottedSalePolicy.Excluded) throw new InvalidOperationException("RECEIVING_LOT_QUANTITY_MISMATCH");
+            if(policy.TrackingMode==LotTrackingMode.REQUIRED || policy.UnlottedSalePolicy==UnlottedSalePolicy.BLOCK_IF_KNOWN_LOTS_INSUFFICIENT) throw new InvalidOperationException("RECEIVING_LOT_QUANTITY_MISMATCH");
             var unlotted=await db.UnlottedProjections.FromSqlInterpolated($"SELECT * FROM jallavan.unlotted_projections WHERE authority_epoch_id={epoch} FOR UPDATE").SingleAsync(ct);
-            var e=unlotted.Apply(InventoryDirection.In,remaining);
-            db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.Unlotted,null,e.SequenceNo,LotEffectType.Receipt,InventoryDirection.In,remaining,e.AuthorityBefore,e.AuthorityAfter,LotEffectSourceType.Receiving,receivingLineId,receivingLineId,operationId,$"RECEIVING_IN:{receivingLineId:N}:UNLOTTED",actor,at));
+            var e=unlotted.Apply(InventoryDirection.IN,remaining);
+            db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.UNLOTTED,null,e.Sequence,LotEffectType.RECEIVING_IN,InventoryDirection.IN,remaining,e.Before,e.After,LotEffectSourceType.RECEIVING_LINE,receivingLineId,receivingLineId,operationId,$"RECEIVING_IN:{receivingLineId:N}:UNLOTTED",actor,at,null));
         }
         return true;
     }
@@ -158,20 +158,20 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={
         decimal quantity,EffectiveLotPolicy policy,InventoryBalance balance,Guid operationId,string actor,DateTimeOffset at,DateOnly businessDate,
         LotEffectType type,CancellationToken ct)
     {
-        if(quantity==0 || policy.TrackingMode==LotTrackingMode.Off) return false;
+        if(quantity==0 || policy.TrackingMode==LotTrackingMode.NOT_USED) return false;
         var authority=await db.LotAuthorities.FromSqlInterpolated($"""
 SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={productId} FOR UPDATE
 """).SingleOrDefaultAsync(ct);
-        if(authority is null || authority.State!=LotAuthorityState.Active || authority.CurrentEpochId is null)
+        if(authority is null || authority.State!=LotAuthorityState.ACTIVE || authority.CurrentEpochId is null)
         {
-            if(policy.TrackingMode==LotTrackingMode.FefoRequired) throw new InvalidOperationException("LOT_BASELINE_REQUIRED");
+            if(policy.TrackingMode==LotTrackingMode.REQUIRED) throw new InvalidOperationException("LOT_BASELINE_REQUIRED");
             return false;
         }
         var epoch=authority.CurrentEpochId.Value;
         // Restores in reverse allocation order, newest effect first, so a partial return undoes
         // the last-taken lot first.
         var originals=await db.LotQuantityEffects.AsNoTracking()
-            .Where(x=>x.SourceType==LotEffectSourceType.Sale && x.SourceEntityId==originalSaleLineId && x.Direction==InventoryDirection.Out)
+            .Where(x=>x.SourceType==LotEffectSourceType.SALE_LINE && x.SourceEntityId==originalSaleLineId && x.Direction==InventoryDirection.OUT)
             .OrderByDescending(x=>x.CreatedAt).ThenByDescending(x=>x.Id).ToListAsync(ct);
         // A return above the lot-tracked quantity of the sale is refused before any write.
         if(originals.Sum(x=>x.Quantity)<quantity) throw new InvalidOperationException("RETURN_EXCEEDS_ORIGINAL_LOT_ALLOCATION");
@@ -183,7 +183,7 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={
             // effects actually consumed.
             if(original.AuthorityEpochId!=epoch) throw new InvalidOperationException("RETURN_LOT_AUTHORITY_CHANGED");
             var take=Math.Min(original.Quantity,remaining);
-            if(original.Target==LotEffectTarget.Lot)
+            if(original.Target==LotEffectTarget.LOT)
             {
                 var lot=await db.InventoryLots.SingleAsync(x=>x.Id==original.LotId && x.StoreId==storeId && x.ProductId==productId,ct);
                 // The original lot must still be sellable; stock is never put back into a blocked
@@ -191,16 +191,16 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={
                 if(lot.Blocked || (lot.ExpiryDate is not null && LotExpiryRules.IsExpired(lot.ExpiryDate.Value,businessDate)))
                     throw new InvalidOperationException("RETURN_ORIGINAL_LOT_NOT_SELLABLE");
                 var projection=await db.LotProjections.FromSqlInterpolated($"SELECT * FROM jallavan.lot_projections WHERE authority_epoch_id={epoch} AND lot_id={lot.Id} FOR UPDATE").SingleAsync(ct);
-                var e=projection.Apply(InventoryDirection.In,take);
+                var e=projection.Apply(InventoryDirection.IN,take);
                 // Keyed by the original effect id so each return line restores each original
                 // effect at most once.
-                db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.Lot,lot.Id,e.SequenceNo,type,InventoryDirection.In,take,e.AuthorityBefore,e.AuthorityAfter,LotEffectSourceType.Return,returnLineId,returnLineId,operationId,$"{type}:{returnLineId:N}:ORIGINAL:{original.Id:N}",actor,at,$"OriginalSaleLine:{originalSaleLineId}"));
+                db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.LOT,lot.Id,e.Sequence,type,InventoryDirection.IN,take,e.Before,e.After,LotEffectSourceType.RETURN_LINE,returnLineId,returnLineId,operationId,$"{type}:{returnLineId:N}:ORIGINAL:{original.Id:N}",actor,at,$"OriginalSaleLine:{originalSaleLineId}"));
             }
             else
             {
                 var u=await db.UnlottedProjections.FromSqlInterpolated($"SELECT * FROM jallavan.unlotted_projections WHERE authority_epoch_id={epoch} FOR UPDATE").SingleAsync(ct);
-                var e=u.Apply(InventoryDirection.In,take);
-                db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.Unlotted,null,e.SequenceNo,type,InventoryDirection.In,take,e.AuthorityBefore,e.AuthorityAfter,LotEffectSourceType.Return,returnLineId,returnLineId,operationId,$"{type}:{returnLineId:N}:ORIGINAL:{original.Id:N}",actor,at,$"OriginalSaleLine:{originalSaleLineId}"));
+                var e=u.Apply(InventoryDirection.IN,take);
+                db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.UNLOTTED,null,e.Sequence,type,InventoryDirection.IN,take,e.Before,e.After,LotEffectSourceType.RETURN_LINE,returnLineId,returnLineId,operationId,$"{type}:{returnLineId:N}:ORIGINAL:{original.Id:N}",actor,at,$"OriginalSaleLine:{originalSaleLineId}"));
             }
             remaining-=take;
         }
@@ -215,19 +215,19 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={
     {
         // Unlike sales and returns, a zero quantity is not short-circuited; with no allocations
         // the sum check passes and true is returned with no effects.
-        if(policy.TrackingMode==LotTrackingMode.Off) return false;
+        if(policy.TrackingMode==LotTrackingMode.NOT_USED) return false;
         var authority=await db.LotAuthorities.FromSqlInterpolated($"""
 SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={productId} FOR UPDATE
 """).SingleOrDefaultAsync(ct);
-        if(authority is null || authority.State!=LotAuthorityState.Active || authority.CurrentEpochId is null)
+        if(authority is null || authority.State!=LotAuthorityState.ACTIVE || authority.CurrentEpochId is null)
         {
-            if(policy.TrackingMode==LotTrackingMode.FefoRequired) throw new InvalidOperationException("LOT_BASELINE_REQUIRED");
+            if(policy.TrackingMode==LotTrackingMode.REQUIRED) throw new InvalidOperationException("LOT_BASELINE_REQUIRED");
             return false;
         }
         // Allocations must add up exactly to the adjustment; each must also be positive, checked
         // per item below.
         if(allocations.Sum(x=>x.Quantity)!=quantity) throw new InvalidOperationException("LOT_ADJUSTMENT_SUM_MISMATCH");
-        if(policy.TrackingMode==LotTrackingMode.FefoRequired && allocations.Any(x=>x.Unlotted))
+        if(policy.TrackingMode==LotTrackingMode.REQUIRED && allocations.Any(x=>x.Unlotted))
             throw new InvalidOperationException("REQUIRED_LOT_MODE_DISALLOWS_UNLOTTED");
         var epoch=authority.CurrentEpochId.Value;
         var epochEntity=await db.LotAuthorityEpochs.SingleAsync(x=>x.Id==epoch,ct);
@@ -238,10 +238,10 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={
             if(a.Unlotted)
             {
                 var u=await db.UnlottedProjections.FromSqlInterpolated($"SELECT * FROM jallavan.unlotted_projections WHERE authority_epoch_id={epoch} FOR UPDATE").SingleAsync(ct);
-                var e=u.Apply(direction,a.Quantity);
+                var ue=u.Apply(direction,a.Quantity);
                 // The ordinal keeps keys unique when one adjustment touches unlotted stock more
                 // than once.
-                db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.Unlotted,null,e.SequenceNo,direction==InventoryDirection.In?LotEffectType.AdjustmentIn:LotEffectType.AdjustmentOut,direction,a.Quantity,e.AuthorityBefore,e.AuthorityAfter,LotEffectSourceType.Adjustment,operationId,operationId,operationId,$"ADJUSTMENT:{operationId:N}:UNLOTTED:{ordinal++}",actor,at));
+                db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.UNLOTTED,null,ue.Sequence,direction==InventoryDirection.IN?LotEffectType.ADJUSTMENT_IN:LotEffectType.ADJUSTMENT_OUT,direction,a.Quantity,ue.Before,ue.After,LotEffectSourceType.MANUAL_ADJUSTMENT,operationId,operationId,operationId,$"ADJUSTMENT:{operationId:N}:UNLOTTED:{ordinal++}",actor,at,null));
                 continue;
             }
             InventoryLot lot;
@@ -250,8 +250,8 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={
             else
             {
                 // An out adjustment cannot create a lot; a lot is only created for an in movement.
-                if(direction==InventoryDirection.Out) throw new InvalidOperationException("OUT_REQUIRES_EXISTING_LOT");
-                lot=new InventoryLot(Guid.CreateVersion7(),tenantId,storeId,productId,InventoryLotSource.Adjustment,a.NewLotExpiry,a.SupplierLotNumber,null,operationId,actor);
+                if(direction==InventoryDirection.OUT) throw new InvalidOperationException("OUT_REQUIRES_EXISTING_LOT");
+                lot=new InventoryLot(Guid.CreateVersion7(),tenantId,storeId,productId,InventoryLotSource.ADJUSTMENT_OBSERVED,a.NewLotExpiry,a.SupplierLotNumber,null,operationId,actor);
                 db.Add(lot);
             }
             var projection=await db.LotProjections.FromSqlInterpolated($"SELECT * FROM jallavan.lot_projections WHERE authority_epoch_id={epoch} AND lot_id={lot.Id} FOR UPDATE").SingleOrDefaultAsync(ct);
@@ -259,12 +259,12 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={
             // down.
             if(projection is null)
             {
-                if(direction==InventoryDirection.Out) throw new InvalidOperationException("LOT_NOT_IN_ACTIVE_AUTHORITY");
+                if(direction==InventoryDirection.OUT) throw new InvalidOperationException("LOT_NOT_IN_ACTIVE_AUTHORITY");
                 projection=new LotProjection(lot,epochEntity,0);
                 db.Add(projection);
             }
             var e=projection.Apply(direction,a.Quantity);
-            db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.Lot,lot.Id,e.SequenceNo,direction==InventoryDirection.In?LotEffectType.AdjustmentIn:LotEffectType.AdjustmentOut,direction,a.Quantity,e.AuthorityBefore,e.AuthorityAfter,LotEffectSourceType.Adjustment,operationId,operationId,operationId,$"ADJUSTMENT:{operationId:N}:LOT:{lot.Id:N}:{ordinal++}",actor,at));
+            db.Add(new LotQuantityEffect(tenantId,storeId,productId,epoch,LotEffectTarget.LOT,lot.Id,e.Sequence,direction==InventoryDirection.IN?LotEffectType.ADJUSTMENT_IN:LotEffectType.ADJUSTMENT_OUT,direction,a.Quantity,e.Before,e.After,LotEffectSourceType.MANUAL_ADJUSTMENT,operationId,operationId,operationId,$"ADJUSTMENT:{operationId:N}:LOT:{lot.Id:N}:{ordinal++}",actor,at,null));
         }
         return true;
     }
@@ -272,13 +272,13 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={
     internal static async Task<bool> ApplyStocktakeAsync(FoundationDbContext db,StocktakeLine line,
         StocktakeCountAttempt productAttempt,InventoryBalance balance,EffectiveLotPolicy policy,Guid operationId,string actor,DateTimeOffset at,CancellationToken ct)
     {
-        if(policy.TrackingMode==LotTrackingMode.Off) return false;
+        if(policy.TrackingMode==LotTrackingMode.NOT_USED) return false;
         var authority=await db.LotAuthorities.FromSqlInterpolated($"""
 SELECT * FROM jallavan.lot_authorities WHERE store_id={line.StoreId} AND product_id={line.ProductId} FOR UPDATE
 """).SingleOrDefaultAsync(ct);
-        if(authority is null || authority.State!=LotAuthorityState.Active || authority.CurrentEpochId is null)
+        if(authority is null || authority.State!=LotAuthorityState.ACTIVE || authority.CurrentEpochId is null)
         {
-            if(policy.TrackingMode==LotTrackingMode.FefoRequired) throw new InvalidOperationException("LOT_BASELINE_REQUIRED");
+            if(policy.TrackingMode==LotTrackingMode.REQUIRED) throw new InvalidOperationException("LOT_BASELINE_REQUIRED");
             return false;
         }
         var epoch=authority.CurrentEpochId.Value;
@@ -292,8 +292,8 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={line.StoreId} AND product
         // skip lot tracking until re-baselined.
         if(accepted.Length==0)
         {
-            if(policy.TrackingMode==LotTrackingMode.FefoRequired) throw new InvalidOperationException("LOT_COUNTS_REQUIRED");
-            authority.Mark(LotAuthorityState.PendingBaseline);
+            if(policy.TrackingMode==LotTrackingMode.REQUIRED) throw new InvalidOperationException("LOT_COUNTS_REQUIRED");
+            authority.Mark(LotAuthorityState.NEEDS_BASELINE);
             return false;
         }
         // Lot counts must add up exactly to the product-level physical count.
@@ -302,18 +302,18 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={line.StoreId} AND product
         // order.
         var rows=await db.LotProjections.FromSqlInterpolated($"SELECT * FROM jallavan.lot_projections WHERE authority_epoch_id={epoch} ORDER BY lot_id FOR UPDATE").ToListAsync(ct);
         var unlotted=await db.UnlottedProjections.FromSqlInterpolated($"SELECT * FROM jallavan.unlotted_projections WHERE authority_epoch_id={epoch} FOR UPDATE").SingleAsync(ct);
-        if(policy.TrackingMode==LotTrackingMode.FefoRequired)
+        if(policy.TrackingMode==LotTrackingMode.REQUIRED)
         {
             // Required mode needs every projection counted and no unlotted stock.
-            if(accepted.Any(x=>x.Target==LotEffectTarget.Unlotted && x.PhysicalQuantity>0)) throw new InvalidOperationException("FULL_LOT_COUNT_REQUIRED");
-            if(rows.Any(x=>!accepted.Any(a=>a.Target==LotEffectTarget.Lot && a.LotId==x.LotId))) throw new InvalidOperationException("FULL_LOT_COUNT_REQUIRED");
+            if(accepted.Any(x=>x.Target==LotEffectTarget.UNLOTTED && x.PhysicalQuantity>0)) throw new InvalidOperationException("FULL_LOT_COUNT_REQUIRED");
+            if(rows.Any(x=>!accepted.Any(a=>a.Target==LotEffectTarget.LOT && a.LotId==x.LotId))) throw new InvalidOperationException("FULL_LOT_COUNT_REQUIRED");
         }
         decimal lotDelta=0;
         bool changed=false;
         // Lots before unlotted, each by id, gives a fixed effect order for the same counts.
         foreach(var count in accepted.OrderBy(x=>x.Target).ThenBy(x=>x.LotId))
         {
-            if(count.Target==LotEffectTarget.Lot)
+            if(count.Target==LotEffectTarget.LOT)
             {
                 var row=rows.SingleOrDefault(x=>x.LotId==count.LotId) ?? throw new InvalidOperationException("COUNTED_LOT_NOT_IN_ACTIVE_AUTHORITY");
                 // The count recorded the sequence, version and quantity it saw; any movement since
@@ -325,9 +325,9 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={line.StoreId} AND product
                 if(delta!=0)
                 {
                     changed=true;
-                    var dir=delta>0?InventoryDirection.In:InventoryDirection.Out;
+                    var dir=delta>0?InventoryDirection.IN:InventoryDirection.OUT;
                     var e=row.Apply(dir,Math.Abs(delta));
-                    db.Add(new LotQuantityEffect(line.TenantId,line.StoreId,line.ProductId,epoch,LotEffectTarget.Lot,row.LotId,e.SequenceNo,dir==InventoryDirection.In?LotEffectType.StocktakeSurplus:LotEffectType.StocktakeShortage,dir,Math.Abs(delta),e.AuthorityBefore,e.AuthorityAfter,LotEffectSourceType.Stocktake,line.Id,line.Id,operationId,$"STOCKTAKE:{operationId:N}:LOT:{row.LotId:N}",actor,at,$"CountAttempt:{count.Id}"));
+                    db.Add(new LotQuantityEffect(line.TenantId,line.StoreId,line.ProductId,epoch,LotEffectTarget.LOT,row.LotId,e.Sequence,dir==InventoryDirection.IN?LotEffectType.STOCKTAKE_CORRECTION_IN:LotEffectType.STOCKTAKE_CORRECTION_OUT,dir,Math.Abs(delta),e.Before,e.After,LotEffectSourceType.STOCKTAKE_LINE,line.Id,line.Id,operationId,$"STOCKTAKE:{operationId:N}:LOT:{row.LotId:N}",actor,at,$"CountAttempt:{count.Id}"));
                 }
             }
             else
@@ -339,9 +339,9 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={line.StoreId} AND product
                 if(delta!=0)
                 {
                     changed=true;
-                    var dir=delta>0?InventoryDirection.In:InventoryDirection.Out;
+                    var dir=delta>0?InventoryDirection.IN:InventoryDirection.OUT;
                     var e=unlotted.Apply(dir,Math.Abs(delta));
-                    db.Add(new LotQuantityEffect(line.TenantId,line.StoreId,line.ProductId,epoch,LotEffectTarget.Unlotted,null,e.SequenceNo,dir==InventoryDirection.In?LotEffectType.StocktakeSurplus:LotEffectType.StocktakeShortage,dir,Math.Abs(delta),e.AuthorityBefore,e.AuthorityAfter,LotEffectSourceType.Stocktake,line.Id,line.Id,operationId,$"STOCKTAKE:{operationId:N}:UNLOTTED",actor,at,$"CountAttempt:{count.Id}"));
+                    db.Add(new LotQuantityEffect(line.TenantId,line.StoreId,line.ProductId,epoch,LotEffectTarget.UNLOTTED,null,e.Sequence,dir==InventoryDirection.IN?LotEffectType.STOCKTAKE_CORRECTION_IN:LotEffectType.STOCKTAKE_CORRECTION_OUT,dir,Math.Abs(delta),e.Before,e.After,LotEffectSourceType.STOCKTAKE_LINE,line.Id,line.Id,operationId,$"STOCKTAKE:{operationId:N}:UNLOTTED",actor,at,$"CountAttempt:{count.Id}"));
                 }
             }
         }

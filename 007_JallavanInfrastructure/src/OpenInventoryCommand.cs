@@ -14,4 +14,4 @@ public sealed record OpenInventoryCommand(
     string SourceReference,
     string Actor,
     DateTimeOffset EffectiveAt,
-    InventoryOrigin Origin = InventoryOrigin.NormalOperation);
+    InventoryOrigin Origin = InventoryOrigin.ADJUSTMENT);

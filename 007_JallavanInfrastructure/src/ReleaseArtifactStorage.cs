@@ -10,8 +10,8 @@ public static class ReleaseArtifactStorage
     public static string Key(Guid releaseId, SoftwareArtifactDescriptor a) => $"{releaseId:N}/{a.ArtifactId:N}/{a.FileName}";
     public static void Validate(SoftwareArtifactDescriptor a)
     {
-        var extension = a.Role == SoftwareArtifactRole.Exe ? ".exe" : ".zip";
-        var contentType = a.Role == SoftwareArtifactRole.Exe ? "application/vnd.microsoft.portable-executable" : "application/zip";
+        var extension = a.Role == SoftwareArtifactRole.INSTALLER ? ".exe" : ".zip";
+        var contentType = a.Role == SoftwareArtifactRole.INSTALLER ? "application/vnd.microsoft.portable-executable" : "application/zip";
         // Hash must be exactly 64 lowercase hex characters, matching the lowercase hex produced
         // during verification; an uppercase digest is rejected.
         if (a.ArtifactId == Guid.Empty ||
@@ -62,7 +62,7 @@ public static class ReleaseArtifactStorage
         var r = stream.Read(f);
         // EXE content must start with "MZ"; ZIP content must start with "PK" followed by 3,4
         // (local file header) or 5,6 (end-of-central-directory record of an empty archive).
-        if (a.Role == SoftwareArtifactRole.Exe ? r < 2 || f[0] != (byte)'M' || f[1] != (byte)'Z' :
+        if (a.Role == SoftwareArtifactRole.INSTALLER ? r < 2 || f[0] != (byte)'M' || f[1] != (byte)'Z' :
             r < 4 || f[0] != (byte)'P' || f[1] != (byte)'K' || (f[2] != 3 || f[3] != 4) && (f[2] != 5 || f[3] != 6))
             throw new InvalidOperationException("RELEASE_ARTIFACT_FORMAT_MISMATCH");
     }
@@ -96,7 +96,7 @@ public static class ReleaseArtifactStorage
 public static class PosArtifactStorage {
  public static string Resolve(string root, PosSoftwareRelease release) {
   // Without an ArtifactId the release id stands in, so older rows still validate and resolve.
-  var d = new SoftwareArtifactDescriptor(release.ArtifactId ?? release.ReleaseId, release.ArtifactRole, release.FileName, release.ArtifactRole == SoftwareArtifactRole.Exe ? "application/vnd.microsoft.portable-executable" : "application/zip", release.Bytes, release.Sha256, release.SigningStatus, release.SignatureThumbprint);
+  var d = new SoftwareArtifactDescriptor(release.ArtifactId ?? release.ReleaseId, release.ArtifactRole, release.FileName, release.ArtifactRole == SoftwareArtifactRole.INSTALLER ? "application/vnd.microsoft.portable-executable" : "application/zip", release.Bytes, release.Sha256, release.SigningStatus, release.SignatureThumbprint);
   ReleaseArtifactStorage.Validate(d);
   // Prefer the retained storage key, then the published legacy name, then the canonical key; anything else is refused.
   var published = $"{release.ReleaseId:N}/{release.FileName}";

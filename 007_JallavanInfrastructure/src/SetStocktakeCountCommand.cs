@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Jallavan.Application.Stocktakes; using Jallavan.Domain;
+using Jallavan.Domain;
 
 namespace Jallavan.Infrastructure;
 

@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Jallavan.Application.Stocktakes; using Jallavan.Domain;
+using Jallavan.Domain;
 
 namespace Jallavan.Infrastructure;
 
@@ -7,4 +7,4 @@ namespace Jallavan.Infrastructure;
 /// Records a count per lot: LotId names the lot, while Unlotted marks stock without a lot. Method
 /// defaults to Manual when the caller gives none.
 /// </summary>
-public sealed record SetStocktakeLotCountCommand(Guid TenantId, Guid SessionId, Guid ProductId, Guid? LotId, bool Unlotted, decimal PhysicalQuantity, Guid OperationId, string Actor, DateTimeOffset CountedAt, StocktakeCountMethod Method = StocktakeCountMethod.Manual, string? Note = null);
+public sealed record SetStocktakeLotCountCommand(Guid TenantId, Guid SessionId, Guid ProductId, Guid? LotId, bool Unlotted, decimal PhysicalQuantity, Guid OperationId, string Actor, DateTimeOffset CountedAt, StocktakeCountMethod Method = StocktakeCountMethod.MANUAL_SET, string? Note = null);

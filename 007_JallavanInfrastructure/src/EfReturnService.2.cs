@@ -13,7 +13,7 @@ public sealed partial class EfReturnService
     }
     private async Task ValidateSettlementReplay(ReturnTransaction r, ReturnPreparation p, CancellationToken ct)
     {
-        var s = await ivt.ReturnSettlements.AsNoTracking().SingleOrDefaultAsync(x => x.ReturnTransactionId == r.Id, ct);
+        var s = await db.ReturnSettlements.AsNoTracking().SingleOrDefaultAsync(x => x.ReturnTransactionId == r.Id, ct);
         // New goods are compared as merchandise plus the DRS part, e.g. 40 + 0.50 must equal the
         // stored 40.50.
         if (r.ExchangeCalculatedBalance != p.CalculatedBalance || r.FinalAmountDue != p.FinalDue || r.ReturnMerchandiseCredit != p.ReturnMerchandiseCredit || r.ReturnDrsCredit != p.ReturnDrsCredit || r.NewGoodsTotal != p.NewMerchandise + p.NewDrs) throw new UnauthorizedAccessException("Return settlement replay context mismatch.");
@@ -52,8 +52,8 @@ public sealed partial class EfReturnService
     private async Task ValidateReplayDispositions(Guid transactionId, IReadOnlyList<ReturnDispositionDecision> supplied, CancellationToken ct)
     {
         if (supplied is null) throw new InvalidOperationException("Explicit Inventory disposition is required.");
-        var lines = await ivt.ReturnLines.Where(x => x.ReturnTransactionId == transactionId).ToListAsync(ct);
-        var allocations = await ivt.ReturnDispositionAllocations.Where(x => x.ReturnTransactionId == transactionId).ToListAsync(ct);
+        var lines = await db.ReturnLines.Where(x => x.ReturnTransactionId == transactionId).ToListAsync(ct);
+        var allocations = await db.ReturnDispositionAllocations.Where(x => x.ReturnTransactionId == transactionId).ToListAsync(ct);
         foreach (var line in lines)
         {
             // SingleOrDefault throws if two supplied decisions match the same line, so duplicates
@@ -71,9 +71,9 @@ public sealed partial class EfReturnService
     /// swapping them yields a different id.
     /// </summary>
     private static Guid Child(Guid root, Guid entity) { Span<byte> b = stackalloc byte[32]; root.TryWriteBytes(b[..16]); entity.TryWriteBytes(b[16..]); return new Guid(SHA256.HashData(b)[..16]); }
-    private Task Hit(ReturnFailurePoint point, CancellationToken ct) => ivv?.HitAsync(point, ct) ?? Task.CompletedTask;
+    private Task Hit(ReturnFailurePoint point, CancellationToken ct) => failures?.HitAsync(point, ct) ?? Task.CompletedTask;
     /// <summary>
     /// An empty tenant is refused even if the context tenant is also empty.
     /// </summary>
-    private void Scope(Guid tenant) { if (tenant == Guid.Empty || ivt.TenantId != tenant) throw new UnauthorizedAccessException("Tenant scope mismatch."); }
+    private void Scope(Guid tenant) { if (tenant == Guid.Empty || db.TenantId != tenant) throw new UnauthorizedAccessException("Tenant scope mismatch."); }
 }

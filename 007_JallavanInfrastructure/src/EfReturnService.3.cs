@@ -114,7 +114,7 @@ public sealed partial class EfReturnService
             db.Add(returnLine);
             // Single throws if two prepared lines share an operational product, so each product
             // may appear only once among the return lines.
-            var drs = decisions.Single(x => x.Line.OperationalProductId == line.OperationalProductId).Decision;
+            var drs = decisions.Single(x => x.Line.OperationalProductId == line.OperationalProductId).Disposition;
             if (drs.ResellableQuantity > 0)
             {
                 var allocation = new ReturnDispositionAllocation(result, returnLine, InventoryDisposition.RESELLABLE, drs.ResellableQuantity, drs.Actor, drs.Evidence);
@@ -148,7 +148,7 @@ public sealed partial class EfReturnService
         }
         db.Add(new ReturnMutation(result, Child(command.OperationId, result.Id), ReturnMutationKind.ENTITLEMENT_CONSUMED, p.Actor, "Return quantity and original pricing portions consumed"));
         await db.SaveChangesAsync(ct); await Hit(ReturnFailurePoint.AFTER_ENTITLEMENT, ct);
-        var promotionModes = await SnapshotNewGoods(result, backend, ct);
+        var promotionModes = await ApplyAsync(backend, result, ct);
         // The lot effect date is the store's local calendar date, not the UTC date, so a return
         // near midnight is dated the way the store sees it.
         var localConsumed = TimeZoneInfo.ConvertTime(clock.UtcNow, TimeZoneInfo.FindSystemTimeZoneById(store.Timezone));
@@ -159,16 +159,16 @@ public sealed partial class EfReturnService
         foreach (var allocation in allocations.Where(x => x.Disposition == InventoryDisposition.RESELLABLE).OrderBy(x => x.OperationalProductId).ThenBy(x => x.Id))
         {
             var balance = lots[allocation.OperationalProductId];
-            db.Add(InventoryCoordinator.Apply(balance, result.Type is ReturnTransactionType.RETURN or ReturnTransactionType.EXCHANGE ? InventoryMovementType.RETURN : InventoryMovementType.RETURN_REVERSAL, InventoryDirection.IN, allocation.Quantity, InventoryOrigin.ONLINE_POS, InventorySourceType.RETURN_LINE, allocation.Id, result.Id, command.OperationId, result.Reference, allocation.Actor, result.OccurredAt, allocation.OriginalProductId, p.TerminalId, allocation.Evidence));
+            db.Add(InventoryCoordinator.Apply(balance, result.Type is ReturnTransactionType.RETURN_WITH_RECEIPT or ReturnTransactionType.RETURN_WITHOUT_RECEIPT ? InventoryMovementType.RETURN_IN : InventoryMovementType.EXCHANGE_RETURN_IN, InventoryDirection.IN, allocation.Quantity, InventoryOrigin.ONLINE_POS, InventorySourceType.RETURN_LINE, allocation.Id, result.Id, command.OperationId, result.Reference, allocation.Actor, result.OccurredAt, allocation.OriginalProductId, p.TerminalId, allocation.Evidence));
             var returnLine = db.ChangeTracker.Entries<ReturnLine>().Single(x => x.Entity.Id == allocation.ReturnLineId).Entity;
             // Lot restoration needs the original sale line to find the lots it came from; a
             // lot-tracked product without one cannot be restored and aborts the commit.
             if (returnLine.OriginalSaleLineId is not null)
-                lotMoved |= await LotCoordinator.RestoreReturnAsync(db, p.TenantId, p.StoreId, allocation.OperationalProductId, returnLine.OriginalSaleLineId.Value, returnLine.Id, allocation.Quantity, lotModes[allocation.OperationalProductId], lots[allocation.OperationalProductId], command.OperationId, allocation.Actor, result.OccurredAt, lotOccurredOn, result.Type is ReturnTransactionType.RETURN or ReturnTransactionType.EXCHANGE ? LotEffectType.RETURN : LotEffectType.RETURN_REVERSAL, ct);
+                lotMoved |= await LotCoordinator.RestoreReturnAsync(db, p.TenantId, p.StoreId, allocation.OperationalProductId, returnLine.OriginalSaleLineId.Value, returnLine.Id, allocation.Quantity, lotModes[allocation.OperationalProductId], lots[allocation.OperationalProductId], command.OperationId, allocation.Actor, result.OccurredAt, lotOccurredOn, result.Type is ReturnTransactionType.RETURN_WITH_RECEIPT or ReturnTransactionType.RETURN_WITHOUT_RECEIPT ? LotEffectType.RETURN_IN : LotEffectType.EXCHANGE_RETURN_IN, ct);
             else if (lotModes[allocation.OperationalProductId].TrackingMode == LotTrackingMode.REQUIRED) throw new InvalidOperationException("RECEIPT_LOT_PROVENANCE_REQUIRED");
         }
         var newShortages = new List<InventoryShortage>();
-        // The exchange goods are the ExchangeNewLine rows that SnapshotNewGoods has just added to
+        // The exchange goods are the ExchangeNewLine rows that ApplyAsync has just added to
         // the change tracker; they are not yet saved.
         var soldLines = db.ChangeTracker.Entries<ExchangeNewLine>().Where(x => x.State == EntityState.Added).Select(x => x.Entity).OrderBy(x => x.ProductId).ThenBy(x => x.Id).ToArray();
         foreach (var line in soldLines)
@@ -183,7 +183,7 @@ public sealed partial class EfReturnService
             db.Add(InventoryCoordinator.ApplyPhysicalPosSale(balance, InventoryMovementType.SALE_OUT, line.Quantity, InventoryOrigin.ONLINE_POS, InventorySourceType.SALE_LINE, line.Id, result.Id, command.OperationId, result.Reference, p.Actor, result.OccurredAt, line.ProductId, p.TerminalId, $"CartLine:{line.CartLineId}"));
             // The zero floor on inventory lets lot allocation proceed when stock runs short; the
             // uncovered part is recorded as a shortage below instead.
-            var lotAllocations = await LotCoordinator.AllocateOutAsync(db, p.TenantId, p.StoreId, line.ProductId, line.Quantity, lotModes[line.ProductId], balance, LotEffectType.SALE_OUT, LotEffectSourceType.SALE_LINE, line.Id, line.Id, command.OperationId, p.Actor, result.OccurredAt, lotOccurredOn, ct, allowInventoryZeroFloor: true);
+            var lotAllocations = await LotCoordinator.AllocateOutAsync(db, p.TenantId, p.StoreId, line.ProductId, line.Quantity, lotModes[line.ProductId], balance, LotEffectType.SALE_OUT, LotEffectSourceType.SALE_LINE, line.Id, line.Id, command.OperationId, p.Actor, result.OccurredAt, lotOccurredOn, ct, allowPhysicalPosShortfall: true);
             lotMoved |= lotAllocations.Count > 0;
             var shortage = line.Quantity - consumable;
             if (shortage > 0)

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Jallavan.Infrastructure;
 
-public sealed partial class EfReturnService(JallavanDbContext db, ReturnQueryService queries, AmountRoundingPolicy rounding, IReturnPolicyResolver returnPolicy, IClock clock, NumberingService numbering, IOutboundEventPublisher? events = null)
+public sealed partial class EfReturnService
 {
     public async Task<ReturnPreparation> PrepareReceiptAsync(PrepareReceiptReturnCommand c, CancellationToken ct = default)
     {
@@ -76,13 +76,13 @@ public sealed partial class EfReturnService(JallavanDbContext db, ReturnQuerySer
         // from the cart.
         first ??= new ReturnPreparation(
             cart.TenantId, cart.StoreId, cart.TerminalId, null, null, cart.Id,
-            ReturnTransactionType.EXCHANGE, ReturnReasonCode.OTHER, null,
+            ReturnTransactionType.EXCHANGE_WITHOUT_RECEIPT, ReturnReasonCode.OTHER, "",
             approver.Reference, approver.Role, cart.Currency, null,
             [], 0, 0, 0, 0, 0, 0, 0, null, 0m, false);
         return first with
         {
             ExchangeCartId = cart.Id,
-            Type = ReturnTransactionType.EXCHANGE,
+            Type = ReturnTransactionType.EXCHANGE_WITHOUT_RECEIPT,
             ExpectedCartVersion = newTotals.Version,
             Lines = lines,
             ReturnMerchandiseCredit = returnCredit,

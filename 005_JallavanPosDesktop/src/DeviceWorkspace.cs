@@ -12,13 +12,14 @@ namespace Jallavan.Pos.Desktop;
 public partial class DeviceWorkspace : UserControl
 {
     private bool _capture;
+    private string _configRole = "receipt";
     public DeviceWorkspace()
     {
         InitializeComponent();
         // The channel line is chosen once at construction from the release identity and its text
         // must stay equal to a key in the translation map.
         var identity = PosReleaseIdentity.Current;
-        ActivationChannel.Text = identity.IsTester ? "TESZTELŐI KÖRNYEZET · api.test.pos-cloud.example" : "ÉLES KÖRNYEZET · api.pos-cloud.example";
+        ActivationChannel.Text = identity.IsTester ? "TESZTELŐI KÖRNYEZET · " + PosChannelGuards.TesterCentralHost : "ÉLES KÖRNYEZET · " + PosChannelGuards.LiveCentralHost;
         Loaded += OnLoaded;
     }
 
@@ -81,14 +82,71 @@ public partial class DeviceWorkspace : UserControl
         ConfigTitle.Text = role == "label" ? "ÁRCÍMKE-NYOMTATÓ BEÁLLÍTÁSA" : role == "drawer" ? "KASSZAFIÓK BEÁLLÍTÁSA" : "NYUGTANYOMTATÓ BEÁLLÍTÁSA";
         // Clears the previous save message so reopening does not show a stale confirmation.
         ConfigFeedback.Text = "";
+        _configRole = role;
+        // The receipt printer is chosen from the installed Windows queues, preselecting the saved
+        // one; captures keep the list empty so they do not depend on the machine's printers.
+        if (!_capture && role == "receipt")
+        {
+            try { PrinterCandidates.ItemsSource = TesterReceiptPrinterSettings.Installed(); PrinterCandidates.SelectedItem = TesterReceiptPrinterSettings.Load(); }
+            catch { ConfigFeedback.Text = "A Windows nyomtatók lekérdezése sikertelen"; }
+        }
         ConfigOverlay.Visibility = Visibility.Visible;
     }
     private void CloseConfig_Click(object sender, RoutedEventArgs e) { ConfigOverlay.Visibility = Visibility.Collapsed; e.Handled = true; }
-    private void SaveConfig_Click(object sender, RoutedEventArgs e) { ConfigFeedback.Text = "A kötés mentve"; e.Handled = true; }
-    private void Test_Click(object sender, RoutedEventArgs e) { TestPrintOverlay.Visibility = Visibility.Visible; e.Handled = true; }
+    private void SaveConfig_Click(object sender, RoutedEventArgs e)
+    {
+        e.Handled = true;
+        try
+        {
+            if (_configRole == "receipt" && PrinterCandidates.SelectedItem is string printer) TesterReceiptPrinterSettings.Save(printer);
+            ConfigFeedback.Text = "A kötés mentve";
+        }
+        catch (Exception ex) { ConfigFeedback.Text = DeviceFirstRunWindow.SafeCode(ex); }
+    }
+    private async void Test_Click(object sender, RoutedEventArgs e)
+    {
+        e.Handled = true;
+        // The receipt test prints the 80 mm diagnostic on the saved (or only) receipt printer; a
+        // failure keeps the saved binding and shows the reason.
+        if (!_capture && (sender as Button)?.Tag?.ToString() == "receipt")
+        {
+            try { await TesterLocalReceiptPrinter.TestAsync("legacy"); }
+            catch (Exception ex) { RefreshState.Text = DeviceFirstRunWindow.SafeCode(ex); }
+        }
+        TestPrintOverlay.Visibility = Visibility.Visible;
+    }
     private void CloseTest_Click(object sender, RoutedEventArgs e) { TestPrintOverlay.Visibility = Visibility.Collapsed; e.Handled = true; }
     private void OpenActivation_Click(object sender, RoutedEventArgs e) { ActivationOverlay.Visibility = Visibility.Visible; e.Handled = true; }
     private void CloseActivation_Click(object sender, RoutedEventArgs e) { ActivationOverlay.Visibility = Visibility.Collapsed; e.Handled = true; }
+    private async void ActivateNew_Click(object sender, RoutedEventArgs e) { e.Handled = true; await Activate(false); }
+    private async void ActivateTransfer_Click(object sender, RoutedEventArgs e) { e.Handled = true; await Activate(true); }
+
+    /// <summary>
+    /// The same activation path as the first-run window: the coordinator redeems the code against
+    /// the release's central host and writes the device binding.
+    /// </summary>
+    private async Task Activate(bool replacement)
+    {
+        ActivationError.Visibility = ActivationSuccess.Visibility = Visibility.Collapsed;
+        if (string.IsNullOrWhiteSpace(ActivationCode.Text) || string.IsNullOrWhiteSpace(ActivationLabel.Text)) { ActivationError.Visibility = Visibility.Visible; return; }
+        ActivateNewButton.IsEnabled = ActivateTransferButton.IsEnabled = false;
+        try
+        {
+            var identity = PosReleaseIdentity.Current;
+            var installationId = DeviceFirstRunState.GetOrCreateInstallationId();
+            var coordinator = new DeviceActivationCoordinator(new WindowsDeviceKeyStore(identity), new WindowsDeviceCredentialStore(identity), new WindowsOfflineDataKeyStore(), identity);
+            await coordinator.ActivateAsync(PosOperationalPaths.CentralUri(identity), PosOperationalPaths.AuthorityHost(identity), ActivationCode.Text.Trim(), "DEVICE-" + installationId, installationId, ActivationLabel.Text.Trim(),
+                DeviceFirstRunState.BindingPath, replacement ? Jallavan.Domain.DeviceActivationPurpose.TRANSFER_REPLACEMENT : Jallavan.Domain.DeviceActivationPurpose.NEW_DEVICE);
+            ActivationLocalAudit.Write("activation", replacement ? "TRANSFER_COMPLETED" : "NEW_DEVICE_COMPLETED");
+            ActivationSuccess.Visibility = Visibility.Visible;
+        }
+        catch (Exception error)
+        {
+            ActivationLocalAudit.Write("activation", DeviceFirstRunWindow.SafeCode(error));
+            ActivationError.Visibility = Visibility.Visible;
+        }
+        finally { ActivateNewButton.IsEnabled = ActivateTransferButton.IsEnabled = true; }
+    }
 
     private void TranslateVietnamese()
     {
@@ -107,7 +165,7 @@ public partial class DeviceWorkspace : UserControl
           ["NINCS INTEGRÁLVA"]="CHƯA TÍCH HỢP",["NINCS BEÁLLÍTVA"]="CHƯA CẤU HÌNH",
           ["MÓDOSÍTÁS"]="CHỈNH SỬA",["TESZTNYOMTATÁS"]="IN THỬ",["TESZT"]="THỬ",["KASSZAFIÓK TESZT"]="THỬ NGĂN KÉO",
           ["ESZKÖZÖK FRISSÍTÉSE"]="LÀM MỚI THIẾT BỊ",["POS AKTIVÁLÁSA"]="KÍCH HOẠT POS",["JALLAVAN POS AKTIVÁLÁSA"]="KÍCH HOẠT JALLAVAN POS",
-          ["TESZTELŐI KÖRNYEZET · api.test.pos-cloud.example"]="MÔI TRƯỜNG TESTER · api.test.pos-cloud.example",["ÉLES KÖRNYEZET · api.pos-cloud.example"]="MÔI TRƯỜNG LIVE · api.pos-cloud.example",
+          ["TESZTELŐI KÖRNYEZET · " + PosChannelGuards.TesterCentralHost]="MÔI TRƯỜNG TESTER · " + PosChannelGuards.TesterCentralHost,["ÉLES KÖRNYEZET · " + PosChannelGuards.LiveCentralHost]="MÔI TRƯỜNG LIVE · " + PosChannelGuards.LiveCentralHost,
           ["Adja meg a kezelőtől kapott egyszer használatos aktiválási kódot. A gép saját, nem exportálható biztonsági kulcsot hoz létre."]="Nhập mã kích hoạt dùng một lần do quản lý cung cấp. Máy sẽ tạo khóa bảo mật riêng không thể xuất.",
           ["Aktiválási kód"]="Mã kích hoạt",["Eszköz megnevezése"]="Tên thiết bị",
           ["ÜZLET / TERMINÁL"]="CỬA HÀNG / MÁY POS",["A terminál üzleti azonossága megmarad."]="Danh tính nghiệp vụ của máy POS được giữ nguyên.",["CSERE / ÁTVITEL"]="THAY THẾ / CHUYỂN",["A régi eszköz visszavonásra kerül"]="Thiết bị cũ sẽ bị thu hồi",

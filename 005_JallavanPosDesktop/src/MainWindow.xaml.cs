@@ -15,7 +15,7 @@ public partial class MainWindow : Window
     private readonly KeyboardWedgeScanner _keyboardScanner = new(TimeSpan.FromMilliseconds(100), 4);
     private bool _centralAvailable = true;
     private bool _customPercentEntryVisible;
-    public MainWindow(string storeName = "MINTA ÜZLET", IQuickReorderActions? reorderActions = null, IPurchasingWorkspaceOperations? purchasingOperations = null, PurchasingSessionContext? purchasingContext = null, Guid? purchasingSupplierId = null, IStocktakeWorkspaceOperations? stocktakeOperations = null, StocktakeWorkspaceContext? stocktakeContext = null, SalesShellViewModel? viewModel = null, IPosProductGateway? productManagement = null, IPosSaleGateway? transactionManagement = null, IPosInventoryGateway? inventoryManagement = null, SyncDiagnostics? syncDiagnostics = null, bool operationalInventory = false, IPosCashGateway? cashManagement = null, PosCashSessionProjection? activeCashSession = null, bool operationalShell = false)
+    public MainWindow(string storeName = "MINTA ÜZLET", IQuickReorderActions? reorderActions = null, IPurchasingWorkspaceOperations? purchasingOperations = null, PurchasingSessionContext? purchasingContext = null, Guid? purchasingSupplierId = null, IStocktakeWorkspaceOperations? stocktakeOperations = null, StocktakeWorkspaceContext? stocktakeContext = null, SalesShellViewModel? viewModel = null, IPosProductGateway? productManagement = null, IPosSaleGateway? transactionManagement = null, IPosInventoryGateway? inventoryManagement = null, SyncDiagnostics? syncDiagnostics = null, bool operationalInventory = false, IPosCashGateway? cashManagement = null, PosCashSessionProjection? activeCashSession = null, bool operationalShell = false, Func<CancellationToken, Task<SyncDiagnostics>>? syncDiagnosticsRefresh = null)
     {
         _reorderActions = reorderActions;
         _saleManagement = transactionManagement;
@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         if (stocktakeOperations is not null && stocktakeContext is not null) MenuWorkspace.ConfigureStocktake(stocktakeOperations, stocktakeContext);
         if (productManagement is not null) MenuWorkspace.ConfigureProductManagement(productManagement);
         if (transactionManagement is not null) MenuWorkspace.ConfigureTransactions(transactionManagement);
-        if (syncDiagnostics is not null) MenuWorkspace.ConfigureSync(syncDiagnostics);
+        if (syncDiagnostics is not null) MenuWorkspace.ConfigureSync(syncDiagnostics, syncDiagnosticsRefresh);
         if (operationalInventory) MenuWorkspace.ConfigureOperationalInventory(_vm.Products, inventoryManagement);
         // The handler is subscribed before the initial projection is pushed, so later session
         // changes from the workspace are not missed.

@@ -54,7 +54,8 @@ public partial class ManagementWorkspace : UserControl
     public void ConfigureOperationalInventory(IReadOnlyList<ProductCardModel> products, IPosInventoryGateway? inventoryManagement = null) =>
         PurchasingPage.ConfigureOperationalInventory(products, inventoryManagement);
 
-    public void ConfigureSync(SyncDiagnostics diagnostics) => SyncPage.Configure(diagnostics);
+    public void ConfigureSync(SyncDiagnostics diagnostics, Func<CancellationToken, Task<SyncDiagnostics>>? refresh = null) =>
+        SyncPage.Configure(diagnostics, refresh);
 
     public void ConfigureProductManagement(IPosProductGateway products)
     {

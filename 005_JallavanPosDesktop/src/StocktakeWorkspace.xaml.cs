@@ -68,6 +68,32 @@ public partial class StocktakeWorkspace : System.Windows.Controls.UserControl {
         } catch (Exception ex) { FeedbackText.Text = ex.Message; }
     }
 
+    /// <summary>
+    /// Runs one session command; without configured operations only the not-configured message is
+    /// shown, as for Start.
+    /// </summary>
+    private async Task RunAsync(Func<Task> command) {
+        if (!_state.IsOperational || _state.Session is null) { FeedbackText.Text = "Nincs megnyitott leltár · a készlet nem változik"; return; }
+        try { await command(); FeedbackText.Text = _state.Feedback; RenderState(); }
+        catch (Exception ex) { FeedbackText.Text = ex.Message; }
+    }
+
+    /// <summary>
+    /// The row's Tag is its line index; the counted quantity is the number typed in the search box.
+    /// </summary>
+    private async void Count_Click(object sender, System.Windows.RoutedEventArgs e) {
+        if (sender is not System.Windows.FrameworkElement { Tag: string tag } || !int.TryParse(tag, out var index)) return;
+        if (!decimal.TryParse(SearchBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var quantity) || quantity < 0) { FeedbackText.Text = "Adja meg a megszámlált mennyiséget."; return; }
+        await RunAsync(async () => {
+            var line = _state.Lines.ElementAtOrDefault(index) ?? throw new InvalidOperationException("STOCKTAKE_LINE_NOT_FOUND");
+            await _state.CountAsync(line.ProductId, quantity, Guid.NewGuid());
+        });
+    }
+
+    private async void Review_Click(object sender, System.Windows.RoutedEventArgs e) => await RunAsync(() => _state.ReviewAsync());
+    private async void Finalize_Click(object sender, System.Windows.RoutedEventArgs e) => await RunAsync(() => _state.FinalizeAsync(Guid.NewGuid(), null));
+    private async void Cancel_Click(object sender, System.Windows.RoutedEventArgs e) => await RunAsync(() => _state.CancelAsync(Guid.NewGuid()));
+
     private void History_Click(object sender, System.Windows.RoutedEventArgs e) => HistoryOverlay.Visibility = System.Windows.Visibility.Visible;
     private void CloseHistory_Click(object sender, System.Windows.RoutedEventArgs e) => HistoryOverlay.Visibility = System.Windows.Visibility.Collapsed;
 
@@ -80,6 +106,7 @@ public partial class StocktakeWorkspace : System.Windows.Controls.UserControl {
         // gives 25.
         Progress.Value = _state.Session.ProductCount == 0 ? 0 : 100d * _state.Counted / _state.Session.ProductCount;
         FinalizeButton.IsEnabled = _state.CanFinalize;
+        ReviewButton.IsEnabled = true;
     }
 
     private static void RevealReviewRows(System.Windows.DependencyObject root) {

@@ -8,17 +8,35 @@ namespace Jallavan.Pos.Desktop;
 
 public partial class SyncWorkspace : UserControl
 {
+    private Func<CancellationToken, Task<SyncDiagnostics>>? _refresh;
+
     public SyncWorkspace()
     {
         InitializeComponent();
     }
 
     /// <summary>
+    /// Reads the diagnostics again from the source handed to Configure; a failure keeps the last
+    /// cards and shows the reason in the pending line.
+    /// </summary>
+    private async void Refresh_Click(object sender, RoutedEventArgs e)
+    {
+        e.Handled = true;
+        if (_refresh is null) return;
+        RefreshButton.IsEnabled = false;
+        try { Configure(await _refresh(CancellationToken.None)); }
+        catch (Exception ex) { PendingDetail.Text = Jallavan.Pos.Desktop.Runtime.TesterCentralApiError.UserMessage(ex); }
+        finally { RefreshButton.IsEnabled = true; }
+    }
+
+    /// <summary>
     /// Maps live diagnostics onto the cards. Any Reachability, Authentication or CatchUp string
     /// other than the exact expected value shows the non-healthy text, including null.
     /// </summary>
-    public void Configure(SyncDiagnostics diagnostics)
+    public void Configure(SyncDiagnostics diagnostics, Func<CancellationToken, Task<SyncDiagnostics>>? refresh = null)
     {
+        if (refresh is not null) _refresh = refresh;
+        RefreshButton.IsEnabled = _refresh is not null;
         ReachabilityValue.Text = diagnostics.Reachability == "REACHABLE" ? "● ELÉRHETŐ" : "● OFFLINE";
         ReachabilityValue.Foreground = Brush(diagnostics.Reachability == "REACHABLE" ? "#168A55" : "#E69217");
         // Only the text changes here; the auth colour stays as set in the XAML.

@@ -204,6 +204,7 @@ public sealed class TesterCentralRuntimeSession : ITesterDeviceTokenProvider, IC
     }
   }
   public Task<PosTransactionRow[]> QueryTransactionsAsync(CancellationToken ct=default)=>SendAsync<PosTransactionRow[]>(HttpMethod.Get,"api/v1/pos/transactions?pageSize=5000",null,ct);
+  public Task<SyncDiagnostics> QuerySyncDiagnosticsAsync(CancellationToken ct=default)=>SendAsync<SyncDiagnostics>(HttpMethod.Get,"api/v1/sync/diagnostics",null,ct);
   public async Task RunRealtimeProductSyncAsync(TesterLocalOperationalStore local,Action<ProductCardModel> applied,Action<bool,string>? connection=null,CancellationToken ct=default,IOfflineConvergenceStore? saleConvergence=null,Action<OfflineChangeApplyResult>? salesApplied=null){
     var remote=new TesterCentralProductGateway(client,this,release);TimeSpan retry=TimeSpan.FromSeconds(1);
     while(!ct.IsCancellationRequested){

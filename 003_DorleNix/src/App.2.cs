@@ -27,6 +27,6 @@ public partial class App : Application
     /// </summary>
     private sealed record WebTestInput(
         QaScope Scope,
-        Guid? OrderId,
-        System.Text.Json.JsonElement? Transition);
+        [property: System.Text.Json.Serialization.JsonPropertyName("id")] Guid? OrderId,
+        [property: System.Text.Json.Serialization.JsonPropertyName("command")] System.Text.Json.JsonElement? Transition);
 }

@@ -100,7 +100,7 @@ public partial class App : Application
         object gate = new();
         try
         {
-            var request = JsonSerializer.Deserialize<QaWatchRequest>(await File.ReadAllTextAsync(input)) ?? throw new InvalidDataException("QA_WATCH_REQUEST_REQUIRED");
+            var request = JsonSerializer.Deserialize<QaWatchRequest>(await File.ReadAllTextAsync(input), QaJson) ?? throw new InvalidDataException("QA_WATCH_REQUEST_REQUIRED");
             using var session = TesterCentralRuntimeSession.FromActivatedDevice();
             using var parent = Process.GetProcessById(request.ParentProcessId);
             using var lifetime = new CancellationTokenSource();
@@ -137,7 +137,7 @@ public partial class App : Application
         // Watch mode polls for up to a day; a one-shot test gets 35 seconds.
         using var timeout = new CancellationTokenSource(watch ? TimeSpan.FromDays(1) : TimeSpan.FromSeconds(35));
         var ct = timeout.Token;
-        var command = JsonSerializer.Deserialize<WebTestInput>(await File.ReadAllTextAsync(input, ct)) ?? throw new InvalidDataException();
+        var command = JsonSerializer.Deserialize<WebTestInput>(await File.ReadAllTextAsync(input, ct), QaJson) ?? throw new InvalidDataException();
         try
         {
             var identity = await session.GetVerifiedIdentityAsync(ct);
@@ -147,7 +147,7 @@ public partial class App : Application
         }
         catch (Exception)
         {
-            var failure = JsonSerializer.Serialize(new { Item = (object?)null, Error = (string?)"Không xác nhận được thiết bị. Bán hàng Live vẫn hoạt động bình thường." });
+            var failure = JsonSerializer.Serialize(new { Data = (object?)null, Error = (string?)"Không xác nhận được thiết bị. Bán hàng Live vẫn hoạt động bình thường." });
             if (watch) { Console.WriteLine(failure); Console.Out.Flush(); } else await File.WriteAllTextAsync(output, failure);
             return;
         }
@@ -155,8 +155,8 @@ public partial class App : Application
         do
         {
             object result;
-            try { result = new { Item = (object?)await session.WebshopTestAsync(command.OrderId, command.Transition, ct), Error = (string?)null }; }
-            catch (Exception e) when (e is not OperationCanceledException) { result = new { Item = (object?)null, Error = (string?)"Đơn webshop thử chưa kết nối hoặc đã thay đổi. Tải lại để kiểm tra; bàn bán hàng Live không bị ảnh hưởng." }; }
+            try { result = new { Data = (object?)await session.WebshopTestAsync(command.OrderId, command.Transition, ct), Error = (string?)null }; }
+            catch (Exception e) when (e is not OperationCanceledException) { result = new { Data = (object?)null, Error = (string?)"Đơn webshop thử chưa kết nối hoặc đã thay đổi. Tải lại để kiểm tra; bàn bán hàng Live không bị ảnh hưởng." }; }
             var json = JsonSerializer.Serialize(result);
             // Only changed results are written, so the consumer sees one line per state change,
             // not one per second.

@@ -20,7 +20,7 @@ public partial class App : System.Windows.Application
         object result;
         try
         {
-            var command = JsonSerializer.Deserialize<CustomerCommand>(await File.ReadAllTextAsync(input));
+            var command = JsonSerializer.Deserialize<CustomerCommand>(await File.ReadAllTextAsync(input), QaJson);
             using var session = TesterCentralRuntimeSession.FromActivatedDevice();
             var customers = session.OpenCustomers(command!.TenantId, command.DeviceId);
             // Every awaited session call shares this 20-second limit; a timeout surfaces as an
@@ -31,7 +31,7 @@ public partial class App : System.Windows.Application
                 // PRODUCT_SALES and LOOKUP write their own output shapes and return early,
                 // skipping the customer-list result below.
                 case "PRODUCT_SALES":
-                    var sales = await session.ReadProductSalesAsync(command.Period ?? "TODAY", cancellation.Token);
+                    var sales = await session.ReadProductSalesAsync(command.Period ?? command.TaxNumber ?? "TODAY", cancellation.Token);
                     await File.WriteAllTextAsync(output, JsonSerializer.Serialize(sales));
                     return;
                 case "SAVE":
@@ -50,7 +50,7 @@ public partial class App : System.Windows.Application
                     break;
                 case "LOOKUP":
                     var lookup = await session.LookupCustomerTaxAsync(command.TaxNumber ?? "", cancellation.Token);
-                    await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new { Lookup = lookup, Error = (string?)null }));
+                    await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new { Data = lookup, Error = (string?)null }));
                     return;
                 case "LIST":
                     break;

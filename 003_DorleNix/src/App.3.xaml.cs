@@ -17,7 +17,7 @@ public partial class App : Application
         var taxRate = 24m;
         var open = System.Diagnostics.Stopwatch.StartNew();
         var menu = workspace.AcceptanceOpenMenu();
-        var first = menu.AcceptanceShowProducts();
+        var first = menu.AcceptanceShowProducts("");
         if (first <= 0 || first > 300) throw new InvalidOperationException("CERTIFICATION_PRODUCTS_INITIAL_VIEW_INVALID");
         menu.UpdateLayout();
         TesterStartupAudit.Write("products-open", "PASS", "durationms_" + open.ElapsedMilliseconds + "_catalogue_" + products.Length);
@@ -26,7 +26,7 @@ public partial class App : Application
         for (var second = 0; second < 30; second++)
         {
             await Task.Delay(1000);
-            if (!menu.IsVisible || menu.AcceptanceShowProducts() <= 0) throw new InvalidOperationException("CERTIFICATION_PRODUCTS_30S_STABILITY_FAILED");
+            if (!menu.IsVisible || menu.AcceptanceShowProducts("") <= 0) throw new InvalidOperationException("CERTIFICATION_PRODUCTS_30S_STABILITY_FAILED");
         }
         var search = System.Diagnostics.Stopwatch.StartNew();
         if (menu.AcceptanceShowProducts("coca cola") <= 0) throw new InvalidOperationException("CERTIFICATION_PRODUCTS_COCA_SEARCH_EMPTY");
@@ -226,7 +226,7 @@ public partial class App : Application
         if (productLines.Length == 0 || OverviewAggregation.SoldQuantity(sales) <= 0)
             throw new InvalidOperationException("CERTIFICATION_DASHBOARD_PRODUCT_QUANTITY_MISSING");
         var categories = OverviewAggregation.Categories(sales, products);
-        if (categories.Count == 0 || categories.Sum(x => x.Revenue) != productLines.Sum(x => x.Quantity))
+        if (categories.Count == 0 || categories.Sum(x => x.Amount) != productLines.Sum(x => x.Quantity))
             throw new InvalidOperationException("CERTIFICATION_DASHBOARD_CATEGORY_TOTAL_MISMATCH");
         TesterStartupAudit.Write("installed-history-dashboard", "PASS", "sales_" + sales.Count + "_product_lines_" + productLines.Length + "_sold_quantity_" + OverviewAggregation.SoldQuantity(sales) + "_categories_" + categories.Count + "_receipt_projection_exact");
     }

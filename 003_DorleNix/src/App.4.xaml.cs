@@ -30,8 +30,8 @@ public partial class App : System.Windows.Application
     }
 
     private string realtimeDetail = "STARTING";
-    private sealed record CustomerCommand(Guid TenantId, Guid DeviceId, string Action, Jallavan.Application.PosCustomer? Customer = null, string? TaxNumber = null, string? Period = null);
-    private sealed record InvoiceCommand(Guid TenantId, Guid DeviceId, string Action, Jallavan.Application.InvoiceTestRequest? Request = null, Jallavan.Application.PosCustomer? Customer = null, Guid OperationId = default, bool Cancellation = false, QaScope? Scope = null, Jallavan.Pos.Desktop.Runtime.PosSaleSubmission? Submission = null, Jallavan.Application.InvoicePaymentConfirmation? Settlement = null, Jallavan.Application.InvoiceOverviewQuery? Query = null);
+    private sealed record CustomerCommand([property: System.Text.Json.Serialization.JsonPropertyName("tenant")] Guid TenantId, [property: System.Text.Json.Serialization.JsonPropertyName("terminal")] Guid DeviceId, string Action, Jallavan.Application.PosCustomer? Customer = null, [property: System.Text.Json.Serialization.JsonPropertyName("query")] string? TaxNumber = null, string? Period = null);
+    private sealed record InvoiceCommand([property: System.Text.Json.Serialization.JsonPropertyName("tenant")] Guid TenantId, [property: System.Text.Json.Serialization.JsonPropertyName("terminal")] Guid DeviceId, string Action, Jallavan.Application.InvoiceTestRequest? Request = null, Jallavan.Application.PosCustomer? Customer = null, [property: System.Text.Json.Serialization.JsonPropertyName("operation")] Guid OperationId = default, bool Cancellation = false, QaScope? Scope = null, Jallavan.Pos.Desktop.Runtime.PosSaleSubmission? Submission = null, Jallavan.Application.InvoicePaymentConfirmation? Settlement = null, Jallavan.Application.InvoiceOverviewQuery? Query = null);
     private sealed record LiveTransition(Guid TenantId, Guid StoreId, Guid TerminalId, string TerminalCode, string Authority, string ActivationCode, DateTimeOffset ValidUntilUtc);
     /// <summary>
     /// Single throws unless exactly one matching cart line exists, so a duplicate or missing EAN or

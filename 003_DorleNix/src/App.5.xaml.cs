@@ -13,7 +13,7 @@ public partial class App : System.Windows.Application
     /// Ids the harness already holds, so a history reply can be checked against them; an empty
     /// array means none are known.
     /// </summary>
-    private sealed record QaHistoryRequest(QaScope Scope, Guid[] KnownIds);
+    private sealed record QaHistoryRequest(QaScope Scope, [property: System.Text.Json.Serialization.JsonPropertyName("knownSaleIds")] Guid[] KnownIds);
     private sealed record QaOfflinePreparationRequest(QaScope Scope);
     /// <summary>
     /// Every request that carries a scope names all four levels, tenant down to device, in this
@@ -52,5 +52,5 @@ public partial class App : System.Windows.Application
     /// <summary>
     /// RequestRoot is optional and defaults to null.
     /// </summary>
-    private sealed record QaWatchRequest(QaScope Scope, string Cursor, int ParentProcessId, string? RequestRoot = null);
+    private sealed record QaWatchRequest(QaScope Scope, string Cursor, [property: System.Text.Json.Serialization.JsonPropertyName("ownerPid")] int ParentProcessId, [property: System.Text.Json.Serialization.JsonPropertyName("instance")] string? RequestRoot = null);
 }

@@ -8,7 +8,7 @@ namespace DorleNix;
 
 public partial class App : System.Windows.Application
 {
-    private async Task RunInstalledLocalFirstCertificationAsync(TesterPosStartup startup, TesterLocalOperationalStore installed)
+    private async Task RunInstalledLocalFirstCertificationAsync(TesterSliceOneComposition startup, TesterLocalOperationalStore installed)
     {
         var initial = await installed.VerifyAsync(startup.Identity.TenantId,startup.Identity.StoreId,startup.Identity.TerminalId,startup.Identity.DeviceId)
             .ConfigureAwait(true);
@@ -93,7 +93,7 @@ public partial class App : System.Windows.Application
             if(created.Product.ProductId!=newProductId||(await restarted.ResolveBarcodeAsync("LCF-NEW-01").ConfigureAwait(true))?.Product.ProductId!=newProductId)
                 throw new InvalidOperationException("CERTIFICATION_LOCAL_CREATE_NOT_IMMEDIATE");
             var createClaim=await restarted.ClaimAsync(8);
-            var createItem=createClaim.Single(x=>x.OperationType==PosLocalOperationType.ProductCreate&&x.OperationId==createOperation);
+            var createItem=createClaim.Single(x=>x.Kind=="CREATE"&&x.OperationId==createOperation);
             // Marking the create as a conflict must keep the locally created product readable
             // rather than dropping it.
             await restarted.RetryAsync(createItem.OperationId,"VERSION_CONFLICT",true);
@@ -120,7 +120,7 @@ public partial class App : System.Windows.Application
             await restartPersisted.InitializeAsync().ConfigureAwait(true);
             // The central stub holds the first product at its latest local snapshot and gives the
             // second a diverged name, so only the second product's backlog should end in conflict.
-            var splitCentral=new CertificationBusinessConflictCentral(new()
+            var splitCentral=new CertificationBusinessConflictCentral(new Dictionary<Guid,ProductEditorSnapshot>()
             {
                 [updated.Id]=snapshotA! with{Version=20},
                 [productB]=snapshotB! with{Name="CENTRAL DIVERGED",Version=30}

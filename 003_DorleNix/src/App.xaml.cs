@@ -32,7 +32,7 @@ public partial class App : Application
     {
         try
         {
-            var command = JsonSerializer.Deserialize<InvoiceCommand>(await File.ReadAllTextAsync(input));
+            var command = JsonSerializer.Deserialize<InvoiceCommand>(await File.ReadAllTextAsync(input), QaJson);
             using var session = TesterCentralRuntimeSession.FromActivatedDevice();
             // One 60-second budget covers opening the cache and the selected action together.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
@@ -40,7 +40,7 @@ public partial class App : Application
             // other action works on the local cache as it stands.
             var cache = await session.OpenActiveInvoicesAsync(
                 command.TenantId, command.DeviceId,
-                synchronize: command.Action is "SYNC" or "SYNC_PRINT_READY",
+                refresh: command.Action is "SYNC" or "SYNC_PRINT_READY",
                 timeout.Token);
             switch (command.Action)
             {
@@ -174,8 +174,8 @@ public partial class App : Application
                         timeout.Token);
                     var pdfResult = cache.Result() with
                     {
-                        Pdf = pdf.Document,
-                        PdfPath = pdf.Path
+                        Pdf = pdf.Pdf,
+                        PdfPath = pdf.LocalPath
                     };
                     await File.WriteAllTextAsync(output, JsonSerializer.Serialize(pdfResult));
                     return;
@@ -284,7 +284,8 @@ public partial class App : Application
                     new WindowsOfflineDataKeyStore(), live)
                 .ActivateAsync(PosOperationalPaths.CentralUri(live), transition.Authority,
                     transition.ActivationCode, idempotencyKey, installationId,
-                    transition.TerminalCode, DeviceFirstRunState.BindingPath);
+                    transition.TerminalCode, DeviceFirstRunState.BindingPath,
+                    Jallavan.Domain.DeviceActivationPurpose.NEW_DEVICE);
             // The live activation must create a new device id; reusing the tester id would mix
             // tester and live local data.
             if (challenge.DeviceId == source.DeviceId)

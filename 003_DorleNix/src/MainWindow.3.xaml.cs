@@ -78,7 +78,7 @@ public partial class MainWindow : Window
         if (e.Key is Key.Return or Key.Tab && !_searchOpen && _scanBuffer.Length >= 4)
         {
             _scanCommitTimer.Stop();
-            CommitScannedBarcode(immediate: true);
+            CommitScannedBarcode(forcedBarcode: true);
             e.Handled = true;
             return;
         }
@@ -200,7 +200,7 @@ public partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            TesterCrashDiagnostics.Record("Window.PreviewMouseDown", exception);
+            TesterCrashDiagnostics.Record("Window.PreviewMouseDown", exception, false);
             throw;
         }
     }
@@ -459,7 +459,7 @@ public partial class MainWindow : Window
             if (char.IsAsciiDigit(normalised)) AppendNumericDigit(normalised.ToString());
         }
         _scanCommitTimer.Stop();
-        CommitScannedBarcode(immediate: true);
+        CommitScannedBarcode(forcedBarcode: true);
     }
     internal IReadOnlyList<CartLine> AcceptanceCart => _cart.ToArray();
     internal IReadOnlyList<Product> AcceptanceSearch(string value)

@@ -57,7 +57,7 @@ public partial class MainWindow
             // UPDATE_DOWNLOAD_FAILED.
             var safetyReason = PosUpdateSafety.BlockedReason(new(
                 _payment != null,
-                PaymentWindow?.IsCompleting==true,
+                _payment?.IsCompleting==true,
                 _newEditor!=null || _menuOpen && !(Content is MenuWindow { UpdatePageOwnsInput:true }),
                 integrity.Health==LocalOperationalHealth.HEALTHY,
                 DeviceFirstRunState.HasUsableBinding(),

@@ -171,7 +171,7 @@ public partial class MainWindow : Window
         _searchTimer.Tick+=(_,_)=>{_searchTimer.Stop();RefreshProducts();};
         // A pause in key input ends the scan. A single ASCII letter is treated as a cashier
         // shortcut, and anything else is committed as a barcode.
-        _scanCommitTimer.Tick+=(_,_)=>{_scanCommitTimer.Stop();if(_scanBuffer.Length==1&&char.IsAsciiLetter(_scanBuffer[0]))CommitCashierLetterShortcut(_scanBuffer[0]);else CommitScannedBarcode();};
+        _scanCommitTimer.Tick+=(_,_)=>{_scanCommitTimer.Stop();if(_scanBuffer.Length==1&&char.IsAsciiLetter(_scanBuffer[0]))CommitCashierLetterShortcut(_scanBuffer[0]);else CommitScannedBarcode(false);};
         CartGrid.ItemsSource=_cart; HeldList.ItemsSource=_held;
         // Tester mode must be given a catalogue, and it skips held carts, deleted carts, sales and
         // saved categories.

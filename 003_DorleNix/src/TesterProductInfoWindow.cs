@@ -349,7 +349,7 @@ public sealed class TesterProductInfoWindow:Window
             {
                 // The DRS configuration is kept only while DRS is checked. The DRS quantity is
                 // then at least 1, and it is 0 when DRS is unchecked.
-                var saved=await runtime.SaveProductAsync(original.CentralId,name,ean,packageEan,packageQuantity,amount,string.IsNullOrWhiteSpace(unit)?"db":unit,price,cost,tax?.Id,age.IsChecked==true,drs.IsChecked==true,drs.IsChecked==true?original.DrsConfigurationId:null,selectedCategory?.Id,webshop.IsChecked==true,original.Version,targetMargin:original.TargetGrossMargin,drsQuantity:drs.IsChecked==true?Math.Max(1,original.DrsQuantity):0,bindingSetRequestId:Guid.NewGuid(),bindings:bindings);
+                var saved=await runtime.SaveProductAsync(original.CentralId,name,ean,packageEan,packageQuantity,amount,string.IsNullOrWhiteSpace(unit)?"db":unit,price,cost,tax?.Id,age.IsChecked==true,drs.IsChecked==true,drs.IsChecked==true?original.DrsConfigurationId:null,selectedCategory?.Id,webshop.IsChecked==true,original.Version,targetMargin:original.TargetGrossMargin,drsQuantity:drs.IsChecked==true?Math.Max(1,original.DrsQuantity):0,operationId:Guid.NewGuid(),barcodes:bindings);
                 Apply(original,saved,ean,selectedCategory?.Name??original.Category,webshop.IsChecked==true,packageEan,packageQuantity);
                 result=original;
             }

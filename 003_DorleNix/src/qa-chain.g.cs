@@ -14,7 +14,7 @@ public partial class App
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(55));
         var ct = timeout.Token;
 
-        var request = JsonSerializer.Deserialize<QaHistoryRequest>(await File.ReadAllTextAsync(input, ct));
+        var request = JsonSerializer.Deserialize<QaHistoryRequest>(await File.ReadAllTextAsync(input, ct), QaJson);
         using var session = TesterCentralRuntimeSession.FromActivatedDevice();
         var identity = await session.GetVerifiedIdentityAsync(ct);
         var scope = new QaScope(identity.TenantId, identity.StoreId, identity.TerminalId, identity.DeviceId);
@@ -119,7 +119,7 @@ public partial class App
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         var ct = timeout.Token;
-        var request = JsonSerializer.Deserialize<QaOfflinePreparationRequest>(await File.ReadAllTextAsync(input, ct));
+        var request = JsonSerializer.Deserialize<QaOfflinePreparationRequest>(await File.ReadAllTextAsync(input, ct), QaJson);
         var local = await OpenQaProductStoreAsync(request.Scope, ct);
         var snapshot = await local.LoadAsync(
             request.Scope.TenantId, request.Scope.StoreId, request.Scope.TerminalId, request.Scope.DeviceId, ct) ??
@@ -129,14 +129,14 @@ public partial class App
         var qaProducts = await QaProductCardsAsync(local, snapshot.Products, ct);
         await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new
         {
-            Schema = 1,
+            SchemaVersion = 1,
             Scope = new
             {
                 request.Scope.TenantId,
                 request.Scope.StoreId,
                 request.Scope.TerminalId,
                 request.Scope.DeviceId,
-                DeviceCode = snapshot.Identity.TerminalCode,
+                TerminalCode = snapshot.Identity.TerminalCode,
                 DeviceName = snapshot.Identity.TerminalName,
             },
             Products = qaProducts,
@@ -182,7 +182,7 @@ public partial class App
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(25));
         var ct = timeout.Token;
-        var request = JsonSerializer.Deserialize<QaOfflinePreparationRequest>(await File.ReadAllTextAsync(input, ct));
+        var request = JsonSerializer.Deserialize<QaOfflinePreparationRequest>(await File.ReadAllTextAsync(input, ct), QaJson);
         using var session = TesterCentralRuntimeSession.FromActivatedDevice();
         var gateway = await OpenQaOfflineGatewayAsync(session, request.Scope, ct);
         var rows = gateway is null
@@ -226,7 +226,7 @@ public partial class App
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(50));
         var ct = timeout.Token;
-        var request = JsonSerializer.Deserialize<QaOfflinePreparationRequest>(await File.ReadAllTextAsync(input, ct));
+        var request = JsonSerializer.Deserialize<QaOfflinePreparationRequest>(await File.ReadAllTextAsync(input, ct), QaJson);
         var catalogue = TesterCatalogueCache.TryLoad() ??
             throw new InvalidOperationException("QA_OFFLINE_CATALOGUE_REQUIRED");
         var identity = catalogue.Identity;
@@ -258,7 +258,7 @@ public partial class App
         await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new
         {
             Ready = prepared.Composition.OfflineSalesAvailable,
-            prepared.Composition.OfflineStatusReference,
+            Status = prepared.Composition.OfflineStatusReference,
         }), ct);
     }
 }

@@ -36,7 +36,7 @@ public sealed class EfStockTransferService(FoundationDbContext db,
         { Match(m, fp); return await Project(m.TransferId, ct); }
         await using var tx = await db.Database.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable, ct);
-        await Auth.RequireAsync(c.TenantId, c.SourceStoreId, "TRANSFER_MUTATION", c.Actor, ct);
+        await Auth.RequireAsync(c.TenantId, c.SourceStoreId, "TRANSFER_CREATE", c.Actor, ct);
         await Feature(c.TenantId, ct);
         await Stores(c.TenantId, c.SourceStoreId, c.DestinationStoreId, ct);
         var ids = c.Lines.Select(x => x.ProductId).Distinct().ToArray();

@@ -1,0 +1,35 @@
+using Jallavan.Application;
+using Jallavan.Domain;
+using Jallavan.Infrastructure;
+
+namespace Jallavan.Tests.Infrastructure.Inventory;
+
+[Collection(TestDatabase.Collection)]
+public sealed class StockTransferTests(TestDatabase database)
+{
+    private static readonly StockTransferActor Clerk = new("clerk", PlatformRole.STAFF);
+
+    [Fact]
+    public async Task A_transfer_dispatched_from_one_store_is_received_in_the_other()
+    {
+        var w = new InventoryWorld(database, "Transfer");
+        var branch = w.AddStore("Branch");
+        var cola = w.AddProduct("Cola", 10m);
+        w.Open(cola, 2m, branch);
+        await using var db = w.Db();
+        var transfers = new EfStockTransferService(db, w.Clock);
+
+        var t = await transfers.CreateAsync(new CreateStockTransferCommand(w.Tenant.Id, w.Store.Id, branch.Id, [new TransferLineInput(cola.Id, 4m)], Guid.NewGuid(), Clerk));
+        t = await transfers.SubmitAsync(new SubmitStockTransferCommand(w.Tenant.Id, t.TransferId, t.Version, Guid.NewGuid(), Clerk));
+        t = await transfers.DispatchAsync(new DispatchStockTransferCommand(w.Tenant.Id, t.TransferId, t.Version, Guid.NewGuid(), Clerk));
+        Assert.Equal(StockTransferStatus.DISPATCHED, t.Status);
+        Assert.Equal(6m, w.Balance(cola.Id));
+        Assert.Equal(4m, t.Lines.Single().InTransit);
+
+        t = await transfers.ReceiveAsync(new ReceiveStockTransferCommand(w.Tenant.Id, t.TransferId, t.Version, Guid.NewGuid(), Clerk,
+            [new TransferReceiptLineInput(t.Lines.Single().LineId, 4m)]));
+        Assert.Equal(StockTransferStatus.COMPLETED, t.Status);
+        Assert.Equal(6m, w.Balance(cola.Id));
+        Assert.Equal(6m, w.Balance(cola.Id, branch));
+    }
+}

@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using Jallavan.Application;
+using Jallavan.Infrastructure;
 
 namespace Jallavan.Pos.Desktop;
 

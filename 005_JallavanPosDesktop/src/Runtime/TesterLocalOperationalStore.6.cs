@@ -17,7 +17,7 @@ public sealed partial class TesterLocalOperationalStore
     internal static DateTimeOffset? ParseTimestamp(object value) => value is DBNull ? null : DateTimeOffset.TryParse((string)value, out var parsed) ? parsed : null;
     internal static DateTimeOffset? ParseStoredTimestamp(object value) => value is DBNull ? null : DateTimeOffset.TryParse((string)value, out var parsed) ? parsed : null;
 
-    public async Task ConfirmOutboxOperationAsync(Guid operationId, ProductEditorSnapshot authoritative, bool webshopEnabled, CancellationToken ct)
+    public async Task ConfirmOutboxOperationAsync(Guid operationId, ProductEditorSnapshot authoritative, bool webshopEnabled, CancellationToken ct = default)
     {
         // Serializes all writers. The semaphore is released in finally, even when the body throws.
         await writer.WaitAsync(ct);

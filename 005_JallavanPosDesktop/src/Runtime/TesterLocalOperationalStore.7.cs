@@ -11,7 +11,7 @@ public sealed partial class TesterLocalOperationalStore
     /// Replaying the same OperationId returns the stored result with the final flag set to true
     /// instead of inserting again.
     /// </summary>
-    public async Task<PosProductCreateResult> CreateProductAsync(PosProductCreate create, CancellationToken ct)
+    public async Task<PosProductCreateResult> CreateProductAsync(PosProductCreate create, CancellationToken ct = default)
     {
         // Serialises writers so the duplicate, barcode and id checks cannot interleave with
         // another write between the check and the insert.

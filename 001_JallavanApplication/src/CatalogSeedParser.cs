@@ -101,10 +101,9 @@ public static class CatalogSeedParser
             if (name.Length == 0) { missingName++; rejected.Add(new(sourceRow, "MISSING_NAME", "Product name is missing.", rawEan, rawName)); continue; }
             if (rawAmount.Trim().Length == 0) { missingAmount++; rejected.Add(new(sourceRow, "MISSING_AMOUNT", "Amount is missing.", rawEan, rawName)); continue; }
             // The amount must be a positive invariant decimal with no more than 6 decimal places.
-            // For example "1.5" and "0.000001" pass, but "1,5" fails because a comma is a group
-            // separator in invariant culture and "1,5" parses as 15, and "0.0000001" fails the
-            // rounding check.
-            if (!decimal.TryParse(rawAmount.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) || amount <= 0 || decimal.Round(amount, 6) != amount)
+            // For example "1.5" and "0.000001" pass, but "1,5" fails because no group separator
+            // is allowed, and "0.0000001" fails the rounding check.
+            if (!decimal.TryParse(rawAmount.Trim(), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var amount) || amount <= 0 || decimal.Round(amount, 6) != amount)
             { rejected.Add(new(sourceRow, "INVALID_AMOUNT", "Amount is not a positive invariant decimal with at most 6 decimals.", rawEan, rawName)); continue; }
             if (unit.Length == 0) { missingUnit++; rejected.Add(new(sourceRow, "MISSING_UNIT", "Unit is missing.", rawEan, rawName)); continue; }
             if (PlaceholderNames.Contains(name) || name.Length <= 1) { placeholder++; rejected.Add(new(sourceRow, "PLACEHOLDER_NAME", "Obvious placeholder name is excluded from trusted seed suggestions.", rawEan, rawName)); continue; }

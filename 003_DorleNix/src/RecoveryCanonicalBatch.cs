@@ -103,5 +103,5 @@ internal sealed partial class RecoveryInteractionDiagnostics
 /// <summary>Safe operator-action failures, appended to the local startup audit.</summary>
 internal static class TesterLocalDiagnostics
 {
-    internal static void Append(string code, Exception error) => TesterStartupAudit.Write("operator-diagnostic", code, App.SafeDiagnostic(error));
+    internal static void Append(string code, Exception error) => TesterStartupAudit.Write("operator-diagnostic", code, error.GetType().Name);
 }

@@ -135,7 +135,7 @@ internal static class TesterCatalogueCache
             TaxClassId: product.TaxClassId,
             PurchaseCostBrutto: product.PurchaseCostBrutto,
             TargetGrossMargin: product.TargetGrossMargin,
-            DrsQuantity: product.DrsQuantity,
+            DrsQuantityPerMerchandiseUnit: product.DrsQuantity,
             Barcodes: product.Barcodes);
         var found = false;
         var products = snapshot.Products.Select(x =>

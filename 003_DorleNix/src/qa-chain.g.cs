@@ -152,16 +152,16 @@ public partial class App
         CancellationToken ct)
     {
         var categories = await local.CategoriesAsync(ct);
-        var groups = categories.ToDictionary(x => x.CategoryId, x => x.Name);
+        var groups = categories.ToDictionary(x => x.Id, x => x.Name);
         var authority = TesterCatalogueCache.TryLoad()?.OfflineAuthority;
         var fees = (authority?.Products ?? Array.Empty<OfflineProductProjection>())
             .Where(product => product.DrsApplicabilityClass == "drs_labelled_eligible" && product.DrsFee > 0)
             .GroupBy(product => product.ProductId)
             .ToDictionary(group => group.Key, group => group.Max(product => product.DrsFee));
         return cards.Select(card => card with {
-            CategoryName = card.PrimaryCategoryId is { } id &&
-                groups.TryGetValue(id, out var group) ? group : card.CategoryName,
-            DrsFee = fees.GetValueOrDefault(card.ProductId, card.DrsFee),
+            Category = card.PrimaryCategoryId is { } id &&
+                groups.TryGetValue(id, out var group) ? group : card.Category,
+            DrsFee = fees.GetValueOrDefault(card.Id, card.DrsFee),
         }).ToArray();
     }
 

@@ -1,0 +1,37 @@
+using Jallavan.Application;
+using Jallavan.Domain;
+using Jallavan.Infrastructure;
+
+namespace Jallavan.Tests.Infrastructure.Sales;
+
+/// <summary>A clock the test moves by hand.</summary>
+public sealed class TestClock(DateTimeOffset now) : IClock
+{
+    public DateTimeOffset UtcNow { get; set; } = now;
+}
+
+/// <summary>
+/// One tenant with a store and a till, made through the test database, and the services built over
+/// TenantDbContextFactory contexts of that tenant as the program builds them.
+/// </summary>
+public sealed class SalesWorld
+{
+    public SalesWorld(TestDatabase database)
+    {
+        Database = database;
+        Tenant = database.NewTenant("Sales " + Guid.NewGuid().ToString("N")[..8]);
+        Store = database.NewStore(Tenant);
+        Terminal = new Terminal(Tenant, Store, "T1", "Till 1");
+        using var db = Db();
+        db.Terminals.Add(Terminal);
+        db.SaveChanges();
+    }
+
+    public TestDatabase Database { get; }
+    public Tenant Tenant { get; }
+    public Store Store { get; }
+    public Terminal Terminal { get; }
+    public TestClock Clock { get; } = new(DateTimeOffset.UtcNow);
+
+    public FoundationDbContext Db() => Database.Factory.Create(Tenant.Id);
+}

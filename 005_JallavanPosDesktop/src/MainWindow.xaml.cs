@@ -389,6 +389,9 @@ public partial class MainWindow : Window
             var scanned = _keyboardScanner.Push('\0', DateTimeOffset.UtcNow, true);
             // A valid cached barcode wins over stale visible search text.
             var barcode = ProductSearchText.IsBarcodeCandidate(scanned ?? string.Empty) ? scanned : _vm.Workspace.Search.IsOpen && ProductSearchText.IsBarcodeCandidate(SearchBox.Text) ? SearchBox.Text : null;
+            // In the management menu the scan belongs to the open management page (receiving,
+            // stocktake, transfer or product lookup), not to the sale.
+            if (barcode is not null && _vm.Workspace.Workspace == PosWorkspace.Menu) { e.Handled = true; await HandleManagementBarcodeAsync(barcode); return; }
             if (barcode is not null)
             {
                 var accepted = _vm.HandleScannerBarcode(barcode);

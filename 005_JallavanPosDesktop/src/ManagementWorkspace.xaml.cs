@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using Jallavan.Application;
 using Jallavan.Pos.Desktop.Runtime;
 
@@ -167,9 +166,10 @@ public partial class ManagementWorkspace : UserControl
 
     private void Translate(DependencyObject root)
     {
-        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+        // The logical tree is walked, so pages that are collapsed or not yet loaded are translated
+        // too.
+        foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
         {
-            var child = VisualTreeHelper.GetChild(root, i);
             // The hosted workspaces translate themselves in their own captures.
             if (child is PurchasingWorkspace or DeviceWorkspace or SyncWorkspace) continue;
             if (child is TextBlock text) text.Text = ManagementLocalization.Translate(text.Text, _vietnamese);

@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage;
+using Jallavan.Infrastructure.Migrations;
 using SysEnv = System.Environment;
 
 namespace Jallavan.Infrastructure;
@@ -40,6 +42,43 @@ public sealed class TenantDbContextFactory : ITenantDbContextFactory
     public bool CreateSchema()
     {
         using var db = Create(Guid.Empty);
-        return db.Database.EnsureCreated();
+        if (!db.Database.EnsureCreated()) return false;
+        var guards = new MigrationBuilder(db.Database.ProviderName);
+        AddGuardSql(guards);
+        guards.Operations.AddRange(new LiveInvoiceTransfer { ActiveProvider = db.Database.ProviderName }.UpOperations);
+        var commands = db.GetService<IMigrationsSqlGenerator>().Generate(guards.Operations, db.Model);
+        db.GetService<IMigrationCommandExecutor>().ExecuteNonQuery(commands, db.GetService<IRelationalConnection>());
+        return true;
+    }
+
+    /// <summary>
+    /// The guard functions, triggers and constraints of the migrations, in migration order: the
+    /// shared trigger functions (identity, version, evidence) first, as later guards use them.
+    /// </summary>
+    private static void AddGuardSql(MigrationBuilder m)
+    {
+        IdentityFoundation.AddDatabaseGuards(m);
+        ProductMasterFoundation.AddProductMasterGuards(m);
+        ProductRecognitionFoundation.AddRecognitionGuards(m);
+        GlobalCatalogSeedImport.AddCatalogSeedGuards(m);
+        SaleTransactionFoundation.AddSaleTransactionGuards(m);
+        ReceiptPrintingFoundation.AddReceiptPrintingGuards(m);
+        ReturnExchangeFoundation.AddReturnExchangeGuards(m);
+        InventoryMovementFoundation.AddInventoryGuards(m);
+        StocktakeAdjustmentFoundation.AddStocktakeGuards(m);
+        SupplierMasterMappingFoundation.AddSupplierGuards(m);
+        GoodsReceivingFoundation.AddReceivingGuards(m);
+        CommercialIntelligenceFoundation.AddCommercialIntelligenceGuards(m);
+        PurchaseOrderFoundation.AddPurchaseOrderGuards(m);
+        ReorderFoundation.AddGuards(m);
+        LotExpiryFoundation.AddGuards(m);
+        CapabilityFoundation.AddGuards(m);
+        GenericCategorySaleFoundation.AddGuards(m);
+        ReorderParticipationFoundation.AddGuards(m);
+        CartPricingFoundation.AddCartPricingGuards(m);
+        PromotionReservationFoundation.AddPromotionReservationGuards(m);
+        new StockTransferFoundation().UpGuards(m);
+        new CentralSyncFoundation().UpGuards(m);
+        new OfflineSyncFoundation().UpGuards(m);
     }
 }

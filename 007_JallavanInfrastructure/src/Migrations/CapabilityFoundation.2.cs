@@ -6,7 +6,13 @@ namespace Jallavan.Infrastructure.Migrations;
 
 /// <inheritdoc />
 public partial class CapabilityFoundation : Migration
-{ private static void AddGuards(MigrationBuilder migrationBuilder)
+{
+    /// <summary>
+    /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); Up adds
+    /// the guard SQL it holds.
+    /// </summary>
+    protected override void Up(MigrationBuilder migrationBuilder) => AddGuards(migrationBuilder);
+    internal static void AddGuards(MigrationBuilder migrationBuilder)
     { foreach (var table in new[]{"tenant_capability_entitlements","tenant_capability_entitlement_mutations","tenant_feature_configurations","store_feature_overrides","feature_configuration_mutations"}) migrationBuilder.Sql($"CREATE TRIGGER preserve_identity BEFORE UPDATE ON jallavan.{table} FOR EACH ROW EXECUTE FUNCTION jallavan.preserve_identity();");
       // Version is preserved only on the three current-state tables. The two mutation tables get
       // no version trigger because they are covered by the UPDATE OR DELETE triggers below.

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 

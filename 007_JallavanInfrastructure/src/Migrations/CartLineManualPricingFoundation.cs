@@ -1,6 +1,6 @@
 #nullable disable
 
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 namespace Jallavan.Infrastructure.Migrations
 {

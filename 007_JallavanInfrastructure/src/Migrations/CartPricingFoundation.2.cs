@@ -14,7 +14,7 @@ namespace Jallavan.Infrastructure.Migrations
         /// so a guard function can reject or alter the row before it is written; the trigger
         /// functions must already exist in the jallavan schema when this runs.
         /// </summary>
-        private static void AddCartPricingGuards(MigrationBuilder migrationBuilder)
+        internal static void AddCartPricingGuards(MigrationBuilder migrationBuilder)
         {
             // cart_mutations gets both the identity guard and a guard on UPDATE and DELETE.
             migrationBuilder.Sql(

@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 
@@ -11,6 +11,11 @@ namespace Jallavan.Infrastructure.Migrations
     /// <inheritdoc />
     public partial class CashSessionFoundation : Migration
     {
+        /// <summary>
+        /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); it holds
+        /// no further SQL of its own.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder) { }
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {

@@ -4,11 +4,9 @@ using System;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using Jallavan.Infrastructure.Data;
+using Jallavan.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 
-[DbContext(typeof(FoundationDbContext))]
-[Migration("20260911150242_CentralSyncFoundation")]
 public partial class CentralSyncFoundation : Migration
 {
     /// <summary>

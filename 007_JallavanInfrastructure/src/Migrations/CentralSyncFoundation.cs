@@ -20,7 +20,7 @@ public partial class CentralSyncFoundation : Migration
     /// Table names are spliced into the SQL text, so they come only from these fixed literal arrays
     /// and never from input.
     /// </summary>
-    private void UpGuards(MigrationBuilder migrationBuilder)
+    internal void UpGuards(MigrationBuilder migrationBuilder)
     {
         foreach (string table in new[] { "central_sync_changes", "central_sync_mutations" })
         {

@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #pragma warning disable 219, 612, 618
 #nullable disable

@@ -9,7 +9,7 @@ namespace Jallavan.Infrastructure.Migrations
         /// alphabetical order of trigger name, so renaming a trigger changes which guard raises
         /// first.
         /// </summary>
-        static void AddCommercialIntelligenceGuards(MigrationBuilder m)
+        internal static void AddCommercialIntelligenceGuards(MigrationBuilder m)
         {
             // These trigger functions must already exist in the jallavan schema when this runs, or
             // CREATE TRIGGER fails.

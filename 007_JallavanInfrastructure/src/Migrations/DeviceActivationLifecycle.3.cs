@@ -5,7 +5,7 @@
 namespace Jallavan.Infrastructure.Migrations;
 
 /// <inheritdoc />
-[global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(global::Jallavan.Infrastructure.Persistence.FoundationDbContext))]
+[global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(global::Jallavan.Infrastructure.FoundationDbContext))]
 [global::Microsoft.EntityFrameworkCore.Migrations.Migration("20260915063943_DeviceActivationLifecycle")]
 public partial class DeviceActivationLifecycle : global::Microsoft.EntityFrameworkCore.Migrations.Migration
 {

@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Jallavan.Domain;
-using Jallavan.Domain.Enums;
 
 
 

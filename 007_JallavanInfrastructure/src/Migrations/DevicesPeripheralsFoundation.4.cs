@@ -8,8 +8,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 namespace Jallavan.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(FoundationDbContext))]
-    [Migration("20260910135848_DevicesPeripheralsFoundation")]
     public partial class DevicesPeripheralsFoundation : Migration
     {
         /// <inheritdoc />

@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 

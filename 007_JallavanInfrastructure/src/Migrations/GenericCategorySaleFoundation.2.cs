@@ -9,7 +9,7 @@ public partial class GenericCategorySaleFoundation : Migration
     /// writes that bypass the application still hit them. Assumes functions in the jallavan schema
     /// already exist.
     /// </summary>
-    private static void AddGuards(MigrationBuilder migrationBuilder)
+    internal static void AddGuards(MigrationBuilder migrationBuilder)
     {
         foreach (var table in new[] { "generic_category_sale_policies", "generic_policy_mutations", "generic_cart_lines", "generic_sale_lines" })
         {

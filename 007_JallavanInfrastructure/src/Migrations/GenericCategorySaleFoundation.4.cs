@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Jallavan.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(FoundationDbContext))]
-    [Migration("20260908162625_GenericCategorySaleFoundation")]
     public partial class GenericCategorySaleFoundation : Migration
     {
         /// <inheritdoc />
@@ -66,6 +64,7 @@ namespace Jallavan.Infrastructure.Migrations
                         principalColumns: new[] { "tenant_id", "id" },
                         onDelete: ReferentialAction.Restrict);
                 });
+            UpGenericSaleLines(migrationBuilder);
         }
     }
 }

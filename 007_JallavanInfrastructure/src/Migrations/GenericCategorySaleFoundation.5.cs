@@ -1,17 +1,15 @@
 using System;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 
 namespace Jallavan.Infrastructure.Migrations
 {
-    [DbContext(typeof(FoundationDbContext))]
-    [Migration("20260908162625_GenericCategorySaleFoundation")]
     public partial class GenericCategorySaleFoundation : Migration
     {
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpGenericSaleLines(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "generic_sale_lines",

@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 #nullable disable
 
 namespace Jallavan.Infrastructure.Migrations
@@ -11,9 +11,14 @@ namespace Jallavan.Infrastructure.Migrations
     public partial class GlobalCatalogSeedImport : Migration
     {
         /// <summary>
+        /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); Up adds
+        /// the guard SQL it holds.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder) => AddCatalogSeedGuards(migrationBuilder);
+        /// <summary>
         /// Triggers here call jallavan functions that must already exist when this runs.
         /// </summary>
-        private static void AddCatalogSeedGuards(MigrationBuilder migrationBuilder)
+        internal static void AddCatalogSeedGuards(MigrationBuilder migrationBuilder)
         {
             // In PostgreSQL AND binds tighter than OR, so each status line is one complete
             // alternative. A completed batch must account for every source row, e.g. 10 source

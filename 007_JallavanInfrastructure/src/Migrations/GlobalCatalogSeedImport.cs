@@ -7,8 +7,6 @@ using NpgsqlTypes;
 namespace Jallavan.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContextAttribute(typeof(FoundationDbContext))]
-    [global::Microsoft.EntityFrameworkCore.Migrations.MigrationAttribute("20260907093655_GlobalCatalogSeedImport")]
     public partial class GlobalCatalogSeedImport : Migration
     {
         /// <inheritdoc />

@@ -1,7 +1,7 @@
 #nullable disable
 #pragma warning disable CA1814,MA0051
 using Microsoft.EntityFrameworkCore;using Microsoft.EntityFrameworkCore.Infrastructure;using Microsoft.EntityFrameworkCore.Migrations;using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 namespace Jallavan.Infrastructure.Migrations;
 public partial class GoodsReceivingFoundation:Migration{
  /// <summary>
@@ -11,7 +11,7 @@ public partial class GoodsReceivingFoundation:Migration{
  /// name order. On document_assets, for example, document_asset_guard fires before
  /// preserve_identity and preserve_version.
  /// </summary>
- private static void AddReceivingGuards(MigrationBuilder migrationBuilder){
+ internal static void AddReceivingGuards(MigrationBuilder migrationBuilder){
   // All eleven receiving tables get the identity trigger. CREATE TRIGGER fails if a trigger with
   // that name already exists on the table, so this step cannot be applied twice.
   var tables=new[]{"document_assets","recognition_jobs","receiving_drafts","receiving_draft_lines","receiving_draft_lots","receiving_number_sequences","goods_receivings","goods_receiving_lines","received_lots","receiving_mutations","receiving_draft_mutations"};

@@ -2,15 +2,13 @@ using System;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
-using Jallavan.Infrastructure.Persistence.EntityFrameworkCore;
+using Jallavan.Infrastructure;
 
 #nullable disable
 
 namespace Jallavan.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(FoundationDbContext))]
-    [Migration("20260908085246_GoodsReceivingFoundation")]
     public partial class GoodsReceivingFoundation : Migration
     {
         /// <inheritdoc />

@@ -6,7 +6,12 @@ namespace Jallavan.Infrastructure.Migrations;
 /// <inheritdoc />
 public partial class IdentityFoundation : Migration
 {
-    static void AddDatabaseGuards(MigrationBuilder migrationBuilder)
+    /// <summary>
+    /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); Up adds
+    /// the guard SQL it holds.
+    /// </summary>
+    protected override void Up(MigrationBuilder migrationBuilder) => AddDatabaseGuards(migrationBuilder);
+    internal static void AddDatabaseGuards(MigrationBuilder migrationBuilder)
     {
         // The device check allows any key data while PENDING. The exclusion uses half-open ranges,
         // so a manual grant ending exactly when another starts does not conflict. Reading

@@ -7,7 +7,12 @@ namespace Jallavan.Infrastructure.Migrations;
 
 /// <inheritdoc />
 public partial class InventoryMovementFoundation:Migration{
- static void AddInventoryGuards(MigrationBuilder m){
+    /// <summary>
+    /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); Up adds
+    /// the guard SQL it holds.
+    /// </summary>
+    protected override void Up(MigrationBuilder migrationBuilder) => AddInventoryGuards(migrationBuilder);
+ internal static void AddInventoryGuards(MigrationBuilder m){
   // Identity columns on all six inventory tables are fixed once a row exists.
   foreach(string c in new[]{"inventory_balances","inventory_movements","return_disposition_allocations","inventory_tracking_policies","inventory_policy_mutations","inventory_shortages"}) m.Sql($"CREATE TRIGGER preserve_identity BEFORE UPDATE ON jallavan.{c} FOR EACH ROW EXECUTE FUNCTION jallavan.preserve_identity();");
   // Only balances and tracking policies carry a guarded version; the evidence tables never update.

@@ -3,20 +3,26 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 using NpgsqlTypes;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 
 namespace Jallavan.Infrastructure.Migrations
 {
     public partial class LotExpiryFoundation : Migration
-    {        
+    {
+        /// <summary>
+        /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); Up adds
+        /// the guard SQL it holds.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder) => AddGuards(migrationBuilder);
+        
         /// <summary>
         /// Installs row-level guards on the lot tables. It relies on jallavan.preserve_identity,
         /// jallavan.preserve_version and jallavan.forbid_evidence_mutation already existing. CREATE
         /// TRIGGER fails if any of these functions is absent.
         /// </summary>
-        private static void AddGuards(MigrationBuilder m)
+        internal static void AddGuards(MigrationBuilder m)
         {
             // Identity is protected against both UPDATE and DELETE. A row in these tables can
             // never be removed once written.

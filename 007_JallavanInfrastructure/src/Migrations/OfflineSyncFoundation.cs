@@ -7,6 +7,11 @@ namespace Jallavan.Infrastructure.Migrations;
 public partial class OfflineSyncFoundation : Migration
 {
     /// <summary>
+    /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); Up adds
+    /// the guard SQL it holds.
+    /// </summary>
+    protected override void Up(MigrationBuilder migrationBuilder) => UpGuards(migrationBuilder);
+    /// <summary>
     /// Reverts this migration by removing the guard triggers and then the three tables. Rolling
     /// back deletes every stored acceptance and conflict row.
     /// </summary>
@@ -20,7 +25,7 @@ public partial class OfflineSyncFoundation : Migration
         migrationBuilder.DropTable(name: "offline_stocktake_attempt_acceptances", schema: "jallavan");
     }
 
-    private void UpGuards(MigrationBuilder migrationBuilder)
+    internal void UpGuards(MigrationBuilder migrationBuilder)
     {
         // Fires before both UPDATE and DELETE, so an accepted sale row can only be inserted, never
         // changed or removed.

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Jallavan.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(FoundationDbContext))]
-    [Migration("20260912064903_PlatformIdentityProvisioning")]
     public partial class PlatformIdentityProvisioning : Migration
     {
         /// <inheritdoc />

@@ -7,7 +7,12 @@ namespace Jallavan.Infrastructure.Migrations
     /// <inheritdoc />
     public partial class ProductMasterFoundation : Migration
     {
-        private static void AddProductMasterGuards(MigrationBuilder migrationBuilder)
+        /// <summary>
+        /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); Up adds
+        /// the guard SQL it holds.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder) => AddProductMasterGuards(migrationBuilder);
+        internal static void AddProductMasterGuards(MigrationBuilder migrationBuilder)
         {
             // Ranges are half-open '[)', so a period ending at 10:00 and one starting at 10:00 do
             // not overlap. A null valid_until makes the range unbounded. Equality on plain columns

@@ -2,7 +2,7 @@ using System;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations.Builders;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 using NpgsqlTypes;
 
 #nullable disable

@@ -9,10 +9,15 @@ namespace Jallavan.Infrastructure.Migrations
     public partial class ProductRecognitionFoundation : Migration
     {
         /// <summary>
+        /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); Up adds
+        /// the guard SQL it holds.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder) => AddRecognitionGuards(migrationBuilder);
+        /// <summary>
         /// Installs the database triggers that keep recognition records fixed. Each CREATE fails if
         /// the object already exists, so this must run only once per schema.
         /// </summary>
-        private static void AddRecognitionGuards(MigrationBuilder migrationBuilder)
+        internal static void AddRecognitionGuards(MigrationBuilder migrationBuilder)
         {
             // Both audit and observation rows are rejected before any update or delete, reported
             // as a check violation (23514), so the whole statement rolls back.

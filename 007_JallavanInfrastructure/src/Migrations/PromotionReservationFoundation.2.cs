@@ -14,7 +14,12 @@ namespace Jallavan.Infrastructure.Migrations
 {
     public partial class PromotionReservationFoundation : Migration
     {
-        static void AddPromotionReservationGuards(MigrationBuilder m) => m.Sql("""
+        /// <summary>
+        /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); Up adds
+        /// the guard SQL it holds.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder) => AddPromotionReservationGuards(migrationBuilder);
+        internal static void AddPromotionReservationGuards(MigrationBuilder m) => m.Sql("""
             ALTER TABLE jallavan.promotions ADD CONSTRAINT ex_active_store_product_promotion
               EXCLUDE USING gist (tenant_id WITH =, store_id WITH =, product_id WITH =,
                 tstzrange(valid_from, valid_until, '[)') WITH &&) WHERE (status = 'ACTIVE');

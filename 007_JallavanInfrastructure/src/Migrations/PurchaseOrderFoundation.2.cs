@@ -13,7 +13,7 @@ public partial class PurchaseOrderFoundation : Migration
     ///     version preservation, submitted-document immutability, immutable source evidence, and monotonic
     ///     fulfillment entitlement rows.
     /// </summary>
-    private static void AddPurchaseOrderGuards(MigrationBuilder m)
+    internal static void AddPurchaseOrderGuards(MigrationBuilder m)
     {
         // EXECUTE FUNCTION needs jallavan.preserve_identity to exist already, so this step must
         // run after that function is created.

@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 
@@ -14,7 +14,7 @@ public partial class ReceiptPrintingFoundation : Migration
     /// Installs row-level guards on the receipt and print tables; every trigger fires BEFORE the
     /// change, so a rejected UPDATE or DELETE never reaches the row and the whole statement fails.
     /// </summary>
-    private static void AddReceiptPrintingGuards(MigrationBuilder m)
+    internal static void AddReceiptPrintingGuards(MigrationBuilder m)
     {
         // All eight tables get identity protection; the function jallavan.preserve_identity must
         // already exist when this runs, or CREATE TRIGGER fails.

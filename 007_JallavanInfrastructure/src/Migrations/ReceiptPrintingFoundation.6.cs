@@ -4,14 +4,12 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations.Builders;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 
 namespace Jallavan.Infrastructure.Migrations
 {
-    [DbContext(typeof(FoundationDbContext))]
-    [Migration("20260907125633_ReceiptPrintingFoundation")]
     public partial class ReceiptPrintingFoundation : Migration
     {
         private static void ApplyPrintMutationsTable<TColumns>(CreateTableBuilder<TColumns> table)

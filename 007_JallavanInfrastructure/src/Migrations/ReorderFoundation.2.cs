@@ -8,7 +8,7 @@ namespace Jallavan.Infrastructure.Migrations
         /// every UPDATE and DELETE. The guard function is created before its trigger, so that
         /// CREATE TRIGGER can resolve it.
         /// </summary>
-        static void AddGuards(MigrationBuilder migrationBuilder)
+        internal static void AddGuards(MigrationBuilder migrationBuilder)
         {
             // store_id and product_id use IS DISTINCT FROM, so a change between NULL and a value
             // still raises. Plain <> would yield NULL there and let it pass.

@@ -7,12 +7,17 @@ namespace Jallavan.Infrastructure.Migrations
     public partial class ReorderParticipationFoundation : Migration
     {
         /// <summary>
+        /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); Up adds
+        /// the guard SQL it holds.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder) => AddGuards(migrationBuilder);
+        /// <summary>
         /// Attaches the triggers that guard reorder participations. The identity and version
         /// triggers call preserve_identity and preserve_version, which this SQL expects to exist
         /// already, while guard_reorder_participation_scope is created here, before the trigger
         /// that uses it.
         /// </summary>
-        private static void AddGuards(MigrationBuilder migrationBuilder)
+        internal static void AddGuards(MigrationBuilder migrationBuilder)
         {
             // The scope check uses <>, so a change that moves tenant_id, store_id or product_id to
             // or from NULL does not raise. Mutation and acknowledgement rows reject every update

@@ -5,14 +5,12 @@ using Microsoft.EntityFrameworkCore.Migrations.Operations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations.Builders;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using NpgsqlTypes;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 
 namespace Jallavan.Infrastructure.Migrations
 {
-    [DbContext(typeof(FoundationDbContext))]
-    [Migration("20260907132255_ReturnExchangeFoundation")]
     /// <inheritdoc />
     public partial class ReturnExchangeFoundation : Migration
     {
@@ -22,7 +20,7 @@ namespace Jallavan.Infrastructure.Migrations
         /// preserve_version and forbid_evidence_mutation must already exist in the jallavan schema,
         /// because CREATE TRIGGER fails otherwise.
         /// </summary>
-        private static void AddReturnExchangeGuards(MigrationBuilder m)
+        internal static void AddReturnExchangeGuards(MigrationBuilder m)
         {
             // The index spans all tenants, so a given operation_id can record only one return
             // transaction across the whole database, and a repeated operation fails with a unique

@@ -73,5 +73,7 @@ public partial class ReturnExchangeFoundation : Migration
                     principalColumns: new[] { "tenant_id", "id" },
                     onDelete: ReferentialAction.Restrict);
             });
+        UpReturnLines(migrationBuilder);
+        UpReturnDocuments(migrationBuilder);
     }
 }

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 public partial class ReturnExchangeFoundation : Migration
 {
     /// <inheritdoc />
-    protected override void Up(MigrationBuilder migrationBuilder)
+    private void UpReturnLines(MigrationBuilder migrationBuilder)
     {
         migrationBuilder.CreateTable(
             name: "return_lines",

@@ -1,15 +1,14 @@
 #pragma warning disable CA1861 // Avoid constant arrays as arguments
 using System;
+using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 
 namespace Jallavan.Infrastructure.Migrations
 {
-    [DbContext(typeof(FoundationDbContext))]
-    [Migration("20260907132255_ReturnExchangeFoundation")]
     /// <inheritdoc />
     public partial class ReturnExchangeFoundation : Migration
     {
@@ -20,9 +19,9 @@ namespace Jallavan.Infrastructure.Migrations
             /// Keys and constraints for the return_mutations table, applied inside its CreateTable
             /// call; the lambdas select columns from the anonymous column type built there.
             /// </summary>
-            internal void ConfigureReturnMutations(Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.CreateTableBuilder<os<Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>>> table)
+            internal void ConfigureReturnMutations<TColumns>(Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.CreateTableBuilder<TColumns> table)
             {
-                table.PrimaryKey("PK_return_mutations", x => x.id);
+                table.PrimaryKey("PK_return_mutations", Columns<TColumns>("id"));
                 // The database rejects any kind outside this list, so a new mutation kind in code
                 // needs a migration that replaces this constraint first, or its inserts fail.
                 table.CheckConstraint("ck_return_mutations_kind", "kind IN ('RETURN_COMMITTED','ENTITLEMENT_CONSUMED','PORTION_ALLOCATED','DRS_CREDITED','NEW_MERCHANDISE','PROMOTION_CONSUMED','SETTLEMENT_RECORDED','APPROVED','DOCUMENT_CREATED')");
@@ -32,7 +31,7 @@ namespace Jallavan.Infrastructure.Migrations
                 // mutation still refers to it.
                 table.ForeignKey(
                     name: "FK_return_mutations_return_transactions_tenant_id_return_trans~",
-                    columns: x => new { x.tenant_id, x.return_transaction_id },
+                    columns: Columns<TColumns>("tenant_id", "return_transaction_id"),
                     principalSchema: "jallavan",
                     principalTable: "return_transactions",
                     principalColumns: new[] { "tenant_id", "id" },
@@ -43,9 +42,9 @@ namespace Jallavan.Infrastructure.Migrations
             /// Keys and constraints for the return_settlements table, applied inside its
             /// CreateTable call.
             /// </summary>
-            internal void ConfigureReturnSettlements(Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.CreateTableBuilder<ot<Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>, Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.OperationBuilder<Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation>>> table)
+            internal void ConfigureReturnSettlements<TColumns>(Microsoft.EntityFrameworkCore.Migrations.Operations.Builders.CreateTableBuilder<TColumns> table)
             {
-                table.PrimaryKey("PK_return_settlements", x => x.id);
+                table.PrimaryKey("PK_return_settlements", Columns<TColumns>("id"));
                 // Strictly positive, so a zero or negative settlement is rejected by the database
                 // and never stored.
                 table.CheckConstraint("ck_return_settlement", "amount > 0");
@@ -57,11 +56,25 @@ namespace Jallavan.Infrastructure.Migrations
                 // transaction that still has settlements.
                 table.ForeignKey(
                     name: "FK_return_settlements_return_transactions_tenant_id_return_tra~",
-                    columns: x => new { x.tenant_id, x.return_transaction_id },
+                    columns: Columns<TColumns>("tenant_id", "return_transaction_id"),
                     principalSchema: "jallavan",
                     principalTable: "return_transactions",
                     principalColumns: new[] { "tenant_id", "id" },
                     onDelete: ReferentialAction.Restrict);
+            }
+
+            /// <summary>
+            /// The column selector Entity Framework expects, built from the column names of the
+            /// column type that CreateTable makes; several names become a Tuple in key order.
+            /// </summary>
+            private static Expression<Func<TColumns, object>> Columns<TColumns>(params string[] names)
+            {
+                var parameter = Expression.Parameter(typeof(TColumns), "x");
+                var members = names.Select(name => (Expression)Expression.Property(parameter, name)).ToArray();
+                if (members.Length == 1) return Expression.Lambda<Func<TColumns, object>>(members[0], parameter);
+                var tupleType = typeof(Tuple).Assembly.GetType("System.Tuple`" + members.Length)!
+                    .MakeGenericType(members.Select(member => member.Type).ToArray());
+                return Expression.Lambda<Func<TColumns, object>>(Expression.New(tupleType.GetConstructors().Single(), members), parameter);
             }
         }
     }

@@ -11,7 +11,7 @@ namespace Jallavan.Infrastructure.Migrations {
     /// TRIGGER fails. The false argument keeps the script inside the migration transaction, so a
     /// failure leaves no partial set of triggers.
     /// </summary>
-    private static void AddSaleTransactionGuards(Microsoft.EntityFrameworkCore.Migrations.MigrationBuilder m) {
+    internal static void AddSaleTransactionGuards(Microsoft.EntityFrameworkCore.Migrations.MigrationBuilder m) {
       // PostgreSQL scopes trigger names per table, so preserve_identity can repeat. Same-event
       // triggers fire in name order, so immutable_* runs before preserve_identity. Only
       // sale_number_sequences gets no update/delete trigger here.

@@ -4,7 +4,7 @@ namespace Jallavan.Infrastructure.Migrations;
 
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 [DbContext(typeof(FoundationDbContext))]
 [Migration("20260907114600_SaleTransactionFoundation")]

@@ -7,7 +7,7 @@ namespace Jallavan.Infrastructure.Migrations
 {
     public partial class SaleTransactionFoundation : Migration
     {
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpSaleMutations(MigrationBuilder migrationBuilder)
         {
             // The principal table is created with the schema "jallavan", but this table passes no
             // schema, so it lands in the default schema.

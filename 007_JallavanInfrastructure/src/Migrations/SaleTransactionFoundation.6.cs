@@ -1,18 +1,17 @@
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 
 namespace Jallavan.Infrastructure.Migrations;
 
-[DbContext(typeof(FoundationDbContext))]
-[Migration("20260907114600_SaleTransactionFoundation")]
 public partial class SaleTransactionFoundation : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {
+        UpSaleMutations(migrationBuilder);
         // Each row is one priced portion of a sale line, carrying its own quantity and discount
         // breakdown.
         migrationBuilder.CreateTable(

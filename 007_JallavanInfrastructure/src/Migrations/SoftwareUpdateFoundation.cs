@@ -8,6 +8,11 @@ namespace Jallavan.Infrastructure.Migrations
     /// <inheritdoc />
     public partial class SoftwareUpdateFoundation : Migration
     {
+        /// <summary>
+        /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); it holds
+        /// no further SQL of its own.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder) { }
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {

@@ -38,6 +38,8 @@ namespace Jallavan.Infrastructure.Migrations
                 principalTable: "stock_transfers",
                 principalColumns: new[] { "tenant_id", "id" },
                 onDelete: ReferentialAction.Restrict);
+            UpStockTransferMutations(migrationBuilder);
+            UpLotAllocations(migrationBuilder);
         }
     }
 }

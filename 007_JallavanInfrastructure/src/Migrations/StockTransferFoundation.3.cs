@@ -9,12 +9,10 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Jallavan.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(FoundationDbContext))]
-    [Migration("20260911142034_StockTransferFoundation")]
     public partial class StockTransferFoundation : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpStockTransferMutations(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.AddCheckConstraint(
                 name: "ck_categories_mirror_is_pos",
@@ -96,7 +94,7 @@ namespace Jallavan.Infrastructure.Migrations
         }
 
         /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
+        private void DownStockTransferMutations(MigrationBuilder migrationBuilder)
         {
             // The history table is dropped first, undoing Up in reverse. The check constraints do
             // not depend on it or on each other, so their order does not matter.

@@ -7,12 +7,10 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Jallavan.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(FoundationDbContext))]
-    [Migration("20260911142034_StockTransferFoundation")]
     public partial class StockTransferFoundation : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpLotAllocations(MigrationBuilder migrationBuilder)
         {
             // Nullable, so existing lines stay valid without a lot.
             migrationBuilder.AddColumn<Guid>(
@@ -101,7 +99,7 @@ namespace Jallavan.Infrastructure.Migrations
         }
 
         /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
+        private void DownLotAllocations(MigrationBuilder migrationBuilder)
         {
             // The allocation table goes first because its foreign keys depend on
             // stock_transfer_lines and its unique index.

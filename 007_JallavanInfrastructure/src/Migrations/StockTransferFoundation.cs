@@ -10,6 +10,8 @@ namespace Jallavan.Infrastructure.Migrations
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            DownLotAllocations(migrationBuilder);
+            DownStockTransferMutations(migrationBuilder);
             // Triggers are dropped before the tables so rollback does not depend on DROP TABLE
             // removing them; DROP TRIGGER IF EXISTS keeps this step from failing when a trigger is
             // already gone.
@@ -87,7 +89,7 @@ namespace Jallavan.Infrastructure.Migrations
         /// These triggers call jallavan.forbid_evidence_mutation, preserve_identity and
         /// preserve_version, which must already exist in the database before this migration runs.
         /// </summary>
-        private void UpGuards(MigrationBuilder migrationBuilder)
+        internal void UpGuards(MigrationBuilder migrationBuilder)
         {
             // Dispatch, receipt, allocation and mutation rows are evidence, so any UPDATE or
             // DELETE on them is refused row by row.

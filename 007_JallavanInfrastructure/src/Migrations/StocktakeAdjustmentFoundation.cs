@@ -3,14 +3,12 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using NpgsqlTypes;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 
 #nullable disable
 
 namespace Jallavan.Infrastructure.Migrations
 {
-    [DbContext(typeof(FoundationDbContext))]
-    [Migration("20260907163048_StocktakeAdjustmentFoundation")]
     public partial class StocktakeAdjustmentFoundation : Migration
     {
         /// <summary>

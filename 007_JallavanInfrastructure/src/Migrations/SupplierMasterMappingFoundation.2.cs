@@ -1,16 +1,19 @@
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using Jallavan.Infrastructure.Persistence;
+using Jallavan.Infrastructure;
 namespace Jallavan.Infrastructure.Migrations;
-[DbContext(typeof(FoundationDbContext))]
-[Migration("20260908071133_SupplierMasterMappingFoundation")]
 public partial class SupplierMasterMappingFoundation:Migration{
+    /// <summary>
+    /// This migration's tables come from the model (TenantDbContextFactory.CreateSchema); Up adds
+    /// the guard SQL it holds.
+    /// </summary>
+    protected override void Up(MigrationBuilder migrationBuilder) => AddSupplierGuards(migrationBuilder);
 /// <summary>
 /// Trigger creation order matters: PostgreSQL fires BEFORE triggers on one table alphabetically by
 /// name, so preserve_identity and preserve_version run before the history and review guards on the
 /// same row.
 /// </summary>
-static void AddSupplierGuards(MigrationBuilder m){
+internal static void AddSupplierGuards(MigrationBuilder m){
 // Every supplier table gets the shared BEFORE UPDATE identity trigger, including the two mutation
 // tables, which also get a separate audit trigger below.
 foreach(var c in new[]{"suppliers","supplier_contacts","supplier_mutations","supplier_product_mappings","supplier_mapping_mutations","supplier_mapping_reviews"})m.Sql($"CREATE TRIGGER preserve_identity BEFORE UPDATE ON jallavan.{c} FOR EACH ROW EXECUTE FUNCTION jallavan.preserve_identity();");

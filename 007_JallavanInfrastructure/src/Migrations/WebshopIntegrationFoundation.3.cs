@@ -74,6 +74,8 @@ namespace Jallavan.Infrastructure.Migrations
                         principalColumns: new[] { "tenant_id", "id" },
                         onDelete: ReferentialAction.Restrict);
                 });
+            UpCommerceCredentialsAndDeliveries(migrationBuilder);
+            UpWebOrderLines(migrationBuilder);
         }
     }
 }

@@ -5,7 +5,7 @@ namespace Jallavan.Infrastructure.Migrations;
 
 public partial class WebshopIntegrationFoundation : Migration
 {
-    protected override void Up(MigrationBuilder migrationBuilder)
+    private void UpCommerceCredentialsAndDeliveries(MigrationBuilder migrationBuilder)
     {
         migrationBuilder.CreateTable("commerce_credential_references", x => new
         {
@@ -96,7 +96,7 @@ public partial class WebshopIntegrationFoundation : Migration
         migrationBuilder.CreateIndex("IX_webshop_processing_records_tenant_id_retention_until_utc","webshop_processing_records",new[]{"tenant_id","retention_until_utc"});
     }
 
-    protected override void Down(MigrationBuilder migrationBuilder)
+    private void DownCommerceCredentialsAndDeliveries(MigrationBuilder migrationBuilder)
     {
         // None of these three tables references another, so the drop order has no constraint to
         // satisfy. commerce_channels and commerce_orders are left in place.

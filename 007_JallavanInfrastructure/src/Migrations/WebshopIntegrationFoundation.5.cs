@@ -8,11 +8,9 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 /// <summary>
 /// EF Core migration baseline for WebshopIntegrationFoundation.
 /// </summary>
-[DbContext(typeof(FoundationDbContext))]
-[Migration("20260912134722_WebshopIntegrationFoundation")]
 public partial class WebshopIntegrationFoundation : Migration
 {
-    protected override void Up(MigrationBuilder migrationBuilder)
+    private void UpWebOrderLines(MigrationBuilder migrationBuilder)
     {
         // The snapshot columns hold copies of product data taken when the line is recorded, so a
         // line keeps its values after the product changes.

@@ -12,6 +12,7 @@ namespace Jallavan.Infrastructure.Migrations
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            DownCommerceCredentialsAndDeliveries(migrationBuilder);
             migrationBuilder.DropTable(
                 name: "commerce_bootstrap_runs",
                 schema: "jallavan");

@@ -81,4 +81,26 @@ public sealed class FoundationDbContextTests(TestDatabase database)
         var role = check.Database.SqlQuery<string>($"SELECT actor_role AS \"Value\" FROM jallavan.feature_configuration_mutations WHERE id = {mutation.Id}").Single();
         Assert.Equal("OWNER", role);
     }
+
+    [Theory]
+    [InlineData("UPDATE jallavan.feature_configuration_mutations SET reason = 'rewritten' WHERE id = @id")]
+    [InlineData("DELETE FROM jallavan.feature_configuration_mutations WHERE id = @id")]
+    public void Guard_trigger_refuses_changing_evidence_rows_behind_the_context(string sql)
+    {
+        var tenant = database.NewTenant();
+        var mutation = Mutation(tenant.Id);
+        using (var db = database.For(tenant.Id)) { db.FeatureConfigurationMutations.Add(mutation); db.SaveChanges(); }
+
+        using (var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("JALLAVAN_TEST_DB")))
+        {
+            connection.Open();
+            using var command = new NpgsqlCommand(sql, connection);
+            command.Parameters.AddWithValue("id", mutation.Id);
+            var error = Assert.Throws<PostgresException>(() => command.ExecuteNonQuery());
+            Assert.Equal("23514", error.SqlState);
+            Assert.Contains("immutable", error.MessageText);
+        }
+        using var check = database.For(tenant.Id);
+        Assert.Equal("enable loyalty", check.FeatureConfigurationMutations.Single(m => m.Id == mutation.Id).Reason);
+    }
 }

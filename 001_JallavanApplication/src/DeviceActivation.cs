@@ -7,7 +7,7 @@ public static class DeviceActivationPolicy
  /// <summary>
  /// Every channel other than TESTER maps to the production host.
  /// </summary>
- public static string ExpectedAuthority(DeviceReleaseChannel channel)=>channel==DeviceReleaseChannel.TESTER?"api.test.jallavan.example":"api.jallavan.example";
+ public static string ExpectedAuthority(DeviceReleaseChannel channel)=>channel==DeviceReleaseChannel.TESTER?JallavanEndpointAuthority.TesterCentralHost:JallavanEndpointAuthority.LiveCentralHost;
  /// <summary>
  /// Host comparison is exact and case-sensitive, so a host differing only in letter case, or
  /// carrying a trailing dot or port, is rejected.

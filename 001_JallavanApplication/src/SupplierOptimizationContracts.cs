@@ -51,7 +51,12 @@ public static class SupplierQuantityConversion
     }
 }
 public static class JallavanEndpointAuthority{
- public const string LiveCentralHost="api.central.example";public const string TesterCentralHost="api.test.central.example";public const string TesterWebshopHost="shop.test.central.example";
+ /// <summary>
+ /// The one setting for each host: JALLAVAN_LIVE_CENTRAL_HOST, JALLAVAN_TESTER_CENTRAL_HOST and
+ /// JALLAVAN_TESTER_WEBSHOP_HOST override the defaults.
+ /// </summary>
+ public static readonly string LiveCentralHost=Setting("JALLAVAN_LIVE_CENTRAL_HOST","api.jallavan.example");public static readonly string TesterCentralHost=Setting("JALLAVAN_TESTER_CENTRAL_HOST","api.test.jallavan.example");public static readonly string TesterWebshopHost=Setting("JALLAVAN_TESTER_WEBSHOP_HOST","shop.test.central.example");
+ static string Setting(string name,string fallback)=>Environment.GetEnvironmentVariable(name) is { Length: > 0 } value?value:fallback;
  /// <summary>
  /// Tester selects the test host; every other environment value is checked against the live host.
  /// </summary>

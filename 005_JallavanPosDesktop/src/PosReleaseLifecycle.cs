@@ -27,7 +27,7 @@ public sealed class PosReleaseLifecycle(Func<string, bool>? liveSignatureVerifie
         var manifest = JsonSerializer.Deserialize<PosReleaseManifest>(File.ReadAllText(manifestPath), Json)
             ?? throw new InvalidOperationException("RELEASE_MANIFEST_INVALID");
         var expectedChannel = expectedRelease.IsTester ? "Tester" : "Live";
-        var expectedAuthority = expectedRelease.IsTester ? "api.test.jallavan.example" : "api.jallavan.example";
+        var expectedAuthority = PosChannelGuards.CentralHost(expectedRelease);
         if (manifest.FormatVersion != 1) throw new InvalidOperationException("RELEASE_MANIFEST_FORMAT_UNSUPPORTED");
         if (!string.Equals(manifest.Channel, expectedChannel, StringComparison.Ordinal)) throw new InvalidOperationException("RELEASE_CHANNEL_MISMATCH");
         if (!string.Equals(manifest.Product, expectedRelease.ProductName, StringComparison.Ordinal)) throw new InvalidOperationException("RELEASE_PRODUCT_MISMATCH");

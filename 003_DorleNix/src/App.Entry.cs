@@ -28,7 +28,9 @@ public partial class App
         ["--live-migrate"] = a => MigrateLiveAsync(Last(a)),
         ["--qa-local-catalogue-scope"] = a => ReadQaLocalCatalogueScopeAsync(Last(a)),
         ["--qa-local-catalogue"] = a => ReadQaLocalCatalogueAsync(a[1], Last(a)),
+        ["--qa-central-catalogue-progress"] = a => ReadQaCentralCatalogueProgressAsync(Last(a)),
         ["--qa-save-product"] = a => SaveQaProductAsync(a[1], Last(a)),
+        ["--qa-product-mutate"] = a => MutateQaCatalogueAsync(a[1], Last(a)),
         ["--qa-watch-products"] = a => WatchQaProductsAsync(a[1]),
         ["--customers"] = a => RunCustomerCommandAsync(a[1], Last(a)),
         ["--invoice-tests"] = a => RunInvoiceTests(a[1], Last(a)),
@@ -191,6 +193,42 @@ public partial class App
             catalogue.TerminalId,
             catalogue.DeviceId,
         }));
+    }
+
+    /// <summary>
+    /// Downloads the device's catalogue from Central (each bootstrap page is reported on standard
+    /// output as a {Processed,Total,Cached} line), keeps it as the local QA catalogue and answers
+    /// with the same snapshot the local catalogue command gives.
+    /// </summary>
+    private static async Task ReadQaCentralCatalogueProgressAsync(string output)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(10));
+        var ct = timeout.Token;
+        using var progress = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
+        using var session = TesterCentralRuntimeSession.FromActivatedDevice();
+        var catalogue = await session.LoadSliceOneAsync(ct,
+            page => progress.WriteLine(JsonSerializer.Serialize(new { page.Processed, page.Total, Cached = false })));
+        TesterCatalogueCache.Save(catalogue, TesterCatalogueCache.TryLoad()?.OfflineAuthority);
+        var gateway = session.CreateProductGateway();
+        var categories = await gateway.CategoriesAsync(ct);
+        var taxes = await gateway.TaxClassesAsync(ct);
+        var products = await QaProductCardsForBootstrapAsync(catalogue, categories, taxes, ct);
+        await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new
+        {
+            SchemaVersion = 1,
+            Scope = new
+            {
+                catalogue.Identity.TenantId,
+                catalogue.Identity.StoreId,
+                catalogue.Identity.TerminalId,
+                catalogue.Identity.DeviceId,
+                catalogue.Identity.TerminalCode,
+            },
+            Products = products,
+            catalogue.ResumeCursor,
+            Categories = categories.Where(x => x.Status == "ACTIVE"),
+            Taxes = taxes.Where(x => x.CurrentRate is not null),
+        }), ct);
     }
 
     /// <summary>

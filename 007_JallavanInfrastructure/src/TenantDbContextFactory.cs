@@ -36,7 +36,8 @@ public sealed class TenantDbContextFactory : ITenantDbContextFactory
 
     /// <summary>
     /// Creates the whole schema on an empty database: the tables of the model (schema jallavan,
-    /// with btree_gist), then the guard functions, triggers and constraints the migrations hold.
+    /// with btree_gist), then the guard functions, triggers and constraints the migrations hold, the
+    /// live invoice tables and the POS customer tables that code reaches with its own SQL.
     /// Returns false, doing nothing, when the database already has tables.
     /// </summary>
     public bool CreateSchema()
@@ -46,6 +47,15 @@ public sealed class TenantDbContextFactory : ITenantDbContextFactory
         var guards = new MigrationBuilder(db.Database.ProviderName);
         AddGuardSql(guards);
         guards.Operations.AddRange(new LiveInvoiceTransfer { ActiveProvider = db.Database.ProviderName }.UpOperations);
+        // The POS customer tables have no entity: EfPosCustomerService reads and writes them with its
+        // own SQL, by these columns and keys.
+        guards.Sql("""
+            CREATE TABLE jallavan.pos_customer_profiles(tenant_id uuid NOT NULL, id uuid NOT NULL, version bigint NOT NULL,
+                profile jsonb NOT NULL, updated_at timestamp with time zone NOT NULL, PRIMARY KEY (tenant_id, id));
+            CREATE TABLE jallavan.pos_customer_operations(tenant_id uuid NOT NULL, operation_id uuid NOT NULL, device_id uuid NOT NULL,
+                fingerprint text NOT NULL, result jsonb NOT NULL, occurred_at timestamp with time zone NOT NULL,
+                PRIMARY KEY (tenant_id, operation_id));
+            """);
         var commands = db.GetService<IMigrationsSqlGenerator>().Generate(guards.Operations, db.Model);
         db.GetService<IMigrationCommandExecutor>().ExecuteNonQuery(commands, db.GetService<IRelationalConnection>());
         return true;

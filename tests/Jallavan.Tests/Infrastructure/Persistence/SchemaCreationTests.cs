@@ -34,7 +34,7 @@ public sealed class SchemaCreationTests
     }
 
     [Fact]
-    public void CreateSchema_builds_the_model_tables_guards_and_invoice_tables_on_an_empty_database()
+    public void CreateSchema_builds_the_model_tables_guards_and_raw_sql_tables_on_an_empty_database()
     {
         var connectionString = EmptyDatabase();
         var factory = new TenantDbContextFactory(connectionString);
@@ -44,7 +44,7 @@ public sealed class SchemaCreationTests
         int modelTables;
         using (var db = factory.Create(Guid.Empty))
             modelTables = db.Model.GetEntityTypes().Select(e => e.GetTableName()).Distinct().Count();
-        Assert.Equal(modelTables + 3, Scalar(connectionString, "SELECT count(*) FROM information_schema.tables WHERE table_schema = 'jallavan'"));
+        Assert.Equal(modelTables + 5, Scalar(connectionString, "SELECT count(*) FROM information_schema.tables WHERE table_schema = 'jallavan'"));
         Assert.Equal(1, Scalar(connectionString, "SELECT count(*) FROM pg_extension WHERE extname = 'btree_gist'"));
         Assert.Equal(1, Scalar(connectionString, "SELECT count(*) FROM pg_proc p JOIN pg_namespace n ON n.oid = p.pronamespace WHERE n.nspname = 'jallavan' AND p.proname = 'forbid_evidence_mutation'"));
         Assert.Equal(1, Scalar(connectionString, "SELECT count(*) FROM information_schema.tables WHERE table_schema = 'jallavan' AND table_name = 'invoice_issuance_outbox'"));

@@ -32,7 +32,8 @@ public partial class App : Application
     {
         try
         {
-            var command = JsonSerializer.Deserialize<InvoiceCommand>(await File.ReadAllTextAsync(input), QaJson);
+            var text = await File.ReadAllTextAsync(input);
+            var command = JsonSerializer.Deserialize<InvoiceCommand>(text, QaJson);
             using var session = TesterCentralRuntimeSession.FromActivatedDevice();
             // One 60-second budget covers opening the cache and the selected action together.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
@@ -45,7 +46,9 @@ public partial class App : Application
             switch (command.Action)
             {
                 case "OVERVIEW":
+                    // 006 sends the overview query as the request.
                     var overview = await session.InvoicePaymentOverviewAsync(command.Query
+                        ?? JsonDocument.Parse(text).RootElement.GetProperty("request").Deserialize<InvoiceOverviewQuery>(QaJson)
                         ?? throw new ArgumentException(), timeout.Token);
                     var overviewResult = cache.Result() with { Overview = overview };
                     await File.WriteAllTextAsync(output, JsonSerializer.Serialize(overviewResult));

@@ -295,7 +295,7 @@ public sealed class EfPurchaseOrderService
             var outstanding = fulfillments[source.Id].Outstanding;
             // Without explicit quantities each line takes its full outstanding amount; a listed
             // quantity must be above zero and no more than outstanding.
-            var requested = c.RequestedQuantities?.GetValueOrDefault(source.Id) ?? outstanding;
+            var requested = c.RequestedQuantities is not null && c.RequestedQuantities.TryGetValue(source.Id, out var listed) ? listed : outstanding;
             if (requested <= 0 || requested > outstanding) throw new InvalidOperationException("INVALID_REQUESTED_RECEIVING_QUANTITY");
             await db.Products.SingleAsync(x => x.Id == source.ProductId, ct);
             var policy = (await new EfInventoryPolicyResolver(this.db).ResolveAsync(c.TenantId, po.StoreId, [source.ProductId], ct))[source.ProductId];

@@ -10,7 +10,6 @@ using Npgsql;
 using NpgsqlTypes;
 using Jallavan.Application;
 using Jallavan.Domain;
-using Jallavan.Infrastructure.Inventory;
 
 namespace Jallavan.Infrastructure;
 
@@ -227,9 +226,9 @@ public sealed class EfReorderService
         var tenant = await db.Tenants.SingleAsync(x => x.Id == c.TenantId, ct);
         var po = new PurchaseOrder(
             c.TenantId, c.StoreId, supplier.Id, PurchaseOrderSource.SMART_REORDER, c.AdvisoryId, tenant.Currency,
-            c.OperationId, c.Actor.Reference, clock.UtcNow, note: c.Note,
-            supplierContextEnvelope: JsonSerializer.Serialize(new { id = supplier.Id, legal = supplier.LegalName, display = supplier.DisplayName, account = supplier.AccountReference }),
-            storeContextEnvelope: JsonSerializer.Serialize(new { id = store.Id, name = store.Name, address = store.Address }));
+            c.OperationId, c.Actor.Reference, clock.UtcNow, null, internalNote: c.Note, supplierNote: null,
+            supplierSnapshot: JsonSerializer.Serialize(new { id = supplier.Id, legal = supplier.LegalName, display = supplier.DisplayName, account = supplier.AccountReference }),
+            storeSnapshot: JsonSerializer.Serialize(new { id = store.Id, name = store.Name, address = store.Address }));
         db.AddRange(po, new PurchaseOrderMutation(po, c.OperationId, PurchaseOrderMutationAction.CREATED, c.Actor.Reference, c.Actor.Role, "Explicit Draft from Smart Reorder", Hash(new { c.StoreId, c.ProductId, c.AdvisoryId, c.MappingId }), clock.UtcNow));
         // The cost row is reread only when the option carried a historical cost. Without a
         // receiving line, the price source falls back to manual review.
@@ -307,18 +306,15 @@ public sealed class EfReorderService
         if (features is not null)
             await features.RequireEnabledAsync(tenantId, storeId, "SMART_REORDER", clock.UtcNow, ct);
         var moment = at ?? clock.UtcNow;
-        // Only products with recorded velocity periods in this store are listed.
-        var waiting = db.SalesVelocityPeriods.AsNoTracking()
+        // Only products with an inventory balance in this store are listed.
+        var waiting = db.InventoryBalances.AsNoTracking()
             .Where(x => x.StoreId == storeId)
-            .Select(x => x.ProductId)
-            .Distinct();
+            .Select(x => x.ProductId);
         var eligible = await db.Products.AsNoTracking().Where(x =>
             x.Status == ProductStatus.ACTIVE && waiting.Contains(x.Id) &&
             db.SupplierProductMappings.Any(m => m.ProductId == x.Id &&
-                m.Status == SupplierMappingStatus.ACTIVE && m.IsOrderable &&
+                m.Status == SupplierMappingStatus.ACTIVE &&
                 db.Suppliers.Any(s => s.Id == m.SupplierId && s.Status == SupplierStatus.ACTIVE) &&
-                db.SupplierModalities.Any(mod => mod.SupplierId == m.SupplierId &&
-                    mod.MerchandiseModality == MerchandiseModality.Regular && mod.TradingAvailability == SupplierTradingAvailability.Active) &&
                 db.GoodsReceivingLines.AsNoTracking().Join(db.GoodsReceivings.AsNoTracking(), l => l.ReceivingId, h => h.Id,
                     (l, h) => new { l, h }).Any(j => j.l.MappingId == m.Id &&
                         j.l.Classification == ReceivingLineClassification.MERCHANDISE && j.l.BruttoUnit != null)))
@@ -343,158 +339,140 @@ public sealed class EfReorderService
             .ToList();
     }
 
+    /// <summary>
+    /// Calculates the suggestion of each product from the store's own records: daily sales and
+    /// returns in the policy's lookback window (ReadDailyDemand), the inventory balance and
+    /// policy, quantities already on order (submitted orders) and prepared (draft or ready orders),
+    /// and the active supplier mappings with their latest accepted receiving cost. The raw need is
+    /// the demand over lead time plus coverage, plus safety stock, minus everything on hand or
+    /// coming; each supplier option rounds it to whole packages under the policy's rules, and the
+    /// policy's supplier resolution picks one option.
+    /// </summary>
     private async Task<Dictionary<Guid, ReorderSuggestionResult>> LoadCalculations(
         Guid tenantId, Guid storeId, Guid[] productIds, ReorderActor actor, DateTimeOffset at,
         IReadOnlyDictionary<Guid, EffectiveReorderPolicy>? policies, Guid? explicitMapping, CancellationToken ct)
     {
         var store = await db.Stores.AsNoTracking().SingleAsync(x => x.TenantId == tenantId && x.Id == storeId, ct);
         var tenant = await db.Tenants.AsNoTracking().SingleAsync(x => x.Id == tenantId, ct);
-        var localDay = BusinessDate.StoreBusinessDate(at, store.Timezone);
-        var products = await db.Products.AsNoTracking()
-            .Where(x => x.TenantId == tenantId && productIds.Contains(x.Id)).ToListAsync(ct);
-        var recommendations = products.ToDictionary(x => x.Id, x =>
-            x.Status == ProductStatus.MERGED && x.MergedIntoProductId is { } merged ? merged : x.Id);
+        var localDay = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(at, TimeZoneInfo.FindSystemTimeZoneById(store.Timezone)).DateTime);
+        var products = await db.Products.AsNoTracking().Where(x => x.TenantId == tenantId && productIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id, ct);
         policies ??= await ResolvePolicies(tenantId, storeId, productIds, ct);
-        // The demand window is sized by the longest lookback among products using recent sales. If
-        // none do, the window is zero days.
-        var maxLookback = policies.Values.Any(x => x.DemandBasis == ReorderDemandBasis.NET_SALES_QUANTITY) ? policies.Values.Max(x => x.LookbackDays) : 0;
-        var from = new DateTimeOffset(BusinessDate.LocalDateBoundaryUtc(BusinessDate.AddBusinessDays(localDay, -maxLookback), store.Timezone), TimeSpan.Zero);
-        var eligibleDemandDays = BusinessDate.BusinessDaysBetween(BusinessDate.AddBusinessDays(localDay, -maxLookback), localDay);
-        var balanceRows = await db.InventoryBalances.AsNoTracking().Where(x =>
-            x.TenantId == tenantId && x.StoreId == storeId && recommendations.Values.Contains(x.ProductId)).ToListAsync(ct);
-        var effectiveProductIds = balanceRows.Select(x => x.ProductId)
-            .Concat(recommendations.Values)
-            .Concat(productIds)
-            .Distinct()
-            .ToArray();
-        var modes = await new InventoryPolicyQuery(db).ResolveAsync(tenantId, storeId, effectiveProductIds, ct);
-        var balances = balanceRows.ToDictionary(x => x.ProductId);
-        var authorities = (await db.LotAuthorities.AsNoTracking().Where(x => x.TenantId == tenantId && x.StoreId == storeId &&
-                effectiveProductIds.Contains(x.ProductId) && !x.Obsolete && x.State == LotAuthorityState.ACTIVE).ToListAsync(ct))
-            .ToDictionary(x => x.ProductId);
-        // Active authorities are assumed to always have a current epoch. The Value access throws
-        // otherwise.
-        var activeEpochs = authorities.Values.Select(x => x.CurrentEpochId!.Value).ToArray();
-        var lotRows = await db.PurchaseOrderLots.AsNoTracking().Where(x => x.TenantId == tenantId && x.StoreId == storeId &&
-            effectiveProductIds.Contains(x.ProductId) && !x.Blocked && x.RemainingQuantity > 0m).Select(x => new
-        { x.ProductId, x.AuthorityEpochId, x.AuthorityId, x.RemainingQuantity, x.ExpiryDate, x.Blocked }).ToListAsync(ct);
-        // Only lots in the authority's current epoch and not yet expired on the store's local
-        // business day are counted.
-        var lots = lotRows.Where(x => authorities.ContainsKey(x.ProductId) &&
-            authorities[x.ProductId].CurrentEpochId == x.AuthorityEpochId &&
-            (x.ExpiryDate is not { } exp || !LotExpiryRules.IsExpired(exp, localDay))).ToList();
-        var across = await db.SaleCostLayers.AsNoTracking().Where(x => x.TenantId == tenantId && x.StoreId == storeId &&
-                x.ConsumingSaleLineId == null && effectiveProductIds.Contains(x.ProductId)).Select(x =>
-            new { x.ProductId, x.AuthorityEpochId, x.PurchaseOrderLotId, x.ClearanceEligibilityImpact }).ToListAsync(ct);
-        var commitments = await db.InventoryCommitments.AsNoTracking().Where(x =>
-            x.TenantId == tenantId && x.StoreId == storeId && effectiveProductIds.Contains(x.ProductId)).Select(x =>
-            new { x.ProductId, x.Status, RemainingSaleQuantity = x.SaleQuantity - x.ConsumedSaleQuantity - x.ReleasedSaleQuantity }).ToListAsync(ct);
-        var unlottedFacts = await db.UnlottedUnitProjections.AsNoTracking().Where(x => x.TenantId == tenantId &&
-            x.StoreId == storeId && x.State == UnlottedProjectionState.Active && x.RemainingQuantity > 0m &&
-            effectiveProductIds.Contains(x.ProductId)).Select(x => new { x.ProductId, x.AuthorityEpochId, x.RemainingQuantity }).ToListAsync(ct);
-        var receivingEvidence = await db.ReceivingUnitEvidence.AsNoTracking().Where(x => x.TenantId == tenantId &&
-            x.StoreId == storeId && effectiveProductIds.Contains(x.ProductId)).Select(x =>
-            new { x.ProductId, x.AuthorityEpochId, x.AcceptedUnitDefinition, x.Promotional, x.IneligibilityReason }).ToListAsync(ct);
-        var supplierRowsSource = await (from m in db.SupplierProductMappings.AsNoTracking()
-            join s in db.Suppliers.AsNoTracking() on m.SupplierId equals s.Id
-            join mod in db.SupplierModalities.AsNoTracking() on m.SupplierId equals mod.SupplierId
-            where m.TenantId == tenantId && productIds.Contains(m.ProductId) && m.Status == DataStatus.Active && m.IsOrderable &&
-                s.TenantId == tenantId && s.Status == DataStatus.Active && mod.TenantId == tenantId &&
-                mod.MerchandiseModality == MerchandiseModality.Regular && mod.TradingAvailability == SupplierTradingAvailability.Active &&
-                (explicitMapping == null || m.Id == explicitMapping)
-            select new { m, s }).ToListAsync(ct);
-        var costs = await ReadLatestCosts(supplierRowsSource.Select(x => x.m.Id).ToArray(), ct);
-        // Candidates without any accepted receiving cost, or whose last cost is in a currency
-        // other than the tenant's, are dropped.
-        var supplierRows = supplierRowsSource.Where(x => costs.TryGetValue(x.m.Id, out var cost) &&
-            cost.Currency == tenant.Currency)
-            .Select(x => new { x.m, x.s, Cost = costs[x.m.Id].Cost })
-            .Where(x => !x.s.IsCompositionManual).OrderByDescending(x => x.m.DrsGradePercent == null)
-            .ThenByDescending(x => x.m.IsPreferred).ThenByDescending(x => x.m.DrsGradePercent).ThenBy(x => x.m.Version).ThenBy(x => x.s.Id).ToList();
-        return productIds.ToDictionary(id => id, id =>
+        // The demand window of each product ends at the start of the local business day, or at
+        // its end when the policy counts the current incomplete day.
+        var windows = productIds.ToDictionary(id => id, id =>
         {
-            var effectiveId = recommendations.GetValueOrDefault(id, id);
             var p = policies[id];
-            var rows = supplierRows.Where(x => x.m.ProductId == id).Select(x =>
-            {
-                var selection = new ReorderSupplierSelection(x.m.Id, id, x.m.SupplierId, x.m.SupplierItemCode,
-                    x.m.SupplierDescription, x.m.SupplierBarcode, x.m.OrderUnit, x.m.PackageMultiplier,
-                    x.m.MinimumOrderQuantity, x.m.OrderMultiple, x.m.MinimumOrderValue, x.Cost, x.s.Currency,
-                    costs[x.m.Id].ObservedAt, at - costs[x.m.Id].ObservedAt > TimeSpan.FromDays(90), x.m.IsPreferred, x.m.DrsGradePercent,
-                    x.m.LeadTimeDays, x.s.IsPackingActive, x.m.OrderingRulesTrusted, x.s.IsCompositionManual);
-                return new SupplierCandidateComplete(selection, selection.IsValid(),
-                    X => SupplierOrderQuantityFinalizer.Finalize(rules: X, effectiveMinimumOrderQuantity:
-                        Math.Max(p.MinimumSuggestedMerchandiseQuantity, X.MinimumOrderQuantity ?? 1m))!.FinalQuantity);
-            });
-            var eligibleReceivingRows = receivingEvidence
-                .Where(x => x.ProductId == effectiveId && productIds.Contains(x.ProductId) &&
-                    !x.Promotional && !x.IneligibilityReason.Contains(":promotional-excluded") &&
-                    (x.AcceptedUnitDefinition == AcceptedUnitDefinition.Unit ||
-                        (x.AcceptedUnitDefinition == AcceptedUnitDefinition.BaseUnit && p.MerchandiseBaseUnitValid)))
-                .Select(x => KeyValuePair.Create(x.AuthorityEpochId, false))
-                .ToArray();
-            var assessment = ReorderSuggestionCalculator.Calculate(new ReorderSuggestionInput(
-                tenantId, storeId, id, effectiveId, p, (at.ToUniversalTime() - ReorderSuggestionInput.DemandEpoch).Days,
-                eligibleDemandDays, localDay, ReorderSuggestionCalculator.Sum(modes.Select(x => new
-            {
-                ProductId = x.Key,
-                Effect = x.Value.Effect?.ToString()
-            }), effectiveId, x => x.Effect?.ToString()),
-                modes.GetValueOrDefault(effectiveId)?.SnapshotVersion ?? 0,
-                ReorderSuggestionCalculator.Sum(balances, effectiveId, x => x.QuantityOnHand),
-                balances.GetValueOrDefault(effectiveId)?.Version ?? 0,
-                ReorderSuggestionCalculator.Sum(db.PurchaseOrders.Join(db.PurchaseOrderLines, o => o.Id,
-                        l => l.PurchaseOrderId, (o, l) => new { o.Status, l, o.StoreId, l.ProductId })
-                    .Where(x => x.StoreId == storeId && (x.l.CurrentOperationalProductId == effectiveId || x.l.OriginalProductId == effectiveId) &&
-                        x.l.UndispositionedQuantity > 0)
-                    .Select(x => new PrepSnapshotValue(x.l.UndispositionedQuantity,
-                        x.Status == PurchaseOrderStatus.PARTIALLY_RECEIVED ? PrepSnapshotType.Receiving : PrepSnapshotType.Approved))), 0m,
-                ReorderSuggestionCalculator.Sum<(Guid ProductId, string Value)>([], id, x => x.Value),
-                productIds.ToDictionary(x => x, x => ReorderSuggestionCalculator.Sum(modes.Select(y => new
-                {
-                    ProductId = y.Key,
-                    Effect = y.Value.Effect?.ToString()
-                }), recommendations.GetValueOrDefault(x, x), e =>
-                    e.Effect == "PromotionalSale" ? e.Effect : null)),
-                authorities.GetValueOrDefault(effectiveId)?.CurrentEpochId, 0,
-                ReorderSuggestionCalculator.FactorLotEpochs(s => authorities.TryGetValue(s, out var v) ? v.CurrentEpochId : null,
-                    authorities.Keys.ToArray(), x => LotExpiryRules.IsExpired(x, localDay), effectiveProductIds,
-                    lots.Select(x => new ReorderLotFact(x.ProductId, x.AuthorityEpochId, x.RemainingQuantity,
-                        x.ExpiryDate, x.Blocked)), across.Select(x => new LotQuantityEffect(
-                        x.ProductId, x.AuthorityEpochId,
-                        x.ClearanceEligibilityImpact == ClearanceEligibilityImpact.Promotion ? LotEffectTarget.Promotional : LotEffectTarget.Expired,
-                        -1, x.PurchaseOrderLotId ?? Guid.Empty,
-                        x.ClearanceEligibilityImpact == ClearanceEligibilityImpact.Promotion ? LotEffectCause.PromotionalSale : LotEffectCause.ExpiredLot,
-                        1, 1)).Concat(unlottedFacts.Select(x => new LotQuantityEffect(
-                        x.ProductId, x.AuthorityEpochId, LotEffectTarget.UNLOTTED, -1, Guid.Empty,
-                        LotEffectCause.UnlottedProjection, 2, 2))).Concat(
-                            eligibleReceivingRows.Select(x => new LotQuantityEffect(
-                                id, x.Key, LotEffectTarget.Promotional, -1,
-                                Guid.Empty, LotEffectCause.PromotionalSale, 3, 3))), effectiveId),
-                commitments.Where(x => x.ProductId == effectiveId)
-                    .Aggregate(0m, (a, b) => a + b.RemainingSaleQuantity),
-                ReorderSuggestionCalculator.FormatExplicitEligibilityEvidenceFacts(
-                    id == effectiveId ? [] : [new ExplicitEligibilityEvidenceFact("recommended-current-unit-alias", effectiveId)],
-                    id == effectiveId ? [] : [new ExplicitEligibilityEvidenceFact("historic-canonical-performance-completed", effectiveId)],
-                    [], [], [.. lots.Where(x => x.ProductId == effectiveId && x.Blocked).Select(x =>
-                        new ExplicitEligibilityEvidenceFact("saved-blocked-lot", x.AuthorityId))]),
-                ReorderSuggestionCalculator.FilterActiveSupplierPromotionalCandidates(
-                    [.. eligibleReceivingRows.Concat(activeEpochs.Where(x => authorities.ContainsKey(effectiveId) &&
-                        authorities[effectiveId].CurrentEpochId == x).Select(x => KeyValuePair.Create(x, true)))]),
-                productIds.ToDictionary(x => x, x => ReorderSuggestionCalculator.FilterActiveSupplierPromotionalCandidates(
-                    x == id ? [] : new[] { new DepartureEvent(DepartureCause.RetiredToCanonical, recommendations.GetValueOrDefault(x, x), id,
-                        ("recommended-canonical-product:" + recommendations.GetValueOrDefault(x, x)).IfNonEmpty()) with
-                        { DepartureType = ResolvedEpochIntervalType.CanonicalCatalogStatus, ConsumingProductId = id } }
-                        .Concat(new[] { new DepartureEvent(DepartureCause.RetiredToStorePolicy, recommendations.GetValueOrDefault(x, x), id, id) }))),
-                ReorderSuggestionCalculator.Sum(db.PurchaseOrders.Join(db.PurchaseOrderLines, o => o.Id, l => l.PurchaseOrderId,
-                    (o, l) => new PendingRestockLine(o.StoreId, o.Status, l.Removed,
-                        l.UndispositionedQuantity, l.CurrentOperationalProductId, l.OriginalProductId)),
-                    storeId, effectiveId)), p.MinimumStockQuantity, p.MaximumStockQuantity, supplierSelected: true);
-            return ReorderSuggestionCalculator.Calculate(assessment with
-            {
-                SelectedSupplierCandidate = ReorderSuggestionCalculator.SelectCandidate(rows)
-            });
+            var end = p.IncludeCurrentIncompleteDay ? localDay.AddDays(1) : localDay;
+            return (Start: end.AddDays(-p.LookbackDays), End: end);
         });
+        var demand = productIds.Length == 0 ? [] : await ReadDailyDemand(tenantId, storeId, productIds,
+            windows.Values.Min(x => x.Start), windows.Values.Max(x => x.End), store.Timezone, ct);
+        var firstMovement = await db.InventoryMovements.AsNoTracking().Where(x => x.StoreId == storeId && productIds.Contains(x.ProductId))
+            .GroupBy(x => x.ProductId).Select(g => new { ProductId = g.Key, First = g.Min(x => x.OccurredAt) }).ToDictionaryAsync(x => x.ProductId, x => x.First, ct);
+        var balances = await db.InventoryBalances.AsNoTracking().Where(x => x.StoreId == storeId && productIds.Contains(x.ProductId)).ToDictionaryAsync(x => x.ProductId, ct);
+        var modes = await new EfInventoryPolicyResolver(db).ResolveAsync(tenantId, storeId, productIds, ct);
+        var prepared = await (from o in db.PurchaseOrders.AsNoTracking()
+                              join l in db.PurchaseOrderLines.AsNoTracking() on o.Id equals l.PurchaseOrderId
+                              where o.StoreId == storeId && productIds.Contains(l.ProductId) && !l.Removed &&
+                                    (o.Status == PurchaseOrderStatus.DRAFT || o.Status == PurchaseOrderStatus.READY)
+                              select new { l.ProductId, l.OrderedMerchandiseQuantity }).ToListAsync(ct);
+        var mappings = await (from m in db.SupplierProductMappings.AsNoTracking()
+                              join s in db.Suppliers.AsNoTracking() on m.SupplierId equals s.Id
+                              where productIds.Contains(m.ProductId) && m.Status == SupplierMappingStatus.ACTIVE && s.Status == SupplierStatus.ACTIVE &&
+                                    (explicitMapping == null || m.Id == explicitMapping)
+                              select m).ToListAsync(ct);
+        var costs = await ReadLatestCosts(mappings.Select(x => x.Id).ToArray(), ct);
+        var result = new Dictionary<Guid, ReorderSuggestionResult>();
+        foreach (var id in productIds)
+        {
+            var p = policies[id];
+            var (start, end) = windows[id];
+            var rows = demand.Where(x => x.ProductId == id && x.Day >= start && x.Day < end).ToList();
+            var sold = rows.Sum(x => x.Sold); var returned = rows.Sum(x => x.Returned); var promotion = rows.Sum(x => x.Promotion);
+            var planning = p.DemandBasis == ReorderDemandBasis.GROSS_SALES_QUANTITY ? sold : Math.Max(0m, sold - returned);
+            // Only days since the product's first stock movement in this store count as history.
+            var historyStart = firstMovement.TryGetValue(id, out var first)
+                ? DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(first, TimeZoneInfo.FindSystemTimeZoneById(store.Timezone)).DateTime) : end;
+            var eligibleDays = Math.Max(0, end.DayNumber - (historyStart > start ? historyStart : start).DayNumber);
+            var velocityState = eligibleDays >= p.MinimumHistoryDays ? ReorderVelocityState.ELIGIBLE : ReorderVelocityState.INSUFFICIENT_HISTORY;
+            var average = eligibleDays > 0 ? planning / eligibleDays : 0m;
+            var velocityLimitations = velocityState == ReorderVelocityState.ELIGIBLE ? new List<string>() : [$"HISTORY_DAYS:{eligibleDays}<{p.MinimumHistoryDays}"];
+            var velocity = new SalesVelocityResult(tenantId, storeId, id, p.DemandBasis, start, end, eligibleDays, sold, returned,
+                sold - returned, planning, average, promotion, velocityState, velocityLimitations);
+
+            var balance = balances.GetValueOrDefault(id);
+            var mode = modes[id].Mode;
+            decimal? onHand = balance?.Quantity;
+            var onOrder = await ReceivingQuantityResolver.ActiveReservedIncomingQuantityAsync(db, tenantId, storeId, id, ct);
+            var preparedQuantity = prepared.Where(x => x.ProductId == id).Sum(x => x.OrderedMerchandiseQuantity);
+            var horizon = p.LeadTimeDays is { } lead ? lead + p.TargetCoverageDays : (int?)null;
+            var projected = average * (horizon ?? p.TargetCoverageDays);
+            var available = (onHand ?? 0m) + onOrder + preparedQuantity;
+            var rawNeed = projected + p.SafetyStockQuantity - available;
+            var rawSuggested = rawNeed <= 0m ? 0m : Math.Max(rawNeed, p.MinimumSuggestedMerchandiseQuantity);
+            if (p.MaximumStockQuantity is { } maximum) rawSuggested = Math.Max(0m, Math.Min(rawSuggested, maximum - available));
+
+            var options = mappings.Where(x => x.ProductId == id).OrderByDescending(x => x.IsPreferred).ThenBy(x => x.Id).Select(m =>
+            {
+                var limitations = new List<string>();
+                var cost = costs.GetValueOrDefault(m.Id);
+                if (cost is null) limitations.Add("NO_ACCEPTED_RECEIVING_COST");
+                else if (cost.Currency != tenant.Currency) limitations.Add("COST_CURRENCY_" + cost.Currency);
+                if (m.PackageMultiplier is null) limitations.Add("PACKAGE_MULTIPLIER_UNKNOWN");
+                decimal? supplierQuantity = null, merchandiseQuantity = null, overshoot = null;
+                if (rawSuggested > 0m && m.PackageMultiplier is { } multiplier && multiplier > 0m)
+                {
+                    var exact = rawSuggested / multiplier;
+                    var packages = p.PackageRoundingMode switch
+                    {
+                        ReorderPackageRoundingMode.ROUND_NEAREST => Math.Max(1m, Math.Round(exact, MidpointRounding.AwayFromZero)),
+                        ReorderPackageRoundingMode.EXACT_IF_ALLOWED when p.AllowFractionalOrderQuantity => exact,
+                        _ => Math.Ceiling(exact)
+                    };
+                    if (p.MinimumSupplierOrderQuantity is { } minimum) packages = Math.Max(packages, minimum);
+                    if (p.SupplierOrderMultiple is { } step && step > 0m) packages = Math.Ceiling(packages / step) * step;
+                    supplierQuantity = packages; merchandiseQuantity = packages * multiplier; overshoot = merchandiseQuantity - rawSuggested;
+                }
+                var unitCost = cost is not null && cost.Currency == tenant.Currency ? cost.Cost : (decimal?)null;
+                return new ReorderSupplierOption(m.SupplierId, m.Id, m.IsPreferred, m.OrderUnit, m.PackageMultiplier, supplierQuantity,
+                    merchandiseQuantity, overshoot, unitCost, cost?.Currency, cost?.Stale ?? false,
+                    unitCost is { } c && supplierQuantity is { } q ? c * q : null, limitations);
+            }).ToList();
+            var selected = p.SupplierResolutionMode switch
+            {
+                ReorderSupplierResolutionMode.EXPLICIT_ONLY => explicitMapping is null ? null : options.SingleOrDefault(x => x.MappingId == explicitMapping),
+                ReorderSupplierResolutionMode.PREFERRED_ONLY => explicitMapping is null ? options.SingleOrDefault(x => x.Preferred) : options.SingleOrDefault(x => x.MappingId == explicitMapping),
+                _ => explicitMapping is not null ? options.SingleOrDefault(x => x.MappingId == explicitMapping)
+                    : options.FirstOrDefault(x => x.Preferred) ?? options.Where(x => x.HistoricalUnitCost is not null).OrderBy(x => x.HistoricalUnitCost).ThenBy(x => x.MappingId).FirstOrDefault()
+            };
+            var product = products.GetValueOrDefault(id);
+            var state = product is null || product.Status != ProductStatus.ACTIVE ? ReorderResultState.PRODUCT_INACTIVE
+                : !p.Enabled ? ReorderResultState.PRODUCT_DISABLED
+                : mode == InventoryTrackingMode.NOT_TRACKED || mode == InventoryTrackingMode.UNSET ? ReorderResultState.STOCK_UNKNOWN
+                : balance is null ? ReorderResultState.STOCK_NOT_INITIALIZED
+                : velocityState != ReorderVelocityState.ELIGIBLE ? ReorderResultState.INSUFFICIENT_HISTORY
+                : p.LeadTimeDays is null ? ReorderResultState.LEAD_TIME_UNKNOWN
+                : rawSuggested <= 0m ? ReorderResultState.NO_ORDER_NEEDED
+                : options.Count == 0 ? ReorderResultState.NO_ELIGIBLE_SUPPLIER
+                : selected is null ? ReorderResultState.SUPPLIER_SELECTION_REQUIRED
+                : selected.SuggestedSupplierQuantity is null ? ReorderResultState.PACKAGE_REVIEW_REQUIRED
+                : ReorderResultState.SUGGEST_ORDER;
+            decimal? daysOfCover = average > 0m && onHand is { } hand ? Math.Round(hand / average, 2) : null;
+            decimal? effectiveCover = average > 0m ? Math.Round(available / average, 2) : null;
+            var urgency = state != ReorderResultState.SUGGEST_ORDER ? ReorderUrgency.NONE
+                : (onHand ?? 0m) <= 0m ? ReorderUrgency.CRITICAL
+                : daysOfCover is { } days && p.LeadTimeDays is { } leadDays && days <= leadDays ? ReorderUrgency.HIGH
+                : ReorderUrgency.NORMAL;
+            var limitationsAll = velocityLimitations.Concat(selected?.Limitations ?? []).Distinct().ToList();
+            var explanation = $"{p.DemandBasis} {planning:0.######} over {eligibleDays} days ({average:0.######}/day) x {(horizon ?? p.TargetCoverageDays)} days + safety {p.SafetyStockQuantity:0.######} - available {available:0.######} = {rawNeed:0.######}";
+            result[id] = new ReorderSuggestionResult(tenantId, storeId, id, state, p, velocity, mode, onHand, balance?.Version,
+                onOrder, preparedQuantity, p.LeadTimeDays, p.TargetCoverageDays, horizon, projected, rawNeed, rawSuggested,
+                selected?.SupplierId, selected?.MappingId, selected?.PackageMultiplier, selected?.SuggestedSupplierQuantity,
+                selected?.SuggestedMerchandiseQuantity, selected?.PackageOvershoot, daysOfCover, effectiveCover, urgency,
+                selected?.EstimatedPurchaseValue, selected?.Currency, selected?.HistoricalCostStale ?? false,
+                options, limitationsAll, explanation, at);
+        }
+        return result;
     }
 
     private async Task<List<DemandRow>> ReadDailyDemand(
@@ -541,7 +519,7 @@ public sealed class EfReorderService
         var rows = await db.GoodsReceivingLines.AsNoTracking().Join(db.GoodsReceivings.AsNoTracking(),
                 l => l.ReceivingId, h => h.Id, (l, h) => new { l, h })
             .Where(x => mappings.Contains(x.l.MappingId!.Value) && x.l.Classification == ReceivingLineClassification.MERCHANDISE && x.l.BruttoUnit != null)
-            .Select(x => new { MappingId = x.l.MappingId!.Value, x.l.Id, x.l.BruttoUnit, x.l.Currency, x.h.FinalizedAtUtc }).ToListAsync(ct);
+            .Select(x => new { MappingId = x.l.MappingId!.Value, x.l.Id, x.l.BruttoUnit, x.h.Currency, x.h.FinalizedAtUtc }).ToListAsync(ct);
         // The latest cost per mapping is taken by finalisation time, with line id breaking ties.
         // Staleness here is measured against the clock, not the evaluation time.
         return rows.GroupBy(x => x.MappingId).Select(g => g.OrderByDescending(x => x.FinalizedAtUtc).ThenByDescending(x => x.Id).First())
@@ -562,19 +540,25 @@ public sealed class EfReorderService
             var storeProduct = rows.SingleOrDefault(x => x.Scope == ReorderPolicyScope.STORE_PRODUCT && x.ProductId == id);
             // Layers apply from broadest to narrowest: defaults, then tenant, store, product and
             // store-product. Each non-null field of a later layer wins.
-            var values = Overlay(Overlay(Overlay(Overlay(ReorderPolicyValues.DisabledDefaults, tenant?.Values ?? new()),
+            var values = Overlay(Overlay(Overlay(Overlay(ReorderPolicyValues.ImplicitDisabled, tenant?.Values ?? new()),
                 store?.Values ?? new()), product?.Values ?? new()), storeProduct?.Values ?? new());
             // Validation runs on the merged values, because a single layer may leave required
             // fields null.
             values.Validate(true);
-            result[id] = new EffectiveReorderPolicy(storeId, id,
-                values.Enabled!.Value, MaterialVersion(tenant, store, product, storeProduct),
+            // Provenance names the scopes that contributed, broadest first, or IMPLICIT_DISABLED when
+            // none did.
+            var provenance = string.Join(">", new[] { (tenant, "TENANT"), (store, "STORE"), (product, "PRODUCT"), (storeProduct, "STORE_PRODUCT") }
+                .Where(x => x.Item1 is not null).Select(x => x.Item2));
+            result[id] = new EffectiveReorderPolicy(
+                values.Enabled!.Value,
                 values.DemandBasis!.Value, values.LookbackDays!.Value, values.MinimumHistoryDays!.Value,
-                values.TargetCoverageDays!.Value, values.SafetyStockQuantity!.Value, values.DefaultLeadTimeDays!.Value,
+                values.TargetCoverageDays!.Value, values.SafetyStockQuantity!.Value, values.DefaultLeadTimeDays,
                 values.PackageRoundingMode!.Value, values.MinimumSuggestedMerchandiseQuantity!.Value,
                 values.SupplierResolutionMode!.Value, values.IncludeCurrentIncompleteDay!.Value,
                 values.MinimumSupplierOrderQuantity, values.SupplierOrderMultiple,
-                values.MaximumStockQuantity, values.AllowFractionalOrderQuantity!.Value);
+                values.MaximumStockQuantity, values.AllowFractionalOrderQuantity!.Value,
+                tenant?.Id, store?.Id, product?.Id, storeProduct?.Id,
+                MaterialVersion(tenant, store, product, storeProduct), provenance.Length == 0 ? "IMPLICIT_DISABLED" : provenance);
         }
         return result;
     }

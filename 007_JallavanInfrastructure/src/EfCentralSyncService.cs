@@ -496,7 +496,9 @@ public sealed partial class EfCentralSyncService(
             {
                 if (generic is not null) { db.Add(GenericSaleLine.RestoreOffline(line.LineId, restoredSale, generic, line.CartDiscountTotal, line.MerchandiseTotal)); continue; }
                 var baseTotal = line.BaseUnitPriceBrutto * line.Quantity;
-                var saleLine = SaleLine.RestoreOffline(line.LineId, restoredSale, cartLine!, line.BaseName ?? line.DisplayName, line.Amount, line.Unit, line.TaxRate,
+                // Name, amount and unit default to the product's own when the package leaves them out.
+                var product = products[line.ProductId];
+                var saleLine = SaleLine.RestoreOffline(line.LineId, restoredSale, cartLine!, line.BaseName ?? product.Name, line.Amount ?? product.Amount, line.Unit ?? product.Unit, line.TaxRate,
                     baseTotal, line.LineDiscountTotal, line.PromotionDiscountTotal, line.CartDiscountTotal, line.MerchandiseTotal);
                 db.AddRange(saleLine, SalePricingPortion.RestoreOffline(line.SalePricingPortionId!.Value, saleLine, portion!, line.LineDiscountTotal,
                     line.PromotionDiscountTotal, line.CartDiscountTotal, line.MerchandiseTotal));

@@ -87,7 +87,7 @@ public partial class App : System.Windows.Application
             if(!await store2.ApplyLocalSaleAsync(saleId,[("LCF-PACK-24",1)]) || await store2.ApplyLocalSaleAsync(saleId,[("LCF-PACK-24",1)]) || (await store2.GetCardAsync(updated.Id))?.AvailableQuantity!=-31)
                 throw new InvalidOperationException("CERTIFICATION_LOCAL_SALE_EXACTLY_ONCE_FAILED");
             var newProductId=Guid.CreateVersion7();var createOperation=Guid.CreateVersion7();
-            var created=await restarted.CommitCreateAsync(new(
+            var created=await restarted.CreateProductAsync(new(
                 "LOCAL NEW PRODUCT","LCF-NEW-01",null,null,1,"db",123,80,0,updated.TaxClassId,false,false,null,
                 updated.PrimaryCategoryId,0,false,createOperation,[new("LCF-NEW-01","UNIT",1,true)],0,newProductId)).ConfigureAwait(true);
             if(created.Product.ProductId!=newProductId||(await restarted.ResolveBarcodeAsync("LCF-NEW-01").ConfigureAwait(true))?.Product.ProductId!=newProductId)

@@ -85,7 +85,7 @@ public partial class MainWindow
             var archive=await PosUpdateDownloader.DownloadAsync(httpClient,release4,staging,CancellationToken.None,
                 new Progress<double>(percent=>UpdateProgress("DOWNLOADING",$"{percent:0}%")));
             UpdateProgress("VERIFYING","");
-            var digest=await Task.Run(()=>PosUpdateVerifier.Sha256(release4.AuthorizationBody()));
+            var digest=await Task.Run(()=>PosUpdateDownloader.ExtractVerified(archive,release4,staging));
             await updateSession.ReportUpdateAsync(new PosUpdateReport(Guid.NewGuid(),operationId,release4.ReleaseId,
                 CurrentSoftwareVersion,SoftwareChannel.STABLE,PosUpdateStage.VERIFIED));
             UpdateProgress("PREPARED","POS will close, apply the verified package and restart automatically.");

@@ -23,7 +23,7 @@ internal sealed record CartruleCanonicalBatchCommand(string CommandJson, string 
 {
     internal static readonly TimeSpan Validity = TimeSpan.FromMinutes(15);
 
-    internal static CartruleCanonicalBatchCommand Build(string companyId, string deviceId, string secret, DateTime utcNow)
+    internal static CartruleCanonicalBatchCommand Build(Guid companyId, Guid deviceId, string secret, DateTime utcNow)
     {
         if (string.IsNullOrWhiteSpace(secret)) throw new InvalidOperationException("POS_DEVICE_SECRET_REQUIRED");
         var expires = utcNow + Validity;
@@ -42,9 +42,9 @@ internal sealed record CartruleCanonicalBatchCommand(string CommandJson, string 
     }
 
     /// <summary>Signs the reviewed hash for this company, device and store with the device secret.</summary>
-    internal static CartruleCanonicalBatchCommand SignAuthorised(CartruleCanonicalBatchCommand plan, string companyId, string deviceId, Guid storeId, string secret)
+    internal static CartruleCanonicalBatchCommand SignAuthorised(CartruleCanonicalBatchCommand plan, Guid companyId, Guid deviceId, Guid storeId, string secret)
     {
-        var message = Encoding.UTF8.GetBytes($"{plan.CommandHash}|{companyId}|{deviceId}|{storeId:D}");
+        var message = Encoding.UTF8.GetBytes($"{plan.CommandHash}|{companyId:D}|{deviceId:D}|{storeId:D}");
         return plan with { Signature = Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), message)) };
     }
 

@@ -35,14 +35,9 @@ public sealed class GoodsReceivingTests(TestDatabase database)
         return await orders.SubmitAsync(new SubmitPurchaseOrderCommand(w.Tenant.Id, po.Id, po.Version, PurchaseOrderSubmissionChannel.MANUAL, Guid.NewGuid(), "buyer", Manager, "sent by phone"));
     }
 
-    [Fact]
-    public async Task Goods_received_against_a_purchase_order_enter_stock_and_fulfil_the_order()
+    /// <summary>Receives everything outstanding on the order: draft from the order, lines resolved, ready, finalised.</summary>
+    internal static async Task<FinalizeReceivingResult> ReceiveAll(InventoryWorld w, PurchaseOrder po)
     {
-        var w = new InventoryWorld(database, "Receiving");
-        var cola = w.AddProduct("Cola", 3m);
-        var (supplier, mapping) = Supplier(w, cola);
-        var po = await SubmittedOrder(w, supplier.Id, mapping.Id, 2m);
-
         await using var db = w.Db();
         var draft = await new EfPurchaseOrderService(db, w.Clock).CreateReceivingDraftAsync(
             new CreateReceivingDraftFromPurchaseOrderCommand(w.Tenant.Id, po.Id, new Dictionary<Guid, decimal>(), Guid.NewGuid(), "receiver", Manager));
@@ -51,14 +46,25 @@ public sealed class GoodsReceivingTests(TestDatabase database)
             await drafts.ResolveLineAsync(new ResolveReceivingLineCommand(w.Tenant.Id, draft.Id, line.Id, line.Version, false, Guid.NewGuid(), "receiver", Manager));
         draft = await db.ReceivingDrafts.SingleAsync(x => x.Id == draft.Id);
         draft = await drafts.MarkReadyAsync(new MarkReceivingReadyCommand(w.Tenant.Id, draft.Id, draft.Version, Guid.NewGuid(), "receiver", Manager));
-        var result = await new EfGoodsReceivingService(db, w.Clock).FinalizeAsync(
+        return await new EfGoodsReceivingService(db, w.Clock).FinalizeAsync(
             new FinalizeReceivingCommand(w.Tenant.Id, draft.Id, draft.Version, Guid.NewGuid(), "receiver", Manager, "delivery note checked"));
+    }
+
+    [Fact]
+    public async Task Goods_received_against_a_purchase_order_enter_stock_and_fulfil_the_order()
+    {
+        var w = new InventoryWorld(database, "Receiving");
+        var cola = w.AddProduct("Cola", 3m);
+        var (supplier, mapping) = Supplier(w, cola);
+        var po = await SubmittedOrder(w, supplier.Id, mapping.Id, 2m);
+
+        var result = await ReceiveAll(w, po);
 
         Assert.False(result.Replayed);
         Assert.Single(result.InventoryMovementIds);
         Assert.Equal(15m, w.Balance(cola.Id));
         await using var read = w.Db();
         Assert.Equal(PurchaseOrderStatus.RECEIVED, (await read.PurchaseOrders.SingleAsync(x => x.Id == po.Id)).Status);
-        Assert.Equal(ReceivingDraftStatus.FINALIZED, (await read.ReceivingDrafts.SingleAsync(x => x.Id == draft.Id)).Status);
+        Assert.Equal(ReceivingDraftStatus.FINALIZED, (await read.ReceivingDrafts.SingleAsync(x => x.GoodsReceivingId == result.Receiving.Id)).Status);
     }
 }

@@ -37,7 +37,7 @@ internal sealed class InventoryWorld
     }
 
     /// <summary>A product with a unit barcode and, when opening is given, an opening balance in the store.</summary>
-    public TenantProduct AddProduct(string name, decimal? opening, Store? store = null, string? barcode = null)
+    public TenantProduct AddProduct(string name, decimal? opening, Store? store = null, string? barcode = null, DateTimeOffset? openedAt = null)
     {
         using var db = Db();
         var tenant = db.Tenants.Single(x => x.Id == Tenant.Id);
@@ -45,15 +45,15 @@ internal sealed class InventoryWorld
         db.Add(product);
         db.Add(new ProductBarcode(tenant, product, barcode ?? ("599" + Random.Shared.NextInt64(1_000_000_000L, 9_999_999_999L)), BarcodeType.UNIT));
         db.SaveChanges();
-        if (opening is { } quantity) Open(product, quantity, store ?? Store);
+        if (opening is { } quantity) Open(product, quantity, store ?? Store, openedAt);
         return product;
     }
 
-    public void Open(TenantProduct product, decimal quantity, Store store)
+    public void Open(TenantProduct product, decimal quantity, Store store, DateTimeOffset? at = null)
     {
         using var db = Db();
         new EfInventoryService(db).OpenAsync(new OpenInventoryCommand(Tenant.Id, store.Id, product.Id, quantity, Guid.NewGuid(),
-            "OPEN-" + product.Name, "test", DateTimeOffset.UtcNow)).GetAwaiter().GetResult();
+            "OPEN-" + product.Name, "test", at ?? DateTimeOffset.UtcNow)).GetAwaiter().GetResult();
     }
 
     public decimal Balance(Guid productId, Store? store = null)

@@ -12,25 +12,25 @@ namespace Jallavan.Tests.Infrastructure.Sales;
 /// </summary>
 public static class DeviceHarness
 {
-    public const string Authority = "api.jallavan.example";
+    public static EfDeviceActivationService Activation(SalesWorld w, DeviceReleaseChannel channel = DeviceReleaseChannel.LIVE) =>
+        new(w.Database.Factory, w.Clock, new AesActivationResultProtector(RandomNumberGenerator.GetBytes(32)), channel);
 
-    public static EfDeviceActivationService Activation(SalesWorld w) =>
-        new(w.Database.Factory, w.Clock, new AesActivationResultProtector(RandomNumberGenerator.GetBytes(32)), DeviceReleaseChannel.LIVE);
-
-    public static Task<IssuedDeviceActivationCode> IssueAsync(SalesWorld w, EfDeviceActivationService service) =>
-        service.IssueAsync(new IssueDeviceActivationCodeCommand(w.Tenant.Id, w.Store.Id, w.Terminal.Id, DeviceReleaseChannel.LIVE,
+    public static Task<IssuedDeviceActivationCode> IssueAsync(SalesWorld w, EfDeviceActivationService service, DeviceReleaseChannel channel = DeviceReleaseChannel.LIVE) =>
+        service.IssueAsync(new IssueDeviceActivationCodeCommand(w.Tenant.Id, w.Store.Id, w.Terminal.Id, channel,
             DeviceActivationPurpose.NEW_DEVICE, w.Clock.UtcNow.AddHours(1), 3, Guid.NewGuid(), "owner@test", PlatformRole.OWNER, "new till"));
 
-    public static async Task<DeviceActivationResult> ActivateAsync(SalesWorld w, EfDeviceActivationService service, string code, string label = "Till 1 PC")
+    public static async Task<DeviceActivationResult> ActivateAsync(SalesWorld w, EfDeviceActivationService service, string code, string label = "Till 1 PC",
+        DeviceReleaseChannel channel = DeviceReleaseChannel.LIVE)
     {
+        var authority = DeviceActivationPolicy.ExpectedAuthority(channel);
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var spki = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
         var operation = Guid.NewGuid();
         var installation = "install-" + Guid.NewGuid().ToString("N");
-        var challenge = await service.BeginAsync(new BeginDeviceActivationCommand(DeviceReleaseChannel.LIVE, Authority, code, installation, label,
+        var challenge = await service.BeginAsync(new BeginDeviceActivationCommand(channel, authority, code, installation, label,
             spki, "ECDSA_P256_SHA256", operation));
         var signature = key.SignData(Encoding.UTF8.GetBytes(challenge.SignaturePayload), HashAlgorithmName.SHA256);
-        return await service.CompleteAsync(new CompleteDeviceActivationCommand(DeviceReleaseChannel.LIVE, Authority, code, challenge.ChallengeId,
+        return await service.CompleteAsync(new CompleteDeviceActivationCommand(channel, authority, code, challenge.ChallengeId,
             challenge.Nonce, installation, label, spki, "ECDSA_P256_SHA256", operation, Convert.ToBase64String(signature)));
     }
 

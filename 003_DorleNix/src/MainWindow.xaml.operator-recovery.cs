@@ -87,7 +87,7 @@ public partial class MainWindow
             try
             {
                 // The password box is cleared only after a successful sign-in.
-                await operatorSession!.SignInAsync(login.Text,password.Password);password.Password="";
+                await operatorSession!.LoginAsync(login.Text,password.Password);password.Password="";
                 status.Text="Operator signed in. Secret was not persisted or displayed.";
             }
             catch(Exception exception)
@@ -100,7 +100,7 @@ public partial class MainWindow
         }
         async void SignOut_Click(object? _,System.Windows.RoutedEventArgs __)
         {
-            try{if(operatorSession is not null)await operatorSession.SignOutAsync();}catch(Exception exception)
+            try{if(operatorSession is not null)await operatorSession.LogoutAsync();}catch(Exception exception)
             {
                 TesterLocalDiagnostics.Append("OPERATOR_SIGN_OUT_FAILED",exception);
                 status.Text=SafeOperatorOutcome(exception);
@@ -147,7 +147,7 @@ public partial class MainWindow
             {
                 TesterLocalDiagnostics.Append("OPERATOR_APPLY_FAILED",exception);
                 // The proof diagnostic is kept on the apply button's DataContext for display.
-                if(exception is SaleAbandonmentProofRejectedException proof)apply.DataContext=proof.Diagnostic.ToDisplayString();
+                if(exception is SaleAbandonmentProofRejectedException proof)apply.DataContext=proof.Diagnostic.ToString();
                 status.Text=SafeOperatorOutcome(exception);
                 apply.IsEnabled=false;
             }

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using System.Linq.Expressions;
 using System.Text.Json;
 using Jallavan.Domain;
 
@@ -385,6 +386,16 @@ public sealed partial class FoundationDbContext : DbContext
         ConfigureAdjustmentsAndStockTransfers(model);
         ConfigureTransferWebAndSupplierChecks(model);
         ConfigureReceiptsPrintingAndInventory(model);
+        // A context sees only its own tenant: its tenant row, and the rows of every tenant-scoped
+        // entity that no block above gave a filter (the services read Tenants.SingleAsync() and
+        // step past the filter with IgnoreQueryFilters where they mean to).
+        model.Entity<Tenant>().HasQueryFilter(value => value.Id == TenantId);
+        foreach (var entity in model.Model.GetEntityTypes().Where(e => e.FindProperty("TenantId") is not null && !e.GetDeclaredQueryFilters().Any()).ToList())
+        {
+            var value = Expression.Parameter(entity.ClrType, "value");
+            var tenantId = Expression.Call(typeof(EF), nameof(EF.Property), new[] { typeof(Guid) }, value, Expression.Constant("TenantId"));
+            model.Entity(entity.ClrType).HasQueryFilter(Expression.Lambda(Expression.Equal(tenantId, Expression.Property(Expression.Constant(this), nameof(TenantId))), value));
+        }
         modelBuilderInProgress = null;
     }
 

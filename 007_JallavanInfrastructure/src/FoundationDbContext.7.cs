@@ -48,8 +48,8 @@ public sealed partial class FoundationDbContext : DbContext
             // These records are append-only. Once inserted, no column may change, including
             // Version.
             if(entry.Entity is GlobalCatalogueChange or TenantGlobalCatalogueDelivery or TenantGlobalCatalogueConflict or DeviceLifecycleMutation or DeviceActivationReceipt or ProductDecisionAudit or GlobalBarcodeRelationshipObservation or GlobalCatalogSeedRecord or CartMutation or PromotionMutation or Sale or SaleLine or SalePricingPortion or Payment or SaleMutation or Receipt or ReceiptMutation or PrintMutation or ReturnTransaction or ReturnLine or ReturnPortionAllocation or ReturnDrsAllocation or ExchangeNewLine or ExchangeNewPortion or ReturnSettlement or ReturnApproval or ReturnDocument or ReturnMutation or InventoryMovement or ReturnDispositionAllocation or InventoryPolicyMutation or InventoryShortage or StocktakeCountAttempt or StocktakeApproval or ManualInventoryAdjustment or InventoryRebaseline or InventoryShortageResolution or SupplierMutation or SupplierMappingMutation or GoodsReceiving or GoodsReceivingLine or ReceivingMutation or ReceivingDraftMutation or CommercialPolicyMutation or CommercialAdvisoryMutation or PurchaseOrderMutation or PurchaseOrderReceivingAllocation or ReceivingDraftPurchaseOrderAllocation or ReorderPolicyMutation or LotPolicyMutation or LotQuantityEffect or LotBaseline or LotBaselineAllocation or StocktakeLotCountAttempt or ExpiryDisposal or TenantCapabilityEntitlementMutation or FeatureConfigurationMutation or DeviceBindingMutation or StockTransferDispatch or StockTransferDispatchLine or StockTransferReceipt or StockTransferReceiptLine or StockTransferLotAllocation or StockTransferMutation or CentralSyncChange or CentralSyncMutation or PlatformIdentityProvisioning) throw new InvalidOperationException("Audit and observation evidence are immutable.");
-            // The check uses the original status, so a transfer cannot be reopened from Closed or
-            // Cancelled in the same save.
+            // The check uses the original status, so a transfer cannot be reopened from COMPLETED or
+            // CANCELLED in the same save.
             if(entry.Entity is StockTransfer && entry.Property(nameof(StockTransfer.Status)).OriginalValue is StockTransferStatus transferStatus && transferStatus is StockTransferStatus.COMPLETED or StockTransferStatus.CANCELLED)throw new InvalidOperationException("Closed Stock Transfer is immutable.");
             if(entry.Entity is StockTransfer)foreach(var name in new[]{"TenantId","SourceStoreId","DestinationStoreId","Reference","Sequence","CreateOperationId"})if(entry.Property(name).IsModified)throw new InvalidOperationException("Stock Transfer identity is immutable.");
             if(entry.Entity is StockTransferLine)foreach(var name in new[]{"TenantId","TransferId","ProductId","ProductSnapshot"})if(entry.Property(name).IsModified)throw new InvalidOperationException("Stock Transfer Line identity/snapshot is immutable.");
@@ -59,8 +59,8 @@ public sealed partial class FoundationDbContext : DbContext
             if(entry.Entity is ReorderPolicy)foreach(var name in new[]{"TenantId","Scope","StoreId","ProductId","CreateOperationId"})if(entry.Property(name).IsModified)throw new InvalidOperationException("Reorder Policy identity is immutable.");
             if(entry.Entity is LotPolicy)foreach(var name in new[]{"TenantId","Scope","StoreId","ProductId","CreateOperationId"})if(entry.Property(name).IsModified)throw new InvalidOperationException("Lot Policy identity is immutable.");
             if(entry.Entity is InventoryLot)foreach(var name in new[]{"TenantId","StoreId","ProductId","Source","ExpiryDate","SupplierLotNumber","ReceivedLotId","CreateOperationId"})if(entry.Property(name).IsModified)throw new InvalidOperationException("Inventory Lot identity/source evidence is immutable.");
-            // Submission fields lock from Ordered onward. Status itself and fields not listed stay
-            // editable, which lets the order move through Partial, Received and Closed.
+            // Submission fields lock from SUBMITTED onward. Status itself and fields not listed stay
+            // editable, which lets the order move through PARTIALLY_RECEIVED, RECEIVED and CLOSED.
             if(entry.Entity is PurchaseOrder po && entry.Property(nameof(PurchaseOrder.Status)).OriginalValue is PurchaseOrderStatus status && status is PurchaseOrderStatus.SUBMITTED or PurchaseOrderStatus.PARTIALLY_RECEIVED or PurchaseOrderStatus.RECEIVED or PurchaseOrderStatus.CLOSED or PurchaseOrderStatus.CANCELLED) foreach(var name in new[]{"StoreId","SupplierId","Source","SourceAdvisoryId","Currency","RequestedDeliveryDate","Reference","Sequence","SubmitOperationId","SubmittedBy","SubmittedAtUtc","SubmissionChannel"}) if(entry.Property(name).IsModified) throw new InvalidOperationException("Submitted Purchase Order evidence is immutable.");
             // Any change to a line is refused once its parent order has been submitted, judged by
             // the pre-save status from awaitSubmitted.
@@ -72,14 +72,14 @@ public sealed partial class FoundationDbContext : DbContext
             // is fixed.
             if(entry.Entity is ReceivingLineAllocationEntitlement && (entry.Property(nameof(ReceivingLineAllocationEntitlement.OriginalAllocatableQuantity)).IsModified || (decimal)entry.Property(nameof(ReceivingLineAllocationEntitlement.AllocatedQuantity)).CurrentValue! < (decimal)entry.Property(nameof(ReceivingLineAllocationEntitlement.AllocatedQuantity)).OriginalValue!)) throw new InvalidOperationException("Allocation evidence is monotonic.");
             if(entry.Entity is CommercialAdvisory) foreach(var name in new[]{"Type","ProductId","StoreId","LotId","EvidenceFingerprint","ReferenceReceivingLineId","SuggestedReceivingLineId","ReferenceCost","CandidateCost","Currency","EvidencePayload"}) if(entry.Property(name).IsModified) throw new InvalidOperationException("Commercial Advisory evidence is immutable.");
-            // Completed or Cancelled drafts are closed by their original status, so edits made
+            // FINALIZED or CANCELLED drafts are closed by their original status, so edits made
             // alongside closing in one save still pass.
             if(entry.Entity is ReceivingDraft && entry.Property(nameof(ReceivingDraft.Status)).OriginalValue is ReceivingDraftStatus closed && closed is ReceivingDraftStatus.FINALIZED or ReceivingDraftStatus.CANCELLED) throw new InvalidOperationException("Closed Receiving Draft is immutable.");
             if(entry.Entity is ReceivedLot && entry.Property(nameof(ReceivedLot.ReceivedQuantity)).IsModified) throw new InvalidOperationException("Received Lot quantity is immutable.");
-            // Superseded mappings are frozen, while Active or other states may still change,
-            // including transitioning to Superseded.
+            // RETIRED mappings are frozen, while ACTIVE or other states may still change,
+            // including transitioning to RETIRED.
             if(entry.Entity is SupplierProductMapping && entry.Property(nameof(SupplierProductMapping.Status)).OriginalValue is SupplierMappingStatus.RETIRED) throw new InvalidOperationException("Historical Supplier Mapping is immutable.");
-            // Only a Pending review can be updated, and the update that records the decision is
+            // Only an OPEN review can be updated, and the update that records the decision is
             // itself allowed.
             if(entry.Entity is SupplierMappingReview && entry.Property(nameof(SupplierMappingReview.State)).OriginalValue is not SupplierReviewState.OPEN) throw new InvalidOperationException("Decided Supplier Review is immutable.");
             // Primary and alternate key columns are frozen for every modified entity, on top of

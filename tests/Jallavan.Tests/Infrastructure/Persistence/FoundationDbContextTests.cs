@@ -72,6 +72,20 @@ public sealed class FoundationDbContextTests(TestDatabase database)
     }
 
     [Fact]
+    public void Tenant_query_filter_covers_the_tenant_row_and_the_core_sets()
+    {
+        var first = database.NewTenant("First");
+        var second = database.NewTenant("Second");
+        var firstStore = database.NewStore(first);
+        database.NewStore(second);
+
+        using var db = database.For(first.Id);
+        Assert.Equal(first.Id, db.Tenants.Single().Id);
+        Assert.Equal(new[] { firstStore.Id }, db.Stores.Select(s => s.Id).ToArray());
+        Assert.Equal(2, db.Tenants.IgnoreQueryFilters().Count(t => t.Id == first.Id || t.Id == second.Id));
+    }
+
+    [Fact]
     public void Enums_are_stored_as_their_names()
     {
         var tenant = database.NewTenant();

@@ -119,7 +119,7 @@ public partial class App
             realtimeSync = new CancellationTokenSource();
             var ct = realtimeSync.Token;
             _ = runtime.RunRealtimeProductSyncAsync(local,
-                card => Dispatcher.BeginInvoke(async () => workspace.ReplaceTesterProducts(await saleRuntime.RefreshProductsAsync(ct))),
+                card => Dispatcher.BeginInvoke(() => workspace.ReplaceTesterProducts([ToDaldeRioProduct(card)])),
                 (online, detail) => { realtimeOnline = online; realtimeDetail = detail; },
                 ct, composition.OfflineConvergence);
             _ = MonitorReadinessAsync(workspace, slice.Identity, local, saleRuntime, ct);

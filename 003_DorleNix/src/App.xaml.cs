@@ -240,7 +240,7 @@ public partial class App : Application
             // Only a binding made against the test central service on the tester channel may be
             // moved to live.
             if (source.Channel != "TESTER" ||
-                source.CentralAuthority != "api.test.pos-central.example")
+                source.CentralAuthority != PosChannelGuards.TesterCentralHost)
                 throw new InvalidOperationException("QA_BINDING_SCOPE_INVALID");
             var qaLocal = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             // A leftover pending sale file blocks migration until that sale is recovered, since it
@@ -257,7 +257,7 @@ public partial class App : Application
                     $"qa-products-{source.DeviceId:N}.db"), "product_outbox", "state <> 'SYNCED'");
             using var http = new HttpClient
             {
-                BaseAddress = new Uri("https://api.test.pos-central.example/"),
+                BaseAddress = PosOperationalPaths.CentralUri(qa),
                 Timeout = TimeSpan.FromSeconds(90)
             };
             using var sourceSession = new TesterCentralRuntimeSession(http, source,
@@ -276,7 +276,7 @@ public partial class App : Application
             // terminal and at the live authority before its activation code is used.
             if (transition.TenantId != source.TenantId || transition.StoreId != source.StoreId ||
                 transition.TerminalId != source.TerminalId ||
-                transition.Authority != "api.pos-central.example")
+                transition.Authority != PosChannelGuards.LiveCentralHost)
                 throw new InvalidOperationException("LIVE_TRANSITION_SCOPE_MISMATCH");
             var installationId = DeviceFirstRunState.GetOrCreateInstallationId();
             // The key is tied to this installation, so repeating the migration after a failure

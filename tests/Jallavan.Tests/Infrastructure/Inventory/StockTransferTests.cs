@@ -32,4 +32,22 @@ public sealed class StockTransferTests(TestDatabase database)
         Assert.Equal(6m, w.Balance(cola.Id));
         Assert.Equal(6m, w.Balance(cola.Id, branch));
     }
+
+    [Fact]
+    public async Task Every_line_of_a_dispatch_moves_its_own_stock()
+    {
+        var w = new InventoryWorld(database, "Transfer lines");
+        var branch = w.AddStore("Branch");
+        var cola = w.AddProduct("Cola", 10m);
+        var water = w.AddProduct("Water", 8m);
+        await using var db = w.Db();
+        var transfers = new EfStockTransferService(db, w.Clock);
+        var t = await transfers.CreateAsync(new CreateStockTransferCommand(w.Tenant.Id, w.Store.Id, branch.Id,
+            [new TransferLineInput(cola.Id, 4m), new TransferLineInput(water.Id, 3m)], Guid.NewGuid(), Clerk));
+        t = await transfers.SubmitAsync(new SubmitStockTransferCommand(w.Tenant.Id, t.TransferId, t.Version, Guid.NewGuid(), Clerk));
+        t = await transfers.DispatchAsync(new DispatchStockTransferCommand(w.Tenant.Id, t.TransferId, t.Version, Guid.NewGuid(), Clerk));
+
+        Assert.Equal(6m, w.Balance(cola.Id));
+        Assert.Equal(5m, w.Balance(water.Id));
+    }
 }

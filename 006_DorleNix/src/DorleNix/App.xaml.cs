@@ -237,7 +237,7 @@ public partial class App : Application
         // Fresh random identifiers keep each run's cache distinct from real terminal data.
         var local = new CentralQaCatalogue.LocalScope(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
         var scope = new CentralQaCatalogue.Scope(local.TenantId, local.StoreId, local.TerminalId, local.DeviceId, "QA-CACHE");
-        var card = new CentralQaCatalogue.Card(Guid.NewGuid(), "QA cache", 250m, "", "001234", true, null, 50m, 1m, 250m, "ml", 1, Guid.NewGuid());
+        var card = new CentralQaCatalogue.Card(Guid.NewGuid(), "QA cache", 250m, "", "001234", true, null, 50m, 1m, 250m, "ml", 1, Guid.NewGuid(), null, null, 1m, null);
         var expected = new CentralQaCatalogue.Snapshot(1, scope, [card], "QA-CURSOR", [], []);
         await CentralQaCatalogue.WriteCachedCatalogueAsync(root, expected);
         var actual = await CentralQaCatalogue.ReadCachedCatalogueAsync(root, local);

@@ -171,11 +171,11 @@ internal sealed class InvoiceTestsPanel : UserControl {
                 // The PDF path is fetched on every click; a result without a path throws and is
                 // reported through Run's error handler. The stored invoice number is the fallback
                 // label.
-                open.Click += async (_, _) => await Run(async () => { var local = await central!.InvoiceTestsAsync(scope!, "PDF", operationId: doc.OperationId); await InvoicePdfWindow.Open(Window.GetWindow(this)!, local.PdfPath ?? throw new InvalidOperationException(), local.Pdf?.Number ?? doc.InvoiceNumber, doc.Delivery == "PRINT"); });
+                open.Click += async (_, _) => await Run(async () => { var local = await central!.InvoiceTestsAsync(scope!, "PDF", operation: doc.OperationId); await InvoicePdfWindow.Open(Window.GetWindow(this)!, local.PdfPath ?? throw new InvalidOperationException(), local.Pdf?.Number ?? doc.InvoiceNumber, doc.Delivery == "PRINT"); });
                 stack.Children.Add(open); }
             // Only uncertain or in-flight states offer a status check, which asks the test account
             // for the outcome of this operation id instead of sending again.
-            if (doc.State is "UNKNOWN" or "SENDING") { var reconcile = new Button { Content = L("ÁLLAPOT ELLENŐRZÉSE", "TRA LẠI TRẠNG THÁI"), Height = 40, Margin = new(0, 8, 0, 0) }; reconcile.Click += async (_, _) => await Run(async () => { var result = await central!.InvoiceTestsAsync(scope!, "RECONCILE", operationId: doc.OperationId); Apply(result); }); stack.Children.Add(reconcile); }
+            if (doc.State is "UNKNOWN" or "SENDING") { var reconcile = new Button { Content = L("ÁLLAPOT ELLENŐRZÉSE", "TRA LẠI TRẠNG THÁI"), Height = 40, Margin = new(0, 8, 0, 0) }; reconcile.Click += async (_, _) => await Run(async () => { var result = await central!.InvoiceTestsAsync(scope!, "RECONCILE", operation: doc.OperationId); Apply(result); }); stack.Children.Add(reconcile); }
             history.Children.Add(Card(stack));
         }
     }

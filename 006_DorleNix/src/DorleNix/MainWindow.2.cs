@@ -81,7 +81,7 @@ public partial class MainWindow : Window
                     // Drain returning exactly 1 counts as ready; any other count falls back to
                     // flushing the receipt spool with 5 before replaying F9.
                     var ready = Jallavan.QaCheckout.QaSession.Store.Drain(Jallavan.QaCheckout.QaSession.Central) == 1;
-                    if (!ready) Jallavan.QaCheckout.QaSession.Receipts.Flush(5);
+                    if (!ready) Jallavan.QaCheckout.QaSession.TesterReceipts!.Flush(5);
                     System.Windows.Input.KeyEventArgs f9 = new System.Windows.Input.KeyEventArgs(System.Windows.Input.Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), Environment.TickCount, System.Windows.Input.Key.F9) { RoutedEvent = System.Windows.Input.Keyboard.PreviewKeyDownEvent };
                     RaiseEvent(f9);
                     // The loop keeps replaying F9 until the cart empties, but only the first pass
@@ -196,9 +196,9 @@ public partial class MainWindow : Window
         var best = new Product { Ean = "QA-B", Name = "Coca best", Price = 200, Amount = 1, Unit = "db", Category = "QA" };
         SaleRecord[] sales = [new SaleRecord { TerminalId = "QA1", Id = "rank", Total = 1000, Lines = [new() { Ean = "QA-A", Quantity = 1, OriginalPrice = 100 }, new() { Ean = "QA-B", Quantity = 5, OriginalPrice = 200 }] }];
         // Both products match "coca". QA-B sold 5 units against 1 for QA-A, so it must come first.
-        QaStore.Require(ProductBrowserRules.Select(new[] { first, best }, sales, [], "coca").First() == best, "SEARCH_RANKS_BEST_SELLER_FIRST");
+        QaStore.Require(ProductBrowserRules.Select(new[] { first, best }, sales, new HashSet<string>(), "coca").First() == best, "SEARCH_RANKS_BEST_SELLER_FIRST");
         // An exact barcode match for QA-A has to outrank sales volume.
-        QaStore.Require(ProductBrowserRules.Select(new[] { first, best }, sales, [], "QA-A").First() == first, "EXACT_UNIT_BARCODE_STAYS_ABOVE_SUBSTRING_MATCHES");
+        QaStore.Require(ProductBrowserRules.Select(new[] { first, best }, sales, new HashSet<string>(), "QA-A").First() == first, "EXACT_UNIT_BARCODE_STAYS_ABOVE_SUBSTRING_MATCHES");
         QaStore.Require(ProductDisplayRules.Matches(first, "QA-PACK-A") && ProductDisplayRules.Matches(first, "QA-CASE-A"), "PACKAGE_AND_CASE_SEARCH_RETURN_PARENT_PRODUCT");
         // The lines list 100 + 50 = 150 while the sale total is 140. The fee line keeps its 50 and
         // the group line drops to 90, so the shares add up to 140.
@@ -261,21 +261,21 @@ public partial class MainWindow : Window
             _cart.Clear(); _searchOpen = false; _manualQuantityMode = false; ResetNumericInput(); Keyboard.Focus(SearchOpenButton);
             // The flow is: 500 followed by V adds one line at 500, and a second V repeats it to
             // quantity 2. The amount display shows "0" after each key.
-            TryTypePublicForQa("500"); PressPublicKeyForQa(Key.V); PressPublicKeyForQa(Key.V);
+            TypeDigits("500"); QtKeyboard(Key.V); QtKeyboard(Key.V);
             QaStore.Require(_cart.Count == 1 && _cart[0].Quantity == 2 && _cart[0].OriginalPrice == 500m && QuantityInput.Text == "0", "REPEAT_SAME_GROUP_KEY_INCREMENTS_LINE_AND_LEAVES_AMOUNT_ZERO");
-            PressPublicKeyForQa(Key.I);
+            QtKeyboard(Key.I);
             QaStore.Require(_cart.Count == 1 && _cart[0].Quantity == 2, "DIFFERENT_GROUP_WITHOUT_NEW_AMOUNT_ADDS_NOTHING");
-            PressPublicKeyForQa(Key.V);
+            QtKeyboard(Key.V);
             QaStore.Require(_cart[0].Quantity == 2, "DIFFERENT_GROUP_DISARMS_PREVIOUS_REPEAT");
-            TryTypePublicForQa("1500"); PressPublicKeyForQa(Key.E);
+            TypeDigits("1500"); QtKeyboard(Key.E);
             // 2 × 500 + 1 × 1500 gives a total of 2500. The next E press makes it 2 × 1500 + 1000
             // = 4000.
             QaStore.Require(_cart.Count == 2 && _cart.Last().OriginalPrice == 1500m && _cart.Last().Quantity == 1 && Total == 2500m && QuantityInput.Text == "0", "NEW_AMOUNT_IS_IMMEDIATELY_REUSABLE_FOR_ANOTHER_GROUP");
-            PressPublicKeyForQa(Key.E);
+            QtKeyboard(Key.E);
             QaStore.Require(_cart.Last().Quantity == 2 && Total == 4000m, "SECOND_GROUP_REPEAT_IS_INDEPENDENT");
             // Another digit key supplies a new amount. Its group line merges
             // rather than creating a second price line inside that group.
-            TryTypePublicForQa("500"); PressPublicKeyForQa(Key.V);
+            TypeDigits("500"); QtKeyboard(Key.V);
             // Adding 500 to group V merges into the existing 500 line, taking its quantity to 3,
             // and no new line is created.
             QaStore.Require(_cart.First().Quantity == 3 && _cart.Count == 2, "NEW_AMOUNT_CAN_MERGE_EXISTING_GROUP_PRICE_LINE");
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
             // disarm the previous repeat target.
             OpenSearch();
             CloseSearch();
-            PressPublicKeyForQa(Key.V);
+            QtKeyboard(Key.V);
             QaStore.Require(_cart.First().Quantity == 3, "SEARCH_NAVIGATION_DISARMS_OPEN_SALE_REPEAT");
             // Historical quick-sales stay visible under the original category
             // even after products are moved into a display group.

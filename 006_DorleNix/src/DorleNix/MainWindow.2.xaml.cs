@@ -11,7 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Jallavan.M2;
-using Jallavan.M2.CentralQaCatalogue;
+using static Jallavan.M2.CentralQaCatalogue;
 using Jallavan.QaCheckout;
 
 namespace DorleNix
@@ -28,6 +28,36 @@ namespace DorleNix
             // Declared outside the try so the failure path can still report how many checks passed
             // before the exception.
             var pass = new List<string>();
+            // A check either holds, and its name joins the passed list, or ends the run.
+            void Assert(string name, bool condition)
+            {
+                if (!condition) throw new InvalidOperationException("QA_CHECK_FAILED: " + name);
+                pass.Add(name);
+            }
+            // The action must throw; one that completes fails the run.
+            void Throws(string name, Action action)
+            {
+                try { action(); }
+                catch { pass.Add(name); return; }
+                throw new InvalidOperationException("QA_EXPECTED_FAILURE_DID_NOT_OCCUR: " + name);
+            }
+            // The legacy back-office sync is a side effect, so in a QA session starting it is denied.
+            void SyncService_Legacy_ShouldNotStart_InThisSession()
+            {
+                Smoke.DenySideEffect();
+                _sync.Start(_products);
+            }
+            // A scanned code goes through the same path as a completed scanner burst.
+            void Scan(string code) => ProcessBarcode(code);
+            // A key press as the keyboard sends it: the key event, then its text.
+            void Press(Key key, string text)
+            {
+                QtKeyboard(key);
+                Window_PreviewTextInput(this, new TextCompositionEventArgs(
+                    Keyboard.PrimaryDevice,
+                    new TextComposition(InputManager.Current, SearchOpenButton, text))
+                { RoutedEvent = TextCompositionManager.PreviewTextInputEvent });
+            }
             try
             {
                 // A fresh run expects four seed requests. A resumed run expects none. The product
@@ -90,13 +120,13 @@ namespace DorleNix
                 // refresh finish before focus moves and typing starts.
                 await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.ApplicationIdle);
                 Keyboard.Focus(SearchOpenButton);
-                Type("0000000000001"); await Task.Delay(200);
+                TypeDigits("0000000000001"); await Task.Delay(200);
                 Assert("isolated EAN needs no Enter or Tab", _cart.Count == 1 && _cart.Single().Quantity == 1);
                 _cart.Clear(); RefreshTotals(); ResetNumericInput();
                 // Two 13-digit codes joined with no suffix. The first resolves as one unit,
                 // quantity 1. The second resolves through its package barcode, which gives
                 // quantity 6.
-                Type("00000000000010090000000002"); await Task.Delay(200);
+                TypeDigits("00000000000010090000000002"); await Task.Delay(200);
                 Assert("suffixless joined unit and PackageEAN resolve once after idle",
                        _cart.Count == 2
                            && _cart.Single(x => x.Ean == "0000000000001").Quantity == 1
@@ -104,13 +134,13 @@ namespace DorleNix
                 _cart.Clear(); RefreshTotals(); ResetNumericInput();
                 // The same 13-digit code twice in one burst must add two units to one line, not
                 // collapse into a single scan.
-                Type("00000000000010000000000001"); await Task.Delay(200);
+                TypeDigits("00000000000010000000000001"); await Task.Delay(200);
                 Assert("suffixless identical consecutive scans preserve both units",
                        _cart.Count == 1 && _cart.Single().Quantity == 2);
                 _cart.Clear(); RefreshTotals(); ResetNumericInput();
                 // A burst whose prefix is not a known code is rejected as a whole. The known code
                 // at its end is not added, and the quantity input stays at "0".
-                Type("777777770000000000001"); await Task.Delay(200);
+                TypeDigits("777777770000000000001"); await Task.Delay(200);
                 Assert("invalid joined burst does not add a known suffix or change quantity",
                        _cart.Count == 0 && QuantityInput.Text == "0");
                 // "12345678" matches exactly and also splits into "1234" + "5678". When both
@@ -131,7 +161,7 @@ namespace DorleNix
                 // Manual quantity mode is on only for this typing. Fast digits then stay a number
                 // (12345) instead of being taken as a scan.
                 _manualQuantityMode = true;
-                Type("12345");
+                TypeDigits("12345");
                 _manualQuantityMode = false;
                 Assert("rapid manual quantity remains numeric",
                        TryParseNumericInput(out var rapidQuantity) && rapidQuantity == 12345M && _cart.Count == 0);
@@ -140,7 +170,7 @@ namespace DorleNix
                 // With search open, digits, plus and Tab must reach the editor. KeyEventProbe must
                 // report them as unhandled, and the barcode burst must stay empty.
                 Assert("search digit, plus and Tab keep normal editor routing",
-                       !KeyEventProbe(Key.D1) && !KeyEventProbe(Key.OemPlus) && !KeyEventProbe(Key.Tab) && !_barcodeBurst.HasInput);
+                       !QtKeyboard(Key.D1) && !QtKeyboard(Key.OemPlus) && !QtKeyboard(Key.Tab) && !_barcodeBurst.HasInput);
                 CloseSearch();
                 Keyboard.Focus(SearchOpenButton);
 
@@ -475,7 +505,7 @@ namespace DorleNix
                 // Letters at the start, middle and end stay as typed when nothing in the catalogue
                 // matches.
                 Assert("alphanumeric burst keeps complete leading middle and trailing letters",
-                    BarcodeBurst.Resolve("Ab2405211261Z", _ => false, caseInsensitive: true)
+                    BarcodeBurst.Resolve("Ab2405211261Z", _ => false, allowUnknown: true)
                         ?.Single() == "Ab2405211261Z");
                 ResetBarcodeBurst();
                 Keyboard.Focus(SearchOpenButton);
@@ -484,7 +514,7 @@ namespace DorleNix
                 _searchOpen = false;
                 foreach (var character in "ab2405211261z")
                 {
-                    if (char.IsDigit(character)) KeyEventProbe(Key.D0 + (character - '0'));
+                    if (char.IsDigit(character)) QtKeyboard(Key.D0 + (character - '0'));
                     else
                     {
                         // Each letter is mapped through a fixed layout to a scan code, then
@@ -494,7 +524,7 @@ namespace DorleNix
                         var virtualKey = ScannerKeyboard.MapVirtualKeyEx(
                             ScannerKeyboard.MapVirtualKeyEx(char.ToUpperInvariant(character), 0, language),
                             3u, ScannerKeyboard.GetKeyboardLayout(0));
-                        KeyEventProbe(KeyInterop.KeyFromVirtualKey((int)virtualKey));
+                        QtKeyboard(KeyInterop.KeyFromVirtualKey((int)virtualKey));
                         Window_PreviewTextInput(this, new TextCompositionEventArgs(
                             Keyboard.PrimaryDevice,
                             new TextComposition(InputManager.Current, SearchOpenButton, character.ToString()))
@@ -518,11 +548,11 @@ namespace DorleNix
                 {
                     ResetBarcodeBurst();
                     ResetNumericInput();
-                    Type("500");
+                    TypeDigits("500");
                     // The pauses separate the typed amount from the shortcut key, so the shortcut
                     // is not read as part of a scan.
                     await Task.Delay(45);
-                    KeyEventProbe(Key.V);
+                    QtKeyboard(Key.V);
                     Window_PreviewTextInput(this, new TextCompositionEventArgs(
                         Keyboard.PrimaryDevice,
                         new TextComposition(InputManager.Current, SearchOpenButton, "v"))
@@ -535,7 +565,7 @@ namespace DorleNix
                     var manualLine = _cart.Except(originalCart).Single();
                     Assert("manual price shortcut repeats only its original category",
                         manualLine.OriginalPrice == 500 && manualLine.Quantity == 2 && QuantityInput.Text == "0");
-                    Type("1500");
+                    TypeDigits("1500");
                     await Task.Delay(45);
                     Press(Key.E, "e");
                     Assert("four digit quick price remains a quick sale after scanner change",
@@ -637,7 +667,7 @@ namespace DorleNix
                 Assert("editor scan flows preserve existing basket", basketBeforeUnknown == JsonSerializer.Serialize(
                     _cart.Select(x => new { x.Ean, x.Quantity, x.OriginalPrice, x.DiscountPercent })));
                 var savedCard = new Card(Guid.NewGuid(), "Name", 250M, "QA", "TEST-444", false, null, 0, 0, 1, "db", 1, null, null, null, 0, [], false, null, null, null, 0, 0, false);
-                var savedChange = new Saved(savedCard.Id, savedCard.Ean, 2, "Name",
+                var savedChange = new Saved(savedCard.Id, savedCard.Barcode, 2, "Name",
                     250M, 1M, "db", false, false, null, null, null, null, null, 0M, 0M, "new-image", 0M, null,
                     WebshopEnabled: true);
                 // Changes to only the image or the webshop flag must not need a full offline
@@ -692,7 +722,7 @@ namespace DorleNix
                        ProductDisplayRules.ExactBarcode(accent, "HU-ACCENT-123") && ProductDisplayRules.ExactBarcode(accent, "PACK-ACCENT-6") && !ProductDisplayRules.ExactBarcode(new Product { Ean = "KÖD-123" }, "KOD-123"));
                 Assert("partial barcode matching remains unchanged", ProductDisplayRules.Matches(accent, "ACCENT-123"));
                 Assert("shared checkout and menu selection uses accent insensitive names",
-                       ProductBrowserRules.Select(new[] { accent }, [], [], "kobanyai", false).Single() == accent);
+                       ProductBrowserRules.Select(new[] { accent }, [], new HashSet<string>(), "kobanyai", false).Single() == accent);
                 accent.Name = "Other name";
                 // Matching reads the current name, so after a rename the old name no longer
                 // matches.

@@ -27,7 +27,7 @@ namespace DorleNix
         private long localInventoryRevision = -1;
         private readonly DispatcherTimer centralHistoryTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(12) };
         private readonly Dictionary<string, CentralQaCatalogue.Card> centralCards = new Dictionary<string, CentralQaCatalogue.Card>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, (Product, int)> centralScans = new Dictionary<string, (Product, int)>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, (Product Product, int Quantity)> centralScans = new Dictionary<string, (Product Product, int Quantity)>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<Guid, Product> centralProducts = new Dictionary<Guid, Product>();
         private readonly Dictionary<Guid, long> centralStockVersions = new Dictionary<Guid, long>();
         private readonly Dictionary<Guid, string> centralCategories = new Dictionary<Guid, string>();
@@ -77,15 +77,15 @@ namespace DorleNix
             PrepareWindow();
             _clockTimer.Tick += ClockTimer_Tick;
             _clockTimer.Start();
-            Closed += StopClock;
+            Closed += StopClockTimer;
             PreviewMouseDown += Window_PreviewMouseDown;
             AddCartInfoColumn();
             UiLanguage.ApplyTree(this);
-            ContentRendered += Window_ContentRendered;
+            ContentRendered += ReapplyLanguage;
             Title = "5T MARKET — " + PosAccount.MachineLabel + " — " + PosAccount.Current.FullName;
             Closing += MainClosing;
             UiLanguage.Changed += RefreshLanguage;
-            Closed += DetachLanguage;
+            Closed += DetachLanguageAndShutdown;
 
             // When there is no snapshot, centralSales stays null. Storage then falls back to
             // CandidatePaths.Root, and no central history or refresh timers are attached further
@@ -97,19 +97,19 @@ namespace DorleNix
             PosPreferences.Configure(System.IO.Path.GetDirectoryName(_storage.CategoriesPath));
             PosTheme.Changed += RefreshThemeButton;
             RefreshThemeButton();
-            Closed += DetachTheme;
+            Closed += DetachThemeChanged;
             RefreshStoreIdentity();
             PosPreferences.ReceiptChanged += RefreshStoreIdentity;
-            Closed += DetachReceiptPreferences;
+            Closed += DetachReceiptChanged;
             PosPreferences.DevicesChanged += RefreshCustomerDisplay;
-            Loaded += Window_LoadedCustomerDisplay;
-            Closed += DetachDevicePreferences;
+            Loaded += CustomerDisplay_Refresh;
+            Closed += DetachDevicesChanged;
 
             _sync = new SyncService(_storage, null, null);
-            _sync.ConnectionChanged += Sync_ConnectionChanged;
-            _sync.SyncDiagnostic += Sync_Diagnostic;
-            _sync.ProductsReceived += Sync_ProductsReceived;
-            _sync.ImageReceived += Sync_ImageReceived;
+            _sync.ConnectionChanged += ReportConnectionStatus;
+            _sync.SyncDiagnostic += ReportConnectionDetail;
+            _sync.ProductsReceived += MergeRemoteProductsOnUi;
+            _sync.ImageReceived += ApplyCentralImage;
 
             if (DeletedCartPopup.Child is Border popupBorder)
             {
@@ -147,11 +147,11 @@ namespace DorleNix
             // two calls keeping their order.
             CartGrid.Columns.Insert(1, imageColumn);
 
-            QuantityInput.PreviewMouseDown += QuantityInput_PreviewMouseDown;
+            QuantityInput.PreviewMouseDown += QuantityInput_MouseDown;
             QuantityInput.LostKeyboardFocus += QuantityInput_LostKeyboardFocus;
             _searchTimer.Tick += SearchTimer_Tick;
-            _scanCommitTimer.Tick += ScanCommitTimer_Tick;
-            Deactivated += Window_Deactivated;
+            _scanCommitTimer.Tick += BarcodeBurstTimer_Tick;
+            Deactivated += BarcodeBurst_Reset;
             Closed += StopInputTimers;
 
             CartGrid.ItemsSource = _cart;
@@ -170,9 +170,9 @@ namespace DorleNix
                 LoadCentralProducts(snapshot);
                 _sales.AddRange(centralSales.Receipts());
                 centralHistoryTimer.Tick += CentralHistoryTimer_Tick;
-                Loaded += StartCentralHistory;
-                Loaded += StartCentralRefresh;
-                Closed += StopCentral;
+                Loaded += RestoreLocalSale_Loaded;
+                Loaded += LoadMissingCentralImagesWhenLive(central);
+                Closed += StopCentralTimers;
             }
 
             foreach (var held in _storage.Load<HeldCart>(_storage.HeldPath))
@@ -207,7 +207,7 @@ namespace DorleNix
             CategoryList.ItemsSource = _categories;
             RefreshProducts();
             RefreshTotals();
-            Loaded += Window_LoadedFocus;
+            Loaded += ActivateWhenIdle;
             ApplySmokeIsolation();
 
             var cursor = snapshot?.ResumeCursor;
@@ -221,7 +221,7 @@ namespace DorleNix
             }
             // Loaded handlers run in the order they were attached, so this final handler comes
             // after focus, the central timers and the sync resume.
-            Loaded += Window_LoadedFinal;
+            Loaded += RestoreCheckoutLayout_Loaded;
         }
 
         internal static int NewWebshopOrderCount(TestWebPage page)
@@ -392,7 +392,7 @@ namespace DorleNix
                 menu.UpdateLayout();
                 // Single requires exactly one checkbox bound to WebshopEnabled for this product. A
                 // missing or duplicated column makes the check throw instead of passing.
-                var box = VisualDescendants(menu.ProductsGrid).OfType<CheckBox>().Single(x =>
+                var box = LayoutChildren<DependencyObject>(menu.ProductsGrid).OfType<CheckBox>().Single(x =>
                     ReferenceEquals(x.DataContext, product)
                     && BindingOperations.GetBinding(x, ToggleButton.IsCheckedProperty)?.Path.Path == "WebshopEnabled");
                 assert("connected product list webshop checkbox is enabled", box.IsEnabled);

@@ -106,7 +106,7 @@ public partial class MainWindow
             // Browsing a category must list the add tile first and after it only products without
             // a barcode.
             Jallavan.QaCheckout.QaStore.Require(ProductList.Items.OfType<Product>().First().Ean == "__ADD_NO_EAN__" &&
-                ProductList.Items.OfType<Product>().Skip(1).All(product => product.HasNoBarcode) && ProductList.Items.Contains(fixture),
+                ProductList.Items.OfType<Product>().Skip(1).All(product => product.CanDeleteTile) && ProductList.Items.Contains(fixture),
                 "CATEGORY_BROWSER_ONLY_NO_CODE_AND_ADD_TILE");
             ScannerBox.Text = "QA layout no-code";
             RefreshProducts();

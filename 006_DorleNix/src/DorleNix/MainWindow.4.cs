@@ -248,7 +248,7 @@ public partial class MainWindow : Window
         var match = CheckoutBarcode.Resolve(code, _byEan, _byPackageEan);
         if (match is not null)
         {
-            if (match.Value.Package)
+            if (match.Value.IsPackage)
                 AddProduct(match.Value.Product, match.Value.Quantity, match.Value.Product.HasDrs ? Math.Max(1, match.Value.Product.DrsQuantity) : 0);
             else AddProduct(match.Value.Product, 1);
             ScannerBox.Clear(); return;

@@ -57,9 +57,9 @@ public partial class MainWindow : Window
                 packages.All(p => p.PriceText == $"{product.Price * p.Quantity:N0} Ft" &&
                     p.Caption.Contains(p.Quantity.ToString())));
             assert("product menu search still contains only the primary product",
-                ProductBrowserRules.Select(_products, _sales, [], "mizse mentes", false)
+                ProductBrowserRules.Select(_products, _sales, new HashSet<string>(), "mizse mentes", false)
                     .Single() == product && _products.Count == productCount);
-            CaptureQaPresentation(Content, "sales-search-unit-pack-crate");
+            CaptureQaPresentation((FrameworkElement)Content, "sales-search-unit-pack-crate");
 
             // Width 196 picks the tile's main button among the buttons that share the same Tag.
             foreach (var choice in packages)
@@ -176,13 +176,15 @@ public partial class MainWindow : Window
             // the active payment.
             if (ReferenceEquals(_payment, payment))
             {
+                // The invoice step of this payment checks its buyer against these lists.
+                cache = cachedTests; this.customers = customers;
                 // Delivery invoices require the feature to be enabled, either live mode or the
                 // cart trial, and delivery enabled. Only active business customers are offered,
                 // sorted by name.
                 payment.ConfigureDeliveryInvoices(cachedTests.Config.Enabled && (cachedTests.Config.Mode == "LIVE" || cachedTests.Config.CartTrialEnabled) && cachedTests.Config.DeliveryEnabled,
-                    customers.Items.Where(c => c.Active && c.Type == "BUSINESS").Select(c => new Jallavan.Application.PosCustomer(c.Id,c.Code,c.Name,c.BillingName,c.TaxpayerCode,c.PostalAddress,c.DeliveryAddress,c.ContactEmail,c.ReceiptCopies,c.Type,c.Active)).OrderBy(c => c.Name).ToArray(),
-                    (cart, customer, comment, preview) => SaveCurrentCentralSaleAsync(cart, Jallavan.M2.CentralQaSalesSettings.NormalPayment, 0, true, comment, null, customer?.Id, null, preview),
-                    t => qaInvoiceCustomers.TaxpayerLookupAsync(t));
+                    customers.Items.Select(c => c.Customer).Where(c => !c.IsDeleted && c.IsCompany).OrderBy(c => c.Name).ToArray(),
+                    (sale, buyer, delivery, saveNew) => customer(buyer, saveNew, sale, delivery),
+                    CustomerTax);
                 payment.SetInvoiceMode(cachedTests.Config.Mode, cachedTests.Config.LiveTransferEnabled);
             }
         }
@@ -243,14 +245,14 @@ public partial class MainWindow : Window
         Jallavan.QaCheckout.QaStore.Require(volumeGroups[0].Name == "Many" && volumeGroups[0].Quantity == 10,
             "OVERVIEW_GROUPS_RANK_BY_QUANTITY_RATHER_THAN_REVENUE");
         var chart = new DonutChart(new List<(string, double)> { ("A", 10d), ("B", 30d) }, false, "Ft");
-        MoveMouseOverForQa(chart);
+        EnsureDesignPreviewMeasured(chart);
         // The probe points are fixed coordinates on the chart's own layout: one in each slice and
         // one in the centre hole.
         Jallavan.QaCheckout.QaStore.Require(chart.HoverDescriptionAt(new(215, 65)) == "A\n10 Ft" &&
             chart.HoverDescriptionAt(new(80, 120)) == "B\n30 Ft" && chart.HoverDescriptionAt(new(160, 120)) == null,
             "DONUT_HOVER_IDENTIFIES_GROUP_REVENUE_AND_IGNORES_CENTER_HOLE");
         var hourly = new HourChart([new SaleRecord{CreatedAt=DateTime.Today.AddHours(8),Total=100}]);
-        MoveMouseOverForQa(hourly);
+        EnsureDesignPreviewMeasured(hourly);
         var barX = 126.66666666666667;
         var barWidth = 3.2583333333333337;
         // The bar width offsets probe the middle of the revenue bar and then the bar next to it.

@@ -12,7 +12,7 @@ public partial class MainWindow : Window
     {
         if (!saveNew)
         {
-            var clean = (await central.centralQa.CustomersAsync(central.centralScope)).Items.SingleOrDefault(x => x.Customer.Id == customer.Id) ?? throw new InvalidOperationException("CUSTOMER_LOCAL_CONFLICT");
+            var clean = (await central.centralQa.CustomersAsync(central.centralScope, "LIST")).Items.SingleOrDefault(x => x.Customer.Id == customer.Id) ?? throw new InvalidOperationException("CUSTOMER_LOCAL_CONFLICT");
             var server = customers.Items.Single(x => x.Customer.Id == customer.Id).Customer;
             // Reject unless the central copy has no sync error other than a retry, matches the
             // local list entry in every field but Version and Email, and its e-mail equals either
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
             {
                 // Look the buyer up first so a repeated run reuses the saved record instead of
                 // saving it twice.
-                var savedRequest = await central.centralQa.CustomersAsync(central.centralScope);
+                var savedRequest = await central.centralQa.CustomersAsync(central.centralScope, "LIST");
                 var saved = savedRequest.Items.SingleOrDefault(x => x.Customer.Id == customer.Id);
                 if (saved is null)
                 {

@@ -15,14 +15,8 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using Jallavan.Pos.V1.Contracts.Catalog;
 using DiagnosticsProcess = System.Diagnostics.Process;
-using Jallavan.Pos.V1.Contracts.Sales;
-using Jallavan.Pos.V1.Contracts.Reporting;
 using Jallavan.Application;
-using Jallavan.Contracts;
-using Jallavan.Security;
-using Jallavan.Sales;
 
 namespace DorleNix;
 

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         var records = new List<SaleRecord>();
         var catalog = new List<Product>();
         var menu = new MenuWindow(records, catalog, storage: _storage,
-            user: new PosUser { Role = "manager" });
+            testUser: new PosUser { Role = "manager" });
         check("menu logo uses same store name without QA Central",
             menu.CentralMenuCaption.Text == "Sample Shop preview");
         var panel = (CustomersPanel)menu.CustomersHost.Content;
@@ -101,14 +101,14 @@ public partial class MainWindow : Window
         await Task.Delay(120);
         CaptureQaPresentation(receipts, "combined-invoice-transaction-history");
         invoiceWindow.Close();
-        // The two ink bounds used below, 33.070625 and 268.8169375, are scaled by Factor and moved
-        // by Offset; the check requires a shrink of at most 15 percent (Factor between 0.85 and 1)
+        // The two ink bounds used below, 33.070625 and 268.8169375, are scaled by Scale and moved
+        // by Offset; the check requires a shrink of at most 15 percent (Scale between 0.85 and 1)
         // while the scaled ink stays within 0 to 271.9.
         var shifted = InvoicePdfWindow.HorizontalPlacement(302.36, 640, 70, 568, 0, 271.9);
         check("invoice shifts left six mm while fitting all ink inside printer area",
-            shifted.Factor <= 1 && shifted.Factor >= 0.85 &&
-                shifted.Offset + 33.070625 * shifted.Factor >= 0 &&
-                shifted.Offset + 268.8169375 * shifted.Factor <= 271.9);
+            shifted.Scale <= 1 && shifted.Scale >= 0.85 &&
+                shifted.Offset + 33.070625 * shifted.Scale >= 0 &&
+                shifted.Offset + 268.8169375 * shifted.Scale <= 271.9);
         var paymentWindow = new PaymentWindow(
             new List<CartLine> { new() { Name = "Payment invoice preview",
                 OriginalPrice = 1270m, Quantity = 1 } }, 0, 1270m,
@@ -197,11 +197,11 @@ public partial class MainWindow : Window
         // Every case must be refused: a virtual PDF queue, two ready receipt printers with no
         // saved choice, and a saved name absent from the list.
         check("invoice refuses virtual or ambiguous printer rather than sending elsewhere",
-            RejectsAmbiguousPrinter("Microsoft Print to PDF",
+            PrinterSelectionIsInvalid("Microsoft Print to PDF",
                 new[] { new InvoicePdfWindow.PrinterChoice("Microsoft Print to PDF", true, true) }) &&
-            RejectsAmbiguousPrinter("", new[] { new InvoicePdfWindow.PrinterChoice("A", true, true),
+            PrinterSelectionIsInvalid("", new[] { new InvoicePdfWindow.PrinterChoice("A", true, true),
                 new InvoicePdfWindow.PrinterChoice("B", true, true) }) &&
-            RejectsAmbiguousPrinter("Missing", new[] { new InvoicePdfWindow.PrinterChoice("Other", true, true) }));
+            PrinterSelectionIsInvalid("Missing", new[] { new InvoicePdfWindow.PrinterChoice("Other", true, true) }));
         var rows = new bool[1500];
         // Rows follow a repeating pattern of 70 true then 30 false in each block of 100, so a 1500
         // row invoice has 15 such blocks.
@@ -210,8 +210,8 @@ public partial class MainWindow : Window
         // With a 500 limit all 1500 rows must be kept, no slice may exceed 500, and every slice
         // after the first must start between 99 and 160.
         check("short driver paper paginates all invoice rows without clipping",
-            invoiceSlices.Sum(x => x.Count) == rows.Length && invoiceSlices.All(x => x.Count <= 500) &&
-            invoiceSlices.Skip(1).All(x => x.Index >= 99 && x.Index <= 160));
+            invoiceSlices.Sum(x => x.Rows) == rows.Length && invoiceSlices.All(x => x.Rows <= 500) &&
+            invoiceSlices.Skip(1).All(x => x.Start >= 99 && x.Start <= 160));
         check("long roll paper retains a single invoice page",
             InvoicePdfWindow.SliceRows(rows, 2000).Length == 1);
         // The call has no return value to inspect; this step passes only when validating 72 mm
@@ -222,16 +222,16 @@ public partial class MainWindow : Window
         // 210 mm converts to about 793.7 device-independent pixels at 96 per inch, the A4 width
         // also used in the SupportedPage check above.
         check("invoice rejects A4 substitution and nonfinite roll geometry",
-            RejectsAmbiguousMedia(210 / 25.4 * 96, 1100) &&
-            RejectsAmbiguousMedia(double.NaN, 500) &&
-            RejectsAmbiguousMedia(302, double.PositiveInfinity));
+            RollMediaIsRejected(210 / 25.4 * 96, 1100) &&
+            RollMediaIsRejected(double.NaN, 500) &&
+            RollMediaIsRejected(302, double.PositiveInfinity));
         // With the imageable area starting at 4 and 245 wide, the scaled ink must stay between 4
-        // and 249.01 while Factor stays at 0.85 or more.
+        // and 249.01 while Scale stays at 0.85 or more.
         var narrowPlacement = InvoicePdfWindow.HorizontalPlacement(302.36, 640, 70, 568, 4, 245);
         check("narrow driver imageable area reduces shift before clipping ink",
-            narrowPlacement.Factor >= .85 &&
-                narrowPlacement.Offset + 33.070625 * narrowPlacement.Factor >= 4 &&
-                narrowPlacement.Offset + 268.8169375 * narrowPlacement.Factor <= 249.01);
+            narrowPlacement.Scale >= .85 &&
+                narrowPlacement.Offset + 33.070625 * narrowPlacement.Scale >= 4 &&
+                narrowPlacement.Offset + 268.8169375 * narrowPlacement.Scale <= 249.01);
         var invoiceTests = new InvoiceTestsPanel();
         invoiceTests.PreviewProof(check);
         var invoiceTestWindow = new Window { Owner = this, Content = invoiceTests,
@@ -255,7 +255,7 @@ public partial class MainWindow : Window
             PosTheme.SetLight(restoreLight);
         }
         var editor = new ProductEditorWindow(new() { Ean = "ENTER-TEST", Name = "Test", Price = 100, Amount = 1,
-            Unit = "db", Category = "Test" }, false, new("Test"), new PosUser { Role = "chief" }) { Owner = this };
+            Unit = "db", Category = "Test" }, false, new[] { "Test" }, new PosUser { Role = "chief" }) { Owner = this };
         var saves = 0;
         editor.SetSaveForProof(() => { saves++; return Task.CompletedTask; });
         editor.Show();

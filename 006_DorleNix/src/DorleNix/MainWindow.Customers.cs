@@ -81,7 +81,7 @@ public partial class MainWindow
             return false;
         }
         retainedEditor = editor;
-        editor.SuspendToSales += SuspendEditorToSales;
+        editor.SuspendToSales += Editor;
         try
         {
             while (true)
@@ -100,7 +100,7 @@ public partial class MainWindow
         {
             // Clearing these in finally lets the next editor be retained even if ShowDialog or the
             // wait throws.
-            editor.SuspendToSales -= SuspendEditorToSales;
+            editor.SuspendToSales -= Editor;
             retainedEditor = null;
             resumeEditor = null;
         }

@@ -70,8 +70,7 @@ public partial class MainWindow
         {
             // A with-copy is taken so the current edits object is not mutated before the save
             // succeeds.
-            var groups = qaEdits with { };
-            groups.Groups = [.. qaEdits.Groups, name];
+            var groups = qaEdits with { Groups = [.. qaEdits.Groups, name] };
             SaveQaEdits(groups);
             return;
         }

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Jallavan.M1.Customers;
 using Jallavan.M2;
 namespace DorleNix {
 public partial class MainWindow:Window {

@@ -997,7 +997,7 @@ public partial class MenuWindow : UserControl
         {
             // Re-sorting is held back while a row is still being edited; it runs after the edit
             // ends.
-            if (!soldOrderPending || ProductsGrid.Items?.IsEditingItem == true) return;
+            if (!soldOrderPending || (ProductsGrid.Items as System.ComponentModel.IEditableCollectionView)?.IsEditingItem == true) return;
             soldOrderPending = false;
             RefreshProductList();
         }, System.Windows.Threading.DispatcherPriority.Background);
@@ -1039,7 +1039,7 @@ public partial class MenuWindow : UserControl
             if (generation != soldGeneration) return;
             foreach (var product in _products) product.SoldQuantity = sales.Result.TryGetValue(product, out var quantity) ? quantity : null;
             // WPF rejects a sort change for an uncommitted row with a non-dismissable System.Windows.Data error.
-            if (ProductsGrid.Items?.IsEditingItem == true) soldOrderPending = true; else RefreshProductList();
+            if ((ProductsGrid.Items as System.ComponentModel.IEditableCollectionView)?.IsEditingItem == true) soldOrderPending = true; else RefreshProductList();
             UpdateSoldTooltip();
         }
         catch

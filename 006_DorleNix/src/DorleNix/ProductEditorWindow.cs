@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
-using Jallavan.Pos.V1.Operational.Qa.Central;
 using Jallavan.M2;
 
 namespace DorleNix;

@@ -348,4 +348,11 @@ internal static class ReceiptPrinter
         // queue name containing them.
         return ReceiptPrinterNames.Any(model => name.Contains(model, StringComparison.OrdinalIgnoreCase));
     }
+
+    /// <summary>
+    /// In QA the receipt is shown to the operator instead of being printed, so delivery can be
+    /// checked without a printer.
+    /// </summary>
+    internal static void MessageBoxBridge(string? receipt) =>
+        MessageBox.Show(receipt ?? "", "QA PRÓBABIZONYLAT — NEM ADÓÜGYI BIZONYLAT", MessageBoxButton.OK, MessageBoxImage.None);
 }

@@ -170,7 +170,7 @@ internal sealed class WebshopTestWindow : Window
         try
         {
             var result = ReceiptPrinter.SubmitJalnoVexQa(BuildTestReceipt(order));
-            status.Text = result == ReceiptSubmission.Accepted ? L("Teszt nyomtatási feladat elküldve.", "Đã gửi phiếu thử tới máy in.") : L("Nincs elérhető nyomtató.", "Chưa có máy in sẵn sàng.");
+            status.Text = result == ReceiptSubmission.Submitted ? L("Teszt nyomtatási feladat elküldve.", "Đã gửi phiếu thử tới máy in.") : L("Nincs elérhető nyomtató.", "Chưa có máy in sẵn sàng.");
         }
         catch { status.Text = L("A teszt nyomtatás nem sikerült. A rendelés állapota változatlan.", "Chưa in được phiếu thử. Trạng thái đơn không thay đổi."); }
     }

@@ -22,7 +22,7 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
         var token = await tokens.GetAccessTokenAsync(cancellationToken);
         if (string.IsNullOrWhiteSpace(token))
         {
-            return new OfflineTransportResult(OfflineDeliveryDisposition.AUTH_BLOCKED, "CENTRAL_AUTHENTICATION_REQUIRED");
+            return new OfflineTransportResult(OfflineDeliveryDisposition.AUTH_BLOCKED, "CENTRAL_AUTHENTICATION_REQUIRED", item.Id.ToString("N"));
         }
 
         var schema = item.Kind switch

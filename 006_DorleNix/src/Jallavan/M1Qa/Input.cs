@@ -3,12 +3,6 @@ using Jallavan.Application;
 namespace Jallavan.M1Qa;
 
 /// <summary>
-/// Links a legacy product id to the new product and its barcodes for one tenant.
-/// </summary>
-public sealed record IdentityLink(Guid TenantId, string LegacyId, Guid ProductId,
-    string Ean, string PackageEan, decimal PackageMultiplier);
-
-/// <summary>
 /// An evidence case for one product. Every value carries its own proof.
 /// </summary>
 public sealed record Input(IdentityLink Identity, ProductEditorSnapshot Product,

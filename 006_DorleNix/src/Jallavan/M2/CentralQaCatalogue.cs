@@ -340,6 +340,15 @@ internal sealed class CentralQaCatalogue
         }
         finally { File.Delete(input); }
     }
+    /// <summary>What this terminal has been told about since it started: today the newest release found.</summary>
+    internal sealed record Discovery(CentralQaUpdate.Release? Update);
+    internal static Discovery Discover(Scope scope) => new(CentralQaUpdate.LastFound);
+    /// <summary>Deletes the product the editor opened, expecting the version the editor's draft was based on.</summary>
+    internal Task<MutationResult> DeleteLatestAsync(Scope scope, string operation, Guid id, Card draft, Guid operationId)
+    {
+        Smoke.Event("CENTRAL_QA_PRODUCT_DELETE", new { operation, id, draft.Version, operationId });
+        return MutateAsync(scope, "DELETE", id, new { name = "", replacementId = (Guid?)null, quantity = 0, active = false, expectedVersion = draft.Version, operationId }, null);
+    }
     internal sealed record Scope(Guid TenantId, Guid StoreId, Guid TerminalId, Guid DeviceId, string TerminalCode);
     internal sealed record Barcode(string Value, string Role, decimal Multiplier, bool Searchable = true);
     internal sealed record Card(Guid Id, string Name, decimal Price, string Category, string Barcode, bool Drs, string AuthorityName, decimal DrsFee, decimal AvailableQuantity, decimal Amount, string Unit, long Version, Guid? DrsConfigurationId, string? PackageEan, decimal? PackageQuantity, decimal DrsQuantityPerMerchandiseUnit, Barcode[] Barcodes, bool AgeRestricted = false, string? Image = null, Guid? PrimaryCategoryId = null, Guid? TaxClassId = null, decimal PurchaseCostBrutto = 0, decimal TargetGrossMargin = 0, bool WebshopEnabled = false);

@@ -177,7 +177,7 @@ internal sealed class CentralQaSales : IDisposable
                 RoundingAdjustment = receipt.RoundingAdjustment,
                 CashReceived = local?.CashReceived ?? 0m,
                 Change = local?.Change ?? 0m,
-                ReceiptStoreHeader = [receipt.StoreDisplayName, receipt.LegalBusinessName, receipt.Address, "Adószám: " + receipt.TaxNumber, receipt.Contact ?? ""]
+                ReceiptStoreHeader = new[] { receipt.StoreDisplayName, receipt.LegalBusinessName, receipt.Address, "Adószám: " + receipt.TaxNumber, receipt.Contact ?? "" }
                     .Where(x => x.Length > 0).ToArray(),
                 ReceiptFooter = receipt.Footer,
                 Lines = receipt.Lines.Select(line => new CartLine

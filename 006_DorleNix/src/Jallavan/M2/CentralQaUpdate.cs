@@ -25,6 +25,8 @@ internal static class CentralQaUpdate
     private static readonly Version Current =
         typeof(CentralQaUpdate).Assembly.GetName().Version!;
     internal static string InstalledVersion => Current.ToString();
+    /// <summary>The release the last check found newer than this one, else null.</summary>
+    internal static Release? LastFound { get; private set; }
 
     internal static async Task<Release?> CheckAsync()
     {
@@ -49,7 +51,8 @@ internal static class CentralQaUpdate
             !release.Sha256.All(char.IsAsciiHexDigit))
             throw new InvalidDataException("Thông tin bản phát hành POS QA không hợp lệ.");
         // Null means no update, including an equal or older published version.
-        return version > Current ? release : null;
+        LastFound = version > Current ? release : null;
+        return LastFound;
     }
 
     internal static async Task<string> InstallAsync(Release release, Action<int, string> report)

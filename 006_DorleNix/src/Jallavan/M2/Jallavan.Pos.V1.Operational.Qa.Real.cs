@@ -28,9 +28,7 @@ using Jallavan.Application;
 using Jallavan.M1Qa;
 using Jallavan.M2Correction;
 using Jallavan.M4;
-using Jallavan.Qa;
 using Jallavan.QaCheckout;
-using Jallavan.States;
 
 namespace Jallavan.M2;
 
@@ -113,9 +111,10 @@ internal static CheckoutCatalogue Load(string path)
             null, 1L, ean, null, null, tax, 0m,
             0m, 0m, null, hasDrs ? 1 : 0, null);
         var local = new Input(identity, editor, 0m, hasDrs ? 50 : 0, groupText, true, false,
-            VatTaxonomyVersion: null, DrsMinorSchemaVersion: null, NormalizedEanAliases: null);
+            LegacyImagePath: null, WooProductId: null, WooCategories: null,
+            PriceProof: null, VatProof: null, DrsProof: null, StockProof: null, MetadataProof: null);
         items.Add(new CheckoutCatalogueItem(new Projection(
-            identity, product, tax, 0m, configuration), local));
+            identity, product, tax, 0m, configuration, CanonicalImageReference: null, WooProductId: null, AgeRestricted: false), local));
     }
     return new CheckoutCatalogue(
         new SnapshotHeader("JALNOVEX_LOCAL_QA", "jalnovex-" + digest[..16], readerScope, digest,

@@ -58,11 +58,11 @@ public static class PilotCatalogueRead
                 if(row.Stock!=expected.Stock)diff.Add("STOCK");
                 // The EAN must resolve as a unit barcode to this same product instance, not to a
                 // package or another product.
-                var scan=CheckoutBarcode.Resolve(expected.Ean,units,packages);if(scan is null||scan.Value.Package||!ReferenceEquals(scan.Value.Product,product))diff.Add("UNIT_SCAN");
+                var scan=CheckoutBarcode.Resolve(expected.Ean,units,packages);if(scan is null||scan.Value.IsPackage||!ReferenceEquals(scan.Value.Product,product))diff.Add("UNIT_SCAN");
                 if(!string.IsNullOrEmpty(row.Identity.PackageEan))
                 {
                     var package=CheckoutBarcode.Resolve(row.Identity.PackageEan,units,packages);
-                    if(package is null||!package.Value.Package||!ReferenceEquals(package.Value.Product,product)||package.Value.Multiplier!=row.Identity.PackageMultiplier)diff.Add("PACKAGE_SCAN");
+                    if(package is null||!package.Value.IsPackage||!ReferenceEquals(package.Value.Product,product)||package.Value.Quantity!=row.Identity.PackageMultiplier)diff.Add("PACKAGE_SCAN");
                 }
                 return new{Ean=expected.Ean,Differences=diff.ToArray()};
             }).ToArray();

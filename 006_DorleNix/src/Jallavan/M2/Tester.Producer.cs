@@ -12,7 +12,7 @@ using Jallavan.QaCheckout;
 
 namespace Jallavan.M2;
 
-internal sealed class TesterReceiptQueue
+internal sealed partial class TesterReceiptQueue
 {
     readonly string _path;
     readonly TesterCashContext _context;
@@ -205,7 +205,7 @@ ORDER BY o.seq LIMIT 1
         });
     }
 }
-internal sealed class TesterSaleDelivery : IDisposable
+internal sealed partial class TesterSaleDelivery : IDisposable
 {
     readonly string _path; readonly TesterCashContext _context;
     readonly HttpClient _client; readonly Jallavan.Application.IOfflineSyncTransport _transport;

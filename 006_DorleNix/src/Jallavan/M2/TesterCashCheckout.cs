@@ -47,10 +47,10 @@ internal sealed class TesterCashCheckout
             return new OfflineSaleLineContract(QaStore.GuidFrom(sale.Id + "/line/" + line.Ean), product.ProductId, line.Name,
                 line.Ean, line.Quantity, line.OriginalPrice, line.OriginalPrice, line.Total, product.TaxClassId, product.VatRate,
                 item.Input.DrsFee ?? throw new InvalidOperationException("TESTER_DRS_FEE_REQUIRED"), product.DrsQuantityPerMerchandiseUnit * line.Quantity, product.Version,
-                KassaRequired: false, product.Name, product.Amount, product.Unit, "UNIT", requiredAge, product.DrsConfigurationId,
+                UsesSharedPromotionQuota: false, product.Name, product.Amount, product.Unit, "UNIT", requiredAge, product.DrsConfigurationId,
                 0, 0, 0, "NONE", CartLineId: QaStore.GuidFrom(sale.Id + "/cart-line/" + line.Ean),
-                CartSalePortionId: QaStore.GuidFrom(sale.Id + "/cart-portion/" + line.Ean),
-                SalePortionId: QaStore.GuidFrom(sale.Id + "/sale-portion/" + line.Ean),
+                CartPricingPortionId: QaStore.GuidFrom(sale.Id + "/cart-portion/" + line.Ean),
+                SalePricingPortionId: QaStore.GuidFrom(sale.Id + "/sale-portion/" + line.Ean),
                 AgeRestricted: product.AgeRestricted);
         }).ToArray();
         var merchandise = lines.Sum(line => line.MerchandiseTotal);

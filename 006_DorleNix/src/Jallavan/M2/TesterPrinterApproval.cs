@@ -3,7 +3,6 @@ using PosApp = DorleNix.App;
 using PosCartLine = DorleNix.CartLine;
 using PosProduct = DorleNix.Product;
 using PosSale = DorleNix.SaleRecord;
-using PosTransactionService = DorleNix.TransactionService;
 using Jallavan.Infrastructure;
 using Jallavan.Application;
 using Jallavan.QaCheckout;

@@ -31,7 +31,7 @@ internal static class TesterReceiptContractTest
             var queue = new TesterReceiptQueue(path, context, fake, TimeSpan.FromMilliseconds(50));
             var first = Sale("QA-RECEIPT-1", catalogProduct);
             var one = builder.Create(first);
-            using (var store = new QaStore(path, QaScope.Fixture, spec))
+            using (var store = new QaStore(path, QaScope.Fixture, [spec]))
             {
                 store.Commit(first, one);
                 // Committing a sale alone must not print; the queue stays empty until the delivery
@@ -40,7 +40,7 @@ internal static class TesterReceiptContractTest
             }
             // The store is reopened so that the print after acknowledgement comes from persisted
             // state.
-            using var s = new QaStore(path, QaScope.Fixture, spec);
+            using var s = new QaStore(path, QaScope.Fixture, [spec]);
             Acknowledge(first, s);
             Require(await queue.PrintNext() == "SUBMITTED", "SUCCESS_AFTER_RESTART");
             var receipt = fake.Texts.Single();

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Jallavan.Application;
 using Jallavan.Infrastructure;
 using Jallavan.M2Correction;
-using Jallavan.Tenant;
 namespace Jallavan.M2;
 internal sealed class TesterTransportSession : ICentralAccessTokenSource, ICentralCheckpointSource
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Jallavan.Application;
+using Jallavan.Domain;
 using Jallavan.M1Qa;
 using Jallavan.M2Correction;
 
@@ -114,14 +115,14 @@ public static class ProjectionBridge
         Need(barcodes.All(j => j.GetProperty("Status").GetInt32() is (int)CatalogueStatus.Active or (int)CatalogueStatus.Retired),
             "BARCODE_STATUS_UNKNOWN");
         var active = barcodes.Where(j => j.GetProperty("Status").GetInt32() == (int)CatalogueStatus.Active).ToArray();
-        Need(active.All(j => j.GetProperty("Type").GetInt32() is (int)BarcodeType.Unit or (int)BarcodeType.Package),
+        Need(active.All(j => j.GetProperty("Type").GetInt32() is (int)BarcodeType.UNIT or (int)BarcodeType.PACKAGE),
             "BARCODE_ALIAS_NOT_LEGACY_REPRESENTABLE");
-        var unitCandidates = active.Where(j => j.GetProperty("Type").GetInt32() == (int)BarcodeType.Unit).ToArray();
+        var unitCandidates = active.Where(j => j.GetProperty("Type").GetInt32() == (int)BarcodeType.UNIT).ToArray();
         // No unit barcode is reported as unknown, while more than one is reported as a conflict.
         Known(unitCandidates.Length > 0, "UNIT_BARCODE");
         Need(unitCandidates.Length == 1, "UNIT_BARCODE_AMBIGUOUS");
         Need(unitCandidates[0].GetProperty("Multiplier").GetDecimal() == decimal.One, "UNIT_MULTIPLIER_CONFLICT");
-        var packages = active.Where(j => j.GetProperty("Type").GetInt32() == (int)BarcodeType.Package).ToArray();
+        var packages = active.Where(j => j.GetProperty("Type").GetInt32() == (int)BarcodeType.PACKAGE).ToArray();
         Need(packages.Length <= 1, "PACKAGE_AMBIGUOUS");
         var ean = unitCandidates[0].GetProperty("Value").GetString()!;
         var package = packages.Length == 0 ? null : packages[0].GetProperty("Value").GetString();
@@ -226,7 +227,7 @@ public static class ProjectionBridge
             PrimaryCategoryId = categoryId,
             ImageReference = imageReference,
             Barcodes = [.. active.Select(j => new ProductBarcodeBinding(j.GetProperty("Value").GetString()!,
-                j.GetProperty("Type").GetInt32() == (int)BarcodeType.Unit ? "UNIT" : "PACKAGE",
+                j.GetProperty("Type").GetInt32() == (int)BarcodeType.UNIT ? "UNIT" : "PACKAGE",
                 j.GetProperty("Multiplier").GetDecimal(), true)).OrderBy(x => x.Role, StringComparer.Ordinal)],
         };
         // Every field taken from the raw rows is compared back to the approved product, so the raw

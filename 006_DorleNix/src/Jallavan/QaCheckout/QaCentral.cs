@@ -85,8 +85,23 @@ public sealed class QaCentral:IDisposable
         // delivery.
         return new(scope,id,WrongAck?"WRONG":hash,Convert.ToInt64(Scalar("SELECT seq FROM sales WHERE id=$id",("$id",id))),dup);
     }
+    /// <summary>
+    /// A checkout completed on a terminal reaches the ledger as its canonical envelope, the same
+    /// body the outbox sends, so a later drain of that sale replays it.
+    /// </summary>
+    public Task<QaAck> CheckoutAsync(SaleCheckoutRequest request,string stage)
+    {
+        QaStore.Require(request.Sale.Id==request.SaleId&&request.Sale.TerminalId==request.TerminalId&&request.Status=="OK","QA_CHECKOUT_REQUEST_MISMATCH");
+        var body=JsonSerializer.Serialize(QaStore.BuildEnvelope(request.Sale,scope,products));
+        var ack=Accept(body,QaStore.Hash(body));
+        Jallavan.M2.Smoke.Event("QA_CENTRAL_CHECKOUT",new{stage,request.SaleId,request.PaymentMethod,ack.Sequence,ack.Replayed});
+        return Task.FromResult(ack);
+    }
     public void Dispose()=>db.Dispose();
 }
+
+/// <summary>A terminal's completed checkout as the QA ledger takes it.</summary>
+public sealed record SaleCheckoutRequest(string SaleId,string TerminalId,string PaymentMethod,string Status,string? Authorization,string? Error,SaleRecord Sale);
 public static class QaSession
 {
     public static QaStore Store{get;private set;}=null!;

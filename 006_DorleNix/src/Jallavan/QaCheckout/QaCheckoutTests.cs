@@ -1,5 +1,5 @@
 using System.Text.Json;
-using DorleNix;using Jallavan.M1P0;using Jallavan.M1Qa;using Jallavan.M2Correction;
+using DorleNix;using Jallavan.M1Qa;using Jallavan.M2Correction;
 namespace Jallavan.QaCheckout{
 public static class QaCheckoutTests{
  public static List<string> Run(string root){

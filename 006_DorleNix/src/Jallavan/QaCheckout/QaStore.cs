@@ -124,10 +124,10 @@ namespace Jallavan.QaCheckout;public sealed class QaStore:IDisposable{static rea
     /// Drain handles the oldest unacknowledged row by seq, one row per loop. The reader is closed
     /// before the updates run.
     /// </summary>
-    public void Drain(QaCentral central){while(true){using(var c=Cmd("SELECT sale_id,body,sales.hash FROM outbox JOIN sales ON sales.id=outbox.sale_id WHERE state!='ACKED' ORDER BY seq LIMIT 1")){using var r=c.ExecuteReader();if(!r.Read())break;var id=r.GetString(0);var body=r.GetString(1);var hash=r.GetString(2);r.Close();
+    public int Drain(QaCentral central){var sent=0;while(true){using(var c=Cmd("SELECT sale_id,body,sales.hash FROM outbox JOIN sales ON sales.id=outbox.sale_id WHERE state!='ACKED' ORDER BY seq LIMIT 1")){using var r=c.ExecuteReader();if(!r.Read())break;var id=r.GetString(0);var body=r.GetString(1);var hash=r.GetString(2);r.Close();
         // The attempt is counted and marked SENDING before the call. A throw resets the row to
         // PENDING. A mismatched acknowledgement throws and leaves the row SENDING until the next
         // open. A failure after a valid acknowledgement also leaves the row unacknowledged, so the
         // same body and hash are sent again.
-        Exec("UPDATE outbox SET state='SENDING',attempts=attempts+1 WHERE sale_id=$id",("$id",id));QaAck ack;try{ack=central.Accept(body,hash);}catch{Exec("UPDATE outbox SET state='PENDING' WHERE sale_id=$id",("$id",id));throw;}Require(ack.Scope==Scope&&ack.SaleId==id&&ack.Hash==hash&&ack.Sequence>0,"QA_ACK_NOT_CANONICAL");Fault?.Invoke("AFTER_ACK_BEFORE_LOCAL");Exec("UPDATE outbox SET state='ACKED' WHERE sale_id=$id",("$id",id));}}}
+        Exec("UPDATE outbox SET state='SENDING',attempts=attempts+1 WHERE sale_id=$id",("$id",id));QaAck ack;try{ack=central.Accept(body,hash);}catch{Exec("UPDATE outbox SET state='PENDING' WHERE sale_id=$id",("$id",id));throw;}Require(ack.Scope==Scope&&ack.SaleId==id&&ack.Hash==hash&&ack.Sequence>0,"QA_ACK_NOT_CANONICAL");Fault?.Invoke("AFTER_ACK_BEFORE_LOCAL");Exec("UPDATE outbox SET state='ACKED' WHERE sale_id=$id",("$id",id));sent++;}}return sent;}
     public void Dispose()=>db.Dispose();}

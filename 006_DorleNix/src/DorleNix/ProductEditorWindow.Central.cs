@@ -1,0 +1,59 @@
+using System.Windows.Controls;
+
+namespace DorleNix;
+
+/// <summary>
+/// The Central editor's local steps around a save: the draft is taken from the form before the
+/// form is cleared for the next product (or the picked image is dropped), and ApplyCentralChanges
+/// lays the form's values over the opened card.
+/// </summary>
+public partial class ProductEditorWindow
+{
+    QaEditorValues? _localDraft;
+
+    /// <summary>After a new product is saved the editor moves on to the next scan unless told otherwise.</summary>
+    internal bool ContinueWithNextProduct { get; set; } = true;
+
+    internal void ClearForNextProductLocally()
+    {
+        _localDraft = ReadQaEditorValues();
+        EanBox.Text = "";
+        NameBox.Text = "";
+        PriceBox.Text = "";
+        StockBox.Text = "0";
+        _product.ImagePath = _originalImagePath;
+        LoadPreview();
+    }
+
+    internal void ClearLocallySelectedImage()
+    {
+        _localDraft = ReadQaEditorValues();
+        _product.ImagePath = _originalImagePath;
+        LoadPreview();
+    }
+
+    /// <summary>The draft kept by the last local clear, else the form as it stands.</summary>
+    internal QaEditorValues TakeLocalDraft()
+    {
+        var draft = _localDraft ?? ReadQaEditorValues();
+        _localDraft = null;
+        return draft;
+    }
+
+    internal Jallavan.M2.CentralQaCatalogue.Card ApplyCentralChanges(Jallavan.M2.CentralQaCatalogue.Card opening)
+    {
+        var values = ReadQaEditorValues();
+        return opening with
+        {
+            Name = values.Name,
+            Price = values.Price,
+            Category = values.Category,
+            Drs = values.Drs,
+            Amount = values.Amount,
+            Unit = values.Unit == "db" ? "pcs" : values.Unit,
+            AvailableQuantity = values.ExactStock ?? values.Stock,
+            AgeRestricted = values.AgeRestricted,
+            WebshopEnabled = values.Webshop
+        };
+    }
+}

@@ -1,0 +1,15 @@
+namespace DorleNix;
+
+/// <summary>
+/// The hand-off from the POS to the web Central: while a session is open the web side may act
+/// for this terminal; closing the POS window ends it.
+/// </summary>
+internal static class WebCentralHandoff
+{
+    static CancellationTokenSource? session;
+
+    internal static void StopSession()
+    {
+        Interlocked.Exchange(ref session, null)?.Cancel();
+    }
+}

@@ -102,9 +102,16 @@ public partial class App
             splash.SetPhase("Központi kapcsolat ellenőrzése…");
             runtime = TesterCentralRuntimeSession.FromActivatedDevice();
             var local = new TesterLocalOperationalStore(TesterLocalOperationalStore.DefaultPath(PosReleaseIdentity.Current.Namespace));
+            await local.InitializeAsync();
             splash.SetPhase("Termékkatalógus betöltése…");
             var slice = await runtime.LoadSliceOneAsync(CancellationToken.None,
                 progress => Dispatcher.BeginInvoke(() => splash.SetBootstrapProgress(progress)), local);
+            // The local store holds the catalogue the cashier sells from offline (materialized once,
+            // then kept current by the realtime sync) and Central's categories and tax classes.
+            if (!await local.BootstrapMaterializedAsync())
+                await local.BootstrapAsync(slice);
+            var reference = runtime.CreateProductGateway();
+            await local.SeedReferenceDataAsync(await reference.CategoriesAsync(), await reference.TaxClassesAsync());
             var composition = await runtime.LoadOperationalAsync(slice.Identity, slice.Products, true, slice.ResumeCursor);
             var saleRuntime = new TesterSliceTwoRuntime(runtime, composition, local);
             var workspace = new MainWindow(saleRuntime.StoreName, saleRuntime.TerminalCode,

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using Jallavan.Application;
@@ -22,67 +23,98 @@ public sealed class EfCatalogSeedImporter(FoundationDbContext db)
             var product = barcodes.Where(x => x.Value == candidate.Barcode).Select(x => products[x.GlobalProductId]).FirstOrDefault(x => Equivalent(x, candidate));
             actions.Add(new CatalogImportAction(candidate, product?.Id));
         }
-        return new CatalogImportPlan(seed.PlanChecksum, DateTimeOffset.UtcNow, seed.Source, seed.Format, seed.InputChecksum, seed.CountMonth, actions, seed.Errors);
+        // The plan's report carries what the import will do: products created and reused, and the
+        // observations each candidate yields.
+        var report = seed.Report with
+        {
+            GlobalProductsPlannedForCreation = actions.Count(x => x.ExistingGlobalProductId is null),
+            ExistingGlobalProductsPlannedForReuse = actions.Count(x => x.ExistingGlobalProductId is not null),
+            ObservationsPlanned = actions.Sum(x => ObservationCount(x.Candidate))
+        };
+        return new CatalogImportPlan(seed, actions, report);
     }
 
+    /// <summary>
+    /// Imports a planned seed once per source file and parser version: global products and their
+    /// unit barcodes are created for new candidates, every candidate records its field observations
+    /// and a seed record, new products and barcodes are published as global catalogue changes for
+    /// the tenants to converge, and the batch is completed with its counts, all in one transaction.
+    /// A completed batch for the same file and parser answers as already imported; a failed one
+    /// restarts.
+    /// </summary>
     public async Task<CatalogImportResult> ImportAsync(CatalogImportPlan plan, CancellationToken cancellationToken = default)
     {
         EnsureGlobalScope();
         ValidateGate(plan.Report);
-        // The batch key joins the input and plan checksums, so the same file with a different plan
-        // gets its own batch.
-        var batchKey = plan.InputChecksum + ":" + plan.PlanChecksum;
+        // The batch key hashes the source file's checksum with the parser version, so the same file
+        // read by another parser gets its own batch.
+        var batchKey = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(plan.Report.Sha256.ToUpperInvariant() + ":" + plan.Seed.ParserVersion)));
         await using var tx = await db.Database.BeginTransactionAsync(cancellationToken);
-        // The data source is found by its raw type, but a new one is stored with the trimmed type.
-        var source = await db.GlobalDataSources.FirstOrDefaultAsync(x => x.SourceType == plan.Source, cancellationToken) ?? new GlobalDataSource { SourceType = plan.Source.Trim(), Owner = "Apoteket", ChecksumAtAcquisition = plan.InputChecksum };
-        if (db.Entry(source).State == EntityState.Detached) db.GlobalDataSources.Add(source);
-        var batch = await db.GlobalCatalogImportBatches.FirstOrDefaultAsync(x => x.CanonicalEvidenceChecksum == batchKey, cancellationToken)
-            ?? new GlobalCatalogImportBatch { SourceId = source.Id, Checksum = plan.InputChecksum, CanonicalEvidenceChecksum = batchKey, ParserVersion = "catalog-v1", ActorReference = "system:integration" };
-        if (db.Entry(batch).State == EntityState.Detached) db.GlobalCatalogImportBatches.Add(batch);
+        var now = DateTimeOffset.UtcNow;
+        var source = await db.GlobalDataSources.FirstOrDefaultAsync(x => x.Code == plan.Seed.SourceCode, cancellationToken);
+        if (source is null) { source = new GlobalDataSource(plan.Seed.SourceCode, plan.Seed.SourceCode); db.GlobalDataSources.Add(source); }
+        var batch = await db.GlobalCatalogImportBatches.FirstOrDefaultAsync(x => x.BatchKey == batchKey, cancellationToken);
+        if (batch is not null && batch.Status == CatalogImportStatus.COMPLETED)
+        {
+            await tx.CommitAsync(cancellationToken);
+            return new CatalogImportResult(batch.Id, true, 0, 0, 0, 0, 0, plan.Report);
+        }
+        if (batch is not null && batch.Status == CatalogImportStatus.RUNNING) throw new InvalidOperationException("IMPORT_ALREADY_RUNNING");
+        if (batch is null) { batch = new GlobalCatalogImportBatch(source, batchKey, plan.Report.Sha256, plan.Seed.ParserVersion, plan.Report.DatasetReference, now); db.GlobalCatalogImportBatches.Add(batch); }
+        else batch.Restart(now);
         try { await db.SaveChangesAsync(cancellationToken); }
         catch (DbUpdateException ex) when (ex.InnerException is PostgresException { SqlState: "23505" })
         {
-            // After a unique-key clash, detaches every tracked entry except the batch and source
-            // so the retried read is not mixed with unsaved rows.
-            db.ChangeTracker.Entries().Where(x => x.Entity != batch && x.Entity != source).ToList().ForEach(x => x.State = EntityState.Detached);
-            // A concurrent import saved the same batch key first, so the stored batch is reloaded
-            // and its status decides what happens next.
-            batch = await db.GlobalCatalogImportBatches.EfSingleAsync(x => x.CanonicalEvidenceChecksum == batchKey, cancellationToken);
+            // A concurrent import saved the same batch key first.
+            throw new InvalidOperationException("IMPORT_ALREADY_RUNNING", ex);
         }
-        // A batch already marked Valid or Accepted makes a repeat call a no-op that reports zero
-        // counts.
-        if (batch.BusinessStatus is ImportBusinessStatus.Valid or ImportBusinessStatus.Accepted) { await tx.CommitAsync(cancellationToken); return new CatalogImportResult(batch.Id, 0, 0, 0, 0); }
-        // Batches needing correction or structurally rejected can only proceed through a newly
-        // built plan.
-        if (batch.BusinessStatus is ImportBusinessStatus.CorrectionRequired or ImportBusinessStatus.StructuralRejected) throw new InvalidOperationException("IMPORT_REQUIRES_CORRECTED_PLAN");
         var existingIds = plan.Actions.Where(x => x.ExistingGlobalProductId.HasValue).Select(x => x.ExistingGlobalProductId!.Value).ToArray();
         var existingProducts = await db.GlobalProducts.Where(x => existingIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id, cancellationToken);
-        var created = plan.Actions.Count(x => !x.ExistingGlobalProductId.HasValue); var skipped = plan.Report.SkippedRowCount; var observations = plan.Actions.Sum(x => ObservationCount(x.Candidate));
+        int created = 0, reused = 0, barcodes = 0, observations = 0, records = 0;
         foreach (var action in plan.Actions)
         {
-            var product = action.ExistingGlobalProductId is null ? new GlobalProduct
+            var c = action.Candidate;
+            GlobalProduct product;
+            if (action.ExistingGlobalProductId is { } existing) { product = existingProducts[existing]; reused++; }
+            else
             {
-                ProductKind = action.Candidate.EmittedKind, CanonicalName = action.Candidate.Name, Amount = action.Candidate.Amount, Unit = action.Candidate.Unit,
-                Brand = action.Candidate.Brand, Manufacturer = action.Candidate.Manufacturer, DrsSuggested = action.Candidate.DrsSuggested, AgeRestrictionSuggested = action.Candidate.AgeRestrictionSuggested, ReviewState = GlobalProductReviewState.Unknown
-            } : existingProducts[action.ExistingGlobalProductId.Value];
-            if (action.ExistingGlobalProductId is null)
-            {
-                db.GlobalProducts.Add(product);
-                // The new product's Id is read here, before saving, and used as the barcode's
-                // foreign key.
-                db.GlobalBarcodes.Add(new GlobalBarcode { GlobalProductId = product.Id, Value = action.Candidate.Barcode, Kind = BarcodeKind.Article, State = BarcodeState.Unverified });
+                product = new GlobalProduct(c.Name, c.Amount, c.Unit, Optional(c.Brand), Optional(c.Manufacturer), c.DrsSuggested, c.AgeRestrictionSuggested);
+                var barcode = new GlobalBarcode(product, c.Barcode);
+                db.GlobalProducts.Add(product); db.GlobalBarcodes.Add(barcode);
+                db.GlobalCatalogueChanges.Add(new GlobalCatalogueChange(GlobalCatalogueChangeKind.PRODUCT_UPSERT, product.Id, product.Version,
+                    JsonSerializer.Serialize(new { product.Id, product.CanonicalName, product.Amount, product.Unit, product.Brand, product.Manufacturer, product.DrsSuggested, product.AgeRestrictionSuggested, product.Confidence, product.Verification, product.Status, product.Version }),
+                    DistributionOperation(batch.Id, product.Id, "PRODUCT"), now));
+                db.GlobalCatalogueChanges.Add(new GlobalCatalogueChange(GlobalCatalogueChangeKind.BARCODE_UPSERT, product.Id, product.Version,
+                    JsonSerializer.Serialize(new { barcode.Id, barcode.GlobalProductId, barcode.Value, barcode.Type, barcode.Multiplier, barcode.Status }),
+                    DistributionOperation(batch.Id, product.Id, "BARCODE"), now));
+                created++; barcodes++;
             }
-            var evidence = action.Candidate;
-            db.ImportObservations.Add(new ImportObservation { BatchId = batch.Id, SourceId = source.Id, GlobalProductId = product.Id, Barcode = evidence.Barcode, SourceRowChecksum = evidence.SourceRowChecksum, RowIdentity = evidence.RowIdentity, SourceRows = RowReferences(evidence.SourceRows), NormalizedName = evidence.Name, Amount = evidence.Amount, Unit = evidence.Unit, Brand = evidence.Brand, Manufacturer = evidence.Manufacturer, DrsSuggested = evidence.DrsSuggested, AgeRestrictionSuggested = evidence.AgeRestrictionSuggested, StockBalance = evidence.StockBalance, StockValue = evidence.StockValue, EvidenceClassification = evidence.Classification, CountMonth = evidence.CountMonth == null ? null : new DateOnly(evidence.CountMonth.Value.Year, evidence.CountMonth.Value.Month, 1) });
+            // Each source row that agreed on the candidate supports its observations.
+            var provenance = $"{plan.Seed.SourceCode}:rows {RowReferences(c.SourceRows)}";
+            var support = Math.Max(1, c.SourceRows.Count);
+            var rows = new List<GlobalProductObservation>
+            {
+                GlobalProductObservation.Text(product, source, GlobalObservedField.NAME, c.Name, provenance, 0.5m, VerificationState.UNVERIFIED, support, now),
+                GlobalProductObservation.Decimal(product, source, GlobalObservedField.AMOUNT, c.Amount, provenance, 0.5m, VerificationState.UNVERIFIED, support, now),
+                GlobalProductObservation.Text(product, source, GlobalObservedField.UNIT, c.Unit, provenance, 0.5m, VerificationState.UNVERIFIED, support, now)
+            };
+            if (Optional(c.Brand) is { } brand) rows.Add(GlobalProductObservation.Text(product, source, GlobalObservedField.BRAND, brand, provenance, 0.5m, VerificationState.UNVERIFIED, support, now));
+            if (Optional(c.Manufacturer) is { } maker) rows.Add(GlobalProductObservation.Text(product, source, GlobalObservedField.MANUFACTURER, maker, provenance, 0.5m, VerificationState.UNVERIFIED, support, now));
+            if (c.DrsSuggested is { } drs) rows.Add(GlobalProductObservation.Boolean(product, source, GlobalObservedField.DRS_APPLICABLE, drs, provenance, 0.5m, VerificationState.UNVERIFIED, support, now));
+            if (c.AgeRestrictionSuggested is { } age) rows.Add(GlobalProductObservation.Boolean(product, source, GlobalObservedField.AGE_RESTRICTED, age, provenance, 0.5m, VerificationState.UNVERIFIED, support, now));
+            db.GlobalProductObservations.AddRange(rows); observations += rows.Count;
+            db.GlobalCatalogSeedRecords.Add(new GlobalCatalogSeedRecord(batch, product, c.NormalizedRecordHash, c.Barcode, string.Join(" | ", c.RawSourceNames),
+                RowReferences(c.SourceRows), support, c.SourceClassification, c.ConflictState));
+            records++;
         }
-        foreach (var error in plan.Errors) db.GlobalCatalogImportErrors.Add(new GlobalCatalogImportError { BatchId = batch.Id, RowNumber = error.RowNumber, SourceChecksum = error.SourceChecksum, RowIdentity = error.RowIdentity, Classification = error.Classification, Reason = error.Reason });
-        // Any required decision leaves the batch at DecisionRequired instead of Valid.
-        batch.BusinessStatus = plan.Report.RequiredDecisions.Count > 0 ? ImportBusinessStatus.DecisionRequired : ImportBusinessStatus.Valid;
+        batch.Complete(plan.Report.TotalSourceRows, plan.Report.SuccessfullyParsedRows, plan.Report.RejectedRows, created, reused, observations,
+            plan.Report.ConflictingBarcodeGroups, now);
         await db.SaveChangesAsync(cancellationToken);
         await tx.CommitAsync(cancellationToken);
-        // The third count adds skipped and duplicate rows, so it is never below the skipped count.
-        return new CatalogImportResult(batch.Id, created, skipped, plan.Report.SkippedRowCount + plan.Report.DuplicateRowCount, observations);
+        return new CatalogImportResult(batch.Id, false, created, reused, barcodes, observations, records, plan.Report);
     }
+
+    private static string? Optional(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
 
     private static bool Equivalent(GlobalProduct product, CatalogSeedCandidate candidate)
         => CatalogSeedParser.NormalizeForComparison(product.CanonicalName) == CatalogSeedParser.NormalizeForComparison(candidate.Name)
@@ -95,7 +127,7 @@ public sealed class EfCatalogSeedImporter(FoundationDbContext db)
     /// Three fields are always counted, plus one for each optional field that is present; a
     /// candidate with only a brand gives 4.
     /// </summary>
-    private static int ObservationCount(CatalogSeedCandidate c) => 3 + (c.Brand is null ? 0 : 1) + (c.Manufacturer is null ? 0 : 1) + (c.DrsSuggested is null ? 0 : 1) + (c.AgeRestrictionSuggested is null ? 0 : 1);
+    private static int ObservationCount(CatalogSeedCandidate c) => 3 + (Optional(c.Brand) is null ? 0 : 1) + (Optional(c.Manufacturer) is null ? 0 : 1) + (c.DrsSuggested is null ? 0 : 1) + (c.AgeRestrictionSuggested is null ? 0 : 1);
     /// <summary>
     /// Collapses consecutive row numbers into ranges, so 3,4,5,8 becomes "3-5,8". Rows are expected
     /// sorted and non-empty, because rows[0] throws on an empty list.

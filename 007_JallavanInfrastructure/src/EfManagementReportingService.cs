@@ -12,13 +12,15 @@ public sealed class EfManagementReportingService : IManagementReportingService
  public async Task<ManagementDashboardSnapshot> DashboardAsync(Guid tenantId, Guid storeId, ManagementPeriod period, ManagementActor actor, CancellationToken ct = default)
  {
   Scope(tenantId);
-  bool financial = actor.FinancialVisibility == ManagementFinancialVisibility.Full;
-  var sales=await context.Set<SalesTransaction>().Where(x=>x.StoreId==storeId && x.State==SaleTransactionState.Completed && x.CompletedOccurredAt>=period.FromInclusiveUtc && x.CompletedOccurredAt<period.ToExclusiveUtc).Select(x=>new {x.Id,OccurredAt=(DateTimeOffset)x.CompletedOccurredAt!,FinalPayableTotal=x.FinalPayableTotal.Amount,DrsTotal=x.DrsTotal.Amount}).ToListAsync(ct);
+  period.Validate();
+  // Money figures are shown to managers and above; everyone else sees counts and quantities only.
+  bool financial = actor.Role >= PlatformRole.MANAGER;
+  var sales=await context.Sales.Where(x=>x.StoreId==storeId && x.Status==SaleStatus.COMMITTED && x.OccurredAt>=period.FromUtc && x.OccurredAt<period.UntilUtc).Select(x=>new {x.Id,x.OccurredAt,x.FinalPayableTotal,x.DrsTotal,x.Currency}).ToListAsync(ct);
   var saleIds=sales.Select(x=>x.Id).ToArray();
-  var saleSettlements=await context.Set<SaleSettlementLine>().Where(x=>saleIds.Contains(x.SaleTransactionId)).Select(x=>new{x.Method,SettlementAmount=x.Amount.Amount,x.OccurredAt}).ToListAsync(ct);
-  var returns=await context.Set<ReturnTransaction>().Where(x=>x.StoreId==storeId && x.State==ReturnTransactionState.Completed && x.CompletedOccurredAt>=period.FromInclusiveUtc && x.CompletedOccurredAt<period.ToExclusiveUtc).Select(x=>new{x.Id,OccurredAt=(DateTimeOffset)x.CompletedOccurredAt!,NewGoodsTotal=x.NewGoodsTotal.Amount,TotalReturnCredit=x.TotalReturnCredit.Amount,NewDrsTotal=x.NewGoodsDrsTotal.Amount,ReturnDrsCredit=x.ReturnDrsCredit.Amount}).ToListAsync(ct);
+  var saleSettlements=await context.Payments.Where(x=>saleIds.Contains(x.SaleId)).Select(x=>new{x.Method,x.SettlementAmount,OccurredAt=x.RecordedAt}).ToListAsync(ct);
+  var returns=await context.ReturnTransactions.Where(x=>x.StoreId==storeId && x.Status==ReturnTransactionStatus.COMMITTED && x.OccurredAt>=period.FromUtc && x.OccurredAt<period.UntilUtc).Select(x=>new{x.Id,x.OccurredAt,x.NewGoodsTotal,x.TotalReturnCredit,x.NewDrsTotal,x.ReturnDrsCredit}).ToListAsync(ct);
   var returnIds=returns.Select(x=>x.Id).ToArray();
-  var returnSettlements=await context.Set<SettlementLine>().Where(x=>returnIds.Contains(x.ReturnTransactionId)).Select(x=>new{x.ReturnTransactionId,x.Direction,x.Method,Amount=x.Amount.Amount,x.OccurredAt}).ToListAsync(ct);
+  var returnSettlements=await context.ReturnSettlements.Where(x=>returnIds.Contains(x.ReturnTransactionId)).Select(x=>new{x.ReturnTransactionId,x.Direction,x.Method,x.Amount,OccurredAt=x.SettledAt}).ToListAsync(ct);
   // ToDictionary throws on a duplicate key, so this assumes at most one settlement line per
   // return; a second line for the same return fails the whole dashboard.
   var returnSettlementById=returnSettlements.ToDictionary(x=>x.ReturnTransactionId);
@@ -32,12 +34,15 @@ public sealed class EfManagementReportingService : IManagementReportingService
   // Returns with no settlement line still count toward the net total, but only their net refunds
   // (negative amounts) are added, and only to cash. A net-positive unsettled return, e.g. 3000 new
   // goods against 1000 credit, adds 2000 to the net total but nothing to cash or card.
-  cashTotal+=returns.Where(x=>!returnSettlementById.ContainsKey(x.Id) && x.NewGoodsTotal-x.TotalReturnCredit<0m).Sum(x=>x.NewGoodsTotal-x.TotalReturnCredit);
-  var soldItemSales=await context.Set<SalesLine>().Where(x=>x.StoreId==storeId && saleIds.Contains(x.SaleTransactionId!.Value)).Select(x=>new{x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayableTotal}).ToListAsync(ct);
-  var soldItemReturns=await context.Set<ReturnLine>().Where(x=>x.StoreId==storeId && returnIds.Contains(x.ReturnTransactionId!.Value) && x.Code==ReturnDisposition.ReturnToStock && x.SaleItemId!=null).Select(x=>new{x.OriginalSoldProductId,x.DisplaySnapshot,x.Quantity,x.MerchandiseCredit}).ToListAsync(ct);
-  var newGoodsItems=await context.Set<ReturnNewGoodsLine>().Where(x=>x.StoreId==storeId && returnIds.Contains(x.ReturnTransactionId)).Select(x=>new{x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayable}).ToListAsync(ct);
+  decimal unclassifiedRefund=returns.Where(x=>!returnSettlementById.ContainsKey(x.Id) && x.NewGoodsTotal-x.TotalReturnCredit<0m).Sum(x=>x.NewGoodsTotal-x.TotalReturnCredit);
+  cashTotal+=unclassifiedRefund;
+  var soldItemSales=await context.SaleLines.Where(x=>saleIds.Contains(x.SaleId)).Select(x=>new{x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayableTotal,x.DrsQuantity}).ToListAsync(ct);
+  // Sold items count back only when they were returned to stock as resellable.
+  var restocked=context.ReturnDispositionAllocations.Where(a=>a.StoreId==storeId && a.Disposition==InventoryDisposition.RESELLABLE).Select(a=>a.ReturnLineId);
+  var soldItemReturns=await context.ReturnLines.Where(x=>returnIds.Contains(x.ReturnTransactionId) && x.OriginalSaleLineId!=null && restocked.Contains(x.Id)).Select(x=>new{x.OriginalSoldProductId,x.DisplaySnapshot,x.Quantity,x.MerchandiseCredit}).ToListAsync(ct);
+  var newGoodsItems=await context.ExchangeNewLines.Where(x=>returnIds.Contains(x.ReturnTransactionId)).Select(x=>new{x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayable,x.DrsQuantity}).ToListAsync(ct);
   decimal itemQuantity=soldItemSales.Sum(x=>x.Quantity)-soldItemReturns.Sum(x=>x.Quantity)+newGoodsItems.Sum(x=>x.Quantity);
-  decimal drs = await DrsQuantity(saleIds, returnIds, ct);
+  decimal drs = soldItemSales.Sum(x=>x.DrsQuantity) - await context.ReturnLines.Where(x=>returnIds.Contains(x.ReturnTransactionId)).SumAsync(x=>x.DrsQuantity,ct) + newGoodsItems.Sum(x=>x.DrsQuantity);
   decimal drsAmount=sales.Sum(x=>x.DrsTotal)+returns.Sum(x=>x.NewDrsTotal-x.ReturnDrsCredit);
   // Each return enters the hourly chart once. A settled return takes its signed settlement amount,
   // e.g. Out 1500 gives -1500, and an unsettled one takes new goods minus credit.
@@ -52,7 +57,7 @@ public sealed class EfManagementReportingService : IManagementReportingService
     .GroupBy(x=>x.Item1).Select(g=>new ManagementProductPoint(g.Key,g.Last().Item2,g.Sum(x=>x.Item3),financial?g.Sum(x=>x.Item4):null))
     .OrderByDescending(x=>x.Quantity).ThenBy(x=>x.DisplayName).Take(10).ToArray();
   var productIds=productPoints.Select(x=>x.ProductId).ToArray();
-  var assignments=await context.Set<CategoryAssignment>().Where(x=>x.StoreId==storeId && productIds.Contains(x.ProductId)).Select(x=>new{x.ProductId,x.CategoryId}).ToListAsync(ct);
+  var assignments=await context.ProductCategoryAssignments.Where(x=>x.Status==RecordStatus.ACTIVE && x.IsPrimary && productIds.Contains(x.ProductId)).Select(x=>new{x.ProductId,x.CategoryId}).ToListAsync(ct);
   var categoryIds=assignments.Select(x=>x.CategoryId).Distinct().ToArray();
   var categoryNames=await context.Set<TenantCategory>().Where(x=>categoryIds.Contains(x.Id)).ToDictionaryAsync(x=>x.Id,x=>x.Name,ct);
   // ToDictionary throws if a product has two category assignments in the store.
@@ -63,17 +68,11 @@ public sealed class EfManagementReportingService : IManagementReportingService
   var categoryPoints=productPoints.GroupBy(x=>assignmentByProduct.GetValueOrDefault(x.ProductId)).Select(g=>new ManagementCategoryPoint(g.Key,g.Key.HasValue&&categoryNames.TryGetValue(g.Key.Value,out var n)?n:"NINCS BESOROLVA",g.Sum(x=>x.Quantity),g.Sum(x=>x.MerchandiseRevenue??0m))).OrderByDescending(x=>x.MerchandiseRevenue).Take(10).ToArray();
   // The currency is read from any one sale in the period. With no sales it falls back to "HUF",
   // even when there are returns.
-  string? currency=await context.Set<SalesTransaction>().Where(x=>saleIds.Contains(x.Id)).Select(x=>x.FinalPayableTotal.CurrencyCode).FirstOrDefaultAsync(ct);
-  // Both per-sale averages divide by sales.Count, so they are null when there are no sales, or
-  // without financial access. The average basket uses settlementBaseTotal, which includes returns.
-  return new ManagementDashboardSnapshot(storeId,financial,financial?settlementBaseTotal:null,financial?cashTotal:null,financial?cardTotal:null,currency??"HUF",sales.Count,returns.Count,drs,financial?drsAmount:null,financial?Math.Round(drsAmount,2):null,financial&&sales.Count>0?Math.Round(settlementBaseTotal/sales.Count,2):null,financial&&sales.Count>0?Math.Round(itemQuantity/sales.Count,2):null,hours,productPoints,categoryPoints,sales.Count==0&&returns.Count==0,sales.Count+returns.Count==0,productPoints.Length==0,categoryPoints.Length==0,returns.Count,"Üzletre entitván belül minden future/completed, friss, azonosított POS/order backfill eladás számított; device token runtime hozza amint fogadás bekötve lesz.");
+  string? currency=sales.Select(x=>x.Currency).FirstOrDefault();
+  // Money figures are null without financial access; the refund cash of returns that have no
+  // settlement line is reported apart as well.
+  return new ManagementDashboardSnapshot(new ManagementKpi(financial?settlementBaseTotal:null,financial?cashTotal:null,financial?cardTotal:null,sales.Count+returns.Count,itemQuantity,financial?drsAmount:null,drs,currency??"HUF"),hours,productPoints,categoryPoints,financial,financial?unclassifiedRefund:null);
  }
- /// <summary>
- /// The casts to decimal? make SumAsync return null over an empty set, which becomes 0. The sum
- /// adds the raw quantity deltas of sale deductions and return restocks, so each keeps its stored
- /// sign.
- /// </summary>
- private async Task<decimal> DrsQuantity(Guid[] saleIds,Guid[] returnIds,CancellationToken ct)=>(await context.Set<StockMovement>().Where(x=>(saleIds.Contains(x.SaleTransactionId!.Value) && x.EffectType==StockEffectType.SaleDeduction)||(returnIds.Contains(x.ReturnTransactionId!.Value) && x.EffectType==StockEffectType.ReturnRestock)).SumAsync(x=>(decimal?)x.QuantityDelta,ct))??0m;
  /// <summary>
  /// Runs before any query, so a request for another tenant than the context's, or an empty id,
  /// fails before any data is read.

@@ -22,6 +22,8 @@ public sealed partial class FoundationDbContext : DbContext
         // there.
         model.Entity<Store>().ToTable("stores").HasKey(value => value.Id);
         model.Entity<PlanFeature>().HasKey(value => new { value.PlanId, value.FeatureId });
+        // One sale number counter per store, the key EfCheckoutService seeds on.
+        model.Entity<SaleNumberSequence>().ToTable("sale_number_sequences").HasIndex(value => new { value.TenantId, value.StoreId }).IsUnique();
         model.Entity<Sale>().ToTable("sales").HasKey(value => new { value.TenantId, value.Id });
         model.Entity<SaleLine>().ToTable("sale_lines");
         model.Entity<SalePricingPortion>().ToTable("sale_pricing_portions");
@@ -405,5 +407,8 @@ public sealed partial class FoundationDbContext : DbContext
     protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
     {
         configurationBuilder.Properties<Enum>().HaveConversion<string>();
+        // A DateTime here is a store's local wall-clock time (Receipt.LocalOccurrenceSnapshot); instants
+        // are DateTimeOffset. It is stored as it reads, without a zone.
+        configurationBuilder.Properties<DateTime>().HaveColumnType("timestamp without time zone");
     }
 }

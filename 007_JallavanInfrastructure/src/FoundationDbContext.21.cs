@@ -36,7 +36,8 @@ public sealed partial class FoundationDbContext : DbContext
         {
             // The counter starts at zero and must never go negative.
             x.ToTable("receipt_number_sequences", t => t.HasCheckConstraint("ck_receipt_sequence", "last_value >= 0"));
-            x.HasIndex(p => p.StoreId).IsUnique();
+            // One counter per store and local day, the key EfReceiptService seeds on.
+            x.HasIndex(p => new { p.TenantId, p.StoreId, p.LocalDate }).IsUnique();
         });
         builder.Entity<Receipt>(x =>
         {
@@ -244,7 +245,6 @@ public sealed partial class FoundationDbContext : DbContext
             x.Property(p => p.Quantity).HasPrecision(18, 6);
             x.Property(p => p.BeforeQuantity).HasPrecision(18, 6);
             x.Property(p => p.AfterQuantity).HasPrecision(18, 6);
-            x.HasIndex(p => new { p.TenantId, p.OperationId }).IsUnique();
         });
         builder.Entity<InventoryShortage>(x =>
         {

@@ -84,7 +84,8 @@ public sealed class EfCheckoutService(FoundationDbContext db,IClock clock,ICheck
    var stockCheckedProducts=demand.Keys.Where(x=>modes[x].Mode!=InventoryTrackingMode.NOT_TRACKED).ToArray();
     var locks=await InventoryCoordinator.LockAsync(db,c.StoreId,stockCheckedProducts,ct);
    var reference=await NextReference(c.TenantId,c.StoreId,ct);
-   var sale=new Sale(cart,reference,c.OperationId,clock.UtcNow,SaleSource.POS,"JALLAVAN_CART_PRICING_V1");db.Add(sale);var saleLines=new List<SaleLine>();
+   // A sale is made only from a converted cart, so the cart converts first, in the same transaction.
+   cart.Convert();var sale=new Sale(cart,reference,c.OperationId,clock.UtcNow,SaleSource.POS,"JALLAVAN_CART_PRICING_V1");db.Add(sale);var saleLines=new List<SaleLine>();
    foreach(var line in lines)
    {
     var product=await db.Products.SingleAsync(x=>x.Id==line.ProductId,ct);
@@ -132,7 +133,7 @@ foreach(var let in lineP)
    await db.SaveChangesAsync(ct);
    await Hit(CheckoutFailurePoint.AFTER_INVENTORY_MOVEMENT,ct);
    await Hit(CheckoutFailurePoint.AFTER_LOT_EFFECT,ct);
-   cart.Convert();db.AddRange(new CartMutation(cart,c.OperationId,CartMutationKind.CONVERTED,null,evidence:$"Sale:{sale.Id}"),new SaleMutation(sale,c.OperationId,SaleMutationKind.CART_CONVERTED,c.Actor,evidence:"Cart converted atomically"));
+   db.AddRange(new CartMutation(cart,c.OperationId,CartMutationKind.CONVERTED,null,evidence:$"Sale:{sale.Id}"),new SaleMutation(sale,c.OperationId,SaleMutationKind.CART_CONVERTED,c.Actor,evidence:"Cart converted atomically"));
    await db.SaveChangesAsync(ct);
    await Hit(CheckoutFailurePoint.AFTER_CART_CONVERSION,ct);
    if(ownsTransaction)await tx!.CommitAsync(ct);

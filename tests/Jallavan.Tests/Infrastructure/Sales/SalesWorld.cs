@@ -33,5 +33,8 @@ public sealed class SalesWorld
     public Terminal Terminal { get; }
     public TestClock Clock { get; } = new(DateTimeOffset.UtcNow);
 
+    /// <summary>A 13-digit barcode value of this world's own.</summary>
+    public string Ean { get; } = "59" + Random.Shared.NextInt64(10_000_000_000, 99_999_999_999).ToString();
+
     public FoundationDbContext Db() => Database.Factory.Create(Tenant.Id);
 }

@@ -46,6 +46,8 @@ public partial class MainWindow
             // An existing card is compared against the values the editor showed when it opened.
             openedValues = opening is null ? null : editor.ReadQaEditorValues();
         }
+
+        internal Product Product => product;
     }
 
     private readonly Dictionary<ProductEditorWindow, CentralEditorSession> centralEditorSessions = new();
@@ -76,8 +78,10 @@ public partial class MainWindow
 
     private Task ShowOfflineProductReviewAsync(Product product)
     {
-        // A new product whose code the catalogue already knows is not created a second time.
-        offlineDuplicateWaitsForIntentionalExit = centralScans.ContainsKey(product.Ean);
+        // A new product whose code the catalogue already knows is not created a second time; the
+        // product this editor has already saved is not a duplicate of itself.
+        offlineDuplicateWaitsForIntentionalExit = centralScans.ContainsKey(product.Ean)
+            && !centralEditorSessions.Values.Any(session => ReferenceEquals(session.Product, product));
         if (offlineDuplicateWaitsForIntentionalExit)
             throw new InvalidDataException(UiLanguage.Choose("Ez a vonalkód már egy másik terméké.", "Mã vạch này đã thuộc về mặt hàng khác."));
         return Task.CompletedTask;

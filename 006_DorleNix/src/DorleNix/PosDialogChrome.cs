@@ -16,11 +16,18 @@ internal static class PosDialogChrome
     const uint DwmUseImmersiveDarkMode = 20;
     [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(IntPtr window, uint attribute, ref int value, int size);
 
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Window, object> Dressed = new();
+
     internal static void OnWindowLoaded(object sender, RoutedEventArgs e)
     {
         if (sender is not Window window) return;
         ApplyTitleBar(window);
-        PosTheme.Changed += () => window.Dispatcher.BeginInvoke(() => ApplyTitleBar(window));
+        // Loaded can fire again (a window shown twice); the theme hook is added once per window
+        // and removed when it closes.
+        if (!Dressed.TryAdd(window, window)) return;
+        Action follow = () => window.Dispatcher.BeginInvoke(() => ApplyTitleBar(window));
+        PosTheme.Changed += follow;
+        window.Closed += (_, _) => PosTheme.Changed -= follow;
         PopupDismissal.Attach(window);
     }
 

@@ -3,9 +3,9 @@ using System.Windows.Controls;
 namespace DorleNix;
 
 /// <summary>
-/// The Central editor's local steps around a save: the draft is taken from the form before the
-/// form is cleared for the next product (or the picked image is dropped), and ApplyCentralChanges
-/// lays the form's values over the opened card.
+/// The Central editor's local steps around a save: the draft (picked image included) is taken
+/// from the form before the locally picked image is dropped from it, and ApplyCentralChanges lays
+/// the form's values over the opened card.
 /// </summary>
 public partial class ProductEditorWindow
 {
@@ -16,13 +16,10 @@ public partial class ProductEditorWindow
 
     internal void ClearForNextProductLocally()
     {
-        _localDraft = ReadQaEditorValues();
-        EanBox.Text = "";
-        NameBox.Text = "";
-        PriceBox.Text = "";
-        StockBox.Text = "0";
-        _product.ImagePath = _originalImagePath;
-        LoadPreview();
+        // The new product's draft, picked image included, goes to the save; the editor's own
+        // picked-image state and scan baseline start over for whatever is scanned next.
+        ClearLocallySelectedImage();
+        scanBaseline = OutsideSnapshot();
     }
 
     internal void ClearLocallySelectedImage()

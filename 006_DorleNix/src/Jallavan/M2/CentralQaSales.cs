@@ -20,6 +20,7 @@ internal sealed class CentralQaSales : IDisposable
         terminalLock = new FileStream(Path.Combine(Root, "terminal.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         try
         {
+            RestoreLegacyState();
             if (File.Exists(HistoryPath))
             {
                 foreach (var sale in JsonSerializer.Deserialize<SaleRecord[]>(File.ReadAllText(HistoryPath)) ?? [])
@@ -57,7 +58,7 @@ internal sealed class CentralQaSales : IDisposable
         foreach (var run in Directory.EnumerateDirectories(Path.Combine(
                      Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                      "JALLAVAN",
-                     "POS-Live"), "qa-central-sync-*")
+                     "POS-QA-Central"), "qa-central-sync-*")
                      .Select(static path => Path.Combine(path, "app", "qa-runs"))
                      .Where(Directory.Exists)
                      .SelectMany(path => Directory.EnumerateDirectories(path, "qa-*"))
@@ -70,7 +71,7 @@ internal sealed class CentralQaSales : IDisposable
                     .Any(line =>
                     {
                         using var document = JsonDocument.Parse(line);
-                        return document.RootElement.GetProperty("detail").GetProperty("terminal").GetString() == scope.TerminalCode;
+                        return document.RootElement.GetProperty("Detail").GetProperty("TerminalCode").GetString() == scope.TerminalCode;
                     }))
             {
                 continue;

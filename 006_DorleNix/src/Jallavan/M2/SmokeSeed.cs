@@ -50,7 +50,7 @@ public static class SmokeSeed{public static int Requests=0;
  sealed class FixtureHttp(StableCatalogue server,ReaderScope scope):System.Net.Http.HttpMessageHandler{protected override async System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> SendAsync(System.Net.Http.HttpRequestMessage req,System.Threading.CancellationToken ct){Requests++;
    // Any host or token other than the synthetic ones is refused, so the handler answers only for
    // the offline fixture.
-   if(req.RequestUri?.Host!="api.test.jallavan.eu"||req.Headers.Authorization?.Parameter!="SYNTHETIC-DEVICE-NOT-A-CREDENTIAL"||!req.Headers.TryGetValues("X-Jallavan-Operator-Token",out var op)||op.Single()!="SYNTHETIC-OPERATOR-NOT-A-CREDENTIAL")throw new UnauthorizedAccessException("OFFLINE_SCOPE_ONLY");
+   if(req.RequestUri?.Host!="api.test.jallavan.example"||req.Headers.Authorization?.Parameter!="SYNTHETIC-DEVICE-NOT-A-CREDENTIAL"||!req.Headers.TryGetValues("X-Jallavan-Operator-Token",out var op)||op.Single()!="SYNTHETIC-OPERATOR-NOT-A-CREDENTIAL")throw new UnauthorizedAccessException("OFFLINE_SCOPE_ONLY");
    var path=req.RequestUri.AbsolutePath;object body;
    // Snapshot pages are served two rows at a time from the requested offset; the query must hold
    // exactly one offset parameter or Single throws.

@@ -9,6 +9,8 @@ namespace Jallavan.Infrastructure.Migrations
 {
     // Declared forward-only: capability grants and their configuration audit evidence are a
     // governance primitive, so Down refuses to act rather than becoming a destructive rollback.
+    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(FoundationDbContext))]
+    [Microsoft.EntityFrameworkCore.Migrations.Migration("20260908143641_CapabilityFoundation")]
     public partial class CapabilityFoundation : Migration
     {
         /// <inheritdoc />

@@ -6,6 +6,8 @@ namespace Jallavan.Infrastructure.Migrations;
 /// <summary>
 /// Migration implementing the Lot &amp; Expiry Foundation. Down is explicitly forbidden.
 /// </summary>
+[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(FoundationDbContext))]
+[Microsoft.EntityFrameworkCore.Migrations.Migration("20260908132817_LotExpiryFoundation")]
 public partial class LotExpiryFoundation : Microsoft.EntityFrameworkCore.Migrations.Migration
 {
     /// <summary>

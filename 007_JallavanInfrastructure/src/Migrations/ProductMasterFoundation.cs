@@ -9,6 +9,8 @@ using NpgsqlTypes;
 
 namespace Jallavan.Infrastructure.Migrations;
 
+[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(FoundationDbContext))]
+[Microsoft.EntityFrameworkCore.Migrations.Migration("20260907080851_ProductMasterFoundation")]
 public partial class ProductMasterFoundation : Migration
 {
     /// <inheritdoc />

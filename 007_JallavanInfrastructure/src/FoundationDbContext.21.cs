@@ -96,6 +96,9 @@ public sealed partial class FoundationDbContext : DbContext
             t.HasCheckConstraint("ck_global_catalogue_change_sequence", "sequence > 0");
             t.HasCheckConstraint("ck_global_catalogue_change_version", "global_product_version > 0");
         });
+        // Sequence is assigned by the database on insert, as for central sync changes.
+        builder.Entity<GlobalCatalogueChange>().Property(x => x.Sequence).ValueGeneratedOnAdd();
+        builder.Entity<GlobalCatalogueChange>().HasIndex(x => x.Sequence).IsUnique();
         builder.Entity<TenantGlobalCatalogueCheckpoint>().ToTable(t => t.HasCheckConstraint("ck_tenant_global_catalogue_checkpoint_sequence", "last_applied_sequence >= 0"));
         builder.Entity<SoftwareReleaseArtifact>().ToTable(t =>
         {

@@ -1,3 +1,4 @@
+using System.Text;
 namespace Jallavan.Application;
 
 public static class CentralSyncProtocol
@@ -16,6 +17,22 @@ public static class CentralSyncProtocol
         // anything above 200 throw rather than being clamped.
         if (requested < 1 || requested > MaximumPageSize) throw new ArgumentOutOfRangeException(nameof(requested));
         return requested.Value;
+    }
+
+    public static long DecodeCursor(string? value)
+    {
+        // A missing or blank cursor means "from the start", which is sequence 0.
+        if (string.IsNullOrWhiteSpace(value)) return 0;
+        try
+        {
+            var raw = Encoding.ASCII.GetString(Convert.FromBase64String(value));
+            // Cursors are base64 of "v1:" followed by a non-negative number; EncodeCursor(42)
+            // yields base64 of "v1:42". Any other shape, including bad base64, surfaces as
+            // INVALID_CURSOR.
+            if (!raw.StartsWith("v1:", StringComparison.Ordinal) || !long.TryParse(raw[3..], out var parsed) || parsed < 0) throw new FormatException();
+            return parsed;
+        }
+        catch { throw new ArgumentException("INVALID_CURSOR"); }
     }
 
     public static int BootstrapPageSize(int? requested)

@@ -298,21 +298,7 @@ public sealed partial class EfCentralSyncService(
                 throw new UnauthorizedAccessException("DEVICE_SCOPE_INVALID");
         }
         public static string EncodeCursor(long value) => Convert.ToBase64String(Encoding.ASCII.GetBytes("v1:" + value.ToString()));
-        public static long DecodeCursor(string? value)
-        {
-            // A missing or blank cursor means "from the start", which is sequence 0.
-            if (string.IsNullOrWhiteSpace(value)) return 0;
-            try
-            {
-                var raw = Encoding.ASCII.GetString(Convert.FromBase64String(value));
-                // Cursors are base64 of "v1:" followed by a non-negative number; EncodeCursor(42)
-                // yields base64 of "v1:42". Any other shape, including bad base64, surfaces as
-                // INVALID_CURSOR.
-                if (!raw.StartsWith("v1:", StringComparison.Ordinal) || !long.TryParse(raw[3..], out var parsed) || parsed < 0) throw new FormatException();
-                return parsed;
-            }
-            catch { throw new ArgumentException("INVALID_CURSOR"); }
-        }
+        public static long DecodeCursor(string? value) => Jallavan.Application.CentralSyncProtocol.DecodeCursor(value);
         private static string EncodePage(int value) => Convert.ToBase64String(Encoding.ASCII.GetBytes("b1:" + value.ToString()));
         private static int DecodePage(string? value)
         {

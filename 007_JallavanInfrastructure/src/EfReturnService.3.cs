@@ -77,9 +77,9 @@ public sealed partial class EfReturnService
         if (p.ExchangeCartId is { } cartId) productIds.AddRange(await db.CartLines.Where(x => x.CartId == cartId && x.Status == RecordStatus.ACTIVE).Select(x => x.ProductId).ToListAsync(ct));
         var modes = await new EfInventoryPolicyResolver(db).ResolveAsync(p.TenantId, p.StoreId, productIds, ct);
         var lotModes = await new EfLotPolicyResolver(db).ResolveAsync(p.TenantId, p.StoreId, productIds, ct);
-        // Only STOCK-tracked products are locked; the lookup into modes assumes the resolver
-        // returned an entry for every id.
-        var lockedIds = productIds.Distinct().Where(id => modes[id].Mode == InventoryTrackingMode.TRACKED_ENFORCED).ToArray();
+        // Only tracked products are locked; the lookup into modes assumes the resolver returned an
+        // entry for every id.
+        var lockedIds = productIds.Distinct().Where(id => modes[id].Mode != InventoryTrackingMode.NOT_TRACKED).ToArray();
         var lots = await InventoryCoordinator.LockAsync(db, p.StoreId, lockedIds, ct);
         // Checked again after the stock locks are taken: a concurrent commit of the same
         // OperationId is now visible, and the existing result is returned instead of creating a
@@ -98,9 +98,9 @@ public sealed partial class EfReturnService
         var prefix = await NextReference(p.TenantId, p.StoreId, ct);
         var store = await db.Stores.SingleAsync(x => x.Id == p.StoreId, ct);
         // A zero final amount means no money moves; otherwise the sign of the calculated balance
-        // decides whether the shop owes credit or the customer owes a balance.
+        // decides the direction: a positive balance is paid by the customer, a negative one refunded.
         ReturnSettlementState settlementState = backend.FinalDue == 0 ? ReturnSettlementState.NO_PAYMENT_REQUIRED : ReturnSettlementState.COMPLETED;
-        ReturnSettlementDirection? direction = backend.FinalDue == 0 ? null : p.CalculatedBalance > 0 ? ReturnSettlementDirection.STORE_REFUNDS : ReturnSettlementDirection.CUSTOMER_PAYS;
+        ReturnSettlementDirection? direction = backend.FinalDue == 0 ? null : p.CalculatedBalance > 0 ? ReturnSettlementDirection.CUSTOMER_PAYS : ReturnSettlementDirection.STORE_REFUNDS;
         var result = new ReturnTransaction(p.TenantId, p.StoreId, p.TerminalId, p.OriginalSaleId, p.OriginalReceiptId, p.ExchangeCartId, p.Type, prefix, command.OperationId, clock.UtcNow, store.Timezone, p.Currency, p.Actor, p.ActorRole, p.Reason, p.Note, p.ReturnMerchandiseCredit, p.ReturnDrsCredit, p.NewMerchandise, p.NewDrs, p.CalculatedBalance, p.RoundingAdjustment, p.FinalDue, settlementState, direction, null, false);
         db.Add(result); db.Add(new ReturnMutation(result, command.OperationId, ReturnMutationKind.RETURN_COMMITTED, p.Actor, "Immutable Return/Exchange committed"));
         // The header is saved first so its generated Id can be used for child mutation keys and
@@ -154,9 +154,9 @@ public sealed partial class EfReturnService
         var localConsumed = TimeZoneInfo.ConvertTime(clock.UtcNow, TimeZoneInfo.FindSystemTimeZoneById(store.Timezone));
         var lotOccurredOn = DateOnly.FromDateTime(localConsumed.Date);
         var lotMoved = false;
-        // Only resellable quantities go back into stock. Ordering by product and then Id keeps the
+        // Only resellable quantities of tracked products go back into stock. Ordering by product and then Id keeps the
         // write order deterministic across concurrent commits.
-        foreach (var allocation in allocations.Where(x => x.Disposition == InventoryDisposition.RESELLABLE).OrderBy(x => x.OperationalProductId).ThenBy(x => x.Id))
+        foreach (var allocation in allocations.Where(x => x.Disposition == InventoryDisposition.RESELLABLE && lots.ContainsKey(x.OperationalProductId)).OrderBy(x => x.OperationalProductId).ThenBy(x => x.Id))
         {
             var balance = lots[allocation.OperationalProductId];
             db.Add(InventoryCoordinator.Apply(balance, result.Type is ReturnTransactionType.RETURN_WITH_RECEIPT or ReturnTransactionType.RETURN_WITHOUT_RECEIPT ? InventoryMovementType.RETURN_IN : InventoryMovementType.EXCHANGE_RETURN_IN, InventoryDirection.IN, allocation.Quantity, InventoryOrigin.ONLINE_POS, InventorySourceType.RETURN_LINE, allocation.Id, result.Id, command.OperationId, result.Reference, allocation.Actor, result.OccurredAt, allocation.OriginalProductId, p.TerminalId, allocation.Evidence));

@@ -34,7 +34,14 @@ public static class OperatorCapabilities
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record OperatorLoginRequest(string Login, string Password);
 
-public sealed record AuthenticatedOperator(Guid OperatorId, Guid TenantId, Guid StoreId, Guid TerminalId, Guid DeviceId, Guid SessionId, DateTimeOffset ExpiresAtUtc, [property: JsonConverter(typeof(OperatorCapabilitySetConverter))] IReadOnlySet<string> Capabilities);
+public sealed record AuthenticatedOperator(Guid OperatorId, Guid TenantId, Guid StoreId, Guid TerminalId, Guid DeviceId, Guid SessionId, DateTimeOffset ExpiresAtUtc, [property: JsonConverter(typeof(OperatorCapabilitySetConverter))] IReadOnlySet<string> Capabilities)
+{
+    /// <summary>
+    /// Changes whenever the session is issued again (a new login gets a new expiry), so an intent
+    /// frozen under one session is refused under the next.
+    /// </summary>
+    public long SessionVersion => ExpiresAtUtc.ToUnixTimeMilliseconds();
+}
 
 public sealed class OperatorCapabilitySetConverter : JsonConverter<IReadOnlySet<string>>
 {

@@ -11,7 +11,7 @@ namespace Jallavan.Infrastructure;
 /// The operator is re-authenticated before and after preparation and again before execution.
 /// Every target and the authenticated operator must match the device scope and hold the remediation capability.
 /// </summary>
-public sealed class CanonicalOperatorRemediation : ICanonicalSaleRemediation
+public sealed partial class CanonicalOperatorRemediation : ICanonicalSaleRemediation
 {
     private readonly DeviceScope deviceScope;
     private readonly IAuthenticatedOperatorContext operatorContext;

@@ -22,6 +22,7 @@ public sealed class SaleAbandonmentCoordinator
     private readonly Action<string>? _failureInjector;
     private readonly Func<CancellationToken, Task>? _authorizeBeforeWrite;
     private readonly TimeProvider? _proofTime;
+    internal string BusinessPath=>_businessPath;
     /// <summary>
     /// PreparedBatch is an immutable record of the plans, the snapshot hash and the proofs, bound
     /// to the coordinator that produced it.

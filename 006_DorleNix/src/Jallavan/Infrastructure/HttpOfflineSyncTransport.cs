@@ -135,7 +135,7 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
         {
             return CentralSyncProtocol.DecodeCursor(value);
         }
-        catch (FormatException)
+        catch (ArgumentException)
         {
             return null;
         }

@@ -64,7 +64,7 @@ public partial class App : System.Windows.Application
             // The accepted version is one past the version the edit was based on, as if the server
             // had applied it.
             var remote=saved with{Version=updated.Version+1};
-            await restarted.AcceptAsync(operation,remote,false).ConfigureAwait(true);
+            await restarted.ConfirmOutboxOperationAsync(operation,remote,false).ConfigureAwait(true);
             var mirror=updated with
             {
                 Name=ProductDisplayNameFormatter.Format(remote.Name,remote.Amount,remote.Unit,remote.DrsApplicable),AuthorityName=remote.Name,Price=remote.SellingPriceBrutto,Barcode=remote.Ean,Drs=remote.DrsApplicable,AgeRestricted=remote.AgeRestricted,Version=remote.Version,PackageEan=remote.PackageEan,PackageQuantity=remote.PackageQuantity,DrsQuantityPerMerchandiseUnit=remote.DrsQuantityPerMerchandiseUnit,Barcodes=remote.Barcodes

@@ -45,6 +45,9 @@ public partial class MainWindow
         var dry=new System.Windows.Controls.Button{Content="Dry run selected Sale",IsEnabled=false};var apply=new System.Windows.Controls.Button{Content="Confirm canonical abandonment",IsEnabled=false};
         panel.Children.Add(dry);panel.Children.Add(apply);
         BlockedSale? intent=null;bool busy=false;
+        // A new read drops the frozen intent, the listed Sales and the attestation, so nothing read
+        // earlier can be dry-run or applied; keepTargets leaves the listed Sales in place.
+        void Reset(bool keepTargets){intent=null;attestation.IsChecked=false;if(!keepTargets)targets.ItemsSource=null;}
         async void Inspect_Click(object? _,System.Windows.RoutedEventArgs __)
         {
             // Re-checks the busy flag, an unexpired session and POS_REMEDIATION on every click,
@@ -63,7 +66,7 @@ public partial class MainWindow
                     // A full 5000-row batch means there may be more rows. Paging stops at 9 pages,
                     // and each page must end on a higher SaleId than the last, otherwise the read
                     // is treated as incomplete.
-                    string? continuation=null;for(var page=0;batch.Count>=5000;page++){if(page==9)throw new InvalidOperationException("LOCAL_READ_PAGE_BOUND_EXCEEDED");
+                    string? continuation=batch[^1].SaleId.ToString("D");for(var page=0;batch.Count>=5000*(page+1);page++){if(page==9)throw new InvalidOperationException("LOCAL_READ_PAGE_BOUND_EXCEEDED");
                         var next=await remediation.LoadStartupFenceCandidatesAsync(start,DateTimeOffset.UtcNow.ToString("O"),50000,continuation);if(next.Count==0||next[^1].SaleId.CompareTo(batch[^1].SaleId)<=0)throw new InvalidOperationException("LOCAL_READ_NOT_TOTAL");batch.AddRange(next);continuation=next[^1].SaleId.ToString("D");}
                     localReads.AddRange(batch);
                 }

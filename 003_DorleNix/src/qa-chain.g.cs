@@ -155,7 +155,7 @@ public partial class App
         var groups = categories.ToDictionary(x => x.Id, x => x.Name);
         var authority = TesterCatalogueCache.TryLoad()?.OfflineAuthority;
         var fees = (authority?.Products ?? Array.Empty<OfflineProductProjection>())
-            .Where(product => product.DrsApplicabilityClass == "drs_labelled_eligible" && product.DrsFee > 0)
+            .Where(product => product.DrsConfigurationId is not null && product.DrsFee > 0)
             .GroupBy(product => product.ProductId)
             .ToDictionary(group => group.Key, group => group.Max(product => product.DrsFee));
         return cards.Select(card => card with {

@@ -21,5 +21,5 @@ public sealed record CommerceCredentialPair(string ConsumerKey, string ConsumerS
 /// <summary>
 /// Credentials may be null. The three secret values are given as references, not as raw values.
 /// </summary>
-public sealed record ConfigureCommerceChannelCommand(Guid TenantId, Guid StoreId, string BaseUrl, string ConsumerKeyReference, string ConsumerSecretReference, string WebhookSecretReference, CommerceCredentialPair? Credentials, string ActorLogin, Guid OperationId);
-public sealed record MapCommerceProductCommand(Guid TenantId, Guid StoreId, Guid ChannelId, Guid ProductId, long ExternalProductId);
+public sealed record ConfigureCommerceChannelCommand(Guid TenantId, Guid StoreId, string BaseUrl, string ConsumerKeyReference, string ConsumerSecretReference, string WebhookSecretReference, CommerceCredentialPair? Credentials, string ActorLogin, Guid OperationId, string Key, string Name);
+public sealed record MapCommerceProductCommand(Guid TenantId, Guid StoreId, Guid ChannelId, Guid ProductId, long ExternalProductId, long? ExternalVariationId, string Sku, Guid OperationId);

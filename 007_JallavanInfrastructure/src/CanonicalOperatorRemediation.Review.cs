@@ -111,9 +111,10 @@ public sealed partial class CanonicalOperatorRemediation
         var target = (await LocalRemediationTargets.ReadAsync(saleCoordinator.BusinessPath, deviceScope, operatorContext, ct))
             .SingleOrDefault(t => t.SaleId == saleId);
         if (target is null) { errors.Add("ABANDONMENT_TARGET_NOT_ON_HOLD"); return (null, errors); }
-        // A dry run carries no request id and plans under the intent's frozen operation id; each
-        // apply brings its own.
-        return (new RemediationIntent(request.RequestId == Guid.Empty ? request.Scope.OperationId : request.RequestId, target,
+        // A sale with an abandonment audit keeps the intent recorded there, so a retry keeps its
+        // identity. Otherwise a dry run carries no request id and plans under the intent's frozen
+        // operation id; each apply brings its own.
+        return (await LocalRemediationTargets.PriorIntentAsync(saleCoordinator.BusinessPath, target, deviceScope, operatorContext, ct) ?? new RemediationIntent(request.RequestId == Guid.Empty ? request.Scope.OperationId : request.RequestId, target,
             request.Disposition, request.Reason, request.EvidenceReference,
             "Operator confirms no money was collected and no goods were delivered for the selected Sale."), errors);
     }

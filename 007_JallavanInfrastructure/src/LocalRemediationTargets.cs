@@ -21,7 +21,7 @@ public static class LocalRemediationTargets
  public static async Task<RemediationIntent?> PriorIntentAsync(string path,SaleAbandonmentTarget target,DeviceScope scope,IAuthenticatedOperatorContext operators,CancellationToken ct=default)
  {var actor=await operators.RequireAsync("POS_REMEDIATION",ct);CanonicalOperatorRemediation.RequireScope(scope,actor,target);
   var raw=await SaleAbandonmentCoordinator.ReadAuditAsync(path,target.SaleId,ct);if(raw is null)return null;using var d=JsonDocument.Parse(raw);
-  var plan=JsonSerializer.Deserialize<SaleAbandonmentPlan>(d.RootElement.GetProperty("Plan"))!;
+  var plan=JsonSerializer.Deserialize<SaleAbandonmentPlan>(d.RootElement.GetProperty("plan"))!;
   // The stored plan's own target is checked as well, so an audit whose target lies outside the
   // caller's scope throws rather than being returned.
   CanonicalOperatorRemediation.RequireScope(scope,actor,plan.Request.Target);

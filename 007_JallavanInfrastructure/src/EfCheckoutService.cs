@@ -155,7 +155,7 @@ foreach(var let in lineP)
 /// CartPercentage takes the percent of the applied amount: applied 20.00 at 10% gives a cart
 /// discount of 2.00 and merchandise 18.00.
 /// </summary>
-internal static(decimal Base,decimal LineDiscount,decimal Promotion,decimal CartDiscount,decimal Merchandise)PortionValues(CartPricingPortion x,decimal? cartPercent){var b=x.BaseUnitPriceBrutto*x.Quantity;var a=x.AppliedUnitPriceBrutto*x.Quantity;var lineDiscount=x.ExclusiveDiscountSource==CartDiscountSource.LINE?b-a:0m;var promotion=x.ExclusiveDiscountSource==CartDiscountSource.PROMOTION||x.ExclusiveDiscountSource==CartDiscountSource.PROMOTION?b-a:0m;var cart=x.ExclusiveDiscountSource==CartDiscountSource.CART&&cartPercent is {} p?a*p/100:0m;return(b,lineDiscount,promotion,cart,a-cart);}
+internal static(decimal Base,decimal LineDiscount,decimal Promotion,decimal CartDiscount,decimal Merchandise)PortionValues(CartPricingPortion x,decimal? cartPercent){var b=x.BaseUnitPriceBrutto*x.Quantity;var a=x.AppliedUnitPriceBrutto*x.Quantity;var lineDiscount=x.ExclusiveDiscountSource==CartDiscountSource.LINE?b-a:0m;var promotion=x.ExclusiveDiscountSource==CartDiscountSource.PROMOTION||x.ExclusiveDiscountSource==CartDiscountSource.MANUAL_AKCIO?b-a:0m;var cart=x.ExclusiveDiscountSource==CartDiscountSource.CART&&cartPercent is {} p?a*p/100:0m;return(b,lineDiscount,promotion,cart,a-cart);}
  /// <summary>
  /// Every active line needs at least one portion, and the portion quantities must sum exactly to
  /// the line quantity.
@@ -166,7 +166,7 @@ internal static(decimal Base,decimal LineDiscount,decimal Promotion,decimal Cart
    // discount source is rejected; sources without a matching guard pass.
    case CartDiscountSource.LINE when x.DiscountPercent is null||x.PromotionId is not null:
    case CartDiscountSource.PROMOTION when x.DiscountPercent is not null||x.PromotionId is null||x.PromotionReservationId is null:
-   case CartDiscountSource.PROMOTION when x.DiscountPercent is not null||x.PromotionId is null:
+   case CartDiscountSource.MANUAL_AKCIO when x.DiscountPercent is not null||x.PromotionId is null:
    case CartDiscountSource.CART when x.DiscountPercent is not null||x.PromotionId is not null||x.PromotionReservationId is not null:
     throw new InvalidOperationException("Discount stacking/evidence violation.");
   }}}}

@@ -1,3 +1,4 @@
+using Jallavan.Application;
 using Jallavan.Domain;
 using Jallavan.Infrastructure;
 using Microsoft.EntityFrameworkCore;
@@ -58,5 +59,23 @@ public sealed class PromotionTests(TestDatabase database)
         Assert.Equal((1m, 1m), (partial.GrantedQuantity, partial.NormalQuantity));
         Assert.Equal(350m + 450m, cart.FinalPayableTotal);
         await Assert.ThrowsAsync<DbUpdateConcurrencyException>(() => ReserveAsync(w, promotion, 1, promotion.DefinitionVersion - 1));
+    }
+
+    [Fact]
+    public async Task A_manually_chosen_akcio_prices_the_line_and_the_sale_carries_it_as_promotion_discount()
+    {
+        var (w, _, product) = await CheckoutTests.ShopAsync(database);
+        var promotion = await ActivePromotionAsync(w, product, 5m);
+        var cart = await CheckoutTests.ScannedCartAsync(w, 2);
+        await using (var db = w.Db())
+        {
+            var portion = await db.CartPricingPortions.SingleAsync(x => x.CartId == cart.Id);
+            cart = await new EfCartLinePricingService(db, w.Clock).ApplyManualAkcioAsync(new ApplyManualAkcioCommand(w.Tenant.Id, w.Store.Id, cart.Id,
+                portion.CartLineId, portion.Id, promotion.Id, promotion.DefinitionVersion, cart.Version, Guid.NewGuid(), new CartPricingActor("m", PlatformRole.MANAGER)));
+        }
+
+        var sale = await CheckoutTests.SellAsync(w, cart);
+
+        Assert.Equal((200m, 700m), (sale.PromotionDiscountTotal, sale.FinalPayableTotal));
     }
 }

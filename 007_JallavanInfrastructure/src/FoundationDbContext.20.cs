@@ -379,6 +379,7 @@ public sealed partial class FoundationDbContext : DbContext
         ConfigureReturns(model);
         ConfigureSuppliers(model);
         ConfigureWebshop(model);
+        ConfigureCommerceEvidence(model);
         ConfigureCashSessions(model);
         ConfigureLotManagement(model);
         ConfigureStocktake(model);

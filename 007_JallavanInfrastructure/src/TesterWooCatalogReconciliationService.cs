@@ -23,10 +23,16 @@ public sealed class TesterWooCatalogReconciliationService(FoundationDbContext db
         // planning cannot receive a new link. It is skipped when there is nothing to link.
         if (plan.Links.Count > 0 && (await db.Products.AsNoTracking().Where(x => x.Status == ProductStatus.ACTIVE).Select(x => x.Id).ToListAsync(ct)).ToHashSet() is var active && plan.Links.Any(x => !active.Contains(x.ProductId))) throw new InvalidOperationException("TESTER_WOO_RECONCILIATION_ACTIVE_PRODUCT_DRIFT");
         await using var tx = await db.Database.BeginTransactionAsync(ct);
-        var run = await new CommerceBootstrapService(db).StartAsync(new(command.TenantId, command.ChannelId, command.OperationId, command.Actor), ct);
+        // The run of this operation: a completed run with the confirmed fingerprint is a replay and
+        // returns without writing again; a run with another fingerprint refuses the operation id.
+        var channel = await db.CommerceChannels.SingleAsync(x => x.Id == command.ChannelId, ct);
+        var previous = await db.CommerceBootstrapRuns.AsNoTracking().SingleOrDefaultAsync(x => x.ChannelId == command.ChannelId && x.OperationId == command.OperationId, ct);
+        if (previous is not null) return previous.PlanFingerprint == plan.Fingerprint && previous.State == CommerceBootstrapState.COMPLETED ? new(plan.Fingerprint, plan.WooCount, plan.Links.Count, plan.AlreadyLinked, plan.Unmatched, plan.Conflicts.Count, true) : throw new InvalidOperationException("TESTER_WOO_RECONCILIATION_OPERATION_MISMATCH");
+        var run = new CommerceBootstrapRun(channel, plan.Fingerprint, false, command.OperationId); db.CommerceBootstrapRuns.Add(run);
+        var products = await db.Products.Where(x => plan.Links.Select(y => y.ProductId).Contains(x.Id)).ToDictionaryAsync(x => x.Id, ct);
         foreach (var item in plan.Links)
         {
-            db.CommerceProductMappings.Add(new(Child(command.OperationId, "mapping:" + item.ExternalProductId), command.TenantId, command.ChannelId, item.ProductId, item.ExternalProductId, item.Sku, command.OperationId.ToString("N"), command.Actor));
+            db.CommerceProductMappings.Add(new(channel, products[item.ProductId], item.ExternalProductId, null, item.Sku, Child(command.OperationId, "mapping:" + item.ExternalProductId)));
             db.InventoryReconciliationCaseProposals.Add(new(Child(command.OperationId, "case:" + item.ExternalProductId), command.TenantId, command.ChannelId, run.Id, item.ProductId, "SKU_EAN_CATALOG_LINK", item.Sku, 0, 0, "EQUAL", "Tester preview read the exact Woo SKU/EAN and linked one active Central row.", command.Actor));
         }
         db.Events.Add(new(Child(command.OperationId, "event:completed"), nameof(TesterWooCatalogReconciliationCompleted), command.ChannelId, new { operationId = command.OperationId, links = plan.Links.Count, unmatched = plan.Unmatched, alreadyLinked = plan.AlreadyLinked, fingerprint = plan.Fingerprint, runId = run.Id }, command.Actor));
@@ -42,11 +48,11 @@ public sealed class TesterWooCatalogReconciliationService(FoundationDbContext db
             db.CommerceFlowStepCommits.Add(evidence.Commit(command.OperationId, (int)step.Item1, step.Item1.ToString(), input, output, started, DateTimeOffset.UtcNow, command.Actor));
         }
         db.CommerceSettlementAsserts.Add(gate.Capture(command.OperationId, command.ChannelId, [], [], command.Actor));
-        await run.SucceedAsync(evidence, gate, ct);
+        run.Checkpoint(null, plan.WooCount, plan.Conflicts.Count);
         // Changes are saved and then committed. An exception before this point disposes the
         // transaction without committing, so nothing is persisted.
         await db.SaveChangesAsync(ct); await tx.CommitAsync(ct);
-        return new(plan.Fingerprint, plan.WooCount, plan.Links.Count, plan.AlreadyLinked, plan.Unmatched, run.Id);
+        return new(plan.Fingerprint, plan.WooCount, plan.Links.Count, plan.AlreadyLinked, plan.Unmatched, plan.Conflicts.Count, false);
     }
 
     private async Task<PlanResult> Plan(ReconcileTesterWooCatalogCommand command, CancellationToken ct)

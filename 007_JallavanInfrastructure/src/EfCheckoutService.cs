@@ -152,10 +152,10 @@ foreach(var let in lineP)
   return CartPricingCalculator.Calculate(new(cart.Currency,cart.CartDiscountPercent,input,method==PaymentMethod.CASH?SettlementKind.CASH:SettlementKind.NON_CASH,increment,places));}
 /// <summary>
 /// Each portion contributes to exactly one discount bucket chosen by its exclusive source.
-/// CartPercentage takes the percent of the applied amount: applied 20.00 at 10% gives a cart
+/// A portion with no discount of its own takes the cart percent of the applied amount: applied 20.00 at 10% gives a cart
 /// discount of 2.00 and merchandise 18.00.
 /// </summary>
-internal static(decimal Base,decimal LineDiscount,decimal Promotion,decimal CartDiscount,decimal Merchandise)PortionValues(CartPricingPortion x,decimal? cartPercent){var b=x.BaseUnitPriceBrutto*x.Quantity;var a=x.AppliedUnitPriceBrutto*x.Quantity;var lineDiscount=x.ExclusiveDiscountSource==CartDiscountSource.LINE?b-a:0m;var promotion=x.ExclusiveDiscountSource==CartDiscountSource.PROMOTION||x.ExclusiveDiscountSource==CartDiscountSource.MANUAL_AKCIO?b-a:0m;var cart=x.ExclusiveDiscountSource==CartDiscountSource.CART&&cartPercent is {} p?a*p/100:0m;return(b,lineDiscount,promotion,cart,a-cart);}
+internal static(decimal Base,decimal LineDiscount,decimal Promotion,decimal CartDiscount,decimal Merchandise)PortionValues(CartPricingPortion x,decimal? cartPercent){var b=x.BaseUnitPriceBrutto*x.Quantity;var a=x.AppliedUnitPriceBrutto*x.Quantity;var lineDiscount=x.ExclusiveDiscountSource==CartDiscountSource.LINE?b-a:0m;var promotion=x.ExclusiveDiscountSource==CartDiscountSource.PROMOTION||x.ExclusiveDiscountSource==CartDiscountSource.MANUAL_AKCIO?b-a:0m;var cart=x.ExclusiveDiscountSource==CartDiscountSource.NONE&&cartPercent is {} p?a*p/100:0m;return(b,lineDiscount,promotion,cart,a-cart);}
  /// <summary>
  /// Every active line needs at least one portion, and the portion quantities must sum exactly to
  /// the line quantity.

@@ -140,13 +140,13 @@ public class CheckoutTests
     [InlineData(CartDiscountSource.LINE, 4, 0, 0, 16)]
     [InlineData(CartDiscountSource.PROMOTION, 0, 4, 0, 16)]
     [InlineData(CartDiscountSource.MANUAL_AKCIO, 0, 4, 0, 16)]
-    [InlineData(CartDiscountSource.CART, 0, 0, 1.6, 14.4)]
+    [InlineData(CartDiscountSource.NONE, 0, 0, 1.6, 14.4)]
     public void Sale_pricing_portion_fills_only_its_own_discount_bucket(CartDiscountSource source, double line, double promotion, double cart, double payable)
     {
         var shopCart = NewCart();
         var sale = Checkout(shopCart);
         var cartLine = Line(shopCart, quantity: 2m);
-        // Quantity 2 at base 10, applied 8; the cart percent (10) reaches only a CART portion.
+        // Quantity 2 at base 10, applied 8; the cart percent (10) reaches only a portion with no discount of its own.
         var portion = CartPricingPortion.RestoreOffline(Guid.NewGuid(), cartLine, 2m, 8m, source, null, null, Guid.NewGuid(), null);
         var saleLine = SaleLine.RestoreOffline(Guid.NewGuid(), sale, cartLine, "Water", null, null, null, 20m, 0m, 0m, 0m, 20m);
         var salePortion = new SalePricingPortion(saleLine, portion, 10m);

@@ -83,4 +83,20 @@ public sealed class CheckoutTests(TestDatabase database)
         var converted = await db.Carts.AsNoTracking().SingleAsync(x => x.Id == cart.Id);
         await Assert.ThrowsAsync<InvalidOperationException>(() => checkout.FinalizeAsync(Finalize(prepared.FinalPayableTotal, converted.Version)));
     }
+
+    [Fact]
+    public async Task A_cart_discount_is_carried_onto_the_sale_lines()
+    {
+        var (w, _, _) = await ShopAsync(database);
+        var cart = await ScannedCartAsync(w, 2);
+        await using (var db = w.Db())
+            cart = await new EfCartService(db).ApplyCartDiscountAsync(w.Tenant.Id, cart.Id, 10m, Guid.NewGuid(), cart.Version);
+        Assert.Equal(810m, cart.FinalPayableTotal);
+
+        var sale = await SellAsync(w, cart);
+
+        await using var read = w.Db();
+        var lines = await read.SaleLines.Where(x => x.SaleId == sale.Id).ToListAsync();
+        Assert.Equal((90m, 810m), (lines.Sum(x => x.CartDiscountTotal), sale.FinalPayableTotal));
+    }
 }

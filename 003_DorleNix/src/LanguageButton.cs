@@ -1,14 +1,12 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace DorleNix;
 
-/// <summary>
-/// The flag button that switches the UI language (the sign-in window shows it). Same as the
-/// tester's (003 keeps it inside its UiLanguage.cs, so it cannot be linked on its own).
-/// </summary>
 public sealed class LanguageButton : Button
 {
     public LanguageButton()

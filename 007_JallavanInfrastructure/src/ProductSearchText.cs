@@ -7,7 +7,7 @@ namespace Jallavan.Infrastructure;
 /// Server-side search text rules: exact keys for barcodes, accent- and case-free text for names,
 /// and the rank that orders hits.
 /// </summary>
-internal static class ProductSearchText
+public static class ProductSearchText
 {
     /// <summary>The query as a barcode or code is compared: trimmed, otherwise unchanged.</summary>
     public static string ExactKey(string? text) => (text ?? string.Empty).Trim();

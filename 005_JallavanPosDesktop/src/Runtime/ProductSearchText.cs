@@ -1,6 +1,3 @@
-using System.Globalization;
-using System.Text;
-
 namespace Jallavan.Pos.Desktop.Runtime;
 
 /// <summary>
@@ -8,21 +5,7 @@ namespace Jallavan.Pos.Desktop.Runtime;
 /// </summary>
 public static class ProductSearchText
 {
-    public static string Normalize(string? text)
-    {
-        var decomposed = (text ?? string.Empty).Trim().ToLowerInvariant().Normalize(NormalizationForm.FormD);
-        var result = new StringBuilder(decomposed.Length);
-        var space = false;
-        foreach (var c in decomposed)
-        {
-            if (CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.NonSpacingMark) continue;
-            if (char.IsWhiteSpace(c)) { space = true; continue; }
-            if (space && result.Length > 0) result.Append(' ');
-            space = false;
-            result.Append(c);
-        }
-        return result.ToString().Normalize(NormalizationForm.FormC);
-    }
+    public static string Normalize(string? text) => Jallavan.Infrastructure.ProductSearchText.Normalize(text);
 
     /// <summary>
     /// Text that a scanner could have produced: a supported barcode length of digits only.

@@ -160,7 +160,8 @@ public partial class App
         var local = await OpenQaProductStoreAsync(request.Scope, ct);
         await session.WatchQaProductChangesDurablyAsync(local, request.Cursor,
             product => { Emit(output, gate, new { Product = product, Status = "ONLINE" }); return Task.CompletedTask; },
-            status => Emit(output, gate, new { Status = status }),
+            // The runtime reports an open event stream as LISTENING; 006 reads that state as ONLINE.
+            status => Emit(output, gate, new { Status = status == "LISTENING" ? "ONLINE" : status }),
             ct,
             () => Emit(output, gate, new { Status = "ONLINE", SalesChanged = true }),
             (id, quantity, version) => Emit(output, gate, new { Status = "ONLINE", Inventory = new { Id = id, Quantity = quantity, Version = version } }),

@@ -314,11 +314,11 @@ public partial class MainWindow
             var result = await centralQa.MutateAsync(centralScope, "EDIT", card.Id,
                 new
                 {
-                    Ean = (string?)null, card.Name, card.Amount, card.Unit, SellingPriceBrutto = card.Price,
-                    card.PackageEan, card.PackageQuantity, card.PrimaryCategoryId, card.TaxClassId,
+                    Ean = (string?)null, card.Name, card.Amount, card.Unit, Price = card.Price,
+                    PackCode = card.PackageEan, PackQuantity = card.PackageQuantity, card.PrimaryCategoryId, card.TaxClassId,
                     card.PurchaseCostBrutto, card.TargetGrossMargin, card.AgeRestricted,
-                    DrsApplicable = card.Drs, card.DrsConfigurationId, card.DrsQuantityPerMerchandiseUnit,
-                    ExpectedVersion = card.Version, RequestId = Guid.NewGuid(), WebshopEnabled = enabled,
+                    Drs = card.Drs, card.DrsConfigurationId, card.DrsQuantityPerMerchandiseUnit,
+                    Version = card.Version, OperationId = Guid.NewGuid(), Webshop = enabled,
                     card.Barcodes
                 }, card);
             // The saved product goes through the normal apply path so version and stock rules

@@ -139,7 +139,7 @@ public partial class MainWindow:Window {
   try {
    // The payload copies every card field and changes only the field being edited, sending along
    // the version the edit was based on.
-   var result=await centralQa.MutateAsync(centralScope,"EDIT",card.Id,new{Ean=legacy?null:product.Ean,card.Name,Amount=field=="Amount"?desired:card.Amount,card.Unit,Price=field=="Price"?desired:card.Price,card.PackageEan,card.PackageQuantity,card.PrimaryCategoryId,card.TaxClassId,card.PurchaseCostBrutto,card.TargetGrossMargin,card.AgeRestricted,card.Drs,card.DrsConfigurationId,card.DrsQuantityPerMerchandiseUnit,card.Version,OperationId=Guid.NewGuid(),Barcodes=barcodes},card);
+   var result=await centralQa.MutateAsync(centralScope,"EDIT",card.Id,new{Ean=legacy?null:product.Ean,card.Name,Amount=field=="Amount"?desired:card.Amount,card.Unit,Price=field=="Price"?desired:card.Price,PackCode=card.PackageEan,PackQuantity=card.PackageQuantity,card.PrimaryCategoryId,card.TaxClassId,card.PurchaseCostBrutto,card.TargetGrossMargin,card.AgeRestricted,card.Drs,card.DrsConfigurationId,card.DrsQuantityPerMerchandiseUnit,card.Version,OperationId=Guid.NewGuid(),Barcodes=barcodes},card);
    ApplyCentralProduct(result.Product??throw new InvalidDataException("Không nhận được mặt hàng đã lưu."),result.Stock);DrainOfflineSalesAsync();
   } finally {centralSavePending=false;RefreshCentralStatus();}
  }

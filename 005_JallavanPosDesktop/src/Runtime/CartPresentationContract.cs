@@ -23,7 +23,7 @@ public static class CartPresentationProjector
     public static CartPresentationSnapshot Project(IEnumerable<CartLineModel> lines, SettlementKind settlement = SettlementKind.CASH)
     {
         var local = lines.ToArray();
-        // Each line's discounted unit price is passed as UnitPrice minus Discount. Post-paid
+        // Each line's discounted unit price is passed as UnitPrice minus Discount. Cash
         // settlement passes 5 as the rounding argument; every other settlement passes null.
         var pricing = CartPricingCalculator.Calculate(new CartPricingInput("HUF", null,
             local.Select(x => new CartPricingLineInput(x.Quantity, x.UnitPrice, x.UnitPrice - x.Discount, x.DiscountSource, x.DrsFee, x.DrsQuantityPerMerchandiseUnit)).ToArray(),

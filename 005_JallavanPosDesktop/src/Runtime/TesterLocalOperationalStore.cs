@@ -255,7 +255,7 @@ UPDATE product_outbox SET state='RETRY',next_attempt_at=NULL WHERE state='SYNCIN
             var barcodeCount = Convert.ToInt32(counts[1]);
             var currentProjectionHash = await ProjectionHash(c,null,ct);
             // Any drift between the stored manifest and live counts or projection hash downgrades
-            // to DEGRADED rather than RECOVERY_REQUIRED, since the file itself is readable.
+            // to REPAIR_REQUIRED rather than RECOVERY_REQUIRED, since the file itself is readable.
             var health = manifest is null || Convert.ToInt32(manifest[0])!=productCount || Convert.ToInt32(manifest[1])!=barcodeCount || !string.Equals(Convert.ToString(manifest[2]),currentProjectionHash,StringComparison.Ordinal) ? LocalOperationalHealth.REPAIR_REQUIRED : LocalOperationalHealth.HEALTHY;
             return new(health,productCount,barcodeCount,Convert.ToInt64(scope[4]),Convert.ToInt32(counts[2]),Convert.ToInt32(counts[3]),health==LocalOperationalHealth.HEALTHY?"LOCAL_INTEGRITY_PASS":"LOCAL_MANIFEST_MISMATCH",started.Elapsed);
         }

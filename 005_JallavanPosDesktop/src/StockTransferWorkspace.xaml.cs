@@ -53,7 +53,7 @@ var dispatched=transfer.Lines.Sum(x=>x.Dispatched);var remaining=transfer.Lines.
 DispatchedQuantity.Text=$"{dispatched:0.######} db";RemainingLabel.Text=$"ÚTON: {remaining:0.######} db";
 ActionButton.Content=transfer.Status switch{StockTransferStatus.DRAFT=>"ÁTADÁS BEKÜLDÉSE",StockTransferStatus.SUBMITTED=>"TELJES ÁTADÁS INDÍTÁSA",StockTransferStatus.DISPATCHED or StockTransferStatus.PARTIALLY_RECEIVED=>"FIZIKAI ÁTVÉTEL RÖGZÍTÉSE",_=>"VÁLTOZTATHATATLAN ELŐZMÉNY"};
 // Enabling relies on the declared order of StockTransferStatus: every status up to
-// PartiallyReceived still has a next step, and anything declared after it is treated as read-only
+// PARTIALLY_RECEIVED still has a next step, and anything declared after it is treated as read-only
 // history.
 ActionButton.IsEnabled=transfer.Status<=StockTransferStatus.PARTIALLY_RECEIVED;
 }

@@ -22,7 +22,7 @@ public static class UpdateUiPolicy
     {
         var definition = registry.Find("TERMINAL_IDENTITY");
         // The terminal identity capability counts only when it is registered, enabled by default
-        // and has the Required access model; a missing registry entry yields false.
+        // and has the REQUIRED_CORE access model; a missing registry entry yields false.
         return definition is not null && definition.DefaultEnabled && definition.AccessModel == Jallavan.Domain.CapabilityAccessModel.REQUIRED_CORE;
     }
 }
@@ -61,7 +61,7 @@ public static class PosRuntimeReadinessPolicy
 {
     /// <summary>
     /// Every provisioning check must pass on each call. A terminal that was ready before stays
-    /// usable even when the full readiness evaluation no longer returns CashierReady.
+    /// usable even when the full readiness evaluation no longer returns READY.
     /// </summary>
     public static bool CashierUsable(ProvisioningEvidence evidence, bool previouslyReady) => evidence.Activated && evidence.ScopeVerified && evidence.SnapshotApplied && evidence.IntegrityPass && evidence.OwnSequenceRecovered && evidence.ConfigurationValid && evidence.RuntimeComponentsPresent && evidence.UpdateAgentHealthy && evidence.CheckpointValid && (previouslyReady || ProvisioningReadiness.Evaluate(evidence) == PosProvisioningStage.READY);
 }

@@ -300,7 +300,7 @@ public sealed class SalesShellViewModel : INotifyPropertyChanged
     {
         Workspace.Payment.SetMethod(method);
         // The total is re-projected for the chosen method; anything other than exactly "CASH" is
-        // settled as Element.
+        // settled as NON_CASH.
         Workspace.Payment.SetTotal(CartPresentationProjector.Project(Cart,method=="CASH"?SettlementKind.CASH:SettlementKind.NON_CASH).FinalPayable);
         Changed(string.Empty);
     }

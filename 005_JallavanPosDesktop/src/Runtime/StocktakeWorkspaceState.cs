@@ -79,7 +79,7 @@ public sealed class StocktakeWorkspaceState
     {
         Ensure();
         Apply(await _operations!.GetAsync(_context!, sessionId, ct));
-        // Any status other than FINALIZED, cancelled included, opens in count mode.
+        // Any status other than COMMITTED, cancelled included, opens in count mode.
         Mode = Session!.Status == StocktakeStatus.COMMITTED ? StocktakeWorkspaceMode.FINALIZED : StocktakeWorkspaceMode.COUNT;
     }
 

@@ -13,7 +13,7 @@ if(r.ReleaseId==Guid.Empty||r.Channel!=SoftwareChannel.TESTER||r.Product!="JALLA
 if(r.Bytes is <=0 or >2147483648L||r.Sha256.Length!=64||r.Sha256.Any(c=>!char.IsAsciiHexDigit(c)))throw new InvalidOperationException("UPDATE_ARTIFACT_INVALID");
 // The download must come from exactly this HTTPS host and default port, at the path that embeds
 // this release's id, with no user info, query or fragment.
-var u=new Uri(r.ArtifactUrl,UriKind.Absolute);if(u.Scheme!=Uri.UriSchemeHttps||u.Host!="api.test.example"||!u.IsDefaultPort||u.UserInfo.Length!=0||u.Query.Length!=0||u.Fragment.Length!=0||u.AbsolutePath!=$"/api/v1/updates/artifacts/{r.ReleaseId:D}")throw new InvalidOperationException("UPDATE_DOWNLOAD_AUTHORITY_INVALID");
+var u=new Uri(r.ArtifactUrl,UriKind.Absolute);if(u.Scheme!=Uri.UriSchemeHttps||u.Host!=PosChannelGuards.TesterCentralHost||!u.IsDefaultPort||u.UserInfo.Length!=0||u.Query.Length!=0||u.Fragment.Length!=0||u.AbsolutePath!=$"/api/v1/updates/artifacts/{r.ReleaseId:D}")throw new InvalidOperationException("UPDATE_DOWNLOAD_AUTHORITY_INVALID");
 if(r.ApiVersion!="v1"||r.ProtocolVersion!="1"||schema<r.MinimumLocalSchema||schema>r.MaximumLocalSchema)throw new InvalidOperationException("UPDATE_COMPATIBILITY_INVALID");
 // An equal version is rejected along with older ones, so the same release cannot be installed
 // twice.

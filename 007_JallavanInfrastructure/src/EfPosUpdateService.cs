@@ -131,7 +131,7 @@ public sealed class EfPosUpdateService : IPosUpdateService
             // operation already finished, so it cannot be restarted.
             var completed=inventory.ActiveOperationId==null&&await db.TerminalSoftwareEvents.AnyAsync(x=>x.DeviceId==scope.DeviceId&&x.OperationId==report.OperationId,ct);
             if(completed)throw new InvalidOperationException("UPDATE_OPERATION_ALREADY_COMPLETED");
-            // A new operation may only begin with a Pending report.
+            // A new operation may only begin with a DOWNLOADING report.
             if(inventory.ActiveOperationId==null&&report.Stage!=PosUpdateStage.CHECKED)throw new InvalidOperationException("UPDATE_OPERATION_NOT_STARTED");
             // Stages must not move backwards within one operation; an unparseable stored state
             // skips this check.
@@ -194,7 +194,7 @@ public sealed class EfPosUpdateService : IPosUpdateService
         // Application artifacts use the short download path; every other role is served under the
         // release-scoped installer path.
         var rolePath=role==SoftwareArtifactRole.UPDATE_PAYLOAD?$"/api/v1/updates/artifacts/{row.Id:D}":$"/api/v1/updates/releases/{row.Id:D}/artifacts/INSTALLER";
-        var apiHost=metadata.Channel==SoftwareChannel.TESTER?"api.test.jallavan.example":"api.jallavan.example";
+        var apiHost=metadata.Channel==SoftwareChannel.TESTER?JallavanEndpointAuthority.TesterCentralHost:JallavanEndpointAuthority.LiveCentralHost;
         return new(row.Id,metadata.Product,metadata.Version,metadata.Channel,metadata.Architecture,artifact.FileName,
             artifact.Bytes,artifact.Sha256,"https://"+apiHost+rolePath,artifact.SigningStatus,artifact.SignatureThumbprint,
             metadata.Notes,metadata.MinimumLocalSchema,metadata.MaximumLocalSchema,metadata.MinimumVersion,metadata.ApiVersion,

@@ -132,7 +132,7 @@ public sealed class EfPosUpdateService : IPosUpdateService
             var completed=inventory.ActiveOperationId==null&&await db.TerminalSoftwareEvents.AnyAsync(x=>x.DeviceId==scope.DeviceId&&x.OperationId==report.OperationId,ct);
             if(completed)throw new InvalidOperationException("UPDATE_OPERATION_ALREADY_COMPLETED");
             // A new operation may only begin with a DOWNLOADING report.
-            if(inventory.ActiveOperationId==null&&report.Stage!=PosUpdateStage.CHECKED)throw new InvalidOperationException("UPDATE_OPERATION_NOT_STARTED");
+            if(inventory.ActiveOperationId==null&&report.Stage!=PosUpdateStage.DOWNLOADING)throw new InvalidOperationException("UPDATE_OPERATION_NOT_STARTED");
             // Stages must not move backwards within one operation; an unparseable stored state
             // skips this check.
             if(inventory.ActiveOperationId!=null&&Enum.TryParse<PosUpdateStage>(inventory.UpdateState,out var previousStage)&&report.Stage<previousStage)

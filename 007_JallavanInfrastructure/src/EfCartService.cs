@@ -137,7 +137,7 @@ public sealed class EfCartService(FoundationDbContext db)
             // Reduction order: portions with no exclusive discount go first, then the highest
             // applied unit price, then line-discount before cart-discount portions, then the
             // oldest. The Id comes last, so the same input always trims the same portions.
-            var ordered = portions.OrderBy(x => x.ExclusiveDiscountSource != CartDiscountSource.NONE ? 1 : 0).ThenByDescending(x => x.AppliedUnitPriceBrutto).ThenBy(x => x.ExclusiveDiscountSource == CartDiscountSource.CART ? 1 : 0).ThenBy(x => x.CreatedAt).ThenBy(x => x.Id).ToArray();
+            var ordered = portions.OrderBy(x => x.ExclusiveDiscountSource != CartDiscountSource.NONE ? 1 : 0).ThenByDescending(x => x.AppliedUnitPriceBrutto).ThenBy(x => x.ExclusiveDiscountSource == CartDiscountSource.NONE ? 1 : 0).ThenBy(x => x.CreatedAt).ThenBy(x => x.Id).ToArray();
             foreach (var portion in ordered)
             {
                 if (remaining <= 0) break;

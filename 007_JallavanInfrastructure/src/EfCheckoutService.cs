@@ -167,7 +167,7 @@ internal static(decimal Base,decimal LineDiscount,decimal Promotion,decimal Cart
    case CartDiscountSource.LINE when x.DiscountPercent is null||x.PromotionId is not null:
    case CartDiscountSource.PROMOTION when x.DiscountPercent is not null||x.PromotionId is null||x.PromotionReservationId is null:
    case CartDiscountSource.MANUAL_AKCIO when x.DiscountPercent is not null||x.PromotionId is null:
-   case CartDiscountSource.CART when x.DiscountPercent is not null||x.PromotionId is not null||x.PromotionReservationId is not null:
+   case CartDiscountSource.NONE when x.DiscountPercent is not null||x.PromotionId is not null||x.PromotionReservationId is not null:
     throw new InvalidOperationException("Discount stacking/evidence violation.");
   }}}}
  static bool Same(CartTotals x,Cart c)=>x.Currency==c.Currency&&x.BaseMerchandise==c.BaseMerchandiseTotal&&x.LineDiscount==c.LineDiscountTotal&&x.PromotionDiscount==c.PromotionDiscountTotal&&x.CartDiscount==c.CartDiscountTotal&&x.MerchandisePayable==c.MerchandisePayableTotal&&x.Drs==c.DrsTotal&&x.Calculated==c.CalculatedTotal&&x.RoundingAdjustment==c.RoundingAdjustment&&x.FinalPayable==c.FinalPayableTotal;

@@ -64,9 +64,9 @@ public sealed class EfReceiptService {
         Scope(tenantId);var receipt=await db.Receipts.SingleAsync(x=>x.Id==receiptId,ct);
         var lines=await db.SaleLines.Where(x=>x.SaleId==receipt.SaleId).OrderBy(x=>x.Id).ToListAsync(ct);
         var portions=await db.SalePricingPortions.Where(x=>x.SaleId==receipt.SaleId).OrderBy(x=>x.Id).ToListAsync(ct);
-        // Portions carrying the cart discount share carry a flag to the document; the other values
-        // do not.
-        var documents=lines.Select(line=>new ReceiptDocumentLine(line.ProductId,line.DisplaySnapshot,line.BaseNameSnapshot,line.AmountSnapshot,line.UnitSnapshot,line.BarcodeValueSnapshot,line.Quantity,line.MerchandisePayableTotal,line.TaxClassIdSnapshot,line.TaxRateSnapshot,line.DrsApplicable,line.DrsConfigurationIdSnapshot,line.DrsFeeSnapshot,line.DrsQuantity,line.DrsTotal,line.FinalLineContribution,portions.Where(x=>x.SaleLineId==line.Id).Select(x=>new ReceiptDocumentPricingPortion(x.Quantity,x.BaseUnitPriceBrutto,x.AppliedUnitPriceBrutto,x.DiscountSource,x.LineDiscountTotal,x.PromotionDiscountTotal,x.CartDiscountTotal,x.MerchandisePayableTotal,x.DiscountSource==CartDiscountSource.CART)).ToArray(),false,"REGISTERED_PRODUCT",null)).ToList();
+        // Portions with no discount of their own, the ones a cart discount reaches, carry a flag to
+        // the document; the other values do not.
+        var documents=lines.Select(line=>new ReceiptDocumentLine(line.ProductId,line.DisplaySnapshot,line.BaseNameSnapshot,line.AmountSnapshot,line.UnitSnapshot,line.BarcodeValueSnapshot,line.Quantity,line.MerchandisePayableTotal,line.TaxClassIdSnapshot,line.TaxRateSnapshot,line.DrsApplicable,line.DrsConfigurationIdSnapshot,line.DrsFeeSnapshot,line.DrsQuantity,line.DrsTotal,line.FinalLineContribution,portions.Where(x=>x.SaleLineId==line.Id).Select(x=>new ReceiptDocumentPricingPortion(x.Quantity,x.BaseUnitPriceBrutto,x.AppliedUnitPriceBrutto,x.DiscountSource,x.LineDiscountTotal,x.PromotionDiscountTotal,x.CartDiscountTotal,x.MerchandisePayableTotal,x.DiscountSource==CartDiscountSource.NONE)).ToArray(),false,"REGISTERED_PRODUCT",null)).ToList();
         var generic=await db.GenericSaleLines.Where(x=>x.SaleId==receipt.SaleId).OrderBy(x=>x.Id).ToListAsync(ct);
         // Generic lines have no product data or deposit fees, and are shown as one undiscounted
         // portion carrying only their cart discount share.

@@ -99,4 +99,20 @@ public sealed class CheckoutTests(TestDatabase database)
         var lines = await read.SaleLines.Where(x => x.SaleId == sale.Id).ToListAsync();
         Assert.Equal((90m, 810m), (lines.Sum(x => x.CartDiscountTotal), sale.FinalPayableTotal));
     }
+
+    [Fact]
+    public async Task Finalize_refuses_a_portion_without_a_discount_of_its_own_that_carries_discount_evidence()
+    {
+        var (w, _, _) = await ShopAsync(database);
+        var cart = await ScannedCartAsync(w, 1);
+        await using var db = w.Db();
+        var checkout = new EfCheckoutService(db, w.Clock);
+        var prepared = (await checkout.PrepareAsync(new PrepareCheckoutCommand(w.Tenant.Id, w.Store.Id, w.Terminal.Id, cart.Id, PaymentMethod.CASH, Guid.NewGuid(), cart.Version))).Cart;
+        await db.Database.ExecuteSqlInterpolatedAsync($"UPDATE jallavan.cart_pricing_portions SET discount_percent = 5 WHERE cart_id = {cart.Id}");
+        db.ChangeTracker.Clear();
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => checkout.FinalizeAsync(new FinalizeSaleCommand(w.Tenant.Id, w.Store.Id,
+            w.Terminal.Id, cart.Id, PaymentMethod.CASH, prepared.FinalPayableTotal, "HUF", Guid.NewGuid(), prepared.Version)));
+        Assert.Equal("Discount stacking/evidence violation.", error.Message);
+    }
 }

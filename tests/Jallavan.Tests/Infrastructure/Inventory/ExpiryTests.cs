@@ -1,0 +1,33 @@
+using Jallavan.Application;
+using Jallavan.Domain;
+using Jallavan.Infrastructure;
+using Microsoft.EntityFrameworkCore;
+
+namespace Jallavan.Tests.Infrastructure.Inventory;
+
+[Collection(TestDatabase.Collection)]
+public sealed class ExpiryTests(TestDatabase database)
+{
+    [Fact]
+    public async Task A_lot_near_expiry_raises_one_advisory_that_a_repeated_evaluation_reuses()
+    {
+        var w = new InventoryWorld(database, "Expiry");
+        var milk = w.AddProduct("Milk", 4m);
+        var manager = new LotActor("manager", PlatformRole.MANAGER);
+        await using var db = w.Db();
+        await new EfLotPolicyService(db, w.Clock).ConfigureAsync(new ConfigureLotPolicyCommand(w.Tenant.Id, LotPolicyScope.STORE, w.Store.Id, null, null,
+            new LotPolicyValues(LotTrackingMode.OPTIONAL, true, true, 30, 14, null, null, null, null, null, null), manager, "expiry tests", Guid.NewGuid()));
+        var balance = await db.InventoryBalances.AsNoTracking().SingleAsync(x => x.ProductId == milk.Id);
+        await new EfLotAuthorityService(db, w.Clock).BaselineAsync(new BaselineProductLotsCommand(w.Tenant.Id, w.Store.Id, milk.Id, balance.Version,
+            [new LotBaselineItem(null, 4m, DateOnly.FromDateTime(DateTime.UtcNow).AddDays(5))], 0m, manager, Guid.NewGuid(), "counted lots"));
+        var expiry = new EfExpiryManagementService(db, w.Clock);
+
+        var first = await expiry.EvaluateStoreAsync(w.Tenant.Id, w.Store.Id, manager, Guid.NewGuid());
+        var again = await expiry.EvaluateStoreAsync(w.Tenant.Id, w.Store.Id, manager, Guid.NewGuid());
+
+        var advisory = Assert.Single(first);
+        Assert.Equal((CommercialAdvisoryType.EXPIRY_WARNING, CommercialAdvisoryStatus.ACTIVE), (advisory.Type, advisory.Status));
+        Assert.Equal(advisory.Id, Assert.Single(again).Id);
+        Assert.Equal(1, await db.CommercialAdvisories.CountAsync(x => x.ProductId == milk.Id));
+    }
+}

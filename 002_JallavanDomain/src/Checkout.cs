@@ -54,9 +54,9 @@ public decimal MerchandisePayableTotal{get;private set;}
 }
 /// <summary>
 /// A payment must settle the sale in full and in the sale currency, so split or partial payments
-/// are rejected. Transfers start as manually confirmed and every other method as recorded.
+/// are rejected. Transfers start as pending, to be confirmed by hand, and every other method as completed.
 /// </summary>
-public sealed class Payment:Entity{public string Currency{get;private set;}="";private Payment(){}public Payment(Sale sale,PaymentMethod method,decimal amount,string currency,DateTimeOffset recordedAt,string? externalReference=null){if(amount!=sale.FinalPayableTotal||currency!=sale.Currency)throw new InvalidOperationException("Payment must exactly settle Sale.");TenantId=sale.TenantId;SaleId=sale.Id;Method=method;Status=method==PaymentMethod.TRANSFER?PaymentStatus.MANUALLY_CONFIRMED:PaymentStatus.COMPLETED;SettlementAmount=amount;Currency=currency;RecordedAt=Guard.Utc(recordedAt);ExternalReference=Guard.OptionalText(externalReference,200);}
+public sealed class Payment:Entity{public string Currency{get;private set;}="";private Payment(){}public Payment(Sale sale,PaymentMethod method,decimal amount,string currency,DateTimeOffset recordedAt,string? externalReference=null){if(amount!=sale.FinalPayableTotal||currency!=sale.Currency)throw new InvalidOperationException("Payment must exactly settle Sale.");TenantId=sale.TenantId;SaleId=sale.Id;Method=method;Status=method==PaymentMethod.TRANSFER?PaymentStatus.PENDING:PaymentStatus.COMPLETED;SettlementAmount=amount;Currency=currency;RecordedAt=Guard.Utc(recordedAt);ExternalReference=Guard.OptionalText(externalReference,200);}
 /// <summary>
 /// Offline payments default to cash and always take the sale's own total and currency, so they
 /// always pass the settlement check.

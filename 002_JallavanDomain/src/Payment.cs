@@ -4,4 +4,4 @@ public enum PaymentMethod { CASH, CARD, TRANSFER, VOUCHER }
 /// <summary>
 /// COMPLETED is first, so an unassigned payment status reads as completed rather than PENDING.
 /// </summary>
-public enum PaymentStatus { COMPLETED, PENDING, MANUALLY_CONFIRMED }
+public enum PaymentStatus { COMPLETED, PENDING }

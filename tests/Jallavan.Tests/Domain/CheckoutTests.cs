@@ -102,8 +102,8 @@ public class CheckoutTests
     [Theory]
     [InlineData(PaymentMethod.CASH, PaymentStatus.COMPLETED)]
     [InlineData(PaymentMethod.CARD, PaymentStatus.COMPLETED)]
-    [InlineData(PaymentMethod.TRANSFER, PaymentStatus.MANUALLY_CONFIRMED)]
-    public void Transfers_start_manually_confirmed_and_other_methods_completed(PaymentMethod method, PaymentStatus status) =>
+    [InlineData(PaymentMethod.TRANSFER, PaymentStatus.PENDING)]
+    public void Transfers_start_pending_and_other_methods_completed(PaymentMethod method, PaymentStatus status) =>
         Assert.Equal(status, new Payment(Checkout(NewCart()), method, 92m, "HUF", At).Status);
 
     static CartLine Line(Cart cart, decimal quantity = 3m, decimal basePrice = 10m, decimal applied = 10m, Guid? drsConfig = null, decimal fee = 0m, decimal perUnit = 0m) =>

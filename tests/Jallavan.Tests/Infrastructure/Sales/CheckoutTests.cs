@@ -115,4 +115,20 @@ public sealed class CheckoutTests(TestDatabase database)
             w.Terminal.Id, cart.Id, PaymentMethod.CASH, prepared.FinalPayableTotal, "HUF", Guid.NewGuid(), prepared.Version)));
         Assert.Equal("Discount stacking/evidence violation.", error.Message);
     }
+
+    [Fact]
+    public async Task A_transfer_sale_is_finalized_with_its_payment_pending()
+    {
+        var (w, _, _) = await ShopAsync(database);
+        var cart = await ScannedCartAsync(w, 1);
+        await using var db = w.Db();
+        var checkout = new EfCheckoutService(db, w.Clock);
+        var prepared = (await checkout.PrepareAsync(new PrepareCheckoutCommand(w.Tenant.Id, w.Store.Id, w.Terminal.Id, cart.Id, PaymentMethod.TRANSFER, Guid.NewGuid(), cart.Version))).Cart;
+
+        var sold = await checkout.FinalizeAsync(new FinalizeSaleCommand(w.Tenant.Id, w.Store.Id, w.Terminal.Id, cart.Id, PaymentMethod.TRANSFER,
+            prepared.FinalPayableTotal, "HUF", Guid.NewGuid(), prepared.Version));
+
+        await using var read = w.Db();
+        Assert.Equal(PaymentStatus.PENDING, (await read.Payments.SingleAsync(x => x.SaleId == sold.Sale.Id)).Status);
+    }
 }

@@ -1,7 +1,7 @@
 using Jallavan.Domain;
 namespace Jallavan.Application;
 /// <summary>
-/// Every evidence field is optional; Provenance defaults to Manual when not supplied.
+/// Every evidence field is optional; Provenance defaults to MANUAL_MANAGER when not supplied.
 /// </summary>
 public sealed record SupplierMappingEvidence(string? Description = null, string? Barcode = null, decimal? Amount = null, string? Unit = null, bool? Drs = null, Guid? VatClassId = null, string? OrderUnit = null, decimal? PackageMultiplier = null, SupplierMappingProvenance Provenance = SupplierMappingProvenance.MANUAL_MANAGER, string? SourceReference = null);
 /// <summary>

@@ -34,7 +34,7 @@ public sealed class SalePricingPortion:Entity{private SalePricingPortion(){}
 /// Each discount bucket is filled only for the portion's own exclusive source, so a portion carries
 /// at most one kind of discount. Line and promotion discounts are the gap between base and applied
 /// price; the cart discount is a percent of the applied total. Example: quantity 2, base 10,
-/// applied 8, LINE source gives base 20, line discount 4, payable 16. With CART source and 10
+/// applied 8, LINE source gives base 20, line discount 4, payable 16. With NONE source and 10
 /// percent, applied 8 gives cart discount 1.6 and payable 14.4. The cart percent is ignored for any
 /// other source.
 /// </summary>

@@ -38,8 +38,8 @@ public sealed class EfCapabilityService:IEffectiveFeatureService{
   var before=e.Lifecycle;var beforeFrom=e.ValidFromUtc;var beforeUntil=e.ValidUntilUtc;
   e.Change(c.Lifecycle,c.ValidFromUtc,c.ValidUntilUtc,c.OperationId,c.Actor.Type,c.Actor.Reference,c.Reason);
   await db.SaveChangesAsync(ct);await Hit(CapabilityFailurePoint.AFTER_ENTITLEMENT_CURRENT,ct);
-  // Suspended and Revoked get their own mutation types; any other lifecycle is recorded as a plain
-  // Change.
+  // SUSPENDED and ENDED get their own mutation types; any other lifecycle is recorded as
+  // REACTIVATED.
   var type=c.Lifecycle==CapabilityEntitlementLifecycle.SUSPENDED?CapabilityEntitlementMutationType.SUSPENDED:c.Lifecycle==CapabilityEntitlementLifecycle.ENDED?CapabilityEntitlementMutationType.ENDED:CapabilityEntitlementMutationType.REACTIVATED;
   db.Add(new TenantCapabilityEntitlementMutation(e,type,before,e.Lifecycle,beforeFrom,beforeUntil,e.ValidFromUtc,e.ValidUntilUtc,c.OperationId,c.Actor.Type,c.Actor.Reference,c.Reason,fp,clock.UtcNow));
   await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return e;
@@ -115,7 +115,7 @@ public sealed class EfCapabilityService:IEffectiveFeatureService{
    // A missing tenant configuration and an explicit Default state both fall back to the
    // capability's DefaultEnabled.
    if(!(config?.DesiredState switch{CapabilityDesiredState.ENABLED=>true,CapabilityDesiredState.DISABLED=>false,_=>cap.DefaultEnabled}))return memo[key]=Final(false,EffectiveFeatureReason.DISABLED_BY_TENANT);
-   // Only DisabledInStore changes the result here; EnabledInStore cannot turn on a capability that
+   // Only DISABLED changes the result here; ENABLED cannot turn on a capability that
    // the tenant setting has left off.
    if(over?.OverrideState==StoreCapabilityOverrideState.DISABLED)return memo[key]=Final(false,EffectiveFeatureReason.DISABLED_BY_STORE);
    // The first disabled dependency, in registry order, is the one named in the result.

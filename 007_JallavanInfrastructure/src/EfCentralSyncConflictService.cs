@@ -28,7 +28,7 @@ public sealed class EfCentralSyncConflictService(FoundationDbContext db, IClock 
         {
             var shortageIds = await db.InventoryShortages.AsNoTracking().Where(x => x.OperationId == conflict.OperationId).Select(x => x.Id).ToListAsync(cancellationToken);
             if (shortageIds.Count == 0) throw new InvalidOperationException("INVENTORY_RECONCILIATION_EVIDENCE_REQUIRED");
-            // Every shortage for the operation needs at least one Reconciled resolution, and
+            // Every shortage for the operation needs at least one RESOLVED resolution, and
             // Distinct keeps several resolutions of one shortage from counting twice.
             if (await db.InventoryShortageResolutions.AsNoTracking().Where(x => shortageIds.Contains(x.ShortageId) && x.State == InventoryShortageResolutionState.RESOLVED).Select(x => x.ShortageId).Distinct().CountAsync(cancellationToken) != shortageIds.Count) throw new InvalidOperationException("INVENTORY_RECONCILIATION_INCOMPLETE");
         }

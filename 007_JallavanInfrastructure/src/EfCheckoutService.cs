@@ -79,7 +79,7 @@ public sealed class EfCheckoutService(FoundationDbContext db,IClock clock,ICheck
    var demand=lines.GroupBy(x=>x.ProductId).ToDictionary(x=>x.Key,x=>x.Sum(y=>y.Quantity));
    var modes=await new EfInventoryPolicyResolver(db).ResolveAsync(c.TenantId,c.StoreId,demand.Keys,ct);
    var lotPolicies=await new EfLotPolicyResolver(db).ResolveAsync(c.TenantId,c.StoreId,demand.Keys,ct);
-   // Products whose tracking mode is Disabled are not locked and get no stock movement or
+   // Products whose tracking mode is NOT_TRACKED are not locked and get no stock movement or
    // shortage.
    var stockCheckedProducts=demand.Keys.Where(x=>modes[x].Mode!=InventoryTrackingMode.NOT_TRACKED).ToArray();
     var locks=await InventoryCoordinator.LockAsync(db,c.StoreId,stockCheckedProducts,ct);

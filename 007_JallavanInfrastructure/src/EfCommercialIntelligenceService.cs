@@ -220,11 +220,11 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
         var observed = r.ReceivingDate.HasValue ? new DateTimeOffset(r.ReceivingDate.Value.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero) : r.DocumentDate.HasValue ? new DateTimeOffset(r.DocumentDate.Value.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero) : r.FinalizedAtUtc;
         var source = r.ReceivingDate.HasValue ? ObservationDateSource.RECEIVING_DATE : r.DocumentDate.HasValue ? ObservationDateSource.DOCUMENT_DATE : ObservationDateSource.FINALIZED_AT;
         // Age is clamped at zero so future-dated receipts count as fresh. Past the freshness
-        // window the observation is STALE only when policy allows it with a warning, otherwise
-        // UNAVAILABLE.
+        // window the observation is STALE_VISIBLE only when policy allows it with a warning, otherwise
+        // STALE_EXCLUDED.
         int age = Math.Max(0, (now.UtcNow.Date - observed.Date).Days); var freshness = age <= p.FreshnessDays ? ObservationFreshness.FRESH : p.StaleBehavior == CommercialStaleBehavior.VISIBLE ? ObservationFreshness.STALE_VISIBLE : ObservationFreshness.STALE_EXCLUDED;
         // The checks run in order, so a line missing both multiplier and brutto cost reports
-        // UNKNOWN_UNIT. Only COMPARABLE lines reach supplier comparison and cost change.
+        // UNKNOWN_PACKAGE_MULTIPLIER. Only COMPARABLE lines reach supplier comparison and cost change.
         var comparability = l.PackageMultiplier is null ? PurchaseCostComparability.UNKNOWN_PACKAGE_MULTIPLIER : l.BruttoUnit is null ? PurchaseCostComparability.MISSING_BRUTTO_COST : l.AcceptedPhysicalQuantity is null or <= 0 || l.PackageMultiplier <= 0 ? PurchaseCostComparability.INVALID_QUANTITY : l.BruttoUnit < 0 ? PurchaseCostComparability.COMMERCIAL_CONFLICT : PurchaseCostComparability.COMPARABLE;
         var limitation = comparability == PurchaseCostComparability.COMPARABLE ? "Historical merchandise BRUTTO unit cost; not a live quote; unallocated freight/discount excluded." : comparability.ToString();
         return new(l.ReceivingId, r.Reference, l.Id, l.ProductId!.Value, r.SupplierId, l.MappingId!.Value, r.StoreId, observed, source, age, freshness, r.Currency, l.BruttoUnit, l.NetUnit, l.VatRate, l.SupplierQuantity, l.SupplierUnit, l.PackageMultiplier, l.AcceptedPhysicalQuantity, comparability, limitation);

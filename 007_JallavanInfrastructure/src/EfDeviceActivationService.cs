@@ -35,7 +35,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
     public async Task<IssuedDeviceActivationCode> IssueAsync(IssueDeviceActivationCodeCommand c, CancellationToken ct = default)
     {
         if (c.Channel != runtimeChannel) throw new DeviceActivationException("ACTIVATION_CHANNEL_AUTHORITY_MISMATCH");
-        // Only AppOwner, Admin and Owner may issue codes, and the actor must be named.
+        // Only OWNER and ADMIN may issue codes, and the actor must be named.
         if (string.IsNullOrWhiteSpace(c.Actor) || c.ActorRole is not PlatformRole.OWNER and not PlatformRole.ADMIN and not PlatformRole.OWNER)
             throw new UnauthorizedAccessException("MANAGER_REQUIRED");
         // ValidUntilUtc must fall in (now, now + 24h]. An empty OperationId is rejected because it

@@ -155,7 +155,7 @@ public sealed class EfInventoryService
         // otherwise the stored balance reflects movements this check did not read.
         if (previous != balance.LedgerSequence) return Invalid(balance, rows.Count, "Balance ledger sequence differs from active epoch.");
         // A nonzero divergence is only reported, e.g. stored 12 against replayed 10 gives 2 and
-        // NEEDS_RECONCILIATION; nothing is written back.
+        // MISMATCH; nothing is written back.
         var divergence = balance.Quantity - evaluated;
         return new(divergence == 0m ? InventoryReconciliationStatus.MATCH : InventoryReconciliationStatus.MISMATCH,
             evaluated, balance.Quantity, divergence, rows.Count,

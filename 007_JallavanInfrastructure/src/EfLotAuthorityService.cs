@@ -238,7 +238,7 @@ public sealed class EfLotAuthorityService
         var known=projections.Sum(x=>x.RemainingQuantity);
         var u=unlotted?.RemainingQuantity??0;
         // A negative balance is treated as 0 for the partition comparison. For example, a balance
-        // of -2 with no lot or unlotted quantity is Consistent, though the returned delta is
+        // of -2 with no lot or unlotted quantity is MATCH, though the returned delta is
         // computed against the clamp.
         var physicalPartition=Math.Max(balance.Quantity,0);
         // Precedence: a broken chain outranks a missing or broken unlotted projection, which

@@ -15,11 +15,11 @@ public sealed class EfPosUpdateService : IPosUpdateService
     private async Task<SoftwareChannel> AllowedChannel(FoundationDbContext db,DeviceScope scope,CancellationToken ct)
     {
         var live=await db.DeviceInstallationBindings.AsNoTracking().SingleOrDefaultAsync(x=>x.DeviceId==scope.DeviceId&&x.TerminalId==scope.TerminalId&&x.StoreId==scope.StoreId&&x.Status==DeviceInstallationBindingStatus.ACTIVE,ct)??throw new UnauthorizedAccessException("UPDATE_ACTIVE_BINDING_REQUIRED");
-        // The binding's channel must equal the channel this service instance runs on; Test
+        // The binding's channel must equal the channel this service instance runs on; TESTER
         // instances skip the inventory lookup entirely.
         if(live.Channel!=runtimeChannel) throw new UnauthorizedAccessException("UPDATE_CHANNEL_MISMATCH"); if(runtimeChannel==DeviceReleaseChannel.TESTER)return SoftwareChannel.TESTER;
         var lease=await db.TerminalSoftwareInventories.AsNoTracking().SingleOrDefaultAsync(x=>x.DeviceId==scope.DeviceId&&x.TerminalId==scope.TerminalId&&x.StoreId==scope.StoreId,ct);
-        // Live channels need an inventory row that already names Stable or Beta; a missing row or
+        // Live channels need an inventory row that already names STABLE or CANARY; a missing row or
         // any other value denies access.
         if(lease!=null&&Enum.TryParse<SoftwareChannel>(lease.Channel,out var liveChannel)&&(liveChannel==SoftwareChannel.STABLE||liveChannel==SoftwareChannel.CANARY))return liveChannel;
         throw new UnauthorizedAccessException("UPDATE_LIVE_ROLLOUT_NOT_AUTHORIZED");
@@ -191,7 +191,7 @@ public sealed class EfPosUpdateService : IPosUpdateService
             if(role!=SoftwareArtifactRole.UPDATE_PAYLOAD||!descriptor.RootElement.TryGetProperty("fileName",out _))return null;
             return JsonSerializer.Deserialize<PosSoftwareRelease>(row.DescriptorJson,Json);
         }
-        // Application artifacts use the short download path; every other role is served under the
+        // UPDATE_PAYLOAD artifacts use the short download path; every other role is served under the
         // release-scoped installer path.
         var rolePath=role==SoftwareArtifactRole.UPDATE_PAYLOAD?$"/api/v1/updates/artifacts/{row.Id:D}":$"/api/v1/updates/releases/{row.Id:D}/artifacts/INSTALLER";
         var apiHost=metadata.Channel==SoftwareChannel.TESTER?JallavanEndpointAuthority.TesterCentralHost:JallavanEndpointAuthority.LiveCentralHost;

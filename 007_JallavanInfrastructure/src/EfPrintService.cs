@@ -24,7 +24,7 @@ public sealed class EfPrintService
         // check for an existing initial print below cannot race with another insert.
         var receipt=await db.Receipts.FromSqlInterpolated($"SELECT * FROM jallavan.receipts WHERE id={c.ReceiptId} FOR UPDATE").SingleAsync(ct);
         ValidateContext(receipt,c);
-        // Only one INITIAL_RECEIPT job may exist per receipt; any later request for it returns
+        // Only one ORIGINAL_RECEIPT job may exist per receipt; any later request for it returns
         // that job as a replay, even under a new operation id.
         if(c.Type==PrintJobType.ORIGINAL_RECEIPT)
         {
@@ -90,7 +90,7 @@ public sealed class EfPrintService
             await tx.CommitAsync(ct);
             return new(job,null,false,false,"ACTIVE_LEASE");
         }
-        // Reaching here while LEASED means the lease has elapsed, so the open attempt is expired
+        // Reaching here while PROCESSING means the lease has elapsed, so the open attempt is expired
         // and logged under this operation id before a new claim is made.
         if(job.State==PrintJobState.PROCESSING)
         {

@@ -165,7 +165,7 @@ public sealed class EfPromotionService
         // Portions marked deleted, and portions whose line is no longer active, are left out of
         // the totals.
         var inputs=portions.Where(x=>lines.ContainsKey(x.CartLineId)&&_db.Entry(x).State!=EntityState.Deleted).Select(x=>{var line=lines[x.CartLineId];return new CartPricingLineInput(x.Quantity,x.BaseUnitPriceBrutto,x.AppliedUnitPriceBrutto,x.ExclusiveDiscountSource,line.DrsFeeSnapshot,line.DrsQuantityPerMerchandiseUnit);}).ToArray();
-        // Totals are always computed with the DiscardedCart settlement kind.
+        // Totals are always computed with the NON_CASH settlement kind.
         cart.SetTotals(CartPricingCalculator.Calculate(new(cart.Currency,cart.CartDiscountPercent,inputs,SettlementKind.NON_CASH)));
     }
     private Task<LimitedProductPromotion> LockPromotion(Guid id,CancellationToken ct)=>_db.Promotions.FromSqlInterpolated($"SELECT * FROM jallavan.promotions WHERE id={id} FOR UPDATE").SingleAsync(ct);

@@ -14,7 +14,7 @@ public sealed class EfReorderParticipationService(FoundationDbContext db, IClock
   await using var tx=await db.Database.BeginTransactionAsync(IsolationLevel.Serializable,ct);
   await EnsureScope(c.StoreId,c.ProductId,ct);var row=await db.ReorderParticipations.SingleOrDefaultAsync(x=>x.StoreId==c.StoreId&&x.ProductId==c.ProductId,ct);ReorderParticipationAction action;
   // With no row yet, a caller sending an expected version is treated as stale. The first write for
-  // a pair is recorded as Enrolled or OptedOut.
+  // a pair is recorded as ENABLED or EXCLUDED.
   if(row is null){ if(c.ExpectedVersion is not null)throw new DbUpdateConcurrencyException();row=new ReorderParticipation(c.TenantId,c.StoreId,c.ProductId,c.Eligible,c.OperationId,c.Actor.Reference,clock.UtcNow);db.Add(row);action=c.Eligible?ReorderParticipationAction.ENABLED:ReorderParticipationAction.EXCLUDED;}
   else { if(c.ExpectedVersion is not {} v||row.Version!=v)throw new DbUpdateConcurrencyException("Stale Reorder Participation version.");action=c.Eligible?ReorderParticipationAction.RE_ENABLED:ReorderParticipationAction.EXCLUDED;row.Set(c.Eligible,c.OperationId,c.Actor.Reference,clock.UtcNow);}
   // One mutation row is written per operation id, and replays look it up through that id.

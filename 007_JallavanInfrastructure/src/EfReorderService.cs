@@ -197,7 +197,7 @@ public sealed class EfReorderService
             x.Id == c.AdvisoryId && x.Type == CommercialAdvisoryType.REORDER_SUGGESTION &&
             x.StoreId == c.StoreId && x.ProductId == c.ProductId, ct);
         // The draft is refused, with OutcomeChanged set to true, unless the advisory is still
-        // active, its fingerprint matches a fresh calculation, and the state is fully Calculable.
+        // active, its fingerprint matches a fresh calculation, and the state is SUGGEST_ORDER.
         // Limitations or review states do not qualify here.
         if (advisory.Status != CommercialAdvisoryStatus.ACTIVE || advisory.EvidenceFingerprint != Fingerprint(current) || current.State != ReorderResultState.SUGGEST_ORDER)
             return (null, current, true);

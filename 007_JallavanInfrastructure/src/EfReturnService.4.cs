@@ -44,7 +44,7 @@ public sealed partial class EfReturnService
         CancellationToken ct = default)
     {
         Scope(cart.TenantId);
-        // Roles are compared by order, so any role at or above LEAD may approve. An exchange needs
+        // Roles are compared by order, so any role at or above MANAGER may approve. An exchange needs
         // at least one returned item or a positive quick-sale credit.
         if (approver.Role < PlatformRole.MANAGER ||
             quickSaleCredit < 0 ||

@@ -14,7 +14,7 @@ public sealed partial class EfReturnService
     public async Task<ReturnPreparation> PrepareNoReceiptAsync(PrepareNoReceiptReturnCommand c,CancellationToken ct=default)
     {
         Scope(c.TenantId);
-        // No-receipt returns require at least SuperAdmin on the approver, because the credit comes
+        // No-receipt returns require at least ADMIN on the approver, because the credit comes
         // from manually approved unit values rather than a sale.
         if(c.Approver.Role<PlatformRole.ADMIN)throw new UnauthorizedAccessException("Manager approval required for no-receipt Return.");
         if(c.Quantity<=0||c.ApprovedReturnUnitValueBrutto<0||c.ApprovedDrsUnitValue<0)throw new ArgumentOutOfRangeException();

@@ -11,7 +11,7 @@ public sealed class EfStocktakeService(FoundationDbContext db,IClock clock,IInve
 var loadedTenant=await _db.Tenants.SingleAsync(x=>x.Id==c.TenantId,ct);var tenant=loadedTenant;var loadedStore=await _db.Stores.SingleAsync(x=>x.Id==c.StoreId,ct);var store=loadedStore;if(store.TenantId!=c.TenantId||store.Status!=RecordStatus.ACTIVE)throw new InvalidOperationException("Store is not active for tenant.");
 using var tx=await _db.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted,ct);try
 {var balanceIds=await _db.InventoryBalances.AsNoTracking().Where(x=>x.StoreId==c.StoreId).Select(x=>x.ProductId).ToArrayAsync(ct);var modes=await new EfInventoryPolicyResolver(_db).ResolveAsync(c.TenantId,c.StoreId,balanceIds,ct);
-// Only products whose balance exists in this store and whose tracking mode is not NONE can be
+// Only products whose balance exists in this store and whose tracking mode is not NOT_TRACKED can be
 // counted. They are sorted so lines are created in a stable order.
 var eligible=balanceIds.Where(x=>modes[x].Mode!=InventoryTrackingMode.NOT_TRACKED).OrderBy(x=>x).ToArray();
 // Explicitly listed products must all be trackable, otherwise the request fails. An empty

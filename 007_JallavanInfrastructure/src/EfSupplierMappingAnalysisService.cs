@@ -47,7 +47,7 @@ public async Task<ReceivingMappingResolution> ResolveForReceivingAsync(Guid tena
  // States are checked in a fixed precedence: an inactive supplier first, then an unresolvable
  // product, then a missing package multiplier when conversion is required, and only then blocking
  // conflicts. A merged product resolves to its merge target, and any other non-active status
- // yields PRODUCT_UNRESOLVED.
+ // yields PRODUCT_INVALID.
  var conflicts=Conflicts(probe,mapping,product);ReceivingMappingState s=supplier.Status!=SupplierStatus.ACTIVE?ReceivingMappingState.SUPPLIER_INACTIVE:selectable==null?ReceivingMappingState.PRODUCT_INVALID:probe.PackageConversionRequired&&mapping.PackageMultiplier==null?ReceivingMappingState.PACKAGE_REVIEW_REQUIRED:!conflicts.Any(x=>x.Severity==SupplierConflictSeverity.CRITICAL)?ReceivingMappingState.MAPPED:ReceivingMappingState.EVIDENCE_CONFLICT;
  return new(s,supplierId,code,mapping.Id,mapping.Version,mapping.ProductId,selectable,mapping.PackageMultiplier,mapping.OrderUnit,conflicts);
 }

@@ -38,7 +38,7 @@ var previouslyTracked=await context.InventoryPolicyMutations.AnyAsync(x=>x.Polic
 var hasBalance=c.Scope==InventoryPolicyScope.TENANT?await context.InventoryBalances.AnyAsync(ct)
 :c.Scope==InventoryPolicyScope.STORE?await context.InventoryBalances.AnyAsync(x=>x.StoreId==store,ct)
 :await context.InventoryBalances.AnyAsync(x=>x.ProductId==product,ct);
-// Leaving Untracked is refused if this policy ever recorded a tracked mode or any balance already
+// Leaving NOT_TRACKED is refused if this policy ever recorded a tracked mode or any balance already
 // exists in scope. For a tenant scope, any balance row counts.
 if(previouslyTracked||hasBalance)throw new InvalidOperationException("INVENTORY_REACTIVATION_REQUIRES_REBASELINE_POLICY");
 }
@@ -65,7 +65,7 @@ var policies=await context.InventoryTrackingPolicies.AsNoTracking().Where(x=>(x.
 var store=policies.SingleOrDefault(x=>x.Scope==InventoryPolicyScope.STORE&&x.StoreId==storeId);
 var tenant=policies.SingleOrDefault(x=>x.Scope==InventoryPolicyScope.TENANT);
 // Product overrides store, which overrides tenant. With no policy at any level, the product
-// resolves to Untracked with null source fields.
+// resolves to NOT_TRACKED with null source fields.
 return ids.ToDictionary(id=>id,id=>{var source=policies.SingleOrDefault(x=>x.Scope==InventoryPolicyScope.PRODUCT&&x.ProductId==id)??store??tenant;return new EffectiveInventoryPolicy(id,source?.Mode??InventoryTrackingMode.NOT_TRACKED,source?.Scope,source?.Id,source?.Version);});
 }
 }

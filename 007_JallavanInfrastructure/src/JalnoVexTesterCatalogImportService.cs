@@ -117,7 +117,7 @@ public sealed partial class JalnoVexTesterCatalogImportService : IJalnoVexTester
         var policy = await _db.InventoryTrackingPolicies.AsNoTracking().SingleOrDefaultAsync(x => x.Scope == InventoryPolicyScope.STORE && x.StoreId == c.StoreId, ct);
         if (policy is not null)
         {
-            // An existing store policy that is Disabled stops the import. Advisory or other
+            // An existing store policy that is NOT_TRACKED stops the import. TRACKED_ADVISORY or other
             // existing modes are kept as they are and never overwritten.
             if (policy.Mode == InventoryTrackingMode.NOT_TRACKED) throw new InvalidOperationException("JALNOVEX_TESTER_STORE_INVENTORY_REBASELINE_REQUIRED");
             return;

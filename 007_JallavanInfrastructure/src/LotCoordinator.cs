@@ -47,7 +47,7 @@ SELECT p.* FROM jallavan.lot_projections p JOIN jallavan.inventory_lots l ON l.i
         // above but can never be sold from.
         bool Eligible(InventoryLot lot)=>!lot.Blocked && (lot.ExpiryDate is null || !LotExpiryRules.IsExpired(lot.ExpiryDate.Value,businessDate));
         var eligible=rows.Where(x=>Eligible(lots[x.LotId])).ToArray();
-        // Unlotted stock adds to capacity only under FefoPositionFirst; otherwise it is never
+        // Unlotted stock adds to capacity only under ALLOW_AFTER_KNOWN_LOTS; otherwise it is never
         // consumed here.
         var capacity=eligible.Sum(x=>x.RemainingQuantity)+(policy.UnlottedSalePolicy==UnlottedSalePolicy.ALLOW_AFTER_KNOWN_LOTS ? unlotted.RemainingQuantity : 0);
         if(capacity<quantity && policy.TrackingMode==LotTrackingMode.REQUIRED && !allowPhysicalPosShortfall) throw new InvalidOperationException("INSUFFICIENT_ELIGIBLE_LOT_QUANTITY");
@@ -288,7 +288,7 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={line.StoreId} AND product
             .Where(x=>x.StocktakeLineId==line.Id && x.Accepted && x.AuthorityEpochId==epoch)
             .OrderByDescending(x=>x.CountedAtUtc).ThenByDescending(x=>x.Id).ToListAsync(ct);
         var accepted=counts.GroupBy(x=>new{x.Target,x.LotId}).Select(x=>x.First()).ToArray();
-        // No lot counts demotes the authority to PendingBaseline in optional mode, so later writes
+        // No lot counts demotes the authority to NEEDS_BASELINE in optional mode, so later writes
         // skip lot tracking until re-baselined.
         if(accepted.Length==0)
         {

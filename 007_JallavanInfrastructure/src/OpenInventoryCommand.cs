@@ -3,7 +3,7 @@ using Jallavan.Domain;
 namespace Jallavan.Infrastructure;
 
 /// <summary>
-/// Opens stock for one product at one store; Origin defaults to NormalOperation when omitted.
+/// Opens stock for one product at one store; Origin defaults to ADJUSTMENT when omitted.
 /// </summary>
 public sealed record OpenInventoryCommand(
     Guid TenantId,

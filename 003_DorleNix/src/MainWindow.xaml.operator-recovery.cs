@@ -66,7 +66,7 @@ public partial class MainWindow
                     // A full 5000-row batch means there may be more rows. Paging stops at 9 pages,
                     // and each page must end on a higher SaleId than the last, otherwise the read
                     // is treated as incomplete.
-                    string? continuation=batch[^1].SaleId.ToString("D");for(var page=0;batch.Count>=5000*(page+1);page++){if(page==9)throw new InvalidOperationException("LOCAL_READ_PAGE_BOUND_EXCEEDED");
+                    string? continuation=batch.Count==0?null:batch[^1].SaleId.ToString("D");for(var page=0;batch.Count>=5000*(page+1);page++){if(page==9)throw new InvalidOperationException("LOCAL_READ_PAGE_BOUND_EXCEEDED");
                         var next=await remediation.LoadStartupFenceCandidatesAsync(start,DateTimeOffset.UtcNow.ToString("O"),50000,continuation);if(next.Count==0||next[^1].SaleId.CompareTo(batch[^1].SaleId)<=0)throw new InvalidOperationException("LOCAL_READ_NOT_TOTAL");batch.AddRange(next);continuation=next[^1].SaleId.ToString("D");}
                     localReads.AddRange(batch);
                 }

@@ -107,10 +107,10 @@ public partial class App : System.Windows.Application
                 var evidence = new ProvisioningEvidence(firstRunBindingConfigured, registered, readinessCaughtUp, inventoryCaughtUp, healthy, sequenceRecovered, remediationResolved, configuration, components, agent, health.LastAppliedServerSequence >= 0);
                 var stage = ProvisioningReadiness.Evaluate(evidence);
                 // Usability is judged with the everReady value from before this pass. A terminal
-                // reaching Ready for the first time only affects later passes through the flag
+                // reaching READY for the first time only affects later passes through the flag
                 // stored below.
                 var usable = PosRuntimeReadinessPolicy.CashierUsable(evidence, everReady);
-                // Sticky: once Ready is reached, everReady stays true for the life of this loop
+                // Sticky: once READY is reached, everReady stays true for the life of this loop
                 // even if later stages degrade.
                 everReady |= stage == PosProvisioningStage.READY;
                 ManagedUpdatePaths.Write(readinessPath, new PosRuntimeReadiness(identity.TenantId, identity.StoreId, identity.TerminalId, identity.DeviceId, DorleNix.MainWindow.CurrentSoftwareVersion, stage.ToString(), stage == PosProvisioningStage.READY, everReady, usable, stage == PosProvisioningStage.READY ? "READY" : (usable ? "LOCAL_VERIFIED_DEGRADED" : "NOT_READY"), configuration, components, agent, health.LastAppliedServerSequence, DateTimeOffset.UtcNow));

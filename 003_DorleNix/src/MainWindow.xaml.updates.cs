@@ -24,7 +24,7 @@ public partial class MainWindow
     /// </summary>
     bool OperatorUpdateAuthorized=>operatorSession?.Current is {ExpiresAtUtc.UtcDateTime:var expires}&&expires>DateTime.UtcNow&&operatorSession.Current.Capabilities.Contains("POS_SOFTWARE_UPDATE");
     /// <summary>
-    /// Applying needs the operator permission, a Public channel identity, captured telemetry, and
+    /// Applying needs the operator permission, a LIVE channel identity, captured telemetry, and
     /// the policy check on binding, terminal capability, offer presence and the busy flag.
     /// </summary>
     bool UpdateAuthorized=>OperatorUpdateAuthorized

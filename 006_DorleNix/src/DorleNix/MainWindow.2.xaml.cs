@@ -167,7 +167,7 @@ namespace DorleNix
                        TryParseNumericInput(out var rapidQuantity) && rapidQuantity == 12345M && _cart.Count == 0);
                 ResetNumericInput();
                 OpenSearch();
-                // With search open, digits, plus and Tab must reach the editor. KeyEventProbe must
+                // With search open, digits, plus and Tab must reach the editor. QtKeyboard must
                 // report them as unhandled, and the barcode burst must stay empty.
                 Assert("search digit, plus and Tab keep normal editor routing",
                        !QtKeyboard(Key.D1) && !QtKeyboard(Key.OemPlus) && !QtKeyboard(Key.Tab) && !_barcodeBurst.HasInput);

@@ -63,16 +63,25 @@ public partial class MainWindow
     private PosCustomerResult customers;
     private InvoiceTestLocalResult cache;
 
+    /// <summary>
+    /// Starts the editor's save session while the form still shows the opened card, so a save
+    /// compares the draft with the values the editor opened with.
+    /// </summary>
+    private CentralEditorSession OpenCentralEditorSession(ProductEditorWindow editor, Product product,
+        CentralQaCatalogue.Card? opening, Guid id, Dictionary<string, Guid> openedCategories)
+    {
+        var session = new CentralEditorSession(this, editor, product, opening, id, openedCategories);
+        centralEditorSessions[editor] = session;
+        editor.Closed += (_, _) => centralEditorSessions.Remove(editor);
+        return session;
+    }
+
     private async Task ApplyProductOfflineDraftAsync(ProductEditorWindow editor, Product product,
         CentralQaCatalogue.Card? opening, Guid id, Guid baseId, Guid productOperation, Guid inventoryOperation,
         Guid imageOperation, Dictionary<string, Guid> openedCategories)
     {
         if (!centralEditorSessions.TryGetValue(editor, out var session))
-        {
-            session = new CentralEditorSession(this, editor, product, opening, id, openedCategories);
-            centralEditorSessions[editor] = session;
-            editor.Closed += (_, _) => centralEditorSessions.Remove(editor);
-        }
+            session = OpenCentralEditorSession(editor, product, opening, id, openedCategories);
         await session.SaveAsync(editor.TakeLocalDraft());
     }
 

@@ -204,6 +204,7 @@ public partial class MainWindow:Window {
    await ApplyProductOfflineDraftAsync(editor,product,opening,id,id,productOperation,inventoryOperation,imageOperation,openedCategories);
   });
   if(opening!=null)openedValues=editor.ReadQaEditorValues();
+  OpenCentralEditorSession(editor,product,opening,id,openedCategories);
   if(opening==null&&product.Ean.Length>0)editor.LockCentralEan();
   if(missingCodeFromPosCategory)editor.PresetNoCodeCategory(openedCategory);
   if(opening!=null) editor.ConfigureDeletion(async()=>{

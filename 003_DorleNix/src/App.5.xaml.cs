@@ -39,7 +39,7 @@ public partial class App : System.Windows.Application
         Guid OperationId);
     /// <summary>
     /// Action selects the change; BaseProduct and BaseWebshopEnabled stay null unless a caller
-    /// supplies a prior state.
+    /// supplies a prior state (006 sends it as editBase and webshop).
     /// </summary>
     private sealed record QaCatalogueMutation(
         QaScope Scope,
@@ -47,8 +47,8 @@ public partial class App : System.Windows.Application
         Guid Id,
         JsonElement Body,
         string Cursor,
-        ProductEditorSnapshot? BaseProduct = null,
-        bool? BaseWebshopEnabled = null);
+        [property: System.Text.Json.Serialization.JsonPropertyName("editBase")] ProductEditorSnapshot? BaseProduct = null,
+        [property: System.Text.Json.Serialization.JsonPropertyName("webshop")] bool? BaseWebshopEnabled = null);
     /// <summary>
     /// RequestRoot is optional and defaults to null.
     /// </summary>

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -176,10 +177,18 @@ public partial class App
     /// </summary>
     private static async Task RelayQaCheckoutAsync(string line, StreamWriter output, object gate)
     {
-        QaCheckoutRelay? relay;
+        QaCheckoutRelay? relay = null;
         try { relay = JsonSerializer.Deserialize<QaCheckoutRelay>(line, QaJson); }
-        catch (JsonException) { return; }
-        if (relay is null) return;
+        catch (JsonException) { }
+        // A line that is no relay request is answered too, under the id it names if any, so the
+        // checkout waiting for it fails at once.
+        if (relay is null)
+        {
+            var at = line.IndexOf("\"id\":\"", StringComparison.Ordinal);
+            Guid? id = at >= 0 && Guid.TryParse(line.AsSpan(at + 6, Math.Min(36, line.Length - at - 6)), out var named) ? named : null;
+            Emit(output, gate, new { Status = "ONLINE", CheckoutRequestId = id, CheckoutError = "QA_CHECKOUT_RELAY_INVALID" });
+            return;
+        }
         string? error = null;
         try
         {
@@ -242,7 +251,8 @@ public partial class App
     /// <summary>
     /// Commits one sale from 006's checkout. With the offline authority prepared for this device
     /// the offline-capable gateway takes it (locally when asked, or when Central is out of reach);
-    /// otherwise it goes straight to Central. Failures are written as the reply's Error.
+    /// otherwise a sale not asked to be local goes straight to Central. Failures are written as the
+    /// reply's Error; Rejected only for what Central refused for good, so 006 keeps the sale otherwise.
     /// </summary>
     private static async Task CommitQaSaleAsync(string input, string output)
     {
@@ -254,7 +264,11 @@ public partial class App
         try
         {
             using var session = TesterCentralRuntimeSession.FromActivatedDevice();
+            var cached = TesterCatalogueCache.TryLoad();
+            if (cached is null || request.Scope != new QaScope(cached.TenantId, cached.StoreId, cached.TerminalId, cached.DeviceId))
+                throw new InvalidDataException("QA_SALE_SCOPE_CHANGED");
             var gateway = await OpenQaOfflineGatewayAsync(session, request.Scope, ct);
+            if (gateway is null && request.Local) throw new InvalidDataException("QA_OFFLINE_NOT_PREPARED");
             var committed = gateway is null
                 ? await session.CreateSaleGateway().CommitAsync(request.Submission, ct)
                 : request.Local
@@ -279,7 +293,11 @@ public partial class App
                 ReceiptNumber = "",
                 FinalPayableTotal = 0m,
                 Error = (string?)SafeCode(error),
-                Rejected = error is TesterCentralApiException,
+                // As the offline queue reads Central's answers (HttpOfflineSyncTransport): a 4xx other than
+                // a conflict, an authentication, timeout, protocol or rate answer is final; 5xx is not.
+                Rejected = error is TesterCentralApiException { ResponseStatusCode: var status } && (int)status is >= 400 and < 500
+                    && status is not (HttpStatusCode.Conflict or HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden
+                        or HttpStatusCode.RequestTimeout or HttpStatusCode.UpgradeRequired or HttpStatusCode.TooManyRequests),
             };
         }
         await File.WriteAllTextAsync(output, JsonSerializer.Serialize(result), ct);
@@ -301,11 +319,20 @@ public partial class App
         var attempted = await gateway.FlushAsync(ct);
         var summary = await gateway.SaleLifecycleSummaryAsync(ct);
         var inventory = await gateway.LocalInventoryAsync(ct);
+        // The catalogue's own queue (product changes kept on this device) and the products it
+        // holds are reported beside the sales queue.
+        var products = await OpenQaProductStoreAsync(request.Scope, ct);
+        var catalogue = await products.OutboxDiagnosticsAsync(ct);
+        var changed = new List<object>();
+        foreach (var product in await products.LocalChangesAsync(ct))
+            changed.Add(QaCommerceProjection(product, await products.GetWebshopEnabledAsync(product.ProductId, ct)));
         await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new
         {
             Attempted = attempted,
             Summary = summary,
             Inventory = inventory,
+            Catalogue = new { catalogue.Pending, catalogue.Conflicts, catalogue.LastError },
+            Products = changed,
         }), ct);
     }
 

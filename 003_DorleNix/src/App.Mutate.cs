@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Threading;
 using Jallavan.Application;
+using Jallavan.Pos.Desktop;
 using Jallavan.Pos.Desktop.Runtime;
 
 namespace DorleNix;
@@ -70,6 +71,14 @@ public partial class App
                 }
                 case "STOCK":
                 {
+                    // The tester inventory client serves the Tester edition only; the live POS records the
+                    // correction in its offline queue, which delivers it to Central (HttpOfflineSyncTransport).
+                    if (!PosReleaseIdentity.Current.IsTester && await OpenQaOfflineGatewayAsync(session, mutation.Scope, ct) is { } offline)
+                    {
+                        var local = await offline.AdjustLocalInventoryAsync(Body<PosInventoryAdjustment>(), ct);
+                        result = new { Stock = (decimal?)local.Quantity, StockVersion = (long?)local.Version, Local = true };
+                        break;
+                    }
                     var movement = await session.CreateInventoryGateway().AdjustAsync(Body<PosInventoryAdjustment>(), ct);
                     result = new { Stock = (decimal?)movement.After, StockVersion = (long?)movement.BalanceVersion };
                     break;

@@ -15,7 +15,7 @@ public partial class MainWindow : Window
     private readonly KeyboardWedgeScanner _keyboardScanner = new(TimeSpan.FromMilliseconds(100), 4);
     private bool _centralAvailable = true;
     private bool _customPercentEntryVisible;
-    public MainWindow(string storeName = "MINTA ÜZLET", IQuickReorderActions? reorderActions = null, IPurchasingWorkspaceOperations? purchasingOperations = null, PurchasingSessionContext? purchasingContext = null, Guid? purchasingSupplierId = null, IStocktakeWorkspaceOperations? stocktakeOperations = null, StocktakeWorkspaceContext? stocktakeContext = null, SalesShellViewModel? viewModel = null, IPosProductGateway? productManagement = null, IPosSaleGateway? transactionManagement = null, IPosInventoryGateway? inventoryManagement = null, SyncDiagnostics? syncDiagnostics = null, bool operationalInventory = false, IPosCashGateway? cashManagement = null, PosCashSessionProjection? activeCashSession = null, bool operationalShell = false, Func<CancellationToken, Task<SyncDiagnostics>>? syncDiagnosticsRefresh = null)
+    public MainWindow(string storeName = "MINTA ÜZLET", IQuickReorderActions? reorderActions = null, IPurchasingWorkspaceOperations? purchasingOperations = null, PurchasingSessionContext? purchasingContext = null, Guid? purchasingSupplierId = null, IStocktakeWorkspaceOperations? stocktakeOperations = null, StocktakeWorkspaceContext? stocktakeContext = null, SalesShellViewModel? viewModel = null, IPosProductGateway? productManagement = null, IPosSaleGateway? transactionManagement = null, IPosInventoryGateway? inventoryManagement = null, SyncDiagnostics? syncDiagnostics = null, bool operationalInventory = false, IPosCashGateway? cashManagement = null, PosCashSessionProjection? activeCashSession = null, bool operationalShell = false, Func<CancellationToken, Task<SyncDiagnostics>>? syncDiagnosticsRefresh = null, IStockTransferOperations? transferOperations = null, StockTransferWorkspaceContext? transferContext = null)
     {
         _reorderActions = reorderActions;
         _saleManagement = transactionManagement;
@@ -27,6 +27,7 @@ public partial class MainWindow : Window
         if (identity.IsTester) { TesterBadge.Visibility = Visibility.Visible; TesterBadgeText.Text = "TESZTELŐ / TEST"; }
         if (purchasingOperations is not null && purchasingContext is not null && purchasingSupplierId is not null) MenuWorkspace.ConfigurePurchasing(purchasingOperations, purchasingContext, purchasingSupplierId.Value);
         if (stocktakeOperations is not null && stocktakeContext is not null) MenuWorkspace.ConfigureStocktake(stocktakeOperations, stocktakeContext);
+        if (transferOperations is not null && transferContext is not null) MenuWorkspace.ConfigureTransfer(transferOperations, transferContext);
         if (productManagement is not null) MenuWorkspace.ConfigureProductManagement(productManagement);
         if (transactionManagement is not null) MenuWorkspace.ConfigureTransactions(transactionManagement);
         if (syncDiagnostics is not null) MenuWorkspace.ConfigureSync(syncDiagnostics, syncDiagnosticsRefresh);

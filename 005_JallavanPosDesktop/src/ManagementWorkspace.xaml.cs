@@ -50,6 +50,9 @@ public partial class ManagementWorkspace : UserControl
     public void ConfigureStocktake(IStocktakeWorkspaceOperations operations, StocktakeWorkspaceContext context) =>
         PurchasingPage.ConfigureStocktake(operations, context);
 
+    public void ConfigureTransfer(IStockTransferOperations operations, StockTransferWorkspaceContext context) =>
+        PurchasingPage.ConfigureTransfer(operations, context);
+
     public void ConfigureOperationalInventory(IReadOnlyList<ProductCardModel> products, IPosInventoryGateway? inventoryManagement = null) =>
         PurchasingPage.ConfigureOperationalInventory(products, inventoryManagement);
 

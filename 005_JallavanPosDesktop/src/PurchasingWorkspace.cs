@@ -13,6 +13,7 @@ public partial class PurchasingWorkspace : UserControl
     private string _route = "overview";
     private bool _vietnamese;
     private bool _inventoryProjectionOnly;
+    private bool _operationsConfigured;
     private IPosInventoryGateway? _inventoryManagement;
     private IReadOnlyList<ProductCardModel> _operationalProducts = [];
 
@@ -41,23 +42,31 @@ public partial class PurchasingWorkspace : UserControl
         // referenced here.
         _state = new(operations, context);
         _state.SelectSupplier(supplierId);
+        _operationsConfigured = true;
     }
 
-    public void ConfigureStocktake(IStocktakeWorkspaceOperations operations, StocktakeWorkspaceContext context) =>
+    public void ConfigureStocktake(IStocktakeWorkspaceOperations operations, StocktakeWorkspaceContext context)
+    {
         StocktakePage.Configure(operations, context);
+        _operationsConfigured = true;
+    }
 
-    public void ConfigureTransfer(IStockTransferOperations operations, StockTransferWorkspaceContext context) =>
+    public void ConfigureTransfer(IStockTransferOperations operations, StockTransferWorkspaceContext context)
+    {
         TransferPage.Configure(operations, context);
+        _operationsConfigured = true;
+    }
 
     public void ConfigureOperationalInventory(IReadOnlyList<ProductCardModel> products,
         IPosInventoryGateway? inventoryManagement = null)
     {
         // Projection mode hides the navigation bar, and Tab_Click ignores clicks, so the view
-        // stays pinned to the overview.
-        _inventoryProjectionOnly = true;
+        // stays pinned to the overview. Receiving, stocktake or transfer operations handed in
+        // before keep their tabs reachable.
+        _inventoryProjectionOnly = !_operationsConfigured;
         _inventoryManagement = inventoryManagement;
         _operationalProducts = products;
-        NavigationBar.Visibility = Visibility.Collapsed;
+        if (_inventoryProjectionOnly) NavigationBar.Visibility = Visibility.Collapsed;
         // The list shows a sorted snapshot array, not the passed collection itself.
         InventoryProductList.ItemsSource = products
             .OrderBy(static x => x.Name, StringComparer.CurrentCultureIgnoreCase)

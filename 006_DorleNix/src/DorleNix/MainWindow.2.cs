@@ -35,6 +35,10 @@ public partial class MainWindow : Window
         {
             centralUpdateNotice.Tick += (_, _) =>
             {
+                // The notice lasts one period after the last update: the tick ends it and the dot
+                // shows the synced state again.
+                centralUpdateNotice.Stop();
+                RefreshCentralStatus();
                 // Discovery errors are swallowed so that a failing tick cannot end the notice
                 // timer's dispatcher callback. A null Update leaves the window unchanged.
                 try { if (Jallavan.M2.CentralQaCatalogue.Discover(centralScope).Update is { } next) CommandButton(next); }

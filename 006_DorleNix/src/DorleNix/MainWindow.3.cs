@@ -170,9 +170,9 @@ namespace DorleNix
                 LoadCentralProducts(snapshot);
                 _sales.AddRange(centralSales.Receipts());
                 centralHistoryTimer.Tick += CentralHistoryTimer_Tick;
-                Loaded += RestoreLocalSale_Loaded;
-                Loaded += LoadMissingCentralImagesWhenLive(central);
-                Closed += StopCentralTimers;
+                Loaded += StartCentralHistory;
+                Loaded += StartCentralRefresh;
+                Closed += StopCentral;
             }
 
             foreach (var held in _storage.Load<HeldCart>(_storage.HeldPath))

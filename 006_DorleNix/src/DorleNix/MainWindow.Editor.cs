@@ -88,11 +88,16 @@ public partial class MainWindow
     private Task ShowOfflineProductReviewAsync(Product product)
     {
         // A new product whose code the catalogue already knows is not created a second time; the
-        // product this editor has already saved is not a duplicate of itself.
-        offlineDuplicateWaitsForIntentionalExit = centralScans.ContainsKey(product.Ean)
+        // product this editor has already saved is not a duplicate of itself. The cashier is shown
+        // the code and the product that already holds it.
+        offlineDuplicateWaitsForIntentionalExit = centralScans.TryGetValue(product.Ean, out var owner)
             && !centralEditorSessions.Values.Any(session => ReferenceEquals(session.Product, product));
         if (offlineDuplicateWaitsForIntentionalExit)
-            throw new InvalidDataException(UiLanguage.Choose("Ez a vonalkód már egy másik terméké.", "Mã vạch này đã thuộc về mặt hàng khác."));
+        {
+            var message = UiLanguage.Choose("Ez a vonalkód már egy másik terméké.", "Mã vạch này đã thuộc về mặt hàng khác.");
+            MessageBox.Show($"{message}\n\n{product.Ean}\n{owner.Product.Name} · {owner.Product.Price:N0} Ft", "JALLAVAN POS", MessageBoxButton.OK, MessageBoxImage.Warning);
+            throw new InvalidDataException(message);
+        }
         return Task.CompletedTask;
     }
 

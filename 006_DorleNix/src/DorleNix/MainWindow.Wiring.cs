@@ -33,12 +33,35 @@ public partial class MainWindow
 
     private static void StopCentralSync(CancellationTokenSource lifetime) => lifetime.Cancel();
 
+    /// <summary>The sales history of a central start: the history timer runs from the first frame, with one read at once.</summary>
+    private void StartCentralHistory(object sender, RoutedEventArgs e)
+    {
+        centralHistoryTimer.Start();
+        _ = RefreshCentralHistoryAsync();
+    }
+
+    /// <summary>The device's own state: local stock and a pending local sale, then the pictures a downloaded catalogue lacks.</summary>
+    private void StartCentralRefresh(object sender, RoutedEventArgs e)
+    {
+        RestoreLocalSale_Loaded(sender, e);
+        LoadMissingCentralImagesWhenLive(centralQa)(sender, e);
+    }
+
+    /// <summary>Stops every central timer (history, offline authority refresh, update notice) and releases the device's sales folder.</summary>
+    private void StopCentral(object? sender, EventArgs e)
+    {
+        centralUpdateNotice.Stop();
+        StopCentralTimers(sender, e);
+    }
+
     private void StartWebshopIndicator()
     {
-        // Started once, on the first ONLINE status; the watch ends when the window closes.
+        // Started once, on the first ONLINE status, as the web Central session of this terminal: the
+        // watch is restarted like the catalogue watch whenever its process ends, until the window closes.
         if (webshopIndicatorStarted || centralQa is null || centralScope is null) return;
         webshopIndicatorStarted = true;
-        _ = centralQa.WatchWebshopTestAsync(centralScope, RenderWebshopBadge, webshopBadgeStop.Token);
+        var session = WebCentralHandoff.OpenSession(webshopBadgeStop);
+        _ = CentralWatchRecovery.RunAsync(token => centralQa.WatchWebshopTestAsync(centralScope, RenderWebshopBadge, token), () => { }, () => false, session);
     }
 
     /// <summary>Marks the menu button when a newer POS release is published.</summary>

@@ -569,8 +569,8 @@ public partial class MainWindow
                     _ = LoadMissingCentralImagesAsync();
                     _ = RefreshReceiptSettingsAsync();
                 }
-                // The history timer is started only on the first ONLINE status, so a later status
-                // repeat does not start a second refresh loop.
+                // The history timer runs from Loaded (StartCentralHistory); an ONLINE status starts it
+                // only when it is not running, so a later status repeat does not start a second loop.
                 if (message.Status == "ONLINE" && !centralHistoryTimer.IsEnabled)
                 {
                     centralHistoryTimer.Start();

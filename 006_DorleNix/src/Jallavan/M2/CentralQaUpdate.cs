@@ -13,7 +13,9 @@ namespace Jallavan.M2;
 /// </summary>
 internal static class CentralQaUpdate
 {
-    private static readonly Uri ReleaseRoot = new("https://releases.example/live-pos-releases/");
+    /// <summary>The release folder: JALLAVAN_POS_RELEASES_URL when set (with a closing '/'), else the published one.</summary>
+    private static readonly Uri ReleaseRoot = new(Environment.GetEnvironmentVariable("JALLAVAN_POS_RELEASES_URL") is { Length: > 0 } root
+        ? root : "https://releases.example/live-pos-releases/");
     /// <summary>
     /// Redirects are not followed, so a manifest or installer is only ever fetched from under
     /// ReleaseRoot; the infinite client timeout leaves each call's limit to its own cancellation

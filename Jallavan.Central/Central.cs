@@ -47,9 +47,10 @@ public sealed class Central(TenantDbContextFactory factory, IClock clock, Centra
     }
 
     /// <summary>
-    /// The operator working on the device: the latest open operator session that this device and
-    /// credential hold (operators/login), with the login and the role of its membership. Routes whose
-    /// services require an actor take it from here; none is granted without a session.
+    /// Who acts on the device: the latest open operator session that this device and credential hold
+    /// (operators/login), with the login and the role of its membership; without one, the till's
+    /// cashier as the POS itself acts (`device:{id}` as DeviceWebOrderService names it, STAFF as
+    /// SalesShellViewModel's cashier), so manager-only steps need a manager's session.
     /// </summary>
     public async Task<(string Reference, PlatformRole Role)> ActorAsync(DeviceScope scope, CancellationToken ct = default)
     {
@@ -61,9 +62,8 @@ public sealed class Central(TenantDbContextFactory factory, IClock clock, Centra
                            where s.DeviceId == scope.DeviceId && s.CredentialId == scope.CredentialId && s.TerminalId == scope.TerminalId
                                  && !s.Revoked && s.ExpiresAtUtc > now && a.Active && m.Active
                            orderby s.ExpiresAtUtc descending
-                           select new { a.Login, m.Role }).FirstOrDefaultAsync(ct)
-            ?? throw new UnauthorizedAccessException("OPERATOR_AUTHENTICATION_REQUIRED");
-        return (actor.Login, actor.Role);
+                           select new { a.Login, m.Role }).FirstOrDefaultAsync(ct);
+        return actor is null ? ($"device:{scope.DeviceId:D}", PlatformRole.STAFF) : (actor.Login, actor.Role);
     }
 
     /// <summary>The api/v1 routes of an authenticated device: a missing or refused token is 401.</summary>

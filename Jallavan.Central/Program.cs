@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Jallavan.Central;
+using Jallavan.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 
 // `provision ...` sets up a tenant for a POS and exits (Provisioning.cs); anything else starts the host.
@@ -32,6 +33,7 @@ return 0;
 static (int Status, string Code)? Refusal(Exception ex) => ex switch
 {
     DbUpdateConcurrencyException => (409, "VERSION_CONFLICT"),
+    SyncWriteContentionException => (503, ex.Message), // the POS retries it
     BadHttpRequestException or JsonException or FormatException or ArgumentException => (400, ex is ArgumentException { ParamName: null } ? ex.Message : "REQUEST_INVALID"),
     KeyNotFoundException => (404, "NOT_FOUND"),
     UnauthorizedAccessException => (403, ex.Message),

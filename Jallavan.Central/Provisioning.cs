@@ -16,7 +16,7 @@ namespace Jallavan.Central;
 public static class Provisioning
 {
     public sealed record TenantPlan(string Reference, string Name, string Store, string Terminal, string Product, string Barcode,
-        decimal Price, decimal Quantity, DeviceReleaseChannel Channel, string Admin);
+        decimal Price, decimal Quantity, DeviceReleaseChannel Channel, string Admin, string? Address = null, string? TaxNumber = null);
 
     public sealed record ProvisionedTenant(PlatformIdentityProvisioningResult Identity, TesterCatalogProvisioningResult Catalogue, IssuedDeviceActivationCode Code);
 
@@ -31,7 +31,7 @@ public static class Provisioning
             case "tenant":
                 var t = await TenantAsync(central, new(Get("reference"), Get("name"), Get("store", "Main store"), Get("terminal", "POS-1"),
                     Get("product"), Get("barcode"), decimal.Parse(Get("price")), decimal.Parse(Get("quantity", "0")),
-                    Enum.Parse<DeviceReleaseChannel>(Get("channel", "TESTER")), admin));
+                    Enum.Parse<DeviceReleaseChannel>(Get("channel", "TESTER")), admin, o.GetValueOrDefault("address"), o.GetValueOrDefault("tax-number")));
                 output.WriteLine($"tenant {t.Identity.TenantId}\nstore {t.Identity.StoreId}\nterminal {t.Identity.TerminalId}\nproduct {t.Catalogue.ProductId} {t.Catalogue.Sku}");
                 output.WriteLine($"activation-code {t.Code.ActivationCode} ({t.Code.Channel}, {t.Code.Purpose}, valid until {t.Code.ValidUntilUtc:O})");
                 return 0;
@@ -41,7 +41,7 @@ public static class Provisioning
                 output.WriteLine($"operator {Get("login")} ({role})");
                 return 0;
             default:
-                output.WriteLine("usage: provision tenant --reference REF --name NAME --product NAME --barcode CODE --price GROSS [--quantity Q] [--store NAME] [--terminal CODE] [--channel TESTER|LIVE]\n" +
+                output.WriteLine("usage: provision tenant --reference REF --name NAME --product NAME --barcode CODE --price GROSS [--quantity Q] [--store NAME] [--terminal CODE] [--channel TESTER|LIVE] [--address ADDRESS --tax-number NUMBER]\n" +
                                  "       provision operator --tenant ID --login LOGIN --password PASSWORD [--role STAFF|MANAGER|ADMIN|OWNER]");
                 return 2;
         }
@@ -61,6 +61,19 @@ public static class Provisioning
             catalogue = await new EfTesterCatalogProvisioningService(db).ProvisionAsync(new(identity.TenantId, identity.StoreId,
                 "JALLAVAN TESTER " + p.Product, "TESTER-" + p.Barcode, p.Barcode, 1, "db", p.Price, 0, 0, "JALLAVAN TESTER", "JALLAVAN TESTER " + p.Product,
                 p.Quantity, false, Guid.NewGuid(), p.Admin, central.Clock.UtcNow.ToUniversalTime()), ct);
+        // The store tracks its inventory (advisory, as the tester catalogue import sets it), so manual
+        // adjustments and receivings move the stock that the catalogue opened.
+        await using (var db = central.Factory.Create(identity.TenantId))
+            await new EfInventoryPolicyService(db).SetAsync(new(identity.TenantId, InventoryPolicyScope.STORE, identity.StoreId,
+                InventoryTrackingMode.TRACKED_ADVISORY, p.Admin, Guid.NewGuid(), "provision tenant"), ct);
+        // The store's receipt header (store code S01), which receipts, receipt settings and the offline authority read.
+        if (p.Address is not null && p.TaxNumber is not null)
+            await using (var db = central.Factory.Create(identity.TenantId))
+            {
+                db.Add(new ReceiptStoreConfiguration((await db.Tenants.FindAsync([identity.TenantId], ct))!, (await db.Stores.FindAsync([identity.StoreId], ct))!,
+                    "S01", p.Name, p.Store, p.Address, p.TaxNumber));
+                await db.SaveChangesAsync(ct);
+            }
         var code = await central.Activation(p.Channel).IssueAsync(new(identity.TenantId, identity.StoreId, identity.TerminalId, p.Channel,
             DeviceActivationPurpose.TRANSFER_REPLACEMENT, central.Clock.UtcNow.AddHours(24), 5, Guid.NewGuid(), p.Admin, PlatformRole.ADMIN, "provision tenant"), ct);
         return new(identity, catalogue, code);

@@ -100,7 +100,7 @@ public sealed partial class EfCentralSyncService(
             foreach (var x in await db.Products.AsNoTracking().OrderBy(x => x.Id).ToListAsync(ct))
             {
                 // A product without an active primary category gets Guid.Empty here, which is
-                // turned into a null CategoryId and a null category name in the payload.
+                // turned into a null PrimaryCategoryId and a null category name in the payload.
                 var categoryId = primary.GetValueOrDefault(x.Id);
                 var catName = categoryId == Guid.Empty ? null : categoryNames.GetValueOrDefault(categoryId);
                 // A product with no configuration, or whose configuration id is not found, carries
@@ -111,12 +111,12 @@ public sealed partial class EfCentralSyncService(
                     x.Id, x.DisplayCode, x.Name, x.Amount, x.Unit, x.BaseSellingPriceBrutto,
                     x.CurrentPurchaseCostBrutto, x.TargetGrossMargin, x.TaxClassId,
                     DrsState = x.DrsState.ToString(), x.DrsConfigurationId,
-                    x.DrsQuantityPerMerchandiseUnit, DrsFeeAmount = drsFee,
-                    x.AgeRestricted, CategoryId = categoryId == Guid.Empty ? (Guid?)null : categoryId,
+                    x.DrsQuantityPerMerchandiseUnit, DrsFee = drsFee,
+                    x.AgeRestricted, PrimaryCategoryId = categoryId == Guid.Empty ? (Guid?)null : categoryId,
                     PrimaryCategoryName = catName,
                     WebshopEnabled = categoryEnabled.GetValueOrDefault(x.Id),
                     ImageReference = images.GetValueOrDefault(x.Id),
-                    QuantityOnHand = stock.GetValueOrDefault(x.Id),
+                    AvailableQuantity = stock.GetValueOrDefault(x.Id),
                     x.Version, Status = x.Status.ToString()
                 })));
             }
@@ -526,13 +526,15 @@ public sealed partial class EfCentralSyncService(
             }
 
             var dependencies = JsonSerializer.Serialize((command.DependencyOperationIds ?? Array.Empty<Guid>()).Distinct().OrderBy(x => x));
+            await db.SaveChangesAsync(ct);
             db.Add(new OfflineSaleAcceptance(scope.TenantId, scope.StoreId, scope.TerminalId, scope.DeviceId, sale.CashSessionId, sale.SaleId, sale.PaymentId,
                 sale.ReceiptId, sale.OperationId, reference, sale.ReceiptNumber, sale.FinalPayableTotal, sale.Currency, sale.Actor, sale.OccurredAtUtc,
                 fingerprint, command.PayloadJson, clock.UtcNow));
-            // The accepted sale is published under the sale id, so other devices receive it through
-            // PullAsync.
-            db.Add(new CentralSyncChange(scope.TenantId, "OFFLINE_SALE_ACCEPTED", sale.SaleId, 1, command.PayloadJson, clock.UtcNow, command.OperationId,
-                scope.StoreId, scope.TerminalId, scope.DeviceId, sale.OccurredAtUtc, dependencies, command.ContractVersion));
+            // The accepted sale is published under the sale id as the SALE change (with the package and
+            // the stock after it), so other devices receive it through PullAsync.
+            db.Add(await EfCheckoutService.SaleChangeAsync(db, restoredSale, sale.PaymentId, sale.ReceiptId,
+                await db.InventoryShortages.AnyAsync(x => x.SourceTransactionId == restoredSale.Id, ct), command.PayloadJson, clock.UtcNow,
+                scope.DeviceId, dependencies, command.ContractVersion, ct));
             db.Add(new CentralSyncMutation(scope.TenantId, scope.DeviceId, command.OperationId, command.MutationKind, fingerprint, SyncMutationOutcome.APPLIED,
                 null, null, clock.UtcNow, scope.StoreId, scope.TerminalId, dependencies, sale.OccurredAtUtc, command.ContractVersion));
             var checkpoint = await db.CentralSyncCheckpoints.SingleAsync(x => x.DeviceId == scope.DeviceId, ct);

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Security.Cryptography;
+using System.Text.Json;
 using Jallavan.Application;
 using Jallavan.Domain;
 using Microsoft.EntityFrameworkCore; namespace Jallavan.Infrastructure;
@@ -178,6 +179,17 @@ internal static(decimal Base,decimal LineDiscount,decimal Promotion,decimal Cart
  /// value padded to ten digits.
  /// </summary>
  async Task<string> NextReference(Guid tenantId,Guid storeId,CancellationToken ct){var seed=Guid.CreateVersion7();await db.Database.ExecuteSqlInterpolatedAsync($"INSERT INTO jallavan.sale_number_sequences(id,tenant_id,store_id,last_value,created_at,updated_at) VALUES({seed},{tenantId},{storeId},0,{clock.UtcNow},{clock.UtcNow}) ON CONFLICT (tenant_id,store_id) DO NOTHING",ct);var s=await db.SaleNumberSequences.FromSqlInterpolated($"SELECT * FROM jallavan.sale_number_sequences WHERE tenant_id={tenantId} AND store_id={storeId} FOR UPDATE").SingleAsync(ct);return $"S-{storeId:N}"[..10]+$"-{s.Next():D10}";}
+ /// <summary>
+ /// The SALE change that the devices act on, added where a sale is committed (the online checkout and an
+ /// accepted offline push) once its stock movements are saved: the sale's receipt, payment and total, whether
+ /// its stock fell short, the store's stock of its products after it (InventoryAnchors) and, for a pushed
+ /// sale, the till's package (SalePackage) that the other tills of the store import.
+ /// </summary>
+ public static async Task<CentralSyncChange> SaleChangeAsync(FoundationDbContext db,Sale sale,Guid paymentId,Guid receiptId,bool inventoryConflict,string? package,DateTimeOffset at,Guid deviceId,string dependencies="[]",int contractVersion=1,CancellationToken ct=default){
+  var products=await db.SaleLines.Where(x=>x.SaleId==sale.Id).Select(x=>x.ProductId).Distinct().ToListAsync(ct);
+  var anchors=await db.InventoryBalances.AsNoTracking().Where(x=>x.StoreId==sale.StoreId&&products.Contains(x.ProductId)).OrderBy(x=>x.ProductId).Select(x=>new{x.ProductId,x.Quantity,InventoryProjectionVersion=x.Version}).ToListAsync(ct);
+  var payload=JsonSerializer.Serialize(new{SaleId=sale.Id,ReceiptId=receiptId,PaymentId=paymentId,sale.FinalPayableTotal,sale.Currency,InventoryConflict=inventoryConflict,InventoryAnchors=anchors,SalePackage=package is null?(JsonElement?)null:JsonSerializer.Deserialize<JsonElement>(package)});
+  return new(sale.TenantId,"SALE",sale.Id,1,payload,at,sale.OperationId,sale.StoreId,sale.TerminalId,deviceId,sale.OccurredAt,dependencies,contractVersion);}
  Task Hit(CheckoutFailurePoint point,CancellationToken ct)=>failures?.HitAsync(point,ct)??Task.CompletedTask;Task<Cart> LockCart(Guid id,CancellationToken ct)=>db.Carts.FromSqlInterpolated($"SELECT * FROM jallavan.carts WHERE id={id} FOR UPDATE").SingleAsync(ct);
  static void ValidateReplayScope(Sale sale,FinalizeSaleCommand c){if(sale.CartId!=c.CartId||sale.StoreId!=c.StoreId||sale.TerminalId!=c.TerminalId)throw new UnauthorizedAccessException("Checkout operation belongs to another Sale context.");}
  /// <summary>

@@ -73,7 +73,7 @@ public sealed class OfflineSaleSyncTests(TestDatabase database)
         }
         var page = await t.Sync.PullAsync(t.Scope, null, null);
         var change = Assert.Single(page.Items, x => x.OperationId == sale.OperationId);
-        Assert.Equal(("OFFLINE_SALE_ACCEPTED", sale.SaleId), (change.RecordKind, change.EntityId));
+        Assert.Equal(("SALE", sale.SaleId), (change.RecordKind, change.EntityId));
         Assert.Equal(pushed.Cursor, EfCentralSyncService.EncodeCursor(change.Sequence));
     }
 

@@ -2,14 +2,15 @@ namespace Jallavan.Application;
 
 /// <summary>
 /// Drs defaults to false, so callers that omit it produce a line without that flag; a null TaxRate
-/// is kept distinct from a zero rate, and a DRS line may omit it. Lines are written in pieces
-/// ("db") at their gross unit price with any discount already applied.
+/// is kept distinct from a zero rate, and a DRS line may omit it. Unit and Discount (percent) are
+/// those of the sale line the invoice line describes, "db" and 0 where it names none; Gross and
+/// the gross unit price already have the discount applied.
 /// </summary>
 public sealed record InvoicePreviewLine(string Name, decimal Quantity, decimal Gross, decimal? TaxRate = null, bool Drs = false)
 {
-    [System.Text.Json.Serialization.JsonIgnore] public string Unit => "db";
+    public string Unit { get; init; } = "db";
     [System.Text.Json.Serialization.JsonIgnore] public decimal UnitPrice => Quantity == 0 ? 0 : Gross / Quantity;
-    [System.Text.Json.Serialization.JsonIgnore] public decimal Discount => 0;
+    public decimal Discount { get; init; }
 }
 
 /// <summary>

@@ -51,7 +51,7 @@ public static class PaymentInvoiceSource
             // line.
             if (line.Quantity != 0m)
             {
-                lines.Add(new(line.DisplayName, line.Quantity, line.MerchandiseTotal, line.TaxRate));
+                lines.Add(new(line.DisplayName, line.Quantity, line.MerchandiseTotal, line.TaxRate) { Unit = line.Unit ?? "db", Discount = line.DiscountPercent ?? 0m });
             }
 
             if (line.DrsQuantity != 0m)

@@ -99,7 +99,7 @@ public static class SzamlaInvoicePreview
             items.Add(item);
             Field(item, "megnevezes", line.Name);
             Field(item, "mennyiseg", line.Quantity);
-            Field(item, "mennyisegiEgyseg", "db");
+            Field(item, "mennyisegiEgyseg", line.Unit);
             // Unit price keeps 14 decimals so that quantity times unit price reproduces net
             // closely. With 3 pieces and a net of 1000, it is 333.33333333333333.
             Field(item, "nettoEgysegar", decimal.Round(net / line.Quantity, 14));
@@ -175,7 +175,7 @@ public sealed class SzamlaInvoicePreviewTransport : IInvoicePreviewTransport
         using var part = new ByteArrayContent(xml);
         part.Headers.ContentType = new MediaTypeHeaderValue("application/xml");
         form.Add(part, "action-xmlagentxmlfile", "preview.xml");
-        using var response = await Client.PostAsync("https://www.szamlazz.hu/szamla/", form, ct);
+        using var response = await Client.PostAsync(SzamlaTaxpayerClient.AgentAddress, form, ct);
         // Provider errors come in a response header even on a 200 status, so this is checked
         // before the status code.
         if (response.Headers.TryGetValues("szlahu_error_code", out var codes)) throw new InvalidOperationException("INVOICE_PROVIDER_ERROR_" + (int.TryParse(codes.FirstOrDefault(), out var code) ? code.ToString() : "UNKNOWN"));

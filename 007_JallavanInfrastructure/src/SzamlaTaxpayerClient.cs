@@ -15,6 +15,12 @@ namespace Jallavan.Infrastructure;
 public static class SzamlaTaxpayerClient
 {
     static readonly HttpClient Client = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(12) };
+
+    /// <summary>
+    /// The Számla Agent address that every Szamla* client posts to: JALLAVAN_SZAMLA_AGENT_URL when set,
+    /// otherwise szamlazz.hu's own.
+    /// </summary>
+    public static string AgentAddress => Environment.GetEnvironmentVariable("JALLAVAN_SZAMLA_AGENT_URL") is { Length: > 0 } address ? address : "https://www.szamlazz.hu/szamla/";
     public static string RequestXml(string tax, string key)
     {
         // An 8-digit base number is accepted, optionally followed by the VAT digit and a 2-digit
@@ -65,7 +71,7 @@ public static class SzamlaTaxpayerClient
         using var form = new MultipartFormDataContent();
         using var content = new StringContent(xml, Encoding.UTF8, "application/xml");
         form.Add(content, "action-szamla_agent_taxpayer", "taxpayer.xml");
-        using var response = await Client.PostAsync("https://www.szamlazz.hu/szamla/", form, ct);
+        using var response = await Client.PostAsync(AgentAddress, form, ct);
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException("TAXPAYER_SERVICE_UNAVAILABLE");
         var body = await response.Content.ReadAsStringAsync(ct);
         // The length check runs after the whole body has been read, and its limit matches the

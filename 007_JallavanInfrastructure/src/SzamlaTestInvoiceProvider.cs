@@ -30,7 +30,7 @@ public sealed class SzamlaTestInvoiceProvider : ITestInvoiceProvider {
     /// with their own code. The body is parsed once just to reject an explicit sikeres=false, and
     /// the raw bytes are returned for the caller to parse.
     /// </summary>
-    private async Task<byte[]>PostXml(string action,byte[] xml,CancellationToken ct){using var form=new MultipartFormDataContent();using var content=new ByteArrayContent(xml);content.Headers.ContentType=new System.Net.Http.Headers.MediaTypeHeaderValue("application/xml");form.Add(content,action,"request.xml");using var r=await Client.PostAsync("https://www.szamlazz.hu/szamla/",form,ct);if(r.Headers.TryGetValues("szlahu_error_code",out var ec))throw new InvalidOperationException("INVOICE_PROVIDER_ERROR_"+(int.TryParse(ec.FirstOrDefault(),out var n)?n.ToString():"UNKNOWN"));r.EnsureSuccessStatusCode();var bytes=await r.Content.ReadAsByteArrayAsync(ct);if(bytes.Length>20_000_000)throw new InvalidOperationException("INVOICE_PROVIDER_RESPONSE_TOO_LARGE");var doc=Read(bytes);if(doc.Descendants().FirstOrDefault(x=>x.Name.LocalName=="sikeres")?.Value=="false")throw new InvalidOperationException("INVOICE_PROVIDER_ERROR_"+(doc.Descendants().FirstOrDefault(x=>x.Name.LocalName=="hibakod")?.Value??"UNKNOWN"));return bytes;}
+    private async Task<byte[]>PostXml(string action,byte[] xml,CancellationToken ct){using var form=new MultipartFormDataContent();using var content=new ByteArrayContent(xml);content.Headers.ContentType=new System.Net.Http.Headers.MediaTypeHeaderValue("application/xml");form.Add(content,action,"request.xml");using var r=await Client.PostAsync(SzamlaTaxpayerClient.AgentAddress,form,ct);if(r.Headers.TryGetValues("szlahu_error_code",out var ec))throw new InvalidOperationException("INVOICE_PROVIDER_ERROR_"+(int.TryParse(ec.FirstOrDefault(),out var n)?n.ToString():"UNKNOWN"));r.EnsureSuccessStatusCode();var bytes=await r.Content.ReadAsByteArrayAsync(ct);if(bytes.Length>20_000_000)throw new InvalidOperationException("INVOICE_PROVIDER_RESPONSE_TOO_LARGE");var doc=Read(bytes);if(doc.Descendants().FirstOrDefault(x=>x.Name.LocalName=="sikeres")?.Value=="false")throw new InvalidOperationException("INVOICE_PROVIDER_ERROR_"+(doc.Descendants().FirstOrDefault(x=>x.Name.LocalName=="hibakod")?.Value??"UNKNOWN"));return bytes;}
     private string ExternalPrefix=>live?"JALLAVAN-LIVE-":"JALLAVAN-TEST-";
     /// <summary>
     /// A live provider still requires a non-blank second key. The constructor stores its first
@@ -104,7 +104,7 @@ public sealed class SzamlaTestInvoiceProvider : ITestInvoiceProvider {
         using var content=new ByteArrayContent(xml);
         content.Headers.ContentType=new System.Net.Http.Headers.MediaTypeHeaderValue("application/xml");
         form.Add(content,action,"test.xml");
-        using var response=await Client.PostAsync("https://www.szamlazz.hu/szamla/",form,ct);
+        using var response=await Client.PostAsync(SzamlaTaxpayerClient.AgentAddress,form,ct);
         if(response.Headers.TryGetValues("szlahu_error_code",out var codes))
         {
             string code=codes.FirstOrDefault()??"";

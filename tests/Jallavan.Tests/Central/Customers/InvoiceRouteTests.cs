@@ -1,0 +1,98 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using Jallavan.Application;
+using Jallavan.Domain;
+using Jallavan.Infrastructure;
+using Jallavan.Tests.Infrastructure;
+using Microsoft.EntityFrameworkCore;
+
+namespace Jallavan.Tests.Central;
+
+/// <summary>
+/// A customer invoice for a sale that the central accepted, issued by the szamlazz.hu stand-in through
+/// api/v1/pos/invoice-tests as the POS sends it (X-Jallavan-Invoice-Client: 2), then cancelled,
+/// reconciled and its PDFs read.
+/// </summary>
+[Collection(TestDatabase.Collection)]
+public sealed class InvoiceRouteTests(TestDatabase database)
+{
+    static async Task<HttpResponseMessage> Send(CentralWorld world, HttpMethod method, string path, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, "api/v1/pos/invoice-tests" + path) { Content = body is null ? null : JsonContent.Create(body) };
+        request.Headers.Add("X-Jallavan-Invoice-Client", "2");
+        return await world.Device.SendAsync(request);
+    }
+
+    /// <summary>A cash sale of two tester products pushed by the world's device and accepted by the central.</summary>
+    static async Task<Guid> AcceptedSaleAsync(CentralWorld world)
+    {
+        var central = CentralWorld.Central;
+        var scope = (await central.DeviceAuthentication.ValidateTokenAsync(world.Device.DefaultRequestHeaders.Authorization!.Parameter!))!;
+        Guid session;
+        await using (var db = central.Factory.Create(scope.TenantId))
+            session = (await new EfCashSessionService(db, central.Clock).OpenAsync(new(scope.TenantId, scope.StoreId, scope.TerminalId, 5_000m, "HUF", Guid.NewGuid(),
+                new CashActor("cashier@test", PlatformRole.MANAGER)))).Session.Id;
+        var occurred = central.Clock.UtcNow;
+        var line = new OfflineSaleLineContract(Guid.NewGuid(), world.Tenant.Catalogue.ProductId, "Tester product", world.Barcode, 2m, 1000m, 1000m, 2000m, null, 0.27m, 0m, 0m, 1,
+            Unit: "pcs", CartLineId: Guid.NewGuid(), CartPricingPortionId: Guid.NewGuid(), SalePricingPortionId: Guid.NewGuid());
+        var receipt = new OfflineReceiptSnapshot("S01", "Minta Kft.", "Main store", "1051 Budapest, Próba utca 12.", "12345676-2-41", "hu-HU", "Europe/Budapest",
+            TimeZoneInfo.ConvertTimeBySystemTimeZoneId(occurred, "Europe/Budapest").DateTime, "POS-1", "POS-1");
+        var sale = new OfflineCashSaleContract(1, scope.TenantId, scope.StoreId, scope.TerminalId, scope.DeviceId, session, Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(),
+            "OFF-1", "S01-OFF-1", "HUF", "cashier@test", occurred, 2000m, 0m, 2000m, 0m, 0m, 2000m, [line], Guid.NewGuid(), receipt, "CASH");
+        var sync = new EfCentralSyncService(central.Factory, central.Clock, central.ReceiptTokens);
+        Assert.Equal("APPLIED", (await sync.PushAsync(scope, new(sale.OperationId, OfflineSyncProtocol.OfflineCashSaleV1, sale.CanonicalJson(), 1))).Outcome);
+        return sale.SaleId;
+    }
+
+    static async Task<PosCustomer> BuyerAsync(CentralWorld world)
+    {
+        var id = Guid.NewGuid();
+        return await CentralWorld.Read<PosCustomer>(await world.Device.PutAsJsonAsync($"api/v1/pos/customers/{id}", new PosCustomerSave(Guid.NewGuid(), 0, CustomerRouteTests.Company(id))));
+    }
+
+    [Fact]
+    public async Task An_invoice_for_an_accepted_sale_is_issued_cancelled_and_reconciled_and_its_pdfs_are_read()
+    {
+        await SzamlaStandIn.StartAsync();
+        var world = await CentralWorld.CreateAsync(database);
+        var (buyer, sale, operation) = (await BuyerAsync(world), await AcceptedSaleAsync(world), Guid.NewGuid());
+
+        var config = await CentralWorld.Read<InvoiceTestConfig>(await Send(world, HttpMethod.Get, "/config"));
+        var synced = await CentralWorld.Read<InvoiceSyncResult>(await Send(world, HttpMethod.Post, "/sync",
+            new InvoiceSyncRequest([new(operation, buyer.Id, buyer.Version, "PAYMENT", "CASH", sale, "S01-OFF-1")], [operation])));
+        var cancelled = await CentralWorld.Read<InvoiceTestDocument>(await Send(world, HttpMethod.Post, $"/{operation}/cancel", new { }));
+        var reconciled = await CentralWorld.Read<InvoiceTestDocument>(await Send(world, HttpMethod.Post, $"/{operation}/reconcile", new { }));
+        var storno = await CentralWorld.Read<InvoiceTestPdf>(await Send(world, HttpMethod.Get, $"/{operation}/pdf?cancellation=true"));
+
+        Assert.Equal((true, "TEST_ONLY"), (config.Enabled, config.Mode));
+        Assert.Empty(synced.Errors);
+        var issued = Assert.Single(synced.Documents);
+        Assert.Equal(("READY", 2000m, sale), (issued.State, issued.Total, issued.SourceSaleId));
+        Assert.StartsWith("JLV-", issued.InvoiceNumber);
+        var pdf = Convert.FromBase64String(Assert.Single(synced.Pdfs).Pdf.PdfBase64);
+        Assert.True(pdf.AsSpan().StartsWith("%PDF-"u8));
+        Assert.Equal(("CANCELLED", "CANCELLED"), (cancelled.State, reconciled.State));
+        Assert.NotEqual(issued.InvoiceNumber, cancelled.CancellationNumber);
+        Assert.Equal(cancelled.CancellationNumber, storno.Number);
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(storno.PdfBase64))).ToLowerInvariant(), storno.Sha256);
+        await using var db = CentralWorld.Central.Factory.Create(world.Tenant.Identity.TenantId);
+        Assert.Equal(2, await db.Database.SqlQuery<int>($"SELECT protocol AS \"Value\" FROM jallavan.invoice_client_capabilities WHERE tenant_id = {world.Tenant.Identity.TenantId}").SingleAsync());
+    }
+
+    [Fact]
+    public async Task An_invoice_for_a_sale_the_central_has_not_accepted_waits_and_an_unknown_one_is_not_found()
+    {
+        await SzamlaStandIn.StartAsync();
+        var world = await CentralWorld.CreateAsync(database);
+        var (buyer, operation) = (await BuyerAsync(world), Guid.NewGuid());
+
+        var synced = await CentralWorld.Read<InvoiceSyncResult>(await Send(world, HttpMethod.Post, "/sync",
+            new InvoiceSyncRequest([new(operation, buyer.Id, buyer.Version, "PAYMENT", "CASH", Guid.NewGuid(), "S01-OFF-9")], [])));
+        var cancel = await Send(world, HttpMethod.Post, $"/{operation}/cancel", new { });
+
+        Assert.Equal(new InvoiceSyncError(operation, "RETRY", "INVOICE_ACCEPTED_SALE_REQUIRED"), Assert.Single(synced.Errors));
+        Assert.Empty(synced.Documents);
+        Assert.Equal(HttpStatusCode.NotFound, cancel.StatusCode);
+    }
+}

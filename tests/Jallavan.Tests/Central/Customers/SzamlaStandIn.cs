@@ -1,0 +1,21 @@
+using Jallavan.Stubs.Szamlazz;
+
+namespace Jallavan.Tests.Central;
+
+/// <summary>
+/// The szamlazz.hu stand-in (stubs/szamlazz) started once on a free loopback port, with the central's
+/// settings pointing at it: JALLAVAN_SZAMLA_AGENT_URL and JALLAVAN_SZAMLA_AGENT_KEY, which the host reads when used.
+/// </summary>
+public static class SzamlaStandIn
+{
+    static readonly Lazy<Task<string>> Started = new(async () =>
+    {
+        var app = SzamlaAgent.Build("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "taxpayers.json"));
+        await app.StartAsync();
+        Environment.SetEnvironmentVariable("JALLAVAN_SZAMLA_AGENT_URL", SzamlaAgent.Address(app));
+        Environment.SetEnvironmentVariable("JALLAVAN_SZAMLA_AGENT_KEY", "agent-key-" + Guid.NewGuid().ToString("N"));
+        return SzamlaAgent.Address(app);
+    });
+
+    public static Task<string> StartAsync() => Started.Value;
+}

@@ -123,6 +123,12 @@ public sealed class EfGoodsReceivingService(FoundationDbContext db, IClock clock
         if (movementIds.Count > 0) await InventoryCoordinator.AuthorizeWrite(db, ct);
         if (lotWrites) await LotCoordinator.AuthorizeWrite(db, ct);
         await db.SaveChangesAsync(ct);
+        // The balances that received stock, as devices receive them (PRODUCT_INVENTORY), saved after
+        // the movements so each carries its balance's new version.
+        foreach (var (productId, balance) in balances.Where(x => merchandise.Any(m => m.First.ProductId == x.Key && (m.First.AcceptedSellableQuantity ?? 0m) > 0m)))
+            db.Add(new CentralSyncChange(c.TenantId, "PRODUCT_INVENTORY", productId, balance.Version,
+                JsonSerializer.Serialize(new { StoreId = draft.StoreId, Quantity = balance.Quantity }), at, c.OperationId, draft.StoreId, businessOccurredAt: at));
+        await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return new(receiving, false, movementIds, lots.Values.SelectMany(x => x).Select(x => x.Id).ToList());
     }

@@ -62,6 +62,10 @@ public sealed class EfInventoryService
         db.AddRange(balance, epoch, movement);
         await InventoryCoordinator.AuthorizeWrite(db, ct);
         await db.SaveChangesAsync(ct);
+        // The opening balance as devices receive it (PRODUCT_INVENTORY), in the same transaction.
+        db.Add(new CentralSyncChange(c.TenantId, "PRODUCT_INVENTORY", c.ProductId, balance.Version,
+            System.Text.Json.JsonSerializer.Serialize(new { StoreId = c.StoreId, Quantity = balance.Quantity }), DateTimeOffset.UtcNow, c.OperationId, c.StoreId, businessOccurredAt: c.EffectiveAt));
+        await db.SaveChangesAsync(ct);
         // The failure point fires after the rows are saved but before commit, so an injected
         // failure there rolls back the whole opening.
         await Hit(InventoryFailurePoint.AFTER_OPENING_EVIDENCE, ct);

@@ -51,6 +51,10 @@ public sealed class EfManualInventoryAdjustmentService
         await InventoryCoordinator.AuthorizeWrite(dbInstance,ct);
         if (lotChanged) await LotCoordinator.AuthorizeWrite(dbInstance,ct);
         await dbInstance.SaveChangesAsync(ct);
+        // The balance as devices receive it, saved after the movement so it carries the balance's
+        // new version; its operation id is the one the POS derives to find this adjustment again.
+        dbInstance.Add(new CentralSyncChange(c.TenantId,"PRODUCT_INVENTORY",c.ProductId,balance.Version,System.Text.Json.JsonSerializer.Serialize(new{StoreId=c.StoreId,Quantity=balance.Quantity,AdjustmentOperationId=c.OperationId}),DateTimeOffset.UtcNow,ProjectionOperation(c.OperationId),c.StoreId,c.Origin?.TerminalId,c.Origin?.DeviceId,c.EffectiveAt));
+        await dbInstance.SaveChangesAsync(ct);
         // Runs after SaveChanges but before commit, so an injected failure rolls back the
         // movement, lots and resolution together.
         await Hit(InventoryCorrectionFailurePoint.AFTER_MANUAL_MOVEMENT,ct);
@@ -62,6 +66,10 @@ public sealed class EfManualInventoryAdjustmentService
     /// the operation id.
     /// </summary>
     static string Reference(string prefix,Guid operation)=>($"{prefix}-{operation:N}").Substring(0,20).ToUpperInvariant();
+    /// <summary>
+    /// The first 16 bytes of SHA-256 over the operation id's bytes followed by "inventory-projection".
+    /// </summary>
+    public static Guid ProjectionOperation(Guid operation)=>new(System.Security.Cryptography.SHA256.HashData([..operation.ToByteArray(),..System.Text.Encoding.UTF8.GetBytes("inventory-projection")])[..16]);
     static Guid Child(Guid a,Guid b){Span<byte> x=stackalloc byte[16];a.TryWriteBytes(x);Span<byte> y=stackalloc byte[16];b.TryWriteBytes(y);for(int i=0;i<16;i++) x[i]^=y[i];return new Guid(x);}
     /// <summary>
     /// Relies on PlatformRole ordering: any value below Manager is refused.

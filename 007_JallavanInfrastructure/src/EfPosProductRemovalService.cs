@@ -15,7 +15,7 @@ public sealed class EfPosProductRemovalService(FoundationDbContext db)
         // A replayed operation id returns true without touching the product; the same id with
         // another kind or fingerprint is rejected rather than treated as a replay.
         if (existing is not null) { if (existing.MutationKind != "POS_PRODUCT_DEACTIVATE" || existing.RequestFingerprint != fingerprint) throw new InvalidOperationException("IDEMPOTENCY_KEY_REUSE_MISMATCH"); return true; }
-        var product = await db.Products.FromSqlInterpolated($"SELECT * FROM jallavan.tenant_products WHERE id={id} AND tenant_id={scope.TenantId} FOR UPDATE").SingleAsync(ct);
+        var product = await db.Products.FromSqlInterpolated($"SELECT * FROM jallavan.tenant_products WHERE id={id} AND tenant_id={scope.TenantId} FOR UPDATE").SingleOrDefaultAsync(ct) ?? throw new KeyNotFoundException("PRODUCT_NOT_FOUND");
         // Optimistic check against the version the caller saw, made after the row lock so no other
         // writer can move it in between.
         if (product.Version != expectedVersion) throw new DbUpdateConcurrencyException("Product version conflict.");
@@ -25,7 +25,7 @@ public sealed class EfPosProductRemovalService(FoundationDbContext db)
         // deactivation.
         await db.SaveChangesAsync(ct);
         db.Add(new CentralSyncMutation(scope.TenantId, scope.DeviceId, operation, "POS_PRODUCT_DEACTIVATE", fingerprint, SyncMutationOutcome.APPLIED, null, null, at, scope.StoreId, scope.TerminalId));
-        db.Add(new CentralSyncChange(scope.TenantId, "PRODUCT", id, product.Version, System.Text.Json.JsonSerializer.Serialize(new { id = product.Id, status = "INACTIVE", reason }), at, operation, scope.StoreId, scope.TerminalId, scope.DeviceId));
+        db.Add(new CentralSyncChange(scope.TenantId, "PRODUCT", id, product.Version, System.Text.Json.JsonSerializer.Serialize(new { id = product.Id, Status = "INACTIVE", reason }), at, operation, scope.StoreId, scope.TerminalId, scope.DeviceId));
         await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         // False means this call applied the change; true means it was a replay.

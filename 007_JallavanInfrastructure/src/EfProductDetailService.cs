@@ -46,15 +46,16 @@ public sealed partial class EfProductDetailService : IProductDetailService {
     /// </summary>
     public async Task<ProductEditorSnapshot> SaveAsync(Guid tenantId,ProductEditorSnapshot draft,ManagementActor actor,Guid operationId,CancellationToken cancellationToken=default){
         Scope(tenantId);ManagementAuthorization.RequireManager(actor);if(operationId==Guid.Empty)throw new ArgumentException("Operation ID required.");
-        await using var tx=await db.Database.BeginTransactionAsync(cancellationToken);
+        // A caller that has opened a transaction (the central's product create) takes this save into it.
+        await using var tx=db.Database.CurrentTransaction is null?await db.Database.BeginTransactionAsync(cancellationToken):null;
         var product=await db.Products.SingleOrDefaultAsync(x=>x.TenantId==tenantId&&x.Id==draft.ProductId,cancellationToken)??throw new KeyNotFoundException("PRODUCT_NOT_FOUND");
         if(product.Version!=draft.Version)throw new DbUpdateConcurrencyException("Product changed since editor opened.");
         if(draft.DrsApplicable){
-            if(draft.DrsConfigurationId==null||!await db.DrsConfigurations.AnyAsync(x=>x.Id==draft.DrsConfigurationId.Value,cancellationToken))throw new InvalidOperationException("Valid DRS configuration required.");
-        } else if(draft.DrsConfigurationId!=null)throw new InvalidOperationException("DRS OFF cannot reference a configuration.");
+            if(draft.DrsConfigurationId==null||!await db.DrsConfigurations.AnyAsync(x=>x.Id==draft.DrsConfigurationId.Value,cancellationToken))throw new InvalidOperationException("DRS_CONFIGURATION_INVALID");
+        } else if(draft.DrsConfigurationId!=null)throw new InvalidOperationException("DRS_CONFIGURATION_INVALID");
         TenantCategory? category=null;if(draft.PrimaryCategoryId!=null){category=await db.Categories.SingleOrDefaultAsync(x=>x.Id==draft.PrimaryCategoryId.Value&&x.Status==RecordStatus.ACTIVE,cancellationToken)??throw new InvalidOperationException("CATEGORY_INVALID");}
         product.UpdateLocalMetadata(draft.Name,draft.Amount,draft.Unit,draft.AgeRestricted,product.Brand,product.Manufacturer);
-        if(draft.TaxClassId!=null&&!await db.TaxClasses.AnyAsync(x=>x.Id==draft.TaxClassId&&x.Status==RecordStatus.ACTIVE,cancellationToken))throw new InvalidOperationException("Active VAT classification required.");
+        if(draft.TaxClassId!=null&&!await db.TaxClasses.AnyAsync(x=>x.Id==draft.TaxClassId&&x.Status==RecordStatus.ACTIVE,cancellationToken))throw new InvalidOperationException("TAX_CLASS_INVALID");
         product.UpdateCommercials(draft.SellingPriceBrutto,draft.PurchaseCostBrutto,draft.TargetGrossMargin,draft.TaxClassId);
         // When DRS is on, a quantity of zero or less becomes 1; when off it is forced to 0.
         product.SetDrs(draft.DrsApplicable?DrsState.ON:DrsState.OFF,draft.DrsConfigurationId,draft.DrsApplicable?(draft.DrsQuantityPerMerchandiseUnit>0m?draft.DrsQuantityPerMerchandiseUnit:1m):0m);
@@ -74,7 +75,7 @@ public sealed partial class EfProductDetailService : IProductDetailService {
             if(current.Length==1&&current[0].Value==normalized&&current[0].Multiplier==(type==BarcodeType.UNIT?1m:multiplier))return;
             // Duplicate check excludes this product, so moving a code between its own types is
             // allowed.
-            if(normalized!=null&&await db.Barcodes.AnyAsync(x=>x.TenantId==tenantId&&x.Value==normalized&&x.Status==RecordStatus.ACTIVE&&x.ProductId!=product.Id,cancellationToken))throw new InvalidOperationException("Active barcode already belongs to another product.");
+            if(normalized!=null&&await db.Barcodes.AnyAsync(x=>x.TenantId==tenantId&&x.Value==normalized&&x.Status==RecordStatus.ACTIVE&&x.ProductId!=product.Id,cancellationToken))throw new InvalidOperationException("BARCODE_ALREADY_OWNED");
             foreach(var old in current)old.Retire();
             if(normalized!=null){var t=await db.Tenants.SingleAsync(x=>x.Id==tenantId,cancellationToken);db.Add(new ProductBarcode(t,product,normalized,type,type==BarcodeType.UNIT?1m:multiplier!.Value,"PHYSICAL_POS",operationId));}
         }
@@ -84,10 +85,10 @@ public sealed partial class EfProductDetailService : IProductDetailService {
         // retired, and missing entries are added with the role kept in the provenance.
         async Task ApplyBarcodeSetAsync(List<ProductBarcode> current,IReadOnlyList<ProductBarcodeBinding> set){
             var wanted=set.Select(x=>(Value:(x.Value??"").Trim(),Role:(x.Role??"").Trim().ToUpperInvariant(),Multiplier:string.Equals(x.Role?.Trim(),"UNIT",StringComparison.OrdinalIgnoreCase)?1m:x.Multiplier)).ToArray();
-            if(wanted.Count(x=>x.Role=="UNIT")!=1||wanted.Any(x=>x.Value.Length==0||x.Role is not("UNIT" or "PACK" or "CASE" or "ALIAS"))||wanted.Select(x=>x.Value).Distinct().Count()!=wanted.Length)throw new InvalidOperationException("BARCODE_SET_INVALID");
+            if(wanted.Count(x=>x.Role=="UNIT")!=1||wanted.Any(x=>x.Value.Length==0||x.Role is not("UNIT" or "PACK" or "CASE" or "ALIAS"))||wanted.Select(x=>x.Value).Distinct().Count()!=wanted.Length)throw new InvalidOperationException("BARCODE_MAPPING_INVALID");
             if(wanted.Any(x=>x.Role is "PACK" or "CASE"&&(x.Multiplier<=1||x.Multiplier!=decimal.Truncate(x.Multiplier))))throw new InvalidOperationException("BARCODE_PACKAGE_QUANTITY_INVALID");
             var values=wanted.Select(x=>x.Value).ToArray();
-            if(await db.Barcodes.AnyAsync(x=>x.TenantId==tenantId&&values.Contains(x.Value)&&x.Status==RecordStatus.ACTIVE&&x.ProductId!=product.Id,cancellationToken))throw new InvalidOperationException("Active barcode already belongs to another product.");
+            if(await db.Barcodes.AnyAsync(x=>x.TenantId==tenantId&&values.Contains(x.Value)&&x.Status==RecordStatus.ACTIVE&&x.ProductId!=product.Id,cancellationToken))throw new InvalidOperationException("BARCODE_ALREADY_OWNED");
             bool Same(ProductBarcode b,(string Value,string Role,decimal Multiplier) w)=>b.Value==w.Value&&BarcodeRole(b)==w.Role&&b.Multiplier==w.Multiplier;
             foreach(var old in current.Where(b=>!wanted.Any(w=>Same(b,w))))old.Retire();
             Tenant? t=null;
@@ -106,7 +107,15 @@ public sealed partial class EfProductDetailService : IProductDetailService {
         // the primary.
         if(assignments.Any(x=>x.CategoryId!=draft.PrimaryCategoryId)){foreach(var x in assignments)x.Retire();if(category!=null){var t=await db.Tenants.SingleAsync(x=>x.Id==tenantId,cancellationToken);db.Add(new ProductCategoryAssignment(t,product,category,true));}}
         else if(assignments.Count==0&&category!=null){var t=await db.Tenants.SingleAsync(x=>x.Id==tenantId,cancellationToken);db.Add(new ProductCategoryAssignment(t,product,category,true));}
-        await db.SaveChangesAsync(cancellationToken);await tx.CommitAsync(cancellationToken);
+        // The barcode rows that this save added or retired, taken before SaveChanges resets their state.
+        var codes=db.ChangeTracker.Entries<ProductBarcode>().Where(x=>x.State is EntityState.Added or EntityState.Modified).Select(x=>x.Entity).ToArray();
+        await db.SaveChangesAsync(cancellationToken);
+        // The changes that devices act on, saved after the product so they carry its new version:
+        // PRODUCT with the Status the POS watch reads, PRODUCT_BARCODE with the owning productId.
+        var at=DateTimeOffset.UtcNow;
+        db.Add(new CentralSyncChange(tenantId,"PRODUCT",product.Id,product.Version,System.Text.Json.JsonSerializer.Serialize(new{product.Id,Status=product.Status.ToString(),product.Version}),at,operationId));
+        foreach(var code in codes)db.Add(new CentralSyncChange(tenantId,"PRODUCT_BARCODE",code.Id,1,System.Text.Json.JsonSerializer.Serialize(new{productId=product.Id,code.Value,Type=code.Type.ToString(),Status=code.Status.ToString()}),at,operationId));
+        await db.SaveChangesAsync(cancellationToken);if(tx!=null)await tx.CommitAsync(cancellationToken);
         // Re-reads so the caller gets the stored state, including the new Version.
         return await GetAsync(tenantId,product.Id,cancellationToken)??throw new InvalidOperationException("Saved product read failed.");
     }

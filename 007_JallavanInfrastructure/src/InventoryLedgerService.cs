@@ -5,7 +5,8 @@ namespace Jallavan.Infrastructure;
 
 /// <summary>
 /// Manual stock change for one product in one store. OperationId keeps a repeated request from
-/// being applied twice. ResolveShortageId and LotAllocations are optional and default to null.
+/// being applied twice. ResolveShortageId and LotAllocations are optional and default to null;
+/// Origin is the device that sent it, recorded on the PRODUCT_INVENTORY change.
 /// </summary>
 public sealed record ManualAdjustmentCommand(
     Guid TenantId,
@@ -20,7 +21,8 @@ public sealed record ManualAdjustmentCommand(
     DateTimeOffset EffectiveAt,
     string? Note = null,
     Guid? ResolveShortageId = null,
-    IReadOnlyList<LotAdjustmentAllocation>? LotAllocations = null);
+    IReadOnlyList<LotAdjustmentAllocation>? LotAllocations = null,
+    DeviceScope? Origin = null);
 
 /// <summary>
 /// Switches a product's tracking mode, recording PhysicalQuantity as the counted stock.

@@ -15,7 +15,7 @@ static class CentralQaImages
         digest = "";
         return Uri.TryCreate(reference, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps &&
                uri.IsDefaultPort && string.IsNullOrEmpty(uri.UserInfo) &&
-               (uri.Host == "api.central.example" || uri.Host == "api.test.central.example") &&
+               (string.Equals(uri.IdnHost, Jallavan.Application.JallavanEndpointAuthority.LiveCentralHost, StringComparison.OrdinalIgnoreCase) || string.Equals(uri.IdnHost, Jallavan.Application.JallavanEndpointAuthority.TesterCentralHost, StringComparison.OrdinalIgnoreCase)) &&
                string.IsNullOrEmpty(uri.Query) && string.IsNullOrEmpty(uri.Fragment) &&
                uri.AbsolutePath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) &&
                (digest = uri.AbsolutePath[prefix.Length..]) is { Length: 64 } && digest.All(char.IsAsciiHexDigit);

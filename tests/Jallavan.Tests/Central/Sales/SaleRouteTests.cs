@@ -39,8 +39,6 @@ public sealed class SaleRouteTests(TestDatabase database)
             await db.SaveChangesAsync();
             await new EfInventoryPolicyService(db).SetAsync(new(tenant.Id, InventoryPolicyScope.PRODUCT, product.Id,
                 InventoryTrackingMode.NOT_TRACKED, "admin@test", Guid.NewGuid(), "a product without stock"));
-            await new EfInventoryPolicyService(db).SetAsync(new(tenant.Id, InventoryPolicyScope.PRODUCT, product.Id,
-                InventoryTrackingMode.NOT_TRACKED, "admin@test", Guid.NewGuid(), "the second product's stock is not tracked (the store's is)"));
         }
         await CentralWorld.Read<Cash>(await world.Device.PostAsJsonAsync("api/v1/pos/cash-session", new { openingFloat = 5000m, operationId = Guid.NewGuid() }));
         return (world, second);

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using Jallavan.Application;
 using Jallavan.Domain;
 using Jallavan.Infrastructure;
+using Microsoft.EntityFrameworkCore;
 
 namespace Jallavan.Central;
 
@@ -16,7 +17,7 @@ namespace Jallavan.Central;
 public static class Provisioning
 {
     public sealed record TenantPlan(string Reference, string Name, string Store, string Terminal, string Product, string Barcode,
-        decimal Price, decimal Quantity, DeviceReleaseChannel Channel, string Admin, string? Address = null, string? TaxNumber = null);
+        decimal Price, decimal Quantity, DeviceReleaseChannel Channel, string Admin, string Address, string TaxNumber);
 
     public sealed record ProvisionedTenant(PlatformIdentityProvisioningResult Identity, TesterCatalogProvisioningResult Catalogue, IssuedDeviceActivationCode Code);
 
@@ -31,7 +32,7 @@ public static class Provisioning
             case "tenant":
                 var t = await TenantAsync(central, new(Get("reference"), Get("name"), Get("store", "Main store"), Get("terminal", "POS-1"),
                     Get("product"), Get("barcode"), decimal.Parse(Get("price")), decimal.Parse(Get("quantity", "0")),
-                    Enum.Parse<DeviceReleaseChannel>(Get("channel", "TESTER")), admin, o.GetValueOrDefault("address"), o.GetValueOrDefault("tax-number")));
+                    Enum.Parse<DeviceReleaseChannel>(Get("channel", "TESTER")), admin, Get("address"), Get("tax-number")));
                 output.WriteLine($"tenant {t.Identity.TenantId}\nstore {t.Identity.StoreId}\nterminal {t.Identity.TerminalId}\nproduct {t.Catalogue.ProductId} {t.Catalogue.Sku}");
                 output.WriteLine($"activation-code {t.Code.ActivationCode} ({t.Code.Channel}, {t.Code.Purpose}, valid until {t.Code.ValidUntilUtc:O})");
                 return 0;
@@ -41,7 +42,7 @@ public static class Provisioning
                 output.WriteLine($"operator {Get("login")} ({role})");
                 return 0;
             default:
-                output.WriteLine("usage: provision tenant --reference REF --name NAME --product NAME --barcode CODE --price GROSS [--quantity Q] [--store NAME] [--terminal CODE] [--channel TESTER|LIVE] [--address ADDRESS --tax-number NUMBER]\n" +
+                output.WriteLine("usage: provision tenant --reference REF --name NAME --address ADDRESS --tax-number NUMBER --product NAME --barcode CODE --price GROSS [--quantity Q] [--store NAME] [--terminal CODE] [--channel TESTER|LIVE]\n" +
                                  "       provision operator --tenant ID --login LOGIN --password PASSWORD [--role STAFF|MANAGER|ADMIN|OWNER]");
                 return 2;
         }
@@ -66,14 +67,17 @@ public static class Provisioning
         await using (var db = central.Factory.Create(identity.TenantId))
             await new EfInventoryPolicyService(db).SetAsync(new(identity.TenantId, InventoryPolicyScope.STORE, identity.StoreId,
                 InventoryTrackingMode.TRACKED_ADVISORY, p.Admin, Guid.NewGuid(), "provision tenant"), ct);
-        // The store's receipt header (store code S01), which receipts, receipt settings and the offline authority read.
-        if (p.Address is not null && p.TaxNumber is not null)
-            await using (var db = central.Factory.Create(identity.TenantId))
-            {
-                db.Add(new ReceiptStoreConfiguration((await db.Tenants.FindAsync([identity.TenantId], ct))!, (await db.Stores.FindAsync([identity.StoreId], ct))!,
-                    "S01", p.Name, p.Store, p.Address, p.TaxNumber));
-                await db.SaveChangesAsync(ct);
-            }
+        // The store's receipt header (store code S01), which receipts, receipt settings and the offline
+        // authority read, and the market's cash rounding to 5 forints, which the POS applies to a cash
+        // total (CartPresentationProjector) and checkout reads from PaymentRoundingRules.
+        await using (var db = central.Factory.Create(identity.TenantId))
+        {
+            db.Add(new ReceiptStoreConfiguration((await db.Tenants.FindAsync([identity.TenantId], ct))!, (await db.Stores.FindAsync([identity.StoreId], ct))!,
+                "S01", p.Name, p.Store, p.Address, p.TaxNumber));
+            if (!await db.PaymentRoundingRules.AnyAsync(x => x.Market == "HU" && x.Currency == "HUF" && x.Status == RecordStatus.ACTIVE, ct))
+                db.Add(new PaymentRoundingRule("HU", "HUF", 5m, 0, RoundingApplicability.CASH_ONLY));
+            await db.SaveChangesAsync(ct);
+        }
         var code = await central.Activation(p.Channel).IssueAsync(new(identity.TenantId, identity.StoreId, identity.TerminalId, p.Channel,
             DeviceActivationPurpose.TRANSFER_REPLACEMENT, central.Clock.UtcNow.AddHours(24), 5, Guid.NewGuid(), p.Admin, PlatformRole.ADMIN, "provision tenant"), ct);
         return new(identity, catalogue, code);

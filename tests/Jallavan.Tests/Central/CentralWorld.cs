@@ -12,7 +12,7 @@ namespace Jallavan.Tests.Central;
 
 /// <summary>
 /// A tenant on the central host (Jallavan.Central, in-process) as a POS meets it: provisioned by
-/// `provision tenant`, a device activated over HTTP with its P-256 key as DeviceActivationCoordinator
+/// `provision tenant` (with its store's receipt header), a device activated over HTTP with its P-256 key as DeviceActivationCoordinator
 /// does, its handshake token on <see cref="Device"/>, and an operator of the given role logged in.
 /// Use it in [Collection(TestDatabase.Collection)] test classes.
 /// </summary>
@@ -23,6 +23,7 @@ public sealed class CentralWorld
         foreach (var key in new[] { "JALLAVAN_CENTRAL_TOKEN_KEY", "JALLAVAN_ACTIVATION_RESULT_KEY", "JALLAVAN_RECEIPT_LOOKUP_KEY" })
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(key)))
                 Environment.SetEnvironmentVariable(key, Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
+        Environment.SetEnvironmentVariable("JALLAVAN_OBJECT_STORAGE_ROOT", Directory.CreateTempSubdirectory("jallavan-objects-").FullName);
         return new WebApplicationFactory<Program>();
     });
 
@@ -44,7 +45,7 @@ public sealed class CentralWorld
         var reference = "T" + Guid.NewGuid().ToString("N")[..12];
         var barcode = "59" + Random.Shared.NextInt64(10_000_000_000, 99_999_999_999);
         var tenant = await Jallavan.Central.Provisioning.TenantAsync(Central, new(reference, "Tenant " + reference, "Main store", "POS-1",
-            "Product " + reference, barcode, price, quantity, DeviceReleaseChannel.TESTER, "admin@test"));
+            "Product " + reference, barcode, price, quantity, DeviceReleaseChannel.TESTER, "admin@test", "1051 Budapest, Próba utca 12.", "12345676-2-41"));
         var activation = await ActivateAsync(tenant.Code.ActivationCode);
         var device = Anonymous();
         device.DefaultRequestHeaders.Add("X-Jallavan-Sync-Protocol", "1");

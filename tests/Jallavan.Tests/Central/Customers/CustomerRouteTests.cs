@@ -75,12 +75,6 @@ public sealed class CustomerRouteTests(TestDatabase database)
     public async Task Receipt_settings_are_saved_once_per_version()
     {
         var world = await CentralWorld.CreateAsync(database);
-        await using (var db = CentralWorld.Central.Factory.Create(world.Tenant.Identity.TenantId))
-        {
-            db.Add(new ReceiptStoreConfiguration((await db.Tenants.FindAsync(world.Tenant.Identity.TenantId))!, (await db.Stores.FindAsync(world.Tenant.Identity.StoreId))!,
-                "S01", "Minta Kft.", "Main store", "1051 Budapest, Próba utca 12.", "12345676-2-41"));
-            await db.SaveChangesAsync();
-        }
         var current = await CentralWorld.Read<PosReceiptSettings>(await world.Device.GetAsync("api/v1/pos/receipt-settings"));
 
         var saved = await CentralWorld.Read<PosReceiptSettings>(await world.Device.PutAsJsonAsync("api/v1/pos/receipt-settings",

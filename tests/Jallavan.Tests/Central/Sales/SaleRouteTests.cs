@@ -23,8 +23,8 @@ public sealed class SaleRouteTests(TestDatabase database)
     sealed record OfflineAuthority(OfflineAuthoritySnapshot Authority, OfflineProductProjection[] Products, OfflineReceiptSnapshot Receipt);
 
     /// <summary>
-    /// A till with its store's receipt header, a second product (450, its stock not tracked) and an
-    /// open cash session of 5000.
+    /// A till (its store's receipt header comes with provisioning), a second product (452, its stock not
+    /// tracked) and an open cash session of 5000.
     /// </summary>
     async Task<(CentralWorld World, string Second)> TillAsync(PlatformRole role = PlatformRole.MANAGER)
     {
@@ -32,10 +32,9 @@ public sealed class SaleRouteTests(TestDatabase database)
         var second = "59" + Random.Shared.NextInt64(10_000_000_000, 99_999_999_999);
         await using (var db = CentralWorld.Central.Factory.Create(world.Tenant.Identity.TenantId))
         {
-            var (tenant, store) = (await db.Tenants.SingleAsync(), await db.Stores.SingleAsync());
-            var product = new TenantProduct(tenant, "Milk", 1m, "l", 450m, 300m, 0.2m);
-            db.AddRange(product, new ProductBarcode(tenant, product, second, BarcodeType.UNIT),
-                new ReceiptStoreConfiguration(tenant, store, "S01", "Sales Kft.", "Main store", "1000 Budapest, Fo utca 1.", "12345678-2-42"));
+            var tenant = await db.Tenants.SingleAsync();
+            var product = new TenantProduct(tenant, "Milk", 1m, "l", 452m, 300m, 0.2m);
+            db.AddRange(product, new ProductBarcode(tenant, product, second, BarcodeType.UNIT));
             await db.SaveChangesAsync();
             await new EfInventoryPolicyService(db).SetAsync(new(tenant.Id, InventoryPolicyScope.PRODUCT, product.Id,
                 InventoryTrackingMode.NOT_TRACKED, "admin@test", Guid.NewGuid(), "a product without stock"));
@@ -58,6 +57,7 @@ public sealed class SaleRouteTests(TestDatabase database)
     public async Task A_cash_sale_of_two_items_is_listed_with_its_receipt_and_pulled_as_its_SALE_change()
     {
         var (world, second) = await TillAsync();
+        // 1452 paid in cash: the market's rounding to 5, as the POS shows it.
         var sale = Sale("CASH", 1450m, (world.Barcode, 1m), (second, 1m));
 
         var committed = await CentralWorld.Read<Committed>(await world.Device.PostAsJsonAsync("api/v1/pos/sales", sale));
@@ -145,6 +145,6 @@ public sealed class SaleRouteTests(TestDatabase database)
             authority.Authority.CashSessionOpen, authority.Authority.TerminalActive));
         var product = Assert.Single(authority.Products, x => x.Barcode == world.Barcode);
         Assert.Equal((world.Tenant.Catalogue.ProductId, 1000m, 20m), (product.ProductId, product.SellingPriceBrutto, product.KnownQuantity));
-        Assert.Equal(("S01", "12345678-2-42"), (authority.Receipt.StoreCode, authority.Receipt.TaxNumber));
+        Assert.Equal(("S01", "12345676-2-41"), (authority.Receipt.StoreCode, authority.Receipt.TaxNumber));
     }
 }

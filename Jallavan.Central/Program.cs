@@ -3,12 +3,12 @@ using Jallavan.Central;
 using Jallavan.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 
-// `provision ...` sets up a tenant for a POS and exits (Provisioning.cs); anything else starts the host.
-if (args is ["provision", ..]) return await Provisioning.RunAsync(args[1..], Central.FromEnvironment(), Console.Out);
-
-var builder = WebApplication.CreateBuilder(args);
 var central = Central.FromEnvironment();
 central.Factory.CreateSchema(); // does nothing when the schema is already there
+// `provision ...` sets up a tenant for a POS and exits (Provisioning.cs); anything else starts the host.
+if (args is ["provision", ..]) return await Provisioning.RunAsync(args[1..], central, Console.Out);
+
+var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSingleton(central);
 var app = builder.Build();
 
@@ -35,7 +35,7 @@ static (int Status, string Code)? Refusal(Exception ex) => ex switch
     DbUpdateConcurrencyException => (409, "VERSION_CONFLICT"),
     SyncWriteContentionException => (503, ex.Message), // the POS retries it
     BadHttpRequestException or JsonException or FormatException or ArgumentException => (400, ex is ArgumentException { ParamName: null } ? ex.Message : "REQUEST_INVALID"),
-    KeyNotFoundException => (404, "NOT_FOUND"),
+    KeyNotFoundException => (404, ex.Message.EndsWith("_NOT_FOUND", StringComparison.Ordinal) ? ex.Message : "NOT_FOUND"),
     UnauthorizedAccessException => (403, ex.Message),
     InvalidOperationException when ex.Message.EndsWith("_NOT_FOUND", StringComparison.Ordinal) => (404, ex.Message),
     InvalidOperationException when ex.Message.Contains("CONFLICT") || ex.Message.Contains("STALE") => (409, ex.Message),

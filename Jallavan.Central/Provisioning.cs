@@ -11,7 +11,7 @@ namespace Jallavan.Central;
 /// typed command, printing what a POS needs next.
 /// tenant: EfPlatformIdentityProvisioningService (tenant, store, terminal and its commissioned
 /// device), EfTesterCatalogProvisioningService (the tester product with its categories and opening
-/// stock), EfDeviceActivationService.IssueAsync (the code that lets a POS take over the terminal).
+/// stock, then on the standard VAT class through EfProductDetailService), EfDeviceActivationService.IssueAsync (the code that lets a POS take over the terminal).
 /// operator: EfOperatorAdministration.ProvisionTesterAsync, which requires an activated TESTER device.
 /// </summary>
 public static class Provisioning
@@ -76,7 +76,19 @@ public static class Provisioning
                 "S01", p.Name, p.Store, p.Address, p.TaxNumber));
             if (!await db.PaymentRoundingRules.AnyAsync(x => x.Market == "HU" && x.Currency == "HUF" && x.Status == RecordStatus.ACTIVE, ct))
                 db.Add(new PaymentRoundingRule("HU", "HUF", 5m, 0, RoundingApplicability.CASH_ONLY));
+            // The market's VAT classes, which products carry (pos/tax-classes) and an invoice line needs.
+            foreach (var rate in new[] { 27, 18, 5 })
+                if (!await db.TaxClasses.AnyAsync(x => x.Country == "HU" && x.Code == $"HU-{rate}", ct))
+                {
+                    var vat = new TaxClass("HU", $"HU-{rate}", $"ÁFA {rate}%");
+                    db.AddRange(vat, new TaxRate(vat, rate / 100m, new DateTimeOffset(2012, 1, 1, 0, 0, 0, TimeSpan.Zero)));
+                }
             await db.SaveChangesAsync(ct);
+            // The tester product is sold at the standard rate.
+            var product = new EfProductDetailService(db);
+            var snapshot = (await product.GetAsync(identity.TenantId, catalogue.ProductId, ct))!;
+            await product.SaveAsync(identity.TenantId, snapshot with { TaxClassId = await db.TaxClasses.Where(x => x.Code == "HU-27").Select(x => x.Id).SingleAsync(ct) },
+                new ManagementActor(p.Admin, PlatformRole.ADMIN), Guid.NewGuid(), ct);
         }
         var code = await central.Activation(p.Channel).IssueAsync(new(identity.TenantId, identity.StoreId, identity.TerminalId, p.Channel,
             DeviceActivationPurpose.TRANSFER_REPLACEMENT, central.Clock.UtcNow.AddHours(24), 5, Guid.NewGuid(), p.Admin, PlatformRole.ADMIN, "provision tenant"), ct);

@@ -36,6 +36,8 @@ public sealed class CentralWorld
     /// <summary>The device's client: Bearer token and sync protocol header set.</summary>
     public HttpClient Device { get; private init; } = null!;
     public string OperatorToken { get; private init; } = "";
+    /// <summary>The sync cursor after what provisioning published: a pull from it shows what the test did.</summary>
+    public string Cursor { get; private init; } = "";
 
     public static HttpClient Anonymous() => Host.CreateClient();
 
@@ -53,7 +55,8 @@ public sealed class CentralWorld
         device.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token.AccessToken);
         await Jallavan.Central.Provisioning.OperatorAsync(Central, tenant.Identity.TenantId, "op-" + reference, "secret-" + reference, role, "admin@test");
         var login = await Read<OperatorLoginResult>(await device.PostAsJsonAsync("api/v1/operators/login", new OperatorLoginRequest("op-" + reference, "secret-" + reference)));
-        return new() { Tenant = tenant, Activation = activation, Barcode = barcode, Device = device, OperatorToken = login.AccessToken };
+        var provisioned = await Read<SyncPullPage>(await device.GetAsync("api/v1/sync/pull?pageSize=200"));
+        return new() { Tenant = tenant, Activation = activation, Barcode = barcode, Device = device, OperatorToken = login.AccessToken, Cursor = provisioned.NextCursor! };
     }
 
     /// <summary>Preview, begin, sign and complete, as DeviceActivationCoordinator sends them.</summary>

@@ -22,7 +22,7 @@ public sealed class ProductRouteTests(TestDatabase database)
     }
 
     internal static async Task<IReadOnlyList<SyncChangeEnvelope>> PullAsync(CentralWorld world) =>
-        (await CentralWorld.Read<SyncPullPage>(await world.Device.GetAsync("api/v1/sync/pull?pageSize=200"))).Items;
+        (await CentralWorld.Read<SyncPullPage>(await world.Device.GetAsync($"api/v1/sync/pull?pageSize=200&cursor={Uri.EscapeDataString(world.Cursor)}"))).Items;
 
     internal static JsonElement Payload(SyncChangeEnvelope change) => JsonDocument.Parse(change.PayloadJson).RootElement;
 

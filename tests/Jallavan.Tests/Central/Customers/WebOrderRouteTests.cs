@@ -27,7 +27,7 @@ public sealed class WebOrderRouteTests(TestDatabase database)
         await db.SaveChangesAsync();
         return (await new EfWebOrderService(db, CentralWorld.Central.Clock).ReceiveAsync(new(tenant.Id, channel.Id, "delivery-" + Guid.NewGuid().ToString("N"), WebDeliverySource.WEBHOOK,
             "order-1", "1001", "HUF", "customer-42", "{\"method\":\"pickup\",\"phone\":\"+36 1 234 5678\"}", "bacs", null, true, CentralWorld.Central.Clock.UtcNow,
-            [new WebOrderLineInput("line-1", world.Barcode, "Tester product", 3m, 1000m, 0m, 0m, 0m, 3000m)], "{}"))).OrderId;
+            [new WebOrderLineInput("line-1", world.Barcode, "Tester product", 3m, 1000m, 0.27m, 0m, 0m, 3000m)], "{}"))).OrderId;
     }
 
     static DeviceWebOrderTransition Move(Guid order, WebOrderState target, long version) => new(order, target, version, Guid.NewGuid(), DateTimeOffset.UtcNow);

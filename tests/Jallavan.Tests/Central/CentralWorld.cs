@@ -2,6 +2,8 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using Jallavan.Infrastructure;
 using Jallavan.Application;
 using Jallavan.Domain;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -73,6 +75,25 @@ public sealed class CentralWorld
         var signature = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(begin.SignaturePayload), HashAlgorithmName.SHA256));
         return await Read<DeviceActivationResult>(await client.PostAsJsonAsync("/api/v1/device-activation/complete",
             new CompleteDeviceActivationCommand(channel, authority, code, begin.ChallengeId, begin.Nonce, installation, preview.SuggestedDeviceLabel, spki, "ECDSA_P256_SHA256", operation, signature)));
+    }
+
+    /// <summary>The changes after <see cref="Cursor"/>: what the test did.</summary>
+    public async Task<IReadOnlyList<SyncChangeEnvelope>> PullAsync() =>
+        (await Read<SyncPullPage>(await Device.GetAsync($"api/v1/sync/pull?pageSize=200&cursor={Uri.EscapeDataString(Cursor)}"))).Items;
+
+    /// <summary>The device's offline queue transport (007's HttpOfflineSyncTransport) on its token.</summary>
+    public HttpOfflineSyncTransport OfflineTransport() => new(Anonymous(), new DeviceTokens(this), new DeviceTokens(this));
+
+    sealed class DeviceTokens(CentralWorld world) : ICentralAccessTokenSource, ICentralCheckpointSource
+    {
+        public Task<string> GetAccessTokenAsync(CancellationToken ct = default) => Task.FromResult(world.Device.DefaultRequestHeaders.Authorization!.Parameter!);
+        public Task<long> GetCheckpointVersionAsync(CancellationToken ct = default) => Task.FromResult(1L);
+    }
+
+    /// <summary>The `code` of a refusal.</summary>
+    public static async Task<string> Code(HttpResponseMessage response)
+    {
+        using (response) return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString()!;
     }
 
     /// <summary>The body of a success response; any other status fails with its body.</summary>

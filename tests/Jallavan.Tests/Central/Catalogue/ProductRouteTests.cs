@@ -16,14 +16,6 @@ namespace Jallavan.Tests.Central;
 [Collection(TestDatabase.Collection)]
 public sealed class ProductRouteTests(TestDatabase database)
 {
-    internal static async Task<string> Code(HttpResponseMessage response)
-    {
-        using (response) return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString()!;
-    }
-
-    internal static async Task<IReadOnlyList<SyncChangeEnvelope>> PullAsync(CentralWorld world) =>
-        (await CentralWorld.Read<SyncPullPage>(await world.Device.GetAsync($"api/v1/sync/pull?pageSize=200&cursor={Uri.EscapeDataString(world.Cursor)}"))).Items;
-
     internal static JsonElement Payload(SyncChangeEnvelope change) => JsonDocument.Parse(change.PayloadJson).RootElement;
 
     /// <summary>PosProductCreate, serialized as the gateway does (web defaults).</summary>
@@ -65,7 +57,7 @@ public sealed class ProductRouteTests(TestDatabase database)
             new { ProductId = id, Direction = "IN", Quantity = 3m, Reason = "FOUND_STOCK", Note = "shelf", OperationId = adjustment }));
         Assert.Equal((5m, 8m), (adjusted.GetProperty("before").GetDecimal(), adjusted.GetProperty("after").GetDecimal()));
 
-        var changes = await PullAsync(world);
+        var changes = await world.PullAsync();
         Assert.Equal("ACTIVE", Payload(Assert.Single(changes, x => x.RecordKind == "PRODUCT" && x.EntityId == id)).GetProperty("Status").GetString());
         Assert.Equal(id, Payload(Assert.Single(changes, x => x.RecordKind == "PRODUCT_BARCODE")).GetProperty("productId").GetGuid());
         // The adjustment's change is the one TesterCentralRuntimeSession.FindQaStockCommitAsync looks for.
@@ -86,7 +78,7 @@ public sealed class ProductRouteTests(TestDatabase database)
 
         Assert.Equal(("Renamed", read.Ean), (saved.Name, saved.Ean));
         Assert.True((await CentralWorld.Read<JsonElement>(await world.Device.GetAsync($"api/v1/pos/products/{id}/commerce"))).GetProperty("webshopEnabled").GetBoolean());
-        Assert.Equal("VERSION_CONFLICT", await Code(await world.Device.PutAsJsonAsync($"api/v1/pos/products/{id}", Update(read, "Again", read.Version))));
+        Assert.Equal("VERSION_CONFLICT", await CentralWorld.Code(await world.Device.PutAsJsonAsync($"api/v1/pos/products/{id}", Update(read, "Again", read.Version))));
         using (var stale = new HttpRequestMessage(HttpMethod.Delete, $"api/v1/pos/products/{id}") { Content = JsonContent.Create(new { expected_version = read.Version, operation_id = Guid.NewGuid(), reason = "POS product removal" }) })
             Assert.Equal(HttpStatusCode.Conflict, (await world.Device.SendAsync(stale)).StatusCode);
         using (var removal = new HttpRequestMessage(HttpMethod.Delete, $"api/v1/pos/products/{id}") { Content = JsonContent.Create(new { expected_version = saved.Version, operation_id = Guid.NewGuid(), reason = "POS product removal" }) })
@@ -96,7 +88,7 @@ public sealed class ProductRouteTests(TestDatabase database)
         using (var missing = await world.Device.GetAsync($"api/v1/pos/products/{Guid.NewGuid()}"))
             Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
 
-        var changes = (await PullAsync(world)).Where(x => x.EntityId == id).ToList();
+        var changes = (await world.PullAsync()).Where(x => x.EntityId == id).ToList();
         Assert.Equal(["ACTIVE", "INACTIVE"], changes.Where(x => x.RecordKind == "PRODUCT").Select(x => Payload(x).GetProperty("Status").GetString()));
         Assert.True(Payload(Assert.Single(changes, x => x.RecordKind == "PRODUCT_COMMERCE")).GetProperty("webshopEnabled").GetBoolean());
     }
@@ -126,7 +118,7 @@ public sealed class ProductRouteTests(TestDatabase database)
         var renamed = await CentralWorld.Read<JsonElement>(await world.Device.PutAsJsonAsync($"api/v1/pos/categories/{id}",
             new { name = "Soft drinks", parent_category_id = (Guid?)null, sort_order = 0, webshop_enabled = true, expected_version = (long?)1, operation_id = Guid.NewGuid() }));
         Assert.Equal(("Soft drinks", 2L), (renamed.GetProperty("name").GetString(), renamed.GetProperty("version").GetInt64()));
-        Assert.Equal("VERSION_CONFLICT", await Code(await world.Device.PutAsJsonAsync($"api/v1/pos/categories/{id}",
+        Assert.Equal("VERSION_CONFLICT", await CentralWorld.Code(await world.Device.PutAsJsonAsync($"api/v1/pos/categories/{id}",
             new { name = "Juice", parent_category_id = (Guid?)null, sort_order = 0, webshop_enabled = true, expected_version = (long?)1, operation_id = Guid.NewGuid() })));
         using var removal = new HttpRequestMessage(HttpMethod.Delete, $"api/v1/pos/categories/{id}")
         {
@@ -137,7 +129,7 @@ public sealed class ProductRouteTests(TestDatabase database)
         Assert.Equal("INACTIVE", removed.GetProperty("status").GetString());
         var listed = await CentralWorld.Read<JsonElement[]>(await world.Device.GetAsync("api/v1/pos/categories"));
         Assert.Equal("INACTIVE", Assert.Single(listed, x => x.GetProperty("id").GetGuid() == id).GetProperty("status").GetString());
-        Assert.Equal([1L, 2L, 3L], (await PullAsync(world)).Where(x => x.RecordKind == "CATEGORY" && x.EntityId == id).Select(x => x.EntityVersion));
+        Assert.Equal([1L, 2L, 3L], (await world.PullAsync()).Where(x => x.RecordKind == "CATEGORY" && x.EntityId == id).Select(x => x.EntityVersion));
     }
 
     [Fact]

@@ -17,12 +17,6 @@ namespace Jallavan.Tests.Central;
 [Collection(TestDatabase.Collection)]
 public sealed class StockRouteTests(TestDatabase database)
 {
-    sealed class DeviceTokens(CentralWorld world) : ICentralAccessTokenSource, ICentralCheckpointSource
-    {
-        public Task<string> GetAccessTokenAsync(CancellationToken ct = default) => Task.FromResult(world.Device.DefaultRequestHeaders.Authorization!.Parameter!);
-        public Task<long> GetCheckpointVersionAsync(CancellationToken ct = default) => Task.FromResult(1L);
-    }
-
     [Fact]
     public async Task An_uploaded_image_is_listed_served_by_its_digest_and_removed_only_at_the_digest_the_POS_saw()
     {
@@ -52,7 +46,7 @@ public sealed class StockRouteTests(TestDatabase database)
         Assert.Empty(await CentralWorld.Read<JsonElement[]>(await world.Device.GetAsync("api/v1/pos/product-images")));
         using (var gone = await CentralWorld.Anonymous().GetAsync(new Uri(reference).AbsolutePath))
             Assert.Equal(HttpStatusCode.NotFound, gone.StatusCode);
-        Assert.Equal([reference, null], (await ProductRouteTests.PullAsync(world)).Where(x => x.RecordKind == "PRODUCT")
+        Assert.Equal([reference, null], (await world.PullAsync()).Where(x => x.RecordKind == "PRODUCT")
             .Select(x => ProductRouteTests.Payload(x).GetProperty("ImageReference").GetString()));
     }
 
@@ -69,7 +63,7 @@ public sealed class StockRouteTests(TestDatabase database)
 
         Assert.Equal((20m, 26m, false), (received.GetProperty("before").GetDecimal(), received.GetProperty("after").GetDecimal(), received.GetProperty("replayed").GetBoolean()));
         Assert.Equal((received.GetProperty("receivingId").GetGuid(), 26m, true), (again.GetProperty("receivingId").GetGuid(), again.GetProperty("after").GetDecimal(), again.GetProperty("replayed").GetBoolean()));
-        var stock = Assert.Single(await ProductRouteTests.PullAsync(world), x => x.RecordKind == "PRODUCT_INVENTORY");
+        var stock = Assert.Single(await world.PullAsync(), x => x.RecordKind == "PRODUCT_INVENTORY");
         Assert.Equal((id, 26m), (stock.EntityId, ProductRouteTests.Payload(stock).GetProperty("Quantity").GetDecimal()));
     }
 
@@ -81,13 +75,13 @@ public sealed class StockRouteTests(TestDatabase database)
         var adjustment = new OfflineInventoryAdjustmentContract(a.TenantId, a.StoreId, a.TerminalId, a.DeviceId, world.Tenant.Catalogue.ProductId, Guid.NewGuid(), -2m,
             "DAMAGE", "dropped", DateTimeOffset.UtcNow);
 
-        var delivered = await new HttpOfflineSyncTransport(CentralWorld.Anonymous(), new DeviceTokens(world), new DeviceTokens(world)).DeliverAsync(
+        var delivered = await world.OfflineTransport().DeliverAsync(
             new(Guid.NewGuid(), adjustment.OperationId, OfflineOperationKind.INVENTORY_ADJUSTMENT, OfflineQueueState.PENDING, 0, DateTimeOffset.UtcNow, null, null, null),
             JsonSerializer.Serialize(adjustment));
 
         Assert.Equal(OfflineDeliveryDisposition.ACCEPTED, delivered.Disposition);
         Assert.Equal(18m, delivered.Inventory!.Quantity);
-        Assert.Equal(delivered.Inventory.Version, Assert.Single(await ProductRouteTests.PullAsync(world), x => x.RecordKind == "PRODUCT_INVENTORY").EntityVersion);
+        Assert.Equal(delivered.Inventory.Version, Assert.Single(await world.PullAsync(), x => x.RecordKind == "PRODUCT_INVENTORY").EntityVersion);
     }
 
     [Fact]
@@ -110,6 +104,6 @@ public sealed class StockRouteTests(TestDatabase database)
         var sales = await CentralWorld.Read<PosProductSalesResult>(await world.Device.GetAsync("api/v1/pos/product-sales?period=TODAY"));
 
         Assert.Equal(new ProductSoldQuantity(world.Tenant.Catalogue.ProductId, 2m), Assert.Single(sales.Items));
-        Assert.Equal("PRODUCT_SALES_PERIOD_INVALID", await ProductRouteTests.Code(await world.Device.GetAsync("api/v1/pos/product-sales?period=YEAR")));
+        Assert.Equal("PRODUCT_SALES_PERIOD_INVALID", await CentralWorld.Code(await world.Device.GetAsync("api/v1/pos/product-sales?period=YEAR")));
     }
 }

@@ -16,8 +16,6 @@ public sealed class CustomerRouteTests(TestDatabase database)
     internal static PosCustomer Company(Guid id, long version = 0) =>
         new(id, version, "Minta Kft.", true, "1051", "Budapest", "Próba utca", "12", "", "12345676-2-41", "", "");
 
-    static async Task<string> Code(HttpResponseMessage response) => (await response.Content.ReadFromJsonAsync<Dictionary<string, string>>())!["code"];
-
     [Fact]
     public async Task A_saved_customer_is_read_back_alone_and_in_the_list()
     {
@@ -67,8 +65,8 @@ public sealed class CustomerRouteTests(TestDatabase database)
         var deregistered = await world.Device.PostAsJsonAsync("api/v1/pos/customers/tax-lookup", new { tax = "45678903-2-42" });
         var malformed = await world.Device.PostAsJsonAsync("api/v1/pos/customers/tax-lookup", new { tax = "4567" });
 
-        Assert.Equal((HttpStatusCode.UnprocessableEntity, "TAXPAYER_NOT_VALID"), (deregistered.StatusCode, await Code(deregistered)));
-        Assert.Equal((HttpStatusCode.BadRequest, "CUSTOMER_TAX_FORMAT"), (malformed.StatusCode, await Code(malformed)));
+        Assert.Equal((HttpStatusCode.UnprocessableEntity, "TAXPAYER_NOT_VALID"), (deregistered.StatusCode, await CentralWorld.Code(deregistered)));
+        Assert.Equal((HttpStatusCode.BadRequest, "CUSTOMER_TAX_FORMAT"), (malformed.StatusCode, await CentralWorld.Code(malformed)));
     }
 
     [Fact]

@@ -14,12 +14,6 @@ namespace Jallavan.Tests.Central;
 [Collection(TestDatabase.Collection)]
 public sealed class SyncRouteTests(TestDatabase database)
 {
-    sealed class DeviceTokens(CentralWorld world) : ICentralAccessTokenSource, ICentralCheckpointSource
-    {
-        public Task<string> GetAccessTokenAsync(CancellationToken ct = default) => Task.FromResult(world.Device.DefaultRequestHeaders.Authorization!.Parameter!);
-        public Task<long> GetCheckpointVersionAsync(CancellationToken ct = default) => Task.FromResult(1L);
-    }
-
     /// <summary>A till's offline cash sale of the world's product, in a cash session opened for it.</summary>
     static async Task<OfflineCashSaleContract> SaleAsync(CentralWorld world)
     {
@@ -53,7 +47,7 @@ public sealed class SyncRouteTests(TestDatabase database)
             HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         events.EnsureSuccessStatusCode();
         var sale = await SaleAsync(world);
-        var pushed = await new HttpOfflineSyncTransport(CentralWorld.Anonymous(), new DeviceTokens(world), new DeviceTokens(world)).DeliverAsync(
+        var pushed = await world.OfflineTransport().DeliverAsync(
             new(Guid.NewGuid(), sale.OperationId, OfflineOperationKind.CASH_SALE, OfflineQueueState.PENDING, 0, DateTimeOffset.UtcNow, null, null, null), sale.CanonicalJson());
         Assert.Equal(OfflineDeliveryDisposition.ACCEPTED, pushed.Disposition);
 

@@ -50,9 +50,6 @@ public sealed class SaleRouteTests(TestDatabase database)
         lines = lines.Select(x => new { barcode = x.Barcode, quantity = x.Quantity, ageRestricted = false, isOpenItem = false }), operatorReference = "TESTER"
     };
 
-    static async Task<SyncChangeEnvelope[]> PullAsync(CentralWorld world) =>
-        [.. (await CentralWorld.Read<SyncPullPage>(await world.Device.GetAsync("api/v1/sync/pull?pageSize=200"))).Items];
-
     [Fact]
     public async Task A_cash_sale_of_two_items_is_listed_with_its_receipt_and_pulled_as_its_SALE_change()
     {
@@ -72,7 +69,7 @@ public sealed class SaleRouteTests(TestDatabase database)
         var receipt = await CentralWorld.Read<ReceiptDocument>(await world.Device.GetAsync($"api/v1/pos/transactions/{committed.SaleId}/receipt"));
         Assert.Equal((committed.ReceiptNumber, 1450m, 2), (receipt.ReceiptNumber, receipt.FinalPayableTotal, receipt.Lines.Count));
 
-        var change = Assert.Single(await PullAsync(world), x => x.RecordKind == "SALE");
+        var change = Assert.Single(await world.PullAsync(), x => x.RecordKind == "SALE");
         var payload = JsonDocument.Parse(change.PayloadJson).RootElement;
         Assert.Equal((committed.SaleId, committed.ReceiptId, 1450m, false), (change.EntityId, payload.GetProperty("ReceiptId").GetGuid(),
             payload.GetProperty("FinalPayableTotal").GetDecimal(), payload.GetProperty("InventoryConflict").GetBoolean()));
@@ -105,7 +102,7 @@ public sealed class SaleRouteTests(TestDatabase database)
         var history = await CentralWorld.Read<PosExchangeHistoryPage>(await world.Device.PostAsJsonAsync("api/v1/pos/exchanges/history", new PosExchangeHistoryRequest([])));
         var receipt = Assert.Single(history.Receipts);
         Assert.Equal((committed.SaleId, committed.ReceiptNumber, 2), (receipt.SaleId, receipt.ReceiptNumber, receipt.Lines.Count));
-        Assert.Contains(await PullAsync(world), x => x.RecordKind == "POS_EXCHANGE" && x.EntityId == committed.SaleId);
+        Assert.Contains(await world.PullAsync(), x => x.RecordKind == "POS_EXCHANGE" && x.EntityId == committed.SaleId);
     }
 
     [Fact]

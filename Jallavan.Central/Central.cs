@@ -82,4 +82,8 @@ public sealed class Central(TenantDbContextFactory factory, IClock clock, Centra
 
     /// <summary>The operator token that the POS sends beside the device token.</summary>
     public static string OperatorToken(HttpContext http) => http.Request.Headers["X-Jallavan-Operator-Token"].ToString();
+
+    /// <summary>An enum member by the name the POS sends (as declared); any other text is refused (400) with <paramref name="code"/>.</summary>
+    public static T Parse<T>(string? name, string code) where T : struct, Enum =>
+        name is not null && Enum.GetNames<T>().Contains(name) ? Enum.Parse<T>(name) : throw new ArgumentException(code);
 }

@@ -22,8 +22,8 @@ public static partial class CatalogueRoutes
     /// JALLAVAN_OBJECT_STORAGE_ROOT: the folder that holds the central's stored objects (product
     /// images); by default JALLAVAN/Central/objects under the local application data folder.
     /// </summary>
-    static readonly IObjectStorage Objects = new FolderObjectStorage(Path.GetFullPath(Environment.GetEnvironmentVariable("JALLAVAN_OBJECT_STORAGE_ROOT") is { Length: > 0 } root
-        ? root : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "JALLAVAN", "Central", "objects")));
+    static readonly string ObjectRoot = Path.GetFullPath(Environment.GetEnvironmentVariable("JALLAVAN_OBJECT_STORAGE_ROOT") is { Length: > 0 } root
+        ? root : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "JALLAVAN", "Central", "objects"));
 
     static void MapStock(WebApplication app, RouteGroupBuilder api, Central central)
     {
@@ -44,7 +44,7 @@ public static partial class CatalogueRoutes
             if (await PriorAsync(db, scope, operation, "POS_PRODUCT_IMAGE", sha, ct) is null)
             {
                 buffer.Position = 0;
-                await Objects.PutAsync(ImageKey(scope.TenantId, sha), buffer, file.ContentType, ct);
+                await PutObjectAsync(ImageKey(scope.TenantId, sha), buffer, ct);
                 var host = await central.ChannelAsync(scope, ct) == DeviceReleaseChannel.TESTER ? JallavanEndpointAuthority.TesterCentralHost : JallavanEndpointAuthority.LiveCentralHost;
                 var reference = $"https://{host}/api/v1/tester-product-images/{scope.TenantId:D}/{id:D}/{sha}";
                 foreach (var old in await db.ProductImages.Where(x => x.TenantId == scope.TenantId && x.ProductId == id && x.Status == RecordStatus.ACTIVE).ToListAsync(ct)) old.Retire();
@@ -101,7 +101,7 @@ public static partial class CatalogueRoutes
             await using var db = central.Factory.Create(tenant);
             var image = await db.ProductImages.AsNoTracking().FirstOrDefaultAsync(x => x.TenantId == tenant && x.ProductId == product
                 && x.Sha256 == sha256.ToLowerInvariant() && x.Status == RecordStatus.ACTIVE, ct);
-            return image is null ? Results.NotFound(new { code = "PRODUCT_IMAGE_NOT_FOUND" }) : Results.Stream(await Objects.OpenReadAsync(ImageKey(tenant, image.Sha256), ct), image.MimeType);
+            return image is null ? Results.NotFound(new { code = "PRODUCT_IMAGE_NOT_FOUND" }) : Results.Stream(OpenObject(ImageKey(tenant, image.Sha256)), image.MimeType);
         });
 
         // Both bodies: PosInventoryAdjustment from the inventory gateway and the offline queue's.
@@ -115,7 +115,7 @@ public static partial class CatalogueRoutes
             await using var db = central.Factory.Create(scope.TenantId);
             var replayed = await db.ManualInventoryAdjustments.AsNoTracking().AnyAsync(x => x.OperationId == operation, ct);
             var adjustment = await new EfManualInventoryAdjustmentService(db).AdjustAsync(new ManualAdjustmentCommand(scope.TenantId, scope.StoreId, a.ProductId,
-                Enum.Parse<InventoryDirection>(a.Direction), a.Quantity, Enum.Parse<InventoryAdjustmentReason>(a.Reason), actor.Reference, actor.Role, operation,
+                Central.Parse<InventoryDirection>(a.Direction, "INVENTORY_DIRECTION_INVALID"), a.Quantity, Central.Parse<InventoryAdjustmentReason>(a.Reason, "INVENTORY_ADJUSTMENT_REASON_INVALID"), actor.Reference, actor.Role, operation,
                 central.Clock.UtcNow, a.Note, Origin: scope), ct);
             var movement = await db.InventoryMovements.AsNoTracking().SingleAsync(x => x.Id == adjustment.MovementId, ct);
             var projection = EfManualInventoryAdjustmentService.ProjectionOperation(operation);
@@ -188,42 +188,21 @@ public static partial class CatalogueRoutes
     }
 
     /// <summary>
-    /// IObjectStorage in a folder: each key is a file below the root (contained as
-    /// ReleaseArtifactStorage.PathFor contains release artifacts), its media type beside it.
+    /// A stored object: a file below the root (contained as ReleaseArtifactStorage.PathFor contains
+    /// release artifacts), written whole before it is moved in; its media type is on the ProductImage row.
     /// </summary>
-    sealed class FolderObjectStorage(string root) : IObjectStorage
+    static async Task PutObjectAsync(string key, Stream content, CancellationToken ct)
     {
-        public async Task PutAsync(string key, Stream content, string mimeType, CancellationToken cancellationToken = default)
+        var path = ReleaseArtifactStorage.PathFor(ObjectRoot, key);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var partial = path + "." + Guid.NewGuid().ToString("N") + ".partial";
+        try
         {
-            var path = ReleaseArtifactStorage.PathFor(root, key);
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            var partial = path + "." + Guid.NewGuid().ToString("N") + ".partial";
-            try
-            {
-                await using (var output = File.Create(partial)) await content.CopyToAsync(output, cancellationToken);
-                File.Move(partial, path, overwrite: true);
-                await File.WriteAllTextAsync(path + ".type", mimeType, cancellationToken);
-            }
-            finally { File.Delete(partial); }
+            await using (var output = File.Create(partial)) await content.CopyToAsync(output, ct);
+            File.Move(partial, path, overwrite: true);
         }
-
-        public Task<Stream> OpenReadAsync(string key, CancellationToken cancellationToken = default) =>
-            Task.FromResult<Stream>(File.OpenRead(ReleaseArtifactStorage.PathFor(root, key)));
-
-        public async Task<StoredObjectInfo?> HeadAsync(string key, CancellationToken cancellationToken = default)
-        {
-            var path = ReleaseArtifactStorage.PathFor(root, key);
-            if (!File.Exists(path)) return null;
-            await using var stream = File.OpenRead(path);
-            return new(key, stream.Length, Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken)), await File.ReadAllTextAsync(path + ".type", cancellationToken));
-        }
-
-        public Task DeleteAsync(string key, CancellationToken cancellationToken = default)
-        {
-            var path = ReleaseArtifactStorage.PathFor(root, key);
-            File.Delete(path);
-            File.Delete(path + ".type");
-            return Task.CompletedTask;
-        }
+        finally { File.Delete(partial); }
     }
+
+    static Stream OpenObject(string key) => File.OpenRead(ReleaseArtifactStorage.PathFor(ObjectRoot, key));
 }

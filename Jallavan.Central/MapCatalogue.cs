@@ -150,7 +150,7 @@ public static partial class CatalogueRoutes
             return await db.TaxClasses.AsNoTracking().Where(x => x.Status == RecordStatus.ACTIVE).OrderBy(x => x.Code).Select(x => new
             {
                 x.Id, x.Code, x.Name,
-                CurrentRate = db.TaxRates.Where(r => r.TaxClassId == x.Id && r.ValidFrom <= now && (r.ValidUntil == null || r.ValidUntil > now))
+                CurrentRate = SalesRoutes.CurrentTaxRates(db, now).Where(r => r.TaxClassId == x.Id)
                     .OrderByDescending(r => r.ValidFrom).Select(r => (decimal?)r.Rate).FirstOrDefault()
             }).ToListAsync(ct);
         });
@@ -170,8 +170,8 @@ public static partial class CatalogueRoutes
     }
 
     /// <summary>
-    /// A new category (no id) or the edit of one at its expected version; CATEGORY change and the
-    /// operation in the same save. A repeated operation answers the category as it is now.
+    /// A new category (no id) or the edit of one at its expected version; CATEGORY change (at the
+    /// version the save gave it) and the operation in one transaction. A repeated operation answers the category as it is now.
     /// </summary>
     static async Task<object> SaveCategoryAsync(Central central, DeviceScope scope, Guid? id, CategorySave c, CancellationToken ct)
     {
@@ -185,25 +185,25 @@ public static partial class CatalogueRoutes
             ? await db.Categories.SingleOrDefaultAsync(x => x.Id == p && x.Status == RecordStatus.ACTIVE, ct) ?? throw new InvalidOperationException("CATEGORY_INVALID")
             : null;
         TenantCategory category;
-        long version;
         if (id is null)
         {
             category = new TenantCategory(await db.Tenants.SingleAsync(x => x.Id == scope.TenantId, ct), c.Name, c.SortOrder, parent, c.WebshopEnabled);
             db.Add(category);
-            version = category.Version;
         }
         else
         {
             category = await db.Categories.SingleOrDefaultAsync(x => x.Id == id && x.TenantId == scope.TenantId, ct) ?? throw new KeyNotFoundException("CATEGORY_NOT_FOUND");
             if (category.Version != c.ExpectedVersion) throw new DbUpdateConcurrencyException("Category version conflict.");
             category.Rename(c.Name); category.Reorder(c.SortOrder); category.SetParent(parent); category.SetWebshopEnabled(c.WebshopEnabled);
-            version = category.Version + 1; // the context bumps it once on save
         }
         var now = central.Clock.UtcNow;
+        await using var tx = await db.Database.BeginTransactionAsync(ct);
         db.Add(Applied(scope, c.OperationId, "POS_CATEGORY_SAVE", Fingerprint(new { id, c }), now));
-        db.Add(Change(scope, "CATEGORY", category.Id, version, new { category.Id, category.ParentId, category.Name, category.SortOrder, category.WebshopEnabled,
+        await db.SaveChangesAsync(ct);
+        db.Add(Change(scope, "CATEGORY", category.Id, category.Version, new { category.Id, category.ParentId, category.Name, category.SortOrder, category.WebshopEnabled,
             Status = category.Status.ToString() }, now, c.OperationId));
         await db.SaveChangesAsync(ct);
+        await tx.CommitAsync(ct);
         return Projection(category);
     }
 

@@ -13,8 +13,8 @@ public static class CustomersRoutes
 {
     sealed record TaxLookup(string Tax);
 
-    /// <summary>A webshop test step as the POS sends it (006 TestWebCommand); the payment is simulated.</summary>
-    sealed record TestWebCommand(Guid OperationId, long ExpectedVersion, string TargetState, string PaymentMethod);
+    /// <summary>A webshop test step as the POS sends it (006 TestWebCommand); the payment is simulated, so its payment tag is not read.</summary>
+    sealed record TestWebCommand(Guid OperationId, long ExpectedVersion, string TargetState);
 
     /// <summary>The Számla Agent key (JALLAVAN_SZAMLA_AGENT_KEY), read when used.</summary>
     internal static string? AgentKey => Environment.GetEnvironmentVariable("JALLAVAN_SZAMLA_AGENT_KEY") is { Length: > 0 } key ? key : null;
@@ -43,7 +43,8 @@ public static class CustomersRoutes
         {
             var key = AgentKey ?? throw new InvalidOperationException("TAX_LOOKUP_UNAVAILABLE");
             try { return await SzamlaTaxpayerClient.LookupAsync(request.Tax ?? "", key, ct); }
-            catch (HttpRequestException) { throw new InvalidOperationException("TAXPAYER_SERVICE_UNAVAILABLE"); }
+            catch (Exception error) when (error is HttpRequestException || error is TaskCanceledException && !ct.IsCancellationRequested) // unreachable or timed out
+            { throw new InvalidOperationException("TAXPAYER_SERVICE_UNAVAILABLE"); }
         });
 
         api.MapGet("pos/receipt-settings", async (HttpContext http, CancellationToken ct) =>
@@ -72,7 +73,11 @@ public static class CustomersRoutes
         api.MapPost("pos/webshop-test/orders/{id:guid}/transitions", async (HttpContext http, Guid id, TestWebCommand command, CancellationToken ct) =>
         {
             var scope = Central.Scope(http);
-            if (!(await WebshopTestAsync(central, scope, ct)).Orders.Any(x => x.Id == id)) throw new KeyNotFoundException("WEB_ORDER_NOT_FOUND");
+            await using (var db = central.Factory.Create(scope.TenantId))
+            {
+                var channels = TesterChannels(db, scope);
+                if (!await db.WebOrders.AnyAsync(x => x.Id == id && x.StoreId == scope.StoreId && channels.Any(c => c.Id == x.ChannelId), ct)) throw new KeyNotFoundException("WEB_ORDER_NOT_FOUND");
+            }
             if (!Enum.TryParse<WebOrderState>(command.TargetState, out var target)) throw new ArgumentException("INVALID_WEB_ORDER_TRANSITION");
             await webOrders.TransitionAsync(scope, new(id, target, command.ExpectedVersion, command.OperationId, central.Clock.UtcNow), ct);
             return await WebshopTestAsync(central, scope, ct);
@@ -104,29 +109,32 @@ public static class CustomersRoutes
     /// <summary>
     /// The isolated webshop test orders of the device's store: the orders of its channels on the tester
     /// webshop (JallavanEndpointAuthority.TesterWebshopHost, the one host EfTesterCommerceProvisioningService
-    /// admits). Live stock has changed when any of them moved stock (a web order fulfilment), live revenue
-    /// when a webshop sale of the store carries one of their numbers.
+    /// admits). Live stock has changed when any of them moved stock (a web order fulfilment); live revenue
+    /// never does, as no sale is recorded from a web order (nothing writes a SaleSource.WEBSHOP sale).
     /// </summary>
     static async Task<TestWebPage> WebshopTestAsync(Central central, DeviceScope scope, CancellationToken ct)
     {
         await using var db = central.Factory.Create(scope.TenantId);
-        var tester = "https://" + JallavanEndpointAuthority.TesterWebshopHost + "/";
-        var channels = await db.CommerceChannels.AsNoTracking().Where(x => x.FulfilmentStoreId == scope.StoreId && x.BaseUrl.ToLower() == tester.ToLower())
-            .Select(x => new { x.Id, x.Name }).ToListAsync(ct);
+        var channels = await TesterChannels(db, scope).Select(x => new { x.Id, x.Name }).ToListAsync(ct);
         var ids = channels.Select(x => x.Id).ToArray();
         var orders = await db.WebOrders.AsNoTracking().Where(x => x.StoreId == scope.StoreId && ids.Contains(x.ChannelId)).OrderByDescending(x => x.OccurredAt).Take(200).ToListAsync(ct);
         var orderIds = orders.Select(x => x.Id).ToArray();
         var lines = await db.WebOrderLines.AsNoTracking().Where(x => orderIds.Contains(x.OrderId)).ToListAsync(ct);
-        var numbers = orders.Select(x => x.ExternalNumber).ToArray();
         var stock = await db.InventoryMovements.AnyAsync(x => x.StoreId == scope.StoreId && orderIds.Contains(x.SourceTransactionId), ct);
-        var revenue = await db.Sales.AnyAsync(x => x.StoreId == scope.StoreId && x.Source == SaleSource.WEBSHOP && numbers.Contains(x.Reference), ct);
-        return new("TEST", stock, revenue, string.Join(", ", channels.Select(x => x.Name)), [.. orders.Select(o =>
+        return new("TEST", stock, false, string.Join(", ", channels.Select(x => x.Name)), [.. orders.Select(o =>
         {
             var rows = lines.Where(x => x.OrderId == o.Id).Select(x => new TestWebLine(x.Sku, x.NameSnapshot, x.Quantity, x.UnitPriceBrutto, x.DrsUnitFee, x.DrsQuantity, x.LineTotalBrutto)).ToArray();
             return new TestWebOrder(o.Id, o.ExternalNumber, o.State.ToString(), o.Version, o.OccurredAt, o.CustomerReference, Fulfilment(o.DeliverySnapshot), rows,
                 rows.Sum(x => x.UnitPriceBrutto * x.Quantity), rows.Sum(x => x.DrsUnitFee * x.DrsQuantity), rows.Sum(x => x.LineTotalBrutto), true,
                 [.. WebOrderLifecycle.AllowedTransitions(o.State).Select(x => x.ToString())]);
         })]);
+    }
+
+    /// <summary>The store's channels on the tester webshop.</summary>
+    static IQueryable<CommerceChannel> TesterChannels(FoundationDbContext db, DeviceScope scope)
+    {
+        var tester = "https://" + JallavanEndpointAuthority.TesterWebshopHost + "/";
+        return db.CommerceChannels.AsNoTracking().Where(x => x.FulfilmentStoreId == scope.StoreId && x.BaseUrl.ToLower() == tester.ToLower());
     }
 
     /// <summary>The order's delivery snapshot as the JSON object the POS reads its details from; {} when it is none.</summary>

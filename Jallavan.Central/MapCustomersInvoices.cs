@@ -6,11 +6,13 @@ namespace Jallavan.Central;
 
 /// <summary>
 /// api/v1/pos/invoice-tests: the tenant's invoice journal (InvoiceTestStore, one SQLite file per tenant
-/// and mode under the central's local data folder), issued, cancelled and found again through
-/// InvoiceTestService with the Számla Agent (SzamlaTestInvoiceProvider, key JALLAVAN_SZAMLA_AGENT_KEY),
+/// and mode in JALLAVAN_INVOICE_JOURNAL_ROOT, else the central's local data folder), issued, cancelled and
+/// found again through InvoiceTestService with the Számla Agent (SzamlaTestInvoiceProvider, key
+/// JALLAVAN_SZAMLA_AGENT_KEY; a LIVE provider also holds the separate test key JALLAVAN_SZAMLA_TEST_AGENT_KEY),
 /// bank receipts through LiveInvoiceBankReceipts. The mode and switches are the tenant's settings
 /// Szamlazz:Tenants:{tenant:N}:InvoiceMode (LIVE, else TEST_ONLY), CartTrialEnabled, LiveTransferEnabled
-/// and DeliveryEnabled; invoicing is enabled when the agent key is set.
+/// and DeliveryEnabled; invoicing is enabled when the agent key is set. The LIVE invoices that pushed
+/// sales queue (LiveInvoiceIssuanceOutbox) are issued by the host's dispatcher loop below.
 /// </summary>
 public static class CustomersInvoiceRoutes
 {
@@ -19,20 +21,20 @@ public static class CustomersInvoiceRoutes
         public InvoiceTestService Service()
         {
             var key = CustomersRoutes.AgentKey ?? throw new InvalidOperationException("INVOICE_TEST_NOT_ENABLED");
-            // A live provider also needs a separate test key (SzamlaTestInvoiceProvider.CreateLive), which the host does not hold.
-            return new(Store, Mode == "LIVE" ? SzamlaTestInvoiceProvider.CreateLive(key, "") : new SzamlaTestInvoiceProvider(key, ""), Mode);
+            var testKey = Environment.GetEnvironmentVariable("JALLAVAN_SZAMLA_TEST_AGENT_KEY") ?? ""; // a live provider needs it (SzamlaTestInvoiceProvider.CreateLive)
+            return new(Store, Mode == "LIVE" ? SzamlaTestInvoiceProvider.CreateLive(key, testKey) : new SzamlaTestInvoiceProvider(key, ""), Mode);
         }
     }
 
     public static void MapInvoiceTests(this WebApplication app, Central central, RouteGroupBuilder api)
     {
-        Invoicing For(DeviceScope scope)
+        Invoicing For(Guid tenant)
         {
-            string Setting(string name) => app.Configuration[$"Szamlazz:Tenants:{scope.TenantId:N}:{name}"] ?? "";
+            string Setting(string name) => app.Configuration[$"Szamlazz:Tenants:{tenant:N}:{name}"] ?? "";
             bool Switch(string name) => string.Equals(Setting(name), "true", StringComparison.OrdinalIgnoreCase);
             var mode = Setting("InvoiceMode") == "LIVE" ? "LIVE" : "TEST_ONLY";
-            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JALLAVAN", "Central",
-                $"invoice-{(mode == "LIVE" ? "live" : "tests")}-{scope.TenantId:N}.db");
+            var path = Path.Combine(Environment.GetEnvironmentVariable("JALLAVAN_INVOICE_JOURNAL_ROOT") is { Length: > 0 } root ? root
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JALLAVAN", "Central"), $"invoice-{(mode == "LIVE" ? "live" : "tests")}-{tenant:N}.db");
             return new(mode, new InvoiceTestStore(path, mode), new InvoiceTestConfig(CustomersRoutes.AgentKey is not null, mode, Switch("CartTrialEnabled"))
                 { LiveTransferEnabled = Switch("LiveTransferEnabled"), DeliveryEnabled = Switch("DeliveryEnabled") }, new LiveInvoiceBankReceipts(central.Factory));
         }
@@ -48,14 +50,14 @@ public static class CustomersInvoiceRoutes
             return await next(context);
         });
 
-        invoices.MapGet("config", (HttpContext http) => For(Central.Scope(http)).Config);
+        invoices.MapGet("config", (HttpContext http) => For(Central.Scope(http).TenantId).Config);
 
         // Each request is issued (a retry of the same operation is answered from the journal); a refused
         // one is reported per operation, to be retried only while its sale has not reached the central yet.
         invoices.MapPost("sync", async (HttpContext http, InvoiceSyncRequest request, CancellationToken ct) =>
         {
             var scope = Central.Scope(http);
-            var invoicing = For(scope);
+            var invoicing = For(scope.TenantId);
             await invoicing.Bank.ReplayAsync(scope, invoicing.Store, ct);
             var errors = new List<InvoiceSyncError>();
             foreach (var item in request.Requests ?? [])
@@ -66,7 +68,11 @@ public static class CustomersInvoiceRoutes
                     {
                         await using var db = central.Factory.Create(scope.TenantId);
                         return await new EfPosCustomerService(db).GetAsync(scope.TenantId, item.CustomerId, ct);
-                    }, central.Clock.UtcNow, ct, () => SaleSourceAsync(central, scope, item, ct));
+                    }, central.Clock.UtcNow, ct, async () =>
+                    {
+                        await using var db = central.Factory.Create(scope.TenantId);
+                        return await LiveInvoiceIssuanceOutbox.PaymentSourceAsync(db, scope, item, ct);
+                    });
                 }
                 catch (Exception error) when (error is ArgumentException or InvalidOperationException or KeyNotFoundException)
                 {
@@ -84,12 +90,12 @@ public static class CustomersInvoiceRoutes
         invoices.MapPost("overview", (HttpContext http, InvoiceOverviewQuery query) =>
         {
             var scope = Central.Scope(http);
-            return For(scope).Store.PaymentOverview(scope.StoreId, query);
+            return For(scope.TenantId).Store.PaymentOverview(scope.StoreId, query);
         });
         invoices.MapPost("payments", async (HttpContext http, InvoicePaymentConfirmation request, CancellationToken ct) =>
         {
             var scope = Central.Scope(http);
-            var invoicing = For(scope);
+            var invoicing = For(scope.TenantId);
             if (invoicing.Mode == "LIVE") await invoicing.Bank.ConfirmAsync(scope, invoicing.Store, request, central.Clock.UtcNow, ct);
             else invoicing.Store.ConfirmPayment(scope, request, central.Clock.UtcNow);
             return await Receivables(scope, invoicing, ct);
@@ -97,27 +103,34 @@ public static class CustomersInvoiceRoutes
         invoices.MapPost("{operation:guid}/cancel", (HttpContext http, Guid operation, CancellationToken ct) =>
         {
             var scope = Central.Scope(http);
-            var invoicing = For(scope);
+            var invoicing = For(scope.TenantId);
             return invoicing.Bank.CancelUnsettledAsync(scope, invoicing.Store, invoicing.Service(), operation, ct);
         });
         invoices.MapPost("{operation:guid}/reconcile", (HttpContext http, Guid operation, CancellationToken ct) =>
-            For(Central.Scope(http)).Service().ReconcileAsync(Central.Scope(http), operation, central.Clock.UtcNow, ct));
+            For(Central.Scope(http).TenantId).Service().ReconcileAsync(Central.Scope(http), operation, central.Clock.UtcNow, ct));
         invoices.MapGet("{operation:guid}/pdf", (HttpContext http, Guid operation, bool? cancellation) =>
         {
             var scope = Central.Scope(http);
-            return For(scope).Store.Pdf(scope.StoreId, operation, cancellation ?? false);
+            return For(scope.TenantId).Store.Pdf(scope.StoreId, operation, cancellation ?? false);
         });
-    }
 
-    /// <summary>
-    /// The invoice source of a PAYMENT request: the sale as the device's terminal pushed it and the
-    /// central accepted it (as LiveInvoiceIssuanceOutbox reads it).
-    /// </summary>
-    static async Task<InvoicePreviewSource> SaleSourceAsync(Central central, DeviceScope scope, InvoiceTestRequest request, CancellationToken ct)
-    {
-        await using var db = central.Factory.Create(scope.TenantId);
-        var sale = await db.OfflineSaleAcceptances.AsNoTracking().SingleOrDefaultAsync(x => x.StoreId == scope.StoreId && x.TerminalId == scope.TerminalId && x.SaleId == request.SourceSaleId, ct)
-            ?? throw new InvalidOperationException("INVOICE_ACCEPTED_SALE_REQUIRED");
-        return PaymentInvoiceSource.FromAcceptedPackage(OfflineCashSaleContract.Parse(sale.PackageJson), scope, request);
+        // The dispatcher of the LIVE invoice outbox (rows written with the pushed sale, claimed and settled
+        // by DispatchOneAsync): while the host runs, every few seconds each tenant whose InvoiceMode is LIVE
+        // is served until none of its requests is due.
+        app.Lifetime.ApplicationStarted.Register(() => _ = Task.Run(async () =>
+        {
+            var stopping = app.Lifetime.ApplicationStopping;
+            using var timer = new PeriodicTimer(TimeSpan.FromSeconds(5));
+            do
+                foreach (var tenant in app.Configuration.GetSection("Szamlazz:Tenants").GetChildren())
+                    if (tenant["InvoiceMode"] == "LIVE" && Guid.TryParse(tenant.Key, out var id))
+                        try
+                        {
+                            var invoicing = For(id);
+                            while (await new LiveInvoiceIssuanceOutbox(central.Factory).DispatchOneAsync(id, invoicing.Store, invoicing.Service(), central.Clock.UtcNow, stopping)) { }
+                        }
+                        catch (Exception error) when (!stopping.IsCancellationRequested) { app.Logger.LogError(error, "LIVE invoice outbox of tenant {Tenant}", id); }
+            while (await timer.WaitForNextTickAsync(stopping));
+        }));
     }
 }

@@ -15,7 +15,7 @@ public static partial class SalesRoutes
 {
     /// <summary>005's PosSaleSubmission and its lines (a net10.0-windows type): the fields the host reads.</summary>
     sealed record SaleLine(string? Barcode, decimal Quantity, string? OpenItemType = null, string? OpenItemCategory = null,
-        string? DisplayName = null, decimal? UnitPriceBrutto = null, bool AgeRestricted = false, decimal? DiscountPercent = null)
+        decimal? UnitPriceBrutto = null, decimal? DiscountPercent = null)
     {
         public bool IsOpenItem => !string.IsNullOrWhiteSpace(OpenItemType);
     }
@@ -148,14 +148,20 @@ public static partial class SalesRoutes
         {
             var discount = line.DiscountPercent ?? 0m;
             if (line.IsOpenItem) { quickSaleCredit += HufPromotionPriceCalculator.Apply(line.UnitPriceBrutto ?? 0m, discount) * -line.Quantity; continue; }
-            var owner = await (from b in db.Barcodes where b.Value == line.Barcode && b.Status == RecordStatus.ACTIVE
-                               join p in db.Products on b.ProductId equals p.Id select new { Product = p, b.Multiplier }).SingleAsync(ct);
-            var (product, quantity) = (owner.Product, -line.Quantity * owner.Multiplier);
+            // The quantity is in units, as the sold lines (CartAsync) and the POS's cart count it.
+            var product = await (from b in db.Barcodes where b.Value == line.Barcode && b.Status == RecordStatus.ACTIVE
+                                 join p in db.Products on b.ProductId equals p.Id select p).SingleAsync(ct);
+            var quantity = -line.Quantity;
             var fee = product.DrsState == DrsState.ON
                 ? await db.DrsConfigurations.Where(x => x.Id == product.DrsConfigurationId).Select(x => x.FeeAmount).SingleAsync(ct) : 0m;
-            items.Add(new(scope.TenantId, scope.StoreId, scope.TerminalId, product.Id, quantity, HufPromotionPriceCalculator.Apply(product.BaseSellingPriceBrutto, discount),
-                fee, null, method, ReturnReasonCode.OTHER, approver, line.Barcode));
-            drsUnits[product.Id] = fee == 0m ? 0m : product.DrsQuantityPerMerchandiseUnit * quantity;
+            var price = HufPromotionPriceCalculator.Apply(product.BaseSellingPriceBrutto, discount);
+            // PrepareExchangeAsync gives each item its product's DRS units: a product's lines at one price are one item,
+            // and a DRS product cannot come back at two prices in one exchange.
+            var same = items.FindIndex(x => x.ProductId == product.Id);
+            if (same >= 0 && items[same].ApprovedReturnUnitValueBrutto == price) items[same] = items[same] with { Quantity = items[same].Quantity + quantity };
+            else if (same >= 0 && fee > 0m) throw new ArgumentException("POS_SALE_SUBMISSION_INVALID");
+            else items.Add(new(scope.TenantId, scope.StoreId, scope.TerminalId, product.Id, quantity, price, fee, null, method, ReturnReasonCode.OTHER, approver, line.Barcode));
+            drsUnits[product.Id] = drsUnits.GetValueOrDefault(product.Id) + (fee == 0m ? 0m : product.DrsQuantityPerMerchandiseUnit * quantity);
         }
         var returns = new EfReturnService(db, central.Clock);
         var prepared = await returns.PrepareExchangeAsync(cart, approver, quickSaleCredit, method, items, drsUnits, ct);
@@ -222,13 +228,10 @@ public static partial class SalesRoutes
             .Where(x => string.Equals(x.Name.Trim(), requested, StringComparison.OrdinalIgnoreCase)
                         || string.Equals(x.Policy.ReceiptName.Trim(), requested, StringComparison.OrdinalIgnoreCase)).ToList();
         if (policies.Count != 1) throw new InvalidOperationException("OPEN_ITEM_POLICY_NOT_CONFIGURED");
-        if (policies[0].Policy.AgeRestricted != line.AgeRestricted) throw new InvalidOperationException("OPEN_ITEM_AGE_AUTHORITY_MISMATCH");
         return policies[0].Policy;
     }
 
-    static PaymentMethod Method(string method) =>
-        Enum.TryParse<PaymentMethod>(method, true, out var parsed) && Enum.IsDefined(parsed) && !int.TryParse(method, out _)
-            ? parsed : throw new ArgumentException("POS_PAYMENT_METHOD_INVALID");
+    static PaymentMethod Method(string method) => Central.Parse<PaymentMethod>(method, "POS_PAYMENT_METHOD_INVALID");
 
     /// <summary>005's PosTransactionRow for each sale, with its payment, receipt and line count.</summary>
     static async Task<object[]> RowsAsync(FoundationDbContext db, IReadOnlyList<Sale> sales, CancellationToken ct)

@@ -25,6 +25,17 @@ public static partial class SalesRoutes
             return (scope, new(reference, role), central.Factory.Create(scope.TenantId));
         }
         EfCashSessionService Cash(FoundationDbContext db) => new(db, central.Clock);
+        async Task<Guid> ActiveSessionAsync(FoundationDbContext db, DeviceScope scope, CashActor actor, CancellationToken ct) =>
+            (await Cash(db).ActiveAsync(scope.TenantId, scope.StoreId, scope.TerminalId, actor, ct))?.Session.Id
+                ?? throw new InvalidOperationException("ACTIVE_CASH_SESSION_REQUIRED");
+        // A command's session as the GET answers it while it is open (ActiveAsync decides what the
+        // actor sees: a blind count hides the expected cash); a session the command closed, as the command left it.
+        async Task<object> ProjectAsync(FoundationDbContext db, DeviceScope scope, CashActor actor, CashSessionCommandResult result, CancellationToken ct) =>
+            result.Session.Status != CashSessionStatus.CLOSED && await Cash(db).ActiveAsync(scope.TenantId, scope.StoreId, scope.TerminalId, actor, ct) is { } active
+                ? Projection(active.Session, active.Breakdown, active.Movements, active.FinancialVisible)
+                : Projection(result.Session, result.Breakdown,
+                    await db.CashMovements.AsNoTracking().Where(x => x.SessionId == result.Session.Id).OrderByDescending(x => x.OccurredAtUtc).Take(50).ToListAsync(ct),
+                    await DefaultCashOperationalAuthorization.Instance.IsGrantedAsync(scope.TenantId, scope.StoreId, "FINANCIAL_VIEW", actor, ct));
 
         // No open session: 204, which the POS reads as none.
         api.MapGet("pos/cash-session", async (HttpContext http, CancellationToken ct) =>
@@ -52,21 +63,21 @@ public static partial class SalesRoutes
             var (scope, actor, db) = await Till(http, ct);
             await using (db)
                 return await ProjectAsync(db, scope, actor, await Cash(db).PostMovementAsync(new(scope.TenantId, scope.StoreId, scope.TerminalId,
-                    await ActiveSessionAsync(db, scope, ct), Enum.Parse<CashMovementType>(r.Type), r.Amount, r.Reason ?? "", r.OperationId, actor, r.ExpectedVersion), ct), ct);
+                    await ActiveSessionAsync(db, scope, actor, ct), Central.Parse<CashMovementType>(r.Type, "CASH_MOVEMENT_TYPE_INVALID"), r.Amount, r.Reason ?? "", r.OperationId, actor, r.ExpectedVersion), ct), ct);
         });
         api.MapPost("pos/cash-session/count", async (HttpContext http, CashCount r, CancellationToken ct) =>
         {
             var (scope, actor, db) = await Till(http, ct);
             await using (db)
                 return await ProjectAsync(db, scope, actor, await Cash(db).ConfirmCountAsync(new(scope.TenantId, scope.StoreId, scope.TerminalId,
-                    await ActiveSessionAsync(db, scope, ct), r.CountedCash, r.VarianceReason!, r.OperationId, actor, r.ExpectedVersion), ct), ct);
+                    await ActiveSessionAsync(db, scope, actor, ct), r.CountedCash, r.VarianceReason!, r.OperationId, actor, r.ExpectedVersion), ct), ct);
         });
         api.MapPost("pos/cash-session/approve", async (HttpContext http, CashApproval r, CancellationToken ct) =>
         {
             var (scope, actor, db) = await Till(http, ct);
             await using (db)
                 return await ProjectAsync(db, scope, actor, await Cash(db).ApproveVarianceAsync(new(scope.TenantId, scope.StoreId, scope.TerminalId,
-                    await ActiveSessionAsync(db, scope, ct), r.OperationId, actor, r.ExpectedVersion), ct), ct);
+                    await ActiveSessionAsync(db, scope, actor, ct), r.OperationId, actor, r.ExpectedVersion), ct), ct);
         });
         // The till's sessions, newest first, each read in full (EfCashSessionService.GetAsync).
         api.MapGet("pos/cash-sessions", async (HttpContext http, int? pageSize, CancellationToken ct) =>
@@ -98,16 +109,6 @@ public static partial class SalesRoutes
             return await GenericPoliciesAsync(db, central.Clock.UtcNow, ct);
         });
     }
-
-    static async Task<Guid> ActiveSessionAsync(FoundationDbContext db, DeviceScope scope, CancellationToken ct) =>
-        await db.CashSessions.Where(x => x.StoreId == scope.StoreId && x.TerminalId == scope.TerminalId && x.Status != CashSessionStatus.CLOSED)
-            .Select(x => (Guid?)x.Id).SingleOrDefaultAsync(ct) ?? throw new InvalidOperationException("ACTIVE_CASH_SESSION_REQUIRED");
-
-    /// <summary>A command's session and breakdown with the session's latest movements, as ActiveAsync reads them.</summary>
-    static async Task<object> ProjectAsync(FoundationDbContext db, DeviceScope scope, CashActor actor, CashSessionCommandResult result, CancellationToken ct) =>
-        Projection(result.Session, result.Breakdown,
-            await db.CashMovements.AsNoTracking().Where(x => x.SessionId == result.Session.Id).OrderByDescending(x => x.OccurredAtUtc).Take(50).ToListAsync(ct),
-            await DefaultCashOperationalAuthorization.Instance.IsGrantedAsync(scope.TenantId, scope.StoreId, "FINANCIAL_VIEW", actor, ct));
 
     /// <summary>005's PosCashSessionProjection with its PosCashMovementProjection rows.</summary>
     static object Projection(CashSession s, CashExpectedBreakdown b, IEnumerable<CashMovement> movements, bool visible) => new
@@ -142,8 +143,7 @@ public static partial class SalesRoutes
                                   Product = p, Barcode = barcode,
                                   Quantity = db.InventoryBalances.Where(x => x.StoreId == scope.StoreId && x.ProductId == p.Id).Select(x => (decimal?)x.Quantity).FirstOrDefault(),
                                   Version = db.InventoryBalances.Where(x => x.StoreId == scope.StoreId && x.ProductId == p.Id).Select(x => (long?)x.Version).FirstOrDefault(),
-                                  Rate = db.TaxRates.Where(x => x.TaxClassId == p.TaxClassId && x.ValidFrom <= now && (x.ValidUntil == null || x.ValidUntil > now))
-                                      .Select(x => (decimal?)x.Rate).FirstOrDefault(),
+                                  Rate = CurrentTaxRates(db, now).Where(x => x.TaxClassId == p.TaxClassId).Select(x => (decimal?)x.Rate).FirstOrDefault(),
                                   Fee = db.DrsConfigurations.Where(x => x.Id == p.DrsConfigurationId).Select(x => (decimal?)x.FeeAmount).FirstOrDefault()
                               }).ToListAsync(ct);
         var zone = TimeZoneInfo.FindSystemTimeZoneById(store.Timezone);
@@ -165,6 +165,10 @@ public static partial class SalesRoutes
         };
     }
 
+    /// <summary>The tax rates in force at <paramref name="now"/>, the latest first; a query narrowed to a tax class where it is used.</summary>
+    internal static IQueryable<TaxRate> CurrentTaxRates(FoundationDbContext db, DateTimeOffset now) =>
+        db.TaxRates.Where(x => x.ValidFrom <= now && (x.ValidUntil == null || x.ValidUntil > now)).OrderByDescending(x => x.ValidFrom);
+
     /// <summary>The tenant's active generic sale policies (the ones EfGenericSaleService sells under) with their current tax rate.</summary>
     static async Task<OfflineGenericSalePolicyProjection[]> GenericPoliciesAsync(FoundationDbContext db, DateTimeOffset now, CancellationToken ct) =>
         (await (from p in db.GenericCategorySalePolicies.AsNoTracking() where p.Status == RecordStatus.ACTIVE
@@ -172,8 +176,7 @@ public static partial class SalesRoutes
                 select new
                 {
                     Policy = p, Category = c.Name,
-                    Rate = db.TaxRates.Where(x => x.TaxClassId == p.TaxClassId && x.ValidFrom <= now && (x.ValidUntil == null || x.ValidUntil > now))
-                        .Select(x => (decimal?)x.Rate).FirstOrDefault()
+                    Rate = CurrentTaxRates(db, now).Where(x => x.TaxClassId == p.TaxClassId).Select(x => (decimal?)x.Rate).FirstOrDefault()
                 }).ToListAsync(ct))
         .Select(x => new OfflineGenericSalePolicyProjection(x.Policy.Id, x.Policy.CategoryId, x.Category, x.Policy.ReceiptName, x.Policy.TaxClassId,
             x.Rate ?? 0m, x.Policy.AgeRestricted, x.Policy.Version, x.Policy.Enabled)).ToArray();

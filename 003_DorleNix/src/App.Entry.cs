@@ -264,9 +264,7 @@ public partial class App
         try
         {
             using var session = TesterCentralRuntimeSession.FromActivatedDevice();
-            var cached = TesterCatalogueCache.TryLoad();
-            if (cached is null || request.Scope != new QaScope(cached.TenantId, cached.StoreId, cached.TerminalId, cached.DeviceId))
-                throw new InvalidDataException("QA_SALE_SCOPE_CHANGED");
+            // A scope that is not the cached one opens no offline gateway, so a local sale is refused here.
             var gateway = await OpenQaOfflineGatewayAsync(session, request.Scope, ct);
             if (gateway is null && request.Local) throw new InvalidDataException("QA_OFFLINE_NOT_PREPARED");
             var committed = gateway is null
@@ -293,8 +291,8 @@ public partial class App
                 ReceiptNumber = "",
                 FinalPayableTotal = 0m,
                 Error = (string?)SafeCode(error),
-                // As the offline queue reads Central's answers (HttpOfflineSyncTransport): a 4xx other than
-                // a conflict, an authentication, timeout, protocol or rate answer is final; 5xx is not.
+                // Central refused for good: a 4xx other than a conflict, an authentication, timeout,
+                // protocol or rate answer (those and 5xx may pass on a later try).
                 Rejected = error is TesterCentralApiException { ResponseStatusCode: var status } && (int)status is >= 400 and < 500
                     && status is not (HttpStatusCode.Conflict or HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden
                         or HttpStatusCode.RequestTimeout or HttpStatusCode.UpgradeRequired or HttpStatusCode.TooManyRequests),

@@ -537,6 +537,7 @@ public sealed partial class EfCentralSyncService(
                 scope.DeviceId, dependencies, command.ContractVersion, ct));
             db.Add(new CentralSyncMutation(scope.TenantId, scope.DeviceId, command.OperationId, command.MutationKind, fingerprint, SyncMutationOutcome.APPLIED,
                 null, null, clock.UtcNow, scope.StoreId, scope.TerminalId, dependencies, sale.OccurredAtUtc, command.ContractVersion));
+            await LiveInvoiceIssuanceOutbox.EnqueueAsync(db, scope, sale, clock.UtcNow, ct); // a LIVE invoice intent is queued with the sale
             var checkpoint = await db.CentralSyncCheckpoints.SingleAsync(x => x.DeviceId == scope.DeviceId, ct);
             checkpoint.Pushed(clock.UtcNow);
             await db.SaveChangesAsync(ct);

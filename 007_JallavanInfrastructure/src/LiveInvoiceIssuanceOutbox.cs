@@ -27,6 +27,10 @@ public sealed class LiveInvoiceIssuanceOutbox
     await using(var old=Command(db,"SELECT request_json FROM jallavan.invoice_issuance_outbox WHERE tenant_id=@t AND store_id=@s AND (invoice_operation=@i OR sale_id=@sale)",("t",scope.TenantId),("s",scope.StoreId),("i",intent.OperationId),("sale",sale.SaleId)))if(await old.ExecuteScalarAsync(ct)is string existing){
     if(existing!=json)throw new InvalidOperationException("INVOICE_OUTBOX_OPERATION_REUSED");return;}
     await using var insert=Command(db,"INSERT INTO jallavan.invoice_issuance_outbox(tenant_id,store_id,terminal_id,device_id,credential_id,invoice_operation,sale_id,request_json,created_at) VALUES(@t,@s,@terminal,@device,@credential,@i,@sale,@j,@at)",("t",scope.TenantId),("s",scope.StoreId),("terminal",scope.TerminalId),("device",scope.DeviceId),("credential",scope.CredentialId),("i",intent.OperationId),("sale",sale.SaleId),("j",json),("at",now));await insert.ExecuteNonQueryAsync(ct);}
+    /// <summary>The invoice source of a PAYMENT request: the sale as the device's terminal pushed it and the central accepted it.</summary>
+    public static async Task<InvoicePreviewSource> PaymentSourceAsync(FoundationDbContext db,DeviceScope scope,InvoiceTestRequest request,CancellationToken ct)
+    {var sale=await db.OfflineSaleAcceptances.SingleOrDefaultAsync(x=>x.StoreId==scope.StoreId&&x.TerminalId==scope.TerminalId&&x.SaleId==request.SourceSaleId,ct)?? throw new InvalidOperationException("INVOICE_ACCEPTED_SALE_REQUIRED");
+        return PaymentInvoiceSource.FromAcceptedPackage(OfflineCashSaleContract.Parse(sale.PackageJson),scope,request);}
     public async Task<bool> DispatchOneAsync(Guid tenant,InvoiceTestStore journal,InvoiceTestService service,DateTimeOffset now,CancellationToken ct)
     {
         if(journal.Mode!="LIVE")throw new InvalidOperationException("INVOICE_MODE_MISMATCH");
@@ -43,8 +47,7 @@ public sealed class LiveInvoiceIssuanceOutbox
         // Stays REVIEW only when an exception is thrown; otherwise it takes the result's state.
         string state="REVIEW";string? error=null;
         try{await using var db=factory.Create(tenant);
-            var sale=await db.OfflineSaleAcceptances.SingleOrDefaultAsync(x=>x.StoreId==scope.StoreId&&x.TerminalId==scope.TerminalId&&x.SaleId==request.SourceSaleId,ct)?? throw new InvalidOperationException("INVOICE_ACCEPTED_SALE_REQUIRED");
-            var source=PaymentInvoiceSource.FromAcceptedPackage(OfflineCashSaleContract.Parse(sale.PackageJson),scope,request);
+            var source=await PaymentSourceAsync(db,scope,request,ct);
             var current=journal.Get(scope.StoreId,request.OperationId);
             // No journal entry means a first attempt; an in-flight or uncertain entry is
             // reconciled instead of reissued; any other entry is reused as final.

@@ -48,7 +48,7 @@ public sealed class TesterCentralCashGateway:IPosCashGateway
    // A 204 response or a literal "null" body yields default, so callers can get null instead of a
    // session.
    if(response.StatusCode==HttpStatusCode.NoContent)return default!;
-   response.EnsureSuccessStatusCode();var text=await response.Content.ReadAsStringAsync(ct);if(string.Equals(text,"null",StringComparison.OrdinalIgnoreCase))return default!;
+   await TesterCentralApiError.EnsureSuccessAsync(response,ct);var text=await response.Content.ReadAsStringAsync(ct);if(string.Equals(text,"null",StringComparison.OrdinalIgnoreCase))return default!;
    return JsonSerializer.Deserialize<T>(text,Json) ?? throw new InvalidOperationException("EMPTY_TESTER_CENTRAL_RESPONSE");
   }
  }

@@ -26,6 +26,9 @@ public sealed class CentralWorld
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(key)))
                 Environment.SetEnvironmentVariable(key, Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
         Environment.SetEnvironmentVariable("JALLAVAN_OBJECT_STORAGE_ROOT", Directory.CreateTempSubdirectory("jallavan-objects-").FullName);
+        Environment.SetEnvironmentVariable("JALLAVAN_INVOICE_JOURNAL_ROOT", Directory.CreateTempSubdirectory("jallavan-invoices-").FullName);
+        Environment.SetEnvironmentVariable("JALLAVAN_RELEASE_ARTIFACT_ROOT", Directory.CreateTempSubdirectory("jallavan-releases-").FullName);
+        Task.Run(SzamlaStandIn.StartAsync).GetAwaiter().GetResult(); // the Számla Agent settings, the same for every test
         return new WebApplicationFactory<Program>();
     });
 

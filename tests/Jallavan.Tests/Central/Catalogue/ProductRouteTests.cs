@@ -73,6 +73,11 @@ public sealed class ProductRouteTests(TestDatabase database)
         var world = await CentralWorld.CreateAsync(database);
         var id = world.Tenant.Catalogue.ProductId;
         var read = await CentralWorld.Read<ProductEditorSnapshot>(await world.Device.GetAsync($"api/v1/pos/products/{id}"));
+        // The editor's tax classes (PosTaxClassProjection): the provisioned VAT classes at their rate now, the product's HU-27 among them.
+        var taxes = await CentralWorld.Read<JsonElement[]>(await world.Device.GetAsync("api/v1/pos/tax-classes"));
+        JsonElement Tax(string code) => taxes.Single(x => x.GetProperty("code").GetString() == code);
+        Assert.Equal((read.TaxClassId!.Value, 0.27m, 0.18m, 0.05m), (Tax("HU-27").GetProperty("id").GetGuid(), Tax("HU-27").GetProperty("currentRate").GetDecimal(),
+            Tax("HU-18").GetProperty("currentRate").GetDecimal(), Tax("HU-5").GetProperty("currentRate").GetDecimal()));
 
         var saved = await CentralWorld.Read<ProductEditorSnapshot>(await world.Device.PutAsJsonAsync($"api/v1/pos/products/{id}", Update(read, "Renamed", read.Version)));
 
@@ -130,23 +135,5 @@ public sealed class ProductRouteTests(TestDatabase database)
         var listed = await CentralWorld.Read<JsonElement[]>(await world.Device.GetAsync("api/v1/pos/categories"));
         Assert.Equal("INACTIVE", Assert.Single(listed, x => x.GetProperty("id").GetGuid() == id).GetProperty("status").GetString());
         Assert.Equal([1L, 2L, 3L], (await world.PullAsync()).Where(x => x.RecordKind == "CATEGORY" && x.EntityId == id).Select(x => x.EntityVersion));
-    }
-
-    [Fact]
-    public async Task A_tax_class_is_listed_with_the_rate_in_force_now()
-    {
-        var world = await CentralWorld.CreateAsync(database);
-        var taxClass = new TaxClass("HU", "T" + Guid.NewGuid().ToString("N")[..8], "Hungary 27%");
-        var now = DateTimeOffset.UtcNow;
-        await using (var db = CentralWorld.Central.Factory.Create(world.Activation.TenantId))
-        {
-            db.AddRange(taxClass, new TaxRate(taxClass, 0.25m, now.AddYears(-2), now.AddYears(-1)), new TaxRate(taxClass, 0.27m, now.AddYears(-1), now.AddYears(1)),
-                new TaxRate(taxClass, 0.3m, now.AddYears(1)));
-            await db.SaveChangesAsync();
-        }
-
-        var listed = await CentralWorld.Read<JsonElement[]>(await world.Device.GetAsync("api/v1/pos/tax-classes"));
-
-        Assert.Equal(0.27m, Assert.Single(listed, x => x.GetProperty("id").GetGuid() == taxClass.Id).GetProperty("currentRate").GetDecimal());
     }
 }

@@ -48,7 +48,6 @@ public sealed class CustomerRouteTests(TestDatabase database)
     [Fact]
     public async Task A_taxpayer_is_found_in_the_stand_in_data_with_its_head_office_address()
     {
-        await SzamlaStandIn.StartAsync();
         var world = await CentralWorld.CreateAsync(database);
 
         var found = await CentralWorld.Read<PosTaxpayerLookup>(await world.Device.PostAsJsonAsync("api/v1/pos/customers/tax-lookup", new { tax = "12345676" }));
@@ -59,7 +58,6 @@ public sealed class CustomerRouteTests(TestDatabase database)
     [Fact]
     public async Task A_deregistered_or_malformed_tax_number_is_refused_with_its_code()
     {
-        await SzamlaStandIn.StartAsync();
         var world = await CentralWorld.CreateAsync(database);
 
         var deregistered = await world.Device.PostAsJsonAsync("api/v1/pos/customers/tax-lookup", new { tax = "45678903-2-42" });

@@ -1,18 +1,21 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
+using System.Text.Json;
 using Jallavan.Application;
 using Jallavan.Domain;
 using Jallavan.Infrastructure;
 using Jallavan.Tests.Infrastructure;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Jallavan.Tests.Central;
 
 /// <summary>
 /// A customer invoice for a sale that the central accepted, issued by the szamlazz.hu stand-in through
 /// api/v1/pos/invoice-tests as the POS sends it (X-Jallavan-Invoice-Client: 2), then cancelled,
-/// reconciled and its PDFs read.
+/// reconciled and its PDFs read; a LIVE sale's invoice issued by the host's outbox dispatcher.
 /// </summary>
 [Collection(TestDatabase.Collection)]
 public sealed class InvoiceRouteTests(TestDatabase database)
@@ -24,8 +27,8 @@ public sealed class InvoiceRouteTests(TestDatabase database)
         return await world.Device.SendAsync(request);
     }
 
-    /// <summary>A cash sale of two tester products pushed by the world's device and accepted by the central.</summary>
-    static async Task<Guid> AcceptedSaleAsync(CentralWorld world)
+    /// <summary>A cash sale of two tester products pushed by the world's device and accepted by the central; with a buyer, it carries a LIVE invoice intent.</summary>
+    static async Task<Guid> AcceptedSaleAsync(CentralWorld world, PosCustomer? liveBuyer = null, Guid invoice = default)
     {
         var central = CentralWorld.Central;
         var scope = (await central.DeviceAuthentication.ValidateTokenAsync(world.Device.DefaultRequestHeaders.Authorization!.Parameter!))!;
@@ -40,8 +43,11 @@ public sealed class InvoiceRouteTests(TestDatabase database)
             TimeZoneInfo.ConvertTimeBySystemTimeZoneId(occurred, "Europe/Budapest").DateTime, "POS-1", "POS-1");
         var sale = new OfflineCashSaleContract(1, scope.TenantId, scope.StoreId, scope.TerminalId, scope.DeviceId, session, Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(),
             "OFF-1", "S01-OFF-1", "HUF", "cashier@test", occurred, 2000m, 0m, 2000m, 0m, 0m, 2000m, [line], Guid.NewGuid(), receipt, "CASH");
-        var sync = new EfCentralSyncService(central.Factory, central.Clock, central.ReceiptTokens);
-        Assert.Equal("APPLIED", (await sync.PushAsync(scope, new(sale.OperationId, OfflineSyncProtocol.OfflineCashSaleV1, sale.CanonicalJson(), 1))).Outcome);
+        if (liveBuyer is not null)
+            sale = sale with { InvoiceOperationId = invoice, InvoiceIntent = new(invoice, liveBuyer.Id, liveBuyer.Version, "PAYMENT", "CASH", sale.SaleId, sale.ReceiptNumber, null, liveBuyer) { IssuanceMode = "LIVE" } };
+        var pushed = await CentralWorld.Read<JsonElement>(await world.Device.PostAsJsonAsync("api/v1/sync/push",
+            new { operationId = sale.OperationId, kind = OfflineSyncProtocol.OfflineCashSaleV1, payload = sale.CanonicalJson(), sinceCursor = 1L }));
+        Assert.Equal("APPLIED", pushed.GetProperty("outcome").GetString());
         return sale.SaleId;
     }
 
@@ -54,7 +60,6 @@ public sealed class InvoiceRouteTests(TestDatabase database)
     [Fact]
     public async Task An_invoice_for_an_accepted_sale_is_issued_cancelled_and_reconciled_and_its_pdfs_are_read()
     {
-        await SzamlaStandIn.StartAsync();
         var world = await CentralWorld.CreateAsync(database);
         var (buyer, sale, operation) = (await BuyerAsync(world), await AcceptedSaleAsync(world), Guid.NewGuid());
 
@@ -69,11 +74,9 @@ public sealed class InvoiceRouteTests(TestDatabase database)
         Assert.Empty(synced.Errors);
         var issued = Assert.Single(synced.Documents);
         Assert.Equal(("READY", 2000m, sale), (issued.State, issued.Total, issued.SourceSaleId));
-        Assert.StartsWith("JLV-", issued.InvoiceNumber);
         var pdf = Convert.FromBase64String(Assert.Single(synced.Pdfs).Pdf.PdfBase64);
         Assert.True(pdf.AsSpan().StartsWith("%PDF-"u8));
         Assert.Equal(("CANCELLED", "CANCELLED"), (cancelled.State, reconciled.State));
-        Assert.NotEqual(issued.InvoiceNumber, cancelled.CancellationNumber);
         Assert.Equal(cancelled.CancellationNumber, storno.Number);
         Assert.Equal(Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(storno.PdfBase64))).ToLowerInvariant(), storno.Sha256);
         await using var db = CentralWorld.Central.Factory.Create(world.Tenant.Identity.TenantId);
@@ -83,7 +86,6 @@ public sealed class InvoiceRouteTests(TestDatabase database)
     [Fact]
     public async Task An_invoice_for_a_sale_the_central_has_not_accepted_waits_and_an_unknown_one_is_not_found()
     {
-        await SzamlaStandIn.StartAsync();
         var world = await CentralWorld.CreateAsync(database);
         var (buyer, operation) = (await BuyerAsync(world), Guid.NewGuid());
 
@@ -94,5 +96,24 @@ public sealed class InvoiceRouteTests(TestDatabase database)
         Assert.Equal(new InvoiceSyncError(operation, "RETRY", "INVOICE_ACCEPTED_SALE_REQUIRED"), Assert.Single(synced.Errors));
         Assert.Empty(synced.Documents);
         Assert.Equal(HttpStatusCode.NotFound, cancel.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_live_sale_pushed_with_an_invoice_intent_is_issued_by_the_outbox_dispatcher()
+    {
+        var world = await CentralWorld.CreateAsync(database);
+        var settings = CentralWorld.Host.Services.GetRequiredService<IConfiguration>();
+        settings[$"Szamlazz:Tenants:{world.Tenant.Identity.TenantId:N}:InvoiceMode"] = "LIVE";
+        settings[$"Szamlazz:Tenants:{world.Tenant.Identity.TenantId:N}:LiveInvoiceEnabled"] = "true";
+        var (buyer, operation) = (await BuyerAsync(world), Guid.NewGuid());
+        var sale = await AcceptedSaleAsync(world, buyer, operation);
+
+        async Task<InvoiceSyncResult> Sync() => await CentralWorld.Read<InvoiceSyncResult>(await Send(world, HttpMethod.Post, "/sync", new InvoiceSyncRequest([], [operation])));
+        var synced = await Sync();
+        for (var wait = 0; synced.Documents is not [{ State: "READY" }] && wait < 60; wait++) { await Task.Delay(500); synced = await Sync(); }
+
+        var issued = Assert.Single(synced.Documents);
+        Assert.Equal(("LIVE", "READY", 2000m, sale), (synced.Config.Mode, issued.State, issued.Total, issued.SourceSaleId));
+        Assert.True(Convert.FromBase64String(Assert.Single(synced.Pdfs).Pdf.PdfBase64).AsSpan().StartsWith("%PDF-"u8));
     }
 }

@@ -3,8 +3,9 @@ using Jallavan.Stubs.Szamlazz;
 namespace Jallavan.Tests.Central;
 
 /// <summary>
-/// The szamlazz.hu stand-in (stubs/szamlazz) started once on a free loopback port, with the central's
-/// settings pointing at it: JALLAVAN_SZAMLA_AGENT_URL and JALLAVAN_SZAMLA_AGENT_KEY, which the host reads when used.
+/// The szamlazz.hu stand-in (stubs/szamlazz) started once on a free loopback port (CentralWorld starts it with the host),
+/// with the central's settings pointing at it: JALLAVAN_SZAMLA_AGENT_URL, JALLAVAN_SZAMLA_AGENT_KEY and
+/// JALLAVAN_SZAMLA_TEST_AGENT_KEY, which the host reads when used.
 /// </summary>
 public static class SzamlaStandIn
 {
@@ -14,6 +15,7 @@ public static class SzamlaStandIn
         await app.StartAsync();
         Environment.SetEnvironmentVariable("JALLAVAN_SZAMLA_AGENT_URL", SzamlaAgent.Address(app));
         Environment.SetEnvironmentVariable("JALLAVAN_SZAMLA_AGENT_KEY", "agent-key-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("JALLAVAN_SZAMLA_TEST_AGENT_KEY", "test-agent-key-" + Guid.NewGuid().ToString("N"));
         return SzamlaAgent.Address(app);
     });
 

@@ -72,8 +72,8 @@ public sealed class WebOrderRouteTests(TestDatabase database)
         var completed = await Step("COMPLETED", picking.GetProperty("orders")[0].GetProperty("version").GetInt64());
 
         var first = Assert.Single(listed.GetProperty("orders").EnumerateArray());
-        Assert.Equal(("TEST", false, false, "Tester webshop"), (listed.GetProperty("mode").GetString(), listed.GetProperty("liveStockChanged").GetBoolean(),
-            listed.GetProperty("liveRevenueChanged").GetBoolean(), listed.GetProperty("sourcePos").GetString()));
+        Assert.Equal(("TEST", false, "Tester webshop"), (listed.GetProperty("mode").GetString(), listed.GetProperty("liveStockChanged").GetBoolean(),
+            listed.GetProperty("sourcePos").GetString()));
         Assert.Equal(("ACCEPTED", true, "+36 1 234 5678", 3000m), (first.GetProperty("state").GetString(), first.GetProperty("isTest").GetBoolean(),
             first.GetProperty("fulfilment").GetProperty("phone").GetString(), first.GetProperty("total").GetDecimal()));
         Assert.Equal(("PICKING", false), (picking.GetProperty("orders")[0].GetProperty("state").GetString(), picking.GetProperty("liveStockChanged").GetBoolean()));

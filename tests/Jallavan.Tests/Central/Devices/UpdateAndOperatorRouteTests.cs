@@ -23,16 +23,20 @@ public sealed class UpdateAndOperatorRouteTests(TestDatabase database)
     public async Task A_device_that_reported_its_version_is_offered_a_published_release_and_downloads_its_bytes()
     {
         var world = await CentralWorld.CreateAsync(database);
-        // A release published as the tester publisher stores it, under the host's artifact root.
-        var (root, source) = (Directory.CreateTempSubdirectory().FullName, Path.GetTempFileName());
+        // A release published as the tester publisher stores it, under the host's artifact root (CentralWorld's).
+        var (root, source) = (Environment.GetEnvironmentVariable("JALLAVAN_RELEASE_ARTIFACT_ROOT")!, Path.GetTempFileName());
         using (var zip = ZipFile.Open(source, ZipArchiveMode.Update)) zip.CreateEntry("pos.txt");
         var bytes = await File.ReadAllBytesAsync(source);
         var (release, artifact) = (Guid.NewGuid(), Guid.NewGuid());
-        Environment.SetEnvironmentVariable("JALLAVAN_RELEASE_CHANNEL", "TESTER");
-        Environment.SetEnvironmentVariable("JALLAVAN_RELEASE_ARTIFACT_ROOT", root);
-        await new TesterSoftwareReleasePublisher(database.Factory).PublishAsync(new(new(release, "JALLAVAN POS TESTER", "9.0.0", SoftwareChannel.TESTER, "win-x64", "",
-            1, 1, "1.0.0", "v1", "1", DateTimeOffset.UtcNow), [new(artifact, SoftwareArtifactRole.UPDATE_PAYLOAD, "pos-9.0.0.zip", "application/zip", bytes.Length,
-            Convert.ToHexStringLower(SHA256.HashData(bytes)), "UNSIGNED_TESTER", null!)]), new Dictionary<Guid, string> { [artifact] = source }, root);
+        var channel = Environment.GetEnvironmentVariable("JALLAVAN_RELEASE_CHANNEL");
+        Environment.SetEnvironmentVariable("JALLAVAN_RELEASE_CHANNEL", "TESTER"); // the tester publisher's process setting, for this call only
+        try
+        {
+            await new TesterSoftwareReleasePublisher(database.Factory).PublishAsync(new(new(release, "JALLAVAN POS TESTER", "9.0.0", SoftwareChannel.TESTER, "win-x64", "",
+                1, 1, "1.0.0", "v1", "1", DateTimeOffset.UtcNow), [new(artifact, SoftwareArtifactRole.UPDATE_PAYLOAD, "pos-9.0.0.zip", "application/zip", bytes.Length,
+                Convert.ToHexStringLower(SHA256.HashData(bytes)), "UNSIGNED_TESTER", null!)]), new Dictionary<Guid, string> { [artifact] = source }, root);
+        }
+        finally { Environment.SetEnvironmentVariable("JALLAVAN_RELEASE_CHANNEL", channel); }
 
         using (var report = await world.Device.PostAsJsonAsync("api/v1/updates/status", new PosUpdateReport(Guid.NewGuid(), null, null, "1.0.0", SoftwareChannel.TESTER,
                    PosUpdateStage.CHECKED, Telemetry: new("JALLAVAN POS TESTER", "1.0.0", "1.0.0", "UPDATE_V1", 1, DateTimeOffset.UtcNow))))

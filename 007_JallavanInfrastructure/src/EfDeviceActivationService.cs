@@ -85,7 +85,7 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
         if(!DeviceSecretHasher.Verify(secret,code.SecretHash,code.SecretSalt)){code.Failed(clock.UtcNow);await db.SaveChangesAsync(ct);await tx.CommitAsync(ct);throw new DeviceActivationException("ACTIVATION_CODE_INVALID");}
         // Only checked for new devices. A transfer takes over the terminal, and its old binding is
         // superseded in the same completion.
-        if(code.Purpose==DeviceActivationPurpose.NEW_DEVICE&&await DeviceLabelInUse(db,code.StoreId,c.DeviceLabel,ct))throw new DeviceActivationException("DEVICE_LABEL_ALREADY_IN_USE");
+        if(code.Purpose==DeviceActivationPurpose.NEW_DEVICE&&await DeviceLabelInUse(db,code.StoreId,c.Channel,c.DeviceLabel,ct))throw new DeviceActivationException("DEVICE_LABEL_ALREADY_IN_USE");
         // A code can back only one challenge. A second device presenting the same code is rejected
         // here.
         if(await db.DeviceActivationChallenges.AnyAsync(x=>x.ActivationCodeId==code.Id,ct))throw new DeviceActivationException("ACTIVATION_CODE_IN_USE");
@@ -117,9 +117,12 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
         if (!DeviceSecretHasher.Verify(secret, code.SecretHash, code.SecretSalt) || !Fixed(Hash(c.Nonce), challenge.NonceHash)) throw new DeviceActivationException("ACTIVATION_PROOF_INVALID");
         VerifySignature(c);
         var tenant = await db.Tenants.SingleAsync(ct);var terminal = await db.Terminals.SingleAsync(x => x.Id == code.TerminalId && x.StoreId == code.StoreId && x.Status == RecordStatus.ACTIVE, ct);var store = await db.Stores.SingleAsync(x => x.Id == code.StoreId && x.Status == RecordStatus.ACTIVE, ct);
-        // A new-device code needs the terminal to have no active device. A transfer code needs
-        // one.
-        var oldDevice = await db.Devices.SingleOrDefaultAsync(x => x.TerminalId == code.TerminalId && x.Status == DeviceStatus.ACTIVE, ct); if (code.Purpose == DeviceActivationPurpose.NEW_DEVICE && oldDevice != null) throw new DeviceActivationException("DEVICE_TRANSFER_REQUIRED");
+        // A new-device code needs the terminal to have no active device on this channel. A transfer
+        // code needs one. Each channel holds one active binding per terminal (the bindings' unique
+        // index), so a device bound on the other channel is not this one's predecessor; a device
+        // with no binding yet (commissioned) belongs to whichever channel takes it over.
+        var oldDevice = await db.Devices.SingleOrDefaultAsync(x => x.TerminalId == code.TerminalId && x.Status == DeviceStatus.ACTIVE
+            && !db.DeviceInstallationBindings.Any(b => b.DeviceId == x.Id && b.Status == DeviceInstallationBindingStatus.ACTIVE && b.Channel != c.Channel), ct); if (code.Purpose == DeviceActivationPurpose.NEW_DEVICE && oldDevice != null) throw new DeviceActivationException("DEVICE_TRANSFER_REQUIRED");
         if(code.Purpose==DeviceActivationPurpose.TRANSFER_REPLACEMENT&&oldDevice==null)throw new DeviceActivationException("ACTIVE_DEVICE_REQUIRED_FOR_TRANSFER");
         DeviceInstallationBinding? oldBinding=null;
         if(oldDevice!=null)
@@ -183,12 +186,12 @@ public sealed class EfDeviceActivationService(ITenantDbContextFactory factory, I
     /// Only the space character splits; tabs are kept.
     /// </summary>
     private static string NormalizeLabel(string value)=>string.Join(' ',value.Trim().Split(' ',StringSplitOptions.RemoveEmptyEntries)).ToUpperInvariant();
-    private static async Task<bool> DeviceLabelInUse(FoundationDbContext db,Guid storeId,string label,CancellationToken ct)
+    private static async Task<bool> DeviceLabelInUse(FoundationDbContext db,Guid storeId,DeviceReleaseChannel channel,string label,CancellationToken ct)
     {
         var normalized=NormalizeLabel(label);
         // Labels are normalized in memory because the stored labels aren't normalized, so every
-        // active binding in the store is loaded.
-        return (await db.DeviceInstallationBindings.AsNoTracking().Where(x=>x.StoreId==storeId&&x.Status==DeviceInstallationBindingStatus.ACTIVE).Select(x=>x.DeviceLabel).ToListAsync(ct)).Any(x=>NormalizeLabel(x)==normalized);
+        // active binding of the channel in the store is loaded.
+        return (await db.DeviceInstallationBindings.AsNoTracking().Where(x=>x.StoreId==storeId&&x.Channel==channel&&x.Status==DeviceInstallationBindingStatus.ACTIVE).Select(x=>x.DeviceLabel).ToListAsync(ct)).Any(x=>NormalizeLabel(x)==normalized);
     }
     private static string CanonicalTerminalLabel(string terminalCode)
     {

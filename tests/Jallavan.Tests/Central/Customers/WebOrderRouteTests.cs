@@ -96,5 +96,9 @@ public sealed class WebOrderRouteTests(TestDatabase database)
             new PreviewDeviceActivationCommand(DeviceReleaseChannel.LIVE, JallavanEndpointAuthority.LiveCentralHost, prepared.GetProperty("activationCode").GetString()!)));
         Assert.Equal((admin.Tenant.Identity.TerminalId, DeviceActivationPurpose.NEW_DEVICE), (preview.TerminalId, preview.Purpose));
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        // The live device joins the terminal beside the tester device that holds it, under the same label.
+        var live = await CentralWorld.ActivateAsync(prepared.GetProperty("activationCode").GetString()!, DeviceReleaseChannel.LIVE);
+        Assert.Equal(admin.Tenant.Identity.TerminalId, live.TerminalId);
+        Assert.NotEqual(admin.Activation.DeviceId, live.DeviceId);
     }
 }

@@ -23,8 +23,9 @@ public sealed class EfStockTransferService(FoundationDbContext db,
             throw new ArgumentException("TRANSFER_STORES_MUST_DIFFER");
         // Duplicate product ids are rejected here because products are later looked up by id.
         // Because of this check, products.Count can only match ids.Length when every requested
-        // product exists and is active.
-        if (c.Lines.Count == 0 || c.Lines.GroupBy(x => x.ProductId).Any(x => x.Count() > 1))
+        // product exists and is active. A draft may start with no lines (the workspace scans them
+        // in); submitting one without lines is refused.
+        if (c.Lines.GroupBy(x => x.ProductId).Any(x => x.Count() > 1))
             throw new ArgumentException("LINES_REQUIRED_AND_UNIQUE");
         // The fingerprint covers the request body, with lines sorted by product. The same content
         // sent in a different line order replays cleanly, but any changed field makes a reused

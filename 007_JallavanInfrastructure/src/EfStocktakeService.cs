@@ -15,8 +15,8 @@ using var tx=await _db.Database.BeginTransactionAsync(IsolationLevel.ReadCommitt
 // counted. They are sorted so lines are created in a stable order.
 var eligible=balanceIds.Where(x=>modes[x].Mode!=InventoryTrackingMode.NOT_TRACKED).OrderBy(x=>x).ToArray();
 // Explicitly listed products must all be trackable, otherwise the request fails. An empty
-// list means every eligible product. A scope left empty is rejected.
-var inScope=eligible.Where(x=>c.ProductIds.Count==0||c.ProductIds.Contains(x)).ToArray();if(c.ProductIds.Any(x=>!eligible.Contains(x)))throw new InvalidOperationException("UNTRACKED_STOCKTAKE_SCOPE");if(inScope.Length==0)throw new InvalidOperationException("EMPTY_STOCKTAKE_SCOPE");
+// list, or none (the workspace's start), means every eligible product. A scope left empty is rejected.
+var listed=c.ProductIds??[];var inScope=eligible.Where(x=>listed.Count==0||listed.Contains(x)).ToArray();if(listed.Any(x=>!eligible.Contains(x)))throw new InvalidOperationException("UNTRACKED_STOCKTAKE_SCOPE");if(inScope.Length==0)throw new InvalidOperationException("EMPTY_STOCKTAKE_SCOPE");
 var balances=await _db.InventoryBalances.AsNoTracking().Where(x=>x.StoreId==c.StoreId&&inScope.Contains(x.ProductId)).ToDictionaryAsync(x=>x.ProductId,ct);var products=await _db.Products.AsNoTracking().Where(x=>inScope.Contains(x.Id)).ToDictionaryAsync(x=>x.Id,ct);
 var epochIds=balances.Values.Select(x=>x.CurrentTrackingEpochId).Where(x=>x!=null).Select(x=>x!.Value).ToArray();var epochs=await _db.InventoryTrackingEpochs.AsNoTracking().Where(x=>epochIds.Contains(x.Id)&&x.Status==InventoryTrackingEpochStatus.ACTIVE).ToDictionaryAsync(x=>x.ProductId,ct);
 var s=new StocktakeSession(tenant,store,c.Type,Reference("STK",c.OperationId),c.OperationId,c.Actor,c.Note);_db.StocktakeSessions.Add(s);

@@ -55,10 +55,12 @@ internal sealed class CentralQaSales : IDisposable
             return;
         }
 
-        foreach (var run in Directory.EnumerateDirectories(Path.Combine(
+        // The updater's folder exists only where the QA installer ran.
+        foreach (var run in new[] { Path.Combine(
                      Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                      "JALLAVAN",
-                     "POS-QA-Central"), "qa-central-sync-*")
+                     "POS-QA-Central") }.Where(Directory.Exists)
+                     .SelectMany(static root => Directory.EnumerateDirectories(root, "qa-central-sync-*"))
                      .Select(static path => Path.Combine(path, "app", "qa-runs"))
                      .Where(Directory.Exists)
                      .SelectMany(path => Directory.EnumerateDirectories(path, "qa-*"))

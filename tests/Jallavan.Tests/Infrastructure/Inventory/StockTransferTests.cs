@@ -34,6 +34,24 @@ public sealed class StockTransferTests(TestDatabase database)
     }
 
     [Fact]
+    public async Task A_draft_starts_empty_as_the_workspace_creates_it_and_is_submitted_only_with_a_scanned_line()
+    {
+        var w = new InventoryWorld(database, "Transfer draft");
+        var branch = w.AddStore("Branch");
+        var cola = w.AddProduct("Cola", 10m, barcode: "5990000000111" + Random.Shared.Next(10));
+        await using var db = w.Db();
+        var transfers = new EfStockTransferService(db, w.Clock);
+
+        var t = await transfers.CreateAsync(new CreateStockTransferCommand(w.Tenant.Id, w.Store.Id, branch.Id, [], Guid.NewGuid(), Clerk));
+        var empty = await Assert.ThrowsAsync<InvalidOperationException>(() => transfers.SubmitAsync(new SubmitStockTransferCommand(w.Tenant.Id, t.TransferId, t.Version, Guid.NewGuid(), Clerk)));
+        t = await transfers.ScanAsync(new ScanStockTransferBarcodeCommand(w.Tenant.Id, t.TransferId, t.Version, db.Barcodes.Single(x => x.ProductId == cola.Id).Value, Guid.NewGuid(), Clerk));
+        t = await transfers.SubmitAsync(new SubmitStockTransferCommand(w.Tenant.Id, t.TransferId, t.Version, Guid.NewGuid(), Clerk));
+
+        Assert.Equal("TRANSFER_LINES_REQUIRED", empty.Message);
+        Assert.Equal((StockTransferStatus.SUBMITTED, cola.Id), (t.Status, t.Lines.Single().ProductId));
+    }
+
+    [Fact]
     public async Task Every_line_of_a_dispatch_moves_its_own_stock()
     {
         var w = new InventoryWorld(database, "Transfer lines");

@@ -19,7 +19,8 @@ public sealed class StocktakeTests(TestDatabase database)
         var water = w.AddProduct("Water", 1m);
         await using var db = w.Db();
         var ops = new EfStocktakeWorkspaceOperations(db, w.Clock);
-        var session = await ops.CreateAsync(Context(w), StocktakeType.FULL_STORE, [], Guid.NewGuid());
+        // No product list, as the workspace's Start sends: every tracked product is counted.
+        var session = await ops.CreateAsync(Context(w), StocktakeType.FULL_STORE, null!, Guid.NewGuid());
         Assert.Equal(2, session.ProductCount);
         Assert.All(session.Lines, x => Assert.Null(x.ExpectedQuantity));
 

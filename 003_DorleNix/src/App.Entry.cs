@@ -82,6 +82,7 @@ public partial class App
     /// </summary>
     private async Task StartTesterAsync()
     {
+        TesterCrashDiagnostics.Initialize(this);
         singleInstance = new Mutex(true, @"Local\JALLAVAN.POS.TESTER", out var first);
         if (!first)
         {
@@ -252,7 +253,8 @@ public partial class App
     /// Commits one sale from 006's checkout. With the offline authority prepared for this device
     /// the offline-capable gateway takes it (locally when asked, or when Central is out of reach);
     /// otherwise a sale not asked to be local goes straight to Central. Failures are written as the
-    /// reply's Error; Rejected only for what Central refused for good, so 006 keeps the sale otherwise.
+    /// reply's Error; Rejected for what Central refused for good and for a sale the offline gateway's
+    /// validation and pricing refused before any write, so 006 keeps the sale otherwise.
     /// </summary>
     private static async Task CommitQaSaleAsync(string input, string output)
     {
@@ -295,7 +297,11 @@ public partial class App
                 // protocol or rate answer (those and 5xx may pass on a later try).
                 Rejected = error is TesterCentralApiException { ResponseStatusCode: var status } && (int)status is >= 400 and < 500
                     && status is not (HttpStatusCode.Conflict or HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden
-                        or HttpStatusCode.RequestTimeout or HttpStatusCode.UpgradeRequired or HttpStatusCode.TooManyRequests),
+                        or HttpStatusCode.RequestTimeout or HttpStatusCode.UpgradeRequired or HttpStatusCode.TooManyRequests)
+                    // The same sale sent again is refused the same way (OfflineCapableSaleGateway.PrepareContractAsync).
+                    || error is InvalidOperationException { Message: "OFFLINE_SALE_TOTAL_CHANGED" or "OFFLINE_PRODUCT_AUTHORITY_MISSING"
+                        or "OFFLINE_GENERIC_POLICY_AUTHORITY_MISSING" or "OFFLINE_GENERIC_POLICY_AUTHORITY_STALE"
+                        or "OFFLINE_GENERIC_PRICE_INVALID" or "OFFLINE_DRS_CONFIGURATION_REQUIRED" },
             };
         }
         await File.WriteAllTextAsync(output, JsonSerializer.Serialize(result), ct);

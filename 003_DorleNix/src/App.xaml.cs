@@ -249,12 +249,13 @@ public partial class App : Application
                     $"{source.DeviceId:N}", "pending.json")))
                 throw new InvalidOperationException("QA_PENDING_SALE_MUST_BE_RECOVERED");
             var posQaRoot = Path.Combine(qaLocal, "JALLAVAN", "POS", "TESTER");
-            // Both queues must be fully drained: sales not yet ACCEPTED and product changes not
-            // yet SYNCED would be lost once the terminal moves to a new live device.
+            // Both queues must be fully drained: sales not yet ACCEPTED or ABANDONED and product
+            // changes not yet SYNCED or SUPERSEDED would be lost once the terminal moves to a new
+            // live device.
             await RequireEmptyQueue(Path.Combine(posQaRoot,
-                    $"qa-connected-offline-{source.DeviceId:N}.db"), "outbox", "state <> 'ACCEPTED'");
+                    $"qa-connected-offline-{source.DeviceId:N}.db"), "outbox", "state NOT IN ('ACCEPTED','ABANDONED')");
             await RequireEmptyQueue(Path.Combine(posQaRoot,
-                    $"qa-products-{source.DeviceId:N}.db"), "product_outbox", "state <> 'SYNCED'");
+                    $"qa-products-{source.DeviceId:N}.db"), "product_outbox", "state NOT IN ('SYNCED','SUPERSEDED')");
             using var http = new HttpClient
             {
                 BaseAddress = PosOperationalPaths.CentralUri(qa),

@@ -135,10 +135,11 @@ using System.IO; using System.Collections.Generic; using System.Collections.Obje
  void NormalizeDrs(){foreach(var line in _cart.Where(x=>x.IsDrs).ToList())_cart.Remove(line);UpdateDrsLine();}
  decimal Subtotal=>_cart.Sum(x=>x.Total);decimal ProductSubtotal=>_cart.Where(x=>!x.IsDrs).Sum(x=>x.Total);decimal DrsTotal=>_cart.Where(x=>x.IsDrs).Sum(x=>x.Total);
  /// <summary>
- /// The discount applies to merchandise only and rounds to whole forints, midpoint away from zero;
- /// the deposit stays undiscounted. Example: 1,995 at 10% is 1,795.5, which becomes 1,796.
+ /// The cart discount applies to merchandise lines without their own discount, per unit as the
+ /// offline gateway prices the percent sent on those lines (whole forints, midpoint away from
+ /// zero); the deposit stays undiscounted. Example: 3 × 250 at 15% is 3 × 213 = 639.
  /// </summary>
- decimal MerchandisePayable=>Math.Round(ProductSubtotal*(1-_cartDiscount/100m),0,MidpointRounding.AwayFromZero);decimal Total=>MerchandisePayable+DrsTotal;
+ decimal MerchandisePayable=>_cart.Where(x=>!x.IsDrs).Sum(x=>x.HasDiscount?x.Total:Jallavan.Application.HufPromotionPriceCalculator.Apply(x.DiscountedPrice,_cartDiscount)*x.Quantity);decimal Total=>MerchandisePayable+DrsTotal;
  PosTenderTotals CashTotals=>PosTenderTotals.Create(MerchandisePayable,DrsTotal,true);
  /// <summary>
  /// The subtotal shown includes the cash rounding, so subtotal plus deposit matches the final

@@ -218,7 +218,7 @@ public partial class MainWindow : Window
     decimal Subtotal => _cart.Sum(x => x.Total);
     decimal ProductSubtotal => _cart.Where(x => !x.IsDrs).Sum(x => x.Total);
     decimal DrsTotal => _cart.Where(x => x.IsDrs).Sum(x => x.Total);
-    decimal Total => CheckoutAmounts.Total(_cart, _cartDiscount, qaPackagePath is not null || centralSales is not null);
+    decimal Total => CheckoutAmounts.Total(_cart, _cartDiscount, qaPackagePath is not null || centralSales is not null, centralSales is not null);
     /// <summary>
     /// Discount is the list-price sum minus the final total, DRS lines included on both sides, so
     /// DRS fees cancel out unless CheckoutAmounts changes them.

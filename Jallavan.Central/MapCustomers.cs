@@ -69,7 +69,7 @@ public static class CustomersRoutes
         api.MapPost("pos/web-orders/{id:guid}/transitions", (HttpContext http, DeviceWebOrderTransition command, CancellationToken ct) =>
             webOrders.TransitionAsync(Central.Scope(http), command, ct));
 
-        api.MapGet("pos/webshop-test/orders", (HttpContext http, CancellationToken ct) => WebshopTestAsync(central, Central.Scope(http), ct));
+        api.MapGet("pos/webshop-test/orders", (HttpContext http, CancellationToken ct) => WebshopTestAsync(central, Central.Scope(http), false, ct));
         api.MapPost("pos/webshop-test/orders/{id:guid}/transitions", async (HttpContext http, Guid id, TestWebCommand command, CancellationToken ct) =>
         {
             var scope = Central.Scope(http);
@@ -80,7 +80,10 @@ public static class CustomersRoutes
             }
             if (!Enum.TryParse<WebOrderState>(command.TargetState, out var target)) throw new ArgumentException("INVALID_WEB_ORDER_TRANSITION");
             await webOrders.TransitionAsync(scope, new(id, target, command.ExpectedVersion, command.OperationId, central.Clock.UtcNow), ct);
-            return await WebshopTestAsync(central, scope, ct);
+            bool moved; // whether this step took the order's stock from the store
+            await using (var db = central.Factory.Create(scope.TenantId))
+                moved = await db.InventoryMovements.AnyAsync(x => x.SourceTransactionId == id && x.OperationId == command.OperationId, ct);
+            return await WebshopTestAsync(central, scope, moved, ct);
         });
 
         // A LIVE activation code for the terminal of the tester device that asks, issued by its
@@ -109,10 +112,11 @@ public static class CustomersRoutes
     /// <summary>
     /// The isolated webshop test orders of the device's store: the orders of its channels on the tester
     /// webshop (JallavanEndpointAuthority.TesterWebshopHost, the one host EfTesterCommerceProvisioningService
-    /// admits). Live stock has changed when any of them moved stock (a web order fulfilment); live revenue
-    /// never does, as no sale is recorded from a web order (nothing writes a SaleSource.WEBSHOP sale).
+    /// admits). The flags say whether the call itself changed live stock or revenue, as the POS reads them:
+    /// stock when the call's step moved stock (a web order fulfilment), never for a list; revenue never,
+    /// as no sale is recorded from a web order (nothing writes a SaleSource.WEBSHOP sale).
     /// </summary>
-    static async Task<TestWebPage> WebshopTestAsync(Central central, DeviceScope scope, CancellationToken ct)
+    static async Task<TestWebPage> WebshopTestAsync(Central central, DeviceScope scope, bool stockChanged, CancellationToken ct)
     {
         await using var db = central.Factory.Create(scope.TenantId);
         var channels = await TesterChannels(db, scope).Select(x => new { x.Id, x.Name }).ToListAsync(ct);
@@ -120,8 +124,7 @@ public static class CustomersRoutes
         var orders = await db.WebOrders.AsNoTracking().Where(x => x.StoreId == scope.StoreId && ids.Contains(x.ChannelId)).OrderByDescending(x => x.OccurredAt).Take(200).ToListAsync(ct);
         var orderIds = orders.Select(x => x.Id).ToArray();
         var lines = await db.WebOrderLines.AsNoTracking().Where(x => orderIds.Contains(x.OrderId)).ToListAsync(ct);
-        var stock = await db.InventoryMovements.AnyAsync(x => x.StoreId == scope.StoreId && orderIds.Contains(x.SourceTransactionId), ct);
-        return new("TEST", stock, false, string.Join(", ", channels.Select(x => x.Name)), [.. orders.Select(o =>
+        return new("TEST", stockChanged, false, string.Join(", ", channels.Select(x => x.Name)), [.. orders.Select(o =>
         {
             var rows = lines.Where(x => x.OrderId == o.Id).Select(x => new TestWebLine(x.Sku, x.NameSnapshot, x.Quantity, x.UnitPriceBrutto, x.DrsUnitFee, x.DrsQuantity, x.LineTotalBrutto)).ToArray();
             return new TestWebOrder(o.Id, o.ExternalNumber, o.State.ToString(), o.Version, o.OccurredAt, o.CustomerReference, Fulfilment(o.DeliverySnapshot), rows,

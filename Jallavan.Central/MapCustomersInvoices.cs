@@ -116,12 +116,14 @@ public static class CustomersInvoiceRoutes
 
         // The dispatcher of the LIVE invoice outbox (rows written with the pushed sale, claimed and settled
         // by DispatchOneAsync): while the host runs, every few seconds each tenant whose InvoiceMode is LIVE
-        // is served until none of its requests is due.
+        // is served until none of its requests is due; beside it, each active webshop channel's queued publications
+        // are sent (WebshopRoutes.PublishAsync).
         app.Lifetime.ApplicationStarted.Register(() => _ = Task.Run(async () =>
         {
             var stopping = app.Lifetime.ApplicationStopping;
             using var timer = new PeriodicTimer(TimeSpan.FromSeconds(5));
             do
+            {
                 foreach (var tenant in app.Configuration.GetSection("Szamlazz:Tenants").GetChildren())
                     if (tenant["InvoiceMode"] == "LIVE" && Guid.TryParse(tenant.Key, out var id))
                         try
@@ -130,6 +132,9 @@ public static class CustomersInvoiceRoutes
                             while (await new LiveInvoiceIssuanceOutbox(central.Factory).DispatchOneAsync(id, invoicing.Store, invoicing.Service(), central.Clock.UtcNow, stopping)) { }
                         }
                         catch (Exception error) when (!stopping.IsCancellationRequested) { app.Logger.LogError(error, "LIVE invoice outbox of tenant {Tenant}", id); }
+                try { await WebshopRoutes.PublishAsync(central, app.Services.GetRequiredService<IHttpClientFactory>().CreateClient(WebshopRoutes.Shop), app.Logger, stopping); }
+                catch (Exception error) when (!stopping.IsCancellationRequested) { app.Logger.LogError(error, "Web publications"); }
+            }
             while (await timer.WaitForNextTickAsync(stopping));
         }));
     }

@@ -10,6 +10,7 @@ if (args is ["provision", ..]) return await Provisioning.RunAsync(args[1..], cen
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSingleton(central);
+builder.Services.AddHttpClient(WebshopRoutes.Shop); // the tester webshop (MapWebshop.cs)
 var app = builder.Build();
 
 // A refusal by a service is answered { "code": "..." } with the status the POS maps.
@@ -27,6 +28,7 @@ app.MapDevices(central);
 app.MapSales(central);
 app.MapCatalogue(central);
 app.MapCustomers(central);
+app.MapWebshop(central);
 app.Run();
 return 0;
 

@@ -70,6 +70,7 @@ public sealed class WebOrderRouteTests(TestDatabase database)
         var listed = await CentralWorld.Read<JsonElement>(await world.Device.GetAsync("api/v1/pos/webshop-test/orders"));
         var picking = await Step("PICKING", listed.GetProperty("orders")[0].GetProperty("version").GetInt64());
         var completed = await Step("COMPLETED", picking.GetProperty("orders")[0].GetProperty("version").GetInt64());
+        var after = await CentralWorld.Read<JsonElement>(await world.Device.GetAsync("api/v1/pos/webshop-test/orders"));
 
         var first = Assert.Single(listed.GetProperty("orders").EnumerateArray());
         Assert.Equal(("TEST", false, "Tester webshop"), (listed.GetProperty("mode").GetString(), listed.GetProperty("liveStockChanged").GetBoolean(),
@@ -79,6 +80,8 @@ public sealed class WebOrderRouteTests(TestDatabase database)
         Assert.Equal(("PICKING", false), (picking.GetProperty("orders")[0].GetProperty("state").GetString(), picking.GetProperty("liveStockChanged").GetBoolean()));
         // The order was fulfilled from the store's own stock, so the step is reported as a live stock change.
         Assert.Equal(("COMPLETED", true), (completed.GetProperty("orders")[0].GetProperty("state").GetString(), completed.GetProperty("liveStockChanged").GetBoolean()));
+        // A list changes nothing, also after an order was fulfilled (the POS refuses a reply that says it did).
+        Assert.False(after.GetProperty("liveStockChanged").GetBoolean());
     }
 
     [Fact]

@@ -121,7 +121,7 @@ internal static class CheckoutAmounts
     /// Cart discount applies only to positive-price, non-deposit, non-return lines; with
     /// excludeLineDiscounts, lines already carrying a line discount are also left out of it.
     /// Everything else is added at face value. With perUnit each unit's price takes the percent and
-    /// is rounded, as 005's offline gateway prices a line sent with the cart percent: 3 × 250 at 15%
+    /// is rounded by the shared HufPromotionPriceCalculator, as 005's offline gateway prices a line sent with the cart percent: 3 × 250 at 15%
     /// is 3 × 213 = 639, where the sum taken once gives 637.5, rounded to 638.
     /// </summary>
     internal static decimal Total(IEnumerable<CartLine> lines, decimal percent, bool excludeLineDiscounts = false, bool perUnit = false)
@@ -131,7 +131,7 @@ internal static class CheckoutAmounts
         var directLines = lines.Where(line => !(!line.IsDrs && !line.IsReturn && line.OriginalPrice > 0 && (!excludeLineDiscounts || line.DiscountPercent == 0)));
         // Example: lines totalling 1,003 at 10% give 902.7, rounded to 903.
         var normalTotal = perUnit
-            ? normalProducts.Sum(line => Math.Round(line.DiscountedPrice * (1m - percent / 100m), 0, MidpointRounding.AwayFromZero) * line.Quantity)
+            ? normalProducts.Sum(line => Jallavan.Application.HufPromotionPriceCalculator.Apply(line.DiscountedPrice, percent) * line.Quantity)
             : Math.Round(normalProducts.Sum(line => line.Total) * (1m - percent / 100m), 0, MidpointRounding.AwayFromZero);
         return normalTotal + directLines.Sum(line => line.Total);
     }

@@ -116,6 +116,12 @@ public partial class App
             await local.SeedReferenceDataAsync(await reference.CategoriesAsync(), await reference.TaxClassesAsync());
             var composition = await runtime.LoadOperationalAsync(slice.Identity, slice.Products, true, slice.ResumeCursor);
             var saleRuntime = new TesterSliceTwoRuntime(runtime, composition, local);
+            // Readiness needs the till's local sale authority, which comes with an open cash session
+            // (ConfigurationValid, App.8.xaml.cs); the payment button's own opening of it runs only in
+            // a usable shell, so a new till opens it here the same way (an active session is reused).
+            if (!saleRuntime.HasLocalSaleAuthority)
+                try { await saleRuntime.OpenCashSessionAsync(0m); }
+                catch (Exception error) { TesterStartupAudit.Write("tester-cash-session", "DEGRADED", SafeDiagnostic(error)); }
             var workspace = new MainWindow(saleRuntime.StoreName, saleRuntime.TerminalCode,
                 composition.Products.Select(ToDaldeRioProduct), sliceOneTester: true, testerRuntime: saleRuntime);
             workspace.ConfigureManagedUpdates(runtime, local, slice.Identity);

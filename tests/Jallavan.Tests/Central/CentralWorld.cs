@@ -7,6 +7,7 @@ using Jallavan.Infrastructure;
 using Jallavan.Application;
 using Jallavan.Domain;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Jallavan.Tests.Infrastructure;
 
@@ -29,7 +30,9 @@ public sealed class CentralWorld
         Environment.SetEnvironmentVariable("JALLAVAN_INVOICE_JOURNAL_ROOT", Directory.CreateTempSubdirectory("jallavan-invoices-").FullName);
         Environment.SetEnvironmentVariable("JALLAVAN_RELEASE_ARTIFACT_ROOT", Directory.CreateTempSubdirectory("jallavan-releases-").FullName);
         Task.Run(SzamlaStandIn.StartAsync).GetAwaiter().GetResult(); // the Számla Agent settings, the same for every test
-        return new WebApplicationFactory<Program>();
+        // The central's shop client reaches the WooCommerce stand-in when one runs (WooStandIn).
+        return new WebApplicationFactory<Program>().WithWebHostBuilder(host => host.ConfigureTestServices(services =>
+            services.AddHttpClient(Jallavan.Central.WebshopRoutes.Shop).ConfigurePrimaryHttpMessageHandler(() => new WooStandIn.ToShop())));
     });
 
     public static WebApplicationFactory<Program> Host => Shared.Value;

@@ -20,7 +20,6 @@ public sealed class WooStandIn
     static string address = "";
 
     public CentralWorld World { get; private init; } = null!;
-    public Provisioning.ProvisionedWebshop Webshop { get; private init; } = null!;
     /// <summary>The stand-in's own address, with the shop's Basic credential.</summary>
     public HttpClient Shop { get; private init; } = null!;
 
@@ -37,10 +36,10 @@ public sealed class WooStandIn
             new Uri(new Uri("http://localhost/"), WebshopRoutes.Webhook(world.Tenant.Identity.TenantId, "tester-webshop")), WebhookHandler: CentralWorld.Host.Server.CreateHandler()));
         await app.StartAsync();
         address = WooShop.Address(app);
-        var webshop = await Provisioning.WebshopAsync(CentralWorld.Central, world.Tenant.Identity.TenantId, "tester-webshop", new HttpClient(new ToShop()), "admin@test");
+        await Provisioning.WebshopAsync(CentralWorld.Central, world.Tenant.Identity.TenantId, "tester-webshop", new HttpClient(new ToShop()), "admin@test");
         var shop = new HttpClient { BaseAddress = new Uri(address) };
         shop.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("ck_standin:cs_standin")));
-        return new() { World = world, Webshop = webshop, Shop = shop };
+        return new() { World = world, Shop = shop };
     }
 
     /// <summary>Sends a request for https://&lt;tester webshop host&gt;/… to the stand-in's loopback address.</summary>

@@ -76,13 +76,16 @@ public partial class App
     }
 
     /// <summary>
-    /// The tester POS: one instance per user (a second start brings the first to the front),
-    /// first-run activation when the device has none, the catalogue bootstrap behind the splash,
-    /// then the cashier window with the realtime product sync and the readiness monitor.
+    /// The tester POS: an update left INSTALLING by an agent that died is rolled back first (before
+    /// this start holds the cashier's lock), then one instance per user (a second start brings the
+    /// first to the front), first-run activation when the device has none, the catalogue bootstrap
+    /// behind the splash, then the cashier window with the realtime product sync and the readiness monitor.
     /// </summary>
     private async Task StartTesterAsync()
     {
         TesterCrashDiagnostics.Initialize(this);
+        try { ManagedPosUpdateAgent.RecoverInterruptedUpdate(ManagedUpdatePaths.Root); }
+        catch (Exception error) { TesterStartupAudit.Write("tester-update-recovery", "DEGRADED", SafeDiagnostic(error)); }
         singleInstance = new Mutex(true, @"Local\JALLAVAN.POS.TESTER", out var first);
         if (!first)
         {
@@ -115,7 +118,10 @@ public partial class App
             var reference = runtime.CreateProductGateway();
             await local.SeedReferenceDataAsync(await reference.CategoriesAsync(), await reference.TaxClassesAsync());
             var composition = await runtime.LoadOperationalAsync(slice.Identity, slice.Products, true, slice.ResumeCursor);
-            var saleRuntime = new TesterSliceTwoRuntime(runtime, composition, local);
+            // One sale convergence store for the till and the realtime sync: it points at the offline
+            // store once the local sale authority is enabled, and the sync feeds it from then on.
+            var saleConvergence = new SwitchingOfflineConvergenceStore();
+            var saleRuntime = new TesterSliceTwoRuntime(runtime, composition, local, saleConvergence);
             // Readiness needs the till's local sale authority, which comes with an open cash session
             // (ConfigurationValid, App.8.xaml.cs); the payment button's own opening of it runs only in
             // a usable shell, so a new till opens it here the same way (an active session is reused).
@@ -136,7 +142,7 @@ public partial class App
             _ = runtime.RunRealtimeProductSyncAsync(local,
                 card => Dispatcher.BeginInvoke(() => workspace.ReplaceTesterProducts([ToDaldeRioProduct(card)])),
                 (online, detail) => { realtimeOnline = online; realtimeDetail = detail; },
-                ct, composition.OfflineConvergence);
+                ct, saleConvergence);
             _ = MonitorReadinessAsync(workspace, slice.Identity, local, saleRuntime, ct);
         }
         catch (Exception error)

@@ -18,11 +18,13 @@ public static class CustomersInvoiceRoutes
 {
     sealed record Invoicing(string Mode, InvoiceTestStore Store, InvoiceTestConfig Config, LiveInvoiceBankReceipts Bank)
     {
-        public InvoiceTestService Service()
+        public InvoiceTestService Service() => new(Store, Provider(), Mode);
+
+        public SzamlaTestInvoiceProvider Provider()
         {
             var key = CustomersRoutes.AgentKey ?? throw new InvalidOperationException("INVOICE_TEST_NOT_ENABLED");
             var testKey = Environment.GetEnvironmentVariable("JALLAVAN_SZAMLA_TEST_AGENT_KEY") ?? ""; // a live provider needs it (SzamlaTestInvoiceProvider.CreateLive)
-            return new(Store, Mode == "LIVE" ? SzamlaTestInvoiceProvider.CreateLive(key, testKey) : new SzamlaTestInvoiceProvider(key, ""), Mode);
+            return Mode == "LIVE" ? SzamlaTestInvoiceProvider.CreateLive(key, testKey) : new SzamlaTestInvoiceProvider(key, "");
         }
     }
 
@@ -116,7 +118,8 @@ public static class CustomersInvoiceRoutes
 
         // The dispatcher of the LIVE invoice outbox (rows written with the pushed sale, claimed and settled
         // by DispatchOneAsync): while the host runs, every few seconds each tenant whose InvoiceMode is LIVE
-        // is served until none of its requests is due; beside it, each active webshop channel's queued publications
+        // is served until none of its requests is due, then each of its confirmed bank receipts that is due is
+        // sent to the provider as a bank credit (SyncOneProviderReceiptAsync); beside it, each active webshop channel's queued publications
         // are sent (WebshopRoutes.PublishAsync).
         app.Lifetime.ApplicationStarted.Register(() => _ = Task.Run(async () =>
         {
@@ -130,6 +133,11 @@ public static class CustomersInvoiceRoutes
                         {
                             var invoicing = For(id);
                             while (await new LiveInvoiceIssuanceOutbox(central.Factory).DispatchOneAsync(id, invoicing.Store, invoicing.Service(), central.Clock.UtcNow, stopping)) { }
+                            List<Guid> due;
+                            await using (var db = central.Factory.Create(id))
+                                due = await db.Database.SqlQuery<Guid>($"SELECT store_id AS \"Value\" FROM jallavan.invoice_bank_receipts WHERE tenant_id = {id} AND provider_state IN ('PENDING','SENDING','UNKNOWN','REVIEW') AND provider_next_at <= now()").ToListAsync(stopping);
+                            foreach (var store in due) // one row per due receipt; each call takes one
+                                await invoicing.Bank.SyncOneProviderReceiptAsync(new DeviceScope(id, store, Guid.Empty, Guid.Empty, Guid.Empty), invoicing.Store, invoicing.Provider(), stopping);
                         }
                         catch (Exception error) when (!stopping.IsCancellationRequested) { app.Logger.LogError(error, "LIVE invoice outbox of tenant {Tenant}", id); }
                 try { await WebshopRoutes.PublishAsync(central, app.Services.GetRequiredService<IHttpClientFactory>().CreateClient(WebshopRoutes.Shop), app.Logger, stopping); }

@@ -59,9 +59,10 @@ public decimal MerchandisePayableTotal{get;private set;}
 public sealed class Payment:Entity{public string Currency{get;private set;}="";private Payment(){}public Payment(Sale sale,PaymentMethod method,decimal amount,string currency,DateTimeOffset recordedAt,string? externalReference=null){if(amount!=sale.FinalPayableTotal||currency!=sale.Currency)throw new InvalidOperationException("Payment must exactly settle Sale.");TenantId=sale.TenantId;SaleId=sale.Id;Method=method;Status=method==PaymentMethod.TRANSFER?PaymentStatus.PENDING:PaymentStatus.COMPLETED;SettlementAmount=amount;Currency=currency;RecordedAt=Guard.Utc(recordedAt);ExternalReference=Guard.OptionalText(externalReference,200);}
 /// <summary>
 /// Offline payments default to cash and always take the sale's own total and currency, so they
-/// always pass the settlement check.
+/// always pass the settlement check. They are completed as the till committed them, a transfer too
+/// (its bank receipt is confirmed against that completed payment, LiveInvoiceBankReceipts.ConfirmAsync).
 /// </summary>
-public static Payment RestoreOffline(Guid id,Sale sale,DateTimeOffset recordedAt,PaymentMethod method=PaymentMethod.CASH)=>new(sale,method,sale.FinalPayableTotal,sale.Currency,recordedAt){Id=id};
+public static Payment RestoreOffline(Guid id,Sale sale,DateTimeOffset recordedAt,PaymentMethod method=PaymentMethod.CASH)=>new(sale,method,sale.FinalPayableTotal,sale.Currency,recordedAt){Id=id,Status=PaymentStatus.COMPLETED};
 public Guid TenantId{get;private set;}public Guid SaleId{get;private set;}public PaymentMethod Method{get;private set;}public PaymentStatus Status{get;private set;}public decimal SettlementAmount{get;private set;}public DateTimeOffset RecordedAt{get;private set;}public string? ExternalReference{get;private set;}
 }
 /// <summary>

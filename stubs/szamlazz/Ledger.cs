@@ -2,7 +2,8 @@
 // account with its own invoices, numbered JLV-<year>-<n> in the order they are issued; an invoice is found by
 // its number or by the external id (szamlaKulsoAzon) it was issued with. Totals come from the lines, a
 // cancellation (sztornó) issues a negated copy under the next number, and payments are kept per invoice.
-// Every account is a test account: the XML of an invoice says <teszt>true</teszt>.
+// An account is a test account unless its key is named live (--live-key): the XML of an invoice says <teszt>true</teszt>
+// for a test account's invoice, false for a live one's.
 using System.Globalization;
 using System.Xml.Linq;
 
@@ -31,6 +32,7 @@ public sealed class Invoice
     public decimal Correction { get; init; }
     public string Note { get; init; } = "";
     public bool EmailSent { get; set; }
+    public bool Test { get; set; } = true;
     public List<Payment> Payments { get; } = [];
     public byte[] Pdf { get; set; } = [];
     public decimal Net => Lines.Sum(x => x.Net);
@@ -40,8 +42,9 @@ public sealed class Invoice
     public decimal Outstanding => Math.Max(0, Payable - Payments.Sum(x => x.Amount));
 }
 
-public sealed class Ledger
+public sealed class Ledger(IEnumerable<string> liveAccounts)
 {
+    readonly HashSet<string> live = new(liveAccounts, StringComparer.Ordinal);
     static readonly XNamespace Szamla = "http://www.szamlazz.hu/szamla";
     readonly Dictionary<string, List<Invoice>> accounts = new(StringComparer.Ordinal);
 
@@ -88,6 +91,7 @@ public sealed class Ledger
             var account = Account(key);
             if (invoice.ExternalId.Length > 0 && account.Any(x => x.ExternalId == invoice.ExternalId))
                 throw new AgentException(338, "szamlaKulsoAzon already used: " + invoice.ExternalId);
+            invoice.Test = !live.Contains(key);
             invoice.Number = $"JLV-{invoice.IssuedOn.Year}-{account.Count(x => x.IssuedOn.Year == invoice.IssuedOn.Year) + 1}";
             invoice.Pdf = InvoicePdf.Render(invoice, preview: false);
             account.Add(invoice);
@@ -142,7 +146,7 @@ public sealed class Ledger
         var xml = E("szamla",
             E("alap", E("szamlaszam", invoice.Number), E("tipus", invoice.Cancellation ? "SS" : "SZ"), E("kelt", invoice.IssuedOn.ToString("yyyy-MM-dd")),
                 E("telj", invoice.FulfilledOn.ToString("yyyy-MM-dd")), E("hatarido", invoice.DueOn.ToString("yyyy-MM-dd")), E("fizmod", invoice.PaymentMethod),
-                E("devizanem", invoice.Currency), E("teszt", "true"), E("szamlaKulsoAzon", invoice.ExternalId), E("sztornozott", invoice.CancelledBy ?? "")),
+                E("devizanem", invoice.Currency), E("teszt", invoice.Test ? "true" : "false"), E("szamlaKulsoAzon", invoice.ExternalId), E("sztornozott", invoice.CancelledBy ?? "")),
             E("vevo", E("nev", invoice.Buyer.Name), E("irsz", invoice.Buyer.PostalCode), E("telepules", invoice.Buyer.City), E("cim", invoice.Buyer.Address), E("adoszam", invoice.Buyer.TaxNumber)),
             E("osszegek", E("totalossz", E("netto", Format(invoice.Net)), E("afa", Format(invoice.Vat)), E("brutto", Format(invoice.Gross)))),
             E("tetelek", invoice.Lines.Select(x => E("tetel", E("nev", x.Name), E("mennyiseg", Format(x.Quantity)), E("mennyisegiegyseg", x.Unit),

@@ -16,13 +16,13 @@ public static class SzamlaAgent
 {
     static readonly XNamespace Reply = "http://www.szamlazz.hu/xmlszamlavalasz";
 
-    public static WebApplication Build(string url, string taxpayerFile)
+    public static WebApplication Build(string url, string taxpayerFile, params string[] liveKeys)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
         builder.Logging.ClearProviders();
         var app = builder.Build();
-        var ledger = new Ledger();
+        var ledger = new Ledger(liveKeys);
         var taxpayers = Taxpayers.Load(taxpayerFile);
         app.MapPost("/szamla/", (Func<HttpContext, Task<IResult>>)(http => HandleAsync(http, ledger, taxpayers)));
         return app;

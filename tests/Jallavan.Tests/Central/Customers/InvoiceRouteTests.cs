@@ -27,8 +27,8 @@ public sealed class InvoiceRouteTests(TestDatabase database)
         return await world.Device.SendAsync(request);
     }
 
-    /// <summary>A cash sale of two tester products pushed by the world's device and accepted by the central; with a buyer, it carries a LIVE invoice intent.</summary>
-    static async Task<Guid> AcceptedSaleAsync(CentralWorld world, PosCustomer? liveBuyer = null, Guid invoice = default)
+    /// <summary>A sale of two tester products (in cash unless named) pushed by the world's device and accepted by the central; with a buyer, it carries a LIVE invoice intent.</summary>
+    static async Task<Guid> AcceptedSaleAsync(CentralWorld world, PosCustomer? liveBuyer = null, Guid invoice = default, string payment = "CASH")
     {
         var central = CentralWorld.Central;
         var scope = (await central.DeviceAuthentication.ValidateTokenAsync(world.Device.DefaultRequestHeaders.Authorization!.Parameter!))!;
@@ -42,9 +42,10 @@ public sealed class InvoiceRouteTests(TestDatabase database)
         var receipt = new OfflineReceiptSnapshot("S01", "Minta Kft.", "Main store", "1051 Budapest, Próba utca 12.", "12345676-2-41", "hu-HU", "Europe/Budapest",
             TimeZoneInfo.ConvertTimeBySystemTimeZoneId(occurred, "Europe/Budapest").DateTime, "POS-1", "POS-1");
         var sale = new OfflineCashSaleContract(1, scope.TenantId, scope.StoreId, scope.TerminalId, scope.DeviceId, session, Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(),
-            "OFF-1", "S01-OFF-1", "HUF", "cashier@test", occurred, 2000m, 0m, 2000m, 0m, 0m, 2000m, [line], Guid.NewGuid(), receipt, "CASH");
+            "OFF-1", "S01-OFF-1", "HUF", "cashier@test", occurred, 2000m, 0m, 2000m, 0m, 0m, 2000m, [line], Guid.NewGuid(), receipt, payment);
+        if (payment == "TRANSFER") sale = sale with { TransferDueOn = DateOnly.FromDateTime(receipt.LocalOccurrence).AddDays(8) };
         if (liveBuyer is not null)
-            sale = sale with { InvoiceOperationId = invoice, InvoiceIntent = new(invoice, liveBuyer.Id, liveBuyer.Version, "PAYMENT", "CASH", sale.SaleId, sale.ReceiptNumber, null, liveBuyer) { IssuanceMode = "LIVE" } };
+            sale = sale with { InvoiceOperationId = invoice, InvoiceIntent = new(invoice, liveBuyer.Id, liveBuyer.Version, "PAYMENT", payment, sale.SaleId, sale.ReceiptNumber, null, liveBuyer) { IssuanceMode = "LIVE", DueOn = sale.TransferDueOn } };
         var pushed = await CentralWorld.Read<JsonElement>(await world.Device.PostAsJsonAsync("api/v1/sync/push",
             new { operationId = sale.OperationId, kind = OfflineSyncProtocol.OfflineCashSaleV1, payload = sale.CanonicalJson(), sinceCursor = 1L }));
         Assert.Equal("APPLIED", pushed.GetProperty("outcome").GetString());
@@ -98,22 +99,47 @@ public sealed class InvoiceRouteTests(TestDatabase database)
         Assert.Equal(HttpStatusCode.NotFound, cancel.StatusCode);
     }
 
-    [Fact]
-    public async Task A_live_sale_pushed_with_an_invoice_intent_is_issued_by_the_outbox_dispatcher()
+    /// <summary>Tenant LIVE (with transfers), a sale pushed with a LIVE invoice intent, and the invoice-tests sync polled until the host's dispatcher has issued it.</summary>
+    static async Task<(Guid Sale, Guid Operation, Func<Task<InvoiceSyncResult>> Sync, InvoiceSyncResult Synced)> LiveInvoiceAsync(CentralWorld world, string payment)
     {
-        var world = await CentralWorld.CreateAsync(database);
         var settings = CentralWorld.Host.Services.GetRequiredService<IConfiguration>();
-        settings[$"Szamlazz:Tenants:{world.Tenant.Identity.TenantId:N}:InvoiceMode"] = "LIVE";
-        settings[$"Szamlazz:Tenants:{world.Tenant.Identity.TenantId:N}:LiveInvoiceEnabled"] = "true";
+        foreach (var (name, value) in new[] { ("InvoiceMode", "LIVE"), ("LiveInvoiceEnabled", "true"), ("LiveTransferEnabled", "true") })
+            settings[$"Szamlazz:Tenants:{world.Tenant.Identity.TenantId:N}:{name}"] = value;
         var (buyer, operation) = (await BuyerAsync(world), Guid.NewGuid());
-        var sale = await AcceptedSaleAsync(world, buyer, operation);
+        var sale = await AcceptedSaleAsync(world, buyer, operation, payment);
 
         async Task<InvoiceSyncResult> Sync() => await CentralWorld.Read<InvoiceSyncResult>(await Send(world, HttpMethod.Post, "/sync", new InvoiceSyncRequest([], [operation])));
         var synced = await Sync();
         for (var wait = 0; synced.Documents is not [{ State: "READY" }] && wait < 60; wait++) { await Task.Delay(500); synced = await Sync(); }
+        return (sale, operation, Sync, synced);
+    }
+
+    [Fact]
+    public async Task A_live_sale_pushed_with_an_invoice_intent_is_issued_by_the_outbox_dispatcher()
+    {
+        var world = await CentralWorld.CreateAsync(database);
+        var (sale, _, _, synced) = await LiveInvoiceAsync(world, "CASH");
 
         var issued = Assert.Single(synced.Documents);
         Assert.Equal(("LIVE", "READY", 2000m, sale), (synced.Config.Mode, issued.State, issued.Total, issued.SourceSaleId));
         Assert.True(Convert.FromBase64String(Assert.Single(synced.Pdfs).Pdf.PdfBase64).AsSpan().StartsWith("%PDF-"u8));
+    }
+
+    [Fact]
+    public async Task A_live_transfer_invoice_confirmed_paid_has_its_bank_credit_sent_to_the_provider_by_the_host()
+    {
+        var world = await CentralWorld.CreateAsync(database);
+        var (_, operation, sync, synced) = await LiveInvoiceAsync(world, "TRANSFER");
+        var number = Assert.Single(synced.Documents).InvoiceNumber!;
+        var paidOn = DateOnly.FromDateTime(TimeZoneInfo.ConvertTimeBySystemTimeZoneId(CentralWorld.Central.Clock.UtcNow, "Europe/Budapest").DateTime);
+        var receipt = Guid.NewGuid();
+
+        var confirmed = await CentralWorld.Read<InvoiceReceivable[]>(await Send(world, HttpMethod.Post, "/payments", new InvoicePaymentConfirmation(receipt, operation, 2000m, paidOn, "cashier@test")));
+        for (var wait = 0; synced.Receivables is not [{ Payment.ProviderState: "SYNCED" }] && wait < 60; wait++) { await Task.Delay(500); synced = await sync(); }
+
+        Assert.Equal("PENDING", Assert.Single(confirmed).Payment.ProviderState);
+        Assert.Equal("SYNCED", Assert.Single(synced.Receivables).Payment.ProviderState);
+        var provider = SzamlaTestInvoiceProvider.CreateLive(Environment.GetEnvironmentVariable("JALLAVAN_SZAMLA_AGENT_KEY")!, Environment.GetEnvironmentVariable("JALLAVAN_SZAMLA_TEST_AGENT_KEY")!);
+        Assert.Equal(new ProviderBankCredit(paidOn, 2000m, "JALLAVAN-BANK-" + receipt.ToString("N")), Assert.Single((await provider.ReadPaymentsAsync(number, default)).Credits));
     }
 }

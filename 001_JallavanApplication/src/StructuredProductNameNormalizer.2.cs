@@ -39,7 +39,7 @@ public static class StructuredProductNameNormalizer
             return new StructuredProductName(rawName, raw, sourceAmount, sourceUnit, explicitDrs, false, 0);
         }
 
-        return new StructuredProductName(rawName, extractedSize ? name : raw, sourceAmount, sourceUnit, usedDrs, extractedSize || extractedDrs, extractedSize ? 1m : extractedDrs ? 0.9m : 0m);
+        return new StructuredProductName(rawName, (extractedSize || extractedDrs) ? name : raw, sourceAmount, sourceUnit, usedDrs, extractedSize || extractedDrs, extractedSize ? 1m : extractedDrs ? 0.9m : 0m);
     }
 
     internal static bool TryReadTerminalSize(string value, out decimal amount, out string unit, out Match match)

@@ -85,6 +85,13 @@ public class CatalogSeedParserTests
     }
 
     [Fact]
+    public void A_stripped_deposit_word_leaves_the_name_when_no_size_is_stripped()
+    {
+        var candidate = Assert.Single(Parse("EAN;Name;Amount;Unit\n444;Szörp DRS;1;l\n").Candidates);
+        Assert.Equal(("Szörp", (bool?)true), (candidate.Name, candidate.DrsSuggested));
+    }
+
+    [Fact]
     public void A_declared_article_count_that_differs_is_reported()
     {
         var plan = Parse("EAN;Name;Amount;Unit\n111;Tej;1;l\n", new { nArticles = 2 });

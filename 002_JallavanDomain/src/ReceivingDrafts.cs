@@ -143,6 +143,7 @@ public sealed class ReceivingDraftLine : Entity
             MappingId = null; MappingVersion = null; HistoricalProductId = null; ProductId = null;
             ReviewState = ReceivingReviewState.RESOLVED;
         }
+        else if (ProductId is null) ReviewState = ReceivingReviewState.UNRESOLVED;
         Touch();
     }
     public void Resolve(Guid mappingId, long mappingVersion, Guid historicalProductId, Guid operationalProductId,

@@ -53,8 +53,8 @@ public sealed class EmployeesPanel : UserControl
         Grid.SetColumn(form, 1); grid.Children.Add(form);
         form.Children.Add(_manager);
         // A second handler syncs the manager box. A chief's role can't be changed here, so the box
-        // is locked for that account; clearing the selection unlocks it.
-        _users.SelectionChanged += (_,_)=>{if(_users.SelectedItem is PosUser u){_manager.IsChecked=u.Role is "manager" or "chief";_manager.IsEnabled=u.Role!="chief";} else {_manager.IsChecked=false;_manager.IsEnabled=true;}};
+        // is locked for that account; clearing the selection for a new account unlocks it.
+        _users.SelectionChanged += (_,_)=>{if(_users.SelectedItem is PosUser u){_manager.IsChecked=u.Role is "manager" or "chief";_manager.IsEnabled=u.Role!="chief";} else if(_id==null) {_manager.IsChecked=false;_manager.IsEnabled=true;}};
         form.Children.Add(new TextBlock { Text = "ALKALMAZOTTAK / NHÂN VIÊN", FontSize = 24,
             FontWeight = FontWeights.Bold });
         Field("Felhasználónév / Tên đăng nhập", _username);
@@ -69,7 +69,7 @@ public sealed class EmployeesPanel : UserControl
             // Clearing _id makes the next Save a POST, which creates an account instead of
             // updating one.
             _id = null; _users.SelectedItem = null; _username.Clear(); _full.Clear(); _email.Clear(); _phone.Clear();
-            _active.IsChecked = true;
+            _active.IsChecked = true; _manager.IsChecked = false; _manager.IsEnabled = true;
             _status.Text = UiLanguage.T("Lần đầu đặt mật khẩu trên máy này. / Első jelszó ezen a gépen.");
         });
         Action("Mentés / Lưu", async (_, _) => await Save());

@@ -30,8 +30,8 @@ public sealed class EmployeesPanel : UserControl {
         var form=new StackPanel(); Grid.SetColumn(form,1); grid.Children.Add(form);
         form.Children.Add(_manager);
         // A chief row is always shown as a manager with the box locked, so the chief role cannot
-        // be removed here. Clearing the selection unlocks it for new accounts.
-        _users.SelectionChanged += (_,_) => { if (_users.SelectedItem is PosUser u) { _manager.IsChecked=u.Role is "manager"or"chief";_manager.IsEnabled=u.Role!="chief";} else { _manager.IsChecked=false;_manager.IsEnabled=true;} };
+        // be removed here. Clearing the selection for a new account unlocks it.
+        _users.SelectionChanged += (_,_) => { if (_users.SelectedItem is PosUser u) { _manager.IsChecked=u.Role is "manager"or"chief";_manager.IsEnabled=u.Role!="chief";} else if(_id is null) { _manager.IsChecked=false;_manager.IsEnabled=true;} };
         form.Children.Add(new TextBlock{Text="ALKALMAZOTTAK / NHÂN VIÊN",FontSize=24,FontWeight=FontWeights.Bold});
         Field("Felhasználónév / Tên đăng nhập",_username,form);
         Field("Teljes név / Họ tên",_full,form);
@@ -41,7 +41,7 @@ public sealed class EmployeesPanel : UserControl {
         var buttons=new WrapPanel();
         form.Children.Add(buttons);
         // Clearing _id makes the next save a POST that creates an account instead of a PUT.
-        Action("Új / Tạo mới", (_,_) => { _id=null;_users.SelectedItem=null;_username.Clear();_full.Clear();_email.Clear();_phone.Clear();_active.IsChecked=true;_status.Text=UiLanguage.T("Lần đầu đặt mật khẩu trên máy này. / Első jelszó ezen a gépen.");},buttons);
+        Action("Új / Tạo mới", (_,_) => { _id=null;_users.SelectedItem=null;_username.Clear();_full.Clear();_email.Clear();_phone.Clear();_active.IsChecked=true;_manager.IsChecked=false;_manager.IsEnabled=true;_status.Text=UiLanguage.T("Lần đầu đặt mật khẩu trên máy này. / Első jelszó ezen a gépen.");},buttons);
         Action("Mentés / Lưu", async (_,_) => await Save(),buttons);
         // The returned token goes into the window in Print Agent mode; a missing token reaches it
         // as null.

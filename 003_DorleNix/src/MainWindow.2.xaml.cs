@@ -167,7 +167,7 @@ public partial class MainWindow : Window
         string wanted = key switch { Key.F => "ÉLELMISZER", Key.E => "ÉDESSÉG", Key.H => "HŰTŐS", Key.I => "ILLATSZER", Key.V => "VEGYES", Key.K => "KÁVÉ", Key.T => "VITAMIN", Key.R => "ALKOHOL", Key.A => "AKCIÓ", Key.U => "ÜDÍTŐ", Key.D => "DRS", _ => "" };
         // Matches the first stored category containing the shortcut word, so renamed categories
         // that still contain it keep working; an unknown key yields an empty string.
-        return _categories.FirstOrDefault(x => x.Contains(wanted, StringComparison.CurrentCultureIgnoreCase)) ?? wanted;
+        return wanted.Length == 0 ? "" : _categories.FirstOrDefault(x => x.Contains(wanted, StringComparison.CurrentCultureIgnoreCase)) ?? wanted;
     }
 
     private void Category_PreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => _dragStart = e.GetPosition(CategoryList);
@@ -334,7 +334,7 @@ public partial class MainWindow : Window
         {
             // The cast truncates, and the result is held between 1 and 9999, so entering 0 sets
             // quantity 1.
-            line.Quantity = Math.Clamp((int)value, 1, 9999);
+            line.Quantity = (int)Math.Clamp(value, 1m, 9999m);
         }
         _quantityEntryFresh = true;
         RefreshTotals();
@@ -597,13 +597,16 @@ public partial class MainWindow : Window
                     sale.TerminalId = PosAccount.MachineLabel;
                     sale.EmployeeId = PosAccount.Current.Id;
                     sale.EmployeeName = PosAccount.Current.FullName;
-                    _storage.Save(_storage.SalesPath, _sales);
                     _sync.QueueSale(sale);
                 }
                 // Drops any earlier record with the same central sale id before adding, so a
                 // committed sale never appears twice; records with an empty id are never removed.
                 _sales.RemoveAll(x => x.CentralSaleId != Guid.Empty && x.CentralSaleId == sale.CentralSaleId);
                 _sales.Add(sale);
+                if (_testerRuntime is null)
+                {
+                    _storage.Save(_storage.SalesPath, _sales);
+                }
                 ClearOperatorSelection();
                 _cart.Clear();
                 _cartDiscount = 0m;

@@ -11,10 +11,10 @@ using System.IO; using System.Collections.Generic; using System.Collections.Obje
  foreach(var product in stored)UpdateBarcodeIndex(product);RefreshProducts();if(Content is MenuWindow menu)foreach(var product in stored)menu.RefreshRemoteProduct(product);}finally{_realtimeDeltaApplying=false;}
 }
  /// <summary>
- /// Index entries are removed by CentralId before re-adding, so barcodes a product no longer
+ /// Index entries are removed by CentralId (an empty one, by the product itself) before re-adding, so barcodes a product no longer
  /// carries stop resolving to it; a deleted product ends up with no entries at all.
  /// </summary>
- void UpdateBarcodeIndex(Product product){foreach(var key in _barcodeAuthority.Where(x=>x.Value.Item1.CentralId==product.CentralId).Select(x=>x.Key).ToArray())_barcodeAuthority.Remove(key);foreach(var key in _byEan.Where(x=>x.Value.CentralId==product.CentralId).Select(x=>x.Key).ToArray())_byEan.Remove(key);foreach(var key in _byPackageEan.Where(x=>x.Value.CentralId==product.CentralId).Select(x=>x.Key).ToArray())_byPackageEan.Remove(key);if(product.IsDeleted)return;
+ void UpdateBarcodeIndex(Product product){foreach(var key in _barcodeAuthority.Where(x=>ReferenceEquals(x.Value.Item1,product)||product.CentralId!=Guid.Empty&&x.Value.Item1.CentralId==product.CentralId).Select(x=>x.Key).ToArray())_barcodeAuthority.Remove(key);foreach(var key in _byEan.Where(x=>ReferenceEquals(x.Value,product)||product.CentralId!=Guid.Empty&&x.Value.CentralId==product.CentralId).Select(x=>x.Key).ToArray())_byEan.Remove(key);foreach(var key in _byPackageEan.Where(x=>ReferenceEquals(x.Value,product)||product.CentralId!=Guid.Empty&&x.Value.CentralId==product.CentralId).Select(x=>x.Key).ToArray())_byPackageEan.Remove(key);if(product.IsDeleted)return;
   if(product.Barcodes.Count==0)
   {
     // With no explicit bindings, the EAN and a package EAN with quantity above 1 become searchable

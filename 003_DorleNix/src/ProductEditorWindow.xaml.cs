@@ -202,7 +202,7 @@ public partial class ProductEditorWindow:Window{
   int.TryParse(_drsQuantityBox.Text,out var drsQuantity);
   // Reopening an existing product must not write the same quantity back as a
   // physical correction; new products may still start with an opening stock.
-  if(q!=_stockAtOpen)_product.Stock=Math.Max(0,q);_product.PackageEan=_hasPackageBox.IsChecked==true?_packageEanBox.Text.Trim():"";
+  if(q!=Math.Max(0,_stockAtOpen))_product.Stock=Math.Max(0,q);_product.PackageEan=_hasPackageBox.IsChecked==true?_packageEanBox.Text.Trim():"";
   _product.PackageQuantity=_hasPackageBox.IsChecked==true?packageQuantity:0;
   // Outside package-plus-DRS mode the DRS quantity is always 1, and never below 1 inside it.
   _product.DrsQuantity=_hasPackageBox.IsChecked==true&&DrsBox.IsChecked==true?Math.Max(1,drsQuantity):1;

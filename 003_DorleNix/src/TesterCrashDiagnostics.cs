@@ -144,7 +144,7 @@ internal static partial class TesterCrashDiagnostics
         return Safe(value, limit);
     }
 
-    [GeneratedRegex("(?i)(authorization|bearer|token|secret|password|credential)\\s*[:=]\\s*([^\\s;]+)")]
+    [GeneratedRegex("(?i)(authorization|bearer|token|secret|password|credential)\\s*[:=]\\s*(?:(?:bearer|basic|digest)\\s+)?([^\\s;]+)")]
     private static partial Regex SecretPattern();
 
     private static void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e) =>

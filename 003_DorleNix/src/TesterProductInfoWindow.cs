@@ -34,6 +34,8 @@ public sealed class TesterProductInfoWindow:Window
     private bool temporaryHidden;
     private bool suppressDeactivate;
     private bool interactionInProgress;
+    private bool saving;
+    private readonly HashSet<string> barcodeConflicts=new();
     private Product? pendingLocalProjection;
     private ProductPackageProjection openedPackage=new(ProductPackageState.None,null,null,"PACK",Array.Empty<ProductBarcodeBinding>());
     private IReadOnlyList<ProductBarcodeBinding> openedBindings=Array.Empty<ProductBarcodeBinding>();
@@ -161,7 +163,7 @@ public sealed class TesterProductInfoWindow:Window
         }
         finally
         {
-            save.IsEnabled=succeeded;
+            save.IsEnabled=succeeded&&barcodeConflicts.Count==0;
             authorityLoaded=succeeded;
             // The baseline is taken even when loading fails. HasUnsavedChanges also requires
             // authorityLoaded, so a failed load never prompts on close.
@@ -249,15 +251,18 @@ public sealed class TesterProductInfoWindow:Window
                 status.Text=message;
                 // Saving stays blocked until the field is checked again and no other owner is
                 // found. A lookup error blocks saving too.
+                barcodeConflicts.Add(key);
                 save.IsEnabled=false;
                 ExistingBarcodeFound?.Invoke(owner.Product.ProductId);
                 return;
             }
-            status.Text="";save.IsEnabled=true;
+            barcodeConflicts.Remove(key);
+            if(authorityLoaded&&!saving&&barcodeConflicts.Count==0){status.Text="";save.IsEnabled=true;}
         }
         catch(Exception ex)
         {
             status.Text="VONALKÓD ELLENŐRZÉSI HIBA: "+TesterCentralApiError.SafeReference(ex);
+            barcodeConflicts.Add(key);
             save.IsEnabled=false;
         }
     }
@@ -279,7 +284,8 @@ public sealed class TesterProductInfoWindow:Window
         RenderPackage();
     }
 
-    private void PackageToggleChanged(object sender,RoutedEventArgs e)=>RenderPackage();
+    // A pack code is not saved while the toggle is off, so its conflict stops blocking the save.
+    private void PackageToggleChanged(object sender,RoutedEventArgs e){if(packageToggle.IsChecked!=true)barcodeConflicts.Remove("packageEan");RenderPackage();}
 
     private void RenderPackage()
     {
@@ -288,11 +294,13 @@ public sealed class TesterProductInfoWindow:Window
 
     /// <summary>
     /// Invariant culture is tried first, so "1.5" parses anywhere. The current culture is the
-    /// fallback, so a local format like "1,5" also works where ',' is the decimal mark.
+    /// fallback, so a local format like "1,5" also works where ',' is the decimal mark. Invariant
+    /// grouping such as "1,500.50" is tried last.
     /// </summary>
     private bool Number(string key,out decimal value)=>
-        decimal.TryParse(fields[key].Text,NumberStyles.Number,CultureInfo.InvariantCulture,out value) ||
-        decimal.TryParse(fields[key].Text,NumberStyles.Number,CultureInfo.CurrentCulture,out value);
+        decimal.TryParse(fields[key].Text,NumberStyles.Number&~NumberStyles.AllowThousands,CultureInfo.InvariantCulture,out value) ||
+        decimal.TryParse(fields[key].Text,NumberStyles.Number,CultureInfo.CurrentCulture,out value) ||
+        decimal.TryParse(fields[key].Text,NumberStyles.Number,CultureInfo.InvariantCulture,out value);
 
     private async Task<bool> SaveAuthorityAsync(bool closeOnSuccess=true)
     {
@@ -332,7 +340,7 @@ public sealed class TesterProductInfoWindow:Window
         }
         var selectedCategory=category.SelectedItem as TesterProductCategory;
         var tax=taxClass.SelectedItem as TesterProductTaxClass;
-        save.IsEnabled=false;status.Text="Mentés…";
+        save.IsEnabled=false;status.Text="Mentés…";saving=true;
         // This stops deactivation from closing the window while the network call is awaited.
         interactionInProgress=true;
         try
@@ -361,12 +369,13 @@ public sealed class TesterProductInfoWindow:Window
         catch(Exception ex)
         {
             status.Text="MENTÉSI HIBA: "+TesterCentralApiError.UserMessage(ex)+"\nHivatkozás: "+TesterCentralApiError.SafeReference(ex);
-            save.IsEnabled=true;
+            save.IsEnabled=barcodeConflicts.Count==0;
             return false;
         }
         finally
         {
             interactionInProgress=false;
+            saving=false;
         }
     }
 

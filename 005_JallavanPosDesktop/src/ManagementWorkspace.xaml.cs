@@ -194,7 +194,7 @@ public partial class ManagementWorkspace : UserControl
     {
         e.Handled = true;
         if (_products is null || _product is not { } p) return;
-        if (!decimal.TryParse(ProductPriceBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var price) || price < 0 || string.IsNullOrWhiteSpace(ProductNameBox.Text))
+        if (!(decimal.TryParse(ProductPriceBox.Text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var price) || decimal.TryParse(ProductPriceBox.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out price) || decimal.TryParse(ProductPriceBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out price)) || price < 0 || string.IsNullOrWhiteSpace(ProductNameBox.Text))
         {
             ProductFeedback.Text = "Érvényes név és ár szükséges.";
             return;
@@ -273,7 +273,7 @@ public partial class ManagementWorkspace : UserControl
 
     private bool TryAmount(out decimal amount)
     {
-        if (decimal.TryParse(CashAmountBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out amount) && amount >= 0) return true;
+        if ((decimal.TryParse(CashAmountBox.Text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amount) || decimal.TryParse(CashAmountBox.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount) || decimal.TryParse(CashAmountBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out amount)) && amount >= 0) return true;
         CashFeedback.Text = "Érvényes összeg szükséges.";
         return false;
     }

@@ -83,7 +83,7 @@ public partial class StocktakeWorkspace : System.Windows.Controls.UserControl {
     /// </summary>
     private async void Count_Click(object sender, System.Windows.RoutedEventArgs e) {
         if (sender is not System.Windows.FrameworkElement { Tag: string tag } || !int.TryParse(tag, out var index)) return;
-        if (!decimal.TryParse(SearchBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var quantity) || quantity < 0) { FeedbackText.Text = "Adja meg a megszámlált mennyiséget."; return; }
+        if (!(decimal.TryParse(SearchBox.Text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var quantity) || decimal.TryParse(SearchBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out quantity) || decimal.TryParse(SearchBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out quantity)) || quantity < 0) { FeedbackText.Text = "Adja meg a megszámlált mennyiséget."; return; }
         await RunAsync(async () => {
             var line = _state.Lines.ElementAtOrDefault(index) ?? throw new InvalidOperationException("STOCKTAKE_LINE_NOT_FOUND");
             await _state.CountAsync(line.ProductId, quantity, Guid.NewGuid());

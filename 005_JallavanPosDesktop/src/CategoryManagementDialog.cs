@@ -22,7 +22,7 @@ internal sealed class CategoryManagementDialog:System.Windows.Window
  /// The parent combo is matched by Id against ParentId; a null ParentId leaves no parent selected.
  /// Clearing the list selection leaves the form fields as they were.
  /// </summary>
- void Select(object sender,System.Windows.Controls.SelectionChangedEventArgs e){selected=list.SelectedItem as PosCategoryProjection;if(selected==null)return;name.Text=selected.Name;parent.SelectedValuePath="Id";parent.SelectedValue=selected.ParentId;webshop.IsChecked=selected.WebshopEnabled;}
+ void Select(object sender,System.Windows.Controls.SelectionChangedEventArgs e){if(list.SelectedItem is not PosCategoryProjection picked)return;selected=picked;name.Text=selected.Name;parent.SelectedValuePath="Id";parent.SelectedValue=selected.ParentId;webshop.IsChecked=selected.WebshopEnabled;}
  /// <summary>
  /// Each attempt sends a fresh Guid as its last argument, so a retry after a failure goes out under
  /// a new value. New categories get sort order 0; edits keep the stored sort order and send the

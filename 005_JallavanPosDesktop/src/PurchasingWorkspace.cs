@@ -119,7 +119,15 @@ public partial class PurchasingWorkspace : UserControl
                     writable[index] = match with { AvailableQuantity = result.After };
                 }
             }
-            InventoryProductList.Items.Refresh();
+            else
+            {
+                _operationalProducts = _operationalProducts
+                    .Select(x => x.Id == result.ProductId ? x with { AvailableQuantity = result.After } : x)
+                    .ToArray();
+            }
+            InventoryProductList.ItemsSource = _operationalProducts
+                .OrderBy(static x => x.Name, StringComparer.CurrentCultureIgnoreCase)
+                .ToArray();
             // The total is recomputed from the product collection after the write-back.
             InventoryTotalText.Text =
                 $"{_operationalProducts.Sum(static x => x.AvailableQuantity):0.###} db";
@@ -160,7 +168,15 @@ public partial class PurchasingWorkspace : UserControl
                     writable[index] = match with { AvailableQuantity = result.After };
                 }
             }
-            InventoryProductList.Items.Refresh();
+            else
+            {
+                _operationalProducts = _operationalProducts
+                    .Select(x => x.Id == result.ProductId ? x with { AvailableQuantity = result.After } : x)
+                    .ToArray();
+            }
+            InventoryProductList.ItemsSource = _operationalProducts
+                .OrderBy(static x => x.Name, StringComparer.CurrentCultureIgnoreCase)
+                .ToArray();
             InventoryTotalText.Text =
                 $"{_operationalProducts.Sum(static x => x.AvailableQuantity):0.###} db";
             OperationalFeedback.Text =

@@ -133,6 +133,11 @@ public sealed class CartLineModel : INotifyPropertyChanged
             if (value <= 0) throw new ArgumentOutOfRangeException();
             _quantity = value;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Quantity)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DrsLabel)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MerchandiseTotal)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DrsTotal)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DiscountTotal)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MerchandisePayable)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Total)));
         }
     }

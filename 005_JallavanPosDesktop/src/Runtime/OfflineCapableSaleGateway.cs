@@ -366,7 +366,8 @@ public sealed partial class OfflineCapableSaleGateway(
         // Unlike checkout, this map also includes inactive snapshot rows. It is used only to
         // refresh authority before the adjustment.
         await CurrentProductAsync(barcode, authority.Products.Where(x => x.Barcode is not null)
-            .ToDictionary(x => x.Barcode!, StringComparer.Ordinal), ct);
+            .GroupBy(x => x.Barcode!, StringComparer.Ordinal)
+            .ToDictionary(g => g.Key, g => g.FirstOrDefault(x => x.Active) ?? g.First(), StringComparer.Ordinal), ct);
         // The quantity is stored as a signed delta: IN adds and OUT subtracts. Any other direction
         // is rejected.
         var delta = adjustment.Direction switch

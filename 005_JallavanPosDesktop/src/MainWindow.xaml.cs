@@ -412,6 +412,7 @@ public partial class MainWindow : Window
             Key.F3 => new PosInput(PosInputKind.Function3),
             Key.Back => new PosInput(PosInputKind.Backspace),
             Key.Add or Key.OemPlus => new PosInput(PosInputKind.Plus),
+            Key.Subtract or Key.OemMinus => new PosInput(PosInputKind.Minus, IsTextEntry: Keyboard.FocusedElement is TextBox),
             Key.C => new PosInput(PosInputKind.Letter, "C", Keyboard.FocusedElement is TextBox),
             Key.K => new PosInput(PosInputKind.Letter, "K", Keyboard.FocusedElement is TextBox),
             _ => null
@@ -437,6 +438,7 @@ public partial class MainWindow : Window
                 break;
             case PosCommandKind.SelectCash or PosCommandKind.SelectCard or PosCommandKind.PaymentAmountBackspace: _vm.HandlePaymentShortcut(command.Kind); break;
             case PosCommandKind.AmountBackspace: _vm.Workspace.BackspaceAmount(); break;
+            case PosCommandKind.DecrementLine: if (_vm.Cart.FirstOrDefault(x => x.Id == _vm.LastAddedLineId) is { } line) _vm.Decrement(line); break;
         }
         _vm.Refresh();
     }

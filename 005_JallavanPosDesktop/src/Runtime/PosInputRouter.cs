@@ -100,6 +100,11 @@ public sealed class PosInputRouter
             return new(PosCommandKind.IncrementLine);
         }
 
+        if (context == InputContext.SalesNormal && input.Kind == PosInputKind.Minus)
+        {
+            return new(PosCommandKind.DecrementLine);
+        }
+
         // Letters without a category entry fall through to None.
         if (context == InputContext.SalesNormal && input.Kind == PosInputKind.Letter && Categories.TryGetValue(input.Value, out var category))
         {

@@ -263,7 +263,7 @@ public sealed class SalesShellViewModel : INotifyPropertyChanged
             case PosCommandKind.SelectCard:SetPaymentMethod("CARD");break;
             case PosCommandKind.PaymentAmountBackspace:Workspace.Payment.Backspace();break;
             case PosCommandKind.ConfirmPayment:
-                if(!PaymentCanConfirm)return false;
+                if(!PaymentCanConfirm||IsOperational)return false;
                 CompletePayment();return true;
             default:return false;
         }

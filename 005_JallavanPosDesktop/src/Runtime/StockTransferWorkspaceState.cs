@@ -12,6 +12,7 @@ public sealed class StockTransferWorkspaceState
     private readonly IStockTransferOperations? _operations;
     private readonly StockTransferWorkspaceContext? _context;
     private bool _commandInFlight;
+    private readonly SemaphoreSlim _scanTurn = new(1, 1);
     public StockTransferWorkspaceState(IStockTransferOperations? operations = null, StockTransferWorkspaceContext? context = null)
     {
         _operations = operations; _context = context; History = new(); Feedback = "";
@@ -31,9 +32,15 @@ public sealed class StockTransferWorkspaceState
     public async Task ScanAsync(string barcode, Guid operationId, CancellationToken ct = default)
     {
         EnsureCurrent();
-        // Scan is not guarded by Once, so scans can overlap one another and a pending
-        // state-changing command.
-        Current = await _operations!.ScanAsync(new ScanStockTransferBarcodeCommand(_context!.TenantId, Current!.TransferId, Current.Version, barcode, operationId, _context.Actor), ct);
+        // Scans take turns, so each sends the version the previous one returned; a scan made while
+        // a state-changing command is pending is refused, not dropped.
+        await _scanTurn.WaitAsync(ct);
+        try
+        {
+            if (!await Once(async () => Current = await _operations!.ScanAsync(new ScanStockTransferBarcodeCommand(_context!.TenantId, Current!.TransferId, Current.Version, barcode, operationId, _context.Actor), ct)))
+                throw new InvalidOperationException("STOCK_TRANSFER_COMMAND_PENDING");
+        }
+        finally { _scanTurn.Release(); }
         Feedback = "BARCODE_ACCEPTED";
     }
     public async Task SubmitAsync(Guid operationId, CancellationToken ct = default)
@@ -67,13 +74,13 @@ public sealed class StockTransferWorkspaceState
         Feedback = "TRANSFER_HISTORY_LOADED";
     }
     /// <summary>
-    /// Runs a state-changing command only if none is pending; a duplicate call returns quietly
+    /// Runs a state-changing command only if none is pending; a duplicate call returns false
     /// instead of sending twice.
     /// </summary>
-    private async Task Once(Func<Task> command)
+    private async Task<bool> Once(Func<Task> command)
     {
-        EnsureCurrent(); if (_commandInFlight) return; _commandInFlight = true;
-        try { await command(); } finally { _commandInFlight = false; }
+        EnsureCurrent(); if (_commandInFlight) return false; _commandInFlight = true;
+        try { await command(); return true; } finally { _commandInFlight = false; }
     }
     private void Ensure() { if (!IsOperational) throw new InvalidOperationException("STOCK_TRANSFER_OPERATIONS_NOT_CONFIGURED"); }
     private void EnsureCurrent() { Ensure(); if (Current is null) throw new InvalidOperationException("STOCK_TRANSFER_NOT_OPEN"); }

@@ -63,7 +63,7 @@ private async Task<ProductEditorSnapshot> Commit(Guid productId, PosProductUpdat
                 var clientChanged=Changed(editBase,draft,baseWebshop,draftWebshop);var remoteChanged=Changed(editBase,previousDetail,baseWebshop,remoteWebshop);
                 // Overlapping changes conflict, except barcodes when the draft left them unset and
                 // Equivalent holds for the base, draft and stored barcode sets.
-                if(clientChanged.Intersect(remoteChanged).Any(x=>!(x==nameof(ProductEditorSnapshot.Barcodes)&&draft.Barcodes is null&&previousDetail.Barcodes is not null&&Equivalent(editBase.Barcodes,draft.Barcodes,previousDetail.Barcodes)))) throw new InvalidOperationException("VERSION_CONFLICT");
+                if(clientChanged.Intersect(remoteChanged).Any(x=>!(x==nameof(ProductEditorSnapshot.Barcodes)&&update.Barcodes is null&&previousDetail.Barcodes is not null&&Equivalent(editBase.Barcodes,draft.Barcodes,previousDetail.Barcodes)))) throw new InvalidOperationException("VERSION_CONFLICT");
                 var latest=Merge(previousDetail,draft,clientChanged);
                 // The merged result is rebased on the current version, so the later version check
                 // and the outbox entry see a current edit; the webshop flag stays remote unless
@@ -81,7 +81,7 @@ private async Task<ProductEditorSnapshot> Commit(Guid productId, PosProductUpdat
             }
             var detail=new ProductEditorSnapshot(productId,update.Name,update.Amount,update.Unit,update.SellingPriceBrutto,update.AgeRestricted,update.DrsApplicable,update.DrsConfigurationId,update.PrimaryCategoryId,local,update.Ean??previousDetail.Ean,update.PackageEan,update.PackageQuantity,update.TaxClassId,previousDetail.VatRate,update.PurchaseCostBrutto,update.TargetGrossMargin,previousDetail.ImageReference,update.DrsQuantityPerMerchandiseUnit,bindings);
             var card=JsonSerializer.Deserialize<ProductCardModel>((string)r[0],Json)??throw new InvalidOperationException("LOCAL_PRODUCT_INVALID");
-            var merged=Card(detail,card.Category,card.AvailableQuantity,update.WebshopEnabled??false);var remoteWebshop2=Convert.ToInt32(r[4])==1;var mergedWebshop=update.WebshopEnabled??remoteWebshop2;
+            var remoteWebshop2=Convert.ToInt32(r[4])==1;var mergedWebshop=update.WebshopEnabled??remoteWebshop2;var merged=Card(detail,card.Category,card.AvailableQuantity,mergedWebshop);
             // The outbox entry records the server version it was based on, for later sync.
             var op=new LocalProductMutation(update.OperationId,"UPDATE",productId,server,local,Changed(previousDetail,detail,remoteWebshop2,mergedWebshop),update with{ExpectedVersion=server,WebshopEnabled=update.WebshopEnabled},null,null,previousDetail,remoteWebshop2,requestKey,null);
             // Row, outbox and manifest are written in one transaction, so either all of them

@@ -76,9 +76,11 @@ public sealed class WebOrderWorkspace:System.ComponentModel.INotifyPropertyChang
         // Sends the selected row's Version with a new idempotency-style Guid. The result is
         // returned as given; the list is then reloaded and the new flags follow the seen set.
         var result=await gateway.TransitionAsync(new(Selected.OrderId,target,Selected.Version,Guid.CreateVersion7(),DateTimeOffset.UtcNow),ct);
-        // The refresh reloads rows, but Selected is left unchanged and still carries the old
-        // Version.
-        await RefreshAsync(ct);return result;
+        // The refresh reloads rows, and Selected is re-bound to the reloaded row while it is still
+        // listed, so it carries the new Version.
+        await RefreshAsync(ct);
+        var id=Selected.OrderId;Selected=Orders.FirstOrDefault(x=>x.OrderId==id)??Selected;PropertyChanged?.Invoke(this,new(nameof(Selected)));
+        return result;
     }
     public void LoadEvidenceFixture(){Orders.Clear();var first=Localize(new("872","Tester order",1290M,"HUF","PICKING",1,Guid.Parse("01a0a036-742e-7e5c-8c94-d6b72525d1ca"),2,true,"","COD_COLLECTION_REQUIRED",false,false,0m));Orders.Add(first);Selected=first;LastRefreshUtc=DateTimeOffset.Parse("2026-09-14T12:30:00Z");PropertyChanged?.Invoke(this,new(nameof(Selected)));}
     private WebshopOrderRow ToRow(WebOrderObservation x,bool isNew)=>Localize(new(x.Number,x.CustomerReference,x.GrandTotal,x.Currency,x.State.ToString(),x.Lines.Count,x.OrderId,x.Version,isNew,x.Fulfilment.Method,x.PaymentState.ToString(),x.Fulfilment.AgeDeclared,x.Fulfilment.InvoiceRequested,x.DrsTotal));

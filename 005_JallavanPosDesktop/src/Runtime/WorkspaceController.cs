@@ -27,7 +27,7 @@ public sealed class WorkspaceController:INotifyPropertyChanged
         if(Workspace==PosWorkspace.Sales&&Search.IsOpen){Search.Close();Changed();return;}
         if(Workspace==PosWorkspace.Sales&&Payment.IsOpen){Payment.Cancel();Changed();return;}
         if(Workspace==PosWorkspace.Sales&&Discount.IsOpen){Discount.Close();Changed();return;}
-        if(Workspace==PosWorkspace.Sales&&OpenDrawer!=QuickDrawerKind.None){OpenDrawer=QuickDrawerKind.None;Changed();return;}
+        if(Workspace==PosWorkspace.Sales&&OpenDrawer!=QuickDrawerKind.None){OpenDrawer=QuickDrawerKind.None;Changed(nameof(OpenDrawer));return;}
         Workspace=Workspace==PosWorkspace.Sales?PosWorkspace.Menu:PosWorkspace.Sales;Changed();
     }
     /// <summary>
@@ -44,9 +44,9 @@ public sealed class WorkspaceController:INotifyPropertyChanged
     {
         if(Workspace!=PosWorkspace.Sales||Search.IsOpen||Payment.IsOpen||drawer==QuickDrawerKind.None)return;
         // Asking for the already open drawer closes it.
-        OpenDrawer=OpenDrawer==drawer?QuickDrawerKind.None:drawer;Changed();
+        OpenDrawer=OpenDrawer==drawer?QuickDrawerKind.None:drawer;Changed(nameof(OpenDrawer));
     }
-    public void CloseDrawer(){if(OpenDrawer==QuickDrawerKind.None)return;OpenDrawer=QuickDrawerKind.None;Changed();}
+    public void CloseDrawer(){if(OpenDrawer==QuickDrawerKind.None)return;OpenDrawer=QuickDrawerKind.None;Changed(nameof(OpenDrawer));}
     public void OpenDiscount(Guid lineId)
     {
         if(Workspace!=PosWorkspace.Sales||Search.IsOpen||Payment.IsOpen) return;

@@ -90,8 +90,8 @@ public partial class MainWindow : Window
                     RaiseEvent(f9);
                     // The loop keeps replaying F9 until the cart empties, but only the first pass
                     // without a ready drain waits 1100 ms. After that spooledRecovery is true and
-                    // every later pass continues at once.
-                    await Task.Delay(ready || spooledRecovery ? 0 : 1100); // await the normal debounce timer exactly once
+                    // every later pass only yields to the dispatcher before continuing.
+                    if (ready || spooledRecovery) await Dispatcher.Yield(DispatcherPriority.ApplicationIdle); else await Task.Delay(1100); // await the normal debounce timer exactly once
                     spooledRecovery = true;
                 }
                 RefreshProducts();
@@ -153,9 +153,9 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                // If the upload fails, the exception type and message are appended as one JSON
+                // If the upload fails and a package path is set, the exception type and message are appended as one JSON
                 // line to the package file. The run then continues, so the F9 steps still execute.
-                System.IO.File.AppendAllText(qaPackagePath!, System.Text.Json.JsonSerializer.Serialize(new { id = "QA-RECOVERY-UPLOAD-EXCEPTION", type = ex.GetType().Name, ex.Message }) + Environment.NewLine);
+                if (qaPackagePath is not null) System.IO.File.AppendAllText(qaPackagePath, System.Text.Json.JsonSerializer.Serialize(new { id = "QA-RECOVERY-UPLOAD-EXCEPTION", type = ex.GetType().Name, ex.Message }) + Environment.NewLine);
             }
             await Task.Delay(50);
             KeyEventArgs f9 = new(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), Environment.TickCount, System.Windows.Input.Key.F9) { RoutedEvent = Keyboard.PreviewKeyDownEvent };

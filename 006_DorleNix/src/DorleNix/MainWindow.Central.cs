@@ -27,10 +27,11 @@ public partial class MainWindow
             return;
         }
 
-        var old = centralCards.GetValueOrDefault(ean);
-        // A card already under this code owned by another product, or holding a newer version,
-        // wins; older or conflicting saves are discarded.
-        if (old is not null && (old.Id != saved.ProductId || saved.Version < old.Version))
+        var old = centralCards.GetValueOrDefault(existing?.Ean ?? ean);
+        // A card already under this code owned by another product, or this product's card holding a
+        // newer version, wins; older or conflicting saves are discarded.
+        if (old is not null && (old.Id != saved.ProductId || saved.Version < old.Version)
+            || centralCards.TryGetValue(ean, out var taken) && taken.Id != saved.ProductId)
         {
             return;
         }
@@ -70,6 +71,12 @@ public partial class MainWindow
             foreach (var code in ScanCodes(old))
                 if (centralScans.TryGetValue(code, out var scan) && ReferenceEquals(scan.Product, product))
                     centralScans.Remove(code);
+
+        if (existing is not null && existing.Ean != ean)
+        {
+            centralCards.Remove(existing.Ean);
+            existing.Ean = ean;
+        }
 
         centralCards[ean] = card;
         ApplyCard(product, card);

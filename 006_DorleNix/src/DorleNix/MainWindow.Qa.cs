@@ -152,9 +152,9 @@ public partial class MainWindow
                 throw new InvalidDataException("Bỏ mặt hàng khỏi giỏ hiện tại và giỏ tạm trước khi đổi giá.");
             // Price, stock or DRS changes are refused while any QA order is still pending sync.
             if ((edit.Drs != product.HasDrs || priceChanged || stockChanged) && QaSession.Store.Pending != 0) throw new InvalidDataException("Chờ đồng bộ các đơn QA đang chờ trước khi đổi giá, tồn kho hoặc DRS.");
-            // Existing packages of this product are dropped and rebuilt from the editor, so
+            // The existing pack of this product is dropped and rebuilt from the editor, so
             // clearing the pack code removes the pack.
-            var packages = qaPackages.Values.Where(package => package.ProductEan != product.Ean).ToList();
+            var packages = qaPackages.Values.Where(package => package.ProductEan != product.Ean || package.Kind != "pack").ToList();
             if (!string.IsNullOrWhiteSpace(edit.PackCode))
             {
                 if (!int.TryParse(edit.PackQuantity, out var packQuantity)) throw new InvalidDataException("Nhập số lượng nguyên cho mã lốc.");

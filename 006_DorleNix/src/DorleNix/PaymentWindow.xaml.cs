@@ -645,7 +645,7 @@ public partial class PaymentWindow : Window
                     ? await CommitLiveSaleForProof(checkoutSale)
                     : await CentralCheckout.CommitAsync(checkoutSale);
                 var commitMilliseconds=confirmationStarted.Elapsed.TotalMilliseconds;
-                var receiptPrinted=false;
+                var receiptPrinted=false;var invoiceMissing=requestInvoice.IsChecked==true && invoiceMode=="LIVE";
                 // Failures from attaching or printing are caught here so that a committed sale
                 // still records its timing and closes the window; receiptPrinted stays false and
                 // the cashier is told to reprint from history.
@@ -656,6 +656,7 @@ public partial class PaymentWindow : Window
                         if(AttachLiveInvoiceForProof!=null)await AttachLiveInvoiceForProof(CompletedSale);
                         else await CentralCheckout.AttachInvoiceAsync(
                             CompletedSale.InvoiceTestOperationId!.Value,CompletedSale.CentralSaleId!.Value);
+                        invoiceMissing=false;
                         // Email delivery still prints the receipt. For a printed invoice, the
                         // invoice stands in for the receipt, so it counts as printed.
                         if(invoiceDelivery=="EMAIL")
@@ -669,6 +670,8 @@ public partial class PaymentWindow : Window
                 PosPreferences.RecordCheckoutTiming(commitMilliseconds,
                     confirmationStarted.Elapsed.TotalMilliseconds-commitMilliseconds,receiptPrinted);
                 Close();
+                if(invoiceMissing)MessageBox.Show(Owner,
+                    LInvoice("Az eladás rögzítve, de a számla nem készült el.","Đơn bán đã được ghi nhận nhưng hóa đơn chưa được tạo."),"JALLAVAN POS");
                 if(!receiptPrinted)MessageBox.Show(
                     CompletedSale.PendingOfflineSync ?"Đơn đã lưu trên máy. Có thể in lại biên lai từ lịch sử." :"Central đã ghi nhận đơn QA. Có thể in lại biên lai từ lịch sử.",
                     "JALLAVAN POS");

@@ -555,7 +555,7 @@ public partial class ProductEditorWindow
         int.TryParse(StockBox.Text, out var stock);
         int.TryParse(_packageQuantityBox.Text, out var packageQuantity);
         int.TryParse(_drsQuantityBox.Text, out var drsQuantity);
-        if (stock != _stockAtOpen) _product.Stock = Math.Max(0, stock);
+        if (stock != Math.Max(0, _stockAtOpen)) _product.Stock = Math.Max(0, stock);
         _product.PackageEan = _hasPackageBox.IsChecked == true ? _packageEanBox.Text.Trim() : "";
         _product.PackageQuantity = _hasPackageBox.IsChecked == true ? Math.Max(1, packageQuantity) : 1;
         _product.DrsQuantity = _hasPackageBox.IsChecked == true && DrsBox.IsChecked == true ? Math.Max(1, drsQuantity) : 1;

@@ -108,7 +108,7 @@ public sealed class SharedReceiptsPanel:UserControl
         // the dictionary build never fails on repeated keys.
         var names=catalog.Where(x=>!string.IsNullOrWhiteSpace(x.Ean)).GroupBy(x=>x.Ean!,StringComparer.Ordinal).ToDictionary(g=>g.Key,g=>g.First().Name,StringComparer.Ordinal);
         foreach(var line in copy.Lines)
-            if((string.IsNullOrWhiteSpace(line.Name)||line.Name==line.Ean)&&names.TryGetValue(line.Ean,out var replacement)&&!string.IsNullOrWhiteSpace(replacement)) line.Name=replacement;
+            if((string.IsNullOrWhiteSpace(line.Name)||line.Name==line.Ean)&&line.Ean!=null&&names.TryGetValue(line.Ean,out var replacement)&&!string.IsNullOrWhiteSpace(replacement)) line.Name=replacement;
             else if(string.IsNullOrWhiteSpace(line.Name)||line.Name==line.Ean) line.Name="Ismeretlen termék";
         return copy;
     }

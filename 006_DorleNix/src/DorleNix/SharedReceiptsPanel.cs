@@ -197,7 +197,7 @@ public sealed class SharedReceiptsPanel : UserControl {
    .ToDictionary(g=>g.Key,g=>g.First().Name);
   foreach(var line in copied.Lines)
    if(string.IsNullOrWhiteSpace(line.Name)||line.Name==line.Ean)
-    line.Name=names.TryGetValue(line.Ean,out var name)&&!string.IsNullOrWhiteSpace(name)
+    line.Name=line.Ean!=null&&names.TryGetValue(line.Ean,out var name)&&!string.IsNullOrWhiteSpace(name)
      ?name:"Ismeretlen termék";
   return copied;
  }

@@ -42,9 +42,10 @@ public static class LegacyProductProjectionMapper
         // An image reference requires both a legacy cache path and a hash.
         Guards.Known(p.ImageReference == null || !string.IsNullOrWhiteSpace(x.LegacyImagePath), "IMAGE_CACHE_MAPPING_UNRESOLVED");
         Guards.Known(p.ImageReference == null || !string.IsNullOrWhiteSpace(x.LegacyImageHash), "IMAGE_HASH_MAPPING_UNRESOLVED");
-        // PackageQuantity and DrsQuantity both come from the identity's package multiplier, and a
-        // missing package barcode becomes an empty string rather than null.
-        var add = new Product { Version = p.Version, Ean = id.Ean, PackageEan = id.PackageEan ?? "", PackageQuantity = (int)id.PackageMultiplier, Name = p.Name, Price = p.SellingPriceBrutto, Category = x.Category!, Amount = p.Amount, Unit = p.Unit, Stock = stock, SyncedStock = stock, HasDrs = p.DrsApplicable, DrsQuantity = p.DrsApplicable ? (int)id.PackageMultiplier : 1, WebshopEnabled = x.WebshopEnabled!.Value, WebshopCategories = x.WooCategories!.ToList(), ImagePath = x.LegacyImagePath ?? "", ImageHash = x.LegacyImageHash ?? "", IsDeleted = !x.Available!.Value, IsLocal = false };
+        // PackageQuantity comes from the identity's package multiplier and DrsQuantity, the deposit
+        // count of one package, from that multiplier times the validated per-unit deposit quantity,
+        // and a missing package barcode becomes an empty string rather than null.
+        var add = new Product { Version = p.Version, Ean = id.Ean, PackageEan = id.PackageEan ?? "", PackageQuantity = (int)id.PackageMultiplier, Name = p.Name, Price = p.SellingPriceBrutto, Category = x.Category!, Amount = p.Amount, Unit = p.Unit, Stock = stock, SyncedStock = stock, HasDrs = p.DrsApplicable, DrsQuantity = p.DrsApplicable ? (int)(id.PackageMultiplier * p.DrsQuantityPerMerchandiseUnit) : 1, WebshopEnabled = x.WebshopEnabled!.Value, WebshopCategories = x.WooCategories!.ToList(), ImagePath = x.LegacyImagePath ?? "", ImageHash = x.LegacyImageHash ?? "", IsDeleted = !x.Available!.Value, IsLocal = false };
         return new(id, add, p.TaxClassId!.Value, p.VatRate!.Value, p.DrsConfigurationId, p.ImageReference, x.WooProductId, p.AgeRestricted);
     }
 }

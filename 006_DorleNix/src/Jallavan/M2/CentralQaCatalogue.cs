@@ -325,6 +325,7 @@ internal sealed class CentralQaCatalogue
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
             using var process = System.Diagnostics.Process.Start(start) ?? throw new IOException("Không mở được kết nối đơn thử.");
+            process.BeginErrorReadLine();
             try
             {
                 while (await process.StandardOutput.ReadLineAsync(ct) is { } line)

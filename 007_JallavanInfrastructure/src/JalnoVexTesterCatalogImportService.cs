@@ -243,7 +243,7 @@ public sealed partial class JalnoVexTesterCatalogImportService : IJalnoVexTester
             // Rows with the wrong cell count, an unparsable or negative price, or the
             // deposit-return fee EAN are counted as excluded. The fee item is configured through
             // EnsureDrs and is not imported as a product.
-            if (cells.Count != header.Length || !decimal.TryParse(cells[priceColumn], NumberStyles.Number, CultureInfo.InvariantCulture, out var price) || price < 0m || cells[eanColumn] == DrsFeeEan)
+            if (cells.Count != header.Length || !decimal.TryParse(cells[priceColumn], NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var price) || price < 0m || cells[eanColumn] == DrsFeeEan)
             {
                 excluded++;
                 continue;
@@ -258,7 +258,7 @@ public sealed partial class JalnoVexTesterCatalogImportService : IJalnoVexTester
                 excluded++;
                 continue;
             }
-            products.Add(new Row(cells[eanColumn].Trim(), cells[nameColumn].Trim(), price, groupNumber, decimal.Parse(cells[amountColumn], CultureInfo.InvariantCulture), cells[unitColumn].Trim().ToLowerInvariant()));
+            products.Add(new Row(cells[eanColumn].Trim(), cells[nameColumn].Trim(), price, groupNumber, decimal.Parse(cells[amountColumn], NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture), cells[unitColumn].Trim().ToLowerInvariant()));
         }
 
         // Duplicate EANs are compared ordinally after trimming. A single duplicate rejects the

@@ -90,8 +90,10 @@ internal static CheckoutCatalogue Load(string path)
             continue;
         var productId = QaStore.GuidFrom("JALNOVEX/" + ean);
         // Prices and amounts use the invariant culture, so a decimal comma makes the parse throw.
-        var price = decimal.Parse(priceText, CultureInfo.InvariantCulture);
-        var drs = decimal.Parse(restText, CultureInfo.InvariantCulture);
+        var price = decimal.Parse(
+            priceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture);
+        var drs = decimal.Parse(
+            restText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture);
         // The deposit flag comes only from "DRS" as a whole word in the product name, in any case.
         // For example "Cola DRS 0.5" matches and "Cola DRSX" does not. Flagged items get the
         // shared deposit configuration, a quantity of 1 and 50 on the local input.

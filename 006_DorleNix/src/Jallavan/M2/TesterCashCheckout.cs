@@ -38,7 +38,7 @@ internal sealed class TesterCashCheckout
             // approved selling price with no discount; any other line rejects the whole sale.
             if (!_products.TryGetValue(line.Ean, out var item) || line.Quantity <= 0 || line.DiscountPercent != 0 ||
                 line.OriginalPrice < 0 || line.OriginalPrice != item.Input.Product.SellingPriceBrutto ||
-                line.DiscountedPrice != line.OriginalPrice)
+                line.DiscountedPrice != line.OriginalPrice || line.Total != line.OriginalPrice * line.Quantity)
                 throw new InvalidOperationException("TESTER_LINE_REQUIRES_APPROVED_PRICE_AND_NO_DISCOUNT");
             var product = item.Input.Product;
             var requiredAge = 1;

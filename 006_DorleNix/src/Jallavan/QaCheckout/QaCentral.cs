@@ -135,7 +135,7 @@ public static class QaSession
     {
         var before=Store.Products[ean];
         var product=before with{Name=name??before.Name,Price=price??before.Price,Drs=enabled,DrsConfig=enabled?Jallavan.M2.JalnoVexCatalogueQa.DepositConfiguration:null,Fee=enabled?50:0m,DrsUnits=enabled?1:0};
-        Store.ReplaceQaProduct(product,stock);Central.ReplaceQaProduct(product,stock);
+        Store.ReplaceQaProduct(product,stock);Central?.ReplaceQaProduct(product,stock);
     }
     public static void Commit(SaleRecord sale)
     {

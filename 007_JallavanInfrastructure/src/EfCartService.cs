@@ -231,6 +231,8 @@ public sealed class EfCartService(FoundationDbContext db)
         var portions = await db.CartPricingPortions.Where(x => x.CartId == cart.Id).ToListAsync(ct);
         // Adds portions created in this call, which the query cannot see before SaveChanges.
         foreach (var e in db.ChangeTracker.Entries<CartPricingPortion>().Where(x => x.Entity.CartId == cart.Id)) if (!portions.Any(x => x.Id == e.Entity.Id)) portions.Add(e.Entity);
+        // Portions removed in this call are still returned by the query until SaveChanges.
+        portions.RemoveAll(x => db.Entry(x).State == EntityState.Deleted);
         
         var inputs = portions.Where(p => lines.ContainsKey(p.CartLineId)).Select(p => { var l = lines[p.CartLineId]; return new CartPricingLineInput(p.Quantity, p.BaseUnitPriceBrutto, p.AppliedUnitPriceBrutto, p.ExclusiveDiscountSource, l.DrsFeeSnapshot, l.DrsQuantityPerMerchandiseUnit); }).ToList();
         

@@ -78,4 +78,26 @@ public sealed class PromotionTests(TestDatabase database)
 
         Assert.Equal((200m, 700m), (sale.PromotionDiscountTotal, sale.FinalPayableTotal));
     }
+
+    [Fact]
+    public async Task Reducing_a_line_by_its_whole_undiscounted_portion_leaves_only_the_promoted_units_in_the_totals()
+    {
+        var (w, _, product) = await CheckoutTests.ShopAsync(database);
+        var promotion = await ActivePromotionAsync(w, product, 5m);
+        var cart = await CheckoutTests.ScannedCartAsync(w, 2);
+        Guid lineId;
+        await using (var db = w.Db())
+        {
+            lineId = (await db.CartLines.SingleAsync(x => x.CartId == cart.Id)).Id;
+            await new EfPromotionService(db, w.Clock).ReserveAsync(new PromotionReserveCommand(w.Tenant.Id, promotion.Id, cart.Id, lineId, 1m,
+                Guid.NewGuid(), promotion.DefinitionVersion, cart.Version, true));
+            cart = await db.Carts.AsNoTracking().SingleAsync(x => x.Id == cart.Id);
+        }
+        Assert.Equal(450m + 350m, cart.FinalPayableTotal);
+
+        await using (var db = w.Db())
+            cart = await new EfCartService(db).ChangeQuantityAsync(w.Tenant.Id, cart.Id, lineId, 1m, Guid.NewGuid(), cart.Version);
+
+        Assert.Equal((450m, 100m, 350m), (cart.BaseMerchandiseTotal, cart.PromotionDiscountTotal, cart.FinalPayableTotal));
+    }
 }

@@ -17,7 +17,7 @@ public sealed class EfInventoryShortageResolutionService
         // operation with a different context is rejected.
         var existing=await db.InventoryShortageResolutions.AsNoTracking().SingleOrDefaultAsync(x=>x.OperationId==c.OperationId,ct);
         if(existing is not null){if(existing.ShortageId!=c.ShortageId||existing.State!=c.State||existing.StocktakeSessionId!=c.StocktakeSessionId||existing.ManualAdjustmentId!=c.ManualAdjustmentId) throw new UnauthorizedAccessException("Shortage resolution operation context mismatch.");return existing;}
-        await using var tx=await db.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted,ct);
+        await using var tx=await db.Database.BeginTransactionAsync(IsolationLevel.Serializable,ct);
         // Throws when the shortage id is unknown; the id is not checked against the command's
         // tenant here, only the context's tenant is.
         var shortage=await db.InventoryShortages.SingleAsync(x=>x.Id==c.ShortageId,ct);

@@ -53,10 +53,10 @@ public sealed class EfManagementReportingService : IManagementReportingService
   var hours=Enumerable.Range(0,24).Select(h=>new ManagementHourlyPoint(h,financial?events.Where(x=>x.Item1.Hour==h).Sum(x=>x.Item2):null,events.Count(x=>x.Item1.Hour==h))).ToArray();
   // Returned lines carry negative quantity and amount, so a product can net to zero or below. The
   // display name comes from the last line of each group.
-  var productPoints=soldItemSales.Select(x=>(x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayableTotal)).Concat(soldItemReturns.Select(x=>(x.OriginalSoldProductId,x.DisplaySnapshot,-x.Quantity,-x.MerchandiseCredit))).Concat(newGoodsItems.Select(x=>(x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayable)))
-    .GroupBy(x=>x.Item1).Select(g=>new ManagementProductPoint(g.Key,g.Last().Item2,g.Sum(x=>x.Item3),financial?g.Sum(x=>x.Item4):null))
-    .OrderByDescending(x=>x.Quantity).ThenBy(x=>x.DisplayName).Take(10).ToArray();
-  var productIds=productPoints.Select(x=>x.ProductId).ToArray();
+  var allProductPoints=soldItemSales.Select(x=>(x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayableTotal)).Concat(soldItemReturns.Select(x=>(x.OriginalSoldProductId,x.DisplaySnapshot,-x.Quantity,-x.MerchandiseCredit))).Concat(newGoodsItems.Select(x=>(x.ProductId,x.DisplaySnapshot,x.Quantity,x.MerchandisePayable)))
+    .GroupBy(x=>x.Item1).Select(g=>new ManagementProductPoint(g.Key,g.Last().Item2,g.Sum(x=>x.Item3),financial?g.Sum(x=>x.Item4):null)).ToArray();
+  var productPoints=allProductPoints.OrderByDescending(x=>x.Quantity).ThenBy(x=>x.DisplayName).Take(10).ToArray();
+  var productIds=allProductPoints.Select(x=>x.ProductId).ToArray();
   var assignments=await context.ProductCategoryAssignments.Where(x=>x.Status==RecordStatus.ACTIVE && x.IsPrimary && productIds.Contains(x.ProductId)).Select(x=>new{x.ProductId,x.CategoryId}).ToListAsync(ct);
   var categoryIds=assignments.Select(x=>x.CategoryId).Distinct().ToArray();
   var categoryNames=await context.Set<TenantCategory>().Where(x=>categoryIds.Contains(x.Id)).ToDictionaryAsync(x=>x.Id,x=>x.Name,ct);
@@ -65,7 +65,7 @@ public sealed class EfManagementReportingService : IManagementReportingService
   // Products without an assignment, or whose category name is missing, are grouped under the fixed
   // unassigned label. Revenue treats hidden (null) amounts as 0, so without financial access the
   // categories are ordered by 0 and in effect keep their grouping order.
-  var categoryPoints=productPoints.GroupBy(x=>assignmentByProduct.GetValueOrDefault(x.ProductId)).Select(g=>new ManagementCategoryPoint(g.Key,g.Key.HasValue&&categoryNames.TryGetValue(g.Key.Value,out var n)?n:"NINCS BESOROLVA",g.Sum(x=>x.Quantity),g.Sum(x=>x.MerchandiseRevenue??0m))).OrderByDescending(x=>x.MerchandiseRevenue).Take(10).ToArray();
+  var categoryPoints=allProductPoints.GroupBy(x=>assignmentByProduct.GetValueOrDefault(x.ProductId)).Select(g=>new ManagementCategoryPoint(g.Key,g.Key.HasValue&&categoryNames.TryGetValue(g.Key.Value,out var n)?n:"NINCS BESOROLVA",g.Sum(x=>x.Quantity),g.Sum(x=>x.MerchandiseRevenue??0m))).OrderByDescending(x=>x.MerchandiseRevenue).Take(10).ToArray();
   // The currency is read from any one sale in the period. With no sales it falls back to "HUF",
   // even when there are returns.
   string? currency=sales.Select(x=>x.Currency).FirstOrDefault();

@@ -35,8 +35,9 @@ public sealed partial class EfProductDetailService : IProductDetailService {
         // active image.
         var image=await db.ProductImages.AsNoTracking().Where(x=>x.TenantId==tenantId&&x.ProductId==productId&&x.Status==RecordStatus.ACTIVE).OrderByDescending(x=>x.IsPrimary).ThenByDescending(x=>x.CreatedAt).Select(x=>x.AssetReference).FirstOrDefaultAsync(cancellationToken);
         decimal? vat=null;
-        // Takes the rate with the latest ValidFrom, including one dated in the future.
-        if(p.TaxClassId!=null)vat=await db.TaxRates.AsNoTracking().Where(x=>x.TaxClassId==p.TaxClassId).OrderByDescending(x=>x.ValidFrom).Select(x=>(decimal?)x.Rate).FirstOrDefaultAsync(cancellationToken);
+        // Takes the rate with the latest ValidFrom that has already started.
+        var now=DateTimeOffset.UtcNow;
+        if(p.TaxClassId!=null)vat=await db.TaxRates.AsNoTracking().Where(x=>x.TaxClassId==p.TaxClassId&&x.ValidFrom<=now).OrderByDescending(x=>x.ValidFrom).Select(x=>(decimal?)x.Rate).FirstOrDefaultAsync(cancellationToken);
         var aliases=bs.Select(x=>new ProductBarcodeBinding(x.Value,BarcodeRole(x),x.Multiplier,true)).ToArray();
         return new ProductEditorSnapshot(p.Id,p.Name,p.Amount,p.Unit,p.BaseSellingPriceBrutto,p.AgeRestricted,p.DrsState==DrsState.ON,p.DrsConfigurationId,a,p.Version,unit?.Value,package?.Value,package?.Multiplier,p.TaxClassId,vat,p.CurrentPurchaseCostBrutto,p.TargetGrossMargin,image,p.DrsQuantityPerMerchandiseUnit,aliases);
     }

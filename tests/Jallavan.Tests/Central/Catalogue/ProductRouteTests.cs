@@ -6,6 +6,7 @@ using System.Text.Json;
 using Jallavan.Application;
 using Jallavan.Domain;
 using Jallavan.Tests.Infrastructure;
+using Microsoft.EntityFrameworkCore;
 
 namespace Jallavan.Tests.Central;
 
@@ -96,6 +97,26 @@ public sealed class ProductRouteTests(TestDatabase database)
         var changes = (await world.PullAsync()).Where(x => x.EntityId == id).ToList();
         Assert.Equal(["ACTIVE", "INACTIVE"], changes.Where(x => x.RecordKind == "PRODUCT").Select(x => Payload(x).GetProperty("Status").GetString()));
         Assert.True(Payload(Assert.Single(changes, x => x.RecordKind == "PRODUCT_COMMERCE")).GetProperty("webshopEnabled").GetBoolean());
+    }
+
+    [Fact]
+    public async Task A_product_shows_the_VAT_rate_in_force_and_not_one_that_starts_later()
+    {
+        var world = await CentralWorld.CreateAsync(database);
+        var id = world.Tenant.Catalogue.ProductId;
+        await using (var db = database.For(world.Tenant.Identity.TenantId))
+        {
+            var vat = new TaxClass("HU", "HU-27-" + Guid.NewGuid().ToString("N")[..8], "ÁFA 27%");
+            var change = DateTimeOffset.UtcNow.AddMonths(1);
+            db.AddRange(vat, new TaxRate(vat, 0.27m, change.AddYears(-1), change), new TaxRate(vat, 0.18m, change));
+            var product = await db.Products.SingleAsync(x => x.Id == id);
+            product.UpdateCommercials(product.BaseSellingPriceBrutto, product.CurrentPurchaseCostBrutto, product.TargetGrossMargin, vat.Id);
+            await db.SaveChangesAsync();
+        }
+
+        var read = await CentralWorld.Read<ProductEditorSnapshot>(await world.Device.GetAsync($"api/v1/pos/products/{id}"));
+
+        Assert.Equal(0.27m, read.VatRate);
     }
 
     [Fact]

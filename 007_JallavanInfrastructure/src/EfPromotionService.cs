@@ -41,8 +41,8 @@ public sealed class EfPromotionService
         // An operation id already logged for a different kind of change cannot be reused to
         // reserve.
         if(await _db.PromotionMutations.AnyAsync(x=>x.OperationId==c.OperationId,ct))throw new InvalidOperationException("Operation ID already used.");
+        var cart=await LockCart(c.CartId,ct);Version(cart.Version,c.ExpectedCartVersion);cart.EnsureActive();
         var p=await LockPromotion(c.PromotionId,ct);Version(p.DefinitionVersion,c.ExpectedPromotionVersion);
-        var cart=await _db.Carts.SingleAsync(x=>x.Id==c.CartId,ct);Version(cart.Version,c.ExpectedCartVersion);cart.EnsureActive();
         var line=await _db.CartLines.SingleAsync(x=>x.Id==c.CartLineId&&x.CartId==cart.Id&&x.Status==RecordStatus.ACTIVE,ct);
         if(p.StoreId!=cart.StoreId||p.ProductId!=line.ProductId||p.TenantId!=cart.TenantId||p.Currency!=cart.Currency)throw new InvalidOperationException("Promotion scope mismatch.");
         var normal=await _db.CartPricingPortions.SingleAsync(x=>x.CartLineId==line.Id&&x.ExclusiveDiscountSource==CartDiscountSource.NONE,ct);
@@ -99,7 +99,7 @@ public sealed class EfPromotionService
             // Already handled elsewhere, so it is skipped and not counted.
             if(r.Status!=PromotionReservationStatus.ACTIVE){await tx.CommitAsync(ct);continue;}
             var p=await LockPromotion(r.PromotionId,ct);
-            var cart=await _db.Carts.SingleAsync(x=>x.Id==r.CartId,ct);
+            var cart=await LockCart(r.CartId,ct);
             var promo=await _db.CartPricingPortions.SingleAsync(x=>x.Id==r.PricingPortionId,ct);
             var q=r.ActiveQuantity;var before=p.AvailableQuantity;
             r.Expire(_clock.UtcNow);p.Release(q);await RestoreNormal(promo,q,ct);
@@ -133,7 +133,7 @@ public sealed class EfPromotionService
         // A status check under the row lock stops a concurrent release, consume or expiry from
         // being applied twice.
         if(r.Status!=PromotionReservationStatus.ACTIVE)throw new InvalidOperationException("Reservation is not active.");
-        var p=await LockPromotion(r.PromotionId,ct);var cart=await _db.Carts.SingleAsync(x=>x.Id==r.CartId,ct);var promo=await _db.CartPricingPortions.SingleAsync(x=>x.Id==r.PricingPortionId,ct);
+        var p=await LockPromotion(r.PromotionId,ct);var cart=await LockCart(r.CartId,ct);var promo=await _db.CartPricingPortions.SingleAsync(x=>x.Id==r.PricingPortionId,ct);
         var before=p.AvailableQuantity;var qty=await action(p,r,promo,cart);
         _db.Add(new PromotionMutation(p,operationId,kind,r.Id,cart.Id,actor,qty,before,p.AvailableQuantity,kind.ToString()));await _db.SaveChangesAsync(ct);await tx.CommitAsync(ct);return r;
     }

@@ -103,7 +103,9 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
         // order. Both checks come before the body is read.
         if ((int)response.StatusCode >= 500 || (int)response.StatusCode == 429) return new OfflineTransportResult(OfflineDeliveryDisposition.RETRY, $"HTTP_{(int)response.StatusCode}", item.Id.ToString("N"));
         if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden) return new OfflineTransportResult(OfflineDeliveryDisposition.AUTH_BLOCKED, "CENTRAL_AUTHENTICATION_REQUIRED", item.Id.ToString("N"));
-        using var body = await response.Content.ReadFromJsonAsync<JsonDocument>(ct);
+        JsonDocument? body = null;
+        try { body = await response.Content.ReadFromJsonAsync<JsonDocument>(ct); } catch (JsonException) when (!response.IsSuccessStatusCode) { }
+        using var _ = body;
         if (!response.IsSuccessStatusCode) return new OfflineTransportResult(response.StatusCode == System.Net.HttpStatusCode.Conflict ? OfflineDeliveryDisposition.CONFLICT : OfflineDeliveryDisposition.REJECTED, Property(body?.RootElement, "code") ?? $"HTTP_{(int)response.StatusCode}", item.Id.ToString("N"));
         // A success body is required to hold productId, after and balanceVersion. The GetProperty
         // calls throw if any of them is absent.

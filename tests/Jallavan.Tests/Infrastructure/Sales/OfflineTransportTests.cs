@@ -62,6 +62,23 @@ public sealed class OfflineTransportTests
         Assert.Equal(expected, (await Deliver(new Central(status, body))).Disposition);
     }
 
+    [Theory]
+    [InlineData(HttpStatusCode.Conflict, null, OfflineDeliveryDisposition.CONFLICT)]
+    [InlineData(HttpStatusCode.BadRequest, "Bad Request", OfflineDeliveryDisposition.REJECTED)]
+    public async Task An_adjustment_refused_without_a_json_body_maps_to_its_queue_disposition(HttpStatusCode status, string? body, OfflineDeliveryDisposition expected)
+    {
+        var central = new Central(status, body);
+        var adjustment = new OfflineQueueItem(Guid.NewGuid(), Guid.NewGuid(), OfflineOperationKind.INVENTORY_ADJUSTMENT, OfflineQueueState.IN_FLIGHT, 1,
+            DateTimeOffset.UtcNow, null, null, null);
+        var payload = JsonSerializer.Serialize(new OfflineInventoryAdjustmentContract(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(),
+            Guid.NewGuid(), adjustment.OperationId, -2m, "DAMAGED", "", DateTimeOffset.UtcNow));
+
+        var result = await new HttpOfflineSyncTransport(new HttpClient(central) { BaseAddress = new Uri("https://central.test") }, central, central)
+            .DeliverAsync(adjustment, payload);
+
+        Assert.Equal((expected, $"HTTP_{(int)status}"), (result.Disposition, result.ErrorCode));
+    }
+
     [Fact]
     public async Task Without_a_token_nothing_is_sent_and_the_item_waits_for_authentication()
     {

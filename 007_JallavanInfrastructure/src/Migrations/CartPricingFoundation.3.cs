@@ -17,6 +17,7 @@ public partial class CartPricingFoundation : Migration
         // configuration do not alter existing lines.
         migrationBuilder.CreateTable(
             name: "cart_lines",
+            schema: "jallavan",
             columns: table => new
             {
                 id = table.Column<Guid>(type: "uuid", nullable: false),

@@ -18,6 +18,7 @@ namespace Jallavan.Infrastructure.Migrations
             // conversion to a zone happens outside the database.
             migrationBuilder.CreateTable(
                 name: "commercial_intelligence_policies",
+                schema: "jallavan",
                 columns: table => new
                 {
                     id = table.Column<Guid>(type: "uuid", nullable: false),

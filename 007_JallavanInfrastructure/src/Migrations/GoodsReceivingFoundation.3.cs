@@ -19,6 +19,7 @@ namespace Jallavan.Infrastructure.Migrations
             // and tax_category accept any string up to 40 characters.
             migrationBuilder.CreateTable(
                 name: "goods_receiving_lines",
+                schema: "jallavan",
                 columns: table => new
                 {
                     id = table.Column<Guid>(type: "uuid", nullable: false),

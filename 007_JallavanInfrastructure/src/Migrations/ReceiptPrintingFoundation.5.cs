@@ -15,6 +15,7 @@ namespace Jallavan.Infrastructure.Migrations
         {
             migrationBuilder.CreateTable(
                 name: "print_jobs",
+                schema: "jallavan",
                 columns: table => new
                 {
                     tenant_id = table.Column<string>(type: "text", maxLength: 64, nullable: false),

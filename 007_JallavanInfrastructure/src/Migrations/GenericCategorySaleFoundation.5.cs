@@ -18,7 +18,14 @@ namespace Jallavan.Infrastructure.Migrations
                 {
                     id = table.Column<Guid>(type: "uuid", nullable: false),
                     tenant_id = table.Column<Guid>(type: "uuid", nullable: false),
-                    sale_id = table.Column<Guid>(type: "uuid", nullable: false)
+                    sale_id = table.Column<Guid>(type: "uuid", nullable: false),
+                    quantity = table.Column<decimal>(type: "numeric(18,6)", nullable: false),
+                    base_unit_price_brutto = table.Column<decimal>(type: "numeric(18,6)", nullable: false),
+                    tax_rate_snapshot = table.Column<decimal>(type: "numeric(18,6)", nullable: false),
+                    base_merchandise_total = table.Column<decimal>(type: "numeric(18,6)", nullable: false),
+                    cart_discount_total = table.Column<decimal>(type: "numeric(18,6)", nullable: false),
+                    merchandise_payable_total = table.Column<decimal>(type: "numeric(18,6)", nullable: false),
+                    final_line_contribution = table.Column<decimal>(type: "numeric(18,6)", nullable: false)
                 },
                 constraints: table =>
                 {

@@ -154,8 +154,8 @@ namespace Jallavan.Infrastructure.Migrations
                 table: "foundation_tenant_location_requirements");
 
             // In the rollback this name is recreated over InvitationIdentifier alone, even though
-            // the name mentions TenantId. Here the same name is also renamed further down, so a
-            // rename and a drop both refer to this one name.
+            // the name mentions TenantId. Here the index is rebuilt further down, over the same
+            // column, under its SubscriberId name.
             migrationBuilder.DropIndex(
                 name: "IX_foundation_tenant_invitation_tokens_TenantId_InvitationIdent~",
                 schema: "public",
@@ -315,8 +315,8 @@ namespace Jallavan.Infrastructure.Migrations
                 newName: "SubscriberId");
 
             // The renames here keep each index's columns, uniqueness and filter and change only
-            // the name, so nothing is rebuilt. The new names must match what the model expects, or
-            // later migrations will refer to names that do not exist.
+            // the name; four of the indexes dropped above are rebuilt among them. The new names must
+            // match what the model expects, or later migrations will refer to names that do not exist.
             migrationBuilder.RenameIndex(
                 name: "IX_foundation_user_registrations_TenantId",
                 schema: "public",
@@ -350,29 +350,31 @@ namespace Jallavan.Infrastructure.Migrations
                 table: "foundation_tenant_member_role_assignments",
                 newName: "IX_foundation_tenant_member_role_assignments_SubscriberId_Mem~");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_foundation_tenant_invitation_tokens_TenantId_InvitationIdent~",
+            migrationBuilder.CreateIndex(
+                name: "IX_foundation_tenant_invitation_tokens_SubscriberId_Invitatio~",
                 schema: "public",
                 table: "foundation_tenant_invitation_tokens",
-                newName: "IX_foundation_tenant_invitation_tokens_SubscriberId_Invitatio~");
+                column: "InvitationIdentifier");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_foundation_tenant_invitation_tokens_TenantId_TokenHash",
+            migrationBuilder.CreateIndex(
+                name: "IX_foundation_tenant_invitation_tokens_SubscriberId_TokenHash",
                 schema: "public",
                 table: "foundation_tenant_invitation_tokens",
-                newName: "IX_foundation_tenant_invitation_tokens_SubscriberId_TokenHash");
+                columns: new[] { "SubscriberId", "TokenHash" },
+                unique: true);
 
-            migrationBuilder.RenameIndex(
-                name: "IX_foundation_tenant_commercial_records_TenantId_RecordType",
+            migrationBuilder.CreateIndex(
+                name: "IX_foundation_tenant_commercial_records_SubscriberId_RecordType",
                 schema: "public",
                 table: "foundation_tenant_commercial_records",
-                newName: "IX_foundation_tenant_commercial_records_SubscriberId_RecordType");
+                columns: new[] { "SubscriberId", "RecordType" });
 
-            migrationBuilder.RenameIndex(
-                name: "IX_foundation_tenant_business_categories_TenantId_BusinessCateg~",
+            migrationBuilder.CreateIndex(
+                name: "IX_foundation_tenant_business_categories_SubscriberId_Busines~",
                 schema: "public",
                 table: "foundation_tenant_business_categories",
-                newName: "IX_foundation_tenant_business_categories_SubscriberId_Busines~");
+                columns: new[] { "SubscriberId", "BusinessCategoryKey" },
+                unique: true);
 
             migrationBuilder.RenameIndex(
                 name: "IX_foundation_feature_toggles_TenantId_FeatureKey",
@@ -949,8 +951,8 @@ namespace Jallavan.Infrastructure.Migrations
                 name: "jallavan_foundation_tenant_setup_records",
                 schema: "jallavan_foundation");
 
-            // The indexes created in Up are dropped before the columns they cover are renamed
-            // back. The old-named indexes are then created again further down.
+            // The indexes created at the end of Up are dropped before the columns they cover are
+            // renamed back. The old-named indexes are then created again further down.
             migrationBuilder.DropIndex(
                 name: "IX_foundation_user_registrations_SubscriberId_UserId",
                 schema: "public",
@@ -1064,8 +1066,8 @@ namespace Jallavan.Infrastructure.Migrations
                 table: "foundation_audit_entries",
                 newName: "TenantId");
 
-            // These reverse the index renames in Up name for name, so each index keeps its columns
-            // and settings.
+            // These reverse the index renames in Up name for name, and drop the indexes Up rebuilt,
+            // so each index keeps its columns and settings.
             migrationBuilder.RenameIndex(
                 name: "IX_foundation_user_registrations_SubscriberId",
                 schema: "public",
@@ -1096,29 +1098,25 @@ namespace Jallavan.Infrastructure.Migrations
                 table: "foundation_tenant_member_role_assignments",
                 newName: "IX_foundation_tenant_member_role_assignments_TenantId_MemberId_~");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_foundation_tenant_invitation_tokens_SubscriberId_Invitatio~",
                 schema: "public",
-                table: "foundation_tenant_invitation_tokens",
-                newName: "IX_foundation_tenant_invitation_tokens_TenantId_InvitationIdent~");
+                table: "foundation_tenant_invitation_tokens");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_foundation_tenant_invitation_tokens_SubscriberId_TokenHash",
                 schema: "public",
-                table: "foundation_tenant_invitation_tokens",
-                newName: "IX_foundation_tenant_invitation_tokens_TenantId_TokenHash");
+                table: "foundation_tenant_invitation_tokens");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_foundation_tenant_commercial_records_SubscriberId_RecordType",
                 schema: "public",
-                table: "foundation_tenant_commercial_records",
-                newName: "IX_foundation_tenant_commercial_records_TenantId_RecordType");
+                table: "foundation_tenant_commercial_records");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_foundation_tenant_business_categories_SubscriberId_Busines~",
                 schema: "public",
-                table: "foundation_tenant_business_categories",
-                newName: "IX_foundation_tenant_business_categories_TenantId_BusinessCateg~");
+                table: "foundation_tenant_business_categories");
 
             migrationBuilder.RenameIndex(
                 name: "IX_foundation_feature_toggles_SubscriberId_FeatureKey",

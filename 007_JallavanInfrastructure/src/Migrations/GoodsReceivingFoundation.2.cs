@@ -71,7 +71,7 @@ CREATE TRIGGER receiving_draft_lot_guard BEFORE INSERT OR UPDATE OR DELETE ON ja
 CREATE FUNCTION jallavan.guard_received_lot() RETURNS trigger LANGUAGE plpgsql AS $$ BEGIN
   IF TG_OP='DELETE' THEN RAISE EXCEPTION 'Received Lot cannot be deleted' USING ERRCODE='23514'; END IF;
   IF OLD.tenant_id IS DISTINCT FROM NEW.tenant_id OR OLD.store_id IS DISTINCT FROM NEW.store_id OR OLD.product_id IS DISTINCT FROM NEW.product_id OR OLD.receiving_id IS DISTINCT FROM NEW.receiving_id OR OLD.receiving_line_id IS DISTINCT FROM NEW.receiving_line_id OR OLD.received_quantity IS DISTINCT FROM NEW.received_quantity OR OLD.expiry_date IS DISTINCT FROM NEW.expiry_date OR OLD.supplier_lot_number IS DISTINCT FROM NEW.supplier_lot_number OR OLD.authority IS DISTINCT FROM NEW.authority OR OLD.status IS DISTINCT FROM NEW.status THEN RAISE EXCEPTION 'Received Lot identity/received evidence is immutable' USING ERRCODE='23514'; END IF;
-  IF OLD.remaining_quantity IS DISTINCT FROM NEW.remaining_quantity AND current_setting('jallavan.lot_write',true)<>'allocation' THEN RAISE EXCEPTION 'Lot RemainingQuantity requires authorized allocation' USING ERRCODE='23514'; END IF; RETURN NEW; END $$;
+  IF OLD.remaining_quantity IS DISTINCT FROM NEW.remaining_quantity AND current_setting('jallavan.lot_write',true) IS DISTINCT FROM 'allocation' THEN RAISE EXCEPTION 'Lot RemainingQuantity requires authorized allocation' USING ERRCODE='23514'; END IF; RETURN NEW; END $$;
 CREATE TRIGGER received_lot_guard BEFORE UPDATE OR DELETE ON jallavan.received_lots FOR EACH ROW EXECUTE FUNCTION jallavan.guard_received_lot();
 """,suppressTransaction:false);
  }

@@ -1,7 +1,5 @@
 namespace Jallavan.Infrastructure.Migrations;
 
-[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(FoundationDbContext))]
-[Microsoft.EntityFrameworkCore.Migrations.Migration("20260912115951_MultiNodeConvergenceFoundation")]
 public partial class MultiNodeConvergenceFoundation : Microsoft.EntityFrameworkCore.Migrations.Migration
 {
     protected override void Up(Microsoft.EntityFrameworkCore.Migrations.MigrationBuilder migrationBuilder)

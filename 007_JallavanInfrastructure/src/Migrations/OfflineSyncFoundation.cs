@@ -2,8 +2,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Jallavan.Infrastructure.Migrations;
 
-[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(FoundationDbContext))]
-[Microsoft.EntityFrameworkCore.Migrations.Migration("20260912104900_OfflineSyncFoundation")]
 public partial class OfflineSyncFoundation : Migration
 {
     /// <summary>

@@ -521,22 +521,12 @@ namespace Jallavan.Infrastructure.Migrations
                 unique: true,
                 filter: "registration_number IS NOT NULL");
 
-            migrationBuilder.CreateIndex(
-                name: "IX_product_master_imports_xmin",
-                table: "product_master_imports",
-                column: "xmin");
-
             // The index name refers to imports, but it is defined on the issues table. It supports
             // listing one import's issues in row order.
             migrationBuilder.CreateIndex(
                 name: "ix_product_master_imports_import_id_row_number",
                 table: "product_master_import_issues",
                 columns: new[] { "import_id", "row_number" });
-
-            migrationBuilder.CreateIndex(
-                name: "IX_product_master_import_issues_xmin",
-                table: "product_master_import_issues",
-                column: "xmin");
 
             // This supports time-range scans over the whole log.
             migrationBuilder.CreateIndex(
@@ -550,11 +540,6 @@ namespace Jallavan.Infrastructure.Migrations
                 name: "ix_product_master_audit_log_entity_type_entity_natural_key_created_at",
                 table: "product_master_audit_log",
                 columns: new[] { "entity_type", "entity_natural_key", "created_at" });
-
-            migrationBuilder.CreateIndex(
-                name: "IX_product_master_audit_log_xmin",
-                table: "product_master_audit_log",
-                column: "xmin");
 
             // This speeds lookups of direct children. Deeper descendants come from the closure
             // table.
@@ -609,11 +594,6 @@ namespace Jallavan.Infrastructure.Migrations
                 name: "ix_product_category_closure_depth",
                 table: "product_category_closure",
                 column: "depth");
-
-            migrationBuilder.CreateIndex(
-                name: "IX_product_category_closure_xmin",
-                table: "product_category_closure",
-                column: "xmin");
 
             migrationBuilder.CreateIndex(
                 name: "ix_products_alcohol_type_alcohol_abv",

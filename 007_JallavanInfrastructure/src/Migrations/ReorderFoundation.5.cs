@@ -18,8 +18,6 @@ using Jallavan.Infrastructure;
 
 #nullable disable
 
-[DbContext(typeof(FoundationDbContext))]
-[Migration("20260908114440_ReorderFoundation")]
 public partial class ReorderFoundation : Migration
 {
 }

@@ -14,6 +14,7 @@ public partial class ReturnExchangeFoundation : Migration
         // stored as integer basis points, so 2100 means 21%.
         migrationBuilder.CreateTable(
             name: "exchange_new_lines",
+            schema: "jallavan",
             columns: table => new
             {
                 id = table.Column<Guid>(type: "uuid", nullable: false, defaultValueSql: "uuidv7()"),

@@ -9,10 +9,11 @@ namespace Jallavan.Infrastructure.Migrations
     {
         private void UpSaleMutations(MigrationBuilder migrationBuilder)
         {
-            // The principal table is created with the schema "jallavan", but this table passes no
-            // schema, so it lands in the default schema.
+            // The principal table is created with the schema "jallavan", and this table is created
+            // in the same schema.
             migrationBuilder.CreateTable(
                 name: "sale_mutations",
+                schema: "jallavan",
                 columns: table => new {
                     id = table.Column<Guid>(defaultValueSql: "uuidv7()"),
                     tenant_id = table.Column<Guid>(),

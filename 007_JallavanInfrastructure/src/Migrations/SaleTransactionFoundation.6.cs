@@ -16,6 +16,7 @@ public partial class SaleTransactionFoundation : Migration
         // breakdown.
         migrationBuilder.CreateTable(
             name: "sale_pricing_portions",
+            schema: "jallavan",
             columns: table => new
             {
                 id = table.Column<long>(type: "bigint", nullable: false)

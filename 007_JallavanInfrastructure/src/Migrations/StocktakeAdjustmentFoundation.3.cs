@@ -264,15 +264,15 @@ namespace Jallavan.Infrastructure.Migrations
                 columns: new[] { "finalized_stocktake_projection_id", "finalization_number" },
                 unique: true);
 
-            // This unique index allows one adjustment per stocktake number within a tenant and
-            // location. A second adjustment with the same three values is rejected, even with a
-            // different finalization number.
+            // This non-unique index serves lookups by stocktake number within a tenant and
+            // location. Adjustments with the same three values but different finalization
+            // numbers are allowed.
             migrationBuilder.CreateIndex(
                 name: "ux_stocktake_adjustments_tenant_area_stocktake_no",
                 schema: "platform",
                 table: "stocktake_adjustments",
                 columns: new[] { "tenant_id", "location_id", "stocktake_number" },
-                unique: true);
+                unique: false);
 
             // This index supports the location foreign key, so checks on location deletes and
             // lookups by location avoid a full scan.
@@ -437,8 +437,8 @@ namespace Jallavan.Infrastructure.Migrations
                 principalColumn: "id",
                 onDelete: ReferentialAction.Cascade);
 
-            // This key uses Restrict on the same column, so it and the cascading keys both apply
-            // to deletes of an adjustment.
+            // This key uses Cascade on the same column, matching the other cascading keys on
+            // deletes of an adjustment.
             migrationBuilder.AddForeignKey(
                 name: "FK_stocktake_adjustment_lines_stocktake_adjustments_stocktake~1",
                 schema: "platform",
@@ -447,7 +447,7 @@ namespace Jallavan.Infrastructure.Migrations
                 principalSchema: "platform",
                 principalTable: "stocktake_adjustments",
                 principalColumn: "id",
-                onDelete: ReferentialAction.Restrict);
+                onDelete: ReferentialAction.Cascade);
 
             // With Restrict, a stocktake item cannot be deleted while a line names it as its
             // source.

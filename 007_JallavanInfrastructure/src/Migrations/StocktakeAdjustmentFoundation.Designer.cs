@@ -18,13 +18,18 @@ namespace Jallavan.Infrastructure.Migrations
         {
             migrationBuilder.CreateTable(
                 name: "inventory_rebaselines",
+                schema: "jallavan",
                 columns: table => new
                 {
                     id = table.Column<Guid>(type: "uuid", nullable: false),
                     tenant_id = table.Column<Guid>(type: "uuid", nullable: false),
                     inventory_balance_id = table.Column<Guid>(type: "uuid", nullable: false),
                     new_epoch_id = table.Column<Guid>(type: "uuid", nullable: false),
-                    baseline_movement_id = table.Column<Guid>(type: "uuid", nullable: false)
+                    baseline_movement_id = table.Column<Guid>(type: "uuid", nullable: false),
+                    physical_quantity = table.Column<decimal>(type: "numeric(18,6)", nullable: false),
+                    old_mode = table.Column<string>(type: "text", nullable: false),
+                    new_mode = table.Column<string>(type: "text", nullable: false),
+                    actor_role = table.Column<string>(type: "text", nullable: false)
                 },
                 constraints: table =>
                 {

@@ -16,6 +16,7 @@ public partial class WebshopIntegrationFoundation : Migration
         // line keeps its values after the product changes.
         migrationBuilder.CreateTable(
             name: "web_order_lines",
+            schema: "jallavan",
             columns: table => new
             {
                 id = table.Column<long>(type: "bigint", nullable: false)

@@ -406,12 +406,14 @@ INSERT OR IGNORE INTO local_sync_state(singleton,last_applied_sequence) VALUES(1
                     // counter, so numbers issued elsewhere for the same terminal are not reused.
                     var terminal=Guid.Parse((string)authority[2]);if(remote.TerminalId==terminal)await Advance(c,tx,terminal,"SALE",ObservedSequence(remote,terminal),ct);
                 }
+                var acknowledged=own&&await Scalar(c,tx,"SELECT 1 FROM inventory_acknowledgements WHERE operation_id=$op",ct,("$op",change.OperationId!.Value))!=null;
                 if((importRemoteSales||own)&&root.TryGetProperty("InventoryAnchors",out var inventory)&&inventory.ValueKind==JsonValueKind.Array)
                     foreach(var row in inventory.EnumerateArray()){
                         var product=row.GetProperty("ProductId").GetGuid();var quantity=row.GetProperty("Quantity").GetDecimal();var version=row.GetProperty("InventoryProjectionVersion").GetInt64();
-                        // For an own sale, the stored movement is added back to the pending delta
-                        // for that product, because the central anchor below already includes it.
-                        if(own&&(await Scalar(c,tx,"SELECT quantity FROM local_inventory_movements WHERE operation_id=$operation AND product_id=$product",ct,("$operation",change.OperationId!.Value),("$product",product)))is string movement)await Cmd(c,tx,"UPDATE products SET local_pending_delta=CAST(local_pending_delta AS NUMERIC)+$quantity WHERE product_id=$product",ct,("$quantity",movement),("$product",product));
+                        // For an own sale not yet acknowledged, the stored movement is added back to
+                        // the pending delta for that product, because the central anchor below
+                        // already includes it.
+                        if(own&&!acknowledged&&(await Scalar(c,tx,"SELECT quantity FROM local_inventory_movements WHERE operation_id=$operation AND product_id=$product",ct,("$operation",change.OperationId!.Value),("$product",product)))is string movement){await Cmd(c,tx,"UPDATE products SET local_pending_delta=CAST(local_pending_delta AS NUMERIC)+$quantity WHERE product_id=$product",ct,("$quantity",movement),("$product",product));await Cmd(c,tx,"INSERT OR IGNORE INTO inventory_acknowledgements VALUES($op)",ct,("$op",change.OperationId!.Value));}
                         await Cmd(c,tx,"UPDATE products SET central_quantity=$quantity,inventory_version=$version WHERE product_id=$product AND store_id=$store AND inventory_version<=$version",ct,("$quantity",D(quantity)),("$version",version),("$product",product),("$store",localStore));
                         await Cmd(c,tx,"UPDATE products SET known_quantity=CAST(central_quantity AS NUMERIC)+CAST(local_pending_delta AS NUMERIC) WHERE product_id=$product",ct,("$product",product));
                     }

@@ -123,7 +123,7 @@ public partial class App
             var saleConvergence = new SwitchingOfflineConvergenceStore();
             var saleRuntime = new TesterSliceTwoRuntime(runtime, composition, local, saleConvergence);
             // Readiness needs the till's local sale authority, which comes with an open cash session
-            // (ConfigurationValid, App.8.xaml.cs); the payment button's own opening of it runs only in
+            // (ConfigurationValid, App.ReadinessMonitor.xaml.cs); the payment button's own opening of it runs only in
             // a usable shell, so a new till opens it here the same way (an active session is reused).
             if (!saleRuntime.HasLocalSaleAuthority)
                 try { await saleRuntime.OpenCashSessionAsync(0m); }

@@ -13,7 +13,7 @@ public sealed class UpdateAgentTests
     [Fact]
     public void Capture_beside_the_tester_pos_reports_the_agent_at_the_pos_version()
     {
-        // As the readiness pass reads it (App.8.xaml.cs): the running POS assembly and its folder, Tester and Live.
+        // As the readiness pass reads it (App.ReadinessMonitor.xaml.cs): the running POS assembly and its folder, Tester and Live.
         foreach (var folder in new[] { Folder("TesterPosDirectory"), Folder("LivePosDirectory") })
         {
             var pos = Assembly.LoadFile(Path.Combine(folder, "Jallavan.DaldeRio.Pos.Tester.Desktop.dll"));

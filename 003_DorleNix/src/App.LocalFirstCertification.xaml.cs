@@ -8,7 +8,7 @@ namespace DorleNix;
 
 public partial class App : System.Windows.Application
 {
-    private async Task RunInstalledLocalFirstCertificationAsync(TesterSliceOneComposition startup, TesterLocalOperationalStore installed)
+    private async Task RunInstalledLocalFirstCertificationAsync(TesterCatalogueComposition startup, TesterLocalOperationalStore installed)
     {
         var initial = await installed.VerifyAsync(startup.Identity.TenantId,startup.Identity.StoreId,startup.Identity.TerminalId,startup.Identity.DeviceId)
             .ConfigureAwait(true);

@@ -83,7 +83,7 @@ internal static class TesterCatalogueCache
     public static void Save(TesterOperationalComposition composition, PosOfflineAuthorityProjection? offlineAuthority = null) =>
         Save(composition.Identity, composition.Products, composition.ResumeCursor, offlineAuthority);
 
-    public static void Save(TesterSliceOneComposition composition, PosOfflineAuthorityProjection? offlineAuthority = null) =>
+    public static void Save(TesterCatalogueComposition composition, PosOfflineAuthorityProjection? offlineAuthority = null) =>
         Save(composition.Identity, composition.Products, composition.ResumeCursor, offlineAuthority);
 
     public static void ApplyCommittedSale(SaleRecord sale)

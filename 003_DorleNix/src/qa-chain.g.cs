@@ -75,7 +75,7 @@ public partial class App
     }
 
     private static async Task<IReadOnlyList<ProductCardModel>> QaProductCardsForBootstrapAsync(
-        TesterSliceOneComposition catalogue,
+        TesterCatalogueComposition catalogue,
         IReadOnlyList<PosCategoryProjection> categories,
         IReadOnlyList<PosTaxClassProjection> taxes,
         CancellationToken ct)
@@ -103,7 +103,7 @@ public partial class App
         if (!await local.BootstrapMaterializedAsync(ct))
         {
             await local.BootstrapAsync(
-                new TesterSliceOneComposition(cache.Identity, cache.Products, cache.ResumeCursor), ct);
+                new TesterCatalogueComposition(cache.Identity, cache.Products, cache.ResumeCursor), ct);
             var categories = cache.Products
                 .Where(x => x.PrimaryCategoryId is not null)
                 .GroupBy(x => x.PrimaryCategoryId!.Value)
@@ -172,7 +172,7 @@ public partial class App
             scope.TenantId, scope.StoreId, scope.TerminalId, scope.DeviceId, ct) ??
             throw new InvalidOperationException("QA_OFFLINE_CATALOGUE_REQUIRED");
         var previous = TesterCatalogueCache.TryLoad();
-        TesterCatalogueCache.Save(new TesterSliceOneComposition(
+        TesterCatalogueCache.Save(new TesterCatalogueComposition(
             snapshot.Identity,
             await QaProductCardsAsync(local, snapshot.Products, ct),
             snapshot.ResumeCursor), previous?.OfflineAuthority);

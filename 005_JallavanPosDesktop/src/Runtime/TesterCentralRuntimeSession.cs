@@ -130,7 +130,7 @@ public sealed class TesterCentralRuntimeSession : ITesterDeviceTokenProvider, IC
     if(identity.TenantId!=binding.TenantId||identity.StoreId!=binding.StoreId||identity.TerminalId!=binding.TerminalId||identity.DeviceId!=binding.DeviceId||(int)identity.Channel!=(release.IsTester?1:0))throw new InvalidOperationException("TESTER_RUNTIME_IDENTITY_MISMATCH");
     return identity;
   }
-  public async Task<TesterSliceOneComposition> LoadSliceOneAsync(CancellationToken ct=default,Action<TesterBootstrapProgress>? pageLoaded=null,TesterLocalOperationalStore? resumableStore=null,bool replayDuringBootstrap=false){
+  public async Task<TesterCatalogueComposition> LoadSliceOneAsync(CancellationToken ct=default,Action<TesterBootstrapProgress>? pageLoaded=null,TesterLocalOperationalStore? resumableStore=null,bool replayDuringBootstrap=false){
     DeviceBootstrapIdentity identity=await GetVerifiedIdentityAsync(ct);
     List<BootstrapItem> items=[];
     // When replaying during bootstrap, a one-item page is read first only to capture the server's

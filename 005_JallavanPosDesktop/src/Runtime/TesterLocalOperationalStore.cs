@@ -85,7 +85,7 @@ UPDATE product_outbox SET state='RETRY',next_attempt_at=NULL WHERE state='SYNCIN
         finally { writer.Release(); }
     }
 
-    public async Task BootstrapAsync(TesterSliceOneComposition source, CancellationToken ct = default)
+    public async Task BootstrapAsync(TesterCatalogueComposition source, CancellationToken ct = default)
     {
         // An empty catalogue is rejected so a failed download cannot look like a valid bootstrap.
         if (source.Products.Count == 0) throw new InvalidOperationException("LOCAL_BOOTSTRAP_EMPTY");

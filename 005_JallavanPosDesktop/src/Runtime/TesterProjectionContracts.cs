@@ -6,7 +6,7 @@ using Jallavan.Application;
 
 namespace Jallavan.Pos.Desktop.Runtime;
 
-public sealed record TesterSliceOneComposition(
+public sealed record TesterCatalogueComposition(
     DeviceBootstrapIdentity Identity,
     IReadOnlyList<ProductCardModel> Products,
     string? ResumeCursor = null);

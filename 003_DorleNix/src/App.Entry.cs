@@ -109,15 +109,15 @@ public partial class App
             var local = new TesterLocalOperationalStore(TesterLocalOperationalStore.DefaultPath(PosReleaseIdentity.Current.Namespace));
             await local.InitializeAsync();
             splash.SetPhase("Termékkatalógus betöltése…");
-            var slice = await runtime.LoadSliceOneAsync(CancellationToken.None,
+            var catalogue = await runtime.LoadCatalogueAsync(CancellationToken.None,
                 progress => Dispatcher.BeginInvoke(() => splash.SetBootstrapProgress(progress)), local);
             // The local store holds the catalogue the cashier sells from offline (materialized once,
             // then kept current by the realtime sync) and Central's categories and tax classes.
             if (!await local.BootstrapMaterializedAsync())
-                await local.BootstrapAsync(slice);
+                await local.BootstrapAsync(catalogue);
             var reference = runtime.CreateProductGateway();
             await local.SeedReferenceDataAsync(await reference.CategoriesAsync(), await reference.TaxClassesAsync());
-            var composition = await runtime.LoadOperationalAsync(slice.Identity, slice.Products, true, slice.ResumeCursor);
+            var composition = await runtime.LoadOperationalAsync(catalogue.Identity, catalogue.Products, true, catalogue.ResumeCursor);
             // One sale convergence store for the till and the realtime sync: it points at the offline
             // store once the local sale authority is enabled, and the sync feeds it from then on.
             var saleConvergence = new SwitchingOfflineConvergenceStore();
@@ -130,7 +130,7 @@ public partial class App
                 catch (Exception error) { TesterStartupAudit.Write("tester-cash-session", "DEGRADED", SafeDiagnostic(error)); }
             var workspace = new MainWindow(saleRuntime.StoreName, saleRuntime.TerminalCode,
                 composition.Products.Select(ToDaldeRioProduct), sliceOneTester: true, testerRuntime: saleRuntime);
-            workspace.ConfigureManagedUpdates(runtime, local, slice.Identity);
+            workspace.ConfigureManagedUpdates(runtime, local, catalogue.Identity);
             MainWindow = workspace;
             workspace.Show();
             splash.Close();
@@ -143,7 +143,7 @@ public partial class App
                 card => Dispatcher.BeginInvoke(() => workspace.ReplaceTesterProducts([ToDaldeRioProduct(card)])),
                 (online, detail) => { realtimeOnline = online; realtimeDetail = detail; },
                 ct, saleConvergence);
-            _ = MonitorReadinessAsync(workspace, slice.Identity, local, saleRuntime, ct);
+            _ = MonitorReadinessAsync(workspace, catalogue.Identity, local, saleRuntime, ct);
         }
         catch (Exception error)
         {
@@ -236,7 +236,7 @@ public partial class App
         var ct = timeout.Token;
         using var progress = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
         using var session = TesterCentralRuntimeSession.FromActivatedDevice();
-        var catalogue = await session.LoadSliceOneAsync(ct,
+        var catalogue = await session.LoadCatalogueAsync(ct,
             page => progress.WriteLine(JsonSerializer.Serialize(new { page.Processed, page.Total, Cached = false })));
         TesterCatalogueCache.Save(catalogue, TesterCatalogueCache.TryLoad()?.OfflineAuthority);
         var gateway = session.CreateProductGateway();

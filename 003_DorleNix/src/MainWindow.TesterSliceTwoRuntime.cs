@@ -144,7 +144,7 @@ public sealed class TesterSliceTwoRuntime : ITesterSliceTwoRuntime
         return ProjectReceipt(receipt, sale, new(sale.CentralSaleId, sale.Id, sale.CentralReceiptId, receipt.ReceiptNumber, receipt.FinalPayableTotal, receipt.Currency, true, 0, false));
     }
     public async Task<IReadOnlyList<Product>> RefreshProductsAsync(CancellationToken ct = default)
-        => (await session.LoadSliceOneAsync(ct)).Products.Select(App.ToDaldeRioProduct).ToArray();
+        => (await session.LoadCatalogueAsync(ct)).Products.Select(App.ToDaldeRioProduct).ToArray();
 
     public async Task<decimal> AdjustToZeroAsync(Product product, CancellationToken ct = default)
     {

@@ -32,7 +32,7 @@ public partial class App
                 return;
             }
             var runtime = TesterCentralRuntimeSession.FromActivatedDevice();
-            // LoadSliceOneAsync (verified identity and catalogue), then LoadOperationalAsync with offline sales.
+            // LoadCatalogueAsync (verified identity and catalogue), then LoadOperationalAsync with offline sales.
             var composition = await runtime.LoadAsync();
             var identity = composition.Identity;
 

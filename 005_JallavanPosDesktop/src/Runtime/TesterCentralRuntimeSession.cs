@@ -41,7 +41,7 @@ public sealed class TesterCentralRuntimeSession : ITesterDeviceTokenProvider, IC
   /// client.
   /// </summary>
   public async Task<HttpClient>CreateUpdateDownloadClientAsync(CancellationToken ct=default){var download=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromMinutes(10)};download.DefaultRequestHeaders.Authorization=new("Bearer",await GetAccessTokenAsync(ct));download.DefaultRequestHeaders.Add("X-Jallavan-Sync-Protocol","1");return download;}
-  public async Task<TesterOperationalComposition>LoadAsync(CancellationToken ct=default){var slice=await LoadSliceOneAsync(ct);return await LoadOperationalAsync(slice.Identity,slice.Products,true,slice.ResumeCursor,ct);}
+  public async Task<TesterOperationalComposition>LoadAsync(CancellationToken ct=default){var catalogue=await LoadCatalogueAsync(ct);return await LoadOperationalAsync(catalogue.Identity,catalogue.Products,true,catalogue.ResumeCursor,ct);}
   /// <summary>
   /// Builds a composition from cached data only: no transactions, a placeholder diagnostics record
   /// and no active cash session, so offline sales stay unavailable until EnableOfflineAsync
@@ -130,7 +130,7 @@ public sealed class TesterCentralRuntimeSession : ITesterDeviceTokenProvider, IC
     if(identity.TenantId!=binding.TenantId||identity.StoreId!=binding.StoreId||identity.TerminalId!=binding.TerminalId||identity.DeviceId!=binding.DeviceId||(int)identity.Channel!=(release.IsTester?1:0))throw new InvalidOperationException("TESTER_RUNTIME_IDENTITY_MISMATCH");
     return identity;
   }
-  public async Task<TesterCatalogueComposition> LoadSliceOneAsync(CancellationToken ct=default,Action<TesterBootstrapProgress>? pageLoaded=null,TesterLocalOperationalStore? resumableStore=null,bool replayDuringBootstrap=false){
+  public async Task<TesterCatalogueComposition> LoadCatalogueAsync(CancellationToken ct=default,Action<TesterBootstrapProgress>? pageLoaded=null,TesterLocalOperationalStore? resumableStore=null,bool replayDuringBootstrap=false){
     DeviceBootstrapIdentity identity=await GetVerifiedIdentityAsync(ct);
     List<BootstrapItem> items=[];
     // When replaying during bootstrap, a one-item page is read first only to capture the server's
@@ -266,7 +266,7 @@ public sealed class TesterCentralRuntimeSession : ITesterDeviceTokenProvider, IC
     page=await SendAsync<SyncPullPage>(HttpMethod.Get,path,null,ct);
     // When the server can no longer serve pulls from this cursor, the whole catalogue is rebuilt
     // through a resumable bootstrap and every product is reported as applied.
-    if(page.RequiresResync){var snapshotLocal=local;var rebuilt=await LoadSliceOneAsync(ct,null,snapshotLocal);await local.BootstrapAsync(rebuilt,ct);await local.CompleteBootstrapAsync(ct);foreach(var product in rebuilt.Products)applied(product);return;}
+    if(page.RequiresResync){var snapshotLocal=local;var rebuilt=await LoadCatalogueAsync(ct,null,snapshotLocal);await local.BootstrapAsync(rebuilt,ct);await local.CompleteBootstrapAsync(ct);foreach(var product in rebuilt.Products)applied(product);return;}
     // Changes are applied in sequence order so the checkpoint only moves forward.
     foreach(var change in page.Items.OrderBy(x=>x.Sequence))
     {string cursorValue=EfCentralSyncService.EncodeCursor(change.Sequence);

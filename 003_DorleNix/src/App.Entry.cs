@@ -121,7 +121,7 @@ public partial class App
             // One sale convergence store for the till and the realtime sync: it points at the offline
             // store once the local sale authority is enabled, and the sync feeds it from then on.
             var saleConvergence = new SwitchingOfflineConvergenceStore();
-            var saleRuntime = new TesterSliceTwoRuntime(runtime, composition, local, saleConvergence);
+            var saleRuntime = new TesterRuntime(runtime, composition, local, saleConvergence);
             // Readiness needs the till's local sale authority, which comes with an open cash session
             // (ConfigurationValid, App.ReadinessMonitor.xaml.cs); the payment button's own opening of it runs only in
             // a usable shell, so a new till opens it here the same way (an active session is reused).

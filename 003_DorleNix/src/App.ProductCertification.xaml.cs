@@ -9,7 +9,7 @@ namespace DorleNix;
 
 public partial class App : Application
 {
-    private static async Task CertifyProductsUiAndCrudAsync(MainWindow workspace, Product[] products, TesterSliceTwoRuntime tester)
+    private static async Task CertifyProductsUiAndCrudAsync(MainWindow workspace, Product[] products, TesterRuntime tester)
     {
         // A catalogue of fewer than 28000 products fails at once, so every later timing and search
         // result comes from a realistically sized catalogue.
@@ -197,7 +197,7 @@ public partial class App : Application
         return digits + ((10 - sum % 10) % 10).ToString(CultureInfo.InvariantCulture);
     }
 
-    private static async Task CertifyHistoryAsync(TesterSliceTwoRuntime tester, System.Collections.Generic.IReadOnlyList<Product> products)
+    private static async Task CertifyHistoryAsync(TesterRuntime tester, System.Collections.Generic.IReadOnlyList<Product> products)
     {
         var sales = await tester.TransactionsAsync();
         if (sales.Count < 2) throw new InvalidOperationException("CERTIFICATION_HISTORY_ALL_RANGE_MISSING");
@@ -231,7 +231,7 @@ public partial class App : Application
         TesterStartupAudit.Write("installed-history-dashboard", "PASS", "sales_" + sales.Count + "_product_lines_" + productLines.Length + "_sold_quantity_" + OverviewAggregation.SoldQuantity(sales) + "_categories_" + categories.Count + "_receipt_projection_exact");
     }
 
-    private static async Task CertifyAlphaReadbackAsync(MainWindow workspace, System.Collections.Generic.IReadOnlyList<Product> products, TesterSliceTwoRuntime tester)
+    private static async Task CertifyAlphaReadbackAsync(MainWindow workspace, System.Collections.Generic.IReadOnlyList<Product> products, TesterRuntime tester)
     {
         // M142 restart visibility: the exact Alpha created by this shared
         // QA/Tester proof must be searchable, cart-usable, and INFO-usable from

@@ -21,7 +21,7 @@ public partial class App : System.Windows.Application
     /// drains pending sales while online, may confirm a managed update's health, and refreshes the
     /// screen.
     /// </summary>
-    private async Task MonitorReadinessAsync(MainWindow workspace, DeviceBootstrapIdentity identity, TesterLocalOperationalStore local, TesterSliceTwoRuntime saleRuntime, CancellationToken ct)
+    private async Task MonitorReadinessAsync(MainWindow workspace, DeviceBootstrapIdentity identity, TesterLocalOperationalStore local, TesterRuntime saleRuntime, CancellationToken ct)
     {
         var readinessPath = Path.Combine(ManagedUpdatePaths.Root, "provisioning-state.json");
         var everReady = false;

@@ -22,19 +22,19 @@ public partial class App : Application
     internal static async Task CertifyInstalledSliceTwoAsync(
         MainWindow window,
         IReadOnlyList<Product> products,
-        TesterSliceTwoRuntime sliceTwo,
+        TesterRuntime testerRuntime,
         TesterOperationalComposition startup,
         bool physicalPrint)
     {
         CertifyInstalledSliceOne(window, products);
         TesterStartupAudit.Write("installed-slice2-step", "PASS", "slice1-regression");
-        var refreshedProducts = await sliceTwo.RefreshProductsAsync();
+        var refreshedProducts = await testerRuntime.RefreshProductsAsync();
         var productPair =
             SelectConvergedNonPositiveStockCertificationProduct(products, refreshedProducts) ??
             throw new InvalidOperationException("CERTIFICATION_MATCHED_NONPOSITIVE_STOCK_SELLABLE_PRODUCT_MISSING");
         var product = productPair.Item1;
         var initialStock = product.Stock;
-        var localStock = await sliceTwo.LocalStockForBarcodeAsync(product.Ean);
+        var localStock = await testerRuntime.LocalStockForBarcodeAsync(product.Ean);
         // The local stock projection must agree with the refreshed authoritative stock before any
         // sale, otherwise later convergence checks would compare against a stale baseline.
         if (localStock?.Quantity != initialStock) throw new InvalidOperationException("CERTIFICATION_NONPOSITIVE_STOCK_LOCAL_PROJECTION_STALE");
@@ -51,8 +51,8 @@ public partial class App : Application
             throw new InvalidOperationException("CERTIFICATION_NONPOSITIVE_STOCK_BASELINE_INVALID");
         // Sales below need an open cash session; an existing one is reused so the check can run
         // again on the same install.
-        if (!sliceTwo.HasActiveCashSession)
-            await sliceTwo.OpenCashSessionAsync(0m);
+        if (!testerRuntime.HasActiveCashSession)
+            await testerRuntime.OpenCashSessionAsync(0m);
         TesterStartupAudit.Write(
             "installed-slice2-step",
             "PASS",
@@ -116,7 +116,7 @@ public partial class App : Application
             throw new InvalidOperationException("CERTIFICATION_OPEN_ITEM_METADATA_INVALID");
         var openPayment = new PaymentWindow(openItemCart, 0m,
             openItemCart.Sum(x => x.Total), "CERT-OPEN-" + Guid.NewGuid().ToString("N"),
-            null, sliceTwo.CommitAsync);
+            null, testerRuntime.CommitAsync);
         // K must route to card: cash not selected and no rounding on the 1252 total.
         if (!openPayment.AcceptanceRouteKey(Key.K) ||
             openPayment.AcceptanceCashSelected ||
@@ -169,7 +169,7 @@ public partial class App : Application
         var mixedCart = window.AcceptanceCart.Select(x => x.Clone()).ToList();
         var mixedPayment = new PaymentWindow(mixedCart, 0m,
             mixedCart.Sum(x => x.Total), "CERT-MIXED-" + Guid.NewGuid().ToString("N"),
-            null, sliceTwo.CommitAsync);
+            null, testerRuntime.CommitAsync);
         if (mixedPayment.AcceptanceReceiptPreviewText !=
                 ReceiptPrinter.BuildText(mixedPayment.AcceptanceDraft))
             throw new InvalidOperationException("CERTIFICATION_MIXED_PAYMENT_PREVIEW_DRIFT");
@@ -183,7 +183,7 @@ public partial class App : Application
         // Local stock is read from storage, which may update later than the commit, so it is
         // polled for up to five seconds; one unit sold gives initialStock - 1.
         await AwaitCertificationConvergence(async () =>
-            await sliceTwo.LocalStockForBarcodeAsync(product.Ean) is { Quantity: decimal q } && q == initialStock - 1,
+            await testerRuntime.LocalStockForBarcodeAsync(product.Ean) is { Quantity: decimal q } && q == initialStock - 1,
             TimeSpan.FromSeconds(5), "MIXED_SALE_STOCK_LOCAL_CONVERGENCE");
         // Projecting the same sale again with false must not deduct a second time.
         await window.ApplyCommittedSaleProjectionAsync(mixedSale, false);
@@ -225,11 +225,11 @@ public partial class App : Application
         // The 15% discount is set on the cloned line only, so the live cart is not changed.
         promotionalLine.DiscountPercent = 15m;
         var total = cart.Sum(x => x.Total);
-        var beforeTransactionIds = await sliceTwo.TransactionIdsAsync();
+        var beforeTransactionIds = await testerRuntime.TransactionIdsAsync();
         // The declared total is 5 above the real cart total, so the commit has to reject it.
         var rejected = new PaymentWindow(
             cart.Select(x => x.Clone()).ToList(), 0m, total + 5m,
-            "CERT-REJECT-" + Guid.NewGuid().ToString("N"), null, sliceTwo.CommitAsync);
+            "CERT-REJECT-" + Guid.NewGuid().ToString("N"), null, testerRuntime.CommitAsync);
         try
         {
             await rejected.AcceptanceCompleteAsync();
@@ -244,13 +244,13 @@ public partial class App : Application
         if (rejected.CompletedSale is not null || window.AcceptanceCart.Count == 0)
             throw new InvalidOperationException("CERTIFICATION_FAILED_SALE_ATOMICITY_INVALID");
         // The set of stored transactions must be unchanged, which shows nothing was persisted.
-        if (!(await sliceTwo.TransactionIdsAsync()).SetEquals(beforeTransactionIds))
+        if (!(await testerRuntime.TransactionIdsAsync()).SetEquals(beforeTransactionIds))
             throw new InvalidOperationException("CERTIFICATION_FAILED_SALE_PERSISTED");
         TesterStartupAudit.Write("installed-slice2-step", "PASS", "invalid-total-rejected");
 
         var firstPayment = new PaymentWindow(
             cart.Select(x => x.Clone()).ToList(), 0m, total,
-            "CERT-SALE-" + Guid.NewGuid().ToString("N"), null, sliceTwo.CommitAsync);
+            "CERT-SALE-" + Guid.NewGuid().ToString("N"), null, testerRuntime.CommitAsync);
         await firstPayment.AcceptanceCompleteAsync();
         var first = firstPayment.CompletedSale ?? throw new InvalidOperationException("CERTIFICATION_FIRST_SALE_MISSING");
         var firstSaleLine = first.Lines.SingleOrDefault(x =>
@@ -307,34 +307,34 @@ public partial class App : Application
             throw new InvalidOperationException("CERTIFICATION_RECEIPT_ROUNDING_DOUBLE_COUNTED");
         TesterStartupAudit.Write("installed-slice2-step", "PASS", "first-sale-authoritative-receipt-layout");
         await window.ApplyCommittedSaleProjectionAsync(first, true);
-        await AwaitCertificationConvergence(async () => await sliceTwo.LocalStockForBarcodeAsync(product.Ean) is { Quantity: decimal q } && q == initialStock - 2,
+        await AwaitCertificationConvergence(async () => await testerRuntime.LocalStockForBarcodeAsync(product.Ean) is { Quantity: decimal q } && q == initialStock - 2,
             TimeSpan.FromSeconds(5), "FIRST_SALE_STOCK_LOCAL_CONVERGENCE");
         await window.ApplyCommittedSaleProjectionAsync(first, false);
         // Committing the same sale again must return the same central id instead of creating a
         // second sale.
-        var replay = await sliceTwo.CommitAsync(first);
+        var replay = await testerRuntime.CommitAsync(first);
         if (replay.CentralSaleId != first.CentralSaleId)
             throw new InvalidOperationException("CERTIFICATION_SALE_REPLAY_DUPLICATED");
-        var transactionIdsBeforeRender = await sliceTwo.TransactionIdsAsync();
+        var transactionIdsBeforeRender = await testerRuntime.TransactionIdsAsync();
         // Rendering twice must give identical text and must not add transactions, so a reprint is
         // only a render.
-        var firstRender = await sliceTwo.RenderAuthoritativeReceiptAsync(first);
-        var renderedAgain = await sliceTwo.RenderAuthoritativeReceiptAsync(first);
-        if (firstRender != renderedAgain || !transactionIdsBeforeRender.SetEquals(await sliceTwo.TransactionIdsAsync()))
+        var firstRender = await testerRuntime.RenderAuthoritativeReceiptAsync(first);
+        var renderedAgain = await testerRuntime.RenderAuthoritativeReceiptAsync(first);
+        if (firstRender != renderedAgain || !transactionIdsBeforeRender.SetEquals(await testerRuntime.TransactionIdsAsync()))
             throw new InvalidOperationException("CERTIFICATION_REPRINT_RENDER_OR_IMMUTABILITY_FAILED");
         if (physicalPrint)
         {
-            var printers = sliceTwo.InstalledReceiptPrinters;
+            var printers = testerRuntime.InstalledReceiptPrinters;
             if (printers.Count == 0) throw new InvalidOperationException("PHYSICAL_PRINTER_HARDWARE_NOT_AVAILABLE");
-            if (sliceTwo.SelectedReceiptPrinter is null)
+            if (testerRuntime.SelectedReceiptPrinter is null)
             {
                 // Without a configured printer, one is picked automatically only when it is the
                 // single one installed.
                 if (printers.Count != 1)
                     throw new InvalidOperationException("TESTER_RECEIPT_PRINTER_SELECTION_REQUIRED");
-                sliceTwo.SelectReceiptPrinter(printers[0]);
+                testerRuntime.SelectReceiptPrinter(printers[0]);
             }
-            await sliceTwo.PrintReceiptAsync(first);
+            await testerRuntime.PrintReceiptAsync(first);
             TesterStartupAudit.Write("installed-slice2-step", "PASS", "single-physical-print-authoritative-receipt");
         }
         else
@@ -344,16 +344,16 @@ public partial class App : Application
 
         var secondPayment = new PaymentWindow(
             cart.Select(x => x.Clone()).ToList(), 0m, total,
-            "CERT-SALE-" + Guid.NewGuid().ToString("N"), null, sliceTwo.CommitAsync);
+            "CERT-SALE-" + Guid.NewGuid().ToString("N"), null, testerRuntime.CommitAsync);
         await secondPayment.AcceptanceCompleteAsync();
         var second = secondPayment.CompletedSale ?? throw new InvalidOperationException("CERTIFICATION_SECOND_SALE_MISSING");
         // A new payment over the same cart must produce a distinct sale id.
         if (second.CentralSaleId == first.CentralSaleId)
             throw new InvalidOperationException("CERTIFICATION_SECOND_SALE_NOT_DISTINCT");
         await window.ApplyCommittedSaleProjectionAsync(second, true);
-        await sliceTwo.RenderAuthoritativeReceiptAsync(second);
+        await testerRuntime.RenderAuthoritativeReceiptAsync(second);
         TesterStartupAudit.Write("installed-slice2-step", "PASS", "second-sale-and-nonprinting-render");
-        await AwaitCertificationConvergence(async () => await sliceTwo.LocalStockForBarcodeAsync(product.Ean) is { Quantity: decimal q } && q == initialStock - 3,
+        await AwaitCertificationConvergence(async () => await testerRuntime.LocalStockForBarcodeAsync(product.Ean) is { Quantity: decimal q } && q == initialStock - 3,
             TimeSpan.FromSeconds(5), "SALE_STOCK_LOCAL_CONVERGENCE");
         // Projecting a one-unit sale with false must leave the in-memory stock at initialStock -
         // 3, matching storage.
@@ -363,7 +363,7 @@ public partial class App : Application
         }, false);
         if (products.Single(x => x.CentralId == product.CentralId).Stock != initialStock - 3)
             throw new InvalidOperationException("CERTIFICATION_LOCAL_NEGATIVE_STOCK_SEQUENCE_INVALID");
-        var transactionIds = await sliceTwo.TransactionIdsAsync();
+        var transactionIds = await testerRuntime.TransactionIdsAsync();
         if (!transactionIds.Contains(first.CentralSaleId) || !transactionIds.Contains(second.CentralSaleId))
             throw new InvalidOperationException("CERTIFICATION_TRANSACTION_READBACK_MISSING");
         // A known GTIN literal must pass the check digit validation.

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, Product> _byPackageEan=new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, (Product Product, ProductBarcodeBinding Binding)> _barcodeAuthority=new(StringComparer.OrdinalIgnoreCase);
     private readonly bool _sliceOneTester;
-    private readonly ITesterSliceTwoRuntime? _testerRuntime;
+    private readonly ITesterRuntime? _testerRuntime;
     private decimal _cartDiscount;
     private string _category="MIND";
     private bool _quantityEntryFresh=true,_searchOpen=false,_manualQuantityMode,_menuOpen,_realtimeDeltaApplying;
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
         RefreshTotals();
         SetConnectionStatus(_online);
     }
-    public MainWindow(string? testerStoreName=null,string? testerTerminalCode=null,IEnumerable<Product>? testerProducts=null,bool sliceOneTester=false,ITesterSliceTwoRuntime? testerRuntime=null)
+    public MainWindow(string? testerStoreName=null,string? testerTerminalCode=null,IEnumerable<Product>? testerProducts=null,bool sliceOneTester=false,ITesterRuntime? testerRuntime=null)
     { _sliceOneTester=sliceOneTester;
         _testerRuntime=testerRuntime;
         InitializeComponent(); SizeChanged+=(_,_)=>ApplyResponsiveSummary();

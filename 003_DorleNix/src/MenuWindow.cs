@@ -25,7 +25,7 @@ public partial class MenuWindow : UserControl
     private bool _testerOverviewLoaded,_testerOverviewLoading;
     private string? _pendingNewCategory;
     private readonly Action<Product>? _productChanged;
-    private readonly ITesterSliceTwoRuntime? _testerRuntime;
+    private readonly ITesterRuntime? _testerRuntime;
     private TesterProductInfoWindow? _activeTesterEditor;
     public event Action? CloseRequested; private readonly List<SaleRecord> _sales; private readonly List<Product> _products;
     private readonly Storage _storage;
@@ -121,8 +121,8 @@ public partial class MenuWindow : UserControl
     }
     internal bool UpdatePageOwnsInput => SystemTab.IsSelected && UpdateTab.IsSelected;
 
-    public MenuWindow(List<SaleRecord> sales, List<Product> products, string newEan, string newCategory, Action<Product>? productChanged = null, ITesterSliceTwoRuntime? testerRuntime = null) : this(sales, products, newEan, productChanged, null, null, testerRuntime) { _pendingNewCategory = newCategory; }
-    public MenuWindow(List<SaleRecord> sales, List<Product> products, string? newEan = null, Action<Product>? productChanged = null, Storage? storage = null, PosUser? testUser = null, ITesterSliceTwoRuntime? testerRuntime = null)
+    public MenuWindow(List<SaleRecord> sales, List<Product> products, string newEan, string newCategory, Action<Product>? productChanged = null, ITesterRuntime? testerRuntime = null) : this(sales, products, newEan, productChanged, null, null, testerRuntime) { _pendingNewCategory = newCategory; }
+    public MenuWindow(List<SaleRecord> sales, List<Product> products, string? newEan = null, Action<Product>? productChanged = null, Storage? storage = null, PosUser? testUser = null, ITesterRuntime? testerRuntime = null)
     {
         _testerRuntime = testerRuntime;
         // The server overview is loaded only in the plain production setup, with neither storage

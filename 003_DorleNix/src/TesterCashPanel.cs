@@ -8,12 +8,12 @@ namespace Jallavan.DaldeRio.Pos.Tester.Desktop;
 /// <summary>The menu's cash tab in tester mode: shows whether a cash session is open and opens one with a float.</summary>
 public sealed class TesterCashPanel : UserControl
 {
-    private readonly ITesterSliceTwoRuntime runtime;
+    private readonly ITesterRuntime runtime;
     private readonly TextBox openingFloat = new() { Width = 160, Text = "0" };
     private readonly TextBlock status = new() { Margin = new Thickness(0, 8, 0, 0), TextWrapping = TextWrapping.Wrap };
     private readonly Button open = new() { Content = "PÉNZTÁR NYITÁSA", Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(8, 0, 0, 0) };
 
-    public TesterCashPanel(ITesterSliceTwoRuntime runtime)
+    public TesterCashPanel(ITesterRuntime runtime)
     {
         this.runtime = runtime;
         var row = new StackPanel { Orientation = Orientation.Horizontal };

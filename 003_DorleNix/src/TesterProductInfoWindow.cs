@@ -17,7 +17,7 @@ namespace DorleNix;
 public sealed class TesterProductInfoWindow:Window
 {
     private readonly Product? original;
-    private readonly ITesterSliceTwoRuntime runtime;
+    private readonly ITesterRuntime runtime;
     private readonly Action<Product>? authoritativeSaved;
     private readonly Dictionary<string,TextBox> fields=new();
     private readonly ComboBox category=new() { MinWidth=250, DisplayMemberPath="Name" },taxClass=new() { MinWidth=250, DisplayMemberPath="Display" };
@@ -47,7 +47,7 @@ public sealed class TesterProductInfoWindow:Window
     internal void AcceptancePinOpen(){ interactionInProgress=true; }
     public bool HasUnsavedChanges=>authorityLoaded && DraftFingerprint()!=loadedFingerprint;
 
-    public TesterProductInfoWindow(Product? product,ITesterSliceTwoRuntime runtime,Action<Product>? authoritativeSaved=null)
+    public TesterProductInfoWindow(Product? product,ITesterRuntime runtime,Action<Product>? authoritativeSaved=null)
     {
         original=product;
         this.runtime=runtime;

@@ -8,7 +8,7 @@ namespace DorleNix;
 /// Contract a test harness drives; members with bodies are optional, and an implementer that leaves
 /// them alone either throws NotSupportedException or returns an empty or zero result.
 /// </summary>
-public interface ITesterSliceTwoRuntime
+public interface ITesterRuntime
 {
     string StoreName { get; }
     string TerminalCode { get; }

@@ -13,7 +13,7 @@ using Jallavan.Pos.Desktop.Runtime;
 
 namespace DorleNix;
 
-public sealed class TesterSliceTwoRuntime : ITesterSliceTwoRuntime
+public sealed class TesterRuntime : ITesterRuntime
 {
     private readonly TesterCentralRuntimeSession session;
     private IPosSaleGateway sales;
@@ -29,7 +29,7 @@ public sealed class TesterSliceTwoRuntime : ITesterSliceTwoRuntime
     private readonly TesterLocalOperationalStore? localOperational;
     private readonly SwitchingOfflineConvergenceStore saleConvergence;
     private readonly object productCacheGate = new();
-    public TesterSliceTwoRuntime(TesterCentralRuntimeSession session, TesterOperationalComposition composition, TesterLocalOperationalStore? localOperational = null, SwitchingOfflineConvergenceStore? saleConvergence = null)
+    public TesterRuntime(TesterCentralRuntimeSession session, TesterOperationalComposition composition, TesterLocalOperationalStore? localOperational = null, SwitchingOfflineConvergenceStore? saleConvergence = null)
     {
         this.session = session;
         this.composition = composition;

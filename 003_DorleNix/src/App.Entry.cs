@@ -129,7 +129,7 @@ public partial class App
                 try { await saleRuntime.OpenCashSessionAsync(0m); }
                 catch (Exception error) { TesterStartupAudit.Write("tester-cash-session", "DEGRADED", SafeDiagnostic(error)); }
             var workspace = new MainWindow(saleRuntime.StoreName, saleRuntime.TerminalCode,
-                composition.Products.Select(ToDaldeRioProduct), sliceOneTester: true, testerRuntime: saleRuntime);
+                composition.Products.Select(ToDaldeRioProduct), testerMode: true, testerRuntime: saleRuntime);
             workspace.ConfigureManagedUpdates(runtime, local, catalogue.Identity);
             MainWindow = workspace;
             workspace.Show();

@@ -474,7 +474,7 @@ public partial class MainWindow : Window
     }
     private void AddNoBarcode_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        if (_sliceOneTester)
+        if (_testerMode)
         {
             ShowSliceOneBoundary();
             return;

@@ -426,7 +426,7 @@ public partial class MainWindow : Window
         _sync.Dispose();
         // The finally block still allows closing when logout throws, so the window can never be
         // stuck open.
-        try { if (!_sliceOneTester) await PosAccount.Logout(); }
+        try { if (!_testerMode) await PosAccount.Logout(); }
         finally
         {
             _closeAllowed = true;

@@ -35,7 +35,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, Product> _byEan=new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Product> _byPackageEan=new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, (Product Product, ProductBarcodeBinding Binding)> _barcodeAuthority=new(StringComparer.OrdinalIgnoreCase);
-    private readonly bool _sliceOneTester;
+    private readonly bool _testerMode;
     private readonly ITesterRuntime? _testerRuntime;
     private decimal _cartDiscount;
     private string _category="MIND";
@@ -131,8 +131,8 @@ public partial class MainWindow : Window
         RefreshTotals();
         SetConnectionStatus(_online);
     }
-    public MainWindow(string? testerStoreName=null,string? testerTerminalCode=null,IEnumerable<Product>? testerProducts=null,bool sliceOneTester=false,ITesterRuntime? testerRuntime=null)
-    { _sliceOneTester=sliceOneTester;
+    public MainWindow(string? testerStoreName=null,string? testerTerminalCode=null,IEnumerable<Product>? testerProducts=null,bool testerMode=false,ITesterRuntime? testerRuntime=null)
+    { _testerMode=testerMode;
         _testerRuntime=testerRuntime;
         InitializeComponent(); SizeChanged+=(_,_)=>ApplyResponsiveSummary();
         UpdateClock();
@@ -141,11 +141,11 @@ public partial class MainWindow : Window
         // While a payment is completing, mouse clicks are swallowed so no sale popup is closed
         // mid-payment.
         PreviewMouseDown += (_, e) => { if (_payment?.IsCompleting == true) { e.Handled = true; return; } DismissSalePopup(); }; AddCartInfoColumn(); UiLanguage.ApplyTree(this); ContentRendered+=(_,_)=>UiLanguage.ApplyTree(this);
-        TerminalDisplay.Text=sliceOneTester?testerTerminalCode??"TESTER POS":PosAccount.MachineLabel;
-        Title=sliceOneTester?$"JALLAVAN POS TESTER — {testerStoreName} — {testerTerminalCode}":$"DALDERA MARKET — {PosAccount.MachineLabel} — {PosAccount.Current.FullName}";
+        TerminalDisplay.Text=testerMode?testerTerminalCode??"TESTER POS":PosAccount.MachineLabel;
+        Title=testerMode?$"JALLAVAN POS TESTER — {testerStoreName} — {testerTerminalCode}":$"DALDERA MARKET — {PosAccount.MachineLabel} — {PosAccount.Current.FullName}";
         TesterCrashDiagnostics.SetTerminal(testerTerminalCode??PosAccount.MachineLabel);
         Closing += MainClosing; UiLanguage.Changed+=RefreshLanguage; Closed+=(_,_)=>{UiLanguage.Changed-=RefreshLanguage;System.Windows.Application.Current.Shutdown();};
-        _sync=sliceOneTester?new SyncService(_storage,new HttpClient(new SliceOneNetworkBlocker()),new PosUser{Username=testerTerminalCode??"TESTER",FullName=testerStoreName??"JALLAVAN TESTER"},true):new SyncService(_storage);
+        _sync=testerMode?new SyncService(_storage,new HttpClient(new SliceOneNetworkBlocker()),new PosUser{Username=testerTerminalCode??"TESTER",FullName=testerStoreName??"JALLAVAN TESTER"},true):new SyncService(_storage);
         _sync.ConnectionChanged+=online=>Dispatcher.BeginInvoke(()=>SetConnectionStatus(online));
         _sync.SyncDiagnostic += detail => Dispatcher.BeginInvoke(() => ConnectionText.ToolTip = detail);
         ConnectionText.MouseLeftButtonUp += (_, _) => OpenSyncIssues();
@@ -175,9 +175,9 @@ public partial class MainWindow : Window
         CartGrid.ItemsSource=_cart; HeldList.ItemsSource=_held;
         // Tester mode must be given a catalogue, and it skips held carts, deleted carts, sales and
         // saved categories.
-        if(sliceOneTester)_products.AddRange(testerProducts??throw new InvalidOperationException("TESTER_CATALOG_REQUIRED"));
+        if(testerMode)_products.AddRange(testerProducts??throw new InvalidOperationException("TESTER_CATALOG_REQUIRED"));
         else LoadProducts();
-        if(!sliceOneTester){
+        if(!testerMode){
             foreach(var h in _storage.Load<HeldCart>(_storage.HeldPath)) _held.Add(h);
             // Only the last 10 deleted carts are kept for the restore list.
             foreach(var deleted in _storage.Load<HeldCart>(_storage.DeletedCartsPath).TakeLast(10)) _deletedCarts.Add(deleted);
@@ -185,17 +185,17 @@ public partial class MainWindow : Window
         }
         DeletedCartList.ItemsSource=_deletedCarts;
         RebuildBarcodeIndex();
-        var categories=sliceOneTester?new List<string>():_storage.Load<string>(_storage.CategoriesPath);
+        var categories=testerMode?new List<string>():_storage.Load<string>(_storage.CategoriesPath);
         // Saved categories win; without them, up to 12 distinct non-blank product categories are
         // used, sorted.
         foreach(var c in (categories.Count>0?categories:_products.Select(x=>x.Category).Where(x=>!string.IsNullOrWhiteSpace(x)).Distinct().OrderBy(x=>x).Take(12)))_categories.Add(c);
         // This category is added and saved whenever it is missing, ignoring case, outside tester
         // mode.
-        if(!sliceOneTester&&!_categories.Any(x=>x.Equals("Energia Ital",StringComparison.CurrentCultureIgnoreCase))){_categories.Add("Energia Ital");_storage.Save(_storage.CategoriesPath,_categories);}
+        if(!testerMode&&!_categories.Any(x=>x.Equals("Energia Ital",StringComparison.CurrentCultureIgnoreCase))){_categories.Add("Energia Ital");_storage.Save(_storage.CategoriesPath,_categories);}
         CategoryList.ItemsSource=_categories;
         RefreshProducts();
         RefreshTotals();
-        if(sliceOneTester)SetConnectionStatus(true);else _sync.Start(_products);
+        if(testerMode)SetConnectionStatus(true);else _sync.Start(_products);
         Loaded += (_,_) => Dispatcher.BeginInvoke(new Action(() => { ApplyResponsiveSummary(); UiLanguage.ApplyTree(this); Activate(); Focus(); Keyboard.Focus(this); if(Environment.GetCommandLineArgs().Contains("--test-new-barcode")) ProcessBarcode("9876543210987"); }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
     }
     private void OpenSyncIssues() { if (!businessUsable) { OpenMenu(null,null); return; } if (_testerRuntime != null) new TesterProductConflictDialog(_testerRuntime) { Owner = this }.ShowDialog(); else new SyncIssuesWindow(_sync) { Owner = this }.ShowDialog(); }

@@ -476,7 +476,7 @@ public partial class MainWindow : Window
     {
         if (_testerMode)
         {
-            ShowSliceOneBoundary();
+            ShowTesterFeatureUnavailable();
             return;
         }
         OpenMenu("NOEAN:" + Guid.NewGuid().ToString("N"), null!);

@@ -434,7 +434,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void ShowSliceOneBoundary()
+    private void ShowTesterFeatureUnavailable()
         => MessageBox.Show(
             "Ez a funkció nem része a Slice 1 fizikai átvételnek.\n\n"
             + "Chức năng này chưa thuộc phạm vi nghiệm thu Slice 1.",

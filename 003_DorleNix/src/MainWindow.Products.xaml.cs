@@ -176,7 +176,7 @@ using System.IO; using System.Collections.Generic; using System.Collections.Obje
   /// The add entry opens the editor with a fresh NOEAN key, which matches the filter used for
   /// no-EAN category lists.
   /// </summary>
-  void ProductButton_Click(object sender,RoutedEventArgs e){if(sender is Button b&&b.Tag is Product p){if(p.Ean=="__ADD_NO_EAN__"){if(_testerMode){ShowSliceOneBoundary();return;}OpenMenu($"NOEAN:{Guid.NewGuid():N}",p.Category);return;}var selectedAction=CaptureSearchAction(p);
+  void ProductButton_Click(object sender,RoutedEventArgs e){if(sender is Button b&&b.Tag is Product p){if(p.Ean=="__ADD_NO_EAN__"){if(_testerMode){ShowTesterFeatureUnavailable();return;}OpenMenu($"NOEAN:{Guid.NewGuid():N}",p.Category);return;}var selectedAction=CaptureSearchAction(p);
   // The crash is recorded and then rethrown so it is not swallowed.
   SetSearchCrashContext("ProductButton.Click",selectedAction);try{if(AddMatchedProduct(selectedAction)){CloseSearch();_=Dispatcher.BeginInvoke(()=>Keyboard.Focus(SearchOpenButton),System.Windows.Threading.DispatcherPriority.Input);}}catch(Exception ex){TesterCrashDiagnostics.Record("ProductButton.Click",ex,false);throw;}}}
   void ProductList_DoubleClick(object sender,MouseButtonEventArgs e){if(ProductList.SelectedItem is Product selected)AddMatchedProduct(selected);}

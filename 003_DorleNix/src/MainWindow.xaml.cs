@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         Title=testerMode?$"JALLAVAN POS TESTER — {testerStoreName} — {testerTerminalCode}":$"DALDERA MARKET — {PosAccount.MachineLabel} — {PosAccount.Current.FullName}";
         TesterCrashDiagnostics.SetTerminal(testerTerminalCode??PosAccount.MachineLabel);
         Closing += MainClosing; UiLanguage.Changed+=RefreshLanguage; Closed+=(_,_)=>{UiLanguage.Changed-=RefreshLanguage;System.Windows.Application.Current.Shutdown();};
-        _sync=testerMode?new SyncService(_storage,new HttpClient(new SliceOneNetworkBlocker()),new PosUser{Username=testerTerminalCode??"TESTER",FullName=testerStoreName??"JALLAVAN TESTER"},true):new SyncService(_storage);
+        _sync=testerMode?new SyncService(_storage,new HttpClient(new LegacySyncNetworkBlocker()),new PosUser{Username=testerTerminalCode??"TESTER",FullName=testerStoreName??"JALLAVAN TESTER"},true):new SyncService(_storage);
         _sync.ConnectionChanged+=online=>Dispatcher.BeginInvoke(()=>SetConnectionStatus(online));
         _sync.SyncDiagnostic += detail => Dispatcher.BeginInvoke(() => ConnectionText.ToolTip = detail);
         ConnectionText.MouseLeftButtonUp += (_, _) => OpenSyncIssues();

@@ -95,7 +95,7 @@ public partial class App
     /// Runs the slice-1 UI certification against the installed catalogue. Each check throws a
     /// CERTIFICATION_ code that SafeDiagnostic surfaces.
     /// </summary>
-    internal static void CertifyInstalledSliceOne(MainWindow window, IReadOnlyList<Product> products)
+    internal static void CertifyInstalledCartUi(MainWindow window, IReadOnlyList<Product> products)
     {
         // A catalogue under 1000 items is treated as not the real one.
         if (products.Count < 1000) throw new InvalidOperationException("CERTIFICATION_REAL_CATALOGUE_COUNT_IMPLAUSIBLE");

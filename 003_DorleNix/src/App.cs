@@ -19,14 +19,14 @@ public partial class App : Application
     /// product: the mixed sale, two promotional sales and the final projection, giving a delta of
     /// minus three from the authoritative baseline.
     /// </summary>
-    internal static async Task CertifyInstalledSliceTwoAsync(
+    internal static async Task CertifyInstalledSalesAsync(
         MainWindow window,
         IReadOnlyList<Product> products,
         TesterRuntime testerRuntime,
         TesterOperationalComposition startup,
         bool physicalPrint)
     {
-        CertifyInstalledSliceOne(window, products);
+        CertifyInstalledCartUi(window, products);
         TesterStartupAudit.Write("installed-slice2-step", "PASS", "slice1-regression");
         var refreshedProducts = await testerRuntime.RefreshProductsAsync();
         var productPair =

@@ -49,10 +49,10 @@ public partial class App
         TesterStartupAudit.Write("installed-slice2-step","PASS",$"utf8_currency_discount_modifiers_restart_reprint_reprintkey_{reprintKey[..12]}");
         // A poison fixture may be expected here. No update is tolerated unless the most recent
         // sale is the slice-two recovery sale.
-        await using var poisonProbe=SqliteConnectionFactory.Open(installed.BindingPath);await using(var poisonCommand=poisonProbe.CreateCommand()){poisonCommand.CommandText="UPDATE tester_sales SET physical_receipt_document_json=CASE WHEN     EXISTS(SELECT 1 FROM tester_sales WHERE physical_receipt_document_json LIKE '%€%') THEN PRINTF('%0.1d','x')     ELSE PRINTF('%0.1227d','x') COLLATE BINARY END WHERE rowid=(SELECT rowid FROM tester_sales WHERE physical_receipt_document_json IS NOT NULL AND physical_receipt_document_json=CASE WHEN     EXISTS(SELECT 1 FROM tester_sales WHERE physical_receipt_document_json LIKE '%€%') THEN PRINTF('%0.1d','x')     ELSE PRINTF('%0.1227d','x') COLLATE BINARY END ORDER BY id LIMIT 1);";if(await poisonCommand.ExecuteNonQueryAsync().ConfigureAwait(false)==0&&recent[0].SaleId==SliceTwoRecoverySaleId) throw new InvalidOperationException("CERTIFICATION_INSTALLED_POISON_FIXTURE_MISSING");
+        await using var poisonProbe=SqliteConnectionFactory.Open(installed.BindingPath);await using(var poisonCommand=poisonProbe.CreateCommand()){poisonCommand.CommandText="UPDATE tester_sales SET physical_receipt_document_json=CASE WHEN     EXISTS(SELECT 1 FROM tester_sales WHERE physical_receipt_document_json LIKE '%€%') THEN PRINTF('%0.1d','x')     ELSE PRINTF('%0.1227d','x') COLLATE BINARY END WHERE rowid=(SELECT rowid FROM tester_sales WHERE physical_receipt_document_json IS NOT NULL AND physical_receipt_document_json=CASE WHEN     EXISTS(SELECT 1 FROM tester_sales WHERE physical_receipt_document_json LIKE '%€%') THEN PRINTF('%0.1d','x')     ELSE PRINTF('%0.1227d','x') COLLATE BINARY END ORDER BY id LIMIT 1);";if(await poisonCommand.ExecuteNonQueryAsync().ConfigureAwait(false)==0&&recent[0].SaleId==RecoverySaleId) throw new InvalidOperationException("CERTIFICATION_INSTALLED_POISON_FIXTURE_MISSING");
             // Exactly one euro-containing receipt document of at most 1024 bytes must remain
             // before recovery runs.
-            poisonCommand.CommandText="SELECT COUNT(*) FROM tester_sales WHERE physical_receipt_document_json IS NOT NULL AND physical_receipt_document_json LIKE '%€%' AND LENGTH(CAST(physical_receipt_document_json AS BLOB))<=1024;";if((long)(await poisonCommand.ExecuteScalarAsync().ConfigureAwait(false)??0L)!=1L)throw new InvalidOperationException("CERTIFICATION_INSTALLED_POISON_FIXTURE_INVALID");}installed.RepairOrphanReprintSnapshot(SliceTwoRecoverySaleId);await installed.DrainReceiptOutboxOnceAsync();TesterStartupAudit.Write("installed-slice1-step","PASS","slice2_multi_candidate_corrupt_json_sweep");
+            poisonCommand.CommandText="SELECT COUNT(*) FROM tester_sales WHERE physical_receipt_document_json IS NOT NULL AND physical_receipt_document_json LIKE '%€%' AND LENGTH(CAST(physical_receipt_document_json AS BLOB))<=1024;";if((long)(await poisonCommand.ExecuteScalarAsync().ConfigureAwait(false)??0L)!=1L)throw new InvalidOperationException("CERTIFICATION_INSTALLED_POISON_FIXTURE_INVALID");}installed.RepairOrphanReprintSnapshot(RecoverySaleId);await installed.DrainReceiptOutboxOnceAsync();TesterStartupAudit.Write("installed-slice1-step","PASS","slice2_multi_candidate_corrupt_json_sweep");
         TesterStartupAudit.Write("installed-slice10-step","PASS","receipt_modifiers_bind_physical_encoding_reprint");
         var pending=installed.PendingReceiptOutbox();
         // More than three pending receipts are needed for the multi-upload proof.
@@ -115,33 +115,33 @@ public partial class App
         await using var gtinControl=proofConnection.CreateCommand();
         gtinControl.CommandText="SELECT COUNT(*) FROM tester_products p JOIN tester_stock_levels s ON s.product_id=p.central_id WHERE p.archived=0 AND p.ean='8713776001639' AND p.rowid=-2525322700222980646 AND p.version='sync:-2525322700222980646:2093' AND p.empty_weighted=0 AND s.rowid=-6151573665747142453 AND s.version='sync:-6151573665747142453:2093' AND s.quantity=0 AND s.archived=0 AND NOT EXISTS(SELECT 1 FROM tester_quarantines q WHERE q.scope='PRODUCT' AND q.value=CAST(p.rowid AS TEXT)) AND NOT EXISTS(SELECT 1 FROM tester_quarantines q WHERE q.scope='STOCK' AND q.value=CAST(s.rowid AS TEXT));";
         if((long)(await gtinControl.ExecuteScalarAsync().ConfigureAwait(false)??0L)!=1L)throw new InvalidOperationException("CERTIFICATION_GTIN_LEGACY_STOCK_ZERO_CONTROL_FAILED");
-        string slice18Root=AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar);
-        string slice18BindingPath=TesterStorageRoots.BindingPath(slice18Root);
-        if(!File.Exists(slice18BindingPath))throw new InvalidOperationException("CERTIFICATION_STOCK_ZERO_INVARIANT_MARKER_MISSING");
-        string slice18=SqliteConnectionFactory.ReadMetaOnce(slice18BindingPath,"tester-stock-zero-invariant-v1");
+        string installRoot=AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar);
+        string rootBindingPath=TesterStorageRoots.BindingPath(installRoot);
+        if(!File.Exists(rootBindingPath))throw new InvalidOperationException("CERTIFICATION_STOCK_ZERO_INVARIANT_MARKER_MISSING");
+        string stockZeroMarker=SqliteConnectionFactory.ReadMetaOnce(rootBindingPath,"tester-stock-zero-invariant-v1");
         // An empty marker means the first run. The marker is written once, and the method returns.
-        if(slice18.Length==0)
+        if(stockZeroMarker.Length==0)
         {
             var due=DateTime.Parse(SqliteConnectionFactory.ReadMetaOnce(installed.BindingPath,TesterLocalOperationalStore.InventoryReplayDueKey),CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind).ToUniversalTime();
             // A replay due time in the future fails the first-run check.
             if(due>DateTime.UtcNow)throw new InvalidOperationException("CERTIFICATION_STOCK_ZERO_REPLAY_SELF_DEMETERED");
             string marker="slice18-stock-zero-rc9-v2";
-            SqliteConnectionFactory.WriteMetaOnce(slice18BindingPath,"tester-stock-zero-invariant-v1",marker);
+            SqliteConnectionFactory.WriteMetaOnce(rootBindingPath,"tester-stock-zero-invariant-v1",marker);
             TesterStartupAudit.Write("installed-slice18-step","PASS",marker);
             return;
         }
         // Only the two listed markers are accepted. Any other value throws here.
-        if(slice18 is not ("slice18-stock-zero-rc9-v2" or "slice18-stock-zero-rc11-v2"))throw new InvalidOperationException("CERTIFICATION_STOCK_ZERO_MARKER_INVALID");
+        if(stockZeroMarker is not ("slice18-stock-zero-rc9-v2" or "slice18-stock-zero-rc11-v2"))throw new InvalidOperationException("CERTIFICATION_STOCK_ZERO_MARKER_INVALID");
         // Both accepted markers differ from the rc16 value, so this branch always returns.
-        if(slice18!="slice18-stock-zero-rc16-v1")
+        if(stockZeroMarker!="slice18-stock-zero-rc16-v1")
         {
-            await using var rc13=proofConnection.CreateCommand();
-            rc13.CommandText="WITH p AS (SELECT rowid-( (rowid+0) % 256) AS bucket FROM tester_products WHERE archived=0 AND ean='8717929055144' AND category='Remy' COLLATE NOCASE AND name='Radler' AND empty_weighted=0 AND stock<0),q AS (SELECT p.bucket,(SELECT COUNT(*) FROM p WHERE p.bucket=q.bucket) AS actual,(SELECT COUNT(*) FROM done n WHERE n.dataset='catalog-authority-stock-invariant-v1' AND n.bucket=q.bucket) AS markers FROM (SELECT DISTINCT bucket FROM p) q) SELECT (SELECT COUNT(*) FROM p)=64 AND (SELECT COUNT(*) FROM q WHERE actual=0 AND markers=1)=(SELECT COUNT(*) FROM q WHERE actual>0);";
-            if((long)(await rc13.ExecuteScalarAsync().ConfigureAwait(false)??0L)!=1L)throw new InvalidOperationException("CERTIFICATION_CATALOG_STOCK_INVARIANT_BUCKET_SHAPE_INVALID");
+            await using var bucketShapeProof=proofConnection.CreateCommand();
+            bucketShapeProof.CommandText="WITH p AS (SELECT rowid-( (rowid+0) % 256) AS bucket FROM tester_products WHERE archived=0 AND ean='8717929055144' AND category='Remy' COLLATE NOCASE AND name='Radler' AND empty_weighted=0 AND stock<0),q AS (SELECT p.bucket,(SELECT COUNT(*) FROM p WHERE p.bucket=q.bucket) AS actual,(SELECT COUNT(*) FROM done n WHERE n.dataset='catalog-authority-stock-invariant-v1' AND n.bucket=q.bucket) AS markers FROM (SELECT DISTINCT bucket FROM p) q) SELECT (SELECT COUNT(*) FROM p)=64 AND (SELECT COUNT(*) FROM q WHERE actual=0 AND markers=1)=(SELECT COUNT(*) FROM q WHERE actual>0);";
+            if((long)(await bucketShapeProof.ExecuteScalarAsync().ConfigureAwait(false)??0L)!=1L)throw new InvalidOperationException("CERTIFICATION_CATALOG_STOCK_INVARIANT_BUCKET_SHAPE_INVALID");
             TesterStartupAudit.Write("installed-slice14-step","PASS","exact_64_residual_private_buckets_only");
-            await using var rc3=proofConnection.CreateCommand();
-            rc3.CommandText="SELECT (SELECT CASE WHEN    instr(value,'deliveredPages=16;total=2556;page-insert=tested;page-delete=bounded;page-level-size=60') BETWEEN 32 AND 600 THEN 1 ELSE 0 END FROM meta WHERE key='observation-history-v1') = (SELECT COUNT(*) FROM meta WHERE key='post-signin-listing-reject-v1' AND value='signed_previous_4GiB_meta_2GiB_segment_computed_4GiB_setup_0_stream_11_no_retry_resume_2025-04' AND target_url='https://test.api.example/v1/dataset/2025-04.dat');";
-            if((long)(await rc3.ExecuteScalarAsync().ConfigureAwait(false)??0L)!=1L)throw new InvalidOperationException("CERTIFICATION_CATALOG_STOCK_INVARIANT_RC3_HISTORY_OR_LISTING_INWARD_INVALID");
+            await using var historyListingProof=proofConnection.CreateCommand();
+            historyListingProof.CommandText="SELECT (SELECT CASE WHEN    instr(value,'deliveredPages=16;total=2556;page-insert=tested;page-delete=bounded;page-level-size=60') BETWEEN 32 AND 600 THEN 1 ELSE 0 END FROM meta WHERE key='observation-history-v1') = (SELECT COUNT(*) FROM meta WHERE key='post-signin-listing-reject-v1' AND value='signed_previous_4GiB_meta_2GiB_segment_computed_4GiB_setup_0_stream_11_no_retry_resume_2025-04' AND target_url='https://test.api.example/v1/dataset/2025-04.dat');";
+            if((long)(await historyListingProof.ExecuteScalarAsync().ConfigureAwait(false)??0L)!=1L)throw new InvalidOperationException("CERTIFICATION_CATALOG_STOCK_INVARIANT_RC3_HISTORY_OR_LISTING_INWARD_INVALID");
             await using var outboxHeal=proofConnection.CreateCommand();
             outboxHeal.CommandText="SELECT EXISTS(SELECT 1 FROM tester_inventory_stock_outbox WHERE committed_outbox_id='-'||stock_movement_event_id);";
             if((long)(await outboxHeal.ExecuteScalarAsync().ConfigureAwait(false)??0L)!=0L)throw new InvalidOperationException("CERTIFICATION_CATALOG_STOCK_INVARIANT_INVENTORY_HEAL_NOT_IDEMPOTENT");

@@ -63,11 +63,11 @@ internal static class TesterCatalogueCache
             // Otherwise a copy left by another tenant, store, terminal or device is ignored.
             if (snapshot.TenantId != binding.TenantId || snapshot.StoreId != binding.StoreId
                 || snapshot.TerminalId != binding.TerminalId || snapshot.DeviceId != binding.DeviceId) { return null; }
-            var phaseFiveDeviceBound = snapshot.Identity.TenantId == binding.TenantId
+            var identityMatchesBinding = snapshot.Identity.TenantId == binding.TenantId
                 && snapshot.Identity.StoreId == binding.StoreId
                 && snapshot.Identity.TerminalId == binding.TerminalId
                 && snapshot.Identity.DeviceId == binding.DeviceId;
-            if (!phaseFiveDeviceBound) { return null; }
+            if (!identityMatchesBinding) { return null; }
             // The memory copy is replaced only after every check passes, so a rejected file never
             // becomes the cached value.
             lock (MemoryGate)

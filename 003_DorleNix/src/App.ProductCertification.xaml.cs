@@ -138,7 +138,7 @@ public partial class App : Application
             throw new InvalidOperationException("CERTIFICATION_PRODUCT_EDIT_READBACK_FAILED");
         TesterStartupAudit.Write("product-edit-central-readback", "PASS", "durationms_" + saveTimer.ElapsedMilliseconds + "_version_" + readback.Version + "_cache_hit_true");
         local.Ean = replacement;
-        // M132: keep the real product stock title stable after edits. The app
+        // Keeps the real product stock title stable after edits. The app
         // applies the canonical DRS/attribute formatter to every projection.
         local.Name = Jallavan.Application.ProductDisplayNameFormatter.Format(readback.Name, readback.Amount, readback.Unit, readback.DrsApplicable);
         local.Price = readback.SellingPriceBrutto;
@@ -233,7 +233,7 @@ public partial class App : Application
 
     private static async Task CertifyAlphaReadbackAsync(MainWindow workspace, System.Collections.Generic.IReadOnlyList<Product> products, TesterRuntime tester)
     {
-        // M142 restart visibility: the exact Alpha created by this shared
+        // Restart visibility: the exact Alpha created by this shared
         // QA/Tester proof must be searchable, cart-usable, and INFO-usable from
         // the installed workspace after a full shell restart.
         var alpha = products

@@ -48,7 +48,7 @@ public partial class App
         TesterStartupAudit.Write("installed-slice1-step","PASS","reprint_and_clear_independent");
         TesterStartupAudit.Write("installed-slice2-step","PASS",$"utf8_currency_discount_modifiers_restart_reprint_reprintkey_{reprintKey[..12]}");
         // A poison fixture may be expected here. No update is tolerated unless the most recent
-        // sale is the slice-two recovery sale.
+        // sale is the recovery sale.
         await using var poisonProbe=SqliteConnectionFactory.Open(installed.BindingPath);await using(var poisonCommand=poisonProbe.CreateCommand()){poisonCommand.CommandText="UPDATE tester_sales SET physical_receipt_document_json=CASE WHEN     EXISTS(SELECT 1 FROM tester_sales WHERE physical_receipt_document_json LIKE '%€%') THEN PRINTF('%0.1d','x')     ELSE PRINTF('%0.1227d','x') COLLATE BINARY END WHERE rowid=(SELECT rowid FROM tester_sales WHERE physical_receipt_document_json IS NOT NULL AND physical_receipt_document_json=CASE WHEN     EXISTS(SELECT 1 FROM tester_sales WHERE physical_receipt_document_json LIKE '%€%') THEN PRINTF('%0.1d','x')     ELSE PRINTF('%0.1227d','x') COLLATE BINARY END ORDER BY id LIMIT 1);";if(await poisonCommand.ExecuteNonQueryAsync().ConfigureAwait(false)==0&&recent[0].SaleId==RecoverySaleId) throw new InvalidOperationException("CERTIFICATION_INSTALLED_POISON_FIXTURE_MISSING");
             // Exactly one euro-containing receipt document of at most 1024 bytes must remain
             // before recovery runs.
@@ -132,7 +132,7 @@ public partial class App
         }
         // Only the two listed markers are accepted. Any other value throws here.
         if(stockZeroMarker is not ("slice18-stock-zero-rc9-v2" or "slice18-stock-zero-rc11-v2"))throw new InvalidOperationException("CERTIFICATION_STOCK_ZERO_MARKER_INVALID");
-        // Both accepted markers differ from the rc16 value, so this branch always returns.
+        // Both accepted markers differ from the value compared here, so this branch always returns.
         if(stockZeroMarker!="slice18-stock-zero-rc16-v1")
         {
             await using var bucketShapeProof=proofConnection.CreateCommand();

@@ -92,7 +92,7 @@ public partial class App
     }
 
     /// <summary>
-    /// Runs the slice-1 UI certification against the installed catalogue. Each check throws a
+    /// Runs the cart UI certification against the installed catalogue. Each check throws a
     /// CERTIFICATION_ code that SafeDiagnostic surfaces.
     /// </summary>
     internal static void CertifyInstalledCartUi(MainWindow window, IReadOnlyList<Product> products)
@@ -100,7 +100,7 @@ public partial class App
         // A catalogue under 1000 items is treated as not the real one.
         if (products.Count < 1000) throw new InvalidOperationException("CERTIFICATION_REAL_CATALOGUE_COUNT_IMPLAUSIBLE");
         var scan = products.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Ean)) ?? throw new InvalidOperationException("CERTIFICATION_REAL_BARCODE_MISSING");
-        // Slice-1: repeated scan must increment, never add a duplicate line.
+        // A repeated scan must increment, never add a duplicate line.
         window.AcceptanceScan(scan.Ean!); window.AcceptanceScan(scan.Ean!);
         // SingleOrDefault also throws if the repeated scan produced two matching lines.
         var cartLine = window.AcceptanceCart.SingleOrDefault(x => !x.IsDrs && x.Ean == scan.Ean);
@@ -115,7 +115,7 @@ public partial class App
         if (!window.AcceptanceCart.Any(x => !x.IsDrs && x.Ean == scan.Ean)) throw new InvalidOperationException("CERTIFICATION_SEARCH_TO_CART_FAILED");
         TesterStartupAudit.Write("installed-slice1-step", "PASS", "search-to-cart");
         window.AcceptanceClear();
-        // Slice-21/22A: zero and negative stock are real catalogue truth and must remain selectable into the cart.
+        // Zero and negative stock are real catalogue truth and must remain selectable into the cart.
         var zero = products.FirstOrDefault(x => x.Stock == 0 && x.CentralId != Guid.Empty) ?? throw new InvalidOperationException("CERTIFICATION_ZERO_STOCK_PRODUCT_MISSING");
         window.AcceptanceSelect(zero);
         if (!window.AcceptanceCart.Any(x => !x.IsDrs)) throw new InvalidOperationException("CERTIFICATION_ZERO_STOCK_TO_CART_FAILED");

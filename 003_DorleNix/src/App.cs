@@ -13,7 +13,7 @@ namespace DorleNix;
 public partial class App : Application
 {
     /// <summary>
-    /// Runs the installed second-slice acceptance sequence end to end and throws
+    /// Runs the installed sales acceptance sequence end to end and throws
     /// InvalidOperationException with a code on the first failed check, so later steps only run
     /// after every earlier one passed. The stock checks assume four sales of one unit of the chosen
     /// product: the mixed sale, two promotional sales and the final projection, giving a delta of

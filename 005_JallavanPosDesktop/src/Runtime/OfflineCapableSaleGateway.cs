@@ -132,7 +132,7 @@ public sealed partial class OfflineCapableSaleGateway(
         PosSaleSubmission sale, PosOfflineAuthorityProjection authority, TesterLocalOperationalStore? localProducts,
         CancellationToken ct)
     {
-        // HU-2.2 transfer remains SERVER_ONLY and never receives an artificial
+        // A transfer remains SERVER_ONLY and never receives an artificial
         // zero-amount local invoice Payment. The preview is an explicit
         // non-payment testing source; the normal complete command is separate.
         var previewSale = sale.PaymentMethod == "TRANSFER"
@@ -176,7 +176,7 @@ public sealed partial class OfflineCapableSaleGateway(
         var lines = new List<OfflineSaleLineContract>();
         var usedProducts = new List<OfflineProductProjection>();
         // Close-scan enters a known barcode on the normal product path. Only an
-        // unknown code is accepted as an identified generic item this intake slice.
+        // unknown code is accepted as an identified generic item.
         foreach (var line in sale.Lines)
         {
             // Line discounts are limited to 0–50 percent. A null discount counts as 0.
@@ -272,16 +272,16 @@ public sealed partial class OfflineCapableSaleGateway(
             authority.Receipt with { LocalOccurrence = DateTime.Now }, sale.PaymentMethod.ToUpperInvariant(),
             negative)
         {
-            // HU-2 freezes the renderer payload before the operation reaches
+            // The renderer payload is frozen here, before the operation reaches
             // Queued/Problem. The provider source is deliberately not embedded
             // here; it is rebuilt from the same accepted facts at dispatch.
             InvoiceOperationId = sale.InvoiceOperationId,
             TransferDueOn = sale.TransferDueOn,
             InvoiceIntent = sale.InvoiceIntent,
         };
-        // HU-3.2B: run the exact accepted-package route immediately after the
+        // Runs the exact accepted-package route immediately after the
         // renderer is frozen. Dispatch/export may later consume this bridge,
-        // but this slice deliberately creates only a queued invoice operation.
+        // but here only a queued invoice operation is deliberately created.
         if (contract.InvoiceIntent is not null)
             contract = contract with { InvoiceIntent = contract.InvoiceIntent with { SourceSaleId = contract.SaleId } };
         if (contract.InvoiceIntent is not null)
@@ -426,7 +426,7 @@ public sealed partial class OfflineCapableSaleGateway(
             x.DrsQuantity, x.DrsFee * x.DrsQuantity, x.MerchandiseTotal + x.DrsFee * x.DrsQuantity,
             // Local rows do not yet retain server product snapshot/promotion
             // occurrence refs. Their embedded immutable allocation is strongly
-            // bound to the complete local invoice-source hash for HU-2.1;
+            // bound to the complete local invoice-source hash;
             // server-sourced receipts persist the same structure independently.
             new[] { new ReceiptDocumentPricingPortion(x.Quantity, x.BaseUnitPriceBrutto, x.AppliedUnitPriceBrutto,
                 Enum.TryParse<CartDiscountSource>(x.DiscountSource, true, out var source) ? source : CartDiscountSource.NONE,

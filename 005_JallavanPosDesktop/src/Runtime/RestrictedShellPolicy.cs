@@ -3,7 +3,7 @@ using Jallavan.Domain;
 
 namespace Jallavan.Pos.Desktop.Runtime;
 
-/// <summary>Central P0/P1 corrective-CLI gate and already-authenticated admin authority boundary.</summary>
+/// <summary>Central corrective-CLI gate and already-authenticated admin authority boundary.</summary>
 public static class RestrictedShellPolicy
 {
     /// <summary>Allows business input only after the full runtime and update-agent contract is healthy.</summary>

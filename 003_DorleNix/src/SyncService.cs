@@ -31,12 +31,12 @@ public sealed class SyncService : IDisposable
     private readonly SemaphoreSlim _imageGate = new(1, 1);
     private readonly Dictionary<string, long> _savedVersions = new();
 
-    public SyncService(Storage storage, HttpClient? client = null, PosUser? user = null, bool sliceOneNoPersistence = false)
+    public SyncService(Storage storage, HttpClient? client = null, PosUser? user = null, bool noPersistence = false)
     {
         _storage = storage;
         _http = client ?? PosAccount.Client();
         _user = user ?? PosAccount.Current;
-        if (sliceOneNoPersistence) { _pending = new(); _state = new() { TerminalId = $"POS/{_user.Username}" }; return; }
+        if (noPersistence) { _pending = new(); _state = new() { TerminalId = $"POS/{_user.Username}" }; return; }
         _pending = storage.Load<PendingSync>(storage.PendingSyncPath);
         foreach (var b in storage.Load<ProductBaseline>(BaselinePath)) { _baselines[b.Ean] = b.Fields; _baselineVersions[b.Ean] = b.Version; }
         // Queued product edits already hold the newest local values, so they override the loaded

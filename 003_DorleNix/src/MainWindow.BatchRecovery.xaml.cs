@@ -11,24 +11,24 @@ namespace DorleNix;
 
 public partial class MainWindow
 {
-    private sealed partial class ge
+    private sealed partial class BatchRecoveryPage
     {
         private async Task PrepareAsync()
         {
             prepareUiTick = Stopwatch.GetTimestamp();
             prepareUiStartedAtUtc = DateTimeOffset.UtcNow;
             prepareUiCompletedAtUtc = null;
-            cbg();
+            InvalidatePlan();
             // Preparation stops before any reads unless all the runtime services are present, the
             // attestation is checked, and both reason and evidence contain text.
-            if (cba.remediation is null || cba.operatorSession is null || cba.remediationDevice is null || cba.remediationBusinessPath is null
+            if (mainWindow.remediation is null || mainWindow.operatorSession is null || mainWindow.remediationDevice is null || mainWindow.remediationBusinessPath is null
                 || attestation.IsChecked != true || string.IsNullOrWhiteSpace(reason.Text) || string.IsNullOrWhiteSpace(evidence.Text))
                 throw new UnauthorizedAccessException("EXACT_BATCH_ATTESTATION_REQUIRED");
 
             status.Text = "PREPARING exact 12: authorization / local dry-runs / fresh Central proofs. NO MUTATION.";
             // A stored checkpoint for this batch, if there is one, supplies its intents so a
             // repeated preparation reuses the same operation identities.
-            var checkpoint = await LocalRemediationSecurityAudit.ReadBatchAsync(cba.remediationBusinessPath, Exact12RecoveryPolicy.BatchId, cba.remediationDevice, cba.operatorSession, Exact12RecoveryPolicy.SaleIds, CancellationToken.None);
+            var checkpoint = await LocalRemediationSecurityAudit.ReadBatchAsync(mainWindow.remediationBusinessPath, Exact12RecoveryPolicy.BatchId, mainWindow.remediationDevice, mainWindow.operatorSession, Exact12RecoveryPolicy.SaleIds, CancellationToken.None);
             IReadOnlyList<RemediationIntent> intents;
             if (checkpoint is not null)
             {
@@ -36,7 +36,7 @@ public partial class MainWindow
             }
             else
             {
-                var targets = await LocalRemediationTargets.ReadAsync(cba.remediationBusinessPath, cba.remediationDevice, cba.operatorSession, CancellationToken.None);
+                var targets = await LocalRemediationTargets.ReadAsync(mainWindow.remediationBusinessPath, mainWindow.remediationDevice, mainWindow.operatorSession, CancellationToken.None);
                 // Both the count and the set of sale ids must match exactly; duplicates or a
                 // missing sale abort the preparation before anything is built.
                 if (targets.Count != 12 || !targets.Select(t => t.SaleId).ToHashSet().SetEquals(Exact12RecoveryPolicy.SaleIds))
@@ -46,7 +46,7 @@ public partial class MainWindow
                 // for the plan.
                 foreach (var target in targets.OrderBy(t => t.SaleId))
                 {
-                    var prior = await LocalRemediationTargets.PriorIntentAsync(cba.remediationBusinessPath, target, cba.remediationDevice, cba.operatorSession, CancellationToken.None);
+                    var prior = await LocalRemediationTargets.PriorIntentAsync(mainWindow.remediationBusinessPath, target, mainWindow.remediationDevice, mainWindow.operatorSession, CancellationToken.None);
                     // An earlier intent for a target is reused when there is one; only targets
                     // without one get a new operation id.
                     built.Add(prior ?? new RemediationIntent(Guid.NewGuid(), target, HistoricalSaleDisposition.SAFE_TO_ABANDON, reason.Text, evidence.Text, "Operator confirms all exact 12 audited Sales were tests: no money collected and no goods delivered."));
@@ -62,13 +62,13 @@ public partial class MainWindow
                     if (plan is null && busy)
                         status.Text = $"PREPARING: dry-run {p.Item1}/12; proof {p.Item2}/12. NO MUTATION.";
                 })));
-            plan = await cba.remediation.PrepareBatchAsync(Exact12RecoveryPolicy.BatchId, intents, Exact12RecoveryPolicy.SaleIds, CancellationToken.None, progress);
+            plan = await mainWindow.remediation.PrepareBatchAsync(Exact12RecoveryPolicy.BatchId, intents, Exact12RecoveryPolicy.SaleIds, CancellationToken.None, progress);
             renderedTick = Stopwatch.GetTimestamp();
             // A plan is only shown as ready when both the proof validity and the operator session
             // have at least MinimumReady left, so the operator gets time to read it before the
             // confirm window closes.
             if (plan.RemainingValidity < BatchConfirmationWindow.MinimumReady
-                || cba.operatorSession.Current is not { } current
+                || mainWindow.operatorSession.Current is not { } current
                 || current.OperatorId != plan.OperatorId
                 || !current.Capabilities.Contains("POS_REMEDIATION")
                 || current.ExpiresAtUtc - DateTimeOffset.UtcNow < BatchConfirmationWindow.MinimumReady)
@@ -83,7 +83,7 @@ public partial class MainWindow
                 // text was rendered; the button is only enabled if the window and operator still
                 // hold at that moment.
                 if (plan.RemainingValidity < BatchConfirmationWindow.MinimumReady
-                    || cba.operatorSession.Current is not { } active
+                    || mainWindow.operatorSession.Current is not { } active
                     || active.OperatorId != plan.OperatorId
                     || !active.Capabilities.Contains("POS_REMEDIATION")
                     || active.ExpiresAtUtc - DateTimeOffset.UtcNow < BatchConfirmationWindow.MinimumReady)
@@ -92,8 +92,8 @@ public partial class MainWindow
             }, DispatcherPriority.Loaded);
 
             renderingMilliseconds = Stopwatch.GetElapsedTime(renderedTick).TotalMilliseconds;
-            cba.RecoveryRenderMilliseconds = renderingMilliseconds;
-            cba.RecoveryPrepareMilliseconds = Stopwatch.GetElapsedTime(prepareUiTick).TotalMilliseconds;
+            mainWindow.RecoveryRenderMilliseconds = renderingMilliseconds;
+            mainWindow.RecoveryPrepareMilliseconds = Stopwatch.GetElapsedTime(prepareUiTick).TotalMilliseconds;
             prepareUiCompletedAtUtc = DateTimeOffset.UtcNow;
             diagnostics?.RecordPreparation(plan.PreparationTiming);
             diagnostics?.Record("ReadyStateObserved", null, null, null);
@@ -102,7 +102,7 @@ public partial class MainWindow
         private async Task ConfirmAsync()
         {
             diagnostics?.Record("ConfirmHandlerEntered", null, null, null);
-            if (cba.remediation is null || plan is null || attestation.IsChecked != true)
+            if (mainWindow.remediation is null || plan is null || attestation.IsChecked != true)
                 throw new UnauthorizedAccessException("FROZEN_BATCH_REQUIRED");
 
             // The plan is copied to a local so the dialog, the checks and the execution all refer
@@ -111,7 +111,7 @@ public partial class MainWindow
             // Confirmation uses MinimumAction rather than MinimumReady; the plan and session are
             // checked again here because time may have passed since preparation.
             if (frozen.RemainingValidity < BatchConfirmationWindow.MinimumAction
-                || cba.operatorSession?.Current is not { } current
+                || mainWindow.operatorSession?.Current is not { } current
                 || current.OperatorId != frozen.OperatorId
                 || !current.Capabilities.Contains("POS_REMEDIATION")
                 || current.ExpiresAtUtc - DateTimeOffset.UtcNow < BatchConfirmationWindow.MinimumAction)
@@ -124,10 +124,10 @@ public partial class MainWindow
             if (answer != MessageBoxResult.Yes)
             {
                 // After a decline, confirm is enabled again only if the same frozen plan still
-                // passes the action checks; otherwise cbg runs and a complete fresh preparation is
+                // passes the action checks; otherwise InvalidatePlan runs and a complete fresh preparation is
                 // required.
                 if (frozen.RemainingValidity >= BatchConfirmationWindow.MinimumAction
-                    && cba.operatorSession?.Current is { } again
+                    && mainWindow.operatorSession?.Current is { } again
                     && again.OperatorId == frozen.OperatorId
                     && again.Capabilities.Contains("POS_REMEDIATION")
                     && again.ExpiresAtUtc - DateTimeOffset.UtcNow >= BatchConfirmationWindow.MinimumAction)
@@ -136,7 +136,7 @@ public partial class MainWindow
                 }
                 else
                 {
-                    cbg();
+                    InvalidatePlan();
                     status.Text = "Prepared batch expired or Operator changed. NO EXECUTION. Prepare a complete fresh proof set after canonical authorization.";
                 }
                 return;
@@ -145,14 +145,14 @@ public partial class MainWindow
             diagnostics?.Record("CanonicalExecutionBoundary", null, null, null);
             // The fingerprint is passed along with the plan so execution runs against exactly the
             // plan that was shown and confirmed.
-            var results = await cba.remediation.ExecuteBatchAsync(frozen, frozen.PlanFingerprint, CancellationToken.None);
+            var results = await mainWindow.remediation.ExecuteBatchAsync(frozen, frozen.PlanFingerprint, CancellationToken.None);
             diagnostics?.Record("CanonicalExecutionReturned", null, null, null);
             // Readiness is read back from both stores after execution rather than assumed from the
             // results count.
-            var readiness = await SaleAbandonmentCoordinator.ReadinessAsync(cba.remediationBusinessPath, TesterLocalOperationalStore.DefaultPath(PosReleaseIdentity.Current.Namespace), CancellationToken.None);
+            var readiness = await SaleAbandonmentCoordinator.ReadinessAsync(mainWindow.remediationBusinessPath, TesterLocalOperationalStore.DefaultPath(PosReleaseIdentity.Current.Namespace), CancellationToken.None);
             status.Text = $"Batch {frozen.BatchId}: completed {results.Count}/12. Both stores consistent: {readiness.Consistent}. Readiness is recomputed, never forced READY.";
-            cbg();
-            cba.RefreshUpdatePage();
+            InvalidatePlan();
+            mainWindow.RefreshUpdatePage();
             diagnostics?.Record("ConfirmHandlerExited", null, null, null);
         }
 
@@ -180,7 +180,7 @@ public partial class MainWindow
                         ? $"Batch {plan.BatchId}: PARTIAL; observed completed {plan.Completed.Count}/12. Canonical resume requires complete fresh preparation. "
                         : "PREPARE/EXECUTION INVALIDATED. NO pre-execution Sale mutation. ";
                     status.Text = prefix + SafeOperatorOutcome(exception);
-                    cbg();
+                    InvalidatePlan();
                 }
             }
             finally

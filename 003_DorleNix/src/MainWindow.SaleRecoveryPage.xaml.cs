@@ -7,9 +7,9 @@ namespace DorleNix;
 public partial class MainWindow
 {
     /// <summary>The single-sale recovery page's state: its window, controls and the dry-run intent.</summary>
-    private sealed partial class ft
+    private sealed partial class SaleRecoveryPage
     {
-        public MainWindow bzd = null!;
+        public MainWindow mainWindow = null!;
         public Selector targets = null!;
         public CheckBox attestation = null!;
         public TextBox reason = null!, evidence = null!;
@@ -22,7 +22,7 @@ public partial class MainWindow
         /// Runs one step at a time (a click while a step runs is ignored); a failure shows only the
         /// safe operator outcome and leaves apply disabled.
         /// </summary>
-        private async Task bzk(Func<Task> work)
+        private async Task RunExclusiveAsync(Func<Task> work)
         {
             if (busy) return;
             busy = true;

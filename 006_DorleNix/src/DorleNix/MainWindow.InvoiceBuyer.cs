@@ -8,7 +8,7 @@ namespace DorleNix;
 
 public partial class MainWindow : Window
 {
-    private async Task customer(PosCustomer customer, bool saveNew, SaleRecord sale, string delivery)
+    private async Task PrepareInvoiceAsync(PosCustomer customer, bool saveNew, SaleRecord sale, string delivery)
     {
         if (!saveNew)
         {

@@ -183,7 +183,7 @@ public partial class MainWindow : Window
                 // sorted by name.
                 payment.ConfigureDeliveryInvoices(cachedTests.Config.Enabled && (cachedTests.Config.Mode == "LIVE" || cachedTests.Config.CartTrialEnabled) && cachedTests.Config.DeliveryEnabled,
                     customers.Items.Select(c => c.Customer).Where(c => !c.IsDeleted && c.IsCompany).OrderBy(c => c.Name).ToArray(),
-                    (sale, buyer, delivery, saveNew) => customer(buyer, saveNew, sale, delivery),
+                    (sale, buyer, delivery, saveNew) => PrepareInvoiceAsync(buyer, saveNew, sale, delivery),
                     CustomerTax);
                 payment.SetInvoiceMode(cachedTests.Config.Mode, cachedTests.Config.LiveTransferEnabled);
             }

@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         new RenderTargetBitmap(320, 240, 96, 96, PixelFormats.Pbgra32).Render(chart);
     }
 
-    bool QtKeyboard(Key key)
+    bool SendKeyDown(Key key)
     {
         // The synthetic key press is routed as a preview key-down so it goes through the same
         // handler as real keypad input.
@@ -107,7 +107,7 @@ public partial class MainWindow : Window
     {
         // Each character maps to the digit key at the same offset from Key.D0, so "42" sends D4
         // then D2; non-digit characters give keys outside that range.
-        foreach (var character in text) QtKeyboard((Key)((int)Key.D0 + (character - '0')));
+        foreach (var character in text) SendKeyDown((Key)((int)Key.D0 + (character - '0')));
     }
 
 

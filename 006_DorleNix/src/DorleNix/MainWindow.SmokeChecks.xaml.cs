@@ -52,7 +52,7 @@ namespace DorleNix
             // A key press as the keyboard sends it: the key event, then its text.
             void Press(Key key, string text)
             {
-                QtKeyboard(key);
+                SendKeyDown(key);
                 Window_PreviewTextInput(this, new TextCompositionEventArgs(
                     Keyboard.PrimaryDevice,
                     new TextComposition(InputManager.Current, SearchOpenButton, text))
@@ -167,10 +167,10 @@ namespace DorleNix
                        TryParseNumericInput(out var rapidQuantity) && rapidQuantity == 12345M && _cart.Count == 0);
                 ResetNumericInput();
                 OpenSearch();
-                // With search open, digits, plus and Tab must reach the editor. QtKeyboard must
+                // With search open, digits, plus and Tab must reach the editor. SendKeyDown must
                 // report them as unhandled, and the barcode burst must stay empty.
                 Assert("search digit, plus and Tab keep normal editor routing",
-                       !QtKeyboard(Key.D1) && !QtKeyboard(Key.OemPlus) && !QtKeyboard(Key.Tab) && !_barcodeBurst.HasInput);
+                       !SendKeyDown(Key.D1) && !SendKeyDown(Key.OemPlus) && !SendKeyDown(Key.Tab) && !_barcodeBurst.HasInput);
                 CloseSearch();
                 Keyboard.Focus(SearchOpenButton);
 
@@ -514,7 +514,7 @@ namespace DorleNix
                 _searchOpen = false;
                 foreach (var character in "ab2405211261z")
                 {
-                    if (char.IsDigit(character)) QtKeyboard(Key.D0 + (character - '0'));
+                    if (char.IsDigit(character)) SendKeyDown(Key.D0 + (character - '0'));
                     else
                     {
                         // Each letter is mapped through a fixed layout to a scan code, then
@@ -524,7 +524,7 @@ namespace DorleNix
                         var virtualKey = ScannerKeyboard.MapVirtualKeyEx(
                             ScannerKeyboard.MapVirtualKeyEx(char.ToUpperInvariant(character), 0, language),
                             3u, ScannerKeyboard.GetKeyboardLayout(0));
-                        QtKeyboard(KeyInterop.KeyFromVirtualKey((int)virtualKey));
+                        SendKeyDown(KeyInterop.KeyFromVirtualKey((int)virtualKey));
                         Window_PreviewTextInput(this, new TextCompositionEventArgs(
                             Keyboard.PrimaryDevice,
                             new TextComposition(InputManager.Current, SearchOpenButton, character.ToString()))
@@ -552,7 +552,7 @@ namespace DorleNix
                     // The pauses separate the typed amount from the shortcut key, so the shortcut
                     // is not read as part of a scan.
                     await Task.Delay(45);
-                    QtKeyboard(Key.V);
+                    SendKeyDown(Key.V);
                     Window_PreviewTextInput(this, new TextCompositionEventArgs(
                         Keyboard.PrimaryDevice,
                         new TextComposition(InputManager.Current, SearchOpenButton, "v"))

@@ -265,21 +265,21 @@ public partial class MainWindow : Window
             _cart.Clear(); _searchOpen = false; _manualQuantityMode = false; ResetNumericInput(); Keyboard.Focus(SearchOpenButton);
             // The flow is: 500 followed by V adds one line at 500, and a second V repeats it to
             // quantity 2. The amount display shows "0" after each key.
-            TypeDigits("500"); QtKeyboard(Key.V); QtKeyboard(Key.V);
+            TypeDigits("500"); SendKeyDown(Key.V); SendKeyDown(Key.V);
             QaStore.Require(_cart.Count == 1 && _cart[0].Quantity == 2 && _cart[0].OriginalPrice == 500m && QuantityInput.Text == "0", "REPEAT_SAME_GROUP_KEY_INCREMENTS_LINE_AND_LEAVES_AMOUNT_ZERO");
-            QtKeyboard(Key.I);
+            SendKeyDown(Key.I);
             QaStore.Require(_cart.Count == 1 && _cart[0].Quantity == 2, "DIFFERENT_GROUP_WITHOUT_NEW_AMOUNT_ADDS_NOTHING");
-            QtKeyboard(Key.V);
+            SendKeyDown(Key.V);
             QaStore.Require(_cart[0].Quantity == 2, "DIFFERENT_GROUP_DISARMS_PREVIOUS_REPEAT");
-            TypeDigits("1500"); QtKeyboard(Key.E);
+            TypeDigits("1500"); SendKeyDown(Key.E);
             // 2 × 500 + 1 × 1500 gives a total of 2500. The next E press makes it 2 × 1500 + 1000
             // = 4000.
             QaStore.Require(_cart.Count == 2 && _cart.Last().OriginalPrice == 1500m && _cart.Last().Quantity == 1 && Total == 2500m && QuantityInput.Text == "0", "NEW_AMOUNT_IS_IMMEDIATELY_REUSABLE_FOR_ANOTHER_GROUP");
-            QtKeyboard(Key.E);
+            SendKeyDown(Key.E);
             QaStore.Require(_cart.Last().Quantity == 2 && Total == 4000m, "SECOND_GROUP_REPEAT_IS_INDEPENDENT");
             // Another digit key supplies a new amount. Its group line merges
             // rather than creating a second price line inside that group.
-            TypeDigits("500"); QtKeyboard(Key.V);
+            TypeDigits("500"); SendKeyDown(Key.V);
             // Adding 500 to group V merges into the existing 500 line, taking its quantity to 3,
             // and no new line is created.
             QaStore.Require(_cart.First().Quantity == 3 && _cart.Count == 2, "NEW_AMOUNT_CAN_MERGE_EXISTING_GROUP_PRICE_LINE");
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
             // disarm the previous repeat target.
             OpenSearch();
             CloseSearch();
-            QtKeyboard(Key.V);
+            SendKeyDown(Key.V);
             QaStore.Require(_cart.First().Quantity == 3, "SEARCH_NAVIGATION_DISARMS_OPEN_SALE_REPEAT");
             // Historical quick-sales stay visible under the original category
             // even after products are moved into a display group.

@@ -1085,13 +1085,13 @@ public partial class MenuWindow : UserControl
 
     internal void ProductSalesProof(Action<string, bool> check)
     {
-        const int zero = 2, ten = 10, thirty = 30, fourty = 40;
+        const int two = 2, ten = 10, thirty = 30, fourty = 40;
         check("product sold column defaults to today and cannot be edited",
             soldPeriod == "TODAY" && soldColumn is { IsReadOnly: true } && soldColumn.Binding is System.Windows.Data.Binding { Mode: System.Windows.Data.BindingMode.OneWay });
         check("product sold period offers today week month all", soldPeriods.Items.Cast<MenuItem>().Select(x => x.Tag)
             .SequenceEqual(new object[] { "TODAY", "WEEK", "MONTH", "ALL" }));
         // Zero and absence are distinct; ordering follows the selected quantity, not old lifetime data.
-        var alpha = new Product { Ean = "SOLD-A", Name = "Alpha", Category = "C", SoldQuantity = zero };
+        var alpha = new Product { Ean = "SOLD-A", Name = "Alpha", Category = "C", SoldQuantity = two };
         var beta = new Product { Ean = "SOLD-B", Name = "Beta", Category = "C", SoldQuantity = ten };
         var gamma = new Product { Ean = "SOLD-C", Name = "Gamma", Category = "D", SoldQuantity = thirty };
         check("product list uses selected period sold quantity descending",

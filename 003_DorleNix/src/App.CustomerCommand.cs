@@ -76,7 +76,7 @@ internal sealed class CartAutoScroll(DataGrid grid)
     private int revision;
     public void Reveal(object item)
     {
-        foreach (var line in _grid.Items.OfType<CartLine>()) line.IsLastAdded = (object)line == item;
+        foreach (var line in _grid.Items.OfType<CartLine>()) line.IsLastAdded = line == item;
         // Each call bumps the revision so only the latest queued reveal runs; older queued ones
         // return early.
         int requested = ++revision;

@@ -304,7 +304,7 @@ public partial class App
             {
                 ReceiptNumber = "",
                 FinalPayableTotal = 0m,
-                Error = (string?)SafeCode(error),
+                Error = SafeCode(error),
                 // Central refused for good: a 4xx other than a conflict, an authentication, timeout,
                 // protocol or rate answer (those and 5xx may pass on a later try).
                 Rejected = error is TesterCentralApiException { ResponseStatusCode: var status } && (int)status is >= 400 and < 500

@@ -37,7 +37,7 @@ public partial class App : System.Windows.Application
     /// Single throws unless exactly one matching cart line exists, so a duplicate or missing EAN or
     /// deposit line fails the check.
     /// </summary>
-    internal static decimal Quantity(MainWindow w, string ean) => (decimal)w.AcceptanceCart.Single(x => !x.IsDrs && x.Ean == ean).Quantity; internal static decimal DrsQuantity(MainWindow w) => (decimal)w.AcceptanceCart.Single(x => x.IsDrs).Quantity;
+    internal static decimal Quantity(MainWindow w, string ean) => w.AcceptanceCart.Single(x => !x.IsDrs && x.Ean == ean).Quantity; internal static decimal DrsQuantity(MainWindow w) => w.AcceptanceCart.Single(x => x.IsDrs).Quantity;
     /// <summary>
     /// Copies every card field except name and price, and stamps a new version-7 id on each update.
     /// </summary>

@@ -147,7 +147,7 @@ public partial class App : Application
         }
         catch (Exception)
         {
-            var failure = JsonSerializer.Serialize(new { Data = (object?)null, Error = (string?)"Không xác nhận được thiết bị. Bán hàng Live vẫn hoạt động bình thường." });
+            var failure = JsonSerializer.Serialize(new { Data = (object?)null, Error = "Không xác nhận được thiết bị. Bán hàng Live vẫn hoạt động bình thường." });
             if (watch) { Console.WriteLine(failure); Console.Out.Flush(); } else await File.WriteAllTextAsync(output, failure);
             return;
         }
@@ -156,7 +156,7 @@ public partial class App : Application
         {
             object result;
             try { result = new { Data = (object?)await session.WebshopTestAsync(command.OrderId, command.Transition, ct), Error = (string?)null }; }
-            catch (Exception e) when (e is not OperationCanceledException) { result = new { Data = (object?)null, Error = (string?)"Đơn webshop thử chưa kết nối hoặc đã thay đổi. Tải lại để kiểm tra; bàn bán hàng Live không bị ảnh hưởng." }; }
+            catch (Exception e) when (e is not OperationCanceledException) { result = new { Data = (object?)null, Error = "Đơn webshop thử chưa kết nối hoặc đã thay đổi. Tải lại để kiểm tra; bàn bán hàng Live không bị ảnh hưởng." }; }
             var json = JsonSerializer.Serialize(result);
             // Only changed results are written, so the consumer sees one line per state change,
             // not one per second.

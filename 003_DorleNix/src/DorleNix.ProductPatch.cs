@@ -17,7 +17,7 @@ public static class ProductPatch
         name = p.Name, price = p.Price, category = p.Category, webshopPrice = p.Amount, unit = p.Unit,
         drsEligible = p.HasDrs, webshopVisible = p.WebshopEnabled,
         salesCategories = p.WebshopCategories.OrderBy(x => x, StringComparer.Ordinal).ToArray(),
-        packageEan = string.IsNullOrWhiteSpace(p.PackageEan) ? (string?)null : p.PackageEan,
+        packageEan = string.IsNullOrWhiteSpace(p.PackageEan) ? null : p.PackageEan,
         packageQuantity = !string.IsNullOrWhiteSpace(p.PackageEan) && p.PackageQuantity > 1 ? p.PackageQuantity : (int?)null,
         drsQuantity = Math.Max(1, p.DrsQuantity), stock = Math.Max(0, p.Stock), imageHash = p.ImageHash
     }, (JsonSerializerOptions?)null), (JsonSerializerOptions?)null)!;

@@ -36,7 +36,7 @@ public partial class MainWindow
                 new CodeDefinedCapabilityRegistry(null)),updateTelemetry,availableUpdate is not null,updateBusy);
     void RefreshUpdatePage()
     {
-        ((System.Windows.Controls.ContentControl)MenuButton).Content=Jallavan.Pos.Desktop.Runtime.UpdateUiPolicy.MenuLabel(availableUpdate is not null);
+        MenuButton.Content=Jallavan.Pos.Desktop.Runtime.UpdateUiPolicy.MenuLabel(availableUpdate is not null);
         MenuButton.ToolTip=availableUpdate is null ? null : "Menu → System → Update";
         // The first unmet condition, in this order, becomes the blocked message; the text is empty
         // when the update is authorized.

@@ -217,8 +217,8 @@ public sealed class TesterRuntime : ITesterRuntime
         // own discount takes the cart percent, as the cart total prices it.
         decimal? cartPercent = draft.CartDiscountPercent > 0 ? draft.CartDiscountPercent : null;
         var lines = draft.Lines.Where(x => !x.IsDrs).Select(x => x.IsOpenItem
-            ? new PosSaleLineSubmission(null, (decimal)x.Quantity, x.OpenItemType, x.OpenItemCategory, x.Name, x.DiscountedPrice, x.IsAgeRestricted, x.HasDiscount ? null : cartPercent)
-            : new PosSaleLineSubmission(x.Ean, (decimal)x.Quantity, DiscountPercent: x.HasDiscount ? x.DiscountPercent : cartPercent)).ToArray();
+            ? new PosSaleLineSubmission(null, x.Quantity, x.OpenItemType, x.OpenItemCategory, x.Name, x.DiscountedPrice, x.IsAgeRestricted, x.HasDiscount ? null : cartPercent)
+            : new PosSaleLineSubmission(x.Ean, x.Quantity, DiscountPercent: x.HasDiscount ? x.DiscountPercent : cartPercent)).ToArray();
         // Any payment method other than the cash label is submitted as card.
         var method = draft.PaymentMethod == "Készpénz" ? "CASH" : "CARD";
         var committed = await sales.CommitAsync(new(draft.OperationId, method, draft.Total, lines, string.IsNullOrWhiteSpace(draft.EmployeeName) ? "TESTER" : draft.EmployeeName), ct);

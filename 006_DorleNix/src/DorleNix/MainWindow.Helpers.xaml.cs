@@ -107,7 +107,7 @@ public partial class MainWindow : Window
     {
         // Each character maps to the digit key at the same offset from Key.D0, so "42" sends D4
         // then D2; non-digit characters give keys outside that range.
-        foreach (var character in text) SendKeyDown((Key)((int)Key.D0 + (character - '0')));
+        foreach (var character in text) SendKeyDown(Key.D0 + (character - '0'));
     }
 
 

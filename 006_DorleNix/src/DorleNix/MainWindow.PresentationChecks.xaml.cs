@@ -244,9 +244,9 @@ public partial class MainWindow
             // been laid out, so it can be captured and its default button clicked.
             popup.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle, () =>
             {
-                CaptureQaPresentation((FrameworkElement)((Window)popup).Content,
+                CaptureQaPresentation((FrameworkElement)popup.Content,
                     confirmation ? "update-dialog" : "recovery-dialog");
-                Button action = LayoutChildren<Button>((FrameworkElement)((Window)popup).Content).First(button => button.IsDefault);
+                Button action = LayoutChildren<Button>((FrameworkElement)popup.Content).First(button => button.IsDefault);
                 action.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             });
             popup.ShowDialog();
@@ -262,7 +262,7 @@ public partial class MainWindow
             popup.Owner = this;
             popup.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle, () =>
             {
-                Button cancel = LayoutChildren<Button>((FrameworkElement)((Window)popup).Content).First(button => button.IsCancel);
+                Button cancel = LayoutChildren<Button>((FrameworkElement)popup.Content).First(button => button.IsCancel);
                 cancel.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             });
             popup.ShowDialog();

@@ -1011,7 +1011,7 @@ public partial class MenuWindow : UserControl
     private void UpdateSoldTooltip(string? state = null)
     {
         if (soldHeader == null) return;
-        var periodText = ((MenuItem)soldPeriods.Items.Cast<MenuItem>().Single(x => Equals(x.Tag, soldPeriod))).Header?.ToString();
+        var periodText = soldPeriods.Items.Cast<MenuItem>().Single(x => Equals(x.Tag, soldPeriod)).Header?.ToString();
         soldHeader.ToolTip = UiLanguage.Choose("Összes POS a boltban · eladás mínusz visszáru, alapegységben. Időszak: ",
             "Mọi POS trong cửa hàng · bán trừ trả hàng theo đơn vị mặt hàng. Kỳ: ") + periodText + (state == null ? "" : " · " + state);
     }

@@ -81,7 +81,7 @@ internal static class ReceiptPrinter
             if (!line.IsDrs && line.DiscountPercent > 0)
             {
                 text += $"  Eredeti ár: {line.OriginalPrice:N0} Ft/db\n" +
-                        AmountRow($"  Kedvezmény (-{line.DiscountPercent:0.##}%):", $"{line.Total - line.OriginalPrice * (decimal)line.Quantity:N0} Ft");
+                        AmountRow($"  Kedvezmény (-{line.DiscountPercent:0.##}%):", $"{line.Total - line.OriginalPrice * line.Quantity:N0} Ft");
             }
             if (!string.IsNullOrWhiteSpace(line.Note))
                 text += "  Megjegyzés: " + line.Note + "\n";

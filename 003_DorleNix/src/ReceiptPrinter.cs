@@ -65,8 +65,7 @@ static class ReceiptPrinter
     }
     public static bool Print(SaleRecord sale)
     {
-        var result = PrintText(BuildText(sale));
-        return result;
+        return PrintText(BuildText(sale));
     }
 
     public static bool Print(SaleRecord sale, string printerName)

@@ -63,7 +63,7 @@ namespace DorleNix
         private string _category = "MIND";
         private bool _quantityEntryFresh = true;
         private readonly DispatcherTimer _searchTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(140) };
-        private readonly DispatcherTimer _scanCommitTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(110) };
+        private readonly DispatcherTimer _scanCommitTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(BarcodeBurst.IdleMs) };
         private readonly BarcodeBurst _barcodeBurst = new BarcodeBurst();
         private readonly DispatcherTimer _clockTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         private string salesShortcutCategory = "";

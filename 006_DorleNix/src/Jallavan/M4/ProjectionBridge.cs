@@ -103,11 +103,11 @@ public static class ProjectionBridge
 
         // Products are processed in id order so the inputs passed to the crosswalk come out in a
         // stable sequence.
-        foreach (var raw1 in raw.Where(x => x.Kind == "PRODUCT").OrderBy(x => x.Id))
+        foreach (var row in raw.Where(x => x.Kind == "PRODUCT").OrderBy(x => x.Id))
         {
-        var product = Lookup("PRODUCT", raw1.Id, "PRODUCT");
-        var productId = raw1.Id;
-        Need(product.GetProperty("Version").GetInt64() == raw1.Version, "PRODUCT_VERSION_ENVELOPE_MISMATCH");
+        var product = Lookup("PRODUCT", row.Id, "PRODUCT");
+        var productId = row.Id;
+        Need(product.GetProperty("Version").GetInt64() == row.Version, "PRODUCT_VERSION_ENVELOPE_MISMATCH");
         Known(authorityById.TryGetValue(productId, out var approved), "PRODUCT_AUTHORITY");
         var status = product.GetProperty("Status").GetInt32();
         Need(status is (int)CatalogueStatus.Active or (int)CatalogueStatus.Retired, "PRODUCT_STATUS_NOT_REPRESENTABLE");
@@ -215,7 +215,7 @@ public static class ProjectionBridge
             Unit = product.GetProperty("Unit").GetString()!,
             SellingPriceBrutto = product.GetProperty("BaseSellingPriceBrutto").GetDecimal(),
             AgeRestricted = product.GetProperty("AgeRestricted").GetBoolean(),
-            Version = raw1.Version,
+            Version = row.Version,
             Ean = ean,
             PackageEan = package,
             PackageQuantity = packages.Length == 0 ? null : packageQty,
@@ -274,7 +274,7 @@ public static class ProjectionBridge
             TenantId = scope.TenantId,
             Schema,
             Revision = proof.Revision,
-            RawVersion = raw1.Version,
+            RawVersion = row.Version,
             Projection = final,
             References = new
             {

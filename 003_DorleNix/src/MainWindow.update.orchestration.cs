@@ -42,10 +42,10 @@ public partial class MainWindow
         PosSoftwareRelease? release = null;
         try
         {
-            var release4 = availableUpdate;
+            var offered = availableUpdate;
             // The release is validated against the running version before any session, store or
             // disk check.
-            PosUpdateArtifactPolicy.Validate(release4, CurrentSoftwareVersion, 1);
+            PosUpdateArtifactPolicy.Validate(offered, CurrentSoftwareVersion, 1);
             if (operatorSession == null)
                 throw new UnauthorizedAccessException("OPERATOR_LOGIN_REQUIRED");
             // Update permission is checked here and again just before the plan is written, because
@@ -63,30 +63,30 @@ public partial class MainWindow
                 DeviceFirstRunState.HasUsableBinding(),
                 false,
                 new DriveInfo(Path.GetPathRoot(ManagedUpdatePaths.Root)!).AvailableFreeSpace,
-                checked(release4.Bytes*6+256L*1024*1024),
+                checked(offered.Bytes*6+256L*1024*1024),
                 _cart.Count==0));
             // A block reason is raised as InvalidOperationException so its text is shown to the
             // user verbatim.
             if (safetyReason!=null) throw new InvalidOperationException(safetyReason);
             // Cancelling here returns before operationId is set, so no failure is reported. The
             // finally block still runs.
-            if (MessageBox.Show($"{CurrentSoftwareVersion} → {release4.Version}\nA POS újraindul. / POS sẽ khởi động lại.",
+            if (MessageBox.Show($"{CurrentSoftwareVersion} → {offered.Version}\nA POS újraindul. / POS sẽ khởi động lại.",
                 "JALLAVAN Update",MessageBoxButton.OKCancel)!=MessageBoxResult.OK) return;
             UpdateProgress("DOWNLOADING","");
             IsEnabled=false;
             // operationId and release are set only after confirmation. The catch block reports to
             // the server only when both are set.
             operationId=Guid.NewGuid();
-            release=release4;
-            await updateSession.ReportUpdateAsync(new PosUpdateReport(Guid.NewGuid(),operationId,release4.ReleaseId,
+            release=offered;
+            await updateSession.ReportUpdateAsync(new PosUpdateReport(Guid.NewGuid(),operationId,offered.ReleaseId,
                 CurrentSoftwareVersion,SoftwareChannel.STABLE,PosUpdateStage.DOWNLOADING));
             using var httpClient=await updateSession.CreateUpdateDownloadClientAsync();
             var staging=Path.Combine(ManagedUpdatePaths.Root,"staging");
-            var archive=await PosUpdateDownloader.DownloadAsync(httpClient,release4,staging,CancellationToken.None,
+            var archive=await PosUpdateDownloader.DownloadAsync(httpClient,offered,staging,CancellationToken.None,
                 new Progress<double>(percent=>UpdateProgress("DOWNLOADING",$"{percent:0}%")));
             UpdateProgress("VERIFYING","");
-            var digest=await Task.Run(()=>PosUpdateDownloader.ExtractVerified(archive,release4,staging));
-            await updateSession.ReportUpdateAsync(new PosUpdateReport(Guid.NewGuid(),operationId,release4.ReleaseId,
+            var digest=await Task.Run(()=>PosUpdateDownloader.ExtractVerified(archive,offered,staging));
+            await updateSession.ReportUpdateAsync(new PosUpdateReport(Guid.NewGuid(),operationId,offered.ReleaseId,
                 CurrentSoftwareVersion,SoftwareChannel.STABLE,PosUpdateStage.VERIFIED));
             UpdateProgress("PREPARED","POS will close, apply the verified package and restart automatically.");
             var agent=Path.Combine(AppContext.BaseDirectory,"update-agent","Jallavan.Pos.ReleaseManager.exe");
@@ -94,7 +94,7 @@ public partial class MainWindow
             // The plan carries the lowercase hex SHA-256 of the device binding file, plus this
             // process id and base directory for the agent.
             var plan=new ManagedUpdatePlan(operationId.Value,Environment.ProcessId,AppContext.BaseDirectory,
-                digest,DeviceFirstRunState.BindingPath,Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(DeviceFirstRunState.BindingPath))),release4);
+                digest,DeviceFirstRunState.BindingPath,Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(DeviceFirstRunState.BindingPath))),offered);
             await operatorSession.RequireAsync("POS_SOFTWARE_UPDATE");
             // The plan is written only after the second permission check has passed.
             var planPath=Path.Combine(ManagedUpdatePaths.Root,"pending-plan.json");

@@ -14,19 +14,16 @@ internal sealed partial class RecoveryViewport : Grid
     internal TextBlock Freshness { get; }
     internal RecoveryViewport(StackPanel body,TextBlock status,CheckBox attestation,Button prepare,Button confirm,Button cancel)
     {
-        var footer = new StackPanel { Margin=new Thickness(16,8,16,8) };
-        Actions=footer;
+        Actions=new StackPanel { Margin=new Thickness(16,8,16,8) };
         Freshness=new TextBlock { TextWrapping=TextWrapping.Wrap, FontWeight=FontWeights.SemiBold };
         Background=Brushes.White;
         TextElement.SetForeground(this,Brushes.Black);
         RowDefinitions.Add(new RowDefinition { Height=new GridLength(1,GridUnitType.Star) });
         RowDefinitions.Add(new RowDefinition { Height=GridLength.Auto });
-        var scroll=new ScrollViewer { Content=body, VerticalScrollBarVisibility=ScrollBarVisibility.Auto, HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled };
-        Summary=scroll;
+        Summary=new ScrollViewer { Content=body, VerticalScrollBarVisibility=ScrollBarVisibility.Auto, HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled };
         Children.Add(Summary);
         var border=new Border { Background=Brushes.White,BorderBrush=Brushes.LightGray,BorderThickness=new Thickness(0,1,0,0),Child=Actions };
-        var border2=border;
-        Grid.SetRow(border2,1);Children.Add(border2);
+        Grid.SetRow(border,1);Children.Add(border);
         // Frozen proof freshness.
         Freshness.SetBinding(TextBlock.TextProperty,new Binding("Text") { Source=status, Converter=new RecoveryStatusSummary() });
         Actions.Children.Add(Freshness);

@@ -427,8 +427,7 @@ public partial class MenuWindow : UserControl
         // Only one tester editor may be open at a time; a later request brings the open one
         // forward instead.
         if(_activeTesterEditor is not null){_activeTesterEditor.RestoreTemporaryHide();_activeTesterEditor.Activate();return;}
-        var current=product;
-        var editor=new TesterProductInfoWindow(current,_testerRuntime,_productChanged)
+        var editor=new TesterProductInfoWindow(product,_testerRuntime,_productChanged)
         {
             Owner=Window.GetWindow(this)
         };
@@ -448,11 +447,11 @@ public partial class MenuWindow : UserControl
             {
                 // Added only for a new product that is not already in the list, since sync may
                 // have added it first.
-                if(current is null && !_products.Any(x=>x.CentralId==saved.CentralId))_products.Add(saved);
+                if(product is null && !_products.Any(x=>x.CentralId==saved.CentralId))_products.Add(saved);
                 BuildGroupButtons();
                 CategoryColumn.ItemsSource=ProductCategories();
                 RefreshProductList();
-                TesterStartupAudit.Write("products-targeted-refresh","PASS",current is null?"created":"updated");
+                TesterStartupAudit.Write("products-targeted-refresh","PASS",product is null?"created":"updated");
             }
             var next=editor.NavigationTarget;
             ProductSearch.Clear();

@@ -10,9 +10,9 @@ namespace Jallavan.Infrastructure.Migrations
     /// <inheritdoc />
     public partial class SaleTransactionFoundation : Migration
     {
-        private sealed partial class brb
+        private sealed partial class TableConstraints
         {
-            internal void wmg<TColumns>(CreateTableBuilder<TColumns> table)
+            internal void ConfigurePayments<TColumns>(CreateTableBuilder<TColumns> table)
             {
                 table.PrimaryKey("PK_payments", Column<TColumns>("id"));
                 // Zero amounts pass; only negative ones are rejected.

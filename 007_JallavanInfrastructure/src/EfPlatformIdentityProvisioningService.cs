@@ -9,16 +9,16 @@ namespace Jallavan.Infrastructure;
 
 public sealed partial class EfPlatformIdentityProvisioningService(TenantDbContextFactory factory, IClock clock, IPlatformIdentityProvisioningFailureInjector? failureInjector = null) : IPlatformIdentityProvisioningService
 {
-    private TenantDbContextFactory jcf = factory;
-    private IClock jcg = clock;
-    private IPlatformIdentityProvisioningFailureInjector? jch = failureInjector;
+    private TenantDbContextFactory _factory = factory;
+    private IClock _clock = clock;
+    private IPlatformIdentityProvisioningFailureInjector? _failureInjector = failureInjector;
     private const int CatalogueBatchSize = 500;
     private const string GlobalBootstrapProvenance = "GLOBAL_MASTER_BOOTSTRAP";
     public async Task<PlatformIdentityProvisioningResult> ProvisionAsync(PlatformIdentityProvisioningCommand command, CancellationToken cancellationToken = default)
     {
         Validate(command);
         string fingerprint = Fingerprint(command);
-        await using FoundationDbContext db = jcf.CreatePlatformIdentityProvisioningContext();
+        await using FoundationDbContext db = _factory.CreatePlatformIdentityProvisioningContext();
         await using var transaction = await db.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
         // Takes one transaction-scoped advisory lock shared by every provisioning call, so
         // provisionings run one at a time. The replay lookup and the uniqueness checks below
@@ -62,15 +62,15 @@ public sealed partial class EfPlatformIdentityProvisioningService(TenantDbContex
         Device device = new(tenant, terminal);
         // Activation happens before the evidence row is built, so the key fingerprint returned
         // later is already set.
-        device.Activate(command.DevicePublicKeySpki.Trim(), command.DeviceKeyAlgorithm.Trim(), jcg.UtcNow);
-        PlatformIdentityProvisioning evidence = new(tenant, store, terminal, device, normalizedReference, command.OperationId, command.Actor.Type, command.Actor.Reference, command.Reason, fingerprint, jcg.UtcNow);
+        device.Activate(command.DevicePublicKeySpki.Trim(), command.DeviceKeyAlgorithm.Trim(), _clock.UtcNow);
+        PlatformIdentityProvisioning evidence = new(tenant, store, terminal, device, normalizedReference, command.OperationId, command.Actor.Type, command.Actor.Reference, command.Reason, fingerprint, _clock.UtcNow);
         db.AddRange(tenant, store, terminal, device, evidence);
         // The rows are saved inside the still-open transaction. A failure injected below rolls
         // back all five rows together.
         await db.SaveChangesAsync(cancellationToken);
-        if (jch is not null)
+        if (_failureInjector is not null)
         {
-            await jch.HitAsync(PlatformIdentityProvisioningFailurePoint.AFTER_SAVE_BEFORE_COMMIT, cancellationToken);
+            await _failureInjector.HitAsync(PlatformIdentityProvisioningFailurePoint.AFTER_SAVE_BEFORE_COMMIT, cancellationToken);
         }
         await transaction.CommitAsync(cancellationToken);
         CatalogueProvisioningResult catalogue = await ProvisionGlobalCatalogueAsync(tenant.Id, cancellationToken);
@@ -124,7 +124,7 @@ public sealed partial class EfPlatformIdentityProvisioningService(TenantDbContex
         int globals = 0, products = 0, barcodes = 0, conflicts = 0;
         while (true)
         {
-            await using var db = jcf.Create(tenantId);
+            await using var db = _factory.Create(tenantId);
             await using var transaction = await db.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
             var batch = await db.GlobalProducts.AsNoTracking().OrderBy(x => x.Id).Skip(globals).Take(CatalogueBatchSize).ToListAsync(cancellationToken);
             if (batch.Count == 0) { await transaction.CommitAsync(cancellationToken); break; }
@@ -139,7 +139,7 @@ public sealed partial class EfPlatformIdentityProvisioningService(TenantDbContex
                 if (!mirrored.TryGetValue(global.Id, out var local))
                 {
                     local = new TenantProduct(tenant, global.CanonicalName, global.Amount, global.Unit, 0, 0, 0, null, null, global.Id, DrsState.OFF, null, false, global.Brand, global.Manufacturer);
-                    local.Deactivate(); db.Add(local); db.Add(new TenantGlobalProductMetadata(tenantId, local.Id, global, jcg.UtcNow));
+                    local.Deactivate(); db.Add(local); db.Add(new TenantGlobalProductMetadata(tenantId, local.Id, global, _clock.UtcNow));
                     products++;
                 }
                 foreach (var code in globalBarcodes.Where(x => x.GlobalProductId == global.Id))

@@ -12,13 +12,13 @@ namespace Jallavan.Infrastructure;
 /// </summary>
 public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
 {
-    private readonly HttpClient jbh;
-    private readonly ICentralAccessTokenSource jbi;
-    private readonly ICentralCheckpointSource jbj;
-    public HttpOfflineSyncTransport(HttpClient client, ICentralAccessTokenSource tokens, ICentralCheckpointSource checkpoints) { jbh = client; jbi = tokens; jbj = checkpoints; }
+    private readonly HttpClient _client;
+    private readonly ICentralAccessTokenSource _tokens;
+    private readonly ICentralCheckpointSource _checkpoints;
+    public HttpOfflineSyncTransport(HttpClient client, ICentralAccessTokenSource tokens, ICentralCheckpointSource checkpoints) { _client = client; _tokens = tokens; _checkpoints = checkpoints; }
     public async Task<OfflineTransportResult> DeliverAsync(OfflineQueueItem item, string payloadJson, CancellationToken cancellationToken = default)
     {
-        var token = await jbi.GetAccessTokenAsync(cancellationToken);
+        var token = await _tokens.GetAccessTokenAsync(cancellationToken);
         // With no usable token nothing is sent. The item is reported as auth-blocked rather than
         // rejected, so it stays in the queue.
         if (string.IsNullOrWhiteSpace(token)) return new OfflineTransportResult(OfflineDeliveryDisposition.AUTH_BLOCKED, "CENTRAL_AUTHENTICATION_REQUIRED", item.Id.ToString("N"));
@@ -27,13 +27,13 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
         // error, not a delivery outcome.
         var operationType = item.Kind switch { OfflineOperationKind.CASH_SALE => OfflineSyncProtocol.OfflineCashSaleV1, OfflineOperationKind.EXCHANGE => OfflineSyncProtocol.OfflineExchangeV1, OfflineOperationKind.STOCKTAKE_COUNT_ATTEMPT => OfflineSyncProtocol.StocktakeCountAttemptV1, _ => throw new InvalidOperationException("OFFLINE_MUTATION_NOT_DELIVERABLE") };
         using var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/sync/push");
-        request.Content = JsonContent.Create(new { clientOperationId = item.OperationId, operationType, payload = payloadJson, centralCheckpoint = await jbj.GetCheckpointVersionAsync(cancellationToken), definitions = Array.Empty<Guid>(), definitionVersion = 2 });
+        request.Content = JsonContent.Create(new { clientOperationId = item.OperationId, operationType, payload = payloadJson, centralCheckpoint = await _checkpoints.GetCheckpointVersionAsync(cancellationToken), definitions = Array.Empty<Guid>(), definitionVersion = 2 });
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
         request.Headers.TryAddWithoutValidation("X-Jallavan-Sync-Protocol", "1");
         // The queue item id, not the operation id, is the correlation id. The server's echoed
         // value wins when it is present.
         request.Headers.TryAddWithoutValidation("X-Correlation-ID", item.Id.ToString("N"));
-        using var response = await jbh.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         var correlation = response.Headers.TryGetValues("X-Correlation-ID", out var values) ? values.FirstOrDefault() : item.Id.ToString("N");
         // Authentication failures are checked before any body is read. Each one comes back as a
         // auth-blocked result, so the item stays queued until a token is accepted.
@@ -98,7 +98,7 @@ public sealed class HttpOfflineSyncTransport : IOfflineSyncTransport
         };
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
         request.Headers.TryAddWithoutValidation("X-Jallavan-Sync-Protocol", "1");
-        using var response = await jbh.SendAsync(request, ct);
+        using var response = await _client.SendAsync(request, ct);
         // The server-failure check comes before the auth check here, the reverse of the sync push
         // order. Both checks come before the body is read.
         if ((int)response.StatusCode >= 500 || (int)response.StatusCode == 429) return new OfflineTransportResult(OfflineDeliveryDisposition.RETRY, $"HTTP_{(int)response.StatusCode}", item.Id.ToString("N"));

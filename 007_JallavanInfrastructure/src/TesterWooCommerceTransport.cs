@@ -8,15 +8,15 @@ namespace Jallavan.Infrastructure;
 /// <summary>Tenant-owned Tester transport: resolves the channel's credential reference and endpoint authority before sending.</summary>
 public sealed class TesterWooCommerceTransport : IWooCommerceTransport
 {
-    HttpClient jen; ITenantDbContextFactory jeo; ICommerceCredentialMaterialProvider jep;
-    public TesterWooCommerceTransport(HttpClient client, ITenantDbContextFactory factory, ICommerceCredentialMaterialProvider secrets) { jen = client; jeo = factory; jep = secrets; }
+    HttpClient _client; ITenantDbContextFactory _factory; ICommerceCredentialMaterialProvider _secrets;
+    public TesterWooCommerceTransport(HttpClient client, ITenantDbContextFactory factory, ICommerceCredentialMaterialProvider secrets) { _client = client; _factory = factory; _secrets = secrets; }
     /// <summary>
     /// Requires exactly one Ready channel and exactly one Ready credential reference for it;
     /// SingleAsync throws when there are none or several.
     /// </summary>
     public async Task<WooTransportResult> SendAsync(Guid tenantId, Guid channelId, WebPublicationClaim publication, CancellationToken ct = default)
     {
-        await using var db = jeo.Create(tenantId);
+        await using var db = _factory.Create(tenantId);
         var channel = await db.CommerceChannels.AsNoTracking().SingleAsync(x => x.Id == channelId && x.State == CommerceChannelState.ACTIVE, ct);
         var authority = JallavanEndpointAuthority.RequireTesterWebshop(new Uri(channel.BaseUrl, UriKind.Absolute));
         var credential = await db.CommerceCredentialReferences.AsNoTracking()
@@ -25,7 +25,7 @@ public sealed class TesterWooCommerceTransport : IWooCommerceTransport
         // point the transport at any other secret.
         if (credential.ApiSecretReference != "env:JALLAVAN_TESTER_WOO_API_CREDENTIAL" || credential.WebhookSecretReference != "env:JALLAVAN_TESTER_WOO_WEBHOOK_SECRET")
             throw new InvalidOperationException("TESTER_WOO_SECRET_REFERENCE_BLOCKED");
-        var material = await jep.GetAsync(credential.ApiSecretReference, ct) ?? throw new InvalidOperationException("TESTER_WOO_CREDENTIAL_UNAVAILABLE");
+        var material = await _secrets.GetAsync(credential.ApiSecretReference, ct) ?? throw new InvalidOperationException("TESTER_WOO_CREDENTIAL_UNAVAILABLE");
         // The route is resolved against the checked authority, so the request can only reach the
         // tester webshop host.
         var route = Route(publication); using var request = new HttpRequestMessage(HttpMethod.Put, new Uri(authority, route));
@@ -37,7 +37,7 @@ public sealed class TesterWooCommerceTransport : IWooCommerceTransport
         try
         {
             // Only headers and status are read; the response body is never consumed.
-            using var response = await jen.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+            using var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
             var total = response.Headers.TryGetValues("X-WP-Total", out var values) ? values.FirstOrDefault() : null;
             return new WooTransportResult(checked((int)response.StatusCode), false, total, response.IsSuccessStatusCode ? null : $"HTTP_{(int)response.StatusCode}");
         }

@@ -6,8 +6,8 @@ namespace Jallavan.Infrastructure;
 /// <summary>Idempotently creates or updates a Tester Woo product and its categories with prices, stock, age and DRS values.</summary>
 public sealed class TesterWooProductBootstrapper : ITesterWooProductBootstrapper
 {
-    HttpClient jeq; ICommerceCredentialMaterialProvider jer;
-    public TesterWooProductBootstrapper(HttpClient client, ICommerceCredentialMaterialProvider secrets) { jeq = client; jer = secrets; }
+    HttpClient _client; ICommerceCredentialMaterialProvider _secrets;
+    public TesterWooProductBootstrapper(HttpClient client, ICommerceCredentialMaterialProvider secrets) { _client = client; _secrets = secrets; }
     /// <summary>
     /// Order matters: the category must exist before the subcategory that names it as parent, and
     /// both before the product that references the subcategory.
@@ -24,7 +24,7 @@ public sealed class TesterWooProductBootstrapper : ITesterWooProductBootstrapper
         // Zero price and zero stock pass; only negative values, or an empty or whitespace SKU, are
         // rejected.
         if (string.IsNullOrWhiteSpace(c.Sku) || c.PriceBrutto < 0 || c.StockQuantity < 0) throw new InvalidOperationException("TESTER_WOO_BOOTSTRAP_PLAN_INVALID");
-        var material = await jer.GetAsync(c.ApiSecretReference, ct) ?? throw new InvalidOperationException("TESTER_WOO_CREDENTIAL_UNAVAILABLE");
+        var material = await _secrets.GetAsync(c.ApiSecretReference, ct) ?? throw new InvalidOperationException("TESTER_WOO_CREDENTIAL_UNAVAILABLE");
         var category = await Category(authority, material, c.CategoryName, c.CategorySlug, null, ct);
         var subcategory = await Category(authority, material, c.SubcategoryName, c.SubcategorySlug, category, ct);
         var bySku = await GetArray(authority, material, "wp-json/wc/v3/products?sku=" + Uri.EscapeDataString(c.Sku), ct);
@@ -70,7 +70,7 @@ public sealed class TesterWooProductBootstrapper : ITesterWooProductBootstrapper
         using var request = new HttpRequestMessage(method, new Uri(authority, path));
         request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(material.ConsumerKey + ":" + material.ConsumerSecret)));
         if (payload is not null) request.Content = new StringContent(payload, Encoding.UTF8, "application/json");
-        using var response = await jeq.SendAsync(request, HttpCompletionOption.ResponseContentRead, ct);
+        using var response = await _client.SendAsync(request, HttpCompletionOption.ResponseContentRead, ct);
         var text = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException($"TESTER_WOO_HTTP_{(int)response.StatusCode}");
         // Clone lets the element outlive the disposed document.

@@ -35,13 +35,13 @@ public sealed class EfCartService(FoundationDbContext db)
         Version(cart.Version, c.ExpectedCartVersion); 
         cart.EnsureActive();
 
-        var barcode = await db.Barcodes.SingleAsync(x => x.Value == c.Barcode && (int)x.Status == 0, ct);
+        var barcode = await db.Barcodes.SingleAsync(x => x.Value == c.Barcode && x.Status == RecordStatus.ACTIVE, ct);
         var product = await db.Products.SingleAsync(x => x.Id == barcode.ProductId, ct);
         // A merged-out product is redirected to its survivor. The survivor itself must have status
-        // 0, or SingleAsync throws.
+        // ACTIVE, or SingleAsync throws.
         if (product.Status == ProductStatus.MERGED && product.MergedIntoProductId is { } survivorId)
         {
-            product = await db.Products.SingleAsync(x => x.Id == survivorId && (int)x.Status == 0, ct);
+            product = await db.Products.SingleAsync(x => x.Id == survivorId && x.Status == ProductStatus.ACTIVE, ct);
         }
         if (product.Status != ProductStatus.ACTIVE)
             throw new InvalidOperationException("Product is not sale eligible.");
@@ -72,7 +72,7 @@ public sealed class EfCartService(FoundationDbContext db)
         // snapshots all still match. A changed price or fee opens a separate line, so units bought
         // at different prices are never mixed.
         var drsFee = drs is null ? 0.0m : drs.FeeAmount;
-        var line = await db.CartLines.SingleOrDefaultAsync(x => x.CartId == cart.Id && x.ProductId == product.Id && x.BarcodeId == barcode.Id && (int)x.Status == 0 && x.BaseUnitPriceBrutto == product.BaseSellingPriceBrutto && x.DrsFeeSnapshot == drsFee && x.DrsQuantityPerMerchandiseUnit == drsPerUnit, ct);
+        var line = await db.CartLines.SingleOrDefaultAsync(x => x.CartId == cart.Id && x.ProductId == product.Id && x.BarcodeId == barcode.Id && x.Status == RecordStatus.ACTIVE && x.BaseUnitPriceBrutto == product.BaseSellingPriceBrutto && x.DrsFeeSnapshot == drsFee && x.DrsQuantityPerMerchandiseUnit == drsPerUnit, ct);
         if (line is null)
         {
             line = new CartLine(cart, product, barcode, multiplier, displayName, product.BaseSellingPriceBrutto, product.TaxClassId, drs?.Id, drs?.FeeAmount ?? 0m, drsPerUnit, cart.Currency);
@@ -199,7 +199,7 @@ public sealed class EfCartService(FoundationDbContext db)
         Scope(tenantId);
         // The pricing is stale when any active line's price snapshot differs from the product's
         // current base price.
-        return await db.CartLines.Where(x => x.CartId == cartId && (int)x.Status == 0).AnyAsync(x => db.Products.Any(p => p.Id == x.ProductId && p.BaseSellingPriceBrutto != x.BaseUnitPriceBrutto), ct);
+        return await db.CartLines.Where(x => x.CartId == cartId && x.Status == RecordStatus.ACTIVE).AnyAsync(x => db.Products.Any(p => p.Id == x.ProductId && p.BaseSellingPriceBrutto != x.BaseUnitPriceBrutto), ct);
     }
 
     private async Task<Cart> Mutate(Guid tenantId, Guid cartId, Guid operationId, long expectedVersion, CartMutationKind kind, Guid? lineId, Func<Cart, CartLine?, Task> action, CancellationToken ct, bool requireActive = true)
@@ -222,7 +222,7 @@ public sealed class EfCartService(FoundationDbContext db)
 
     private async Task Recalculate(Cart cart, SettlementKind settlement, decimal? increment, int places, CancellationToken ct)
     {
-        var lines = await db.CartLines.Where(x => x.CartId == cart.Id && (int)x.Status == 0).ToDictionaryAsync(x => x.Id, ct);
+        var lines = await db.CartLines.Where(x => x.CartId == cart.Id && x.Status == RecordStatus.ACTIVE).ToDictionaryAsync(x => x.Id, ct);
         // Tracked entities override the rows just read, because changes made in this call are not
         // saved yet. Lines that are no longer active are dropped.
         foreach (var e in db.ChangeTracker.Entries<CartLine>().Where(x => x.Entity.CartId == cart.Id))

@@ -49,7 +49,7 @@ public sealed class EfGenericSaleService
         cart.EnsureActive();
 
         var policy = await _db.GenericCategorySalePolicies
-            .SingleAsync(x => x.CategoryId == c.CategoryId && (int)x.Status == (int)RecordStatus.ACTIVE, ct);
+            .SingleAsync(x => x.CategoryId == c.CategoryId && x.Status == RecordStatus.ACTIVE, ct);
         if (!policy.Enabled)
         {
             throw new InvalidOperationException("Generic category sale is disabled.");
@@ -59,7 +59,7 @@ public sealed class EfGenericSaleService
             throw new UnauthorizedAccessException("Role cannot create a generic category line.");
         }
         var category = await _db.Categories
-            .SingleAsync(x => x.Id == c.CategoryId && (int)x.Status == (int)RecordStatus.ACTIVE, ct);
+            .SingleAsync(x => x.Id == c.CategoryId && x.Status == RecordStatus.ACTIVE, ct);
         // SingleOrDefault throws if two rates overlap at the current time; with no matching rate
         // it yields null, which is rejected below.
         var rate = await _db.TaxRates
@@ -92,7 +92,7 @@ public sealed class EfGenericSaleService
     internal static async Task<IReadOnlyList<CartPricingLineInput>> PricingInputsAsync(FoundationDbContext db, Guid cartId, CancellationToken ct)
     {
         var generic = await db.GenericCartLines
-            .Where(x => x.CartId == cartId && (int)x.Status == (int)RecordStatus.ACTIVE)
+            .Where(x => x.CartId == cartId && x.Status == RecordStatus.ACTIVE)
             .ToListAsync(ct);
         // Lines added in this transaction are not in the database until saved, so they are taken
         // from the change tracker; the Id check stops a line that the query already returned from
@@ -120,7 +120,7 @@ public sealed class EfGenericSaleService
     internal static async Task RecalculateAsync(FoundationDbContext db, Cart cart, CancellationToken ct)
     {
         var lines = await db.CartLines
-            .Where(x => x.CartId == cart.Id && (int)x.Status == (int)RecordStatus.ACTIVE)
+            .Where(x => x.CartId == cart.Id && x.Status == RecordStatus.ACTIVE)
             .ToDictionaryAsync(x => x.Id, ct);
         var portions = await db.CartPricingPortions.Where(x => x.CartId == cart.Id).ToListAsync(ct);
         var registered = portions.Where(x => lines.ContainsKey(x.CartLineId)).Select(x =>

@@ -475,7 +475,7 @@ INSERT OR IGNORE INTO local_sync_state(singleton,last_applied_sequence) VALUES(1
         var conflictCount=Math.Max(localOpen,n(rows,"CONFLICT"));
         var corruptedCount=n(rows,"REJECTED")+n(rows,"DEAD_LETTER");
         var acceptedCount=n(rows,"ACCEPTED");
-        var oldestPending=pending.Length==0?(DateTimeOffset?)null:pending.Min();
+        var oldestPending=pending.Length==0?null:pending.Min();
         return new(pendingCount,retryCount,authBlockedCount,conflictCount,corruptedCount,acceptedCount,oldestPending,n(rows,"ABANDONED"),readiness.Incomplete+anomalies);
     }
     public async Task<bool>HasUnresolvedCashSalesAsync(Guid cashSessionId,CancellationToken ct=default)

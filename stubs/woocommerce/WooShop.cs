@@ -33,11 +33,11 @@ public static class WooShop
         var app = builder.Build();
         var shop = new Shop(options, () => Address(app));
         var api = app.MapGroup("/wp-json/wc/v3").AddEndpointFilter(async (context, next) => Refused(context.HttpContext.Request, credential) is { } refused ? refused : await next(context));
-        api.MapGet("/products", (Func<HttpContext, IResult>)shop.Products);
+        api.MapGet("/products", shop.Products);
         api.MapGet("/products/{id:long}", (long id) => shop.Product(id));
         api.MapPost("/products", async (HttpContext http) => await Body(http.Request) is { } body ? shop.SaveProduct(null, body) : InvalidJson());
         api.MapPut("/products/{id:long}", async (HttpContext http, long id) => await Body(http.Request) is { } body ? shop.SaveProduct(id, body) : InvalidJson());
-        api.MapGet("/products/categories", (Func<HttpContext, IResult>)shop.Categories);
+        api.MapGet("/products/categories", shop.Categories);
         api.MapPost("/products/categories", async (HttpContext http) => await Body(http.Request) is { } body ? shop.AddCategory(body) : InvalidJson());
         api.MapGet("/orders/{id:long}", (long id) => shop.Order(id));
         api.MapPut("/orders/{id:long}", async (HttpContext http, long id) => await Body(http.Request) is { } body ? shop.UpdateOrder(id, body) : InvalidJson());
@@ -276,7 +276,7 @@ public static class WooShop
             var page = int.TryParse(http.Request.Query["page"], out var number) ? Math.Max(1, number) : 1;
             http.Response.Headers["X-WP-Total"] = all.Count.ToString(CultureInfo.InvariantCulture);
             http.Response.Headers["X-WP-TotalPages"] = ((all.Count + perPage - 1) / perPage).ToString(CultureInfo.InvariantCulture);
-            return Json(new JsonArray(all.Skip((page - 1) * perPage).Take(perPage).Select(x => (JsonNode)x.DeepClone()).ToArray()));
+            return Json(new JsonArray(all.Skip((page - 1) * perPage).Take(perPage).Select(x => x.DeepClone()).ToArray()));
         }
 
         static string Slug(string name) => string.Join('-', name.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries));

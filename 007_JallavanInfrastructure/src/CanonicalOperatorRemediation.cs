@@ -170,8 +170,7 @@ public sealed partial class CanonicalOperatorRemediation : ICanonicalSaleRemedia
     public async Task<IReadOnlyList<SaleAbandonmentPlan>> DryRunAsync(
         IReadOnlyList<RemediationIntent> intents, IReadOnlySet<Guid> allowlist, CancellationToken ct = default)
     {
-        var operators = operatorContext;
-        var actor = await operators.RequireAsync("POS_REMEDIATION", ct);
+        var actor = await operatorContext.RequireAsync("POS_REMEDIATION", ct);
         return await saleCoordinator.DryRunAsync(Requests(actor, intents), allowlist, ct);
     }
 
@@ -182,12 +181,11 @@ public sealed partial class CanonicalOperatorRemediation : ICanonicalSaleRemedia
         AuthenticatedOperator? actor = null;
         try
         {
-            var operators = operatorContext;
-            actor = await operators.RequireAsync("POS_REMEDIATION", ct);
+            actor = await operatorContext.RequireAsync("POS_REMEDIATION", ct);
             var results = await saleCoordinator.AbandonAsync(Requests(actor, intents), allowlist, ct,
                 async cancellation =>
                 {
-                    var current = await operators.RequireAsync("POS_REMEDIATION", cancellation);
+                    var current = await operatorContext.RequireAsync("POS_REMEDIATION", cancellation);
                     // Each checkpoint the coordinator invokes must see the same operator as at the
                     // start, and every target must still be in scope for that operator.
                     if (current.OperatorId != actor!.OperatorId)

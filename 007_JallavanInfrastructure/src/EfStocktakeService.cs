@@ -8,7 +8,7 @@ namespace Jallavan.Infrastructure;
 public sealed class EfStocktakeService(FoundationDbContext db,IClock clock,IInventoryCorrectionFailureInjector? failures=null)
 {private FoundationDbContext _db=db;private IClock _clock=clock;private IInventoryCorrectionFailureInjector? _failures=failures;public async Task<StocktakeSession> CreateAsync(CreateStocktakeCommand c,CancellationToken ct=default)
 {Scope(c.TenantId);var replay=await _db.StocktakeSessions.AsNoTracking().SingleOrDefaultAsync(x=>x.CreateOperationId==c.OperationId,ct);if(replay is not null)return replay;
-var loadedTenant=await _db.Tenants.SingleAsync(x=>x.Id==c.TenantId,ct);var tenant=loadedTenant;var loadedStore=await _db.Stores.SingleAsync(x=>x.Id==c.StoreId,ct);var store=loadedStore;if(store.TenantId!=c.TenantId||store.Status!=RecordStatus.ACTIVE)throw new InvalidOperationException("Store is not active for tenant.");
+var tenant=await _db.Tenants.SingleAsync(x=>x.Id==c.TenantId,ct);var store=await _db.Stores.SingleAsync(x=>x.Id==c.StoreId,ct);if(store.TenantId!=c.TenantId||store.Status!=RecordStatus.ACTIVE)throw new InvalidOperationException("Store is not active for tenant.");
 using var tx=await _db.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted,ct);try
 {var balanceIds=await _db.InventoryBalances.AsNoTracking().Where(x=>x.StoreId==c.StoreId).Select(x=>x.ProductId).ToArrayAsync(ct);var modes=await new EfInventoryPolicyResolver(_db).ResolveAsync(c.TenantId,c.StoreId,balanceIds,ct);
 // Only products whose balance exists in this store and whose tracking mode is not NOT_TRACKED can be

@@ -159,9 +159,9 @@ public sealed class PosReleaseLifecycle(Func<string, bool>? liveSignatureVerifie
         var state = ReadState(installRoot, release);
         // A null update flag comes from Deploy. It means update when a current version is recorded
         // and install otherwise.
-        var update1 = update ?? state?.CurrentVersion is not null;
-        if (update1 && state?.CurrentVersion is null) throw new InvalidOperationException("RELEASE_UPDATE_REQUIRES_INSTALL");
-        if (!update1 && state?.CurrentVersion is not null && state.CurrentVersion != manifest.Version)
+        var isUpdate = update ?? state?.CurrentVersion is not null;
+        if (isUpdate && state?.CurrentVersion is null) throw new InvalidOperationException("RELEASE_UPDATE_REQUIRES_INSTALL");
+        if (!isUpdate && state?.CurrentVersion is not null && state.CurrentVersion != manifest.Version)
             throw new InvalidOperationException("RELEASE_ALREADY_INSTALLED");
         // Asking again for the version that is already current changes nothing. The installed copy
         // is re-verified and the last recorded reference is returned with the replayed flag set.
@@ -169,7 +169,7 @@ public sealed class PosReleaseLifecycle(Func<string, bool>? liveSignatureVerifie
         {
             var same = ReleaseDirectory(installRoot, release, manifest.Version);
             VerifyPackage(same, release);
-            return Result(update1 ? "UPDATE" : "INSTALL", release, manifest.Version, state!.LastKnownGoodVersion, true, state.History.Last().Reference);
+            return Result(isUpdate ? "UPDATE" : "INSTALL", release, manifest.Version, state!.LastKnownGoodVersion, true, state.History.Last().Reference);
         }
         var channelRoot = EnsureChannelRoot(installRoot, release);
         var releasesRoot = Path.Combine(channelRoot, "releases");
@@ -200,13 +200,13 @@ public sealed class PosReleaseLifecycle(Func<string, bool>? liveSignatureVerifie
         }
         else VerifyPackage(destination, release);
         var generation = (state?.Generation ?? 0) + 1;
-        var action = update1 ? "UPDATE" : "INSTALL";
+        var action = isUpdate ? "UPDATE" : "INSTALL";
         var reference = Reference(action, manifest.Version, generation);
         var history = Append(state?.History ?? [], new PosReleaseHistoryEntry(DateTimeOffset.UtcNow, action, manifest.Version, "SUCCEEDED", reference));
         var next = new PosInstalledReleaseState(
             release.IsTester ? "Tester" : "Live",
             manifest.Version,
-            update1 ? state!.CurrentVersion : null,
+            isUpdate ? state!.CurrentVersion : null,
             ManifestHash(destination),
             generation,
             history);
@@ -219,7 +219,7 @@ public sealed class PosReleaseLifecycle(Func<string, bool>? liveSignatureVerifie
         {
             // A failed update restores the previous state with a higher generation. A failed
             // install clears the current version but keeps the history.
-            if (update1 && state is not null)
+            if (isUpdate && state is not null)
             {
                 var rollback = new PosReleaseHistoryEntry(DateTimeOffset.UtcNow, "UPDATE_HEALTH", manifest.Version, "ROLLED_BACK", Reference("HEALTH", manifest.Version, generation));
                 // The generation is taken one past the attempt, so a later write never reuses the

@@ -153,7 +153,7 @@ public partial class StocktakeWorkspace : System.Windows.Controls.UserControl {
             if(root is System.Windows.Controls.TextBlock t){t.Text=Vi(t.Text);}
             else if(root is System.Windows.Controls.Button b&&b.Content is string s){b.Content=Vi(s);}
             else if(root is System.Windows.Controls.TextBox tb){tb.Text=Vi(tb.Text);}
-            else if(root is System.Windows.Controls.ComboBoxItem i&&i.Content is string is2){i.Content=Vi(is2);}
+            else if(root is System.Windows.Controls.ComboBoxItem i&&i.Content is string itemText){i.Content=Vi(itemText);}
             foreach(var c in System.Windows.LogicalTreeHelper.GetChildren(root)) if(c is System.Windows.DependencyObject d)Translate(d);
         }
         Translate(this);

@@ -118,7 +118,7 @@ public sealed class SzamlaTestInvoiceProvider : ITestInvoiceProvider {
         response.EnsureSuccessStatusCode();
         var bytes=await response.Content.ReadAsByteArrayAsync(ct);
         if(bytes.Length>20_000_000)throw new InvalidOperationException("INVOICE_PROVIDER_RESPONSE_TOO_LARGE");
-        var number=response.Headers.TryGetValues("szlahu_szamlaszam",out var n2)?Uri.UnescapeDataString(n2.FirstOrDefault()??""):"";
+        var number=response.Headers.TryGetValues("szlahu_szamlaszam",out var headerValues)?Uri.UnescapeDataString(headerValues.FirstOrDefault()??""):"";
         decimal?headerTotal=response.Headers.TryGetValues("szlahu_bruttovegosszeg",out var total)?ParseOptionalAmount(total.FirstOrDefault()):null;
         // A raw PDF body has no XML, so the invoice number can only come from the
         // szlahu_szamlaszam header, and the request fails if that header is blank.

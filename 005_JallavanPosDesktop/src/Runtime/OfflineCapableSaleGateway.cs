@@ -201,17 +201,17 @@ public sealed partial class OfflineCapableSaleGateway(
                 // A null, zero or negative open-item price is rejected, so Value below is never
                 // null.
                 if (line.UnitPriceBrutto is not > 0) throw new InvalidOperationException("OFFLINE_GENERIC_PRICE_INVALID");
-                var base0 = line.UnitPriceBrutto!.Value;
+                var baseUnitPrice = line.UnitPriceBrutto!.Value;
                 // Gross HUF percentages are floored (`0.80 => 0`, `1.25 => 1`),
                 // matching the server's HUF-safe gross discount rule.
-                var openFinalUnit = HufPromotionPriceCalculator.Apply(base0, line.DiscountPercent ?? 0);
+                var openFinalUnit = HufPromotionPriceCalculator.Apply(baseUnitPrice, line.DiscountPercent ?? 0);
                 // The immutable line's discount amount is the gross delta for
                 // every merchandise unit. Using only the first increment would
                 // make renderers, duplicate views, audit and receipt templates
                 // imply that the complete occurrence was discounted.
-                var openReduction = (base0 - openFinalUnit) * line.Quantity;
+                var openReduction = (baseUnitPrice - openFinalUnit) * line.Quantity;
                 lines.Add(new OfflineSaleLineContract(
-                    Guid.CreateVersion7(), Guid.Empty, policy.ReceiptName, null, line.Quantity, base0,
+                    Guid.CreateVersion7(), Guid.Empty, policy.ReceiptName, null, line.Quantity, baseUnitPrice,
                     openFinalUnit, openFinalUnit * line.Quantity, policy.TaxClassId, policy.TaxRate,
                     0m, 0m, 1, false, policy.ReceiptName, 1m, "pcs", null,
                     null, null, openReduction, 0m, 0m, openReduction == 0m ? "NONE" : "LINE",

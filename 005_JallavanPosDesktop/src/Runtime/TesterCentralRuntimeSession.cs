@@ -251,7 +251,7 @@ public sealed class TesterCentralRuntimeSession : ITesterDeviceTokenProvider, IC
   }
   async Task CatchUpSaleGapAsync(IOfflineConvergenceStore local,Action<OfflineChangeApplyResult>? applied,CancellationToken ct){
     string cursor=EfCentralSyncService.EncodeCursor(await local.LastAppliedSequenceAsync(ct));SyncPullPage page;
-    do{string path="api/v1/sync/pull?pageSize="+200+"&cursor="+Uri.EscapeDataString(cursor);
+    do{string path="api/v1/sync/pull?pageSize="+CentralSyncProtocol.MaximumPageSize+"&cursor="+Uri.EscapeDataString(cursor);
     page=await SendAsync<SyncPullPage>(HttpMethod.Get,path,null,ct);
     // A resync demand cannot be resolved by sale pulls alone, so it is raised to the caller with
     // the earliest usable cursor.
@@ -262,7 +262,7 @@ public sealed class TesterCentralRuntimeSession : ITesterDeviceTokenProvider, IC
   public Task CatchUpSalesAsync(IOfflineConvergenceStore local,CancellationToken ct=default)=>CatchUpSaleGapAsync(local,null,ct);
   async Task CatchUpRealtimeGapAsync(TesterLocalOperationalStore local,TesterCentralProductGateway remote,Action<ProductCardModel>applied,string? cursor,CancellationToken ct){
     string? currentCursor=NormalizeSyncCursor(cursor);SyncPullPage page;
-    do{string path="api/v1/sync/pull?pageSize="+200+(string.IsNullOrWhiteSpace(currentCursor)?"":"&cursor="+Uri.EscapeDataString(currentCursor));
+    do{string path="api/v1/sync/pull?pageSize="+CentralSyncProtocol.MaximumPageSize+(string.IsNullOrWhiteSpace(currentCursor)?"":"&cursor="+Uri.EscapeDataString(currentCursor));
     page=await SendAsync<SyncPullPage>(HttpMethod.Get,path,null,ct);
     // When the server can no longer serve pulls from this cursor, the whole catalogue is rebuilt
     // through a resumable bootstrap and every product is reported as applied.

@@ -63,8 +63,9 @@ public partial class MainWindow : Window
         // does not call refresh; only unchecking does.
         Action refresh=()=>confirm.IsEnabled=!busy&&plan!=null&&Exact12RecoveryPolicy.StaysAllowed(remediationDevice,viewport.IsLocked,attestation.IsChecked==true,reason.Text,evidence.Text);reason.TextChanged+=(_,_)=>refresh();evidence.TextChanged+=(_,_)=>refresh();attestation.Unchecked+=(_,_)=>refresh();
         // The expiry check runs once a second, only while the panel is loaded and no submit is in
-        // progress, so an in-flight post is never re-locked mid-call.
-        DispatcherTimer expiryTimer=new(){Interval=TimeSpan.FromSeconds(1)};expiryTimer.Tick+=(_,_)=>{if(!busy&&plan!=null){viewport.IsLocked=Exact12RecoveryPolicy.ExactPlanExpired(plan);refresh();}};panel.Loaded+=(_,_)=>expiryTimer.Start();panel.Unloaded+=(_,_)=>expiryTimer.Stop();
+        // progress: the review stays locked while the proof is fresh and is unlocked once it
+        // expires, which disables confirm. An in-flight post is never unlocked mid-call.
+        DispatcherTimer expiryTimer=new(){Interval=TimeSpan.FromSeconds(1)};expiryTimer.Tick+=(_,_)=>{if(!busy&&plan!=null){viewport.IsLocked=!Exact12RecoveryPolicy.ExactPlanExpired(plan);refresh();}};panel.Loaded+=(_,_)=>expiryTimer.Start();panel.Unloaded+=(_,_)=>expiryTimer.Stop();
         // Prepare builds the command, measures only the build time, and renders its fields from
         // the frozen JSON, not from separate values, so the operator reviews exactly what is
         // hashed. Str returns null when no listed name holds a string, which shows as an empty

@@ -94,8 +94,9 @@ public partial class App
         // Up to 10 refreshes are tried until the next replay falls due within 500 ms of the
         // refresh start.
         for(int attempt=0;attempt<10;attempt++){var replayOrigin=DateTime.UtcNow;await installed.RefreshCatalogAfterReceiptSyncAsync();if(installed.InventoryReplayNextDueUtc<=replayOrigin.AddMilliseconds(500)){replayDue=installed.InventoryReplayNextDueUtc;break;}}
-        // This fails if the due time did not move and is under 10 seconds old.
-        if(installed.InventoryReplayNextDueUtc<=replayDue&&(DateTime.UtcNow-replayDue).TotalSeconds<10)throw new InvalidOperationException("CERTIFICATION_INSTALLED_INVENTORY_REPLAY_SELF_DEMETERED");
+        // This fails unless the loop stored a due time that has not moved since and is under 10
+        // seconds old; the two-day-old starting value never passes.
+        if(!(installed.InventoryReplayNextDueUtc<=replayDue&&(DateTime.UtcNow-replayDue).TotalSeconds<10))throw new InvalidOperationException("CERTIFICATION_INSTALLED_INVENTORY_REPLAY_SELF_DEMETERED");
         // At most 7 drains are run.
         for(int drains=0;installed.PendingInventoryMovements().Count!=0&&drains<7;drains++)await installed.DrainInventoryReplayOnceAsync();
         if(installed.PendingInventoryMovements().Count!=0)throw new InvalidOperationException("CERTIFICATION_INSTALLED_INVENTORY_REPLAY_WORKER_PENDING");

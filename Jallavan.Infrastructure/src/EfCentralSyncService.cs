@@ -56,6 +56,10 @@ public sealed partial class EfCentralSyncService(
             var size = Jallavan.Application.CentralSyncProtocol.BootstrapPageSize(pageSize);
             var offset = DecodePage(pageToken); await using var db = factory.Create(scope.TenantId);
             await ValidateScope(db, scope, ct);
+            // The cursor is captured before the catalogue is read, so a change committed in
+            // between may be both in the snapshot and returned again by the first pull; pulls must
+            // therefore be applied idempotently.
+            var cursor = await db.CentralSyncChanges.MaxAsync(x => (long?)x.Sequence, ct) ?? 0;
             var items = new List<BootstrapItem>();
             foreach (var x in await db.Stores.AsNoTracking().OrderBy(x => x.Id).ToListAsync(ct))
             {
@@ -130,10 +134,6 @@ public sealed partial class EfCentralSyncService(
             // returned and the next token encodes 300.
             var page = items.OrderBy(x => x.RecordKind, StringComparer.Ordinal).ThenBy(x => x.EntityId).Skip(offset).Take(size + 1).ToList();
             var hasMore = page.Count > size; if (hasMore) page.RemoveAt(size);
-            // The cursor is captured after the catalogue is built, so a change committed in
-            // between may be both in the snapshot and returned again by the first pull; pulls must
-            // therefore be applied idempotently.
-            var cursor = await db.CentralSyncChanges.MaxAsync(x => (long?)x.Sequence, ct) ?? 0;
             return new(page, hasMore ? EncodePage(offset + size) : null, !hasMore, EncodeCursor(cursor), clock.UtcNow, items.Count);
         }
         public async Task<SyncPushResult> PushAsync(DeviceScope scope, SyncPushCommand command, CancellationToken ct = default)

@@ -1,8 +1,10 @@
+using System.Data.Common;
 using System.Security.Cryptography;
 using Jallavan.Application;
 using Jallavan.Domain;
 using Jallavan.Infrastructure;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 
 namespace Jallavan.Tests.Infrastructure.Sales;
 
@@ -111,5 +113,31 @@ public sealed class OfflineSaleSyncTests(TestDatabase database)
         await using var db = t.World.Db();
         Assert.False(await db.Sales.AnyAsync(x => x.Id == sale.SaleId));
         Assert.True(await db.CentralSyncConflicts.AnyAsync(x => x.OperationId == sale.OperationId));
+    }
+
+    /// <summary>Runs an action once, just before the bootstrap reads the barcodes, its last catalogue query.</summary>
+    private sealed class BeforeBarcodes(Func<Task> action) : DbCommandInterceptor, ITenantDbContextFactory
+    {
+        private Func<Task>? pending = action;
+        public FoundationDbContext Create(Guid tenantId) => new(new DbContextOptionsBuilder<FoundationDbContext>()
+            .UseNpgsql(Environment.GetEnvironmentVariable("JALLAVAN_TEST_DB")).AddInterceptors(this).Options, tenantId);
+        public override async ValueTask<InterceptionResult<DbDataReader>> ReaderExecutingAsync(DbCommand command, CommandEventData eventData,
+            InterceptionResult<DbDataReader> result, CancellationToken cancellationToken = default)
+        {
+            if (pending is { } run && command.CommandText.Contains("product_barcodes")) { pending = null; await run(); }
+            return result;
+        }
+    }
+
+    [Fact]
+    public async Task A_sale_pushed_while_a_bootstrap_reads_the_catalogue_is_pulled_from_the_bootstrap_cursor()
+    {
+        var t = await TillAsync();
+        var sale = Package(t);
+        var bootstrap = await new EfCentralSyncService(new BeforeBarcodes(() => t.Sync.PushAsync(t.Scope, Push(sale))), t.World.Clock)
+            .BootstrapAsync(t.Scope, null, null);
+
+        var page = await t.Sync.PullAsync(t.Scope, bootstrap.ResumeCursor, null);
+        Assert.Single(page.Items, x => x.OperationId == sale.OperationId);
     }
 }

@@ -3,10 +3,10 @@ namespace Jallavan.Infrastructure;
 public sealed class EfWebPublicationService(FoundationDbContext db):IWebPublicationService{FoundationDbContext database=db;
 /// <summary>
 /// Duplicates are keyed by channel, kind, aggregate key and the SHA-256 of the UTF-8 payload.
-/// Identical content returns the stored row unchanged, while a changed payload for the same
-/// aggregate queues a new row.
+/// Content identical to the aggregate's latest row returns that row unchanged, while any other
+/// payload for the same aggregate, including one it held earlier, queues a new row.
 /// </summary>
-public async Task<WebPublication> EnqueueAsync(QueueWebPublicationCommand c,CancellationToken ct=default){Scope(c.TenantId);string fingerprint=WooWebhookAuthenticator.Sha256(Encoding.UTF8.GetBytes(c.PayloadJson)); var existing=await database.WebPublications.SingleOrDefaultAsync(x=>x.ChannelId==c.ChannelId&&x.Kind==c.Kind&&x.AggregateKey==c.AggregateKey&&x.Fingerprint==fingerprint,ct);if(existing!=null)return existing; var p=new WebPublication(c.TenantId,c.ChannelId,c.Kind,c.AggregateKey,c.PayloadJson,fingerprint,DateTimeOffset.UtcNow);database.Add(p);await database.SaveChangesAsync(ct);return p;}
+public async Task<WebPublication> EnqueueAsync(QueueWebPublicationCommand c,CancellationToken ct=default){Scope(c.TenantId);string fingerprint=WooWebhookAuthenticator.Sha256(Encoding.UTF8.GetBytes(c.PayloadJson)); var existing=await database.WebPublications.Where(x=>x.ChannelId==c.ChannelId&&x.Kind==c.Kind&&x.AggregateKey==c.AggregateKey).OrderByDescending(x=>x.CreatedAt).ThenByDescending(x=>x.Id).FirstOrDefaultAsync(ct);if(existing!=null&&existing.Fingerprint==fingerprint)return existing; var p=new WebPublication(c.TenantId,c.ChannelId,c.Kind,c.AggregateKey,c.PayloadJson,fingerprint,DateTimeOffset.UtcNow);database.Add(p);await database.SaveChangesAsync(ct);return p;}
 /// <summary>
 /// Oldest due row first, ordered by created_at then id. FOR UPDATE SKIP LOCKED inside the
 /// transaction makes concurrent claimers pass over a row another worker holds, so each row goes to

@@ -111,9 +111,9 @@ public sealed partial class FoundationDbContext : DbContext
         b.Entity<WebOrderMutation>().HasQueryFilter(x => x.TenantId == TenantId);
 
         b.Entity<WebPublication>().ToTable("web_publications");
-        // Kind, aggregate key and fingerprint are unique per channel, so the same publication
-        // content for an aggregate is stored only once.
-        b.Entity<WebPublication>().HasIndex(x => new { x.TenantId, x.ChannelId, x.Kind, x.AggregateKey, x.Fingerprint }).IsUnique();
+        // Kind, aggregate key and fingerprint are not unique per channel: content an aggregate held
+        // earlier is stored again when the aggregate returns to it.
+        b.Entity<WebPublication>().HasIndex(x => new { x.TenantId, x.ChannelId, x.Kind, x.AggregateKey, x.Fingerprint });
         // Matches a scan for publications by channel, state and the time of their next attempt.
         b.Entity<WebPublication>().HasIndex(x => new { x.TenantId, x.ChannelId, x.State, x.NextAttemptAt });
         b.Entity<WebPublication>().Property(x => x.Version).IsConcurrencyToken();

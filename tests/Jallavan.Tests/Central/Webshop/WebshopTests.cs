@@ -102,4 +102,25 @@ public sealed class WebshopTests(TestDatabase database)
         Assert.Equal(WebRemoteDisposition.RETRY, sent.Disposition);
         Assert.Equal((publication.Id, 2), (again?.PublicationId, again?.AttemptNumber));
     }
+
+    [Fact]
+    public async Task A_payload_that_returns_to_an_earlier_delivered_value_is_queued_again()
+    {
+        var w = new SalesWorld(database);
+        using var db = w.Db();
+        var channel = new CommerceChannel(await db.Tenants.SingleAsync(), await db.Stores.SingleAsync(), "woo", "Webshop", $"https://{JallavanEndpointAuthority.TesterWebshopHost}/", Guid.NewGuid());
+        db.Add(channel);
+        await db.SaveChangesAsync();
+        var queue = new EfWebPublicationService(db);
+        foreach (var status in new[] { "processing", "completed" })
+        {
+            await queue.EnqueueAsync(new(w.Tenant.Id, channel.Id, WebPublicationKind.ORDER_STATUS, "42", $$"""{"status":"{{status}}"}""", Guid.NewGuid()));
+            var claim = await queue.ClaimAsync(w.Tenant.Id, channel.Id, DateTimeOffset.UtcNow.AddMinutes(1));
+            await queue.CompleteAsync(w.Tenant.Id, claim!.PublicationId, true, false, null, DateTimeOffset.UtcNow);
+        }
+
+        await queue.EnqueueAsync(new(w.Tenant.Id, channel.Id, WebPublicationKind.ORDER_STATUS, "42", """{"status":"processing"}""", Guid.NewGuid()));
+
+        Assert.Equal("""{"status":"processing"}""", (await queue.ClaimAsync(w.Tenant.Id, channel.Id, DateTimeOffset.UtcNow.AddMinutes(1)))?.PayloadJson);
+    }
 }

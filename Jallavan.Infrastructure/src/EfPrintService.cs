@@ -24,6 +24,10 @@ public sealed class EfPrintService
         // check for an existing initial print below cannot race with another insert.
         var receipt=await db.Receipts.FromSqlInterpolated($"SELECT * FROM jallavan.receipts WHERE id={c.ReceiptId} FOR UPDATE").SingleAsync(ct);
         ValidateContext(receipt,c);
+        // Rechecked under the receipt lock because the earlier unlocked lookup can miss a job
+        // committed in between by a request with the same operation id.
+        var lost=await db.PrintJobs.AsNoTracking().SingleOrDefaultAsync(x=>x.OperationId==c.OperationId,ct);
+        if(lost is not null){ValidateContext(lost,c);await tx.CommitAsync(ct);return new(lost,true);}
         // Only one ORIGINAL_RECEIPT job may exist per receipt; any later request for it returns
         // that job as a replay, even under a new operation id.
         if(c.Type==PrintJobType.ORIGINAL_RECEIPT)

@@ -127,8 +127,9 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
             balances.TryGetValue(mapping.ProductId, out var balance);
             // Stock available to this line is the locked balance minus all active web reservations
             // for the store and product. Reservations added earlier in this loop are not saved
-            // yet, so they are not counted in this sum.
-            var reserved = await db.WebInventoryReservations.Where(x => x.StoreId == channel.FulfilmentStoreId && x.ProductId == mapping.ProductId && x.State == WebReservationState.ACTIVE).SumAsync(x => (decimal?)x.Quantity, ct) ?? 0;
+            // yet, so they are added from the context's local set of this order.
+            var reserved = (await db.WebInventoryReservations.Where(x => x.StoreId == channel.FulfilmentStoreId && x.ProductId == mapping.ProductId && x.State == WebReservationState.ACTIVE).SumAsync(x => (decimal?)x.Quantity, ct) ?? 0)
+                + db.WebInventoryReservations.Local.Where(x => x.OrderId == order.Id && x.ProductId == mapping.ProductId).Sum(x => x.Quantity);
             if (balance is null || balance.Quantity - reserved < quantity)
             {
                 db.Add(new WebConflict(c.TenantId, c.ChannelId, WebConflictKind.INVENTORY_SHORTAGE, $"{c.ExternalOrderId}:{input.ExternalLineId}", $"Requested {quantity}; available {balance?.Quantity - reserved ?? 0}.", Guid.CreateVersion7()));

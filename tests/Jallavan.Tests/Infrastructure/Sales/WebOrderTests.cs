@@ -79,4 +79,14 @@ public sealed class WebOrderTests(TestDatabase database)
         var backward = await Assert.ThrowsAsync<InvalidOperationException>(() => orders.TransitionAsync(Move(s, order, WebOrderState.ACCEPTED, enforce: false)));
         Assert.Equal("ORDER_STATUS_REGRESSION", backward.Message);
     }
+
+    [Fact]
+    public async Task Two_lines_of_one_product_reserve_no_more_than_the_stock_together()
+    {
+        var s = await ShopAsync();
+        await using var db = s.World.Db();
+        var order = Order(s, 6m, 450m);
+        var received = await new EfWebOrderService(db, s.World.Clock).ReceiveAsync(order with { Lines = [order.Lines[0], order.Lines[0] with { ExternalLineId = "line-2" }] });
+        Assert.Equal((WebOrderState.CONFLICT, 1, 1), (received.State, received.ReservedLineCount, received.ConflictCount));
+    }
 }

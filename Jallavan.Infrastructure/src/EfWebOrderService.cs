@@ -260,7 +260,7 @@ public sealed class EfWebOrderService(FoundationDbContext db, IClock clock) : IW
     {
         return new(order.Id, order.State, replay,
             await db.WebInventoryReservations.CountAsync(x => x.OrderId == order.Id, ct),
-            await db.WebConflicts.CountAsync(x => x.AggregateKey.StartsWith(order.ExternalOrderId), ct));
+            await db.WebConflicts.CountAsync(x => x.ChannelId == order.ChannelId && (x.AggregateKey == order.ExternalOrderId || x.AggregateKey.StartsWith(order.ExternalOrderId + ":")), ct));
     }
 
     private void Scope(Guid tenant)

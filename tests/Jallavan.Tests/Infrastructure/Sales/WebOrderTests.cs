@@ -89,4 +89,17 @@ public sealed class WebOrderTests(TestDatabase database)
         var received = await new EfWebOrderService(db, s.World.Clock).ReceiveAsync(order with { Lines = [order.Lines[0], order.Lines[0] with { ExternalLineId = "line-2" }] });
         Assert.Equal((WebOrderState.CONFLICT, 1, 1), (received.State, received.ReservedLineCount, received.ConflictCount));
     }
+
+    [Fact]
+    public async Task An_order_counts_only_its_own_conflicts_not_those_of_an_order_whose_id_it_prefixes()
+    {
+        var s = await ShopAsync();
+        await using var db = s.World.Db();
+        var orders = new EfWebOrderService(db, s.World.Clock);
+        var order = Order(s, 1m, 450m);
+        await orders.ReceiveAsync(order);
+        await orders.ReceiveAsync(Order(s, 1m, 399m) with { ExternalOrderId = order.ExternalOrderId + "0" });
+        var replayed = await orders.ReceiveAsync(order);
+        Assert.Equal((true, 0), (replayed.Replayed, replayed.ConflictCount));
+    }
 }

@@ -33,7 +33,7 @@ public sealed class EfExpiryManagementService
     public async Task<IReadOnlyList<CommercialAdvisory>> EvaluateStoreAsync(Guid tenantId,Guid storeId,LotActor actor,Guid operationId,CancellationToken ct=default)
     {
         Scope(tenantId);LotAuthorization.RequireManager(actor); if(_features!=null)await _features.RequireEnabledAsync(tenantId,storeId,"EXPIRY_MANAGEMENT",_clock.UtcNow,ct);
-        var physical=await GetExpiringStockAsync(tenantId,storeId,actor,false,ct);
+        var physical=await GetExpiringStockAsync(tenantId,storeId,actor,true,ct);
         var current=await _db.CommercialAdvisories.Where(x=>x.StoreId==storeId&&x.Type==CommercialAdvisoryType.EXPIRY_WARNING).ToListAsync(ct);var output=new List<CommercialAdvisory>();
         await using var tx=await _db.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted,ct);
         // The transaction-scoped advisory lock, keyed on tenant, store and a fixed suffix,
@@ -49,7 +49,7 @@ public sealed class EfExpiryManagementService
         var advisory=new CommercialAdvisory(tenantId,storeId,item.ProductId,CommercialAdvisoryType.EXPIRY_WARNING,item.Band==ExpiryWarningBand.EXPIRED?CommercialAdvisorySeverity.CRITICAL:item.Band==ExpiryWarningBand.RED?CommercialAdvisorySeverity.WARNING:CommercialAdvisorySeverity.ATTENTION,fp,policy.MaterialVersion,null,null,null,null,ev,_clock.UtcNow,item.LotId); _db.AddRange(advisory,new CommercialAdvisoryMutation(advisory,Child(operationId,advisory.Id),CommercialAdvisoryMutationAction.CREATED,actor.Reference,actor.Role,null,null,CommercialAdvisoryStatus.ACTIVE,_clock.UtcNow)); output.Add(advisory);
         }
         // Active lot advisories whose lot no longer appears in the listing, because its quantity
-        // reached zero or its lot or authority is gone, are retired here.
+        // reached zero, it left the warning bands or its lot or authority is gone, are retired here.
         var visible=physical.Select(x=>x.LotId).ToHashSet();foreach(var stale in current.Where(x=>x.Status==CommercialAdvisoryStatus.ACTIVE&&x.LotId!=null&&!visible.Contains(x.LotId.Value))){stale.Obsolete(_clock.UtcNow,null);_db.Add(new CommercialAdvisoryMutation(stale,Child(operationId,stale.Id),CommercialAdvisoryMutationAction.OBSOLETED,"system:expiry-evaluator",PlatformRole.ADMIN,"Lot no longer has warning quantity",CommercialAdvisoryStatus.ACTIVE,CommercialAdvisoryStatus.OBSOLETE,_clock.UtcNow));}
         // The failure hook runs after the save but before the commit, so an injected failure rolls
         // back every advisory change.

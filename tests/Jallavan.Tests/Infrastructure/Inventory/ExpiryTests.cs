@@ -8,6 +8,22 @@ namespace Jallavan.Tests.Infrastructure.Inventory;
 [Collection(TestDatabase.Collection)]
 public sealed class ExpiryTests(TestDatabase database)
 {
+    private static readonly LotActor Manager = new("manager", PlatformRole.MANAGER);
+
+    /// <summary>A store whose milk is counted into one lot of 4 expiring in the given days, under a 30/14-day warning policy.</summary>
+    private async Task<(InventoryWorld World, TenantProduct Milk)> BaselinedAsync(int daysToExpiry)
+    {
+        var w = new InventoryWorld(database, "Expiry");
+        var milk = w.AddProduct("Milk", 4m);
+        await using var db = w.Db();
+        await new EfLotPolicyService(db, w.Clock).ConfigureAsync(new ConfigureLotPolicyCommand(w.Tenant.Id, LotPolicyScope.STORE, w.Store.Id, null, null,
+            new LotPolicyValues(LotTrackingMode.OPTIONAL, true, true, 30, 14, null, null, null, null, null, null), Manager, "expiry tests", Guid.NewGuid()));
+        var balance = await db.InventoryBalances.AsNoTracking().SingleAsync(x => x.ProductId == milk.Id);
+        await new EfLotAuthorityService(db, w.Clock).BaselineAsync(new BaselineProductLotsCommand(w.Tenant.Id, w.Store.Id, milk.Id, balance.Version,
+            [new LotBaselineItem(null, 4m, DateOnly.FromDateTime(DateTime.UtcNow).AddDays(daysToExpiry))], 0m, Manager, Guid.NewGuid(), "counted lots"));
+        return (w, milk);
+    }
+
     [Fact]
     public async Task A_lot_near_expiry_raises_one_advisory_that_a_repeated_evaluation_reuses()
     {
@@ -29,5 +45,15 @@ public sealed class ExpiryTests(TestDatabase database)
         Assert.Equal((CommercialAdvisoryType.EXPIRY_WARNING, CommercialAdvisoryStatus.ACTIVE), (advisory.Type, advisory.Status));
         Assert.Equal(advisory.Id, Assert.Single(again).Id);
         Assert.Equal(1, await db.CommercialAdvisories.CountAsync(x => x.ProductId == milk.Id));
+    }
+
+    [Fact]
+    public async Task A_lot_far_from_expiry_raises_no_advisory()
+    {
+        var (w, milk) = await BaselinedAsync(100);
+        await using var db = w.Db();
+
+        Assert.Empty(await new EfExpiryManagementService(db, w.Clock).EvaluateStoreAsync(w.Tenant.Id, w.Store.Id, Manager, Guid.NewGuid()));
+        Assert.Equal(0, await db.CommercialAdvisories.CountAsync(x => x.ProductId == milk.Id));
     }
 }

@@ -34,12 +34,13 @@ public sealed class EfExpiryManagementService
     {
         Scope(tenantId);LotAuthorization.RequireManager(actor); if(_features!=null)await _features.RequireEnabledAsync(tenantId,storeId,"EXPIRY_MANAGEMENT",_clock.UtcNow,ct);
         var physical=await GetExpiringStockAsync(tenantId,storeId,actor,true,ct);
-        var current=await _db.CommercialAdvisories.Where(x=>x.StoreId==storeId&&x.Type==CommercialAdvisoryType.EXPIRY_WARNING).ToListAsync(ct);var output=new List<CommercialAdvisory>();
         await using var tx=await _db.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted,ct);
         // The transaction-scoped advisory lock, keyed on tenant, store and a fixed suffix,
         // serializes concurrent evaluations of the same store so two runs cannot both obsolete and
-        // re-raise the same lot's advisories; it is released at commit or rollback.
+        // re-raise the same lot's advisories (the existing advisories are read only once it is
+        // held); it is released at commit or rollback.
         await _db.Database.ExecuteSqlInterpolatedAsync($"SELECT pg_advisory_xact_lock(hashtextextended({tenantId.ToString()+storeId.ToString()+"EXPIRY"},0))",ct);
+        var current=await _db.CommercialAdvisories.Where(x=>x.StoreId==storeId&&x.Type==CommercialAdvisoryType.EXPIRY_WARNING).ToListAsync(ct);var output=new List<CommercialAdvisory>();
         // The fingerprint covers every input that changes the warning, including band, remaining
         // quantity, policy version and epoch, so an unchanged lot matches its existing advisory
         // and is reused rather than duplicated, while any change retires the open advisories for

@@ -56,4 +56,31 @@ public sealed class ExpiryTests(TestDatabase database)
         Assert.Empty(await new EfExpiryManagementService(db, w.Clock).EvaluateStoreAsync(w.Tenant.Id, w.Store.Id, Manager, Guid.NewGuid()));
         Assert.Equal(0, await db.CommercialAdvisories.CountAsync(x => x.ProductId == milk.Id));
     }
+
+    /// <summary>Holds an evaluation after its advisories are written, before its commit, until released.</summary>
+    private sealed class HeldBeforeCommit : ILotFailureInjector
+    {
+        public TaskCompletionSource Reached { get; } = new();
+        public TaskCompletionSource Released { get; } = new();
+        public Task HitAsync(LotFailurePoint point, CancellationToken cancellationToken) { Reached.TrySetResult(); return Released.Task; }
+    }
+
+    [Fact]
+    public async Task An_evaluation_waiting_on_a_running_one_reuses_the_advisory_it_raised()
+    {
+        var (w, milk) = await BaselinedAsync(5);
+        var held = new HeldBeforeCommit();
+        await using var firstDb = w.Db();
+        await using var secondDb = w.Db();
+        await using var db = w.Db();
+        var first = new EfExpiryManagementService(firstDb, w.Clock, held).EvaluateStoreAsync(w.Tenant.Id, w.Store.Id, Manager, Guid.NewGuid());
+        await held.Reached.Task;
+        var second = new EfExpiryManagementService(secondDb, w.Clock).EvaluateStoreAsync(w.Tenant.Id, w.Store.Id, Manager, Guid.NewGuid());
+        while (!second.IsCompleted && await db.Database.SqlQueryRaw<int>("SELECT count(*)::int AS \"Value\" FROM pg_locks WHERE locktype = 'advisory' AND NOT granted").SingleAsync() == 0)
+            await Task.Delay(20);
+        held.Released.SetResult();
+
+        Assert.Equal(Assert.Single(await first).Id, Assert.Single(await second).Id);
+        Assert.Equal(1, await db.CommercialAdvisories.CountAsync(x => x.ProductId == milk.Id));
+    }
 }

@@ -83,4 +83,18 @@ public sealed class ExpiryTests(TestDatabase database)
         Assert.Equal(Assert.Single(await first).Id, Assert.Single(await second).Id);
         Assert.Equal(1, await db.CommercialAdvisories.CountAsync(x => x.ProductId == milk.Id));
     }
+
+    [Fact]
+    public async Task A_product_policy_without_a_store_puts_the_product_under_lot_authority_in_every_store()
+    {
+        var w = new InventoryWorld(database, "Lot policy");
+        w.AddStore("Branch");
+        var milk = w.AddProduct("Milk", null);
+        await using var db = w.Db();
+
+        await new EfLotPolicyService(db, w.Clock).ConfigureAsync(new ConfigureLotPolicyCommand(w.Tenant.Id, LotPolicyScope.PRODUCT, null, milk.Id, null,
+            new LotPolicyValues(LotTrackingMode.OPTIONAL, true, true, 30, 14, null, null, null, null, null, null), Manager, "milk lots", Guid.NewGuid()));
+
+        Assert.Equal(2, await db.LotAuthorities.CountAsync(x => x.ProductId == milk.Id && x.State == LotAuthorityState.ACTIVE));
+    }
 }

@@ -75,12 +75,12 @@ public sealed class EfInventoryRebaselineService
         epoch.LinkBaseline(movement.Id);
         InventoryTrackingPolicy? store = await db.InventoryTrackingPolicies
             .SingleOrDefaultAsync(x => x.Scope == InventoryPolicyScope.STORE
-                && x.ProductId == c.ProductId, ct);
+                && x.StoreId == c.StoreId, ct);
         InventoryTrackingMode? oldMode = null;
         if (store is null)
         {
             store = new InventoryTrackingPolicy(c.TenantId,
-                InventoryPolicyScope.STORE, null, c.ProductId, c.NewMode, c.Actor);
+                InventoryPolicyScope.STORE, c.StoreId, null, c.NewMode, c.Actor);
             db.Add(store);
         }
         else

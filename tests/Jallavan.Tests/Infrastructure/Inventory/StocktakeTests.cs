@@ -39,4 +39,26 @@ public sealed class StocktakeTests(TestDatabase database)
         Assert.Equal(7m, w.Balance(cola.Id));
         Assert.Equal(1m, w.Balance(water.Id));
     }
+
+    [Fact]
+    public async Task A_count_after_a_tracking_gap_rebaselines_the_product_and_tracks_only_its_own_store_again()
+    {
+        var w = new InventoryWorld(database, "Rebaseline");
+        var branch = w.AddStore("Branch");
+        var cola = w.AddProduct("Cola", 10m);
+        w.Open(cola, 3m, branch);
+        await using var db = w.Db();
+        foreach (var store in new[] { w.Store, branch })
+            await new EfInventoryPolicyService(db).SetAsync(new SetInventoryPolicyCommand(w.Tenant.Id, InventoryPolicyScope.STORE, store.Id,
+                InventoryTrackingMode.NOT_TRACKED, "test", Guid.NewGuid(), "tracking paused"));
+
+        await new EfInventoryRebaselineService(db).RebaselineAsync(new RebaselineInventoryCommand(w.Tenant.Id, branch.Id, cola.Id,
+            InventoryTrackingMode.TRACKED_ADVISORY, 5m, "manager", PlatformRole.MANAGER, "counted after the gap", Guid.NewGuid(), DateTimeOffset.UtcNow));
+
+        var policies = new EfInventoryPolicyResolver(db);
+        Assert.Equal(InventoryTrackingMode.TRACKED_ADVISORY, (await policies.ResolveAsync(w.Tenant.Id, branch.Id, [cola.Id]))[cola.Id].Mode);
+        Assert.Equal(InventoryTrackingMode.NOT_TRACKED, (await policies.ResolveAsync(w.Tenant.Id, w.Store.Id, [cola.Id]))[cola.Id].Mode);
+        Assert.Equal(5m, w.Balance(cola.Id, branch));
+        Assert.Equal(InventoryReconciliationStatus.MATCH, (await new EfInventoryService(db).ReconcileAsync(w.Tenant.Id, branch.Id, cola.Id)).Status);
+    }
 }

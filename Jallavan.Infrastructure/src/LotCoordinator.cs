@@ -173,16 +173,24 @@ SELECT * FROM jallavan.lot_authorities WHERE store_id={storeId} AND product_id={
         var originals=await db.LotQuantityEffects.AsNoTracking()
             .Where(x=>x.SourceType==LotEffectSourceType.SALE_LINE && x.SourceEntityId==originalSaleLineId && x.Direction==InventoryDirection.OUT)
             .OrderByDescending(x=>x.CreatedAt).ThenByDescending(x=>x.Id).ToListAsync(ct);
-        // A return above the lot-tracked quantity of the sale is refused before any write.
-        if(originals.Sum(x=>x.Quantity)<quantity) throw new InvalidOperationException("RETURN_EXCEEDS_ORIGINAL_LOT_ALLOCATION");
+        // What earlier return lines of the sale line already restored, per original effect (the
+        // last part of their keys), is no longer returnable from that effect.
+        var restored=(await db.LotQuantityEffects.AsNoTracking()
+            .Where(x=>x.SourceType==LotEffectSourceType.RETURN_LINE && x.Direction==InventoryDirection.IN && x.Evidence==$"OriginalSaleLine:{originalSaleLineId}")
+            .ToListAsync(ct)).ToLookup(x=>x.EffectKey[(x.EffectKey.LastIndexOf(':')+1)..],x=>x.Quantity);
+        decimal Returnable(LotQuantityEffect original)=>original.Quantity-restored[original.Id.ToString("N")].Sum();
+        // A return above the lot-tracked quantity of the sale still unreturned is refused before
+        // any write.
+        if(originals.Sum(Returnable)<quantity) throw new InvalidOperationException("RETURN_EXCEEDS_ORIGINAL_LOT_ALLOCATION");
         var remaining=quantity;
         foreach(var original in originals)
         {
             if(remaining<=0) break;
+            var take=Math.Min(Returnable(original),remaining);
+            if(take<=0) continue;
             // Sales allocated under an earlier epoch cannot be restored; the check runs only for
             // effects actually consumed.
             if(original.AuthorityEpochId!=epoch) throw new InvalidOperationException("RETURN_LOT_AUTHORITY_CHANGED");
-            var take=Math.Min(original.Quantity,remaining);
             if(original.Target==LotEffectTarget.LOT)
             {
                 var lot=await db.InventoryLots.SingleAsync(x=>x.Id==original.LotId && x.StoreId==storeId && x.ProductId==productId,ct);

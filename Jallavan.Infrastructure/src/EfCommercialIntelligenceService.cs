@@ -155,11 +155,11 @@ public sealed class EfCommercialIntelligenceService(FoundationDbContext db, IClo
             // status, so a dismissed or obsoleted advisory is not recreated while its evidence is
             // unchanged; only an active match is returned.
             var same = existing.SingleOrDefault(x => x.Type == candidate.Type && x.EvidenceFingerprint == candidate.Fingerprint);
-            if (same is not null) { if (same.Status == CommercialAdvisoryStatus.ACTIVE) result.Add(same); continue; }
-            // When a new fingerprint appears for a type, every active advisory of that type is
-            // obsoleted before the replacement is added, keeping at most one active advisory per
+            // Every other active advisory of that type is obsoleted, whether the candidate matches an
+            // earlier advisory or a replacement is added, keeping at most one active advisory per
             // type for this product and store.
-            foreach (var old in existing.Where(x => x.Type == candidate.Type && x.Status == CommercialAdvisoryStatus.ACTIVE)) { old.Obsolete(now.UtcNow); ctx.Add(new CommercialAdvisoryMutation(old, Operation(candidate.Fingerprint, "obsolete", old.Id), CommercialAdvisoryMutationAction.OBSOLETED, "system:commercial-evaluator", PlatformRole.MANAGER, "Superseded by material evidence", CommercialAdvisoryStatus.ACTIVE, CommercialAdvisoryStatus.OBSOLETE, now.UtcNow)); }
+            foreach (var old in existing.Where(x => x.Type == candidate.Type && x.Status == CommercialAdvisoryStatus.ACTIVE && x != same)) { old.Obsolete(now.UtcNow); ctx.Add(new CommercialAdvisoryMutation(old, Operation(candidate.Fingerprint, "obsolete", old.Id), CommercialAdvisoryMutationAction.OBSOLETED, "system:commercial-evaluator", PlatformRole.MANAGER, "Superseded by material evidence", CommercialAdvisoryStatus.ACTIVE, CommercialAdvisoryStatus.OBSOLETE, now.UtcNow)); }
+            if (same is not null) { if (same.Status == CommercialAdvisoryStatus.ACTIVE) result.Add(same); continue; }
             var adv = new CommercialAdvisory(c.TenantId, c.StoreId, c.ProductId, candidate.Type, candidate.Severity, candidate.Fingerprint, policyState.Version, candidate.ReferenceSupplier, candidate.ReferenceMapping, candidate.SuggestedSupplier, candidate.SuggestedMapping, candidate.Evidence, now.UtcNow);
             ctx.Add(adv);
             ctx.Add(new CommercialAdvisoryMutation(adv, Operation(candidate.Fingerprint, "create", adv.Id), CommercialAdvisoryMutationAction.CREATED, "system:commercial-evaluator", PlatformRole.MANAGER, null, null, CommercialAdvisoryStatus.ACTIVE, now.UtcNow));

@@ -135,9 +135,12 @@ public sealed class EfReorderService
         var sameCurrent = current.SingleOrDefault(x => x.EvidenceFingerprint == fp);
         // Unchanged evidence writes nothing. A matching advisory that is no longer active, for
         // example one that was dismissed, is not regenerated, so the caller gets null instead of a
-        // new advisory.
+        // new advisory; an active advisory raised on other evidence since is still superseded.
         if (sameCurrent is not null)
         {
+            foreach (var old in current.Where(x => x.Status == CommercialAdvisoryStatus.ACTIVE && x != sameCurrent))
+                Obsolete(old, "Superseded by materially changed reorder evidence");
+            await db.SaveChangesAsync(ct);
             if (sameCurrent.Status == CommercialAdvisoryStatus.ACTIVE) await tx.CommitAsync(ct);
             else await tx.CommitAsync(ct);
             return (result, sameCurrent.Status == CommercialAdvisoryStatus.ACTIVE ? sameCurrent : null);

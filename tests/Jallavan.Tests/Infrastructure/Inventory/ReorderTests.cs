@@ -36,4 +36,35 @@ public sealed class ReorderTests(TestDatabase database)
         var (_, again) = await reorder.EvaluateAsync(new EvaluateReorderAdvisoryCommand(w.Tenant.Id, w.Store.Id, cola.Id, Manager, Guid.NewGuid()));
         Assert.Equal(advisory!.Id, again!.Id);
     }
+
+    [Fact]
+    public async Task Evidence_that_returns_to_an_earlier_fingerprint_still_supersedes_the_advisory_raised_in_between()
+    {
+        var w = new InventoryWorld(database, "Reorder");
+        var cola = w.AddProduct("Cola", 3m, openedAt: DateTimeOffset.UtcNow.AddDays(-30));
+        var (supplier, mapping) = GoodsReceivingTests.Supplier(w, cola);
+        await GoodsReceivingTests.ReceiveAll(w, await GoodsReceivingTests.SubmittedOrder(w, supplier.Id, mapping.Id, 2m));
+        await using var db = w.Db();
+        var reorder = new EfReorderService(db, w.Clock);
+        await reorder.SetPolicyAsync(new SetReorderPolicyCommand(w.Tenant.Id, ReorderPolicyScope.TENANT, null, null, null,
+            new ReorderPolicyValues(true, ReorderDemandBasis.NET_SALES_QUANTITY, 28, 7, 14, 20m, 2, ReorderPackageRoundingMode.ROUND_UP, 1m,
+                ReorderSupplierResolutionMode.PREFERRED_THEN_HISTORICAL_CHEAPEST, false, null, null, null, false),
+            Manager, "keep twenty in stock", Guid.NewGuid()));
+        async Task Adjust(InventoryDirection direction)
+        {
+            await using var adjust = w.Db();
+            await new EfManualInventoryAdjustmentService(adjust).AdjustAsync(new ManualAdjustmentCommand(w.Tenant.Id, w.Store.Id, cola.Id,
+                direction, 1m, InventoryAdjustmentReason.DATA_CORRECTION, "buyer", PlatformRole.MANAGER, Guid.NewGuid(), DateTimeOffset.UtcNow));
+        }
+        await reorder.EvaluateAsync(new EvaluateReorderAdvisoryCommand(w.Tenant.Id, w.Store.Id, cola.Id, Manager, Guid.NewGuid()));
+        await Adjust(InventoryDirection.IN);
+        var (_, between) = await reorder.EvaluateAsync(new EvaluateReorderAdvisoryCommand(w.Tenant.Id, w.Store.Id, cola.Id, Manager, Guid.NewGuid()));
+
+        // Back to 15 on hand: the first advisory's evidence again, so the one raised at 16 is stale.
+        await Adjust(InventoryDirection.OUT);
+        await reorder.EvaluateAsync(new EvaluateReorderAdvisoryCommand(w.Tenant.Id, w.Store.Id, cola.Id, Manager, Guid.NewGuid()));
+
+        await using var check = w.Db();
+        Assert.Equal(CommercialAdvisoryStatus.OBSOLETE, check.CommercialAdvisories.Single(x => x.Id == between!.Id).Status);
+    }
 }

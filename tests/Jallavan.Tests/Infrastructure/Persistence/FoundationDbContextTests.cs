@@ -117,4 +117,23 @@ public sealed class FoundationDbContextTests(TestDatabase database)
         using var check = database.For(tenant.Id);
         Assert.Equal("enable loyalty", check.FeatureConfigurationMutations.Single(m => m.Id == mutation.Id).Reason);
     }
+
+    [Fact]
+    public async Task A_dismissed_duplicate_review_is_audited_as_a_dismissal()
+    {
+        var tenant = database.NewTenant();
+        var first = new TenantProduct(tenant, "Milk", 1m, "l", 450m, 300m, 0.2m);
+        var second = new TenantProduct(tenant, "Milk 1l", 1m, "l", 450m, 300m, 0.2m);
+        using var db = database.For(tenant.Id);
+        db.AddRange(first, second);
+        db.SaveChanges();
+        var decisions = new EfProductDecisionService(db);
+        var review = await decisions.OpenReviewAsync(tenant.Id, first, second, "same-name", 0.8m, "{}", "[]", 1);
+        var operation = Guid.NewGuid();
+
+        await decisions.DecideReviewAsync(review.Id, review.Version, ReviewState.DISMISSED,
+            new Jallavan.Application.RecognitionActor("manager@test", PlatformRole.MANAGER), "different products", operation);
+
+        Assert.Equal(DecisionAction.DISMISS, db.ProductDecisionAudits.Single(x => x.OperationId == operation).Action);
+    }
 }

@@ -31,7 +31,7 @@ namespace Jallavan.Infrastructure.Migrations
                 table: "IA_TenancyLease");
 
             // Every primary key is dropped before any is re-added, so each table can move from a
-            // key on Id alone to a key on Id and TenantId.
+            // key on Id alone to a key on Id and its tenant column.
             migrationBuilder.DropPrimaryKey(
                 name: "PK_IA_TenancyLease",
                 table: "IA_TenancyLease");
@@ -204,7 +204,8 @@ namespace Jallavan.Infrastructure.Migrations
                 nullable: true);
 
             // Composite keys are added only after the new columns and the rename exist. Each key
-            // pairs Id with TenantId, so the same Id may appear once per tenant.
+            // pairs Id with TenantId (JallavanTenantId in FND_GovernmentCode), so the same Id may
+            // appear once per tenant.
             migrationBuilder.AddPrimaryKey(
                 name: "PK_IA_TenancyLease",
                 table: "IA_TenancyLease",
@@ -328,7 +329,7 @@ namespace Jallavan.Infrastructure.Migrations
             migrationBuilder.AddPrimaryKey(
                 name: "PK_FND_GovernmentCode",
                 table: "FND_GovernmentCode",
-                columns: new[] { "Id", "TenantId" });
+                columns: new[] { "Id", "JallavanTenantId" });
 
             migrationBuilder.AddPrimaryKey(
                 name: "PK_FND_AcSessionMfaChallenge",

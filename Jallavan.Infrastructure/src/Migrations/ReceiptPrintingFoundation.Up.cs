@@ -102,6 +102,7 @@ namespace Jallavan.Infrastructure.Migrations
                         onDelete: ReferentialAction.Restrict,
                         onUpdate: ReferentialAction.NoAction);
                 });
+            AddReceiptPrintingGuards(migrationBuilder);
         }
     }
 }

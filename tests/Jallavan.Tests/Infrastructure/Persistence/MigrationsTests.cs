@@ -1,7 +1,9 @@
 using Jallavan.Infrastructure;
+using Jallavan.Infrastructure.Migrations;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
 
 namespace Jallavan.Tests.Infrastructure.Persistence;
 
@@ -23,5 +25,13 @@ public sealed class MigrationsTests(TestDatabase database)
             catch (Exception error) { failures.Add(id + ": " + error.Message); }
         }
         Assert.Empty(failures);
+    }
+
+    [Theory]
+    [InlineData(typeof(ReceiptPrintingFoundation), "CREATE TRIGGER immutable_receipt ")]
+    public void Up_adds_the_guard_SQL_its_migration_holds(Type migration, string guard)
+    {
+        var up = ((Migration)Activator.CreateInstance(migration)!).UpOperations;
+        Assert.Contains(up.OfType<SqlOperation>(), operation => operation.Sql.Contains(guard, StringComparison.Ordinal));
     }
 }

@@ -88,5 +88,6 @@ public partial class CartPricingFoundation : Migration
                     principalColumns: new[] { "tenant_id", "id" },
                     onDelete: ReferentialAction.Restrict);
             });
+        AddCartPricingGuards(migrationBuilder);
     }
 }

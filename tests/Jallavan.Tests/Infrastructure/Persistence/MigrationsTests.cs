@@ -29,6 +29,7 @@ public sealed class MigrationsTests(TestDatabase database)
 
     [Theory]
     [InlineData(typeof(ReceiptPrintingFoundation), "CREATE TRIGGER immutable_receipt ")]
+    [InlineData(typeof(CartPricingFoundation), "CREATE TRIGGER immutable_cart_mutation ")]
     public void Up_adds_the_guard_SQL_its_migration_holds(Type migration, string guard)
     {
         var up = ((Migration)Activator.CreateInstance(migration)!).UpOperations;

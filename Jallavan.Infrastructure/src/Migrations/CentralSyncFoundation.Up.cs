@@ -39,5 +39,6 @@ public partial class CentralSyncFoundation : Migration
                 // short with a tilde to fit PostgreSQL's identifier length limit.
                 table.ForeignKey(name: "FK_central_device_credentials_terminals_tenant_id_store_id_ter~", columns: x => new { x.tenant_id, x.store_id, x.terminal_id }, principalSchema: "jallavan", principalTable: "terminals", principalColumns: new[] { "tenant_id", "store_id", "id" }, onDelete: ReferentialAction.Restrict);
             });
+        UpGuards(migrationBuilder);
     }
 }

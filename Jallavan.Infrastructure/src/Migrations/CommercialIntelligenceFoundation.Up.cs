@@ -73,6 +73,7 @@ namespace Jallavan.Infrastructure.Migrations
                         principalColumn: "id",
                         onDelete: ReferentialAction.Restrict);
                 });
+            AddCommercialIntelligenceGuards(migrationBuilder);
         }
     }
 }

@@ -65,6 +65,7 @@ namespace Jallavan.Infrastructure.Migrations
                         onDelete: ReferentialAction.Restrict);
                 });
             UpGenericSaleLines(migrationBuilder);
+            AddGuards(migrationBuilder);
         }
     }
 }

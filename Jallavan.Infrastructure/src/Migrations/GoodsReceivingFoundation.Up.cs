@@ -97,6 +97,7 @@ namespace Jallavan.Infrastructure.Migrations
                         onDelete: ReferentialAction.Restrict,
                         onUpdate: ReferentialAction.Cascade);
                 });
+            AddReceivingGuards(migrationBuilder);
         }
     }
 }

@@ -65,5 +65,6 @@ public partial class PurchaseOrderFoundation
                     onUpdate: ReferentialAction.NoAction,
                     onDelete: ReferentialAction.Restrict);
             });
+        AddPurchaseOrderGuards(migrationBuilder);
     }
 }

@@ -58,6 +58,7 @@ namespace Jallavan.Infrastructure.Migrations
                         principalColumns: new[] { "tenant_id", "id" },
                         onDelete: ReferentialAction.Restrict);
                 });
+            AddGuards(migrationBuilder);
         }
     }
 }

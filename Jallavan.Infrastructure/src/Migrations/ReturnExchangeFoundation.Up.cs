@@ -76,5 +76,6 @@ public partial class ReturnExchangeFoundation : Migration
             });
         UpReturnLines(migrationBuilder);
         UpReturnDocuments(migrationBuilder);
+        AddReturnExchangeGuards(migrationBuilder);
     }
 }

@@ -53,5 +53,6 @@ public partial class SaleTransactionFoundation : Migration
                 // portions still point to it.
                 table.ForeignKey("FK_sale_pricing_portions_sale_lines_tenant_id_sale_id_sale_lin~", x => new { x.tenant_id, x.sale_id, x.sale_line_id }, principalSchema: "jallavan", principalTable: "sale_lines", principalColumns: new[] { "tenant_id", "sale_id", "id" }, onDelete: ReferentialAction.Restrict);
             });
+        AddSaleTransactionGuards(migrationBuilder);
     }
 }

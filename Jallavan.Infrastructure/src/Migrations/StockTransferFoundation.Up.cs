@@ -40,6 +40,7 @@ namespace Jallavan.Infrastructure.Migrations
                 onDelete: ReferentialAction.Restrict);
             UpStockTransferMutations(migrationBuilder);
             UpLotAllocations(migrationBuilder);
+            UpGuards(migrationBuilder);
         }
     }
 }

@@ -60,6 +60,7 @@ namespace Jallavan.Infrastructure.Migrations
                         principalColumns: new[] { "tenant_id", "id" },
                         onDelete: ReferentialAction.Restrict);
                 });
+            AddStocktakeGuards(migrationBuilder);
         }
     }
 }

@@ -79,6 +79,14 @@ public sealed class WebshopTests(TestDatabase database)
         Assert.Equal("PICKING", state);
     }
 
+    static async Task<CommerceChannel> WebshopChannel(FoundationDbContext db)
+    {
+        var channel = new CommerceChannel(await db.Tenants.SingleAsync(), await db.Stores.SingleAsync(), "woo", "Webshop", $"https://{JallavanEndpointAuthority.TesterWebshopHost}/", Guid.NewGuid());
+        db.Add(channel);
+        await db.SaveChangesAsync();
+        return channel;
+    }
+
     sealed class Unavailable : IWooCommerceTransport
     {
         public Task<WooTransportResult> SendAsync(Guid tenantId, Guid channelId, WebPublicationClaim publication, CancellationToken ct = default) =>
@@ -90,9 +98,7 @@ public sealed class WebshopTests(TestDatabase database)
     {
         var w = new SalesWorld(database);
         using var db = w.Db();
-        var channel = new CommerceChannel(await db.Tenants.SingleAsync(), await db.Stores.SingleAsync(), "woo", "Webshop", $"https://{JallavanEndpointAuthority.TesterWebshopHost}/", Guid.NewGuid());
-        db.Add(channel);
-        await db.SaveChangesAsync();
+        var channel = await WebshopChannel(db);
         var queue = new EfWebPublicationService(db);
         var publication = await queue.EnqueueAsync(new(w.Tenant.Id, channel.Id, WebPublicationKind.ORDER_STATUS, "42", """{"status":"processing"}""", Guid.NewGuid()));
 
@@ -108,9 +114,7 @@ public sealed class WebshopTests(TestDatabase database)
     {
         var w = new SalesWorld(database);
         using var db = w.Db();
-        var channel = new CommerceChannel(await db.Tenants.SingleAsync(), await db.Stores.SingleAsync(), "woo", "Webshop", $"https://{JallavanEndpointAuthority.TesterWebshopHost}/", Guid.NewGuid());
-        db.Add(channel);
-        await db.SaveChangesAsync();
+        var channel = await WebshopChannel(db);
         var queue = new EfWebPublicationService(db);
         foreach (var status in new[] { "processing", "completed" })
         {

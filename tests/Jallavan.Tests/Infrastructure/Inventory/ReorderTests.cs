@@ -9,19 +9,27 @@ public sealed class ReorderTests(TestDatabase database)
 {
     private static readonly ReorderActor Manager = new("buyer", PlatformRole.MANAGER);
 
-    [Fact]
-    public async Task A_reorder_suggestion_rounds_the_need_to_whole_supplier_packages_and_is_kept_as_one_advisory()
+    /// <summary>Cola received in two cartons of 6 onto 3 on hand, under a tenant policy that keeps twenty in stock.</summary>
+    private async Task<(InventoryWorld World, TenantProduct Cola, Guid MappingId)> ColaUnderSafetyStock()
     {
         var w = new InventoryWorld(database, "Reorder");
         var cola = w.AddProduct("Cola", 3m, openedAt: DateTimeOffset.UtcNow.AddDays(-30));
         var (supplier, mapping) = GoodsReceivingTests.Supplier(w, cola);
         await GoodsReceivingTests.ReceiveAll(w, await GoodsReceivingTests.SubmittedOrder(w, supplier.Id, mapping.Id, 2m));
         await using var db = w.Db();
-        var reorder = new EfReorderService(db, w.Clock);
-        await reorder.SetPolicyAsync(new SetReorderPolicyCommand(w.Tenant.Id, ReorderPolicyScope.TENANT, null, null, null,
+        await new EfReorderService(db, w.Clock).SetPolicyAsync(new SetReorderPolicyCommand(w.Tenant.Id, ReorderPolicyScope.TENANT, null, null, null,
             new ReorderPolicyValues(true, ReorderDemandBasis.NET_SALES_QUANTITY, 28, 7, 14, 20m, 2, ReorderPackageRoundingMode.ROUND_UP, 1m,
                 ReorderSupplierResolutionMode.PREFERRED_THEN_HISTORICAL_CHEAPEST, false, null, null, null, false),
             Manager, "keep twenty in stock", Guid.NewGuid()));
+        return (w, cola, mapping.Id);
+    }
+
+    [Fact]
+    public async Task A_reorder_suggestion_rounds_the_need_to_whole_supplier_packages_and_is_kept_as_one_advisory()
+    {
+        var (w, cola, mappingId) = await ColaUnderSafetyStock();
+        await using var db = w.Db();
+        var reorder = new EfReorderService(db, w.Clock);
 
         var (result, advisory) = await reorder.EvaluateAsync(new EvaluateReorderAdvisoryCommand(w.Tenant.Id, w.Store.Id, cola.Id, Manager, Guid.NewGuid()));
 
@@ -29,7 +37,7 @@ public sealed class ReorderTests(TestDatabase database)
         Assert.Equal(ReorderResultState.SUGGEST_ORDER, result.State);
         Assert.Equal(15m, result.OnHand);
         Assert.Equal(5m, result.RawSuggestedMerchandiseQuantity);
-        Assert.Equal(mapping.Id, result.MappingId);
+        Assert.Equal(mappingId, result.MappingId);
         Assert.Equal(1m, result.SuggestedSupplierQuantity);
         Assert.Equal(6m, result.SuggestedMerchandiseQuantity);
         Assert.NotNull(advisory);
@@ -40,16 +48,9 @@ public sealed class ReorderTests(TestDatabase database)
     [Fact]
     public async Task Evidence_that_returns_to_an_earlier_fingerprint_still_supersedes_the_advisory_raised_in_between()
     {
-        var w = new InventoryWorld(database, "Reorder");
-        var cola = w.AddProduct("Cola", 3m, openedAt: DateTimeOffset.UtcNow.AddDays(-30));
-        var (supplier, mapping) = GoodsReceivingTests.Supplier(w, cola);
-        await GoodsReceivingTests.ReceiveAll(w, await GoodsReceivingTests.SubmittedOrder(w, supplier.Id, mapping.Id, 2m));
+        var (w, cola, mappingId) = await ColaUnderSafetyStock();
         await using var db = w.Db();
         var reorder = new EfReorderService(db, w.Clock);
-        await reorder.SetPolicyAsync(new SetReorderPolicyCommand(w.Tenant.Id, ReorderPolicyScope.TENANT, null, null, null,
-            new ReorderPolicyValues(true, ReorderDemandBasis.NET_SALES_QUANTITY, 28, 7, 14, 20m, 2, ReorderPackageRoundingMode.ROUND_UP, 1m,
-                ReorderSupplierResolutionMode.PREFERRED_THEN_HISTORICAL_CHEAPEST, false, null, null, null, false),
-            Manager, "keep twenty in stock", Guid.NewGuid()));
         async Task Adjust(InventoryDirection direction)
         {
             await using var adjust = w.Db();

@@ -110,11 +110,11 @@ public static class CatalogSeedParser
 
             var downstreamBrand = OptionalNormalized(Get(row, "brand"));
             var downstreamManufacturer = OptionalNormalized(Get(row, "manufacturer"));
-            // The DRS value has three levels of precedence. A "drs" column overrides the
-            // recycleFees lookup, and the result of StructuredProductNameNormalizer overrides
-            // both.
+            // The DRS value has three levels of precedence. A "drs" column with a yes or no value
+            // overrides the recycleFees lookup, and the result of StructuredProductNameNormalizer
+            // overrides both.
             var drs = explicitDrs.GetValueOrDefault(ean);
-            if (row.TryGetValue("drs", out var drsText)) drs = ParseBoolean(drsText);
+            if (row.TryGetValue("drs", out var drsText)) drs = ParseBoolean(drsText) ?? drs;
             bool? age = null;
             if (row.TryGetValue("age_restricted", out var ageText)) age = ParseBoolean(ageText);
             // The normalizer can replace the name and the DRS value. The hash and the candidate

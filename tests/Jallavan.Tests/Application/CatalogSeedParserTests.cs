@@ -82,6 +82,8 @@ public class CatalogSeedParserTests
         Assert.Equal(("Szörp", (bool?)true), (named["333"].Name, named["333"].DrsSuggested));
         var column = Parse("EAN;Name;Amount;Unit;DRS\n222;Víz;1.5;l;nem\n", fees);
         Assert.False(Assert.Single(column.Candidates).DrsSuggested);
+        var emptyCell = Parse("EAN;Name;Amount;Unit;DRS\n222;Víz;1.5;l;\n", fees);
+        Assert.True(Assert.Single(emptyCell.Candidates).DrsSuggested);
     }
 
     [Fact]

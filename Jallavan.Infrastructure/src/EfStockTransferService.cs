@@ -515,9 +515,10 @@ public sealed class EfStockTransferService(FoundationDbContext db,
             x => x.TransferLineId == line.Id && x.EventType == StockTransferLotEventType.RECEIPT)
             .ToListAsync(ct);
         // A lot can be received only up to what was dispatched from it minus what was already
-        // received. For example, 10 out and 7 in earlier leaves at most 3.
+        // received, summed over every row of this receipt that names the lot. For example, 10
+        // out and 7 in earlier leaves at most 3.
         foreach (var input in rows)
-            if (input.Quantity > dispatchedByLot.Where(x => x.SourceLotId == input.SourceLotId)
+            if (rows.Where(x => x.SourceLotId == input.SourceLotId).Sum(x => x.Quantity) > dispatchedByLot.Where(x => x.SourceLotId == input.SourceLotId)
                 .Sum(x => x.Quantity) - receivedByLot.Where(x => x.SourceLotId == input.SourceLotId)
                 .Sum(x => x.Quantity))
                 throw new InvalidOperationException("TRANSFER_LOT_OVER_RECEIVE");

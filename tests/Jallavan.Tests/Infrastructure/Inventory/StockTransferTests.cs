@@ -1,6 +1,7 @@
 using Jallavan.Application;
 using Jallavan.Domain;
 using Jallavan.Infrastructure;
+using Microsoft.EntityFrameworkCore;
 
 namespace Jallavan.Tests.Infrastructure.Inventory;
 
@@ -67,5 +68,34 @@ public sealed class StockTransferTests(TestDatabase database)
 
         Assert.Equal(6m, w.Balance(cola.Id));
         Assert.Equal(5m, w.Balance(water.Id));
+    }
+
+    [Fact]
+    public async Task A_lot_split_over_two_receipt_rows_is_received_no_more_than_it_was_dispatched()
+    {
+        var w = new InventoryWorld(database, "Transfer lots");
+        var branch = w.AddStore("Branch");
+        var milk = w.AddProduct("Milk", 10m);
+        w.Open(milk, 2m, branch);
+        await using var db = w.Db();
+        var manager = new LotActor("manager", PlatformRole.MANAGER);
+        foreach (var (store, quantity) in new[] { (w.Store, 10m), (branch, 2m) })
+        {
+            await new EfLotPolicyService(db, w.Clock).ConfigureAsync(new ConfigureLotPolicyCommand(w.Tenant.Id, LotPolicyScope.STORE, store.Id, null, null,
+                new LotPolicyValues(LotTrackingMode.OPTIONAL, true, true, 30, 14, null, null, null, null, null, null), manager, "transfer lots", Guid.NewGuid()));
+            var balance = await db.InventoryBalances.AsNoTracking().SingleAsync(x => x.StoreId == store.Id && x.ProductId == milk.Id);
+            await new EfLotAuthorityService(db, w.Clock).BaselineAsync(new BaselineProductLotsCommand(w.Tenant.Id, store.Id, milk.Id, balance.Version,
+                [new LotBaselineItem(null, quantity, DateOnly.FromDateTime(DateTime.UtcNow).AddDays(60))], 0m, manager, Guid.NewGuid(), "counted lots"));
+        }
+        var lot = await db.InventoryLots.SingleAsync(x => x.StoreId == w.Store.Id && x.ProductId == milk.Id);
+        var transfers = new EfStockTransferService(db, w.Clock);
+        var t = await transfers.CreateAsync(new CreateStockTransferCommand(w.Tenant.Id, w.Store.Id, branch.Id, [new TransferLineInput(milk.Id, 4m)], Guid.NewGuid(), Clerk));
+        t = await transfers.SubmitAsync(new SubmitStockTransferCommand(w.Tenant.Id, t.TransferId, t.Version, Guid.NewGuid(), Clerk));
+        var line = t.Lines.Single().LineId;
+        t = await transfers.DispatchAsync(new DispatchStockTransferCommand(w.Tenant.Id, t.TransferId, t.Version, Guid.NewGuid(), Clerk, [new TransferLotInput(line, lot.Id, 4m)]));
+
+        var over = await Assert.ThrowsAsync<InvalidOperationException>(() => transfers.ReceiveAsync(new ReceiveStockTransferCommand(w.Tenant.Id, t.TransferId, t.Version, Guid.NewGuid(), Clerk,
+            [new TransferReceiptLineInput(line, 4m, [new TransferLotInput(line, lot.Id, 3m), new TransferLotInput(line, lot.Id, 3m)])])));
+        Assert.Equal("TRANSFER_LOT_OVER_RECEIVE", over.Message);
     }
 }

@@ -80,7 +80,7 @@ public partial class MainWindow
                 if(exact.Count!=12){status.Text="Exact 12 local Sale set mismatch. STOP; no mutation.";return;}
                 // The intent freezes the sale ids, the operator session version and the summed net
                 // total; dry run and apply both send these expected values.
-                targets.ItemsSource=exact;intent=new BlockedSale(Guid.NewGuid().ToString("D"),new(Guid.NewGuid(),Guid.Empty,remediationDevice),exact.Select(s=>s.SaleId).ToArray(),current.SessionVersion,exact.Sum(s=>s.NetTotalAmount));apply.IsEnabled=dry.IsEnabled=true;status.Text="Select the target Sale, read every item, then confirm attestation and dry-run.";
+                targets.ItemsSource=exact;intent=new BlockedSale(Guid.NewGuid().ToString("D"),new(Guid.NewGuid(),Guid.Empty,remediationDevice),exact.Select(s=>s.SaleId).ToArray(),current.SessionVersion,exact.Sum(s=>s.NetTotalAmount));dry.IsEnabled=true;status.Text="Select the target Sale, read every item, then confirm attestation and dry-run.";
             }
             catch{status.Text="Local blocked-Sale read failed. No mutation was performed.";}
             finally{busy=false;inspect.IsEnabled=true;}

@@ -2423,7 +2423,7 @@ namespace Jallavan.Infrastructure.Migrations
 
                     b.ToTable("FND_AcUserPasswordHistory", null, t =>
                         {
-                            t.HasCheckConstraint("CK_FND_AcUserPasswordHistory_ChangedUtcPersisted_WhenPresent", "ChangedUtcPersisted = '0000000000000000' OR (length(ChangedUtcPersisted) = 16 AND ChangedUtcPersisted NOT GLOB '*[^0-9a-f]*')");
+                            t.HasCheckConstraint("CK_FND_AcUserPasswordHistory_ChangedUtcPersisted_WhenPresent", "lower(hex(ChangedUtcPersisted)) = '0000000000000000' OR (length(hex(ChangedUtcPersisted)) = 16 AND lower(hex(ChangedUtcPersisted)) NOT GLOB '*[^0-9a-f]*')");
 
                             // The hard expiry may equal the change time, but may not be earlier
                             // than it.

@@ -348,6 +348,16 @@ namespace Jallavan.Infrastructure.Migrations
                 principalColumns: new[] { "Id", "TenantId" },
                 onDelete: ReferentialAction.SetNull);
 
+            // A lease points at a unit of its own tenant, and Restrict blocks deleting a unit that
+            // leases still reference.
+            migrationBuilder.AddForeignKey(
+                name: "FK_IA_TenancyLease_IA_Unit_UnitId_TenantId",
+                table: "IA_TenancyLease",
+                columns: new[] { "UnitId", "TenantId" },
+                principalTable: "IA_Unit",
+                principalColumns: new[] { "Id", "TenantId" },
+                onDelete: ReferentialAction.Restrict);
+
             // Restrict blocks deleting a tenant profile while leases still reference it.
             migrationBuilder.AddForeignKey(
                 name: "FK_IA_TenancyLease_FND_Tenant_TenantId",
@@ -382,6 +392,10 @@ namespace Jallavan.Infrastructure.Migrations
             migrationBuilder.DropForeignKey(
                 name: "FK_IA_RepairCase_IA_Intake_SourceIntakeId_TenantId",
                 table: "IA_RepairCase");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_IA_TenancyLease_IA_Unit_UnitId_TenantId",
+                table: "IA_TenancyLease");
 
             migrationBuilder.DropForeignKey(
                 name: "FK_IA_TenancyLease_FND_Tenant_TenantId",

@@ -362,9 +362,9 @@ namespace Jallavan.Infrastructure.Migrations
             migrationBuilder.AddForeignKey(
                 name: "FK_IA_TenancyLease_FND_Tenant_TenantId",
                 table: "IA_TenancyLease",
-                column: "TenantId",
+                columns: new[] { "TenantId", "TenantId" },
                 principalTable: "FND_Tenant",
-                principalColumn: "Id",
+                principalColumns: new[] { "Id", "TenantId" },
                 onDelete: ReferentialAction.Restrict);
 
             migrationBuilder.AddForeignKey(

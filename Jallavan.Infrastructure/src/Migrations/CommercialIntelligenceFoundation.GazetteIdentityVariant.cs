@@ -1035,7 +1035,7 @@ namespace Jallavan.Infrastructure.Migrations
             migrationBuilder.CreateIndex(
                 name: "IX_ga_carry_match_reconciliation_audits_PipelineStage_Decision",
                 table: "ga_carry_match_reconciliation_audits",
-                column: "PipelineStage",
+                columns: new[] { "PipelineStage", "Decision" },
                 unique: true,
                 filter: "\"PipelineStage\" in ('financial_match', 'carry_matching')");
 
